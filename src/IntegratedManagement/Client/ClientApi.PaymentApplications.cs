@@ -1,0 +1,101 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace IntegratedManagement.Client;
+
+internal sealed partial class ClientApi
+{
+    public async Task<PaymentApplicationPage> GetPaymentApplicationsAsync(int page, int limit, string? keyword, string? status, long? accountId, string? payDate, string? startDate, string? endDate, CancellationToken token = default)
+    {
+        var d = InitializeReadDispatchDomain(_input.ServerUrl); int? to = await GetReadRequestTimeoutMsAsync(GetOwnedListPageSizeHint(limit)).ConfigureAwait(false);
+        var body = new Dictionary<string, string?>(); AddFilter(body, "keyword", keyword); AddFilter(body, "status", status); AddFilter(body, "accountId", accountId); AddFilter(body, "payDate", payDate); AddFilter(body, "startDate", startDate); AddFilter(body, "endDate", endDate); AddFilter(body, "limit", limit);
+        if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/payment/legacy/payApply/list", "/prod-api/payApply/list", "/prod-api/api/finance/payment-applications"))
+        { int ps=GetOwnedListPageSizeHint(limit); var loose=await SendOwnedListPageAsync(new("/payment/legacy/payApply/list",new("GET"),new("finance"),new(nameof(GetPaymentApplicationsAsync))),body,page,ps,to,token).ConfigureAwait(false); if(loose is null) return new PaymentApplicationPage([],0); var data=Array.ConvertAll(loose.data??[],Obj=>{ var amt=M(Obj,"amount")??0m; return new PaymentApplicationRow{Id=L(Obj,"id")??0,OrderNumber=S(Obj,"orderNum"),DepartmentId=L(Obj,"companyId"),ProjectId=L(Obj,"projectCateId"),Payee=S(Obj,"payee"),PayReason=S(Obj,"payReason"),Account=S(Obj,"account"),Amount=amt==0?M(Obj,"amountDecrypt")??0m:amt,Status=SN(Obj,"status")??0,AccountId=L(Obj,"accountId"),PayDate=DateOnly.TryParse(S(Obj,"payDate"),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out DateOnly bd)?bd:null}; }); int total=CN(loose.JsonValue,"totalCount")!??data.Length; return new PaymentApplicationPage(data,total); }
+        var r=await SendTypedReadAsync<V12.FinanceRaw.PayApplyWrapper>(new ClientApiRequestScope(EffectivePaymentApplicationsPath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(GetPaymentApplicationsAsync))),CreateExactUri(_input.ServerUrl,EffectivePaymentApplicationsPath()),SharedReadRequestTimeout,token,body).ConfigureAwait(false);
+        if(!r.IsSuccess||r.Data is not {} w) return new PaymentApplicationPage([],0);
+        var rows=(Array.ConvertAll(w.data??[],i=>new PaymentApplicationRow{Id=i.id,OrderNumber=i.orderNum,DepartmentId=i.companyId,ProjectId=i.projectCateId,Payee=i.payee,PayReason=i.payReason,Account=i.account,Amount=i.amount==0?i.amountDecrypt??0m:i.amount,Status=(int?)i.status,AccountId=i.accountId,PayDate=DateOnly.TryParse(i.payDate,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out DateOnly bd)?bd:null}));
+        return new PaymentApplicationPage(rows,w.total??rows.Length);
+    }
+
+    public async Task<IReadOnlyList<PaymentOrderOption>> GetPaymentOrdersAsync(CancellationToken token = default)
+    {
+        var d = InitializeReadDispatchDomain(_input.ServerUrl);
+        if(RequiresOwnedListFallback(d.ControllerBaseUrl,d.SharedDomain,d.OwnedDomain,"/orderManagement/legacy/orderManagement/queryOrderList","/prod-api/orderManagement/queryOrderList","/prod-api/api/finance/payment-orders")){var loose=await SendOwnedListPageAsync(new("/orderManagement/legacy/orderManagement/queryOrderList",new("GET"),new("finance"),new(nameof(GetPaymentOrdersAsync))),new Dictionary<string,string?>(),1,100,null,token).ConfigureAwait(false);return loose?.data is{Length:>0}?Array.ConvertAll(loose.data,Obj=>new PaymentOrderOption{Id=L(Obj,"id")??0,OrderNumber=S(Obj,"orderNum")??"",CustomerName=S(Obj,"customerName"),DepartmentId=L(Obj,"companyId"),ProjectId=L(Obj,"projectCateId")}):[];}
+        var r=await SendTypedReadAsync<V12.FinanceRaw.OrderRaw[]>(new ClientApiRequestScope(EffectivePaymentOrdersPath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(GetPaymentOrdersAsync))),CreateExactUri(_input.ServerUrl,EffectivePaymentOrdersPath()),SharedReadRequestTimeout,token,new Dictionary<string,string?>()).ConfigureAwait(false);
+        return r.IsSuccess&&r.Data is{Length:>0}?Array.ConvertAll(r.Data,i=>new PaymentOrderOption{Id=i.id,OrderNumber=i.orderNum??"",CustomerName=i.customerName,DepartmentId=i.companyId??i.deptId,ProjectId=i.projectCateId}):[];
+    }
+
+    public async Task<IReadOnlyList<PaymentAccountOption>> GetPaymentAccountsAsync(CancellationToken token = default)
+    {
+        var d=InitializeReadDispatchDomain(_input.ServerUrl);
+        if(RequiresOwnedListFallback(d.ControllerBaseUrl,d.SharedDomain,d.OwnedDomain,"/financeManagement/queryFinanceAccount","/prod-api/financeManagement/queryFinanceAccount","/prod-api/api/finance/payment-accounts")){var loose=await SendOwnedListPageAsync(new("/financeManagement/queryFinanceAccount",new("GET"),new("finance"),new(nameof(GetPaymentAccountsAsync))),new Dictionary<string,string?>(),1,100,null,token).ConfigureAwait(false);return loose?.data is{Length:>0}?Array.ConvertAll(loose.data,Obj=>{var amt=M(Obj,"amount")??0m;return new PaymentAccountOption{Id=L(Obj,"id")??0,Name=S(Obj,"name")??"",AccountNumber=S(Obj,"account")??"",Balance=S(Obj,"amountDecrypt")is{Length:>0}a&&decimal.TryParse(a,System.Globalization.NumberStyles.Any,System.Globalization.CultureInfo.InvariantCulture,out decimal ad)?ad:amt};}):[];}
+        var r=await SendTypedReadAsync<V12.FinanceRaw.AccountRaw[]>(new ClientApiRequestScope(EffectivePaymentAccountsPath(),CreateHttpGet(),CreateApiModule("finance"),CreateApiOperation(nameof(GetPaymentAccountsAsync))),CreateExactUri(_input.ServerUrl,EffectivePaymentAccountsPath()),SharedReadRequestTimeout,token).ConfigureAwait(false);
+        return r.IsSuccess&&r.Data is{Length:>0}?Array.ConvertAll(r.Data,i=>new PaymentAccountOption{Id=i.id,Name=i.name??"",AccountNumber=i.account??"",Balance=i.amountDecrypt is{Length:>0}a&&decimal.TryParse(a,System.Globalization.NumberStyles.Any,System.Globalization.CultureInfo.InvariantCulture,out decimal ami)?ami:i.amount}):[];
+    }
+
+    public async Task<PaymentApplicationDetail?> GetPaymentApplicationAsync(long id, CancellationToken token = default)
+    {
+        var d=InitializeReadDispatchDomain(_input.ServerUrl);
+        var body=new Dictionary<string,string?>{["id"]=id.ToString(System.Globalization.CultureInfo.InvariantCulture)};
+        if(RequiresOwnedListFallback(d.ControllerBaseUrl,d.SharedDomain,d.OwnedDomain,"/payment/legacy/payApply/get","/prod-api/payApply/get","/prod-api/api/finance/payment-applications/get")){var loose=await SendOwnedListPageAsync(new("/payment/legacy/payApply/get",new("GET"),new("finance"),new(nameof(GetPaymentApplicationAsync))),body,1,1,null,token).ConfigureAwait(false);return loose?.data?.FirstOrDefault() is{}raw?PaymentApplicationDetail(raw):null;}
+        var r=await SendTypedReadAsync<V12.FinanceRaw.PayApplyRow>(new ClientApiRequestScope(EffectivePaymentApplicationGetPath(),CreateHttpGet(),CreateApiModule("finance"),CreateApiOperation(nameof(GetPaymentApplicationAsync))),CreateExactUri(_input.ServerUrl,$"{EffectivePaymentApplicationGetPath()}?id={id.ToString(System.Globalization.CultureInfo.InvariantCulture)}"),SharedReadRequestTimeout,token).ConfigureAwait(false);
+        if(!r.IsSuccess||r.Data is null) return null;
+        var row=new DynamicLooseValue(System.Text.Json.JsonSerializer.SerializeToElement(r.Data));return PaymentApplicationDetail(row);
+    }
+
+    public async Task<long> CreatePaymentApplicationAsync(PaymentApplicationInput input, CancellationToken token = default)
+    {
+        var path=EffectivePaymentApplicationsPath();
+        return Created(await SendTypedWriteAsync<PaymentApplicationInput,JsonElement?>(new ClientApiRequestScope(path,CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(CreatePaymentApplicationAsync))),CreateExactUri(_input.ServerUrl,path),input,SharedWriteRequestTimeout,token,false).ConfigureAwait(false));
+    }
+
+    public async Task UpdatePaymentApplicationAsync(long id, PaymentApplicationInput input, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);
+        var scope=new ClientApiRequestScope(EffectivePaymentApplicationUpdatePath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(UpdatePaymentApplicationAsync)));
+        object body=ShouldUseDirectWritePath(d.SharedDomain)?ToSharedBody(input):new{id,orderNum=input.OrderNumber,projectCateId=input.ProjectId,payee=input.Payee,payReason=input.PayReason,account=input.Account,amount=input.Amount,companyId=input.DepartmentId,accountId=input.AccountId,payDate=input.PayDate};
+        await SendTypedWriteAsync<object,JsonElement?>(scope,CreateExactUri(_input.ServerUrl,EffectivePaymentApplicationUpdatePath()),body,SharedWriteRequestTimeout,token,false).ConfigureAwait(false);
+    }
+
+    public async Task CancelPaymentApplicationAsync(long id, CancellationToken token = default) => await SendTypedWriteAsync<object?,object?>(new ClientApiRequestScope(EffectivePaymentApplicationCancelPath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(CancelPaymentApplicationAsync))),CreateExactUri(_input.ServerUrl,$"{EffectivePaymentApplicationCancelPath()}?id={id.ToString(System.Globalization.CultureInfo.InvariantCulture)}"),new{},TimeSpan.FromSeconds(10),token,false).ConfigureAwait(false);
+    public async Task DeletePaymentApplicationAsync(long id, CancellationToken token = default) => await SendTypedWriteAsync<object?,object?>(new ClientApiRequestScope(EffectivePaymentApplicationRemovePath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(DeletePaymentApplicationAsync))),CreateExactUri(_input.ServerUrl,$"{EffectivePaymentApplicationRemovePath()}?id={id.ToString(System.Globalization.CultureInfo.InvariantCulture)}"),new{},TimeSpan.FromSeconds(10),token,false).ConfigureAwait(false);
+
+    public async Task ApprovePaymentApplicationAsync(long id, string? remarks, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);
+        var body=new{id,remarks=remarks??""};
+        await (ShouldUseDirectWritePath(d.SharedDomain)?SendTypedWriteAsync<object,JsonElement?>(new ClientApiRequestScope(EffectivePaymentApprovePath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(ApprovePaymentApplicationAsync))),CreateSharedApiUri(_input.ServerUrl,EffectivePaymentApprovePath()),body,SharedWriteRequestTimeout,token,false):SendTypedWriteAsync<object,JsonElement?>(new ClientApiRequestScope("/prod-api/api/finance/payment-applications/approve",CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(ApprovePaymentApplicationAsync))),CreateApiUri(_input.ServerUrl,"/prod-api/api/finance/payment-applications/approve",BuildQueryString(("id",id),("remarks",remarks))),body,TimeSpan.FromSeconds(10),token,false)).ConfigureAwait(false);
+    }
+
+    public async Task RejectPaymentApplicationAsync(long id, string? remarks, CancellationToken token = default) => await SendTypedWriteAsync<object,JsonElement?>(new ClientApiRequestScope("/prod-api/api/finance/payment-applications/reject",CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(RejectPaymentApplicationAsync))),CreateApiUri(_input.ServerUrl,"/prod-api/api/finance/payment-applications/reject",BuildQueryString(("id",id),("remarks",remarks))),new{id,remarks=remarks??""},TimeSpan.FromSeconds(10),token,false).ConfigureAwait(false);
+
+    public async Task<PaymentBatchApprovalResult> BatchApprovePaymentApplicationsAsync(IReadOnlyList<long> ids, string? remarks, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);
+        var body=new{ids,remarks=remarks??""};
+        if(ShouldUseDirectWritePath(d.SharedDomain)){var result=await SendTypedWriteAsync<object,PaymentBatchApprovalResult>(new ClientApiRequestScope(EffectivePaymentBatchApprovePath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(BatchApprovePaymentApplicationsAsync))),CreateSharedApiUri(_input.ServerUrl,EffectivePaymentBatchApprovePath()),body,SharedWriteRequestTimeout,token,false).ConfigureAwait(false);if(result.IsSuccess&&result.Data is not null)return result.Data;throw new InvalidOperationException(result.FailureMessage is{Length:>0}?result.FailureMessage:"批量审批失败");}
+        return await SendWriteAndNormalizeOwnedBatchAsync(d.ControllerBaseUrl,ids,remarks??"",token).ConfigureAwait(false);
+    }
+
+    public async Task PayPaymentApplicationAsync(long id, long accountId, string? date, string? remarks, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);
+        if(ShouldUseDirectWritePath(d.SharedDomain)){var req=new PaymentApplicationPayRequest(id,accountId,date??"",remarks??"");await SendTypedWriteAsync<PaymentApplicationPayRequest,JsonElement?>(new ClientApiRequestScope(EffectivePaymentPayPath(),CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(PayPaymentApplicationAsync))),CreateSharedApiUri(_input.ServerUrl,EffectivePaymentPayPath()),req,SharedWriteRequestTimeout,token,false).ConfigureAwait(false);return;}
+        var path="/prod-api/api/finance/payment-applications/pay";
+        await SendTypedWriteAsync<object,JsonElement?>(new ClientApiRequestScope(path,CreateHttpPost(),CreateApiModule("finance"),CreateApiOperation(nameof(PayPaymentApplicationAsync))),CreateApiUri(_input.ServerUrl,path,BuildQueryString(("id",id),("accountId",accountId),("date",date),("remarks",remarks))),new{id,accountId,date=date??"",remarks=remarks??""},TimeSpan.FromSeconds(10),token,false).ConfigureAwait(false);
+    }
+
+    public async Task UploadPaymentAttachmentAsync(long id, string filePath, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);string path=ShouldUseDirectWritePath(d.SharedDomain)?EffectivePaymentUploadPath():$"{d.ControllerBaseUrl}payApplyTemplate/uploadAttachment";
+        string boundaryText="----RequestBoundary"+Guid.NewGuid().ToString("N");using var body=new MultipartFormDataContent(boundaryText);body.Add(CreateOptionalTextContent(id),"id");using var fs=new FileStream(filePath,FileMode.Open,FileAccess.Read,FileShare.Read);var fileContent=new StreamContent(fs);fileContent.Headers.ContentType=new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");body.Add(fileContent,"file",Path.GetFileName(filePath));
+        var r=await ExecuteRequestWithRetryAsync((timeout,ct)=>SendHttpAsync(()=>httpCl.PostAsync(path,body,ct),timeout,ct),InvoiceFileUploadTimeout,false,token).ConfigureAwait(false);if(!r.IsSuccess||r.Response is null)throw new InvalidOperationException(r.FailureMessage is{Length:>0}?r.FailureMessage:"上传附件失败");
+    }
+
+    public async Task<string?> DownloadPaymentAttachmentAsync(long id, long attachmentId, string fileName, string? legacyUrl = null, bool isLocal = true, CancellationToken token = default)
+    {
+        var d=InitializeRequestDispatchDomain(_input.ServerUrl);string path=ShouldUseDirectWritePath(d.SharedDomain)?EffectivePaymentAttachmentPath():$"{d.ControllerBaseUrl}payApplyTemplate/previewOrDownloadAttachment/{id}/{attachmentId}";
+        var r=await ExecuteRequestWithRetryAsync((timeout,ct)=>SendHttpAsync(()=>httpCl.GetAsync(path,ct),timeout,ct),InvoiceFileUploadTimeout,true,token).ConfigureAwait(false);if(r.Response is null)return null;using var rsp=r.Response;var folder=PathService.GetFixedDownloadDirectory();Directory.CreateDirectory(folder);string saveName=string.IsNullOrWhiteSpace(fileName)?"attachment":fileName;var filePath=Path.Combine(folder,saveName);
+        byte[] content=await rsp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);string? contentType=rsp.Content.Headers.ContentType?.MediaType;var ext=GuessExtByContentType(rsp);if(IsTextLike(content,contentType,ext)){filePath=Path.Combine(folder,"attachment"+ext);string t=System.Text.Encoding.UTF8.GetString(content);await System.IO.File.WriteAllTextAsync(filePath,t,token).ConfigureAwait(false);return Path.GetDirectoryName(filePath);}else{await System.IO.File.WriteAllBytesAsync(filePath,content,token).ConfigureAwait(false);return Path.GetDirectoryName(filePath);}
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+
+namespace IntegratedManagement.Shared;
+
+/// <summary>
+/// When omitted, PackageType is "full", FromVersion is empty and Packages is null.
+/// </summary>
+public sealed record SoftwareUpdateRelease(
+    string Product,
+    string Version,
+    string Notes,
+    string Sha256,
+    long Size,
+    string UploadedAt,
+    string CurrentVersion,
+    bool UpdateAvailable,
+    string PackageType = "full",
+    string FromVersion = "",
+    IReadOnlyList<SoftwareUpdatePackage>? Packages = null);
+
+public sealed record SoftwareUpdatePackage(
+    string Version,
+    string Type,
+    string FromVersion,
+    string Sha256,
+    long Size);
+
+/// <summary>
+/// Either release may be null.
+/// </summary>
+public sealed record SoftwareUpdateList(
+    SoftwareUpdateRelease? Client,
+    SoftwareUpdateRelease? Server);
