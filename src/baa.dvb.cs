@@ -1,11 +1,11 @@
 using IntegratedManagement.Client;
-internal class baa
+internal partial class baa
 {
     /// <summary>
     /// Each method returns one fixed UI text. Status checks compare ticket.Status against dJ() and
     /// aFI() by exact text, so those two must keep matching the status values the tickets carry.
     /// </summary>
-    internal class dvb
+    internal partial class dvb
     {
         /// <summary>
         /// Separator placed in front of the sub-card title.

@@ -61,46 +61,46 @@ public static class BusinessReportDefaults
         var isMyWork = code == ReportCategoryCodes.MyWork;
         var fields = new List<ReportFieldDefinition>
         {
-            new(ReportFieldKeys.ReportDate, isTransfer ? "تاريخ الإرسال" : "التاريخ", ReportFieldTypes.DateOnly, "report-date", IsRequired: true, IsCore: true),
-            new(ReportFieldKeys.ReportWeekRange, "نطاق الأسبوع الكامل", ReportFieldTypes.Text, "week-report", IsRequired: true, IsCore: true),
+            new(ReportFieldKeys.ReportDate, isTransfer ? "تاريخ الإرسال" : "التاريخ", ReportFieldTypes.DateOnly, "report-date", Required: true, ShowInList: true),
+            new(ReportFieldKeys.ReportWeekRange, "نطاق الأسبوع الكامل", ReportFieldTypes.Text, "week-report", Required: true, ShowInList: true),
             new(
                 ReportFieldKeys.ReportMonthRange,
                 isTransfer ? "الفترة المعتمدة" : isMyWork ? "نطاق الأشهر" : "نطاق الشهر الكامل",
                 ReportFieldTypes.Text,
                 isTransfer ? "approved-period" : isMyWork ? "my-work-report" : "month-report",
-                IsRequired: true,
-                IsCore: true),
+                Required: true,
+                ShowInList: true),
             new(
                 ReportFieldKeys.ChangeType,
                 isTransfer ? "نوع الخدمة" : isMyWork ? "نوع العمل" : "النوع",
                 ReportFieldTypes.Text,
                 isTransfer ? "server-change" : isMyWork ? "my-work-service-type" : "change-type",
-                IsRequired: false,
-                IsCore: true),
+                Required: false,
+                ShowInList: true),
             new(
                 ReportFieldKeys.TransferGroup,
                 isTransfer ? "جهة الإرسال" : isMyWork ? "نوع البلاغ" : "التجميع",
                 ReportFieldTypes.Text,
                 isTransfer ? "transfer-target" : isMyWork ? "my-work-ticket-type" : "aggregate-group",
-                IsRequired: false,
-                IsCore: true),
+                Required: false,
+                ShowInList: true),
         };
         if (isTransfer)
         {
-            fields.Add(new ReportFieldDefinition(ReportFieldKeys.SourceDetails, "اسم الجهة المرسل إليها", ReportFieldTypes.Text, "source", IsRequired: false, IsCore: true));
+            fields.Add(new ReportFieldDefinition(ReportFieldKeys.SourceDetails, "اسم الجهة المرسل إليها", ReportFieldTypes.Text, "source", Required: false, ShowInList: true));
         }
         if (isTransfer || isMyWork)
         {
             // Both categories draw on the "my-work-incoming" source and differ only in the label.
-            fields.Add(new ReportFieldDefinition(ReportFieldKeys.RequestNumber, isTransfer ? "رقم الطلب" : "رقم الطلب / الكتاب الوارد", ReportFieldTypes.Text, "my-work-incoming", IsRequired: false, IsCore: true));
+            fields.Add(new ReportFieldDefinition(ReportFieldKeys.RequestNumber, isTransfer ? "رقم الطلب" : "رقم الطلب / الكتاب الوارد", ReportFieldTypes.Text, "my-work-incoming", Required: false, ShowInList: true));
         }
 
         fields.AddRange(
         [
-            new(ReportFieldKeys.BusinessArea, isTransfer ? "المحتوى المرسل" : "نوع العمل / البند", ReportFieldTypes.Text, "content", IsRequired: false, IsCore: true),
-            new(ReportFieldKeys.ReportDescription, "الوصف", ReportFieldTypes.Text, "openai", IsRequired: false, IsCore: true),
-            new(ReportFieldKeys.FinalResult, "النتيجة", ReportFieldTypes.Select, null, IsRequired: false, IsCore: true),
-            new(ReportFieldKeys.Notes, "ملاحظات", ReportFieldTypes.Multiline, null, IsRequired: false, IsCore: true),
+            new(ReportFieldKeys.BusinessArea, isTransfer ? "المحتوى المرسل" : "نوع العمل / البند", ReportFieldTypes.Text, "content", Required: false, ShowInList: true),
+            new(ReportFieldKeys.ReportDescription, "الوصف", ReportFieldTypes.Text, "openai", Required: false, ShowInList: true),
+            new(ReportFieldKeys.FinalResult, "النتيجة", ReportFieldTypes.Select, null, Required: false, ShowInList: true),
+            new(ReportFieldKeys.Notes, "ملاحظات", ReportFieldTypes.Multiline, null, Required: false, ShowInList: true),
         ]);
         return fields;
     }
