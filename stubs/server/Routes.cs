@@ -1,9 +1,10 @@
-using System.Text.Json.Nodes;
-
 namespace StandIn.Server;
 
-/// <summary>Every route ClientApi calls, one line each, on the store's collections.</summary>
-public static class Routes
+/// <summary>
+/// Every route ClientApi calls, one line each, on the store's collections. Each area keeps its
+/// routes in a part of its own (Routes.Area.cs) and is listed here.
+/// </summary>
+public static partial class Routes
 {
     public static void Map(WebApplication app, Store store)
     {

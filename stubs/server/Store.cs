@@ -4,7 +4,8 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The stand-in's data: named collections of JSON rows kept in memory, seeded from seed.json.
+/// The stand-in's data: named collections of JSON rows kept in memory, seeded from the files in
+/// seed/ (each an object of collections; "settings" is an object, not a collection).
 /// Every row has a numeric "id"; new rows get the next id of the whole store.
 /// </summary>
 public sealed class Store
@@ -15,19 +16,22 @@ public sealed class Store
 
     public JsonObject Settings { get; private set; } = new();
 
-    public static Store Load(string path)
+    public static Store Load(string folder)
     {
         var store = new Store();
-        var root = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-        foreach (var (name, value) in root)
+        foreach (var file in Directory.GetFiles(folder, "*.json").OrderBy(file => file, StringComparer.Ordinal))
         {
-            if (name == "settings")
+            foreach (var (name, value) in JsonNode.Parse(File.ReadAllText(file))!.AsObject())
             {
-                store.Settings = value!.AsObject();
-                continue;
+                if (name == "settings")
+                {
+                    foreach (var (key, setting) in value!.AsObject())
+                        store.Settings[key] = setting?.DeepClone();
+                    continue;
+                }
+                foreach (var row in value!.AsArray())
+                    store.Add(name, row!.AsObject().DeepClone().AsObject());
             }
-            foreach (var row in value!.AsArray())
-                store.Add(name, row!.AsObject().DeepClone().AsObject());
         }
         return store;
     }

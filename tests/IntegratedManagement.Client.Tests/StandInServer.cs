@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace IntegratedManagement.Client.Tests;
+
+/// <summary>
+/// Starts the stand-in server (stubs/server, built by the solution) on a free loopback port for the
+/// tests of one collection, and stops it afterwards.
+/// </summary>
+public sealed class StandInServer : IDisposable
+{
+    private readonly Process _process;
+
+    public StandInServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        _process = Process.Start(start)!;
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try
+            {
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                return;
+            }
+            catch (SocketException) when (DateTime.UtcNow < until && !_process.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    /// <summary>The server address, as a user would type it into the login window.</summary>
+    public string Url { get; }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited)
+            _process.Kill();
+        _process.Dispose();
+    }
+
+    private static string ServerDll()
+    {
+        for (var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); folder is not null; folder = folder.Parent)
+        {
+            var dll = Path.Combine(folder.FullName, "stubs", "server", "bin", "Debug", "net10.0", "StandIn.Server.dll");
+            if (File.Exists(dll))
+                return dll;
+        }
+        throw new FileNotFoundException("Build the solution first: the stand-in server is missing.");
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class StandInCollection : ICollectionFixture<StandInServer>
+{
+    public const string Name = "stand-in";
+}
