@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>The answers the routes give, in the shapes ClientApi reads.</summary>
-public static class Api
+public static partial class Api
 {
     public const string RefusalMessage = "licence refused: this server does not issue leases";
 
