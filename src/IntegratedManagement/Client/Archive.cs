@@ -28,4 +28,9 @@ internal sealed record ArchiveDetail(ArchiveRow Archive, Dictionary<string, stri
     public List<ArchiveFieldDefinition> Fields { get; init; } = [];
 
     public List<ArchiveTrademarkNotice> TrademarkNotices { get; init; } = [];
+
+    /// <summary>The cover's address; an absolute one is fetched into ExternalImageBytes when the detail loads.</summary>
+    public string CoverFilePath { get; init; } = "";
+
+    public byte[]? ExternalImageBytes { get; set; }
 }

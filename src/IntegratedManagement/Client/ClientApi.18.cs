@@ -17,7 +17,7 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class ClientApi : IDisposable
 {
-    private async Task HandshakeAsync(CancellationToken token)
+    internal async Task HandshakeAsync(CancellationToken token)
     {
         var baseUri = new Uri(ServerUrl);
         bool connect = baseUri.Host.Equals(
@@ -44,8 +44,8 @@ internal sealed partial class ClientApi : IDisposable
             await EnsureSuccessAsync(bootResponse, token);
             var invitation = await bootResponse.Content.ReadFromJsonAsync<SecurityBootstrap>(SecurityProtocol.Json, token)
                 ?? throw new InvalidDataException(WorkflowProtocol.aoA());
-            var invited = SecurityProtocol.B(invitation.Lease);
-            var expectedNonce = SecurityProtocol.A();
+            var invited = SecurityProtocol.VerifyLease(invitation.Lease);
+            var expectedNonce = SecurityProtocol.CreateNonce();
             // Taken before the renew request and paired with the lease's IssuedAt below, so server
             // time can later be derived from elapsed ticks.
             var renewAt = Stopwatch.GetTimestamp();
@@ -58,7 +58,7 @@ internal sealed partial class ClientApi : IDisposable
                 throw new ClientApiException((int)freshResponse.StatusCode, WorkflowProtocol.aob());
             var fresh = await freshResponse.Content.ReadFromJsonAsync<LeaseReply>(SecurityProtocol.Json, token)
                 ?? throw new CryptographicException(WorkflowProtocol.aoC());
-            var trusted = SecurityProtocol.B(fresh.Lease);
+            var trusted = SecurityProtocol.VerifyLease(fresh.Lease);
             // The renewed lease must echo the fresh nonce and keep the invited customer, public
             // key and TLS hash, so a replayed or substituted lease is rejected.
             if (trusted.Nonce != expectedNonce || trusted.CustomerNo != invited.CustomerNo ||
@@ -92,7 +92,7 @@ internal sealed partial class ClientApi : IDisposable
                 var identity = Convert.ToHexString(SHA256.HashData(cert.RawData)).ToLowerInvariant();
                 return identity == trusted.TlsSha256 && cert.Verify();
             };
-            _secureHandler = new SecureClientHandler(handler, LearnLease, id => client_auth.RememberFingerprint(connect ? "connect://relay.example" : secure.Host, id),
+            _secureHandler = new SecureClientHandler(handler, LearnLease, id => ezw?.Invoke(id),
                 secure, path);
             var http = new HttpClient(_secureHandler) { BaseAddress = secure, Timeout = TimeSpan.FromSeconds(30) };
             http.DefaultRequestHeaders.Add(WorkflowProtocol.gH(), WorkflowProtocol.gh());
@@ -104,7 +104,7 @@ internal sealed partial class ClientApi : IDisposable
                 await EnsureSuccessAsync(response, token);
                 var reply = await response.Content.ReadFromJsonAsync<SessionReply>(SecurityProtocol.Json, token)
                     ?? throw new CryptographicException(WorkflowProtocol.aoe());
-                var fenceLease = SecurityProtocol.B(reply.Lease);
+                var fenceLease = SecurityProtocol.VerifyLease(reply.Lease);
                 LearnLease(fenceLease);
                 // The session lease must carry the same nonce and identity as the verified lease,
                 // or the handshake fails.
@@ -115,11 +115,11 @@ internal sealed partial class ClientApi : IDisposable
                 key.ImportFromPem(trusted.PublicKey);
                 // The signature is checked with the pinned public key before the fence is
                 // activated or any state is switched.
-                if (!key.VerifyData(Encoding.UTF8.GetBytes(SecurityProtocol.A(
+                if (!key.VerifyData(Encoding.UTF8.GetBytes(SecurityProtocol.BuildAuthMessage(
                         reply.SessionId, expectedNonce, _clientInstance, reply.Secret, reply.Lease)),
                     Convert.FromBase64String(reply.Signature), HashAlgorithmName.SHA256))
                     throw new CryptographicException(WorkflowProtocol.aof());
-                _secureHandler.ActivateFence(reply, fenceLease);
+                _secureHandler.UseSession(reply, fenceLease);
                 // The previous client is disposed only after full verification; on any failure it
                 // stays in use and the new one is discarded.
                 _http.Dispose(); _http = http;
@@ -131,10 +131,10 @@ internal sealed partial class ClientApi : IDisposable
     }
 
     internal async Task<CaseTask> ProcessingStartAsync(long id, CancellationToken token) =>
-        await OperateAsync(id, WorkflowProtocol.aoH(), null, token);
+        await CaseTaskActionAsync(id, WorkflowProtocol.aoH(), null, token);
 
     internal async Task<CaseTask> SafetyStartAsync(long id, string? notes, CancellationToken token) =>
-        await OperateAsync(id, WorkflowProtocol.aoG(), new { notes }, token);
+        await CaseTaskActionAsync(id, WorkflowProtocol.aoG(), new { notes }, token);
 
     internal async Task SetAccessLinkAsync(long archiveId, string content, CancellationToken token)
     {

@@ -54,12 +54,12 @@ internal sealed partial class ClientApi : IDisposable
         SendAsync(HttpMethod.Put, "/commissions/" + settings.UserId, settings, token);
 
     /// <summary>
-    /// A null Id creates the user with POST to the collection. Any other value updates that user
+    /// An Id of 0 creates the user with POST to the collection. Any other value updates that user
     /// with PUT.
     /// </summary>
     public Task SaveManagedUserAsync(ManagedUserInput input, CancellationToken token = default) =>
-        SendAsync(input.Id is null ? HttpMethod.Post : HttpMethod.Put,
-            input.Id is null ? "/users" : "/users/" + input.Id, input, token);
+        SendAsync(input.Id <= 0 ? HttpMethod.Post : HttpMethod.Put,
+            input.Id <= 0 ? "/users" : "/users/" + input.Id, input, token);
 
     /// <summary>
     /// A delete is sent only with an X-File-Credential header derived from a per-target label and
@@ -78,8 +78,8 @@ internal sealed partial class ClientApi : IDisposable
             + "&page=" + page + "&limit=" + limit, token);
 
     public Task SaveManagedRoleAsync(ManagedRoleInput input, CancellationToken token = default) =>
-        SendAsync(input.Id is null ? HttpMethod.Post : HttpMethod.Put,
-            input.Id is null ? "/roles" : "/roles/" + input.Id, input, token);
+        SendAsync(input.Id <= 0 ? HttpMethod.Post : HttpMethod.Put,
+            input.Id <= 0 ? "/roles" : "/roles/" + input.Id, input, token);
 
     public Task DeleteManagedRoleAsync(long id, CancellationToken token = default) =>
         SendAsync(HttpMethod.Delete, "/roles/" + id, headers: [("X-File-Credential",
@@ -134,7 +134,7 @@ internal sealed partial class ClientApi : IDisposable
 
     public void Dispose() => _http.Dispose();
 
-    private async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken token)
+    private async Task EnsureSuccessAsync(HttpResponseMessage response, CancellationToken token = default)
     {
         if (response.IsSuccessStatusCode) return;
         var text = await response.Content.ReadAsStringAsync(token);

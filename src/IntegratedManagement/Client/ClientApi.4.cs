@@ -29,7 +29,7 @@ namespace IntegratedManagement.Client
             var content = new MultipartFormDataContent();
             var data = new ByteArrayContent(File.ReadAllBytes(file.FullName));
             content.Add(data, "file", file.Name);
-            var result = await Send<InventoryAttachment>(
+            var result = await A<InventoryAttachment>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.Qf(image)) { Content = content }, default,
                     fromOrders)
                 .ConfigureAwait(false);
@@ -79,7 +79,7 @@ namespace IntegratedManagement.Client
             });
         }
 
-        private async Task<T> GetAsync<T>(string path, CancellationToken token = default, bool fromOrders = false)
+        internal async Task<T> GetAsync<T>(string path, CancellationToken token = default, bool fromOrders = false)
         {
             await EnsureLoginAsync(path).ConfigureAwait(false);
             return await A<T>(new HttpRequestMessage(HttpMethod.Get, path), token, fromOrders).ConfigureAwait(false);
@@ -183,7 +183,7 @@ namespace IntegratedManagement.Client
             if (!info.Exists) throw new FileNotFoundException("文件不存在", info.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(info.FullName)), "file", info.Name);
-            var ret = await Send<OrderImportResult>(
+            var ret = await A<OrderImportResult>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.Ij()) { Content = content },
                     Temp.CancellationTokenSource.Token)
                 .ConfigureAwait(false);
@@ -209,7 +209,7 @@ namespace IntegratedManagement.Client
             if (!info.Exists) throw new FileNotFoundException("文件不存在", info.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(info.FullName)), "file", info.Name);
-            await Send<object>(
+            await A<object>(
                     new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.IO()}{id}{baa.dvb.IP()}") { Content = content },
                     Temp.CancellationTokenSource.Token)
                 .ConfigureAwait(false);
@@ -223,7 +223,7 @@ namespace IntegratedManagement.Client
             Directory.CreateDirectory(destination);
             // The key is URL-escaped so any separators in it stay inside one path segment.
             await App.API.DownloadAsync($"{baa.dvb.IO()}{id}{baa.dvb.IP()}{Uri.EscapeDataString(file.Key)}",
-                Path.Combine(destination, baa.dvb.Iz(Path.GetFileName(file.Key), $"{file.Key}{file.Ext}")));
+                Path.Combine(destination, baa.dvb.Iz(Path.GetFileName(file.Key), $"{file.Key}{Path.GetExtension(file.Name)}")));
         }
 
         public async Task DeleteOrderAttachmentAsync(long id, string key)
@@ -319,7 +319,7 @@ namespace IntegratedManagement.Client
             if (!file.Exists) throw new FileNotFoundException("头像文件不存在", file.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(file.FullName)), "file", file.Name);
-            return await Send<PersonalProfile>(
+            return await A<PersonalProfile>(
                 new HttpRequestMessage(HttpMethod.Post, baa.dvb.RW()) { Content = content }).ConfigureAwait(false) ?? throw new Exception(baa.dvb.Ih());
         }
 
@@ -381,7 +381,7 @@ namespace IntegratedManagement.Client
         {
             // Archive reads fall back to an empty object or empty list when the body is null,
             // unlike the order reads, which throw.
-            return await GetAsync<ArchivePermissions>(baa.dvb.eM(), token).ConfigureAwait(false) ?? new ArchivePermissions();
+            return await GetAsync<ArchivePermissions>(baa.dvb.eM(), token).ConfigureAwait(false) ?? new ArchivePermissions(false, false);
         }
 
         public async Task<IReadOnlyList<ArchiveCategory>> GetArchiveCategoriesAsync(CancellationToken token = default)
@@ -535,7 +535,7 @@ namespace IntegratedManagement.Client
             if (!file.Exists) throw new FileNotFoundException("文件不存在", file.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(file.FullName)), "file", file.Name);
-            var result = await Send<JsonElement>(
+            var result = await A<JsonElement>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.fr()) { Content = content }, CancellationToken.None,
                     true)
                 .ConfigureAwait(false);
@@ -549,7 +549,7 @@ namespace IntegratedManagement.Client
         public async Task<Guid> StartArchiveTrademarkImportAsync(string keyword, int searchType)
         {
             // The keyword is URL-escaped before it is placed in the query.
-            var result = await Send<JsonElement>(new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.fr()}{baa.dvb.ft()}{Uri.EscapeDataString(keyword)}&{baa.dvb.Iz(nameof(searchType), $"{searchType}")}"), CancellationToken.None).ConfigureAwait(false);
+            var result = await A<JsonElement>(new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.fr()}{baa.dvb.ft()}{Uri.EscapeDataString(keyword)}&{baa.dvb.Iz(nameof(searchType), $"{searchType}")}"), CancellationToken.None).ConfigureAwait(false);
             // Here a missing or unparseable job id does not throw; a default Guid comes back
             // instead.
             return result.TryGetProperty(baa.dvb.Ua(), out var value) && value.TryGetGuid(out var jobId) ? jobId : new Guid();
@@ -580,7 +580,7 @@ namespace IntegratedManagement.Client
             // status object.
             return await GetAsync<ArchiveTrademarkSyncStatus>(
                        $"{baa.dvb.fv()}{archiveId}{baa.dvb.fx()}{jobId}", token).ConfigureAwait(false) ??
-                   new ArchiveTrademarkSyncStatus();
+                   new ArchiveTrademarkSyncStatus("", 0, 0, 0, 0, "");
         }
     }
 }

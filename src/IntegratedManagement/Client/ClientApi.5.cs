@@ -33,12 +33,12 @@ internal sealed partial class ClientApi : IDisposable
         using var stream = await response.Content.ReadAsStreamAsync();
         using var document = await JsonDocument.ParseAsync(stream);
         // The body must hold a string "data" property that parses as a Guid. Anything else throws
-        // an HttpRequestException carrying the response's status code.
+        // a ClientApiException carrying the response's status code.
         if (!document.RootElement.TryGetProperty("data", out var data) ||
             data.ValueKind != JsonValueKind.String ||
             !Guid.TryParse(data.GetString(), out var id))
         {
-            throw new HttpRequestException("接口未返回有效的批次 ID。", null, response.StatusCode);
+            throw new ClientApiException((int)response.StatusCode, "接口未返回有效的批次 ID。");
         }
 
         return id;
@@ -145,8 +145,8 @@ internal sealed partial class ClientApi : IDisposable
         var bytes = await File.ReadAllBytesAsync(path, token);
         using var content = new ByteArrayContent(bytes);
         form.Add(content, "file", Path.GetFileName(path));
-        using var response = await SendAsync(HttpMethod.Post, $"api/archives/{archiveId}/official-documents", data: form, token: token);
-        await ThrowIfErrorAsync(response, token);
+        using var response = await SendAsync(HttpMethod.Post, $"api/archives/{archiveId}/official-documents", content: form, token: token);
+        await EnsureSuccessAsync(response, token);
     }
 
     public Task<JsonElement> BatchUploadReceivedDocumentsAsync(IReadOnlyList<string> paths, CancellationToken token = default) => PostAsync<JsonElement>("api/received-documents/batch", new { paths }, token);

@@ -68,16 +68,16 @@ internal sealed partial class ClientApi : IDisposable
     {
         try
         {
-            return await _http.GetFromJsonAsync<SoftwareBranding>("/api/public/branding", _json, token) ?? new SoftwareBranding();
+            return await _http.GetFromJsonAsync<SoftwareBranding>("/api/public/branding", _json, token) ?? new SoftwareBranding(null, null, null);
         }
         catch
         {
-            return new SoftwareBranding();
+            return new SoftwareBranding(null, null, null);
         }
     }
 
     public async Task<SoftwareUpdateList> GetSoftwareUpdatesAsync(CancellationToken token = default)
-        => await _http.GetFromJsonAsync<SoftwareUpdateList>("/api/public/software-updates", _json, token) ?? new();
+        => await _http.GetFromJsonAsync<SoftwareUpdateList>("/api/public/software-updates", _json, token) ?? new(null, null);
 
     public async Task<(string kind, string target)> DownloadClientUpdateAsync(string currentVersion, CancellationToken token = default)
     {
@@ -177,6 +177,8 @@ internal sealed partial class ClientApi : IDisposable
 
     public async Task<ClientSession> LoginAsync(string username, string password, bool remember, CancellationToken token = default)
     {
+        // The lease handshake comes first: no credential leaves the client before the licence check passes.
+        await HandshakeAsync(token);
         var request = new LoginRequest { Username = username, Password = password, RememberMe = remember };
         var userResponse = await _http.PostAsJsonAsync("/api/desktop/login", request, _json, token);
         if (!userResponse.IsSuccessStatusCode)
@@ -206,8 +208,9 @@ internal sealed partial class ClientApi : IDisposable
         var userInfo = sqlPayload.User ?? throw new InvalidOperationException(baa.dvb.gm());
         var clientConfiguration = ClientConfigurationCodec.Decode(sqlPayload.Configuration, null, null);
         var organizationRoute = SqlRouteTokenCodec.Encode(new SqlRouteTarget(sqlPayload.OrganizationID, sqlPayload.Adapter ?? verify.Adapter, sqlPayload.Route ?? verify.SqlRoute), clientConfiguration.SqlRouteTokenKey ?? verify.AgentSetting?.SqlRouteTokenKey);
-        _secureHandler = new SecureClientHandler(clientConfiguration.SecureChannel) { Inner = new HttpClientHandler { CookieContainer = _cookies, UseCookies = true, AllowAutoRedirect = false } };
-        _http = new HttpClient(_secureHandler) { BaseAddress = _http.BaseAddress, Timeout = _http.Timeout };
+        // The handshake built the secure handler and client; the session headers replace its own.
+        _http.DefaultRequestHeaders.Remove(baa.dvb.gH());
+        _http.DefaultRequestHeaders.Remove(baa.dvb.gI());
         _http.DefaultRequestHeaders.Add(baa.dvb.gH(), baa.dvb.gh() + baa.dvb.gL() + verify.Token);
         _http.DefaultRequestHeaders.Add(baa.dvb.gI(), _clientInstance);
         _http.DefaultRequestHeaders.Add(baa.dvb.gM(), SqlAdapterConnection.Encode(sqlPayload.OrganizationID, organizationRoute));
@@ -226,21 +229,24 @@ internal sealed partial class ClientApi : IDisposable
             throw SqlTransport.UnavailableRoute(ex, adapter.OrganizationName);
         }
         _secureHandler.LoadReplay(response.Headers.TryGetValues(baa.dvb.gO(), out var protectedHeaders) ? protectedHeaders.ToArray() : null);
-        _cloudAt = envelope.Timestamp; _cloudTick = Environment.TickCount64; _lastVerifiedTick = _cloudTick;
+        _cloudAt = envelope.Timestamp; _cloudTick = Stopwatch.GetTimestamp(); _lastVerifiedTick = _cloudTick;
         var defaultAvatar = body.Data?.Avatar?.StartsWith(baa.dvb.gq() + body.Code + baa.dvb.gk() + body.Nonce, StringComparison.OrdinalIgnoreCase) == true;
         var avatar = NormalizeAbsoluteUrl(body.Data?.Avatar);
         if (body.Code != 0 || body.Data is null) throw new InvalidOperationException(body.Message);
-        return new ClientSession(ServerUrl, body.Data.Token, body.Data.UserId, body.Data.OrganizationId, body.Data.Realname, body.Data.Username, body.Data.Effective, body.Data.Cores, defaultAvatar, avatar);
+        RememberSignIn(username, password, body.Data.Token);
+        return new ClientSession(true, body.Data.Token, new ClientUser(body.Data.UserId, body.Data.Username, body.Data.Realname, null, null, null, defaultAvatar ? null : avatar), body.Data.Effective ?? [], body.Data.Cores ?? []);
     }
 
     public async Task<IReadOnlyList<ClientMenu>> GetMenusAsync(CancellationToken token = default)
     {
         var response = await GetSqlAsync<MenuResult>("desktop.menus", new { }, token);
         if (response.ResponseCode != 0) throw new InvalidOperationException(response.Message ?? baa.dvb.gr());
-        return (response.Payload?.List ?? [])
-            .Select(x => new ClientMenu(x.Code?.Trim() ?? "", x.Name ?? baa.dvb.gs(), x.Description, x.Icon, Normalize(x.LinkUrl)))
-            .Where(x => !string.IsNullOrWhiteSpace(x.Code))
+        var menus = (response.Payload?.List ?? [])
+            .Select(x => x with { Name = x.Name ?? baa.dvb.gs(), Path = Normalize(x.Path) })
+            .Where(x => !string.IsNullOrWhiteSpace(x.Path))
             .ToArray();
+        RegisterMenus(menus);
+        return menus;
     }
 
     public async Task<DashboardOverview> GetDashboardAsync(string periodType, string period, CancellationToken token = default)
@@ -254,8 +260,9 @@ internal sealed partial class ClientApi : IDisposable
     {
         var response = await GetSqlAsync<DashboardNotifications>("notifications.dashboardList", new { }, token);
         if (response.ResponseCode != 0 || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gv());
-        foreach (var notice in response.Payload.Notices ?? [])
-            notice.HrefUrl = await ResolveDashboardNoticeRouteAsync(notice.Id, token);
+        var todos = response.Payload.Todos ?? [];
+        for (var i = 0; i < todos.Count; i++)
+            todos[i] = todos[i] with { Route = long.TryParse(todos[i].Id, out var id) ? await ResolveDashboardNoticeRouteAsync(id, token) ?? todos[i].Route : todos[i].Route };
         return response.Payload;
     }
 
@@ -268,7 +275,7 @@ internal sealed partial class ClientApi : IDisposable
                 || baa.z.Host.Equals(uri.Host, StringComparison.OrdinalIgnoreCase)))
         {
             var marker = baa.dvb.gq();
-            var encodedToken = uri.AbsolutePath.Split(['/'], StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Split('.').FirstOrDefault();
+            var encodedToken = uri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Split('.').FirstOrDefault();
             var parts = uri.AbsolutePath.Split([marker], StringSplitOptions.RemoveEmptyEntries);
             var local = encodedToken is { Length: > 8 } && parts.Length == 2
                 && int.TryParse(parts[0].TrimStart('/'), out _)
@@ -291,39 +298,30 @@ internal sealed partial class ClientApi : IDisposable
     {
         var response = await GetSqlAsync<DesktopAttendanceRuleData>("attendance.current", new { latitude = (double?)null, longitude = (double?)null }, token);
         if (response.ResponseCode != 0 || response.Payload?.Rule is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gz());
-        var rule = response.Payload.Rule;
-        return new AttendanceRuleInfo(rule.Start, rule.Sign, rule.LocationKind, rule.LocationAddress, rule.LocationRange);
+        return response.Payload.Rule;
     }
 
     public async Task<IReadOnlyList<AttendanceRecord>> GetTodayAttendanceAsync(CancellationToken token = default)
     {
         var page = await GetAttendancePageAsync(1, 12, token);
-        return page.Items;
+        return page.List;
     }
 
     public async Task<AttendancePageResult> GetAttendancePageAsync(int page, int limit, CancellationToken token = default)
     {
         var response = await GetSqlAsync<DesktopAttendanceListData>("attendance.list", new { page = Math.Max(1, page), limit = Math.Clamp(limit, 1, 50) }, token);
         if (response.ResponseCode != 0) throw new InvalidOperationException(response.Message ?? baa.dvb.ga());
-        return new AttendancePageResult(
-            (response.Payload?.List ?? []).Select(x => new AttendanceRecord(x.Id, x.EmployeeName, x.AttendanceTime, x.AttendanceSource == 0 ? baa.dvb.gb() : baa.dvb.gc(), x.AttendanceState switch { 0 => baa.dvb.gd(), 1 => baa.dvb.ge(), _ => baa.dvb.gf() }, x.ReviewMode == 1 ? baa.dvb.gg() : baa.dvb.gh(), x.Latitude, x.Longitude, x.Remark)).ToArray(),
-            response.Payload?.TotalCount ?? 0,
-            response.Payload?.TodayTotal ?? 0,
-            response.Payload?.TodayAbnormal ?? 0,
-            response.Payload?.TodayPending ?? 0,
-            response.Payload?.TotalAbnormal ?? 0,
-            response.Payload?.TotalPending ?? 0);
+        return new AttendancePageResult(response.Payload?.List ?? [], response.Payload?.TotalCount ?? 0, Math.Max(1, page), Math.Clamp(limit, 1, 50));
     }
 
     public async Task<AttendanceRecord> CheckAttendanceAsync(AttendanceCheckInput input, CancellationToken token = default)
     {
-        var response = await SqlDesktopCommandAsync<DesktopAttendanceCheckData>(
+        var response = await SqlDesktopCommandAsync<AttendanceRecord>(
             "attendance.check",
-            new { type = input.Type, latitude = input.Latitude, longitude = input.Longitude },
+            new { type = input.CheckType, punchMode = input.PunchMode, latitude = input.Latitude, longitude = input.Longitude, address = input.Address, remark = input.Remark },
             token);
         if (response.ResponseCode != 0 || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gi());
-        var value = response.Payload;
-        return new AttendanceRecord(0, value.EmployeeName, value.AttendanceTime, baa.dvb.gb(), input.Type == 0 ? baa.dvb.gj() : baa.dvb.gk(), value.ReviewMode == 1 ? baa.dvb.gg() : baa.dvb.gh(), value.Latitude, value.Longitude, "");
+        return response.Payload;
     }
 
     public async Task<string> ResolveDashboardNoticeRouteAsync(long noticeId, CancellationToken token = default)
@@ -371,7 +369,7 @@ internal sealed partial class ClientApi : IDisposable
     internal Task<Dictionary<string,string>> GetAiRechargeSettingsAsync(bool refresh)=>SendDesktopPayloadAsync<Dictionary<string,string>>(baa.dvb.gg(),new{refresh});
 
     public async Task<List<CaseCategory>> GetCaseCategoriesAsync(CancellationToken token=default)=>(await GetSqlAsync<CaseCategoryListResult>("international.categories",null,token))!.GetPayloadOrThrow().List??[];
-    public Task SaveCaseCategoryAsync(long? id,CaseCategoryInput input,CancellationToken token=default)=>SqlDesktopCommandAsync<object>(id is null?$"{baa.dvb.gh()}.create":$"{baa.dvb.gI()}.update",id is null?input:new{id,input.Name,input.SortOrder,input.Enabled},token);
+    public Task SaveCaseCategoryAsync(long? id,CaseCategoryInput input,CancellationToken token=default)=>SqlDesktopCommandAsync<object>(id is null?$"{baa.dvb.gh()}.create":$"{baa.dvb.gI()}.update",id is null?input:new{id,input.Name,input.Description,input.Sort,input.Status},token);
     public Task DeleteCaseCategoryAsync(long id,CancellationToken token=default)=>SqlDesktopCommandAsync<object>($"{baa.dvb.gh()}.delete",new{id},token);
     public async Task<List<CaseExample>> GetCaseExamplesAsync(long? categoryId=null,CancellationToken token=default)=>(await GetSqlAsync<CaseExampleListResult>("international.list",new{categoryId},token))!.GetPayloadOrThrow().List??[];
     public async Task UploadCaseExampleAsync(long categoryId,string title,string description,string path,CancellationToken token=default)
@@ -390,7 +388,7 @@ internal sealed partial class ClientApi : IDisposable
     public Task DeleteCaseExampleAsync(long id,CancellationToken token=default)=>SqlDesktopCommandAsync<object>($"{baa.dvb.gF()}.delete",new{id},token);
     public async Task<CaseTaskPage> GetCaseTasksAsync(string keyword,long? categoryId,int page,CancellationToken token=default)=>(await GetSqlAsync<CaseTaskPage>("international.taskList",new{keyword,categoryId,page},token))!.GetPayloadOrThrow();
     public async Task<CaseTask> GetCaseTaskAsync(long id,CancellationToken token=default)=>(await GetSqlAsync<CaseTask>("international.taskDetail",new{id},token))!.GetPayloadOrThrow();
-    public async Task<CaseTask> SaveCaseTaskAsync(long? id,CaseTaskInput input,CancellationToken token=default)=>(await SqlDesktopCommandAsync<CaseTask>(id is null?$"{baa.dvb.gh()}.task.create":$"{baa.dvb.gI()}.task.update",id is null?input:new{id,input.Customer,input.Address,input.Code,input.PackingSize,input.BottomQuantity,input.Design,input.Weight,input.Notes,found=input.Found,handleDate=input.HandleDate,input.Model,input.Language,input.Format,input.Suggestion},token))!.GetPayloadOrThrow();
+    public async Task<CaseTask> SaveCaseTaskAsync(long? id,CaseTaskInput input,CancellationToken token=default)=>(await SqlDesktopCommandAsync<CaseTask>(id is null?$"{baa.dvb.gh()}.task.create":$"{baa.dvb.gI()}.task.update",id is null?input:new{id,input.CategoryId,input.Title,input.CompanyName,input.CompanyAddress,input.TrademarkName,input.TrademarkRegistrationNo,input.DirectionAnalysis,input.GeneratedContent,input.ReportContent,input.SelectedNetworkResults},token))!.GetPayloadOrThrow();
     public async Task<CaseTask> UploadCaseMaterialAsync(long id,string group,string path,CancellationToken token=default)
     {
         using var response=await _http.PostAsJsonAsync(baa.dvb.gx(),new{id,group,name=Path.GetFileName(path)},_json,token);
@@ -412,8 +410,7 @@ internal sealed partial class ClientApi : IDisposable
     {
         var response = await GetSqlAsync<DesktopWorkbenchModuleResult>("notice.workbenchData", new { }, token);
         if (response.ResponseCode != 0 || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.hr());
-        return (response.Payload.Announcements ?? [])
-            .Select(x => new DashboardAnnouncement(x.Id, x.Title, x.Summary, x.Content, x.Type, x.Priority, x.Status, x.CreateTime, x.UpdateTime)).ToArray();
+        return response.Payload.Announcements ?? [];
     }
 
     public async Task CreateAnnouncementAsync(DashboardAnnouncementInput input, CancellationToken token = default)
@@ -438,23 +435,14 @@ internal sealed partial class ClientApi : IDisposable
     {
         var response = await GetSqlAsync<DesktopWorkbenchModuleResult>("notice.workbenchData", new { }, token);
         if (response.ResponseCode != 0 || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.hr());
-        return (response.Payload.Schedules ?? [])
-            .Select(x => new DashboardSchedule(x.Id, x.Title, x.Content, x.StartTime, x.EndTime, x.RemindTime, x.RemindMinutes, x.RepeatType, x.Priority, x.Color, x.Status)).ToArray();
+        return response.Payload.Schedules ?? [];
     }
 
     public async Task<DashboardScheduleCalendar> GetScheduleCalendarAsync(string month, CancellationToken token = default)
     {
         var response = await GetSqlAsync<DesktopWorkbenchModuleResult>("notice.workbenchData", new { }, token);
         if (response.ResponseCode != 0 || response.Payload?.CalendarData is null) throw new InvalidOperationException(response.Message ?? baa.dvb.hr());
-        var value = response.Payload.CalendarData;
-        var start = value.Start ?? DateTime.Today;
-        var end = value.End ?? DateTime.Today;
-        var schedules = value.Schedules?.Select(x => new DashboardSchedule(x.Id, x.Title, x.Content, x.StartTime, x.EndTime, x.RemindTime, x.RemindMinutes, x.RepeatType, x.Priority, x.Color, x.Status)).ToArray() ?? [];
-        if (schedules.Length == 0)
-        {
-            schedules = value.Days?.Where(x => x.Events is not null).SelectMany(x => x.Events!.Select(e => new DashboardSchedule(e.Id, e.Title, e.Content, e.StartTime, e.EndTime, e.RemindTime, e.RemindMinutes, e.RepeatType, e.Priority, e.Color, e.Status))).DistinctBy(x => x.Id).ToArray() ?? [];
-        }
-        return new DashboardScheduleCalendar(start, end, schedules);
+        return response.Payload.CalendarData;
     }
 
     public async Task CreateScheduleAsync(DashboardScheduleInput input, CancellationToken token = default)
@@ -475,18 +463,14 @@ internal sealed partial class ClientApi : IDisposable
             "ticket.list",
             new { view = view ?? baa.dvb.gl(), status, statusGroup, customerName, title, startDate, endDate, handlerId, creatorId, ticketTypeId, sort = sort ?? baa.dvb.gl(), page = Math.Max(1, page), pageSize = Math.Clamp(pageSize, 1, 50) });
         if ((response.ResponseCode != 0 && response.ResponseCode != 200) || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gk());
-        return new TicketListResult((response.Payload.List ?? []).Select(ToTicketSummary).ToArray(), response.Payload.TotalCount, response.Payload.PendingCount, response.Payload.ProcessingCount, response.Payload.CompletedCount);
+        return new TicketListResult(response.Payload.List ?? [], response.Payload.TotalCount, Math.Max(1, page), Math.Clamp(pageSize, 1, 50), response.Payload.TotalCount, response.Payload.PendingCount, response.Payload.ProcessingCount, response.Payload.CompletedCount);
     }
 
     public async Task<TicketDetail> GetTicketAsync(long id, CancellationToken token = default)
     {
-        var response = await SqlDesktopReadAsync<DesktopTicketDetailResult>("ticket.detail", new { id });
+        var response = await SqlDesktopReadAsync<TicketDetail>("ticket.detail", new { id });
         if ((response.ResponseCode != 0 && response.ResponseCode != 200) || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gk());
-        var value = response.Payload;
-        var actions = (value.Actions ?? []).Select(ToTicketAction).ToArray();
-        var materials = (value.Materials ?? []).Select(ToTicketMaterial).ToArray();
-        var subTickets = (value.SubTickets ?? []).Select(ToTicketSummary).ToArray();
-        return new TicketDetail(value.Id, value.TicketNo, value.Title, value.Customer, value.CustomerAddress, value.Email, value.Contacts, value.PhoneNumber, value.StatusName, value.StatusGroup, value.TypeId, value.TicketTypeName, value.CurrentUserId, value.HandlerName, value.HandleName, value.Proposer, value.ExpirationTime, value.CreatedAt, value.UpdatedAt, value.Content ?? "", value.Remarks ?? "", actions, materials, subTickets);
+        return response.Payload;
     }
 
     public async Task<long?> GetParentTicketIdAsync(long subTicketId, CancellationToken token = default)
@@ -503,13 +487,13 @@ internal sealed partial class ClientApi : IDisposable
     {
         var response = await SqlDesktopReadAsync<DesktopTicketTypeListResult>("ticket.types", new { });
         if ((response.ResponseCode != 0 && response.ResponseCode != 200) || response.Payload is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gk());
-        return (response.Payload.List ?? []).Where(x => x.Status == 1).Select(x => new TicketTypeItem(x.Id, x.Name ?? "", x.AssignApply == 1, x.TransferApply == 1, x.UrgeApply == 1)).ToArray();
+        return (response.Payload.List ?? []).Where(x => x.Status == 1).Select(x => new TicketTypeItem(x.Id, x.Name ?? "", x.SubjectId, x.RoleId, x.EstimatedDays, x.CostPrice)).ToArray();
     }
 
     public async Task<IReadOnlyList<TicketCustomerOption>> GetTicketCustomerOptionsAsync(string keyword, CancellationToken token = default)
     {
         var response = await SqlDesktopReadAsync<DesktopCustomerListResult>("ticket.customers", new { keyword = keyword ?? "" }, token);
         if (response.ResponseCode != 0 || response.Payload?.Customers is null) throw new InvalidOperationException(response.Message ?? baa.dvb.gk());
-        return response.Payload.Customers.Select(x => new TicketCustomerOption(x.Id, x.Name ?? "", x.Address ?? "", x.Code ?? "", x.Contacts ?? "", x.PhoneNumber ?? "", x.Email ?? "", x.Type == 1 ? baa.dvb.gT() : x.Type == 2 ? baa.dvb.gU() : baa.dvb.gV())).ToArray();
+        return response.Payload.Customers;
     }
 }

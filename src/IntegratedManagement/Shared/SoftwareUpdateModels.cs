@@ -30,4 +30,10 @@ public sealed record SoftwareUpdatePackage(
 /// </summary>
 public sealed record SoftwareUpdateList(
     SoftwareUpdateRelease? Client,
-    SoftwareUpdateRelease? Server);
+    SoftwareUpdateRelease? Server)
+{
+    /// <summary>Every published package, which the client's own download picks from.</summary>
+    public IReadOnlyList<SoftwareUpdateItem> List { get; init; } = [];
+}
+
+public sealed record SoftwareUpdateItem(string SoftwareCode, string Platform, string Architecture, string VersionNo, string VersionCode, string ReleaseNotes, string DownloadUrl, string FileName, long FileSize, DateTime ReleaseDate);
