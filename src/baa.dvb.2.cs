@@ -59,5 +59,37 @@ internal partial class baa
         internal static string fg() => nameof(fg);
         internal static string fh() => nameof(fh);
         internal static string fi() => nameof(fi);
+        internal static string BaL() => nameof(BaL);
+        internal static string Bal() => nameof(Bal);
+        internal static string Ip() => nameof(Ip);
+        internal static string KB() => nameof(KB);
+        internal static string KN() => nameof(KN);
+        internal static string Kk() => nameof(Kk);
+        internal static string Km() => nameof(Km);
+        internal static string UV() => nameof(UV);
+        internal static string aHH() => nameof(aHH);
+        internal static string aHI() => nameof(aHI);
+        internal static string aHh() => nameof(aHh);
+        internal static string abW() => nameof(abW);
+        internal static string adM() => nameof(adM);
+        internal static string afR() => nameof(afR);
+        internal static string gV() => nameof(gV);
+        internal static string ht() => nameof(ht);
+        internal static string jK() => nameof(jK);
+        internal static string jL() => nameof(jL);
+        internal static string jj() => nameof(jj);
+        internal static string jk() => nameof(jk);
+        internal static string jl() => nameof(jl);
+        internal static string kB() => nameof(kB);
+        internal static string rP() => nameof(rP);
+        internal static string rV() => nameof(rV);
+        internal static string rW() => nameof(rW);
+        internal static string rX() => nameof(rX);
+        internal static string rv() => nameof(rv);
+        internal static string rw() => nameof(rw);
+        internal static string sC() => nameof(sC);
+        internal static string to() => nameof(to);
+        internal static string vX() => nameof(vX);
+        internal static string wD() => nameof(wD);
     }
 }

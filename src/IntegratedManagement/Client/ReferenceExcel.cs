@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace IntegratedManagement.Client;
 
-internal static class ReferenceExcel
+internal static partial class ReferenceExcel
 {
     /// <summary>
     /// Create mode opens the file with FileMode.CreateNew, so an existing file at path makes this

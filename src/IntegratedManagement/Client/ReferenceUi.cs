@@ -3,7 +3,7 @@ using System.Drawing.Drawing2D;
 namespace IntegratedManagement.Client;
 
 /// <summary>与参考界面视觉方案一致的 Windows Forms 基础控件。</summary>
-internal static class ReferenceUi
+internal static partial class ReferenceUi
 {
     public const string Marker = "原生参考界面";
     public static readonly Color Background = Color.FromArgb(245, 247, 251);
