@@ -1,5 +1,6 @@
 namespace IntegratedManagement.Client.Tests;
 
+[Collection("WinForms")]
 public class ReferencePagerTests
 {
     // The pager's controls in the order it adds them.

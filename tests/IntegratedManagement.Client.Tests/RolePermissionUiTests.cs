@@ -1,5 +1,6 @@
 namespace IntegratedManagement.Client.Tests;
 
+[Collection("WinForms")]
 public class RolePermissionUiTests
 {
     [Fact]

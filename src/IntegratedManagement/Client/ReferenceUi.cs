@@ -35,7 +35,8 @@ internal static partial class ReferenceUi
         }
         SyncHeight();
         label.FontChanged += delegate { SyncHeight(); };
-        label.DpiChangedAfterParent += delegate { SyncHeight(); };
+        // Mono's Control has no DpiChangedAfterParent, so the event is joined where it exists.
+        typeof(Control).GetEvent("DpiChangedAfterParent")?.AddEventHandler(label, new EventHandler(delegate { SyncHeight(); }));
         return label;
     }
 
