@@ -28,8 +28,13 @@ internal sealed partial class ClientApi
     internal bool HasEffectivePermission(params string[] keys) => keys.Any(CanManage);
 
     /// <summary>Archive categories may be edited by a user who manages an archive menu.</summary>
-    internal bool CanManageArchiveCategories() =>
-        _moduleMenus.Values.Any(menu => menu.CanManage && (menu.Path ?? "").IndexOf("archive", StringComparison.OrdinalIgnoreCase) >= 0);
+    internal bool CanManageArchiveCategories() => ManagesMenuOf("archive");
+
+    /// <summary>Departments may be edited by a user who manages a department menu.</summary>
+    internal bool CanEdit => ManagesMenuOf("department");
+
+    private bool ManagesMenuOf(string area) =>
+        _moduleMenus.Values.Any(menu => menu.CanManage && (menu.Path ?? "").IndexOf(area, StringComparison.OrdinalIgnoreCase) >= 0);
 
     /// <summary>Loads the menus once when none are known yet, then asks whether any of the keys may be managed.</summary>
     private async Task<bool> CanManageAsync(string path, string route, string key, CancellationToken token)
