@@ -57,13 +57,8 @@ internal sealed partial class ClientApi : IDisposable
         await System.IO.File.WriteAllTextAsync(jsonPath, await CreateResponsePreviewAsync(response, token), Encoding.UTF8, token);
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<CustomerListResponse>(cancellationToken: token) ?? new CustomerListResponse();
-        // After these lines both lists are non-null. When the server sends only customers, items
-        // is set to the same list instance, so a change to one shows in the other. When only items
-        // is sent, customers becomes a new empty list.
-        payload.customers ??= [];
-        payload.items ??= payload.customers;
-        payload.customers ??= payload.items ?? [];
-        return payload;
+        // After this line the list is non-null: an answer without data gives an empty list.
+        return payload.Data is null ? payload with { Data = [] } : payload;
     }
 
     public async Task<IReadOnlyList<CustomerLookupOption>> SearchCustomerNamesAsync(string? keyword, CancellationToken token = default)
@@ -164,7 +159,7 @@ internal sealed partial class ClientApi : IDisposable
         // The content, the stream and the request all live until the method returns. The file
         // stays open until SendAsync has finished reading it.
         using var content = new MultipartFormDataContent();
-        await using var stream = File.OpenRead(filePath);
+        using var stream = File.OpenRead(filePath);
         var fileName = Path.GetFileName(filePath);
         var streamContent = new StreamContent(stream);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(baa.dvb.hu());
@@ -314,7 +309,7 @@ internal sealed partial class ClientApi : IDisposable
         var data = root.TryGetProperty(baa.dvb.@is(), out var dataElement) ? dataElement : root.TryGetProperty(baa.dvb.it(), out var legacyDataElement) ? legacyDataElement : default;
         // Undefined means neither data key was present. A JSON null under a present key
         // deserializes to a null detail.
-        var detail = data.ValueKind != System.Text.Json.JsonValueKind.Undefined ? data.Deserialize<CustomerDetail>() : null;
+        var detail = data.ValueKind != System.Text.Json.JsonValueKind.Undefined ? data.Deserialize<CustomerDetail>(_json) : null;
         if (detail is not null)
         {
             // A neighbour id that is missing, not a number, or outside Int64 becomes 0. 0 is the
@@ -334,7 +329,7 @@ internal sealed partial class ClientApi : IDisposable
         }
 
         using var content = new MultipartFormDataContent();
-        await using var stream = File.OpenRead(filePath);
+        using var stream = File.OpenRead(filePath);
         var fileName = Path.GetFileName(filePath);
         var streamContent = new StreamContent(stream);
         streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(baa.dvb.ix());
@@ -429,56 +424,7 @@ internal sealed partial class ClientApi : IDisposable
         using var request = this.CreateRequest(System.Net.Http.HttpMethod.Get, baa.dvb.jn() + id + baa.dvb.jo());
         using var response = await this.SendAsync(request, token);
         response.EnsureSuccessStatusCode();
-        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-        var rootElement = document.RootElement;
-        var records = new CustomerBusinessRecords();
-        records.employeeRecords = ParseCustomerServiceRecords(rootElement, baa.dvb.jp(), baa.dvb.ga(), baa.dvb.jq());
-        records.clientRecords = ParseCustomerServiceRecords(rootElement, baa.dvb.jr(), baa.dvb.gb(), baa.dvb.js());
-        records.serviceRecords = ParseCustomerServiceRecords(rootElement, baa.dvb.jt(), baa.dvb.gc(), baa.dvb.ju());
-        records.agentRecords = ParseCustomerServiceRecords(rootElement, baa.dvb.jv(), baa.dvb.gd(), baa.dvb.jw());
-        records.accountingArchives = ParseCustomerArchives(rootElement, baa.dvb.jx(), baa.dvb.fv(), baa.dvb.ge());
-        records.taxArchives = ParseCustomerArchives(rootElement, baa.dvb.jy(), baa.dvb.fw(), baa.dvb.gf());
-        // Quick links are read from the current key, then the legacy key. A value that is not an
-        // array gives an empty list. Entries without a name, or with a blank name, are dropped.
-        var quickLinksElement = rootElement.TryGetProperty(baa.dvb.ga(), out var quickLinks) ? quickLinks : rootElement.TryGetProperty(baa.dvb.jz(), out var legacyQuickLinks) ? legacyQuickLinks : default;
-        records.quickLinks = quickLinksElement.ValueKind == JsonValueKind.Array
-            ? quickLinksElement.EnumerateArray().Select(item => item.TryGetProperty(baa.dvb.ka(), out var name) ? name.GetString() ?? string.Empty : string.Empty).Where(item => !string.IsNullOrWhiteSpace(item)).ToList()
-            : [];
-        var verificationElement = rootElement.TryGetProperty(baa.dvb.kb(), out var verification) ? verification : rootElement.TryGetProperty(baa.dvb.kc(), out var legacyVerification) ? legacyVerification : default;
-        var contractsElement = rootElement.TryGetProperty(baa.dvb.kd(), out var contracts) ? contracts : rootElement.TryGetProperty(baa.dvb.ke(), out var legacyContracts) ? legacyContracts : default;
-        // When the verification value is not an object, verification is null instead of an empty
-        // summary. A missing status and a JSON null status fall back to two different fixed
-        // defaults.
-        records.verification = verificationElement.ValueKind == JsonValueKind.Object
-            ? new CustomerVerificationSummary
-            {
-                required = verificationElement.TryGetProperty(baa.dvb.kf(), out var required) && required.ValueKind == JsonValueKind.True,
-                status = verificationElement.TryGetProperty(baa.dvb.gx(), out var status) ? status.GetString() ?? baa.dvb.kg() : baa.dvb.kh(),
-                method = verificationElement.TryGetProperty(baa.dvb.ki(), out var method) ? method.GetString() ?? string.Empty : string.Empty,
-                lastCheckedAt = verificationElement.TryGetProperty(baa.dvb.kj(), out var lastCheckedAt) ? lastCheckedAt.GetString() ?? string.Empty : string.Empty,
-                nextCheckAt = verificationElement.TryGetProperty(baa.dvb.kk(), out var nextCheckAt) ? nextCheckAt.GetString() ?? string.Empty : string.Empty,
-                message = verificationElement.TryGetProperty(baa.dvb.de1(), out var message) ? message.GetString() ?? string.Empty : string.Empty,
-                okItems = verificationElement.TryGetProperty(baa.dvb.kl(), out var okItems) ? ReadStringList(okItems) : [],
-                exceptionItems = verificationElement.TryGetProperty(baa.dvb.km(), out var exceptionItems) ? ReadStringList(exceptionItems) : []
-            }
-            : null;
-        // Contract counts default to 0 when missing or not Int32. Like verification, the whole
-        // summary is null when the contracts value is not an object.
-        records.contractSummary = contractsElement.ValueKind == JsonValueKind.Object
-            ? new CustomerContractSummary
-            {
-                current = contractsElement.TryGetProperty(baa.dvb.kn(), out var current) ? current.GetString() ?? string.Empty : string.Empty,
-                active = contractsElement.TryGetProperty(baa.dvb.mn(), out var active) && active.TryGetInt32(out var activeCount) ? activeCount : 0,
-                expired = contractsElement.TryGetProperty(baa.dvb.ko(), out var expired) && expired.TryGetInt32(out var expiredCount) ? expiredCount : 0,
-                items = contractsElement.TryGetProperty(baa.dvb.kp(), out var items) ? ParseCustomerContracts(items) : []
-            }
-            : null;
-        // Drawn contracts come from the same contracts object. The result is an empty list, never
-        // null, when that object or its key is missing.
-        records.drawnContracts = contractsElement.ValueKind == JsonValueKind.Object && contractsElement.TryGetProperty(baa.dvb.kq(), out var drawnElement)
-            ? ParseCustomerContracts(drawnElement)
-            : [];
-        return records;
+        return await response.Content.ReadFromJsonAsync<CustomerBusinessRecords>(cancellationToken: token) ?? new CustomerBusinessRecords([], [], [], [], [], [], []);
     }
 
     public async Task<CustomerArchiveDetailRecord?> GetCustomerArchiveDetailAsync(long customerId, long archiveId, CancellationToken token = default)
@@ -486,193 +432,8 @@ internal sealed partial class ClientApi : IDisposable
         using var request = this.CreateRequest(System.Net.Http.HttpMethod.Get, $"{baa.dvb.jn()}{customerId}/documents/{archiveId}");
         using var response = await this.SendAsync(request, token);
         response.EnsureSuccessStatusCode();
-        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-        var rootElement = document.RootElement;
-        // Two response shapes are supported. This branch needs a detail object that holds both a
-        // details array and an archive object. If any of the three is missing or has the wrong
-        // kind, parsing moves on to the record shape further down.
-        if (rootElement.TryGetProperty(baa.dvb.jo(), out var detailElement) && detailElement.ValueKind == JsonValueKind.Object &&
-            detailElement.TryGetProperty(baa.dvb.jp(), out var detailsElement) && detailsElement.ValueKind == JsonValueKind.Array &&
-            detailElement.TryGetProperty(baa.dvb.mu(), out var archiveElement) && archiveElement.ValueKind == JsonValueKind.Object)
-        {
-            // A missing detail key leaves the element Undefined. GetResourceString then receives a
-            // default element, not an absent value.
-            if (!archiveElement.TryGetProperty(baa.dvb.qw(), out var archiveDetailKeyElement))
-            {
-                archiveDetailKeyElement = default;
-            }
-
-            // When the archive has no key of its own, it borrows the detail key element. Both
-            // parts of the status then come from the same value.
-            if (!archiveElement.TryGetProperty(baa.dvb.qx(), out var archiveKeyElement))
-            {
-                archiveKeyElement = archiveDetailKeyElement;
-            }
-
-            var archiveDetails = new List<CustomerDetailItem>();
-            foreach (var item in detailsElement.EnumerateArray())
-            {
-                if (item.ValueKind != JsonValueKind.Object)
-                {
-                    continue;
-                }
-
-                // Undefined elements here later map to empty strings, because only String-kind
-                // values are read. A numeric key or id therefore becomes empty instead of being
-                // converted.
-                if (!item.TryGetProperty(baa.dvb.flt, out var detailKeyElement))
-                {
-                    detailKeyElement = default;
-                }
-
-                if (!item.TryGetProperty(baa.dvb.fes, out var detailIdElement))
-                {
-                    detailIdElement = default;
-                }
-
-                var handledAt = item.TryGetProperty(baa.dvb.ks(), out var handledAtElement) ? handledAtElement.GetString() ?? string.Empty : string.Empty;
-                var seq = item.TryGetProperty(baa.dvb.no(), out var seqElement) ? seqElement.GetString() ?? string.Empty : string.Empty;
-
-                var itemName = item.TryGetProperty(baa.dvb.kt(), out var name) ? name.GetString() ?? string.Empty : string.Empty;
-                // Items without an integer display order get 0, so they sort together with any
-                // item whose order really is 0.
-                var displayOrder = item.TryGetProperty(baa.dvb.du(), out var orderElement) && orderElement.TryGetInt32(out var orderValue) ? orderValue : 0;
-                var sizeText = item.TryGetProperty(baa.dvb.ku(), out var size) ? size.GetString() ?? string.Empty : string.Empty;
-                var kind = item.TryGetProperty(baa.dvb.kv(), out var kindElement) ? kindElement.GetString() ?? string.Empty : string.Empty;
-                var imageUrl = item.TryGetProperty(baa.dvb.kw(), out var imageElement) ? imageElement.GetString() ?? string.Empty : string.Empty;
-                var rule = item.TryGetProperty(baa.dvb.kx(), out var ruleElement) ? ruleElement.GetString() ?? string.Empty : string.Empty;
-                var receivedAt = item.TryGetProperty(baa.dvb.ky(), out var receivedAtElement) ? receivedAtElement.GetString() ?? string.Empty : string.Empty;
-                // Only a literal JSON true marks an item as required. Strings like "true", numbers
-                // and null all count as not required.
-                var isRequired = item.TryGetProperty(baa.dvb.eq(), out var requiredElement) && requiredElement.ValueKind == JsonValueKind.True;
-                var exampleUrl = item.TryGetProperty(baa.dvb.kz(), out var exampleUrlElement) ? exampleUrlElement.GetString() ?? string.Empty : string.Empty;
-                var exampleName = item.TryGetProperty(baa.dvb.la(), out var exampleNameElement) ? exampleNameElement.GetString() ?? string.Empty : string.Empty;
-                archiveDetails.Add(new CustomerDetailItem
-                {
-                    detailKey = detailKeyElement.ValueKind == JsonValueKind.String ? detailKeyElement.GetString() ?? string.Empty : string.Empty,
-                    detailId = detailIdElement.ValueKind == JsonValueKind.String ? detailIdElement.GetString() ?? string.Empty : string.Empty,
-                    seq = seq,
-                    name = itemName,
-                    required = isRequired,
-                    rule = rule,
-                    displayOrder = displayOrder,
-                    size = sizeText,
-                    kind = kind,
-                    imageUrl = imageUrl,
-                    receivedAt = receivedAt,
-                    createdAt = handledAt,
-                    exampleUrl = exampleUrl,
-                    exampleName = exampleName
-                });
-            }
-
-            // A missing status and a JSON null status get the same fixed default value.
-            var status = archiveElement.TryGetProperty(baa.dvb.gx(), out var statusElement) ? statusElement.GetString() ?? baa.dvb.ml() : baa.dvb.ml();
-            var reviewer = archiveElement.TryGetProperty(baa.dvb.kr(), out var reviewerElement2) ? reviewerElement2.GetGetString(baa.dvb.mv()) : string.Empty;
-            var archiveHandledAt = archiveElement.TryGetProperty(baa.dvb.ks(), out var archiveHandledAtElement) ? archiveHandledAtElement.GetString() ?? string.Empty : string.Empty;
-            var archiveSeq = archiveElement.TryGetProperty(baa.dvb.mw(), out var archiveSeqElement) ? archiveSeqElement.GetString() ?? string.Empty : string.Empty;
-            var statusRecord = new ApprovalStatusItem(GetResourceString(archiveDetailKeyElement), GetResourceString(archiveKeyElement), archiveSeq, status, reviewer, archiveHandledAt);
-            return new CustomerArchiveDetailRecord
-            {
-                files = ParseCustomerFileRecords(detailElement),
-                detailStatus = statusRecord,
-                items = archiveDetails
-            };
-        }
-
-        // This is the older record shape: a record object that holds an items array. If neither
-        // shape matches, the method returns null, so callers cannot tell an unknown shape from an
-        // empty archive.
-        if (!rootElement.TryGetProperty(baa.dvb.kr(), out var recordElement) || recordElement.ValueKind != JsonValueKind.Object ||
-            !recordElement.TryGetProperty(baa.dvb.kd(), out var itemsElement) || itemsElement.ValueKind != JsonValueKind.Array)
-        {
-            return null;
-        }
-
-        if (!recordElement.TryGetProperty(baa.dvb.ll(), out var recordDetailKeyElement))
-        {
-            recordDetailKeyElement = default;
-        }
-
-        if (!recordElement.TryGetProperty(baa.dvb.lm(), out var recordKeyElement))
-        {
-            recordKeyElement = recordDetailKeyElement;
-        }
-
-        var items = new List<CustomerArchiveDetailItem>();
-        foreach (var item in itemsElement.EnumerateArray())
-        {
-            if (item.ValueKind != JsonValueKind.Object)
-            {
-                continue;
-            }
-
-            if (!item.TryGetProperty(baa.dvb.flt, out var detailKeyElement))
-            {
-                detailKeyElement = default;
-            }
-
-            if (!item.TryGetProperty(baa.dvb.fes, out var detailIdElement))
-            {
-                detailIdElement = default;
-            }
-
-            var sequence = item.TryGetProperty(baa.dvb.no(), out var sequenceElement) ? sequenceElement.GetString() ?? string.Empty : string.Empty;
-            var detail = item.TryGetProperty(baa.dvb.ln(), out var detailElement2) ? detailElement2.GetString() ?? string.Empty : string.Empty;
-            var displayOrder = item.TryGetProperty(baa.dvb.du(), out var orderElement) && orderElement.TryGetInt32(out var orderValue) ? orderValue : 0;
-            var image = item.TryGetProperty(baa.dvb.ev(), out var imageElement) ? imageElement.GetString() ?? string.Empty : string.Empty;
-            // Items without a status, and items with a null status, get the same fixed default as
-            // the newer shape.
-            var status = item.TryGetProperty(baa.dvb.gx(), out var statusElement) ? statusElement.GetString() ?? baa.dvb.ml() : baa.dvb.ml();
-            var uploadedAt = item.TryGetProperty(baa.dvb.lo(), out var uploadedAtElement) ? uploadedAtElement.GetString() ?? string.Empty : string.Empty;
-            var reviewer = item.TryGetProperty(baa.dvb.kr(), out var reviewerElement) ? reviewerElement.GetGetString(baa.dvb.mv()) : string.Empty;
-            var handledAt = item.TryGetProperty(baa.dvb.ks(), out var handledAtElement) ? handledAtElement.GetString() ?? string.Empty : string.Empty;
-            var comment = item.TryGetProperty(baa.dvb.kq(), out var commentElement) ? commentElement.GetString() ?? string.Empty : string.Empty;
-            var size = item.TryGetProperty(baa.dvb.ku(), out var sizeElement) ? sizeElement.GetString() ?? string.Empty : string.Empty;
-            var kind = item.TryGetProperty(baa.dvb.kv(), out var kindElement) ? kindElement.GetString() ?? string.Empty : string.Empty;
-            items.Add(new CustomerArchiveDetailItem(
-                detailKeyElement.ValueKind == JsonValueKind.String ? detailKeyElement.GetString() ?? string.Empty : string.Empty,
-                detailIdElement.ValueKind == JsonValueKind.String ? detailIdElement.GetString() ?? string.Empty : string.Empty,
-                sequence,
-                detail,
-                image,
-                status,
-                uploadedAt,
-                reviewer,
-                handledAt,
-                comment,
-                size,
-                kind,
-                displayOrder));
-        }
-        // In this shape, exampleUrl and exampleName are not mapped, so they keep
-        // CustomerDetailItem's defaults.
-        return new CustomerArchiveDetailRecord
-        {
-            files = ParseCustomerFileRecords(recordElement),
-            detailStatus = new ApprovalStatusItem(
-                recordDetailKeyElement.ValueKind == JsonValueKind.String ? recordDetailKeyElement.GetString() ?? string.Empty : string.Empty,
-                recordKeyElement.ValueKind == JsonValueKind.String ? recordKeyElement.GetString() ?? string.Empty : string.Empty,
-                recordElement.TryGetProperty(baa.dvb.mw(), out var recordSeqElement) ? recordSeqElement.GetString() ?? string.Empty : string.Empty,
-                recordElement.TryGetProperty(baa.dvb.gx(), out var recordStatusElement) ? recordStatusElement.GetString() ?? baa.dvb.ml() : baa.dvb.ml(),
-                recordElement.TryGetProperty(baa.dvb.kr(), out var recordReviewerElement) ? recordReviewerElement.GetGetString(baa.dvb.mv()) : string.Empty,
-                recordElement.TryGetProperty(baa.dvb.ks(), out var recordHandledAtElement) ? recordHandledAtElement.GetString() ?? string.Empty : string.Empty),
-            items = [.. items.Select(item => new CustomerDetailItem
-            {
-                detailKey = item.DetailKey,
-                detailId = item.DetailId,
-                seq = item.Seq,
-                name = item.ItemName,
-                kind = item.Kind,
-                required = item.Required,
-                rule = item.Rule,
-                displayOrder = item.DisplayOrder,
-                size = item.Size,
-                imageUrl = item.ImageUrl,
-                receivedAt = item.ReceivedAt,
-                createdAt = item.CreatedAt
-            })]
-        };
+        // A body of null means the archive no longer exists.
+        return await response.Content.ReadFromJsonAsync<CustomerArchiveDetailRecord>(cancellationToken: token);
     }
 
     public async Task<string> DownloadCustomerReceivedDocumentAsync(long customerId, string documentKey, string fileName, CancellationToken token = default)
@@ -753,80 +514,12 @@ internal sealed partial class ClientApi : IDisposable
             : document.RootElement.TryGetProperty(baa.dvb.iq(), out var legacyStatusElement) && legacyStatusElement.GetString() != baa.dvb.ir();
         if (!success)
         {
-            return new CustomerDetailStats();
+            return new CustomerDetailStats(0, 0, 0, 0);
         }
 
         var data = document.RootElement.TryGetProperty(baa.dvb.@is(), out var dataElement) ? dataElement : document.RootElement.TryGetProperty(baa.dvb.it(), out var legacyDataElement) ? legacyDataElement : default;
-        var stats = new CustomerDetailStats();
-        if (data.ValueKind != JsonValueKind.Object)
-        {
-            return stats;
-        }
-
-        // Each counter is set only when its value fits in Int32. Otherwise it keeps
-        // CustomerDetailStats' default.
-        if (data.TryGetProperty(baa.dvb.nu(), out var allTickets) && allTickets.TryGetInt32(out var allTicketsCount))
-        {
-            stats.allTickets = allTicketsCount;
-        }
-        if (data.TryGetProperty(baa.dvb.nv(), out var activeTickets) && activeTickets.TryGetInt32(out var activeTicketsCount))
-        {
-            stats.activeTickets = activeTicketsCount;
-        }
-        if (data.TryGetProperty(baa.dvb.nw(), out var allOrders) && allOrders.TryGetInt32(out var allOrdersCount))
-        {
-            stats.allOrders = allOrdersCount;
-        }
-        if (data.TryGetProperty(baa.dvb.nx(), out var accountingInProgress) && accountingInProgress.TryGetInt32(out var accountingInProgressCount))
-        {
-            stats.accountingInProgress = accountingInProgressCount;
-        }
-        if (data.TryGetProperty(baa.dvb.ny(), out var completedCount) && completedCount.TryGetInt32(out var completedCountValue))
-        {
-            stats.completedCount = completedCountValue;
-        }
-        if (data.TryGetProperty(baa.dvb.nz(), out var finance) && finance.ValueKind == JsonValueKind.Object)
-        {
-            // Finance amounts are read only when they are JSON numbers. Numeric strings are
-            // skipped and leave the field at its default.
-            if (finance.TryGetProperty(baa.dvb.oa(), out var totalReceipts) && totalReceipts.ValueKind == JsonValueKind.Number)
-            {
-                stats.totalReceipts = FormatStatsNumber(totalReceipts.GetDouble());
-            }
-            if (finance.TryGetProperty(baa.dvb.ob(), out var currentYearReceipts) && currentYearReceipts.ValueKind == JsonValueKind.Number)
-            {
-                stats.currentYearReceipts = FormatStatsNumber(currentYearReceipts.GetDouble());
-            }
-            if (finance.TryGetProperty(baa.dvb.oc(), out var previousYearReceipts) && previousYearReceipts.ValueKind == JsonValueKind.Number)
-            {
-                stats.previousYearReceipts = FormatStatsNumber(previousYearReceipts.GetDouble());
-            }
-        }
-        // Commission data is built only when the flag is literally true and the commission value
-        // is an object. Otherwise stats.commission keeps its default.
-        if (data.TryGetProperty(baa.dvb.od(), out var hasSalesCommissionRow) && hasSalesCommissionRow.ValueKind == JsonValueKind.True &&
-            data.TryGetProperty(baa.dvb.oe(), out var commission) && commission.ValueKind == JsonValueKind.Object)
-        {
-            // String fields use the same fallback whether the key is missing or null. Rates fall
-            // back to "0" and both mode fields fall back to "serviceFee".
-            stats.commission = new CustomerDetailCommissionStats
-            {
-                salesCommissionRate = commission.TryGetProperty(baa.dvb.of(), out var rate) ? rate.GetString() ?? "0" : "0",
-                salesCommissionRateType = commission.TryGetProperty(baa.dvb.og(), out var rateType) ? rateType.GetString() ?? "serviceFee" : "serviceFee",
-                contractPricingMode = commission.TryGetProperty(baa.dvb.oh(), out var mode) ? mode.GetString() ?? "serviceFee" : "serviceFee",
-                fixedCommissionEnabled = commission.TryGetProperty(baa.dvb.oi(), out var fixedEnabled) && fixedEnabled.TryGetBoolean(out var fixedEnabledValue) && fixedEnabledValue,
-                commissionMonthsFilter = commission.TryGetProperty(baa.dvb.oj(), out var monthsFilter) ? monthsFilter.GetString() ?? string.Empty : string.Empty,
-                commissionMonthsMetric = commission.TryGetProperty(baa.dvb.ok(), out var monthsMetric) ? monthsMetric.GetString() ?? string.Empty : string.Empty,
-                effectiveSalesCommissionRate = commission.TryGetProperty(baa.dvb.ol(), out var effectiveRate) ? effectiveRate.GetString() ?? "0" : "0",
-                monthCount = commission.TryGetProperty(baa.dvb.om(), out var monthCount) && monthCount.TryGetInt32(out var monthCountValue) ? monthCountValue : 0,
-                currentWeek = commission.TryGetProperty(baa.dvb.on(), out var currentWeek) && currentWeek.TryGetInt32(out var currentWeekValue) ? currentWeekValue : 0,
-                maxWeek = commission.TryGetProperty(baa.dvb.oo(), out var maxWeek) && maxWeek.TryGetInt32(out var maxWeekValue) ? maxWeekValue : 0,
-                customerManager = commission.TryGetProperty(baa.dvb.op(), out var customerManager) ? customerManager.GetString() ?? string.Empty : string.Empty,
-                industry = commission.TryGetProperty(baa.dvb.oq(), out var industry) ? industry.GetString() ?? string.Empty : string.Empty
-            };
-        }
-
-        return stats;
+        // The data object holds the four totals that the detail dialog shows.
+        return data.ValueKind == JsonValueKind.Object ? data.Deserialize<CustomerDetailStats>(_json) ?? new CustomerDetailStats(0, 0, 0, 0) : new CustomerDetailStats(0, 0, 0, 0);
     }
 
     public async Task UpdateCustomerSalesFixedCommissionAsync(long id, bool enabled, CancellationToken token = default)

@@ -26,4 +26,10 @@ internal sealed record CustomerDetail(
     bool SalesFixedCommissionEnabled = false,
     bool CanToggleSalesFixedCommission = false,
     string CompanyStatusSyncedAt = "",
-    bool CanDeleteCustomer = false);
+    bool CanDeleteCustomer = false)
+{
+    /// <summary>The neighbouring customers' ids that GetCustomerAsync reads beside the data; 0 is none.</summary>
+    public long nextCustomerId { get; set; }
+
+    public long previousCustomerId { get; set; }
+}

@@ -25,7 +25,15 @@ internal sealed record CustomerCompanyStatusSyncResult(
     long Id,
     string Name,
     string RegistrationStatus,
-    string CompanyStatusSyncedAt);
+    string CompanyStatusSyncedAt)
+{
+    /// <summary>
+    /// The empty form: id 0 and empty texts, for an answer that carries no data object.
+    /// </summary>
+    public CustomerCompanyStatusSyncResult() : this(0L, string.Empty, string.Empty, string.Empty)
+    {
+    }
+}
 
 /// <summary>
 /// Both status fields default to empty strings, so a failed item can be built with only Id, Success
