@@ -8,5 +8,7 @@ public static partial class Routes
 {
     public static void Map(WebApplication app, Store store)
     {
+        MapCustomers(app, store);
+        MapOrganisation(app, store);
     }
 }
