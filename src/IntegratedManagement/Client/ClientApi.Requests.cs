@@ -17,9 +17,16 @@ namespace IntegratedManagement.Client;
 /// </summary>
 internal sealed partial class ClientApi
 {
+    /// <summary>
+    /// A request for the path, resolved against the server address unless it is an absolute URL.
+    /// A rooted path ("/x") stays relative: under Mono it would otherwise read as a file URI.
+    /// </summary>
     private HttpRequestMessage CreateRequest(HttpMethod method, string path, object? body = null)
     {
-        var request = new HttpRequestMessage(method, path);
+        var uri = !path.StartsWith("/", StringComparison.Ordinal) && Uri.TryCreate(path, UriKind.Absolute, out var absolute)
+            ? absolute
+            : new Uri(path, UriKind.Relative);
+        var request = new HttpRequestMessage(method, uri);
         if (body is not null)
         {
             request.Content = JsonContent.Create(body, body.GetType());
@@ -28,8 +35,12 @@ internal sealed partial class ClientApi
         return request;
     }
 
-    private HttpRequestMessage CreateJsonRequest(HttpMethod method, string path, object body) =>
-        new(method, path) { Content = JsonContent.Create(body, body?.GetType() ?? typeof(object)) };
+    private HttpRequestMessage CreateJsonRequest(HttpMethod method, string path, object body)
+    {
+        var request = CreateRequest(method, path);
+        request.Content = JsonContent.Create(body, body?.GetType() ?? typeof(object));
+        return request;
+    }
 
     private Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
         _http.SendAsync(request, token);
