@@ -159,9 +159,6 @@ internal partial class baa
         internal static string gG() => nameof(gG);
         internal static string gH() => nameof(gH);
         internal static string gI() => nameof(gI);
-        internal static string gJ() => nameof(gJ);
-        internal static string gK() => nameof(gK);
-        internal static string gL() => nameof(gL);
         internal static string gM() => nameof(gM);
         internal static string gN() => nameof(gN);
         internal static string gO() => nameof(gO);
@@ -300,9 +297,7 @@ internal partial class baa
         internal static string gx() => nameof(gx);
         internal static string gy() => nameof(gy);
         internal static string gz() => nameof(gz);
-        internal static string hm() => nameof(hm);
         internal static string hm(string value) => nameof(hm);
-        internal static string hr() => nameof(hr);
         internal static string i9() => nameof(i9);
         internal static string El() => nameof(El);
         internal static string Ii() => nameof(Ii);

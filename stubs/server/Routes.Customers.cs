@@ -13,7 +13,7 @@ public static partial class Routes
         app.MapGet("/api/customers", (HttpRequest request) => Api.CustomerList(store.All("customers"), request.Query));
         app.MapGet("/in{id:long}", (long id) => Api.Record(store.All("customers"), id));
         app.MapPost("/ig", (JsonObject body) => Api.Plain(new JsonObject { ["ih"] = Api.Long(store.Add("customers", Customer(body)), "id") }));
-        app.MapPost("/ij{id:long}", (long id, JsonObject body) => store.Update("customers", id, body) is null ? Api.NotFound("customers", id) : Api.Plain(new JsonObject { ["ik"] = true }));
+        app.MapPost("/ij{id:long}", (long id, JsonObject body) => store.Update("customers", id, Given(body)) is null ? Api.NotFound("customers", id) : Api.Plain(new JsonObject { ["ik"] = true }));
         app.MapGet("/uc{id:long}ud", (long id) => Api.Plain(Api.Array(store.All("customerFollows").Where(row => Api.Long(row, "customerId") == id))));
         app.MapPost("/uc{id:long}ud", (long id, JsonObject body) => store.Find("customers", id) is null ? Api.NotFound("customers", id) : Api.Ok(store.Add("customerFollows", new JsonObject { ["customerId"] = id, ["content"] = body["content"]?.DeepClone(), ["operatorName"] = "", ["followTime"] = Api.Now() })));
         app.MapGet("/ue{id:long}ud", (long id) => Api.Plain(Api.Array(store.All("customerFollowPlans").Where(row => Api.Long(row, "customerId") == id))));
@@ -24,7 +24,16 @@ public static partial class Routes
     /// <summary>A new customer as sent, stamped with its creation time.</summary>
     static JsonObject Customer(JsonObject body)
     {
+        body = Given(body);
         body["createdAt"] = Api.Now();
+        return body;
+    }
+
+    /// <summary>The fields that were given: a null (an unset choice) is not stored.</summary>
+    static JsonObject Given(JsonObject body)
+    {
+        foreach (var key in body.Where(pair => pair.Value is null || pair.Value.GetValueKind() == System.Text.Json.JsonValueKind.Null).Select(pair => pair.Key).ToList())
+            body.Remove(key);
         return body;
     }
 }
