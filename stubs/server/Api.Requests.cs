@@ -107,8 +107,8 @@ public static partial class Api
         return Ok(existing is null ? store.Add("systemConfigs", item) : store.Update("systemConfigs", Long(existing, "id"), item));
     }
 
-    public static long Long(JsonObject row, string key) =>
-        row[key] is JsonValue value && value.TryGetValue<long>(out var number) ? number : 0;
+    /// <summary>The row's number under the key (0 when absent), for the routes.</summary>
+    public static long Number(JsonObject row, string key) => Long(row, key);
 
     static bool Contains(JsonObject row, string key, string text) =>
         row[key]?.ToString().Contains(text, StringComparison.OrdinalIgnoreCase) == true;
