@@ -48,11 +48,13 @@ namespace IntegratedManagement.Client
     }
 
     internal sealed record ReceivableRanking(
-        string CompanyName,
+        long CompanyId,
+        string CustomerName,
         decimal ReceivableAmount,
         decimal ReceivedAmount,
         decimal OutstandingAmount,
-        decimal ReceiptRate);
+        decimal OverdueAmount,
+        int ConfirmedCount);
 
     /// <summary>
     /// CustomerId, ContactName and Phone may be null.

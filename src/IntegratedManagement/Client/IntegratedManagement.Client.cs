@@ -20,18 +20,18 @@ internal sealed partial class ClientApi : IDisposable
     public async Task<IReadOnlyList<FinanceSubjectRow>> GetExpenseSubjectOptionsAsync(CancellationToken token = default)
     {
         // The expense picker shares the subject list unfiltered, so changes there show up here.
-        return await GetFinanceSubjectOptionsAsync(token);
+        return await GetFinanceSubjectsAsync(token);
     }
 
     /// <summary>获取报销来款账户（走账户管理用的 finance/accounts）</summary>
     public async Task<IReadOnlyList<FinanceAccountRow>> GetExpensePaymentAccountsAsync(CancellationToken token = default)
     {
         var accounts = await GetFinanceAccountsAsync(token);
-        // Only active accounts of type bank, alipay, wechat or cash are offered, matched
+        // Only active accounts (status 1) of type bank, alipay, wechat or cash are offered, matched
         // case-insensitively. Accounts with a blank type are also kept. The result is sorted by
         // name.
         return accounts
-            .Where(a => a.IsActive)
+            .Where(a => a.Status == 1)
             .Where(a => string.Equals(a.Type, "bank", StringComparison.OrdinalIgnoreCase)
                         || string.Equals(a.Type, "alipay", StringComparison.OrdinalIgnoreCase)
                         || string.Equals(a.Type, "wechat", StringComparison.OrdinalIgnoreCase)
@@ -62,15 +62,13 @@ internal sealed partial class ClientApi : IDisposable
             // Rows whose id reads as 0 are skipped, so entries without an id never reach the
             // picker.
             if (id == 0) continue;
-            // ShortName accepts short_name, then shortName. DisplayLabel falls back to name.
-            result.Add(new ExpenseCustomerOption
-            {
-                Id = id,
-                Code = StringProp(item, "code", ""),
-                Name = StringProp(item, "name", ""),
-                ShortName = StringProp(item, "short_name", StringProp(item, "shortName", "")),
-                DisplayLabel = StringProp(item, "display_label", StringProp(item, "name", ""))
-            });
+            // ContactName accepts contactName, then contact_name.
+            result.Add(new ExpenseCustomerOption(
+                id,
+                StringProp(item, "name", ""),
+                StringProp(item, "contactName", StringProp(item, "contact_name", "")),
+                StringProp(item, "contact", ""),
+                StringProp(item, "managerName", "")));
         }
 
         return result;
@@ -99,20 +97,17 @@ internal sealed partial class ClientApi : IDisposable
             if (id == 0) continue;
             var code = StringProp(item, "code", "");
             var customerName = StringProp(item, "customerName", "");
-            // DateDisplay takes the first of dateDisplay, orderDate, date and upd that yields a
-            // value, else an empty string.
-            result.Add(new ExpenseOrderOption
-            {
-                Id = id,
-                Code = code,
-                CustomerName = customerName,
-                CustomerPhone = StringProp(item, "customerPhone", ""),
-                OrderType = StringProp(item, "orderType", ""),
-                Status = StringProp(item, "status", ""),
-                TotalAmount = Int64Prop(item, "totalAmount"),
-                BalanceAmount = Int64Prop(item, "balanceAmount"),
-                DateDisplay = FirstString(item, "", "dateDisplay", "orderDate", "date", "upd")
-            });
+            // The name falls back to the order code. OrderDate takes the first of dateDisplay,
+            // orderDate, date and upd that yields a value, else an empty string.
+            result.Add(new ExpenseOrderOption(
+                id,
+                Int64Prop(item, "customerId", customerId),
+                customerName,
+                StringProp(item, "name", code),
+                FirstString(item, "", "dateDisplay", "orderDate", "date", "upd"),
+                DecimalProp(item, "totalAmount"),
+                StringProp(item, "trademarkClass", ""),
+                StringProp(item, "subjectName", "")));
         }
         return result;
     }
@@ -129,7 +124,7 @@ internal sealed partial class ClientApi : IDisposable
         // payload and the result Id. In the object below, a blank FileUrl falls back to the name
         // and a null FileKey becomes an empty string.
         if (string.IsNullOrWhiteSpace(upload.Name))
-            throw new ClientApiException("报销附件上传失败：服务器未返回文件名");
+            throw new ClientApiException(0, "报销附件上传失败：服务器未返回文件名");
         // 上传接口已直传获得 fileUrl/fileKey，构造一个立即可用的对象；
         // 同时保留 /api/expense/upload，让 IntegratedManagement 镜像入库 _uploads/salary，避免 Gallery404。
         var info = new UnifiedFileInfo
@@ -154,16 +149,9 @@ internal sealed partial class ClientApi : IDisposable
         {
             System.Diagnostics.Debug.WriteLine("expense mirror failed: " + ex.Message);
         }
-        // The Id comes from the file name alone. For example, a name of "invoice.pdf" gives
-        // "expense_upload_invoice.pdf", so two uploads that come back with the same name share one
-        // Id.
-        return new ExpenseUploadResult
-        {
-            Id = $"expense_upload_{info.Name}",
-            Name = info.Name,
-            FileUrl = info.FileUrl,
-            FileKey = info.FileKey
-        };
+        // Url is the direct FileUrl and Filename the server's name; Originalname is the local file's
+        // name.
+        return new ExpenseUploadResult(info.FileUrl, info.Name, Path.GetFileName(filePath));
     }
 
     // ============================================================
@@ -173,11 +161,11 @@ internal sealed partial class ClientApi : IDisposable
     /// <summary>创建报销单（个人/公司）</summary>
     public async Task CreateExpenseRequestAsync(ExpenseRequestInput input, CancellationToken token = default)
     {
-        // Creation uses the same per-id POST route as editing, with input.Id in the path.
+        // Creation posts to the collection route; editing posts to the per-id route.
         var baseLogistics = UnifiedLogisticsRequest.FromExpenseInput(input);
         await Send(new HttpRequestMessage(
             HttpMethod.Post,
-            BaseUrl + "/api/logistics-info/expense-requests/" + input.Id)
+            BaseUrl + "/api/logistics-info/expense-requests")
         {
             Content = Json(baseLogistics)
         }, token);
@@ -305,132 +293,42 @@ internal sealed partial class ClientApi : IDisposable
         if (!data.HasValue || data.Value.ValueKind != JsonValueKind.Object)
             return new ReceivablePage();
 
-        var result = new ReceivablePage();
+        var rows = new List<ReceivableRow>();
         if (data.Value.TryGetProperty("data", out var dArr) && dArr.ValueKind == JsonValueKind.Array)
             foreach (var obj in dArr.EnumerateArray())
-                result.Data.Add(Receivable(obj));
+                rows.Add(ReceivableFromExpander(obj));
 
-        // Only the first object inside "amounts" is read and later entries are ignored. A missing
-        // or non-array "amounts", or one holding no objects, gives a default ReceivableAmounts.
-        // ReceivableAmount falls back to "amount" when "receivableAmount" is absent.
-        static ReceivableAmounts Amounts(JsonElement item)
-        {
-            if (item.TryGetProperty("amounts", out var list) && list.ValueKind == JsonValueKind.Array)
-                foreach (var amount in list.EnumerateArray())
-                    if (amount.ValueKind == JsonValueKind.Object)
-                        return new ReceivableAmounts
-                        {
-                            ReceivableAmount = Int64Prop(amount, "receivableAmount", Int64Prop(amount, "amount")),
-                            ReceivedAmount = Int64Prop(amount, "receivedAmount"),
-                            RefundedAmount = Int64Prop(amount, "refundedAmount"),
-                            PendingReceivedAmount = Int64Prop(amount, "pendingReceivedAmount"),
-                            WriteOffAmount = Int64Prop(amount, "writeOffAmount"),
-                            UndeductedAmount = Int64Prop(amount, "undeductedAmount"),
-                            BalanceAmount = Int64Prop(amount, "balanceAmount")
-                        };
-            return new ReceivableAmounts();
-        }
+        // The employee and agent filter options are read from arrays of objects; anything else
+        // gives an empty list.
+        static List<T> Options<T>(JsonElement page, string key, Func<JsonElement, T> map) =>
+            page.TryGetProperty(key, out var list) && list.ValueKind == JsonValueKind.Array
+                ? list.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(map).ToList()
+                : new List<T>();
 
-        // Each field tries the camelCase key first and the snake_case key second, so either
-        // payload style maps. A key missing in both forms yields the helper's default.
-        static ReceivableRow Receivable(JsonElement item)
+        var result = new ReceivablePage() with
         {
-            // ContractReceivableAmount uses contractReceivableAmount, else salesContractAmount,
-            // and falls to the quotation chain only when that value is not above zero. For
-            // example, with contractReceivableAmount absent, salesContractAmount 0 and
-            // quotationAmount 5000, it becomes 5000. ContractPendingAmount and HoldAmount follow
-            // the contract chain but never fall back to quotation. TaxRate defaults to 13 when
-            // absent. QuotationPending and SalesContractPending both read the item's own
-            // "amounts". PurchasePending reads the nested purchasePending or purchase_pending
-            // object. OrderDate falls back to order.orderDate, then order.order_date.
-            // ResponsibleUserId prefers salesManId over responsibleUserId.
-            return new ReceivableRow
-            {
-                Id = Int64Prop(item, "id"),
-                TsOrderId = Int64Prop(item, "tsOrderId", Int64Prop(item, "ts_order_id")),
-                OrderCode = GetString(item, "tsOrderCode", GetString(item, "orderCode", GetString(item, "ts_order_code", GetString(item, "order_code")))),
-                CustomerId = Int64Prop(item, "customerId", Int64Prop(item, "customer_id")),
-                CustomerName = GetString(item, "customerName", GetString(item, "customer_name")),
-                BusinessType = GetString(item, "businessType", GetString(item, "business_type")),
-                ProductName = GetString(item, "productName", GetString(item, "product_name")),
-                OrderDate = GetString(item, "orderDate", item.TryGetProperty("order", out var order) ? GetString(order, "orderDate", GetString(order, "order_date")) : ""),
-                ExpectDate = GetString(item, "expectDate", GetString(item, "expect_date")),
-                ReceiptDate = GetString(item, "receiptDate", GetString(item, "receipt_date")),
-                LastRemark = GetString(item, "lastRemark", GetString(item, "last_remark")),
-                QuotationAmount = Int64Prop(item, "quotationAmount", Int64Prop(item, "snapQuotationTotalAmount", Int64Prop(item, "snap_quotation_total_amount"))),
-                PurchaseAmount = Int64Prop(item, "purchaseAmount", Int64Prop(item, "snapPurchaseAmount", Int64Prop(item, "snap_purchase_amount"))),
-                SalesContractAmount = Int64Prop(item, "salesContractAmount"),
-                QuotationPending = Amounts(item),
-                PurchasePending = item.TryGetProperty("purchasePending", out var purchase)
-                    ? Amounts(purchase)
-                    : item.TryGetProperty("purchase_pending", out var purchaseSnake)
-                        ? Amounts(purchaseSnake)
-                        : new ReceivableAmounts(),
-                SalesContractPending = Amounts(item),
-                ContractReceivableAmount = Int64Prop(item, "contractReceivableAmount", Int64Prop(item, "salesContractAmount")) > 0
-                    ? Int64Prop(item, "contractReceivableAmount", Int64Prop(item, "salesContractAmount"))
-                    : Int64Prop(item, "quotationAmount", Int64Prop(item, "snapQuotationTotalAmount", Int64Prop(item, "snap_quotation_total_amount"))),
-                ContractWrittenOffAmount = Int64Prop(item, "contractWrittenOffAmount"),
-                ContractPendingAmount = Int64Prop(item, "contractPendingAmount", Int64Prop(item, "contractReceivableAmount", Int64Prop(item, "salesContractAmount"))),
-                ProcessReceivableAmount = Int64Prop(item, "processReceivableAmount"),
-                ProcessWrittenOffAmount = Int64Prop(item, "processWrittenOffAmount"),
-                ProcessPendingAmount = Int64Prop(item, "processPendingAmount"),
-                HoldAmount = Int64Prop(item, "holdAmount", Int64Prop(item, "contractPendingAmount", Int64Prop(item, "contractReceivableAmount", Int64Prop(item, "salesContractAmount")))),
-                ReceivedAmount = Int64Prop(item, "receivedAmount"),
-                RefundedAmount = Int64Prop(item, "refundedAmount"),
-                ProcessAmount = Int64Prop(item, "processAmount"),
-                TaxRate = Int64Prop(item, "taxRate", 13),
-                OrderType = GetString(item, "orderType"),
-                Status = GetString(item, "status"),
-                PendingAmount = Int64Prop(item, "pendingAmount"),
-                ResponsibleUserId = Int64Prop(item, "salesManId", Int64Prop(item, "responsibleUserId", Int64Prop(item, "responsible_user_id"))),
-                ResponsibleUserName = GetString(item, "salesManName", GetString(item, "responsibleUserName", GetString(item, "responsible_user_name"))),
-                InternalAgentId = Int64Prop(item, "agentUserId", Int64Prop(item, "agent_user_id")),
-                InternalAgentName = GetString(item, "agentUserName", GetString(item, "agent_user_name")),
-                Remarks = GetString(item, "remarks"),
-                DocumentDate = GetString(item, "documentDate", GetString(item, "document_date")),
-                EntryCode = GetString(item, "entryCode", GetString(item, "entry_code")),
-                StatementCode = GetString(item, "lastStatementCode", GetString(item, "last_statement_code")),
-                StatementId = Int64Prop(item, "lastStatementId", Int64Prop(item, "last_statement_id")),
-                CreateStatementEligible = BoolProp(item, "createStatementEligible"),
-                CreateStatementBlockedReason = GetString(item, "createStatementBlockedReason", GetString(item, "create_statement_blocked_reason")),
-                SettlementAttachments = ObjectArray(item, "settlementAttachments"),
-                PaymentVoucherAttachments = ObjectArray(item, "paymentVoucherAttachments"),
-                Products = ObjectArray(item, "products"),
-                Sales2BankStatements = ObjectArray(item, "sales2BankStatements"),
-                ProcessCodes = ObjectArray(item, "processCodes"),
-                WriteoffOperations = ObjectArray(item, "writeoffOperations"),
-                ProcessCost = ObjectArray(item, "processCosts"),
-                CommissionRecords = ObjectArray(item, "commissionRecords"),
-                SourceAttachments = ObjectArray(item, "sourceAttachments"),
-                StatementAttachments = ObjectArray(item, "statementAttachments"),
-                BankStatementAttachments = ObjectArray(item, "bankStatementAttachments")
-            };
-        }
+            List = rows,
+            TotalAmount = DecimalProp(data.Value, "totalAmount"),
+            ReceivedAmount = DecimalProp(data.Value, "receivedAmount"),
+            OutstandingAmount = DecimalProp(data.Value, "outstandingAmount"),
+            OverdueAmount = DecimalProp(data.Value, "overdueAmount"),
+            PendingCount = Int64Prop(data.Value, "pendingCount"),
+            CompletedCount = Int64Prop(data.Value, "completedCount"),
+            OverdueCount = Int64Prop(data.Value, "overdueCount"),
+            ReceiptRate = DecimalProp(data.Value, "receiptRate"),
+            CanFilterEmployee = BoolProp(data.Value, "canFilterEmployee"),
+            EmployeeOptions = Options(data.Value, "employeeOptions", x => new ReceivableEmployeeOption(Int64Prop(x, "id"), StringProp(x, "name"))),
+            AgentOptions = Options(data.Value, "agentOptions", x => new ReceivableAgentOption(Int64Prop(x, "id"), StringProp(x, "name"), StringProp(x, "username"), StringProp(x, "realName"), StringProp(x, "agentCompanyName")))
+        };
 
         // GetInt32 throws unless these values are JSON numbers within Int32 range. An absent key
         // leaves the page default untouched.
         if (data.Value.TryGetProperty("page", out var pageVal))
-            result.Page = pageVal.GetInt32();
+            result = result with { Page = pageVal.GetInt32() };
         if (data.Value.TryGetProperty("total", out var totalVal))
-            result.Total = totalVal.GetInt32();
+            result = result with { Total = totalVal.GetInt32() };
         if (data.Value.TryGetProperty("limit", out var limitVal))
-            result.PageSize = limitVal.GetInt32();
-
-        // 全量统计：客户数（customerSet）和网站数（websiteSet）
-        long customerSet = 0, websiteSet = 0;
-        // Unlike the paging fields, the counts are kind-checked. They stay 0 when the key is
-        // absent or not a number.
-        if (data.Value.TryGetProperty("customerCount", out var ccVal) && ccVal.ValueKind == JsonValueKind.Number)
-            customerSet = ccVal.GetInt64();
-        if (data.Value.TryGetProperty("websiteCount", out var wcVal) && wcVal.ValueKind == JsonValueKind.Number)
-            websiteSet = wcVal.GetInt64();
-
-        result.StatSet = new ReceivableStatSet
-        {
-            BusinessCustomerCount = customerSet,
-            WebsiteCustomerCount = websiteSet
-        };
+            result = result with { Limit = limitVal.GetInt32() };
 
         return result;
     }
@@ -467,19 +365,15 @@ internal sealed partial class ClientApi : IDisposable
 
         static ReceivableRanking Map(JsonElement item)
         {
-            return new ReceivableRanking
-            {
-                CustomerId = Int64Prop(item, "customerId"),
-                CustomerName = GetString(item, "customerName"),
-                EntryCount = Int64Prop(item, "entryCount"),
-                OrderCount = Int64Prop(item, "orderCount"),
-                TotalReceivableAmount = Int64Prop(item, "totalReceivableAmount"),
-                TotalReceivedAmount = Int64Prop(item, "totalReceivedAmount"),
-                FreightPending = Int64Prop(item, "freightPending"),
-                ProcessPending = Int64Prop(item, "processPending"),
-                TotalBalance = Int64Prop(item, "totalBalance"),
-                OverdueAmount = Int64Prop(item, "overdueAmount")
-            };
+            // The outstanding amount is the customer's total balance.
+            return new ReceivableRanking(
+                Int64Prop(item, "customerId"),
+                StringProp(item, "customerName"),
+                DecimalProp(item, "totalReceivableAmount"),
+                DecimalProp(item, "totalReceivedAmount"),
+                DecimalProp(item, "totalBalance"),
+                DecimalProp(item, "overdueAmount"),
+                (int)Int64Prop(item, "confirmedCount"));
         }
 
         if (result.ValueKind != JsonValueKind.Array)
@@ -489,7 +383,7 @@ internal sealed partial class ClientApi : IDisposable
     }
 
     /// <summary>往来单位（客户）搜索，用于「结算对账单」页面 - 先选往来单位</summary>
-    public async Task<IReadOnlyList<ReceivableCustomer>> GetReceivableCustomersAsync(string? keyword, CancellationToken token = default)
+    public async Task<IReadOnlyList<ReceivableCustomer>> GetReceivableCustomersAsync(string? keyword = null, CancellationToken token = default)
     {
         // Only the first 20 matches are fetched.
         var query = new List<string> { "page=1", "limit=20" };
@@ -504,15 +398,7 @@ internal sealed partial class ClientApi : IDisposable
             var id = Int64Prop(item, "id");
             // Rows whose id reads as 0 are skipped.
             if (id == 0) continue;
-            // Unlike the expense picker, ShortName reads only short_name here.
-            result.Add(new ReceivableCustomer
-            {
-                Id = id,
-                Code = StringProp(item, "code", ""),
-                Name = StringProp(item, "name", ""),
-                ShortName = StringProp(item, "short_name", ""),
-                DisplayLabel = StringProp(item, "display_label", StringProp(item, "name", ""))
-            });
+            result.Add(ReceivableCustomerFromExpander(item));
         }
         return result;
     }
@@ -523,15 +409,22 @@ internal sealed partial class ClientApi : IDisposable
         var value = await GetRaw($"/receivables/statement-preview?customerId={customerId}", token);
         // Responses without a data envelope are read from the whole body.
         var data = Data(value) ?? value;
-        var result = new ReceivableStatementPreview
-        {
-            CustomerId = Int64Prop(data, "customerId", customerId),
-            Count = Int64Prop(data, "count"),
-            TotalAmount = Int64Prop(data, "totalAmount"),
-            PendingTotal = Int64Prop(data, "pendingTotal")
-        };
+        // Without a customer object the customer is known by its id alone (customerId, else the
+        // requested id). The outstanding amount is the pending total.
+        var customer = data.TryGetProperty("customer", out var cst) && cst.ValueKind == JsonValueKind.Object
+            ? ReceivableCustomerFromExpander(cst)
+            : new ReceivableCustomer("", Int64Prop(data, "customerId", customerId), null, null, 0);
+        var result = new ReceivableStatementPreview(
+            customer,
+            new List<ReceivableRow>(),
+            DecimalProp(data, "totalAmount"),
+            DecimalProp(data, "receivedAmount"),
+            DecimalProp(data, "pendingTotal"),
+            new List<ReceivableStatement>());
         if (data.TryGetProperty("entries", out var arr) && arr.ValueKind == JsonValueKind.Array)
-            result.Entries = arr.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(ReceivableFromExpander).ToArray();
+            result.Entries.AddRange(arr.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(ReceivableFromExpander));
+        if (data.TryGetProperty("history", out var history) && history.ValueKind == JsonValueKind.Array)
+            result.History.AddRange(history.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(x => ReceivableStatementFromExpander(x).Statement));
         return result;
     }
 
@@ -543,21 +436,18 @@ internal sealed partial class ClientApi : IDisposable
         var data = Data(value);
         var working = data.HasValue ? data.Value : value;
 
-        // A non-object bill becomes an empty detail instead of being dropped, so Bills stays the
+        // A non-object bill becomes an empty bill instead of being dropped, so Bills stays the
         // same length as the server array.
-        ReceivableStatementDetail MapBill(JsonElement item) => item.ValueKind == JsonValueKind.Object
-            ? ReceivableStatementFromExpander(item)
-            : new ReceivableStatementDetail();
+        ReceivableCustomerBill MapBill(JsonElement item) => item.ValueKind == JsonValueKind.Object
+            ? new ReceivableCustomerBill(StringProp(item, "date"), StringProp(item, "orderName"), DecimalProp(item, "orderAmount"),
+                (int)Int64Prop(item, "paymentTerms"), DecimalProp(item, "receivedAmount"), DecimalProp(item, "balance"))
+            : new ReceivableCustomerBill("", "", 0, 0, 0, 0);
 
-        var result = new ReceivableCustomerBills();
+        var result = new ReceivableCustomerBills("", new List<ReceivableCustomerBill>(), DecimalProp(working, "totalBalance"));
         if (working.TryGetProperty("customer", out var cst) && cst.ValueKind == JsonValueKind.Object)
-        {
-            // The customer id is kept as a string here, not parsed as a number.
-            result.CustomerId = StringProp(cst, "id");
-            result.CustomerName = StringProp(cst, "name");
-        }
+            result = result with { CompanyName = StringProp(cst, "name") };
         if (working.TryGetProperty("bills", out var billsArr) && billsArr.ValueKind == JsonValueKind.Array)
-            result.Bills = billsArr.EnumerateArray().Select(MapBill).ToArray();
+            result.Bills.AddRange(billsArr.EnumerateArray().Select(MapBill));
         return result;
     }
 
@@ -596,12 +486,17 @@ internal sealed partial class ClientApi : IDisposable
         // The envelope's object is used when present. Otherwise the counts and arrays are read
         // from the whole body.
         var wanted = data != null && data.Value.ValueKind == JsonValueKind.Object ? data.Value : value;
-        return new ReceivableSettlementApplicationResult
-        {
-            CreatedCount = Int64Prop(wanted, "createdCount"),
-            CreatedIds = Int64ArrayFromJson(wanted, "createdIds"),
-            CreatedEntryCodes = StringArrayFromJson(wanted, "createdEntryCodes")
-        };
+        static ReceivableSettlementApplication Created(JsonElement item) => new(
+            Int64Prop(item, "id"), Int64Prop(item, "ledgerId"), Int64Prop(item, "orderId"), StringProp(item, "orderName"),
+            StringProp(item, "companyName"), DecimalProp(item, "amount"), (int)Int64Prop(item, "paymentTerm"),
+            Int64Prop(item, "accountId"), StringProp(item, "accountName"));
+        return new ReceivableSettlementApplicationResult(
+            wanted.TryGetProperty("created", out var created) && created.ValueKind == JsonValueKind.Array
+                ? created.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(Created).ToList()
+                : new List<ReceivableSettlementApplication>(),
+            StringArrayFromJson(wanted, "skipped"),
+            Int64Prop(wanted, "createdCount"),
+            Int64Prop(wanted, "skippedCount"));
     }
 
     /// <summary>获取应收结算单详情（GET /api/logistics-info/finance/receivables/statements/:id）</summary>
@@ -727,14 +622,14 @@ internal sealed partial class ClientApi : IDisposable
         if (!string.IsNullOrWhiteSpace(keyword)) query.Add("keyword=" + Uri.EscapeDataString(keyword));
         var value = await GetRaw("/ticket-types?" + string.Join("&", query), token);
         var data = Data(value);
-        // When the envelope or its fields are missing, Data is an empty array and Total is 0.
-        return new TicketTypeAdminResponse
-        {
-            Data = data.HasValue && data.Value.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.Array
-                ? d.EnumerateArray().Select(TicketTypeAdminRow).ToArray()
-                : Array.Empty<TicketTypeAdminRow>(),
-            Total = data.HasValue && data.Value.TryGetProperty("total", out var t) && t.ValueKind == JsonValueKind.Number ? t.GetInt64() : 0
-        };
+        // When the envelope or its fields are missing, List is empty and Total is 0.
+        return new TicketTypeAdminResponse(
+            data.HasValue && data.Value.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.Array
+                ? d.EnumerateArray().Select(TicketTypeAdminRow).ToList()
+                : new List<TicketTypeAdminRow>(),
+            data.HasValue && data.Value.TryGetProperty("total", out var t) && t.ValueKind == JsonValueKind.Number ? t.GetInt64() : 0,
+            page,
+            limit);
     }
 
     /// <summary>获取收入科目列表（下拉框用）</summary>
@@ -755,7 +650,7 @@ internal sealed partial class ClientApi : IDisposable
                 var id = Int64Prop(item, "id");
                 var name = StringProp(item, "name");
                 if (id > 0 && !string.IsNullOrWhiteSpace(name))
-                    result.Add(new FinanceSubjectOption { Id = id, Name = name });
+                    result.Add(new FinanceSubjectOption(id, name));
             }
         }
         
@@ -765,9 +660,9 @@ internal sealed partial class ClientApi : IDisposable
     /// <summary>新建/编辑工单类型</summary>
     public async Task SaveTicketTypeAsync(TicketTypeAdminInput input, CancellationToken token = default)
     {
-        // HasValue alone picks the route, so an Id of 0 still goes to the edit endpoint.
-        if (input.Id.HasValue)
-            await Send(new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/api/logistics-info/ticket-types/" + input.Id.Value) { Content = Json(input) }, token);
+        // An Id of 0 marks a new type and goes to the create endpoint.
+        if (input.Id > 0)
+            await Send(new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/api/logistics-info/ticket-types/" + input.Id) { Content = Json(input) }, token);
         else
             await Send(new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/api/logistics-info/ticket-types") { Content = Json(input) }, token);
     }
@@ -806,7 +701,7 @@ internal sealed partial class ClientApi : IDisposable
     /// <summary>更新大工单的分类（工单类型）</summary>
     public async Task UpdateTicketClassificationAsync(long id, long ticketTypeId, CancellationToken token = default)
     {
-        await Send(new HttpRequestMessage(HttpMethod.Patch, BaseUrl + "/api/logistics-info/tickets/" + id + "/classification") { Content = Json(new { ticketTypeId }) }, token);
+        await Send(new HttpRequestMessage(new HttpMethod("PATCH"), BaseUrl + "/api/logistics-info/tickets/" + id + "/classification") { Content = Json(new { ticketTypeId }) }, token);
     }
 
     /// <summary>更新大工单的备注（所有角色均可操作）</summary>
@@ -867,23 +762,24 @@ internal sealed partial class ClientApi : IDisposable
         await Send(new HttpRequestMessage(HttpMethod.Delete, BaseUrl + $"/api/logistics-info/sub-tickets/{subTicketId}/attachments/{attachmentId}"), token);
     }
 
-    /// <summary>下载工单附件（需要文件所有权），返回下载地址</summary>
+    /// <summary>下载工单附件（需要文件所有权），返回本地临时文件路径</summary>
     public async Task<string?> DownloadTicketAttachmentAsync(long subTicketId, TicketAttachment attachment, CancellationToken token = default)
     {
-        // 若附件有直接 URL（adminFileUrl 或 mediaUrl），直接使用
-        var directUrl = !string.IsNullOrEmpty(attachment.AdminFileUrl) 
-            ? attachment.AdminFileUrl 
-            : attachment.MediaUrl;
-        
-        if (!string.IsNullOrEmpty(directUrl))
-        {
-            // The direct URL is appended to BaseUrl, so it must be a server-relative path. This
-            // method only builds a URL and makes no request. Every path shown returns a non-null
-            // string.
-            return BaseUrl + directUrl;
-        }
+        // 若附件有直接 URL（FileUrl，读自 fileUrl、adminFileUrl 或 mediaUrl），直接使用
+        var directUrl = attachment.FileUrl;
 
-        // 否则返回下载接口地址
-        return $"{BaseUrl}/api/logistics-info/sub-tickets/{subTicketId}/attachments/{attachment.Id}/download";
+        // The direct URL is appended to BaseUrl, so it must be a server-relative path.
+        var url = !string.IsNullOrEmpty(directUrl)
+            ? BaseUrl + directUrl
+            // 否则使用下载接口地址
+            : $"{BaseUrl}/api/logistics-info/sub-tickets/{subTicketId}/attachments/{attachment.Id}/download";
+
+        // The file is saved to a temporary file named for the attachment, and its path is returned
+        // for the caller to open, copy and later delete.
+        using var response = await http.GetAsync(url, token);
+        await EnsureSuccessAsync(response, token);
+        var path = Path.Combine(Path.GetTempPath(), $"IMTicketAttachment_{attachment.Id}_{Path.GetFileName(attachment.FileName)}");
+        File.WriteAllBytes(path, await response.Content.ReadAsByteArrayAsync());
+        return path;
     }
 }
