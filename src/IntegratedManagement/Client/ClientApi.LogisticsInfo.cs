@@ -82,7 +82,7 @@ internal sealed partial class ClientApi
         };
     }
 
-    private static bool Has(JsonElement item, string key, out JsonElement value)
+    private static bool Present(JsonElement item, string key, out JsonElement value)
     {
         value = default;
         return item.ValueKind == JsonValueKind.Object && item.TryGetProperty(key, out value)
@@ -92,7 +92,7 @@ internal sealed partial class ClientApi
     /// <summary>A whole number, given as a JSON number or as numeric text; otherwise the fallback.</summary>
     private static long Int64Prop(JsonElement item, string key, long fallback = 0)
     {
-        if (!Has(item, key, out var value)) return fallback;
+        if (!Present(item, key, out var value)) return fallback;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)) return number;
         return value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), out number) ? number : fallback;
     }
@@ -100,7 +100,7 @@ internal sealed partial class ClientApi
     /// <summary>An amount, given as a JSON number or as numeric text; otherwise the fallback.</summary>
     private static decimal DecimalProp(JsonElement item, string key, decimal fallback = 0)
     {
-        if (!Has(item, key, out var value)) return fallback;
+        if (!Present(item, key, out var value)) return fallback;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDecimal(out var number)) return number;
         return value.ValueKind == JsonValueKind.String
             && decimal.TryParse(value.GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out number)
@@ -111,7 +111,7 @@ internal sealed partial class ClientApi
     /// <summary>A string, or a number's text; otherwise the fallback.</summary>
     private static string StringProp(JsonElement item, string key, string fallback = "")
     {
-        if (!Has(item, key, out var value)) return fallback;
+        if (!Present(item, key, out var value)) return fallback;
         return value.ValueKind switch
         {
             JsonValueKind.String => value.GetString() ?? fallback,
@@ -134,7 +134,7 @@ internal sealed partial class ClientApi
     /// <summary>true or false, also given as 1/0 or as text; otherwise false.</summary>
     private static bool BoolProp(JsonElement item, string key)
     {
-        if (!Has(item, key, out var value)) return false;
+        if (!Present(item, key, out var value)) return false;
         return value.ValueKind switch
         {
             JsonValueKind.True => true,
@@ -145,7 +145,7 @@ internal sealed partial class ClientApi
     }
 
     private static List<string> StringArrayFromJson(JsonElement item, string key) =>
-        Has(item, key, out var list) && list.ValueKind == JsonValueKind.Array
+        Present(item, key, out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList()
             : new List<string>();
 
@@ -201,8 +201,8 @@ internal sealed partial class ClientApi
     /// </summary>
     private static ReceivableStatementDetail ReceivableStatementFromExpander(JsonElement item)
     {
-        var head = Has(item, "statement", out var statement) && statement.ValueKind == JsonValueKind.Object ? statement : item;
-        var entries = Has(item, "entries", out var list) && list.ValueKind == JsonValueKind.Array
+        var head = Present(item, "statement", out var statement) && statement.ValueKind == JsonValueKind.Object ? statement : item;
+        var entries = Present(item, "entries", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(ReceivableFromExpander).ToList()
             : new List<ReceivableRow>();
         return new ReceivableStatementDetail(
@@ -237,7 +237,7 @@ internal sealed partial class ClientApi
             StringProp(item, "subjectName"),
             StringProp(item, "roleName"))
         {
-            CompletionFields = Has(item, "completionFields", out var fields) && fields.ValueKind == JsonValueKind.Array
+            CompletionFields = Present(item, "completionFields", out var fields) && fields.ValueKind == JsonValueKind.Array
                 ? fields.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.Object).Select(TicketCompletionField).ToList()
                 : new List<TicketCompletionField>()
         };
