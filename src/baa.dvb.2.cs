@@ -59,5 +59,7 @@ internal partial class baa
         internal static string fg() => nameof(fg);
         internal static string fh() => nameof(fh);
         internal static string fi() => nameof(fi);
+        internal static string apU() => nameof(apU);
+        internal static string apW() => nameof(apW);
     }
 }

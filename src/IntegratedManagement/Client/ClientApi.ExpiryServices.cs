@@ -46,8 +46,8 @@ internal sealed partial class ClientApi
                 TimeSpan.FromMilliseconds(CombineTimeoutBudgetMs(firstAttemptTimeoutMs, SharedReadRequestTimeoutMs)),
                 token).ConfigureAwait(false);
             return gatewayResult.IsSuccess && gatewayResult.Data is { Length: > 0 }
-                ? new ExpiryServiceResult(gatewayResult.Data.Select(ExpiryServiceListRawRow.ToModel).ToList(), BuildStats(gatewayResult.Data))
-                : new ExpiryServiceResult([], new ExpiryServiceStatistics());
+                ? BuildStats(gatewayResult.Data, page, limit)
+                : new ExpiryServiceResult();
         }
 
         var path = CreateOwnedApiPath("/expense/ExpenseAccountService/StatisticalExpiryService");
@@ -80,8 +80,8 @@ internal sealed partial class ClientApi
             TimeSpan.FromMilliseconds(CombineTimeoutBudgetMs(firstAttemptTimeoutMs, SharedReadRequestTimeoutMs)),
             token).ConfigureAwait(false);
         return result.IsSuccess && result.Data is { Length: > 0 }
-            ? new ExpiryServiceResult(result.Data.Select(ExpiryServiceListRawRow.ToModel).ToList(), BuildStats(result.Data))
-            : new ExpiryServiceResult([], new ExpiryServiceStatistics());
+            ? BuildStats(result.Data, page, limit)
+            : new ExpiryServiceResult();
     }
 
     public async Task<IReadOnlyList<ExpiryServiceFollow>> GetExpiryServiceFollowsAsync(long archiveId, CancellationToken token = default)
@@ -228,7 +228,7 @@ internal sealed partial class ClientApi
         var ownedReason = DynamicLooseCodec.Encode(reason ?? string.Empty);
         await SendTypedWriteAsync<ExpiryServiceAbandonRequest, JsonElement?>(
             scopeModel,
-            CreateApiUri(_input.ServerUrl, RuntimeApiPaths.ExpenseExpiryServiceAbandon),
+            CreateApiUri(_input.ServerUrl, RuntimeApiPaths.ExpenseExpiryServiceAbandon, BuildQueryString(("archiveId", archiveId))),
             new ExpiryServiceAbandonRequest(ownedReason),
             SharedMetadataRequestTimeout,
             token,

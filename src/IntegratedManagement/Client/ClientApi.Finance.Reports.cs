@@ -14,13 +14,10 @@ internal sealed partial class ClientApi
         using var body = new MultipartFormDataContent(boundaryText);
         body.Add(CreateOptionalTextContent($"{form.StartDate:yyyy-MM-dd}"), "startDate");
         body.Add(CreateOptionalTextContent($"{form.EndDate:yyyy-MM-dd}"), "endDate");
-        body.Add(CreateOptionalTextContent(form.ExpenseAccountId.GetValueOrDefault()), "expenseAccountId");
-        body.Add(CreateOptionalTextContent(form.ExpenseSubjectId.GetValueOrDefault()), "expenseSubjectId");
-        body.Add(CreateOptionalTextContent(form.IncomeAccountId.GetValueOrDefault()), "incomeAccountId");
-        body.Add(CreateOptionalTextContent(form.IncomeSubjectId.GetValueOrDefault()), "incomeSubjectId");
-        body.Add(CreateOptionalTextContent(form.TransferAccountId.GetValueOrDefault()), "transferAccountId");
-        body.Add(CreateOptionalTextContent(form.AmountTolerance), "amountTolerance");
-        body.Add(CreateOptionalTextContent(form.DateToleranceDays), "dateToleranceDays");
+        body.Add(CreateOptionalTextContent(form.AccountId), "accountId");
+        body.Add(CreateOptionalTextContent(form.IsQrSettlement), "isQrSettlement");
+        body.Add(CreateOptionalTextContent(form.SettlementDelayDays), "settlementDelayDays");
+        body.Add(CreateOptionalTextContent(form.FeeRate), "feeRate");
         var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         var fileContent = new StreamContent(fileStream);
         fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
@@ -29,7 +26,7 @@ internal sealed partial class ClientApi
         if (!response.IsSuccess || response.Response is null) throw new InvalidOperationException(response.FailureMessage is { Length: > 0 } ? response.FailureMessage : "核对失败");
         using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
         V12.HttpPayload.EnsureHttpSuccess(rsp, raw);
-        if (string.IsNullOrWhiteSpace(raw)) return new FinanceReconciliationResult([], [], [], []);
+        if (string.IsNullOrWhiteSpace(raw)) return V12.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(null);
         var envelope = JsonSerializer.Deserialize<V12.ApiEnvelope<V12.FinanceRaw.FinanceReconciliationVerifyRaw>>(raw, JsonOptions);
         if (envelope?.IsSuccess != true) throw new InvalidOperationException(envelope?.Message ?? "核对失败");
         return V12.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(envelope.Data);
@@ -75,19 +72,19 @@ internal sealed partial class ClientApi
     {
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/financeManagement/getFinanceCateStatisticsYearMonth", "/prod-api/financeManagement/getFinanceCateStatisticsYearMonth", "/prod-api/api/finance/summary/categories"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getFinanceCateStatisticsYearMonth", new("GET"), new("finance"), new(nameof(GetFinanceSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year:0000}"},{"mode",mode}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return loose.data is { Length: > 0 } ? loose.data.Select(e => new FinanceSummaryRow(GetString(e,"deptName")??"", GetDecimal(e,"amount")??0)).ToList() : []; }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getFinanceCateStatisticsYearMonth", new("GET"), new("finance"), new(nameof(GetFinanceSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year:0000}"},{"mode",mode}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return loose.data is { Length: > 0 } ? loose.data.Select(e => V12.FinanceRaw.SummaryRow(e.JsonValue)).ToList() : []; }
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceSummaryPath(year, mode), ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) return [];
         using var rsp = response.Response; using var doc = JsonDocument.Parse(await rsp.Content.ReadAsStringAsync().ConfigureAwait(false));
         if (!doc.RootElement.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Array) return [];
-        var result = data.EnumerateArray().Select(e => new FinanceSummaryRow(GetStr(e, "deptName") ?? "", GetDec(e, "amount") ?? 0)).ToList(); return result;
+        var result = data.EnumerateArray().Select(V12.FinanceRaw.SummaryRow).ToList(); return result;
     }
 
     public async Task<SalesSummaryReport?> GetSalesSummaryAsync(int year, int? month, CancellationToken token = default)
     {
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/financeManagement/getSalesCateStatistics", "/prod-api/financeManagement/getSalesCateStatistics", "/prod-api/api/finance/summary/sales"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getSalesCateStatistics", new("GET"), new("finance"), new(nameof(GetSalesSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year}"},{"month",month?.ToString()}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return null; var rows = (loose.data ?? []).Select(e => new SalesYearRow(GetLong(e,"userId") ?? 0, GetString(e,"userName")??"", GetDecimal(e,"income") ?? 0, GetDecimal(e,"expend") ?? 0, GetDecimal(e,"adjustProfit") ?? 0, GetDecimal(e,"adjustPayroll") ?? 0)).ToList(); return new SalesSummaryReport(rows, []); }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getSalesCateStatistics", new("GET"), new("finance"), new(nameof(GetSalesSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year}"},{"month",month?.ToString()}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return null; var rows = (loose.data ?? []).Select(e => new SalesYearRow(GetLong(e,"userId") ?? 0, GetString(e,"userName")??"", GetDecimal(e,"income") ?? 0, GetDecimal(e,"expend") ?? 0, GetDecimal(e,"adjustProfit") ?? 0, GetDecimal(e,"adjustPayroll") ?? 0)).ToList(); return V12.FinanceRaw.SalesReport(year, month, rows, [], null); }
         if (month is null or <= 0)
         {
             var response = await ExecuteRequestWithRetryAsync(
@@ -96,14 +93,14 @@ internal sealed partial class ClientApi
             if (!response.IsSuccess || response.Response is null) return null;
             using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
             var data = V12.QtyMsg<V12.FinanceRaw.WrapperData>.Deserialize(raw).Data ?? new();
-            return new SalesSummaryReport(data.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), []);
+            return V12.FinanceRaw.SalesReport(year, null, data.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), [], data);
         }
 
         var r2 = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync($"{d.ControllerBaseUrl}api/finance/summary/sales?year={year}&month={month}", ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!r2.IsSuccess || r2.Response is null) return null;
         using var rsp2 = r2.Response; string raw2 = await rsp2.Content.ReadAsStringAsync().ConfigureAwait(false);
         var data2 = V12.QtyMsg<V12.FinanceRaw.WrapperData>.Deserialize(raw2).Data ?? new();
-        return new SalesSummaryReport(data2.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), data2.salesMonthManagerInfo.Select(V12.FinanceRaw.SalesMonthItem.ToRow).ToList());
+        return V12.FinanceRaw.SalesReport(year, month, data2.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), data2.salesMonthManagerInfo.Select(V12.FinanceRaw.SalesMonthItem.ToRow).ToList(), data2);
     }
 
     public async Task SaveSalesProfitAdjustmentAsync(long userId, string month, decimal amount, CancellationToken token = default)
@@ -128,11 +125,11 @@ internal sealed partial class ClientApi
         int? firstAttemptTimeoutMs = await GetReadRequestTimeoutMsAsync(GetOwnedListPageSizeHint(limit)).ConfigureAwait(false);
         var body = new Dictionary<string, string?>(); AddFilter(body, "keyword", keyword);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/sysDeclareCaliber/legacy/queryBigSheet", "/prod-api/sysDeclareCaliber/queryBigSheet", "/prod-api/api/finance/remarks"))
-        { var ownedPageSize = GetOwnedListPageSizeHint(limit); var ownedBody = BuildOwnedListBody(page, ownedPageSize, body); var loose = await SendPostJsonAsync(CreateOwnedApiPath("/sysDeclareCaliber/legacy/queryBigSheet"), CreateHttpPost(), CreateApiModule("finance"), CreateApiOperation(nameof(GetFinanceRemarksAsync)), ownedBody, FinanceOwnedListRequestTimeout, firstAttemptTimeoutMs, token).ConfigureAwait(false); if (loose is null) return new FinanceRemarkPage([], 0);
-            var rows = loose.data is { Length: > 0 } ? loose.data.Select(raw => { var text = GetString(raw, "labelContent") ?? ""; string product = GetString(raw, "productName") ?? ""; if (IsPlaceholderValue(product)) product = ""; string caliber = GetString(raw, "caliberContent") ?? ""; if (IsPlaceholderValue(caliber)) caliber = ""; var dateText = GetString(raw, "startDate"); bool hasDate = false; DateOnly date=default; if (!string.IsNullOrWhiteSpace(dateText)) hasDate = DateOnly.TryParse(dateText, CultureInfo.InvariantCulture, DateTimeStyles.None, out date); return new FinanceRemarkRow(text, product, caliber, hasDate, date); }).ToList() : []; return new FinanceRemarkPage(rows, loose.total ?? rows.Count); }
-        var r = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceRemarksPath(), body, s_jsonWriteOptions, ct), t, ct), FinanceWriteTimeout, false, token).ConfigureAwait(false);
-        int code = 0; string msg = ""; if (r.IsSuccess && r.Response is { } rsp) { using (rsp) { string raw=await rsp.Content.ReadAsStringAsync().ConfigureAwait(false); if(!string.IsNullOrWhiteSpace(raw)) { using var doc=JsonDocument.Parse(raw); code=doc.RootElement.TryGetProperty("code",out var c)?c.GetInt32():0; msg=doc.RootElement.TryGetProperty("msg",out var m)?m.GetString()??"":""; if(code==200){V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw> w=JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw>>(raw,JsonOptions)!; var rows=(w.Data??[]).Select(V12.FinanceRaw.RemarkRaw.ToModel).ToList(); return new(rows, w.Total??rows.Count); } } } }
+        { var ownedPageSize = GetOwnedListPageSizeHint(limit); var ownedBody = BuildOwnedListBody(page, ownedPageSize, body); var loose = await SendPostJsonAsync(CreateOwnedApiPath("/sysDeclareCaliber/legacy/queryBigSheet"), CreateHttpPost(), CreateApiModule("finance"), CreateApiOperation(nameof(GetFinanceRemarksAsync)), ownedBody, FinanceOwnedListRequestTimeout, firstAttemptTimeoutMs, token).ConfigureAwait(false); if (loose is null) return new FinanceRemarkPage([], 0, page, limit);
+            var rows = loose.data is { Length: > 0 } ? loose.data.Select(raw => { var text = GetString(raw, "labelContent") ?? ""; string product = GetString(raw, "productName") ?? ""; if (IsPlaceholderValue(product)) product = ""; string caliber = GetString(raw, "caliberContent") ?? ""; if (IsPlaceholderValue(caliber)) caliber = ""; var dateText = GetString(raw, "startDate"); bool hasDate = false; DateOnly date=default; if (!string.IsNullOrWhiteSpace(dateText)) hasDate = DateOnly.TryParse(dateText, CultureInfo.InvariantCulture, DateTimeStyles.None, out date); return new FinanceRemarkRow(GetLong(raw, "id") ?? 0, text, product, hasDate ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "", ""); }).ToList() : []; return new FinanceRemarkPage(rows, loose.total ?? rows.Count, page, limit); }
+        var r = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceRemarksPath(), BuildOwnedListBody(page, limit, body), s_jsonWriteOptions, ct), t, ct), FinanceWriteTimeout, false, token).ConfigureAwait(false);
+        int code = 0; string msg = ""; if (r.IsSuccess && r.Response is { } rsp) { using (rsp) { string raw=await rsp.Content.ReadAsStringAsync().ConfigureAwait(false); if(!string.IsNullOrWhiteSpace(raw)) { using var doc=JsonDocument.Parse(raw); code=doc.RootElement.TryGetProperty("code",out var c)?c.GetInt32():0; msg=doc.RootElement.TryGetProperty("msg",out var m)?m.GetString()??"":""; if(code==200){V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw> w=JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw>>(raw,JsonOptions)!; var rows=(w.Data??[]).Select(V12.FinanceRaw.RemarkRaw.ToModel).ToList(); return new(rows, w.Total??rows.Count, page, limit); } } } }
         PrintLegacyPostMessage("/sysDeclareCaliber/queryBigSheet", code, msg);
-        return new FinanceRemarkPage([], 0);
+        return new FinanceRemarkPage([], 0, page, limit);
     }
 }

@@ -30,7 +30,7 @@ internal sealed partial class ClientApi
                 ownedPageSize,
                 firstAttemptTimeoutMs,
                 token).ConfigureAwait(false);
-            if (loose is null) return new FinanceRecordPage([], 0);
+            if (loose is null) return new FinanceRecordPage();
             var filteredRows = loose.data?.AsEnumerable() ?? Enumerable.Empty<DynamicLooseValue>();
             string? normalizedType = NormalizeOwnedEnumValue(type);
             if (!string.IsNullOrWhiteSpace(normalizedType))
@@ -102,10 +102,10 @@ internal sealed partial class ClientApi
             var filteredArray = filteredRows.Select(e => e.JsonValue.Clone()).ToArray();
             var rows = filteredArray.Select(raw => FinanceTransaction.ToModel(DecodeTransaction(raw))).ToList();
             int total = DynamicLooseCodec.TryReadInt(loose.JsonValue, "totalCount") ?? rows.Count;
-            return new FinanceRecordPage(rows, total);
+            return V12.FinanceRaw.Page(rows, total, page, normalizedLimit);
         }
 
-        var result = await ExecuteRequestWithRetryAsync((timeout, currentToken) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceTransactionsPath(), body, s_jsonWriteOptions, currentToken), timeout, currentToken), FinanceWriteTimeout, false, token).ConfigureAwait(false);
+        var result = await ExecuteRequestWithRetryAsync((timeout, currentToken) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceTransactionsPath(), BuildOwnedListBody(page, limit, body), s_jsonWriteOptions, currentToken), timeout, currentToken), FinanceWriteTimeout, false, token).ConfigureAwait(false);
         int code = 0; string msg = "";
         if (result.IsSuccess && result.Response is { } rsp)
         {
@@ -117,11 +117,11 @@ internal sealed partial class ClientApi
                     using var doc = JsonDocument.Parse(raw);
                     code = doc.RootElement.TryGetProperty("code", out var c) ? c.GetInt32() : 0;
                     msg = doc.RootElement.TryGetProperty("msg", out var m) ? m.GetString() ?? "" : "";
-                    if (code == 200) { var w = JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return new(data.Select(V12.FinanceRaw.ToModel).ToList(), total2); }
+                    if (code == 200) { var w = JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return V12.FinanceRaw.Page(data.Select(V12.FinanceRaw.ToModel).ToList(), total2, page, limit); }
                 }
             }
         }
-        return new FinanceRecordPage([], 0);
+        return new FinanceRecordPage();
     }
 
     public async Task<bool> CanDeleteFinanceRecordsAsync(CancellationToken token = default)

@@ -39,7 +39,7 @@ internal sealed partial class ClientApi
                 return BuildInvoiceTaskPage(gatewayResult.Data, page, limit);
             }
 
-            return new InvoiceTaskPage([], 0);
+            return new InvoiceTaskPage();
         }
 
         var result = await SendTypedReadAsync<InvoiceTaskListRawRow[]>(
@@ -56,7 +56,7 @@ internal sealed partial class ClientApi
             return BuildInvoiceTaskPage(result.Data, page, limit);
         }
 
-        return new InvoiceTaskPage([], 0);
+        return new InvoiceTaskPage();
     }
 
     public async Task<InvoiceTask?> GetInvoiceTaskAsync(long id, CancellationToken token = default)

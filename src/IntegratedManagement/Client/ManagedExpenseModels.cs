@@ -17,7 +17,7 @@ internal sealed record ManagedExpensePage(
     }
 }
 
-internal sealed record ManagedExpenseOrder(
+internal sealed partial record ManagedExpenseOrder(
     long Id,
     string Name,
     string CustomerName,
