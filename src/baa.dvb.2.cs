@@ -59,6 +59,8 @@ internal partial class baa
         internal static string fg() => nameof(fg);
         internal static string fh() => nameof(fh);
         internal static string fi() => nameof(fi);
+        internal static string apU() => nameof(apU);
+        internal static string apW() => nameof(apW);
         internal static string Al() => nameof(Al);
         // A Guid format: "N" is the plainest of the formats Guid.ToString accepts.
         internal static string Gd() => "N";
