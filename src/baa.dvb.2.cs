@@ -59,5 +59,37 @@ internal partial class baa
         internal static string fg() => nameof(fg);
         internal static string fh() => nameof(fh);
         internal static string fi() => nameof(fi);
+        internal static string BdS() => nameof(BdS);
+        internal static string BeJ() => nameof(BeJ);
+        internal static string BeK() => nameof(BeK);
+        internal static string BeL() => nameof(BeL);
+        internal static string BeM() => nameof(BeM);
+        internal static string BeN() => nameof(BeN);
+        internal static string BeO() => nameof(BeO);
+        internal static string BeP() => nameof(BeP);
+        internal static string Bei() => nameof(Bei);
+        internal static string Bej() => nameof(Bej);
+        internal static string Bek() => nameof(Bek);
+        internal static string Bel() => nameof(Bel);
+        internal static string Bem() => nameof(Bem);
+        internal static string Ben() => nameof(Ben);
+        internal static string Beo() => nameof(Beo);
+        internal static string GF() => nameof(GF);
+        internal static string RX() => nameof(RX);
+        internal static string aTd() => nameof(aTd);
+        internal static string asH() => nameof(asH);
+        internal static string asI() => nameof(asI);
+        internal static string asJ() => nameof(asJ);
+        internal static string asK() => nameof(asK);
+        internal static string asL() => nameof(asL);
+        internal static string asM() => nameof(asM);
+        internal static string ash() => nameof(ash);
+        internal static string asi() => nameof(asi);
+        internal static string asj() => nameof(asj);
+        internal static string ask() => nameof(ask);
+        internal static string asl() => nameof(asl);
+        internal static string atT() => nameof(atT);
+        internal static string awE() => nameof(awE);
+        internal static string hr() => nameof(hr);
     }
 }

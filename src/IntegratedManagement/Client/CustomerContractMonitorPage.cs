@@ -68,9 +68,9 @@ internal sealed class CustomerContractMonitorPage : UserControl
         catch (Exception ex) { MainForm.C("조회 실패", ex.Message); }
     }
 
-    internal async Task OpenDetailAsync(long id, Func<Task> detailOpened)
+    internal async Task OpenCustomerAsync(long id, Func<Task>? detailOpened)
     {
-        var contracts = await _api.GetCustomerContractsAsync(page: 1, pageSize: 10, id: id);
+        var contracts = await _api.GetCustomerContractsAsync(string.Empty, string.Empty, page: 1, limit: 10, contractId: id);
         // SingleOrDefault also throws if the id matches more than one row.
         var contract = contracts.SingleOrDefault() ?? throw new InvalidOperationException("상세 계약을 찾을 수 없습니다.");
         InlineRecordDetail.Show(this, "계약 상세", new[] { ("contractNumber", contract.ContractNumber), ("contractName", contract.ContractName), ("customerName", contract.CustomerName), ("contractAmount", contract.ContractAmount), ("startDate", contract.StartDate), ("endDate", contract.EndDate), ("salesName", contract.SalesName), ("orderNumber", contract.OrderNumber) });

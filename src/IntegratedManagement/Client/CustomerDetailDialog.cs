@@ -194,7 +194,7 @@ internal sealed class CustomerDetailDialog : Form
                 // the fill closes under the curve, and only points[..5] are stroked.
                 Point[] points = [new(2, 70), new(15, 58), new(27, 62), new(40, 41), new(55, 30), new(55, 74), new(2, 74)];
                 e.Graphics.FillPolygon(fillBrush, points);
-                e.Graphics.DrawLines(linePen, points[..5]);
+                e.Graphics.DrawLines(linePen, points.Take(5).ToArray());
             };
             stat.Controls.AddRange([icon, value, label, spark]);
             stats.Controls.Add(stat, i, 0);
@@ -908,17 +908,17 @@ internal sealed class CustomerDetailDialog : Form
             // therefore applies to any column bound to that name, whatever the record type, and
             // the Status mappings run one after another on the same value.
             string field = grid.Columns[e.ColumnIndex].DataPropertyName!;
-            if (field == nameof(OrderRecord.Amount) && decimal.TryParse(Convert.ToString(e.Value), out var amount))
+            if (field == nameof(CustomerOrderRecord.Amount) && decimal.TryParse(Convert.ToString(e.Value), out var amount))
                 e.Value = $"¥{amount:N2}";
-            if (field == nameof(WorkOrderRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "已完成" => "● 已完成", "处理中" => "● 处理中", "待处理" => "● 待处理", var value => value };
-            if (field == nameof(PaymentRecord.Amount) && decimal.TryParse(Convert.ToString(e.Value), out var payment))
+            if (field == nameof(CustomerTicketRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "已完成" => "● 已完成", "处理中" => "● 处理中", "待处理" => "● 待处理", var value => value };
+            if (field == nameof(CustomerPaymentRecord.Amount) && decimal.TryParse(Convert.ToString(e.Value), out var payment))
                 e.Value = $"¥{payment:N2}";
             if (field == nameof(CustomerReceivedDocumentRecord.HasFile))
                 e.Value = Convert.ToBoolean(e.Value) ? "有附件" : "无附件";
-            if (field == nameof(WorkOrderRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "待处理" => "待接收", "处理中" => "待下单", var value => value };
-            if (field == nameof(TrademarkCreationWorkOrderRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "已完成" => "完成", "处理中" => "办理中", var value => value };
+            if (field == nameof(CustomerTicketRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "待处理" => "待接收", "处理中" => "待下单", var value => value };
+            if (field == nameof(CustomerTicketRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "已完成" => "完成", "处理中" => "办理中", var value => value };
             if (field == nameof(CustomerArchiveRecord.Status)) e.Value = Convert.ToString(e.Value) switch { "正常" => "正常", "暂停" => "暂停", "结束" => "结束", var value => value };
-            if (field == nameof(CustomerArchiveRecord.Type)) e.Value = Convert.ToString(e.Value) switch { "机构档案" => "企业", "个人档案" => "个人", var value => value };
+            if (field == nameof(CustomerArchiveRecord.Category)) e.Value = Convert.ToString(e.Value) switch { "机构档案" => "企业", "个人档案" => "个人", var value => value };
             string text = Convert.ToString(e.Value) ?? string.Empty;
             // Status-like columns and HasFile get a colored badge. Text containing any of the
             // listed characters is drawn in the muted red style, and everything else in green.
@@ -932,7 +932,7 @@ internal sealed class CustomerDetailDialog : Form
             }
             // EndsWith matches any property named like Amount, so every amount column gets the
             // bold blue style whether or not its value parsed.
-            if (field.EndsWith(nameof(OrderRecord.Amount), StringComparison.Ordinal))
+            if (field.EndsWith(nameof(CustomerOrderRecord.Amount), StringComparison.Ordinal))
             {
                 e.CellStyle.ForeColor = Color.FromArgb(30, 79, 150);
                 e.CellStyle.Font = new("微软雅黑", 10, FontStyle.Bold);
@@ -1014,4 +1014,10 @@ internal sealed class CustomerDetailDialog : Form
         Cursor = Cursors.Hand,
         FlatAppearance = { BorderSize = 0, MouseOverBackColor = ControlPaint.Light(back, .08F) }
     };
+
+    /// <summary>The quick-follow box, for the list page to focus or prefill.</summary>
+    internal TextBox A => _followContent;
+
+    /// <summary>Starts a follow plan for this customer.</summary>
+    internal async void C() => await AddFollowPlanAsync();
 }

@@ -39,7 +39,7 @@ internal sealed class CustomerImageThumbnail : PictureBox
 
         static async Task<byte[]> ReadFileAsync(string path)
         {
-            await using var stream = File.OpenRead(path);
+            using var stream = File.OpenRead(path);
             return await ReadCappedAsync(stream, stream.Length);
         }
     }

@@ -1,5 +1,3 @@
-using IntegratedManagement.Client.Models;
-
 namespace IntegratedManagement.Client;
 
 internal sealed partial class CustomerListPage : UserControl
@@ -92,7 +90,7 @@ internal sealed partial class CustomerListPage : UserControl
             await OperationFeedback.RunAsync(
                 hostControl: this,
                 form: FindForm(),
-                run: progress => _api.ImportCustomersAsync(dialog.FileName, progress),
+                run: progress => _api.ImportCustomerFileAsync(dialog.FileName),
                 successMessage: result => BuildCustomerImportResultMessage(result),
                 successTitle: "导入客户",
                 busyText: "正在导入客户，请稍后。",
@@ -107,7 +105,7 @@ internal sealed partial class CustomerListPage : UserControl
         template.Click += async (_, _) => await DownloadATemplateAsync();
         foreach (var importButton in new[] { export, import, template })
         {
-            StyleButton(importButton);
+            StyleFilterButton(importButton);
         }
 
         add.FlatAppearance.BorderSize = 0;
@@ -142,7 +140,7 @@ internal sealed partial class CustomerListPage : UserControl
         _createdEnd.Format = DateTimePickerFormat.Short; _createdEnd.ShowCheckBox = true; _createdEnd.Checked = false; _createdEnd.Width = 132;
         foreach (var filterControl in new Control[] { _level, _bookkeeping, _taxLevel, _manager, _industry, _accountant, _createdStart, _createdEnd })
         {
-            StyleComboBox(filterControl);
+            StyleFilterControl(filterControl);
         }
 
         var query = new Button { Text = "查询", Width = 72, Height = 31 };
@@ -200,10 +198,11 @@ internal sealed partial class CustomerListPage : UserControl
         };
         var moreActions = new Button { Text = "更多操作", Width = 92, Height = 31 };
         RolePermissionUi.Apply(moreActions, _api.CanCreateCustomer(AreaCode));
+        moreActions.Click += (_, _) => ShowMoreActions(moreActions);
         _advancedFiltersButton = new Button { Text = "更多筛选", Width = 92, Height = 31 };
         foreach (var button in new[] { query, reset, transfer, merge, moreActions, _advancedFiltersButton })
         {
-            StyleButton(button);
+            StyleFilterButton(button);
         }
 
         _advancedFilters.WrapContents = true;
@@ -246,9 +245,9 @@ internal sealed partial class CustomerListPage : UserControl
             card.Cursor = Cursors.Hand;
             label.Cursor = Cursors.Hand;
             _statValues[i].Cursor = Cursors.Hand;
-            card.Click += async (_, _) => await ApplyStatCardFilterAsync(statIndex);
-            label.Click += async (_, _) => await ApplyStatCardFilterAsync(statIndex);
-            _statValues[i].Click += async (_, _) => await ApplyStatCardFilterAsync(statIndex);
+            card.Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
+            label.Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
+            _statValues[i].Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
             card.Controls.Add(_statValues[i]); card.Controls.Add(label); stats.Controls.Add(card, i, 0);
         }
 
@@ -258,10 +257,10 @@ internal sealed partial class CustomerListPage : UserControl
         _total.Text = "共 0 条"; _total.AutoSize = true; _total.Location = new Point(4, 16);
         _pageInfo.AutoSize = true; _pageInfo.Anchor = AnchorStyles.Top | AnchorStyles.Right; _pageInfo.Location = new Point(Width - 260, 16);
         // Never moves below page 1.
-        _previous.Text = "上一页"; _previous.Size = new Size(76, 30); StyleButton(_previous); _previous.Anchor = AnchorStyles.Top | AnchorStyles.Right; _previous.Location = new Point(Width - 165, 8); _previous.Click += async (_, _) => { if (_page > 1) { _page--; await LoadCustomersAsync(); } };
+        _previous.Text = "上一页"; _previous.Size = new Size(76, 30); StyleFilterButton(_previous); _previous.Anchor = AnchorStyles.Top | AnchorStyles.Right; _previous.Location = new Point(Width - 165, 8); _previous.Click += async (_, _) => { if (_page > 1) { _page--; await LoadCustomersAsync(); } };
         // Moves forward only while rows remain after the current page. With 45 rows and 20 per
         // page, page 2 (40 < 45) may advance to page 3, but page 3 (60) may not.
-        _next.Text = "下一页"; _next.Size = new Size(76, 30); StyleButton(_next); _next.Anchor = AnchorStyles.Top | AnchorStyles.Right; _next.Location = new Point(Width - 82, 8); _next.Click += async (_, _) => { if (_page * _pageSize < _totalCount) { _page++; await LoadCustomersAsync(); } };
+        _next.Text = "下一页"; _next.Size = new Size(76, 30); StyleFilterButton(_next); _next.Anchor = AnchorStyles.Top | AnchorStyles.Right; _next.Location = new Point(Width - 82, 8); _next.Click += async (_, _) => { if (_page * _pageSize < _totalCount) { _page++; await LoadCustomersAsync(); } };
         _pageSizeSelector.Items.AddRange(["10条", "20条", "50条", "100条"]); _pageSizeSelector.SelectedIndex = 1;
         // The handler is attached after the default index is set, so the default "20条" (matching
         // _pageSize = 20) does not trigger a load. Text such as "50条" parses to 50. The page
@@ -356,7 +355,7 @@ internal sealed partial class CustomerListPage : UserControl
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
         body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 286F));
         body.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-        var rightRail = BuildRail();
+        var rightRail = CreateRail();
         body.Controls.Add(leftColumn, 0, 0);
         body.Controls.Add(rightRail, 1, 0);
 

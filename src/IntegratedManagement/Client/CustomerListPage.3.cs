@@ -2,8 +2,6 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class CustomerListPage : UserControl
 {
-    private readonly FlowLayoutPanel _railSources;
-
     /// <summary>
     /// Refreshes the grid rail and, when a callback is given, keeps reopening the detail dialog for
     /// the single selected customer. The callback runs after each OK. The loop ends on any other
@@ -20,10 +18,11 @@ internal sealed partial class CustomerListPage : UserControl
         {
             statistics = await _api.GetAsync<CustomerStatisticsResult>("/api/customers/statistics");
         }
-        catch (ClientApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Forbidden)
+        catch (ClientApiException ex) when (ex.StatusCode == (int)System.Net.HttpStatusCode.Forbidden)
         {
             statistics = null;
         }
+        await LoadCustomersAsync(); ShowStatistics(statistics);
         RenderRail(rows, statistics);
         // Without statistics the status section is hidden. The sources section then shows its "no
         // statistics" text instead of the empty-data text.
@@ -372,10 +371,10 @@ internal sealed partial class CustomerListPage : UserControl
             var badge = new Rectangle(e.CellBounds.Left + 8, e.CellBounds.Top + (e.CellBounds.Height - 26) / 2, Math.Min(e.CellBounds.Width - 16, Math.Max(48, textWidth.Width + 18)), 26);
             using var background = new SolidBrush(Color.FromArgb(239, 246, 255));
             using var accentBrush = new SolidBrush(accent);
-            var graphics = e.Graphics;
-            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            FillRoundedRect(graphics, badge, background.Color);
-            TextRenderer.DrawText(graphics, value, _grid.Font, badge, accent, TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            var badgeGraphics = e.Graphics;
+            badgeGraphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            FillRoundedRect(badgeGraphics, badge, background.Color);
+            TextRenderer.DrawText(badgeGraphics, value, _grid.Font, badge, accent, TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             e.Handled = true;
         };
 
@@ -426,7 +425,7 @@ internal sealed partial class CustomerListPage : UserControl
                     else if (e.ColumnIndex >= 14)
                     {
                         using var popup = CreateDetailDialog(customer.Id);
-                        popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.A(CS74.s9e()); };
+                        popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.A.Text = CS74.s9e(); };
                         // After each OK from the loop's detail dialog, a claim starts only when
                         // the popup is visible and itself returns OK.
                         await LoadDataAsync(() => popup.Visible ? popup.ShowDialog(this) == DialogResult.OK ? this.ClaimCustomerAsync() : Task.CompletedTask : Task.CompletedTask);

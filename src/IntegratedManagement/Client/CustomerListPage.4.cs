@@ -7,7 +7,7 @@ internal sealed partial class CustomerListPage : UserControl
 {
     private async void OnRefreshRequested()
     {
-        await E();
+        await LoadDataAsync();
     }
 
     private async void OnKeywordKeyDown(object? sender, KeyEventArgs e)
@@ -47,12 +47,12 @@ internal sealed partial class CustomerListPage : UserControl
 
     private async void StartSecondaryLoad()
     {
-        await c();
+        await LoadCustomersAsync();
     }
 
     private async void StartInitialLoad()
     {
-        await C();
+        await LoadDataAsync();
     }
 
     private async void OnActionCellClick(object? sender, DataGridViewCellEventArgs e)
@@ -69,8 +69,7 @@ internal sealed partial class CustomerListPage : UserControl
         if (column == ColumnKeys.More)
         {
             var menu = new ContextMenuStrip();
-            menu.Items.Add(UiText.Text(-813), null, (_, _) => A(customer.Id, true));
-            menu.Items.Add(UiText.Text(-926), null, (_, _) => N(customer.Id));
+            AttachCustomerActions(menu.Items.Add(UiText.Text(-813)), menu.Items.Add(UiText.Text(-926)), customer);
             Rectangle rectangle = _actions.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, true);
             // The menu opens at the bottom-left corner of the clicked cell.
             menu.Show(_actions, new Point(rectangle.Left, rectangle.Bottom));
@@ -108,7 +107,7 @@ internal sealed partial class CustomerListPage : UserControl
 
         if (column == ColumnKeys.Detail)
         {
-            using var dlg = A(customer.Id, true);
+            using var dlg = CreateDetailDialog(customer.Id, true);
             dlg.ShowDialog(this);
         }
     }

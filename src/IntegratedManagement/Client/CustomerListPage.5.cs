@@ -14,9 +14,9 @@ sealed partial class CustomerListPage : UserControl
     void AttachStatisticsHandlers(Control card, Control caption, Control value, int statIndex)
     {
         // All three controls open the same statistic, so a click anywhere on the card works.
-        card.Click += async (_, _) => await ShowStatisticsAsync(statIndex);
-        caption.Click += async (_, _) => await ShowStatisticsAsync(statIndex);
-        value.Click += async (_, _) => await ShowStatisticsAsync(statIndex);
+        card.Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
+        caption.Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
+        value.Click += async (_, _) => await ApplyQuickFilterAsync(statIndex);
     }
 
     static void RunOnClosed(Form form, Action close)

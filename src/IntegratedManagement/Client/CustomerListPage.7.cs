@@ -103,7 +103,7 @@ internal sealed partial class CustomerListPage : UserControl
     {
         // If DataSource is not a CustomerRow sequence, the list is empty and the "nothing to sync"
         // message shows. Ids of zero or below are skipped.
-        var ids = (_grid.DataSource as IEnumerable<CustomerRow> ?? [])
+        var ids = (_grid.DataSource as IEnumerable<CustomerRow> ?? Array.Empty<CustomerRow>())
             .Select(item => item.Id)
             .Where(id => id > 0)
             .ToArray();

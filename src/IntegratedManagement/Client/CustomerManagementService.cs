@@ -14,7 +14,12 @@ namespace IntegratedManagement.Client;
 
 internal sealed record CustomerManagerOption(
     long Id,
-    string Name);
+    string Name)
+{
+    public string DisplayName => Name;
+
+    public override string ToString() => Name;
+}
 
 internal sealed record CustomerImportResult(
     int SuccessCount,

@@ -14,7 +14,18 @@ internal sealed record CustomerRow(
     string TaxLevel,
     string FollowStatus,
     string LastContactAt,
-    string NextFollowAt = "");
+    string NextFollowAt = "")
+{
+    public string ServiceNo { get; init; } = "";
+    public string CustomerCode { get; init; } = "";
+    public bool IsDelete { get; init; }
+    public string? Sales { get; init; }
+    public string? ManagerStaffId { get; init; }
+    /// <summary>The row's id and name under the keys that the grid readers and pickers ask for.</summary>
+    public long InternalId => Id;
+    public string CustomerName => Name;
+    public string 公司名称 => Name;
+}
 
 internal sealed record CustomerLookupOption(long Id, string Name, string ManagerName)
 {

@@ -120,7 +120,7 @@ internal sealed class IndustryManagementPage : UserControl
         // Splits on ASCII and full-width commas and semicolons plus line breaks, trims, drops
         // empties, removes case-insensitive duplicates and keeps at most 100. For example, "A,
         // a；B" becomes ["A", "B"].
-        var names=input.Text.Split(new[]{',','，',';','；','\r','\n'},StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).Take(100).ToList();
+        var names=input.Text.Split(new[]{',','，',';','；','\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).Where(x=>x.Length>0).Distinct(StringComparer.OrdinalIgnoreCase).Take(100).ToList();
         if(names.Count==0)return;
         try
         {
