@@ -3,14 +3,13 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The customer pages' own calls (the list page's plain list reads, statistics and code claim),
-/// on the "customers" collection that the customer record routes also keep.
+/// The customer pages' own calls (the claim rows and candidates, the statistics and the code
+/// claim), on the "customers" collection that the customer record routes also keep.
 /// </summary>
 public static partial class Routes
 {
     static void MapCustomerPages(WebApplication app, Store store)
     {
-        app.MapGet("/api/customers", () => Results.Json(Api.CustomerRows(store.All("customers").Where(row => row["isDelete"]?.GetValue<bool>() != true))));
         app.MapGet("/api/customers/statistics", () => Api.Ok(Api.CustomerStatistics(store.All("customers").Where(row => row["isDelete"]?.GetValue<bool>() != true).ToList())));
         app.MapGet("/s5d", () => Results.Json(Api.CustomerRows(store.All("customers"))));
         app.MapGet("/api/customers/claim-candidates", () => Results.Json(Api.CustomerRows(store.All("customers").Where(row => row["sales"] is null && row["isDelete"]?.GetValue<bool>() != true))));

@@ -246,7 +246,9 @@ public sealed class CustomerPagesTests(StandInServer server)
     private async Task<List<JsonObject>> ServerCustomersAsync()
     {
         using var http = new HttpClient();
-        return JsonNode.Parse(await http.GetStringAsync(server.Url + "/api/customers"))!.AsArray().Select(row => row!.AsObject()).ToList();
+        var answer = JsonNode.Parse(await http.GetStringAsync(server.Url + "/api/customers?page=1&pageSize=1000"))!;
+        var rows = answer as JsonArray ?? answer.AsObject().Select(pair => pair.Value).OfType<JsonArray>().First();
+        return rows.Select(row => row!.AsObject()).Where(row => row["isDelete"]?.GetValue<bool>() != true).ToList();
     }
 }
 

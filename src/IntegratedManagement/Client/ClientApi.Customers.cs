@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Net.Http.Json;
+using System.Text.Json;
 
 namespace IntegratedManagement.Client;
 
@@ -11,13 +11,22 @@ internal sealed partial class ClientApi : IDisposable
     /// <summary>True while a protected operation runs whose progress is not suppressed.</summary>
     internal bool ProtectedBusy { get; private set; }
 
-    /// <summary>Reads a plain JSON list from the path.</summary>
+    /// <summary>
+    /// Reads a list from the path: the answer itself when it is a JSON list, else the first list
+    /// the answer object holds (the rows of a page envelope).
+    /// </summary>
     public async Task<IReadOnlyList<T>> GetListAsync<T>(string path, CancellationToken token = default)
     {
         using var request = this.CreateRequest(System.Net.Http.HttpMethod.Get, path);
         using var response = await this.SendAsync(request, token);
         response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<List<T>>(_json, token) ?? [];
+        using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
+        var list = document.RootElement.ValueKind == JsonValueKind.Array
+            ? document.RootElement
+            : document.RootElement.ValueKind == JsonValueKind.Object
+                ? document.RootElement.EnumerateObject().Select(property => property.Value).FirstOrDefault(value => value.ValueKind == JsonValueKind.Array)
+                : default;
+        return list.ValueKind == JsonValueKind.Array ? list.Deserialize<List<T>>(_json) ?? [] : [];
     }
 
     /// <summary>One page of the customer list with the page's filters.</summary>

@@ -77,12 +77,6 @@ internal static class ColumnKeys
     internal static string Detail => nameof(Detail);
 }
 
-internal enum CustomerFieldIcon
-{
-    None,
-    Search
-}
-
 internal static partial class ClientText
 {
     /// <summary>The text shown for a message: the message itself.</summary>

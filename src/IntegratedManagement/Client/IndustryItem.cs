@@ -1,10 +1,13 @@
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// One industry of the two-level industry tree: Level 1 is a top industry (ParentId 0), Level 2 a
-/// sub-industry under ParentId. List controls show the name.
+/// An industry; level 1 rows are top-level, level 2 rows hang under ParentId. List controls show
+/// ToString, so pickers show the name.
 /// </summary>
-internal sealed record IndustryItem(long Id, string Name, int Level, long ParentId)
+internal sealed record IndustryItem(long Id, string Name, long ParentId, int Level)
 {
-    public override string ToString() => Name;
+    public override string ToString()
+    {
+        return Name;
+    }
 }
