@@ -95,7 +95,7 @@ public sealed class CustomerPagesTests(StandInServer server)
         var names = new List<string>();
         while (reader.Read())
             names.Add(reader.GetString(1));
-        Assert.Equal(["name", "华联贸易"], names);
+        Assert.Equal(new[] { "name", "华联贸易" }, names);
     });
 
     [Fact]
@@ -193,7 +193,7 @@ public sealed class CustomerPagesTests(StandInServer server)
         var second = api.InvokeProtectedAsync(() => { order.Add(3); using (api.SuppressProgress()) Assert.False(api.ProtectedBusy); return Task.CompletedTask; });
         release.SetResult(true);
         await Task.WhenAll(first, second);
-        Assert.Equal([1, 2, 3], order);
+        Assert.Equal(new[] { 1, 2, 3 }, order);
     });
 
     [Fact]
