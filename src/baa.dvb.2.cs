@@ -107,7 +107,6 @@ internal partial class baa
         internal static string ho() => nameof(ho);
         internal static string hp() => nameof(hp);
         internal static string hq() => nameof(hq);
-        internal static string hr() => nameof(hr);
         internal static string hs() => nameof(hs);
         internal static string ht() => nameof(ht);
         // Media type of the uploaded customer import file (any spreadsheet), so the plain binary type.
