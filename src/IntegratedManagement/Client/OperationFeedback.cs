@@ -1,7 +1,7 @@
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// Runs a long operation for a page: the page is disabled and shows the busy text (and the progress
+/// Runs a long operation for a page: the page shows the busy text (and the progress
 /// the operation reports) while it runs, then the success message or the failure is shown in a
 /// message box. The result is returned; a failure returns default after it was shown.
 /// </summary>
