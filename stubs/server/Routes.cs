@@ -8,6 +8,8 @@ public static partial class Routes
 {
     public static void Map(WebApplication app, Store store)
     {
+        MapSession(app, store);
+        MapInventory(app, store);
         MapCustomerPages(app, store);
     }
 }
