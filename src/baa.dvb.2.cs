@@ -151,7 +151,6 @@ internal partial class baa
         // Not a text: the JSON options the order family reads answers with (web defaults: camelCase, case-insensitive).
         internal static System.Text.Json.JsonSerializerOptions RD() => new(System.Text.Json.JsonSerializerDefaults.Web);
         internal static string RW() => nameof(RW);
-        internal static string RX() => nameof(RX);
         internal static string UH() => nameof(UH);
         internal static string Ua() => nameof(Ua);
         internal static string aNE() => nameof(aNE);
@@ -193,9 +192,6 @@ internal partial class baa
         internal static string gG() => nameof(gG);
         internal static string gH() => nameof(gH);
         internal static string gI() => nameof(gI);
-        internal static string gJ() => nameof(gJ);
-        internal static string gK() => nameof(gK);
-        internal static string gL() => nameof(gL);
         internal static string gM() => nameof(gM);
         internal static string gN() => nameof(gN);
         internal static string gO() => nameof(gO);
@@ -333,9 +329,7 @@ internal partial class baa
         internal static string gx() => nameof(gx);
         internal static string gy() => nameof(gy);
         internal static string gz() => nameof(gz);
-        internal static string hm() => nameof(hm);
         internal static string hm(string value) => nameof(hm);
-        internal static string hr() => nameof(hr);
         internal static string i9() => nameof(i9);
         internal static string El() => nameof(El);
         internal static string Ii() => nameof(Ii);
@@ -388,13 +382,8 @@ internal partial class baa
         internal static string abW() => nameof(abW);
         internal static string adM() => nameof(adM);
         internal static string afR() => nameof(afR);
-        internal static string gV() => nameof(gV);
-        internal static string ht() => nameof(ht);
         internal static string jK() => nameof(jK);
         internal static string jL() => nameof(jL);
-        internal static string jj() => nameof(jj);
-        internal static string jk() => nameof(jk);
-        internal static string jl() => nameof(jl);
         internal static string kB() => nameof(kB);
         internal static string rP() => nameof(rP);
         internal static string rV() => nameof(rV);
