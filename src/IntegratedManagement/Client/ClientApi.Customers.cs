@@ -56,12 +56,6 @@ internal sealed partial class ClientApi : IDisposable
         return new FileInfo(fileName).Length;
     }
 
-    /// <summary>Creating (and importing) customers needs the manage right of the customer menu.</summary>
-    internal bool CanCreateCustomer(string areaCode) => _moduleMenus.TryGetValue(areaCode, out var menu) && menu.CanManage;
-
-    /// <summary>True when the manage right of any of the given menus is held.</summary>
-    internal bool HasEffectivePermission(IEnumerable<string> menuPaths) => menuPaths.Any(CanCreateCustomer);
-
     /// <summary>
     /// Runs a protected operation: one at a time, so a repeated click waits for the first; its
     /// progress shows unless a part of it suppresses progress.
