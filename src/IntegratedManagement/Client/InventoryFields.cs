@@ -94,7 +94,7 @@ internal static class InventoryFields
         CustomerLookupBox box = new(
             async (keyword, token) =>
             {
-                IReadOnlyList<InventoryChoice> rows = await api.GetInventoryChoicesAsync(LookupKind.Customer, keyword, fromOrders: fromOrders, cancellationToken: token);
+                IReadOnlyList<InventoryChoice> rows = await api.GetInventoryChoicesAsync(LookupKind.Customer, keyword, token: token, fromOrders: fromOrders);
                 return rows.Select(row => new CustomerLookupOption(row.Id, row.Name, row.ManagerName)).ToList();
             },
             placeholder ?? (label == "发票抬头" ? "输入邮箱搜索或直接填写" : "输入客户名称或联系人后搜索"));
@@ -103,7 +103,7 @@ internal static class InventoryFields
         return box;
     }
 
-    public static (Panel Panel, Label Value, Button Change, Button Clear) Picker(string initial = "")
+    public static (Panel Panel, Label Label, Button Choose, Button Clear) Picker(string initial = "")
     {
         Panel panel = new() { Height = 38 };
         Label value = ReferenceUi.Text(initial);

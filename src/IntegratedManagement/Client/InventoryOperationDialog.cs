@@ -34,6 +34,8 @@ internal sealed class InventoryOperationDialog : IDisposable
         /// becomes 1.01.
         /// </summary>
         public decimal Total => InventoryOperationDialog.Money(Quantity * UnitPrice);
+        // The grid's "Product" and "Amount" columns are bound to these names.
+        public string Product => Name; public decimal Amount => Total;
     }
 
     private readonly ClientApi _api;
@@ -346,7 +348,7 @@ internal sealed class InventoryOperationDialog : IDisposable
             // Paths already uploaded are skipped, so a retry after a failed upload or create does
             // not upload them again. Cleared paths stay in the dictionary, but only paths still in
             // `_files` are sent.
-            if (!_uploaded.ContainsKey(path)) _uploaded[path] = await _api.UploadInventoryFileAsync(path, replace: false, _fromOrders);
+            if (!_uploaded.ContainsKey(path)) _uploaded[path] = await _api.UploadInventoryFileAsync(path, image: false, _fromOrders);
         }
         // Payment terms are always sent, and they stay 1 when the stepper is not shown.
         var created = await _api.CreateInventoryOperationAsync(new(_kind, _requestKey, _source?.Id, _customer?.SelectedCustomerId, InventoryFields.Id(_warehouse), InventoryFields.Id(_sales), InventoryFields.Id(_channel), InventoryFields.Date(_date), _remark.Text, totals.Freight, totals.Discount, _lines.Select(line => new InventoryLineInput(line.ProductId, line.Quantity, line.UnitPrice, line.SourceLineId)).ToList(), _files.Select(path => _uploaded[path]).ToList(), _orderName?.Text, (int)_paymentTerms.Value), _fromOrders);

@@ -28,7 +28,12 @@ internal static class InventoryProductPicker
                 key,
                 first,
                 warehouseId,
-                SecondId: second,
+                null,
+                null,
+                SecondaryCategoryId: second,
+                null,
+                null,
+                null,
                 Page: page);
             // Built on each search from the current catalog lookups; a unit not listed counts as
             // whole.
