@@ -616,6 +616,7 @@ internal partial class baa
         internal static string jt() => nameof(jt);
         internal static string ju() => nameof(ju);
         internal static string jv() => nameof(jv);
-        internal static string tZ() => nameof(tZ);
+        internal static string tZ() => "yyyy-MM"; // a month format: the month query the server reads, parsed back by the calendar as month + "-01"
+        internal static string aeF() => nameof(aeF);
     }
 }

@@ -10,6 +10,7 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
+        MapAttendance(app, store);
         MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);

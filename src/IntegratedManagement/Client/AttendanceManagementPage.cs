@@ -174,9 +174,9 @@ internal sealed class AttendanceManagementPage : UserControl
         try
         {
             // A department filter whose item isn't a Choice (the "all" entry) yields a null Value,
-            // TryParse fails and no department id is sent; the same null pattern applies to
-            // employee, mode and status.
-            _data = await _api.GetAttendanceManagementAsync(_month.Value.ToString(WEB.tZ), long.TryParse((_department.SelectedItem as Choice)?.Value, out var did) ? did : null, (_employee.SelectedItem as AttendanceEmployee)?.Id, (_mode.SelectedItem as Choice)?.Value, (_status.SelectedItem as Choice)?.Value);
+            // TryParse fails and no department id is sent; likewise no employee id, while mode and
+            // status are sent empty, as the API escapes them without a null fallback.
+            _data = await _api.GetAttendanceManagementAsync(_month.Value.ToString(WEB.tZ), long.TryParse((_department.SelectedItem as Choice)?.Value, out var did) ? did : null, (_employee.SelectedItem as AttendanceEmployee)?.Id, (_mode.SelectedItem as Choice)?.Value ?? "", (_status.SelectedItem as Choice)?.Value ?? "");
             // The department list is filled only while it holds just the leading "all" entry, so
             // later reloads keep it and the user's selection. _updating stops FilterEmployees
             // running once per added item; it runs once afterwards instead.

@@ -129,9 +129,10 @@ internal sealed class AttendancePage : UserControl
 
     private void UpdateTodaySummary()
     {
-        // Only records with this punch mode count. The dialog submits the same mode, so a manual
-        // check lands in the summary after the reload.
-        var records = _today.Where(x => x.PunchMode == baa.dvb.jX()).ToList();
+        // Only today's records with this punch mode count (the list's first page reaches back to
+        // earlier days). The dialog submits the same mode, so a manual check lands in the summary
+        // after the reload.
+        var records = _today.Where(x => x.PunchMode == baa.dvb.jX() && x.CheckTime.Date == DateTime.Today).ToList();
         var inRecord = records.FirstOrDefault(x => x.CheckType == baa.dvb.kf());
         var outRecord = records.FirstOrDefault(x => x.CheckType == baa.dvb.Jv());
         _checkInValue.Text = inRecord?.CheckTime.ToString(baa.dvb.kd()) ?? baa.dvb.kE();
