@@ -37,17 +37,17 @@ public static partial class Api
     public static IResult Balances(Store store, JsonObject query)
     {
         var names = LookupNames(store);
-        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Id(row, "id"));
+        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Key(row, "id"));
         var rows = store.All("inventoryStocks")
-            .Where(stock => products.ContainsKey(Inv.Id(stock, "productId")))
-            .Select(stock => (Stock: stock, Product: products[Inv.Id(stock, "productId")]))
+            .Where(stock => products.ContainsKey(Inv.Key(stock, "productId")))
+            .Select(stock => (Stock: stock, Product: products[Inv.Key(stock, "productId")]))
             .Where(item => ProductMatches(store, item.Product, query) && (Inv.Id(query, "warehouseId") is not > 0 || Inv.Id(item.Stock, "warehouseId") == Inv.Id(query, "warehouseId")))
             .Where(item => !Inv.Bool(query, "warningOnly") || Inv.Num(item.Stock, "quantity") <= Inv.Num(item.Product, "warningQuantity"))
             .Select(item => new JsonObject
             {
                 ["product"] = Inv.Text(item.Product, "name"), ["code"] = Inv.Text(item.Product, "code"),
-                ["category"] = names.GetValueOrDefault(Inv.Id(item.Product, "categoryId"), ""), ["warehouse"] = names.GetValueOrDefault(Inv.Id(item.Stock, "warehouseId"), ""),
-                ["unit"] = names.GetValueOrDefault(Inv.Id(item.Product, "unitId"), ""), ["quantity"] = Inv.Num(item.Stock, "quantity"),
+                ["category"] = NameOf(names, Inv.Id(item.Product, "categoryId")), ["warehouse"] = NameOf(names, Inv.Id(item.Stock, "warehouseId")),
+                ["unit"] = NameOf(names, Inv.Id(item.Product, "unitId")), ["quantity"] = Inv.Num(item.Stock, "quantity"),
                 ["costPrice"] = Inv.Num(item.Product, "costPrice"), ["amount"] = Inv.Num(item.Stock, "quantity") * Inv.Num(item.Product, "costPrice"),
                 ["warningQuantity"] = Inv.Num(item.Product, "warningQuantity")
             }).ToList();
@@ -58,12 +58,12 @@ public static partial class Api
     public static IResult Movements(Store store, JsonObject query)
     {
         var names = LookupNames(store);
-        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Id(row, "id"));
+        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Key(row, "id"));
         var direction = Inv.Text(query, "direction");
         var from = Inv.Text(query, "from");
         var to = Inv.Text(query, "to");
         var rows = store.All("inventoryMovements")
-            .Where(move => products.TryGetValue(Inv.Id(move, "productId"), out var product) && ProductMatches(store, product, query))
+            .Where(move => products.TryGetValue(Inv.Key(move, "productId"), out var product) && ProductMatches(store, product, query))
             .Where(move => (Inv.Id(query, "warehouseId") is not > 0 || Inv.Id(move, "warehouseId") == Inv.Id(query, "warehouseId"))
                 && (Inv.Id(query, "customerId") is not > 0 || Inv.Id(move, "customerId") == Inv.Id(query, "customerId"))
                 && (Inv.Id(query, "productId") is not > 0 || Inv.Id(move, "productId") == Inv.Id(query, "productId"))
@@ -72,11 +72,11 @@ public static partial class Api
             .OrderByDescending(move => Inv.Text(move, "date")).ThenByDescending(move => Inv.Id(move, "id"))
             .Select(move => new JsonObject
             {
-                ["date"] = Inv.Text(move, "date"), ["product"] = Inv.Text(products[Inv.Id(move, "productId")], "name"),
-                ["warehouse"] = names.GetValueOrDefault(Inv.Id(move, "warehouseId"), ""), ["customer"] = names.GetValueOrDefault(Inv.Id(move, "customerId")),
-                ["salesperson"] = names.GetValueOrDefault(Inv.Id(move, "salesId"), ""), ["kind"] = Inv.Text(move, "kind"),
+                ["date"] = Inv.Text(move, "date"), ["product"] = Inv.Text(products[Inv.Key(move, "productId")], "name"),
+                ["warehouse"] = NameOf(names, Inv.Id(move, "warehouseId")), ["customer"] = NameOf(names, Inv.Id(move, "customerId"), null),
+                ["salesperson"] = NameOf(names, Inv.Id(move, "salesId")), ["kind"] = Inv.Text(move, "kind"),
                 ["incoming"] = Inv.Num(move, "incoming"), ["outgoing"] = Inv.Num(move, "outgoing"),
-                ["category"] = names.GetValueOrDefault(Inv.Id(products[Inv.Id(move, "productId")], "categoryId"), ""),
+                ["category"] = NameOf(names, Inv.Id(products[Inv.Key(move, "productId")], "categoryId")),
                 ["orderId"] = move["orderId"]?.DeepClone(), ["expenseId"] = move["expenseId"]?.DeepClone()
             }).ToList();
         return Ok(InventoryPage(rows, query, rows.Sum(row => Inv.Num(row, "incoming")), 0, rows.Sum(row => Inv.Num(row, "outgoing"))));
@@ -91,13 +91,13 @@ public static partial class Api
         var names = LookupNames(store);
         var rows = store.All("inventoryOperations")
             .Where(doc => Inv.Text(doc, "kind") == BaseKind(kind))
-            .Where(doc => string.IsNullOrEmpty(keyword) || DocumentName(doc, names).Contains(keyword, StringComparison.OrdinalIgnoreCase) || names.GetValueOrDefault(Inv.Id(doc, "customerId"), "").Contains(keyword, StringComparison.OrdinalIgnoreCase))
+            .Where(doc => string.IsNullOrEmpty(keyword) || DocumentName(doc, names).Contains(keyword, StringComparison.OrdinalIgnoreCase) || NameOf(names, Inv.Id(doc, "customerId")).Contains(keyword, StringComparison.OrdinalIgnoreCase))
             .Where(doc => (string.IsNullOrEmpty(from) || string.CompareOrdinal(Inv.Text(doc, "date"), from) >= 0) && (string.IsNullOrEmpty(to) || string.CompareOrdinal(Inv.Text(doc, "date"), to) <= 0))
             .Where(doc => !IsReturn(kind) || DocumentLines(store, Inv.Id(doc, "id")).Any(line => Remaining(store, line) > 0))
             .Select(doc => new JsonObject
             {
                 ["id"] = Inv.Id(doc, "id"), ["referenceId"] = Inv.Id(doc, "id"), ["name"] = DocumentName(doc, names),
-                ["customer"] = names.GetValueOrDefault(Inv.Id(doc, "customerId"), ""), ["warehouse"] = names.GetValueOrDefault(Inv.Id(doc, "warehouseId"), ""),
+                ["customer"] = NameOf(names, Inv.Id(doc, "customerId")), ["warehouse"] = NameOf(names, Inv.Id(doc, "warehouseId")),
                 ["amount"] = Inv.Num(doc, "total"), ["discount"] = Inv.Num(doc, "discount"), ["gross"] = Inv.Num(doc, "gross"),
                 ["businessDate"] = Inv.Text(doc, "date"), ["paymentDate"] = ""
             });
@@ -109,10 +109,10 @@ public static partial class Api
     {
         if (store.Find("inventoryOperations", id) is not { } doc || Inv.Text(doc, "kind") != BaseKind(kind))
             return NotFound("inventoryOperations", id);
-        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Id(row, "id"));
+        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Key(row, "id"));
         var fractional = store.All("inventoryLookups").Where(row => Inv.Text(row, "kind") == UnitKind && Inv.Bool(row, "fractional")).Select(row => Inv.Id(row, "id")).ToHashSet();
         var rows = DocumentLines(store, id)
-            .Select(line => (Line: line, Quantity: IsReturn(kind) ? Remaining(store, line) : Inv.Num(line, "quantity"), Product: products.GetValueOrDefault(Inv.Id(line, "productId")) ?? new JsonObject()))
+            .Select(line => (Line: line, Quantity: IsReturn(kind) ? Remaining(store, line) : Inv.Num(line, "quantity"), Product: products.GetValueOrDefault(Inv.Key(line, "productId")) ?? new JsonObject()))
             .Where(item => item.Quantity > 0)
             .Select(item => new JsonObject
             {
@@ -145,8 +145,8 @@ public static partial class Api
             source = store.Find("inventoryOperations", Inv.Id(input, "sourceId") ?? 0);
             if (source is null || Inv.Text(source, "kind") != BaseKind(kind))
                 return InventoryError("the source document does not exist");
-            var sourceLines = DocumentLines(store, Inv.Id(source, "id")).ToDictionary(line => Inv.Id(line, "id"));
-            if (lines.Any(line => !sourceLines.TryGetValue(Inv.Id(line, "sourceLineId"), out var sourceLine) || Inv.Id(sourceLine, "productId") != Inv.Id(line, "productId") || Remaining(store, sourceLine) < Inv.Num(line, "quantity")))
+            var sourceLines = DocumentLines(store, Inv.Id(source, "id")).ToDictionary(line => Inv.Key(line, "id"));
+            if (lines.Any(line => !sourceLines.TryGetValue(Inv.Key(line, "sourceLineId"), out var sourceLine) || Inv.Id(sourceLine, "productId") != Inv.Id(line, "productId") || Remaining(store, sourceLine) < Inv.Num(line, "quantity")))
                 return InventoryError("more returned than is left on the source document");
         }
         else if (Inv.Id(input, "customerId") is not > 0 || Inv.Id(input, "warehouseId") is not > 0)
@@ -154,10 +154,10 @@ public static partial class Api
         var customerId = source is null ? Inv.Id(input, "customerId") : Inv.Id(source, "customerId");
         var warehouseId = source is null ? Inv.Id(input, "warehouseId") : Inv.Id(source, "warehouseId");
         var outgoing = kind is Sale or PurchaseReturn;
-        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Id(row, "id"));
-        if (lines.Any(line => !products.ContainsKey(Inv.Id(line, "productId"))))
+        var products = store.All("inventoryProducts").ToDictionary(row => Inv.Key(row, "id"));
+        if (lines.Any(line => !products.ContainsKey(Inv.Key(line, "productId"))))
             return InventoryError("unknown product");
-        if (outgoing && lines.Where(line => !Inv.Bool(products[Inv.Id(line, "productId")], "service")).GroupBy(line => Inv.Id(line, "productId")).Any(group => StockOf(store, group.Key, warehouseId) < group.Sum(line => Inv.Num(line, "quantity"))))
+        if (outgoing && lines.Where(line => !Inv.Bool(products[Inv.Key(line, "productId")], "service")).GroupBy(line => Inv.Key(line, "productId")).Any(group => StockOf(store, group.Key, warehouseId) < group.Sum(line => Inv.Num(line, "quantity"))))
             return InventoryError("not enough stock");
         var gross = lines.Sum(line => Math.Round(Inv.Num(line, "quantity") * Inv.Num(line, "unitPrice"), 2, MidpointRounding.AwayFromZero));
         var date = Inv.Text(input, "date");
@@ -171,7 +171,7 @@ public static partial class Api
         var id = Inv.Id(doc, "id");
         foreach (var line in lines)
         {
-            var productId = Inv.Id(line, "productId");
+            var productId = Inv.Key(line, "productId");
             var quantity = Inv.Num(line, "quantity");
             store.Add("inventoryOperationLines", new JsonObject { ["operationId"] = id, ["productId"] = productId, ["quantity"] = quantity, ["unitPrice"] = Inv.Num(line, "unitPrice"), ["sourceLineId"] = line["sourceLineId"]?.DeepClone() });
             if (Inv.Bool(products[productId], "service"))
@@ -225,9 +225,9 @@ public static partial class Api
         return store.All("inventoryProducts").Where(product => ProductMatches(store, product, query)).Select(product =>
         {
             product["stock"] = StockOf(store, Inv.Id(product, "id"), Inv.Id(query, "warehouseId"));
-            product["category"] = names.GetValueOrDefault(Inv.Id(product, "categoryId"), "");
-            product["unit"] = names.GetValueOrDefault(Inv.Id(product, "unitId"), "");
-            product["supplier"] = names.GetValueOrDefault(Inv.Id(product, "supplierId"), "");
+            product["category"] = NameOf(names, Inv.Id(product, "categoryId"));
+            product["unit"] = NameOf(names, Inv.Id(product, "unitId"));
+            product["supplier"] = NameOf(names, Inv.Id(product, "supplierId"));
             return product;
         });
     }
@@ -260,8 +260,10 @@ public static partial class Api
         return new JsonObject { ["items"] = Array(list.Skip((page - 1) * InventoryPageSize).Take(InventoryPageSize)), ["total"] = list.Count, ["quantity"] = quantity, ["amount"] = amount, ["outgoing"] = outgoing };
     }
 
-    static Dictionary<long?, string> LookupNames(Store store) =>
-        store.All("inventoryLookups").GroupBy(row => Inv.Id(row, "id")).ToDictionary(group => group.Key, group => Inv.Text(group.First(), "name"));
+    static Dictionary<long, string> LookupNames(Store store) =>
+        store.All("inventoryLookups").GroupBy(row => Inv.Id(row, "id") ?? 0).ToDictionary(group => group.Key, group => Inv.Text(group.First(), "name"));
+
+    static string? NameOf(Dictionary<long, string> names, long? id, string? fallback = "") => id is { } key && names.TryGetValue(key, out var name) ? name : fallback;
 
     static decimal StockOf(Store store, long? productId, long? warehouseId) =>
         store.All("inventoryStocks").Where(stock => Inv.Id(stock, "productId") == productId && (warehouseId is not > 0 || Inv.Id(stock, "warehouseId") == warehouseId)).Sum(stock => Inv.Num(stock, "quantity"));
@@ -280,8 +282,8 @@ public static partial class Api
     static decimal Remaining(Store store, JsonObject line) =>
         Inv.Num(line, "quantity") - store.All("inventoryOperationLines").Where(other => Inv.Id(other, "sourceLineId") == Inv.Id(line, "id")).Sum(other => Inv.Num(other, "quantity"));
 
-    static string DocumentName(JsonObject doc, Dictionary<long?, string> names) =>
-        Inv.Text(doc, "orderName") is { Length: > 0 } name ? name : Inv.Text(doc, "date") + " " + names.GetValueOrDefault(Inv.Id(doc, "customerId"), "");
+    static string DocumentName(JsonObject doc, Dictionary<long, string> names) =>
+        Inv.Text(doc, "orderName") is { Length: > 0 } name ? name : Inv.Text(doc, "date") + " " + NameOf(names, Inv.Id(doc, "customerId"));
 
     static string BaseKind(string? kind) => kind is SaleReturn ? Sale : kind is PurchaseReturn ? Purchase : kind ?? "";
 
@@ -297,6 +299,8 @@ public static partial class Api
         public static decimal Num(JsonObject row, string key) => decimal.TryParse(Text(row, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
 
         public static long? Id(JsonObject row, string key) => decimal.TryParse(Text(row, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? (long)value : null;
+
+        public static long Key(JsonObject row, string key) => Id(row, key) ?? 0;
 
         public static bool Bool(JsonObject row, string key) => row[key] is JsonValue value && value.TryGetValue<bool>(out var flag) && flag;
     }
