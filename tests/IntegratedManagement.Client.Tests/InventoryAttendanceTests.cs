@@ -157,10 +157,14 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
             Find<CustomerLookupBox>(form).SetCustomer(150, "华东贸易有限公司");
             await AddProductAsync(form, "打印机碳粉");
             var grid = Field<DataGridView>(form.Submit!.Target!, "_items");
-            grid.Rows[0].Cells["Quantity"].Value = before + 1;
+            grid.CurrentCell = grid.Rows[0].Cells["Quantity"];
+            grid.BeginEdit(true);
+            grid.EditingControl!.Text = (before + 1).ToString();
             Answer<Form>(box => box.Text == "新建销售单" && box is not OrderActionDialog, box => { refused = true; box.Close(); });
-            Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
-            await Until(() => refused);
+            var submit = Find<Button>(form, button => button.Text == "提交单据")!;
+            submit.PerformClick();
+            // The refusal is shown while the submit is still running; the dialog can close once it ends.
+            await Until(() => refused && submit.Enabled);
             Assert.True(form.Visible);
             form.Close();
         }));
@@ -182,42 +186,164 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         Assert.NotNull(Field<PictureBox>(page, "_picture").Image);
     });
 
+
+    // ---- attendance ----
+
+    [Fact]
+    public void Checking_in_and_out_keeps_the_location_and_remark_and_updates_today() => RunUi(async () =>
+    {
+        var api = SignedIn();
+        using var page = await HostAsync(new AttendancePage(api), page => page.LoadDataAsync());
+        Button checkIn = Field<Button>(page, "_checkIn"), checkOut = Field<Button>(page, "_checkOut");
+
+        // The signed-in user's only record is from an earlier day, so today starts open.
+        Assert.Contains("总部考勤", Field<Label>(page, "_ruleText").Text);
+        Assert.True(checkIn.Enabled);
+        Assert.False(checkOut.Enabled);
+        await CheckAsync(page, checkIn, "南门岗亭", "31.2310", "121.4740", "早班");
+        Assert.False(checkIn.Enabled);
+        Assert.True(checkOut.Enabled);
+        await CheckAsync(page, checkOut, "南门岗亭", "", "", "下班");
+        Assert.False(checkOut.Enabled);
+
+        var today = ((List<AttendanceRecord>)Field<DataGridView>(page, "_grid").DataSource).Where(record => record.CheckTime.Date == DateTime.Today).ToList();
+        Assert.Contains(today, record => record.CheckType == baa.dvb.kf() && record.Address == "南门岗亭" && record.Remark == "早班" && record.DistanceMeters > 0);
+        Assert.Contains(today, record => record.CheckType == baa.dvb.Jv() && record.Remark == "下班");
+    });
+
+    [Fact]
+    public void A_record_or_leave_detail_opens_in_place_of_the_page_as_the_route_asks() => RunUi(async () =>
+    {
+        var api = SignedIn();
+        using var page = await HostAsync(new AttendanceManagementPage(api), page => page.LoadDataAsync());
+
+        // As the main window does for a route naming a leave record.
+        var fields = await api.GetMediaRecordInfoAsync("LeaveRecordType", 505);
+        InlineRecordDetail.Show(page, "请假记录", fields.Select(field => (field.Key, field.Value)).ToArray());
+
+        Assert.NotNull(Find<Label>(page, label => label.Text == "家中有事"));
+        Assert.Equal(["姓名", "部门", "请假类型", "开始日期", "结束日期", "时段", "备注"], fields.Keys);
+        var error = await Assert.ThrowsAsync<ClientApiException>(() => api.GetMediaRecordInfoAsync("Attendance", 999_999));
+        Assert.Equal(404, error.StatusCode);
+    });
+
+    [Fact]
+    public void Management_counts_the_month_by_department_employee_mode_and_status() => RunUi(async () =>
+    {
+        using var page = await OpenManagementAsync();
+        var stats = (List<AttendanceEmployeeSummary>)Field<DataGridView>(page, "_stats").DataSource;
+        Assert.Equal(3, stats.Count);
+        Assert.Contains(stats, row => row.UserName == "王芳" && row.LateCount == 1 && row.EarlyCount == 1 && row.LeaveDays == 2 && row.FieldCount == 1 && row.AttendanceDays == 2);
+
+        Choose(Field<ComboBox>(page, "_department"), "财税服务部");
+        Assert.Equal(["王芳"], Field<ComboBox>(page, "_employee").Items.OfType<AttendanceEmployee>().Select(employee => employee.Name));
+        await page.LoadDataAsync();
+        Assert.All(Data(page).Records, row => Assert.Equal(2, row.UserId));
+
+        Choose(Field<ComboBox>(page, "_mode"), WEB.Jn);
+        await page.LoadDataAsync();
+        Assert.Equal("家中有事", Assert.Single(Data(page).Records).Remark);
+        Assert.Single((System.Collections.IList)Field<DataGridView>(page, "_leaves").DataSource);
+
+        Choose(Field<ComboBox>(page, "_mode"), WEB.jD);
+        Choose(Field<ComboBox>(page, "_status"), WEB.Jm);
+        await page.LoadDataAsync();
+        Assert.Equal(WEB.JL, Assert.Single(Data(page).Records).Status);
+    });
+
+    [Fact]
+    public void The_calendar_shows_a_card_for_each_employee_of_the_month() => RunUi(async () =>
+    {
+        using var page = await OpenManagementAsync();
+
+        await ClickAsync(page, WEB.KF, () => Field<Panel>(page, "_calendar").Visible);
+
+        var cards = Field<Panel>(page, "_calendar").Controls[0].Controls.OfType<AttendanceCalendarCard>().ToList();
+        Assert.Equal(3, cards.Count);
+        using var image = new Bitmap(cards[0].Width, cards[0].Height);
+        cards[0].DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+    });
+
+    [Fact]
+    public void The_export_writes_the_statistics_and_every_record_to_a_workbook() => RunUi(async () =>
+    {
+        using var page = await OpenManagementAsync();
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+        var saved = false;
+        Answer<Form>(form => form.GetType().FullName!.Contains("CommonDialog"), form =>
+        {
+            Find<ComboBox>(form, box => box.Text.EndsWith(WEB.KX, StringComparison.Ordinal))!.Text = path;
+            Find<Button>(form, button => button.Text == "Save")!.PerformClick();
+            Answer<Form>(box => box.Text == WEB.KZ, box => { saved = true; box.Close(); });
+        });
+
+        await ClickAsync(page, WEB.jf, () => saved);
+
+        var sheets = new List<(string Name, List<string[]> Rows)>();
+        using (var stream = File.OpenRead(path))
+        using (var reader = ExcelDataReader.ExcelReaderFactory.CreateOpenXmlReader(stream))
+            do
+            {
+                var rows = new List<string[]>();
+                while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(column => reader.GetValue(column)?.ToString() ?? "").ToArray());
+                sheets.Add((reader.Name, rows));
+            } while (reader.NextResult());
+        Assert.Equal([WEB.jT, WEB.Kx], sheets.Select(sheet => sheet.Name));
+        Assert.Contains(sheets[0].Rows, row => row[0] == "王芳" && row[7] == "1");
+        Assert.Equal(1 + Data(page).Records.Count, sheets[1].Rows.Count);
+    });
+
     // ---- helpers ----
 
     private ExceptionDispatchInfo? _failure;
 
-    private static SynchronizationContext? _ui;
-
     /// <summary>
-    /// Runs the test on the one UI thread these tests share (Mono's Windows Forms takes no second
-    /// message loop after the first has ended); every window it leaves open is closed.
+    /// Runs the test on the test's own thread and pumps its window messages until it ends. Its
+    /// awaits resume as messages to a control of this thread, which modal dialogs pump too (Mono's
+    /// own context hands them to the first thread that made one). Past the deadline, dialogs left
+    /// open are closed so the test ends; every window it leaves open is closed.
     /// </summary>
     private static void RunUi(Func<Task> body)
     {
-        if (_ui is null)
+        var previous = SynchronizationContext.Current;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        using var context = new ControlContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        var until = DateTime.UtcNow.AddSeconds(60);
+        using var deadline = new System.Windows.Forms.Timer { Interval = 500 };
+        deadline.Tick += (_, _) => { if (DateTime.UtcNow > until) foreach (var form in Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired && form.Modal).ToList()) form.Close(); };
+        deadline.Start();
+        try
         {
-            using var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            var test = body();
+            for (; !test.IsCompleted; Thread.Sleep(5))
             {
-                _ui = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(_ui);
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
+                if (DateTime.UtcNow > until.AddSeconds(10)) throw new TimeoutException("the UI test did not finish");
+                Application.DoEvents();
+            }
+            test.GetAwaiter().GetResult();
         }
-        var done = new TaskCompletionSource<bool>();
-        _ui!.Post(async _ =>
+        finally
         {
-            try { await body(); done.SetResult(true); }
-            catch (Exception exception) { done.SetException(exception); }
-            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }
-        }, null);
-        if (!done.Task.Wait(TimeSpan.FromSeconds(90)))
-            throw new TimeoutException("the UI test did not finish");
-        done.Task.GetAwaiter().GetResult();
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList()) form.Dispose();
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    private sealed class ControlContext : SynchronizationContext, IDisposable
+    {
+        private readonly Control _thread = new();
+
+        public ControlContext() => _thread.CreateControl();
+
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            if (!_thread.IsDisposed) _thread.BeginInvoke(callback, state);
+        }
+
+        public override void Send(SendOrPostCallback callback, object? state) => _thread.Invoke(callback, state);
+
+        public void Dispose() => _thread.Dispose();
     }
 
     /// <summary>Acts once on the next visible window of the type that matches, as soon as it shows.</summary>
@@ -228,7 +354,7 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible && match(form)) is not { } form) return;
+            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => !form.InvokeRequired && form.Visible && match(form)) is not { } form) return;
             timer.Dispose();
             act(form);
         };
@@ -299,6 +425,37 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         return page;
     }
 
+    private async Task<AttendanceManagementPage> OpenManagementAsync()
+    {
+        var api = SignedIn();
+        var page = await HostAsync(new AttendanceManagementPage(api), async page =>
+        {
+            Field<ReferenceMonthPicker>(page, "_month").Value = new DateTime(2026, 11, 1);
+            await page.LoadDataAsync();
+        });
+        page.Disposed += (_, _) => api.Dispose();
+        return page;
+    }
+
+    private static AttendanceManagementResult Data(AttendanceManagementPage page) => Field<AttendanceManagementResult>(page, "_data");
+
+    private static void Choose(ComboBox box, string label) => box.SelectedItem = box.Items.Cast<object>().First(item => item.ToString() == label);
+
+    /// <summary>Checks in or out through the page's dialog, then waits for the page to reload.</summary>
+    private async Task CheckAsync(AttendancePage page, Button button, string place, string latitude, string longitude, string remark)
+    {
+        var done = false;
+        Answer<Form>(form => form.GetType() == typeof(Form) && form.Text == button.Text, form =>
+        {
+            var boxes = form.Controls.OfType<Panel>().Single(panel => panel is not FlowLayoutPanel).Controls.OfType<TextBox>().ToList();
+            boxes[0].Text = place; boxes[1].Text = latitude; boxes[2].Text = longitude; boxes[3].Text = remark;
+            Answer<Form>(box => box.GetType().Name == "MessageBoxForm" && box.Text == button.Text, box => { done = true; box.Close(); });
+            Find<Button>(form, item => item.Text == baa.dvb.aSl())!.PerformClick();
+        });
+        button.PerformClick();
+        await Until(() => done && !button.Enabled);
+    }
+
     private static IEnumerable<InventoryProduct> Products(InventoryPage page) => Field<DataGridView>(page, "_grid").DataSource as List<InventoryProduct> ?? [];
 
     private static decimal StockOf(InventoryPage page, string name) => Products(page).Single(product => product.Name == name).Stock;
@@ -349,4 +506,14 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         return path;
     }
+}
+
+/// <summary>
+/// The window tests share this collection, and it runs alone, after the others: Mono's Windows Forms
+/// does not take windows on two threads at once, and the sign-in state the REST helpers check is
+/// process-wide (the transport tests clear it).
+/// </summary>
+[CollectionDefinition("WinForms", DisableParallelization = true)]
+public sealed class WinFormsCollection
+{
 }
