@@ -117,6 +117,26 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
+    public void A_purchase_books_at_cost_price_and_adds_to_the_stock() => RunUi(async () =>
+    {
+        using var page = await OpenInventoryAsync(writeMode: true);
+        var before = StockOf(page, "咖啡豆");
+        InventoryOperationDialog? booking = null;
+        Answer<OrderActionDialog>(form => form.Text == "新建采购单", form => Step(form, async () =>
+        {
+            booking = (InventoryOperationDialog)form.Submit!.Target!;
+            Find<CustomerLookupBox>(form).SetCustomer(151, "北方纸业供应商");
+            await AddProductAsync(form, "咖啡豆");
+            Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
+        }));
+
+        await ClickAsync(page, "采购单", () => StockOf(page, "咖啡豆") == before + 1);
+
+        using var api = SignedIn();
+        Assert.Contains(await api.GetInventorySourcesAsync(ClientApi.Purchase, "北方纸业"), source => source.Id == booking!.Result!.Id && source.Amount == 80m);
+    });
+
+    [Fact]
     public void A_sale_return_picks_a_sales_order_and_refunds_its_lines_with_the_prorated_discount() => RunUi(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
