@@ -1,0 +1,268 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+
+namespace StandIn.Server;
+
+/// <summary>
+/// The gateway wire form that ClientApi's finance, expense, expiry-service, invoice and payment
+/// parts read: every answer is {code: 200, msg, data}; a list of the finance routes also carries
+/// total beside data; a list of the owned (legacy) controllers is {code, msg, rows, total,
+/// totalCount}. A missing record is an error status with {code, msg}; a request the server refuses
+/// is code 500 inside a 200 answer. Requests send filters as text, in the query or a JSON body.
+/// </summary>
+public static partial class Api
+{
+    public static IResult Gateway(JsonNode? data) =>
+        Results.Json(new JsonObject { ["code"] = 200, ["msg"] = "ok", ["data"] = data });
+
+    public static IResult GatewayRows(IEnumerable<JsonObject> rows) => Gateway(Array(rows));
+
+    public static IResult GatewayError(int status, string message) =>
+        Results.Json(new JsonObject { ["code"] = status, ["msg"] = message }, statusCode: status);
+
+    public static IResult GatewayRefusal(string message) => Results.Json(new JsonObject { ["code"] = 500, ["msg"] = message });
+
+    public static IResult GatewayFound(string collection, long id, JsonObject? row) =>
+        row is null ? GatewayError(404, $"{collection} {id} not found") : Gateway(row);
+
+    /// <summary>A finance list: {code, msg, data: the page, total}.</summary>
+    public static IResult FinanceList(IEnumerable<JsonObject> rows, JsonObject request)
+    {
+        var page = PageOf(rows, request);
+        page["code"] = 200;
+        page["msg"] = "ok";
+        return Results.Json(page);
+    }
+
+    /// <summary>An owned list: {code, msg, rows: the page, total, totalCount}.</summary>
+    public static IResult OwnedPage(IEnumerable<JsonObject> rows, JsonObject request)
+    {
+        var page = PageOf(rows, request);
+        return Results.Json(new JsonObject { ["code"] = 200, ["msg"] = "ok", ["rows"] = page["data"]!.DeepClone(), ["total"] = page["total"]!.DeepClone(), ["totalCount"] = page["total"]!.DeepClone() });
+    }
+
+    /// <summary>{data: the rows of page pageNum (from 1) of pageSize rows, total: the count of all}.</summary>
+    public static JsonObject PageOf(IEnumerable<JsonObject> rows, JsonObject request)
+    {
+        var all = rows.ToList();
+        int size = Math.Max(1, Int(request, "pageSize") ?? Int(request, "limit") ?? 20), page = Math.Max(1, Int(request, "pageNum") ?? 1);
+        return new JsonObject { ["data"] = Array(all.Skip((page - 1) * size).Take(size)), ["total"] = all.Count };
+    }
+
+    public static async Task<JsonObject> Body(HttpRequest request) =>
+        request.HasJsonContentType() && await request.ReadFromJsonAsync<JsonNode>() is JsonObject body ? body : new JsonObject();
+
+    public static JsonObject Query(HttpRequest request) =>
+        new(request.Query.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)JsonValue.Create(pair.Value.ToString()))));
+
+    public static string? Text(JsonObject row, string key) => row[key] switch
+    {
+        JsonValue value when value.TryGetValue<string>(out var text) => text,
+        JsonValue value => value.ToJsonString(),
+        _ => null
+    };
+
+    public static long? Long(JsonObject row, string key) =>
+        decimal.TryParse(Text(row, key), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? (long)value : null;
+
+    public static int? Int(JsonObject row, string key) => Long(row, key) is { } value ? (int)value : null;
+
+    public static decimal Money(JsonObject row, string key) =>
+        decimal.TryParse(Text(row, key), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : 0;
+
+    /// <summary>True when the filter is absent or blank, or the row's field equals it.</summary>
+    public static bool Is(JsonObject row, JsonObject filter, string key, string? field = null) =>
+        string.IsNullOrWhiteSpace(Text(filter, key)) || Text(row, field ?? key) == Text(filter, key);
+
+    /// <summary>True when the keyword is absent or blank, or one of the fields contains it.</summary>
+    public static bool Has(JsonObject row, string? keyword, params string[] fields) =>
+        string.IsNullOrWhiteSpace(keyword) || fields.Any(field => Text(row, field)?.Contains(keyword.Trim(), StringComparison.OrdinalIgnoreCase) == true);
+
+    /// <summary>True when the row's date field (yyyy-MM-dd...) lies within the filter's startDate and endDate.</summary>
+    public static bool InDates(JsonObject row, JsonObject filter, string field)
+    {
+        string date = (Text(row, field) ?? "").Split(' ')[0];
+        return (string.IsNullOrWhiteSpace(Text(filter, "startDate")) || string.CompareOrdinal(date, Text(filter, "startDate")) >= 0)
+            && (string.IsNullOrWhiteSpace(Text(filter, "endDate")) || string.CompareOrdinal(date, Text(filter, "endDate")) <= 0);
+    }
+
+    public static JsonObject With(JsonObject row, params (string Key, JsonNode? Value)[] fields)
+    {
+        foreach (var (key, value) in fields) row[key] = value;
+        return row;
+    }
+
+    /// <summary>Removes every row of a collection; gives how many there were.</summary>
+    public static int Clear(Store store, string collection) => store.All(collection).Count(row => store.Remove(collection, Long(row, "id")!.Value));
+
+    public static string Today() => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+
+    /// <summary>The expense requests that match the filters of a list request.</summary>
+    public static IEnumerable<JsonObject> ExpenseRequests(Store store, JsonObject f) => store.All("expenseRequests").Where(row =>
+        Is(row, f, "status") && Is(row, f, "subjectId") && Is(row, f, "applyUser", "applicantName") && Has(row, Text(f, "customer"), "customerName")
+        && Has(row, Text(f, "keyword"), "purpose", "subjectName", "orderName") && InDates(row, f, "requestDate"));
+
+    /// <summary>The income/expense summary of a year from the stored transactions: by month ("yyyy-MM"), or by subject for mode "revenues".</summary>
+    public static IResult FinanceSummary(Store store, JsonObject query)
+    {
+        string year = Text(query, "year") ?? "";
+        var rows = store.All("financeTransactions").Where(row => Text(row, "entryDate")?.StartsWith(year + "-", StringComparison.Ordinal) == true);
+        var groups = Text(query, "mode") == "revenues" ? rows.GroupBy(row => Text(row, "subjectName") ?? "") : rows.GroupBy(row => Text(row, "entryDate")![..7]);
+        return GatewayRows(groups.OrderBy(group => group.Key, StringComparer.Ordinal).Select(group =>
+        {
+            decimal income = group.Where(row => Text(row, "type") == "income").Sum(row => Money(row, "amount"));
+            decimal expense = group.Where(row => Text(row, "type") == "expense").Sum(row => Money(row, "amount"));
+            return new JsonObject { ["deptName"] = group.Key, ["income"] = income, ["expense"] = expense, ["amount"] = income - expense };
+        }));
+    }
+
+    /// <summary>The sales figures of a year (or one month of it): people by month, and cost subjects by month.</summary>
+    public static IResult SalesSummary(Store store, JsonObject query)
+    {
+        string period = Text(query, "year") + (Int(query, "month") is { } month ? $"-{month:00}" : "-");
+        JsonObject ByMonth(JsonObject row, params string[] fields) => new(fields.Select(field => KeyValuePair.Create(field, row[field]?.DeepClone()))
+            .Append(KeyValuePair.Create("month", (JsonNode?)int.Parse(Text(row, "period")![5..7], CultureInfo.InvariantCulture))));
+        var people = store.All("salesFigures").Where(row => Text(row, "period")!.StartsWith(period, StringComparison.Ordinal))
+            .Select(row => ByMonth(row, "userId", "userName", "income", "expend", "adjustProfit", "adjustPayroll"));
+        var costs = store.All("salesCosts").Where(row => Text(row, "period")!.StartsWith(period, StringComparison.Ordinal))
+            .Select(row => ByMonth(row, "id", "subjectName", "parentId", "amount"));
+        bool editable = store.Settings["salesSummaryEditable"]?.GetValue<bool>() ?? false;
+        return Gateway(new JsonObject
+        {
+            ["salesCategoryStatISticInfo"] = Array(people), ["salesMonthManagerInfo"] = Array(costs),
+            ["canEditProfit"] = editable, ["canEditPayroll"] = editable
+        });
+    }
+
+    /// <summary>Saves one person's adjustment (field) for a month ("yyyy-MM") on that month's figures.</summary>
+    public static IResult SalesAdjustment(Store store, JsonObject body, string field, string amountKey)
+    {
+        long userId = Long(body, "userId") ?? 0;
+        var row = store.All("salesFigures").FirstOrDefault(item => Long(item, "userId") == userId && Text(item, "period") == Text(body, "date"));
+        if (row is null)
+            return store.All("users").FirstOrDefault(user => Long(user, "id") == userId) is { } user
+                ? Gateway(store.Add("salesFigures", new JsonObject { ["userId"] = userId, ["userName"] = user["name"]?.DeepClone(), ["period"] = Text(body, "date"), ["income"] = 0, ["expend"] = 0, ["adjustProfit"] = 0, ["adjustPayroll"] = 0, [field] = Money(body, amountKey) }))
+                : GatewayRefusal($"user {userId} not found");
+        return Gateway(store.Update("salesFigures", Long(row, "id")!.Value, new JsonObject { [field] = Money(body, amountKey) }));
+    }
+
+    /// <summary>A standard subject added under its parent, one level below it.</summary>
+    public static IResult AddStandardSubject(Store store, JsonObject body)
+    {
+        var parent = store.Find("financeStandardSubjects", Long(body, "parentId") ?? 0);
+        return Gateway(store.Add("financeStandardSubjects", new JsonObject
+        {
+            ["code"] = Text(body, "code"), ["name"] = Text(body, "subjectName"), ["level"] = (parent is null ? 0 : Int(parent, "level") ?? 0) + 1,
+            ["parentId"] = parent is null ? null : Long(parent, "id"), ["balanceDirection"] = Text(body, "balanceDirection"), ["isSystem"] = 0, ["mappingCount"] = 0
+        }));
+    }
+
+    /// <summary>Maps the finance subjects to a standard subject and counts its mappings again.</summary>
+    public static IResult MapStandardSubjects(Store store, JsonObject body)
+    {
+        long standardId = Long(body, "standardSubjectId") ?? 0;
+        foreach (var id in body["subjectIds"]?.AsArray() ?? [])
+            store.Update("financeSubjects", id!.GetValue<long>(), new JsonObject { ["standardSubjectId"] = standardId });
+        long count = store.All("financeSubjects").Count(row => Long(row, "standardSubjectId") == standardId);
+        return Gateway(store.Update("financeStandardSubjects", standardId, new JsonObject { ["mappingCount"] = count }));
+    }
+
+    /// <summary>Invoice lines from raw text: each line "product quantity unitPrice"; other lines are left out.</summary>
+    public static JsonObject InvoicePreview(string? rawText, string? companyName)
+    {
+        var items = new JsonArray();
+        decimal total = 0;
+        foreach (var line in (rawText ?? "").Split('\n'))
+        {
+            var parts = line.Split([' ', '\t', ','], StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 3 || !decimal.TryParse(parts[^2], NumberStyles.Number, CultureInfo.InvariantCulture, out var quantity)
+                || !decimal.TryParse(parts[^1], NumberStyles.Number, CultureInfo.InvariantCulture, out var price))
+                continue;
+            total += quantity * price;
+            items.Add(new JsonObject { ["productName"] = string.Join(" ", parts[..^2]), ["quantity"] = quantity, ["unitPrice"] = price, ["amount"] = quantity * price });
+        }
+        return new JsonObject { ["companyName"] = companyName ?? "", ["totalAmount"] = total, ["items"] = items };
+    }
+
+    /// <summary>A page of payment applications with the amount and counts of the whole filtered list by status.</summary>
+    public static IResult PaymentApplications(Store store, JsonObject body)
+    {
+        var rows = store.All("paymentApplications").Where(row => Has(row, Text(body, "keyword"), "orderName", "customerName", "remark")
+            && Is(row, body, "status") && Is(row, body, "accountId") && Is(row, body, "payDate") && InDates(row, body, "createdAt")).ToList();
+        var page = PageOf(rows, body);
+        decimal Amount(string? status) => rows.Where(row => status is null || Text(row, "status") == status).Sum(row => Money(row, "amount"));
+        long Count(string status) => rows.Count(row => Text(row, "status") == status);
+        return Gateway(new JsonObject
+        {
+            ["data"] = page["data"]!.DeepClone(), ["total"] = rows.Count, ["totalAmount"] = Amount(null), ["pendingAmount"] = Amount("pending"),
+            ["pendingCount"] = Count("pending"), ["approvedCount"] = Count("approved"), ["rejectedCount"] = Count("rejected"), ["cancelledCount"] = Count("cancelled")
+        });
+    }
+
+    /// <summary>A new payment application, pending, for a known order and account.</summary>
+    public static IResult CreatePaymentApplication(Store store, JsonObject body)
+    {
+        var order = store.Find("paymentOrders", Long(body, "orderId") ?? 0);
+        var account = store.Find("financeAccounts", Long(body, "accountId") ?? 0);
+        if (order is null || account is null) return GatewayRefusal(order is null ? $"order {Long(body, "orderId")} not found" : $"account {Long(body, "accountId")} not found");
+        return Gateway(store.Add("paymentApplications", new JsonObject
+        {
+            ["orderId"] = Long(order, "id"), ["orderName"] = Text(order, "name"), ["customerId"] = Long(order, "customerId"), ["customerName"] = Text(order, "customerName"),
+            ["orderAmount"] = Money(order, "totalAmount"), ["amount"] = Money(body, "amount"), ["paymentTerm"] = Int(body, "paymentTerm") ?? 1,
+            ["accountId"] = Long(account, "id"), ["accountName"] = Text(account, "name"), ["status"] = "pending", ["payDate"] = Text(body, "payDate") ?? "",
+            ["remark"] = Text(body, "remark") ?? "", ["applicantId"] = 0, ["applicantName"] = "", ["createdAt"] = Today(), ["approvedAt"] = "", ["paidAt"] = "",
+            ["canApprove"] = true, ["canEdit"] = true, ["canDelete"] = true, ["canPay"] = false, ["canCancel"] = true
+        }));
+    }
+
+    /// <summary>Moves a payment application to a status and records the action in its history.</summary>
+    public static IResult PaymentAction(Store store, long id, string status, string action, string? remarks, params (string Key, JsonNode? Value)[] fields)
+    {
+        var row = store.Update("paymentApplications", id, With(new JsonObject { ["status"] = status, ["canApprove"] = false, ["canPay"] = status == "approved" }, fields));
+        if (row is null) return GatewayError(404, $"paymentApplications {id} not found");
+        store.Add("paymentHistory", new JsonObject { ["applicationId"] = id, ["action"] = action, ["amount"] = Money(row, "amount"), ["remarks"] = remarks ?? "", ["operatorName"] = "", ["operatorRole"] = "", ["createdAt"] = Today() });
+        return Gateway(row);
+    }
+
+    /// <summary>Approves the pending applications among the ids; the others are skipped.</summary>
+    public static IResult BatchApprove(Store store, JsonObject body)
+    {
+        var skipped = new JsonArray();
+        int approved = 0;
+        foreach (long id in body["ids"]?.AsArray().Select(node => node!.GetValue<long>()) ?? [])
+        {
+            if (Text(store.Find("paymentApplications", id) ?? new JsonObject(), "status") != "pending") { skipped.Add(id); continue; }
+            PaymentAction(store, id, "approved", "approve", Text(body, "remarks"), ("approvedAt", Today()));
+            approved++;
+        }
+        return Gateway(new JsonObject { ["approvedCount"] = approved, ["skippedIds"] = skipped });
+    }
+
+    public static IResult PaymentDetail(Store store, long id) => store.Find("paymentApplications", id) is { } row
+        ? Gateway(new JsonObject
+        {
+            ["application"] = row,
+            ["history"] = Array(store.All("paymentHistory").Where(item => Long(item, "applicationId") == id)),
+            ["attachments"] = Array(store.All("paymentAttachments").Where(item => Long(item, "applicationId") == id).Select(item => { item.Remove("content"); return item; }))
+        })
+        : GatewayError(404, $"paymentApplications {id} not found");
+
+    public static async Task<IResult> UploadPaymentAttachment(Store store, HttpRequest request)
+    {
+        var form = await request.ReadFormAsync();
+        long id = long.TryParse(form["id"], out var value) ? value : 0;
+        if (store.Find("paymentApplications", id) is null || form.Files.GetFile("file") is not { } file) return GatewayError(404, $"paymentApplications {id} not found");
+        using var content = new MemoryStream();
+        await file.CopyToAsync(content);
+        return Gateway(store.Add("paymentAttachments", new JsonObject
+        {
+            ["applicationId"] = id, ["fileName"] = file.FileName, ["fileSize"] = file.Length, ["uploader"] = "", ["uploadedAt"] = Today(), ["url"] = "", ["isLocal"] = false,
+            ["content"] = Convert.ToBase64String(content.ToArray())
+        }));
+    }
+
+    public static IResult PaymentAttachment(Store store, JsonObject query) =>
+        store.Find("paymentAttachments", Long(query, "attachmentId") ?? 0) is { } row && Long(row, "applicationId") == Long(query, "id")
+            ? Results.File(Convert.FromBase64String(Text(row, "content") ?? ""), "application/octet-stream", Text(row, "fileName"))
+            : GatewayError(404, $"paymentAttachments {Long(query, "attachmentId")} not found");
+}
