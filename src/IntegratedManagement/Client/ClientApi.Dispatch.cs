@@ -190,6 +190,10 @@ internal sealed partial class ClientApi
                     if (last) return new HttpAttempt(false, null, error.Message);
                     continue;
                 }
+                catch (TimeoutException) when (token.IsCancellationRequested)
+                {
+                    throw new OperationCanceledException(token);
+                }
             }
 
             if (response.IsSuccessStatusCode) return new HttpAttempt(true, response, null);
