@@ -187,12 +187,12 @@ internal sealed partial class ClientApi
             Amount("unitPrice", "unit_price"));
     }
 
-    /// <summary>A customer of the receivables: the display label names it, else its name.</summary>
+    /// <summary>A customer of the receivables: the display label names it, else its name; the phone is phone, else contact.</summary>
     private static ReceivableCustomer ReceivableCustomerFromExpander(JsonElement item) => new(
         StringProp(item, "display_label", StringProp(item, "name")),
         Int64Prop(item, "id") is var id and > 0 ? id : null,
         StringProp(item, "contactName"),
-        StringProp(item, "phone"),
+        StringProp(item, "phone", StringProp(item, "contact")),
         DecimalProp(item, "balance"));
 
     /// <summary>

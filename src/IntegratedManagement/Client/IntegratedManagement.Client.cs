@@ -62,11 +62,10 @@ internal sealed partial class ClientApi : IDisposable
             // Rows whose id reads as 0 are skipped, so entries without an id never reach the
             // picker.
             if (id == 0) continue;
-            // ContactName accepts contactName, then contact_name.
             result.Add(new ExpenseCustomerOption(
                 id,
                 StringProp(item, "name", ""),
-                StringProp(item, "contactName", StringProp(item, "contact_name", "")),
+                StringProp(item, "contactName", ""),
                 StringProp(item, "contact", ""),
                 StringProp(item, "managerName", "")));
         }
