@@ -35,7 +35,8 @@ public class ClientApiGatewayTests(StandInServer server)
 
         var page = await api.GetExpenseRequestsAsync(2, 1, null, null, null, null);
 
-        Assert.Equal(2, page.Total);
+        // Four expense requests are seeded (gateway.json, then logistics.json); page 2 of 1 is the second.
+        Assert.Equal(4, page.Total);
         Assert.Equal("快递费", Assert.Single(page.List).Purpose);
         Assert.Equal(2, page.Page);
     }
@@ -47,7 +48,7 @@ public class ClientApiGatewayTests(StandInServer server)
 
         var page = await api.GetExpenseRequestsAsync(2, 1, null, null, null, null);
 
-        Assert.Equal(2, page.Total);
+        Assert.Equal(4, page.Total);
         Assert.Equal(2L, Assert.Single(page.List).Id);
     }
 
