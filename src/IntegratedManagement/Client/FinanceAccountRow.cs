@@ -11,5 +11,9 @@ namespace IntegratedManagement.Client {
         decimal Balance,
         decimal CurrentBalance,
         string Description,
-        int Status);
+        int Status)
+    {
+        /// <summary>The account's short code, shown first in the accounts grid.</summary>
+        public string Code { get; init; } = "";
+    }
 }

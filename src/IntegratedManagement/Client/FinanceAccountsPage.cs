@@ -1,5 +1,3 @@
-using IntegratedManagement.Client.Models;
-
 namespace IntegratedManagement.Client;
 
 internal sealed class FinanceAccountsPage : UserControl

@@ -1,4 +1,4 @@
-using IntegratedManagement.Client.FinanceReports;
+using FinanceReports;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -65,25 +65,25 @@ internal sealed class FinanceLedgerPage : UserControl
         _period = ReferenceUi.Text(baa.dvb.fH(), 9F, color: FinanceReportView.Muted);
         _incomePeriod = ReferenceUi.Text(baa.dvb.fH(), 9F, color: FinanceReportView.Green);
         _expensePeriod = ReferenceUi.Text(baa.dvb.fH(), 9F, color: FinanceReportView.Orange);
-        _stats = FinanceReportView.CreateCardRow(4, 105);
-        _months = FinanceReportView.CreateCardRow(6, 100, 2);
+        _stats = FinanceReportView.MetricGrid(4, 105, 1);
+        _months = FinanceReportView.MetricGrid(6, 100, 2);
         _incomeGrid = new DataGridView();
         _expenseGrid = new DataGridView();
         _incomeAnnual = new DataGridView();
         _expenseAnnual = new DataGridView();
         _boldRows = ReferenceUi.Font(9F, true);
-        var page = FinanceReportView.CreatePage();
+        var page = FinanceReportView.CreateStack();
         var print = Button(baa.dvb.XM(), baa.dvb.Xm());
         var excel = Button(cost ? baa.dvb.Xj() : baa.dvb.XK(), cost ? baa.dvb.Xn() : baa.dvb.XN());
-        var query = ReferenceUi.Button(baa.dvb.XO(), accent: true, width: 108);
+        var query = ReferenceUi.Button(baa.dvb.XO(), primary: true, width: 108);
         query.Click += (_, _) => Print();
-        FinanceReportView.AddFull(page, FinanceReportView.CreateHero(Title, cost ? baa.dvb.XP() : baa.dvb.Xo(), cost ? [_heroYear, print, excel, query] : [print, excel, query]), 18);
-        FinanceReportView.AddFull(page, _stats, 9);
-        var date = FinanceReportView.CreatePanel(baa.dvb.Xp(), baa.dvb.fH(), out var dateLayout);
+        FinanceReportView.AddRow(page, FinanceReportView.PageHeader(Title, cost ? baa.dvb.XP() : baa.dvb.Xo(), cost ? [_heroYear, print, excel, query] : [print, excel, query]), 18);
+        FinanceReportView.AddRow(page, _stats, 9);
+        var date = FinanceReportView.Section(baa.dvb.Xp(), baa.dvb.fH(), out var dateLayout);
         var filter = ReferenceUi.Flow(47);
         _month.Items.AddRange([baa.dvb.XL(), .. Months.Select(month => month.ToString(baa.dvb.Uu()) + baa.dvb.Xl())]);
         _month.SelectedIndex = 0;
-        var monthly = ReferenceUi.Button(baa.dvb.su(), accent: true, width: 77);
+        var monthly = ReferenceUi.Button(baa.dvb.su(), primary: true, width: 77);
         var reset = ReferenceUi.Button(baa.dvb.jw(), width: 77);
         monthly.Click += async (_, _) => await LoadDataAsync();
         reset.Click += async (_, _) =>
@@ -93,19 +93,19 @@ internal sealed class FinanceLedgerPage : UserControl
             await LoadDataAsync();
         };
         filter.Controls.AddRange([Label(baa.dvb.XQ()), _year, Label(baa.dvb.Xq()), _month, monthly, reset, _period]);
-        FinanceReportView.AddFull(dateLayout, filter, 0);
-        FinanceReportView.AddFull(page, date, 18);
-        var months = FinanceReportView.CreatePanel(cost ? baa.dvb.Xr() : baa.dvb.XR(), cost ? baa.dvb.Xs() : baa.dvb.XS(), out var monthLayout);
-        FinanceReportView.AddFull(monthLayout, _months, 0);
-        FinanceReportView.AddFull(page, months, 18);
+        FinanceReportView.AddRow(dateLayout, filter, 0);
+        FinanceReportView.AddRow(page, date, 18);
+        var months = FinanceReportView.Section(cost ? baa.dvb.Xr() : baa.dvb.XR(), cost ? baa.dvb.Xs() : baa.dvb.XS(), out var monthLayout);
+        FinanceReportView.AddRow(monthLayout, _months, 0);
+        FinanceReportView.AddRow(page, months, 18);
         if (!cost)
-            FinanceReportView.AddFull(page, CreateTable(baa.dvb.XT(), baa.dvb.Xt(), baa.dvb.XU(), _incomeGrid, _incomePeriod, income: true), 18);
-        FinanceReportView.AddFull(page, CreateTable(cost ? baa.dvb.XV() : baa.dvb.Xu(), cost ? baa.dvb.XW() : baa.dvb.Xv(), cost ? baa.dvb.XX() : baa.dvb.Xw(), _expenseGrid, _expensePeriod, income: false), 18);
+            FinanceReportView.AddRow(page, CreateTable(baa.dvb.XT(), baa.dvb.Xt(), baa.dvb.XU(), _incomeGrid, _incomePeriod, income: true), 18);
+        FinanceReportView.AddRow(page, CreateTable(cost ? baa.dvb.XV() : baa.dvb.Xu(), cost ? baa.dvb.XW() : baa.dvb.Xv(), cost ? baa.dvb.XX() : baa.dvb.Xw(), _expenseGrid, _expensePeriod, income: false), 18);
         if (cost)
         {
-            FinanceReportView.AddFull(page, FinanceReportView.CreatePanel(baa.dvb.Xx(), baa.dvb.XY(), out _structure), 18);
+            FinanceReportView.AddRow(page, FinanceReportView.Section(baa.dvb.Xx(), baa.dvb.XY(), out _structure), 18);
         }
-        Controls.Add(FinanceReportView.CreateScrollPage(page));
+        Controls.Add(FinanceReportView.WrapPage(page));
         // The two year boxes mirror each other; SyncYear's flag stops the echo back from the
         // target box.
         _year.SelectedIndexChanged += (_, _) => SyncYear(_year, _heroYear);
@@ -151,13 +151,13 @@ internal sealed class FinanceLedgerPage : UserControl
 
     private Control CreateTable(string title, string summary, string hint, DataGridView grid, Label range, bool income)
     {
-        var panel = FinanceReportView.CreatePanel(title, hint, out var layout, range);
-        FinanceReportView.ConfigureGrid(grid);
+        var panel = FinanceReportView.Section(title, hint, out var layout, range);
+        FinanceReportView.StyleGrid(grid);
         AddColumn(baa.dvb.Xy(), summary, 220, true);
         for (var month = 1; month <= 12; month++)
             AddColumn(baa.dvb.XZ() + month, month.ToString(baa.dvb.Uu()) + baa.dvb.Xl(), 104);
         var annual = income ? _incomeAnnual : _expenseAnnual;
-        FinanceReportView.ConfigureGrid(annual);
+        FinanceReportView.StyleGrid(annual);
         // The annual grid does not scroll on its own; its rows are added in step with the main
         // grid's rows, and the host is sized to show every row.
         annual.ScrollBars = ScrollBars.None;
@@ -194,7 +194,7 @@ internal sealed class FinanceLedgerPage : UserControl
             if (vertical >= 0 && grid.Rows.Count > 0)
                 grid.FirstDisplayedScrollingRowIndex = Math.Min(vertical, grid.Rows.Count - 1);
         };
-        FinanceReportView.AddFull(layout, hostControl, 0);
+        FinanceReportView.AddRow(layout, hostControl, 0);
         void AddColumn(string name, string header, int width, bool first = false)
         {
             var column = new DataGridViewTextBoxColumn
@@ -274,16 +274,16 @@ internal sealed class FinanceLedgerPage : UserControl
                 .FirstOrDefault();
             // For the whole year the average divides by 12 no matter how many months hold data
             // (120000 gives 10000); for one month it shows that month's amount.
-            FinanceReportView.ReplaceCard(_stats, 0, baa.dvb.xB(), FinanceReportView.Money(expense), Period + baa.dvb.xb(), FinanceReportView.Orange, baa.dvb.vX()); FinanceReportView.ReplaceCard(_stats, 1, baa.dvb.xC(), FinanceReportView.Money(SelectedMonth is null ? expense / 12 : expense), SelectedMonth is null ? baa.dvb.xc() : baa.dvb.xD(), FinanceReportView.Blue, baa.dvb.xd());
-            FinanceReportView.ReplaceCard(_stats, 2, baa.dvb.xE(), FinanceReportView.Percent(rate), baa.dvb.xe(), FinanceReportView.Purple, baa.dvb.xF());
-            FinanceReportView.ReplaceCard(_stats, 3, baa.dvb.xf(), FinanceReportView.Money(income), baa.dvb.xG() + (subject?.Name ?? baa.dvb.xg()), FinanceReportView.Green, baa.dvb.vX());
+            FinanceReportView.AddMetric(_stats, 0, baa.dvb.xB(), FinanceReportView.Money(expense), Period + baa.dvb.xb(), FinanceReportView.Orange, baa.dvb.vX()); FinanceReportView.AddMetric(_stats, 1, baa.dvb.xC(), FinanceReportView.Money(SelectedMonth is null ? expense / 12 : expense), SelectedMonth is null ? baa.dvb.xc() : baa.dvb.xD(), FinanceReportView.Blue, baa.dvb.xd());
+            FinanceReportView.AddMetric(_stats, 2, baa.dvb.xE(), FinanceReportView.Percent(rate), baa.dvb.xe(), FinanceReportView.Purple, baa.dvb.xF());
+            FinanceReportView.AddMetric(_stats, 3, baa.dvb.xf(), FinanceReportView.Money(income), baa.dvb.xG() + (subject?.Name ?? baa.dvb.xg()), FinanceReportView.Green, baa.dvb.vX());
         }
         else
         {
-            FinanceReportView.ReplaceCard(_stats, 0, baa.dvb.xH(), FinanceReportView.Money(income), Period + baa.dvb.xh(), FinanceReportView.Blue, baa.dvb.xd());
-            FinanceReportView.ReplaceCard(_stats, 1, baa.dvb.xI(), FinanceReportView.Money(expense), Period + baa.dvb.xi(), FinanceReportView.Orange, baa.dvb.vX());
-            FinanceReportView.ReplaceCard(_stats, 2, baa.dvb.xJ(), FinanceReportView.Signed(net), baa.dvb.xj(), FinanceReportView.Green, baa.dvb.vX());
-            FinanceReportView.ReplaceCard(_stats, 3, baa.dvb.xK(), FinanceReportView.Percent(rate), baa.dvb.xk(), FinanceReportView.Purple, baa.dvb.xF());
+            FinanceReportView.AddMetric(_stats, 0, baa.dvb.xH(), FinanceReportView.Money(income), Period + baa.dvb.xh(), FinanceReportView.Blue, baa.dvb.xd());
+            FinanceReportView.AddMetric(_stats, 1, baa.dvb.xI(), FinanceReportView.Money(expense), Period + baa.dvb.xi(), FinanceReportView.Orange, baa.dvb.vX());
+            FinanceReportView.AddMetric(_stats, 2, baa.dvb.xJ(), FinanceReportView.SignedMoney(net), baa.dvb.xj(), FinanceReportView.Green, baa.dvb.vX());
+            FinanceReportView.AddMetric(_stats, 3, baa.dvb.xK(), FinanceReportView.Percent(rate), baa.dvb.xk(), FinanceReportView.Purple, baa.dvb.xF());
         }
 
         for (var month = 0; month < 12; month++)
@@ -292,7 +292,7 @@ internal sealed class FinanceLedgerPage : UserControl
             var summary = _cost
                 ? baa.dvb.xL() + Money(incomeValues[month]) + baa.dvb.xM() + FinanceReportView.Percent(incomeValues[month] == 0 ? 0 : 100 * expenseValues[month] / incomeValues[month])
                 : baa.dvb.xL() + Money(incomeValues[month]) + baa.dvb.xl() + Money(expenseValues[month]);
-            FinanceReportView.ReplaceCard(_months, month, (month + 1).ToString(baa.dvb.Uu()) + baa.dvb.Xl(), _cost ? FinanceReportView.Money(expenseValues[month]) : FinanceReportView.Signed(monthlyNet), summary, _cost ? FinanceReportView.Orange : monthlyNet < 0 ? FinanceReportView.Red : FinanceReportView.Green, null);
+            FinanceReportView.AddMetric(_months, month, (month + 1).ToString(baa.dvb.Uu()) + baa.dvb.Xl(), _cost ? FinanceReportView.Money(expenseValues[month]) : FinanceReportView.SignedMoney(monthlyNet), summary, _cost ? FinanceReportView.Orange : monthlyNet < 0 ? FinanceReportView.Red : FinanceReportView.Green, null);
         }
 
         // Only cost mode creates the structure panel.
@@ -326,10 +326,10 @@ internal sealed class FinanceLedgerPage : UserControl
             // Resizing the box resizes the bar, and that in turn recomputes the fill.
             box.Resize += (_, _) => bar.Width = box.Width;
             box.Controls.AddRange([name, bar]);
-            FinanceReportView.AddFull(_structure, box, 8);
+            FinanceReportView.AddRow(_structure, box, 8);
         }
         if (ranked.Length == 0)
-            FinanceReportView.AddFull(_structure, ReferenceUi.Text(baa.dvb.xm(), 9F, color: FinanceReportView.Muted), 0);
+            FinanceReportView.AddRow(_structure, ReferenceUi.Text(baa.dvb.xm(), 9F, color: FinanceReportView.Muted), 0);
     }
 
     /// <summary>
@@ -398,7 +398,7 @@ internal sealed class FinanceLedgerPage : UserControl
 
         DataGridViewRow AddRow(string caption, decimal[] values, Color color = default)
         {
-            var row = grid.Rows[grid.Rows.Add([caption, .. values.Select(FinanceReportView.Value)])];
+            var row = grid.Rows[grid.Rows.Add([caption, .. values.Select(FinanceReportView.Amount)])];
             // The annual cell always sums all twelve months, whatever month is selected.
             var annualRow = annual.Rows[annual.Rows.Add(FinanceReportView.Money(values.Sum()))];
             if (!color.IsEmpty) row.DefaultCellStyle.BackColor = annualRow.DefaultCellStyle.BackColor = color;
@@ -419,7 +419,7 @@ internal sealed class FinanceLedgerPage : UserControl
         var sections = new List<FinanceReportView.PrintSection>();
         if (!_cost) sections.Add(Section(baa.dvb.XT(), baa.dvb.xH(), _report.Income));
         sections.Add(Section(_cost ? baa.dvb.XV() : baa.dvb.Xu(), baa.dvb.xI(), _report.Expense));
-        FinanceReportView.Print(this, Title, Period, sections);
+        FinanceReportView.PrintPreview(this, Title, Period, sections);
 
         FinanceReportView.PrintSection Section(string title, string summary, LedgerCategory category)
         {
@@ -433,5 +433,5 @@ internal sealed class FinanceLedgerPage : UserControl
     /// <summary>
     /// Builds the label, the twelve formatted values and their sum as the annual figure.
     /// </summary>
-    internal static string[] Values(string label, decimal[] amounts) => [label, .. amounts.Select(FinanceReportView.Value), FinanceReportView.Money(amounts.Sum())];
+    internal static string[] Values(string label, decimal[] amounts) => [label, .. amounts.Select(FinanceReportView.Amount), FinanceReportView.Money(amounts.Sum())];
 }

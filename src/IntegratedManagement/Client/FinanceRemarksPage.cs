@@ -174,8 +174,8 @@ internal sealed class FinanceRemarksPage : UserControl
         AddColumn(Strings.IdProp, Strings.Id, 60);
         AddColumn(nameof(FinanceRemarkRow.Remark), Strings.Remark, 220);
         AddColumn(nameof(FinanceRemarkRow.Type), Strings.Type, 100);
-        AddColumn(nameof(FinanceRemarkRow.CreateTime), Strings.CreatedAt, 135);
-        AddColumn(nameof(FinanceRemarkRow.UpdateTime), Strings.UpdatedAt, 135);
+        AddColumn(nameof(FinanceRemarkRow.CreatedAt), Strings.CreatedAt, 135);
+        AddColumn(nameof(FinanceRemarkRow.UpdatedAt), Strings.UpdatedAt, 135);
         var actions = new DataGridViewTextBoxColumn { Name = "Actions", HeaderText = Strings.MobileColumn, FillWeight = 110, SortMode = DataGridViewColumnSortMode.NotSortable };
         _grid.Columns.Add(actions);
         _grid.CellFormatting += (_, e) =>

@@ -66,7 +66,7 @@ namespace IntegratedManagement.Client
             row.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             var copy = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty };
             var title = ReferenceUi.Text(titleText, 15, true, Heading);
-            var subtitle = ReferenceUi.Text(subtitleText, 9, foreColor: Muted); subtitle.Location = new Point(0, 32); subtitle.AutoSize = false; subtitle.AutoEllipsis = true; subtitle.Height = 24;
+            var subtitle = ReferenceUi.Text(subtitleText, 9, color: Muted); subtitle.Location = new Point(0, 32); subtitle.AutoSize = false; subtitle.AutoEllipsis = true; subtitle.Height = 24;
             copy.Resize += (_, _) => subtitle.Width = copy.ClientSize.Width;
             copy.Controls.AddRange(new Control[] { title, subtitle });
             var actionPanel = ReferenceUi.Flow(45);
@@ -92,7 +92,7 @@ namespace IntegratedManagement.Client
             header.Controls.Add(ReferenceUi.Text(titleText, 12f, true, Heading));
             // When a tag is present, 145 is kept free on the right so the subtitle ellipsis stops
             // short of it.
-            if (subtitleText.Length > 0) { var sub = ReferenceUi.Text(subtitleText, 9, foreColor: Muted); sub.Location = new Point(0, 25); sub.AutoSize = false; sub.AutoEllipsis = true; sub.Height = 23; header.Resize += (_, _) => sub.Width = Math.Max(0, header.Width - (tag == null ? 0 : 145)); header.Controls.Add(sub); }
+            if (subtitleText.Length > 0) { var sub = ReferenceUi.Text(subtitleText, 9, color: Muted); sub.Location = new Point(0, 25); sub.AutoSize = false; sub.AutoEllipsis = true; sub.Height = 23; header.Resize += (_, _) => sub.Width = Math.Max(0, header.Width - (tag == null ? 0 : 145)); header.Controls.Add(sub); }
             // The tag is pinned to the right edge whenever either the header or the tag changes
             // size.
             if (tag != null) { header.Controls.Add(tag); header.Resize += (_, _) => tag.Location = new(Math.Max(0, header.Width - tag.Width), 6); tag.SizeChanged += (_, _) => tag.Location = new(Math.Max(0, header.Width - tag.Width), 6); }
@@ -118,7 +118,7 @@ namespace IntegratedManagement.Client
             // With an icon, the text moves right past the 45-unit icon and the value is shown
             // above the title.
             var x = icon == null ? 13 : 65;
-            var main = ReferenceUi.Text(valueText, icon == null ? 11 : 14, true, icon == null ? accent : Heading); var title = ReferenceUi.Text(titleText, 10, true, Text); var hint = ReferenceUi.Text(hintText, 8.5f, foreColor: Muted);
+            var main = ReferenceUi.Text(valueText, icon == null ? 11 : 14, true, icon == null ? accent : Heading); var title = ReferenceUi.Text(titleText, 10, true, Text); var hint = ReferenceUi.Text(hintText, 8.5f, color: Muted);
             title.Location = new(x, icon == null ? 11 : 38); main.Location = new(x, icon == null ? 33 : 12); hint.Location = new(x, icon == null ? 59 : 63);
             foreach (var item in new[] { main, title, hint }) { item.AutoSize = false; item.AutoEllipsis = true; item.Height = 23; }
             tile.Resize += delegate { foreach (var item in new[] { main, title, hint }) item.Width = Math.Max(0, tile.Width - x - 6); };

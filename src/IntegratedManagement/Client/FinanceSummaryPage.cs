@@ -5,6 +5,8 @@ namespace IntegratedManagement.Client;
 
 internal sealed class FinanceSummaryPage : UserControl
 {
+    /// <summary>The whole company's monthly figures of a year: the yearly view.</summary>
+    internal const string CompanyScope = "company";
     private readonly ClientApi _api;
     private readonly string _mode;
     private readonly ComboBox _year = new();

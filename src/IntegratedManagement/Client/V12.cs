@@ -134,7 +134,7 @@ internal static class V12
         /// <summary>An account row: the balance is its amount.</summary>
         public static FinanceAccountRow Account(JsonElement e) => new(DynamicLooseCodec.ReadLong(e, "id") ?? 0, DynamicLooseCodec.ReadString(e, "name") ?? "",
             DynamicLooseCodec.ReadString(e, "type") ?? "", DynamicLooseCodec.ReadDecimal(e, "amount") ?? 0, DynamicLooseCodec.ReadDecimal(e, "currentBalance") ?? 0,
-            DynamicLooseCodec.ReadString(e, "description") ?? "", DynamicLooseCodec.TryReadInt(e, "status") ?? 0);
+            DynamicLooseCodec.ReadString(e, "description") ?? "", DynamicLooseCodec.TryReadInt(e, "status") ?? 0) { Code = DynamicLooseCodec.ReadString(e, "code") ?? "" };
 
         /// <summary>
         /// Builds the sales summary: the months shown (all twelve, or the chosen one), one profit and one
