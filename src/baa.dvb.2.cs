@@ -119,7 +119,8 @@ internal partial class baa
         // Not a text: the JSON options the order family reads answers with (web defaults: camelCase, case-insensitive).
         internal static System.Text.Json.JsonSerializerOptions RD() => new(System.Text.Json.JsonSerializerDefaults.Web);
         internal static string RW() => nameof(RW);
-        internal static string RX() => nameof(RX);
+        // A bound member name (DisplayMember, DataPropertyName) of rows that carry a Name: the plainest, Name.
+        internal static string RX() => "Name";
         internal static string UH() => nameof(UH);
         internal static string Ua() => nameof(Ua);
         internal static string aNE() => nameof(aNE);

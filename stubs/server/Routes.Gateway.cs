@@ -36,6 +36,7 @@ public static partial class Routes
         app.MapGet("/EffectiveFinanceReconciliationDraftLastPath", () => Api.Gateway(store.All("financeReconciliationDrafts").LastOrDefault()));
         app.MapPost("/EffectiveFinanceReconciliationDraftSavePath", async (HttpRequest r) => { var draft = Api.WithFields(await Api.JsonBody(r), ("updatedAt", DateTime.Now)); Api.ClearRows(store, "financeReconciliationDrafts"); return Api.Gateway(store.Add("financeReconciliationDrafts", draft)); });
         app.MapPost("/EffectiveFinanceReconciliationDraftDeletePath", () => Api.Gateway(Api.ClearRows(store, "financeReconciliationDrafts")));
+        app.MapPost("/EffectiveFinanceReconciliationVerifyPath", (HttpRequest r) => Api.ReconcileUpload(store, r));
 
         // Expense requests and managed expenses (POST to the expenses path lists with pageNum, else creates).
         app.MapPost("/EffectiveFinanceExpenseRequestsPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.Gateway(Api.PageOf(Api.ExpenseRequests(store, f), f)); });

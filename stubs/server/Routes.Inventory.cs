@@ -7,5 +7,7 @@ public static partial class Routes
     {
         foreach (var area in new[] { "/api/desktop/inventory", "/api/desktop/order-sales" })
             app.MapGet(area + "/lookups", (string? kind, string? keyword) => Api.Lookups(store, kind, keyword));
+        // The area's root with a year is the finance ledger (GetFinanceLedgerAsync sends "?year=" as a fragment).
+        app.MapGet("/api/desktop/inventory", (int year) => Api.Ok(Api.Ledger(store, year)));
     }
 }

@@ -41,12 +41,12 @@ public static partial class Routes
         app.MapPost(L + "/finance/subjects/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "financeSubjects", id, body));
         app.MapDelete(L + "/finance/subjects/{id:long}", (long id) => Api.LogiRemove(store, "financeSubjects", id));
         app.MapPost(L + "/finance/subjects/batch-delete", (JsonObject body) => Api.Ok(new JsonObject { ["deleted"] = (body["ids"] as JsonArray ?? new JsonArray()).Count(id => store.Remove("financeSubjects", id?.GetValue<long>() ?? 0)) }));
-        app.MapPost(L + "/finance/accounts", (JsonObject body) => Api.LogiAdd(store, "financeAccounts", body));
-        app.MapPost(L + "/finance/accounts/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "financeAccounts", id, body));
+        app.MapPost(L + "/finance/accounts", (JsonObject body) => Api.LogiAdd(store, "financeAccounts", Api.FinanceAccount(body, created: true)));
+        app.MapPost(L + "/finance/accounts/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "financeAccounts", id, Api.FinanceAccount(body, created: false)));
         app.MapDelete(L + "/finance/accounts/{id:long}", (long id) => Api.LogiRemove(store, "financeAccounts", id));
-        app.MapPost(L + "/finance/records", (JsonObject body) => Api.LogiAdd(store, "financeRecords", body));
-        app.MapPost(L + "/finance/records/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "financeRecords", id, body));
-        app.MapDelete(L + "/finance/records/{id:long}", (long id) => Api.LogiRemove(store, "financeRecords", id));
+        app.MapPost(L + "/finance/records", (JsonObject body) => Api.LogiAdd(store, "financeTransactions", Api.FinanceRecord(store, body)));
+        app.MapPost(L + "/finance/records/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "financeTransactions", id, Api.FinanceRecord(store, body)));
+        app.MapDelete(L + "/finance/records/{id:long}", (long id) => Api.LogiRemove(store, "financeTransactions", id));
         app.MapGet("/api/ticket-types", (string? keyword, int? page, int? limit) => Api.LogiPage(Api.LogiMatching(store.All("ticketTypes"), keyword, "name"), page ?? 1, limit ?? 200));
         app.MapPost(L + "/ticket-types", (JsonObject body) => Api.Ok(store.Add("ticketTypes", Api.TicketType(store, body))));
         app.MapPost(L + "/ticket-types/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "ticketTypes", id, Api.TicketType(store, body)));

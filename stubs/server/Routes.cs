@@ -14,5 +14,6 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
+        MapFinanceBooks(app, store);
     }
 }

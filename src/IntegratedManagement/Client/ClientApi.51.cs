@@ -33,7 +33,7 @@ internal sealed partial class ClientApi : IDisposable
         // never sent as "0,015".
         body.Add(new StringContent(form.FeeRate.ToString(System.Globalization.CultureInfo.InvariantCulture)), "feeRate");
         // The file stays open until the method returns, after the upload has been sent.
-        await using var stream = File.OpenRead(filePath);
+        using var stream = File.OpenRead(filePath);
         using var content = new StreamContent(stream);
         body.Add(content, "file", Path.GetFileName(filePath));
         using var res = await _http.PostAsync("/api/print/finance-reconciliation/import-csv", body, token);
@@ -46,16 +46,5 @@ internal sealed partial class ClientApi : IDisposable
             throw new InvalidDataException("Invalid finance reconciliation response.");
         }
         return data;
-    }
-    private async Task SendJsonAsync<T>(HttpMethod method, string path, T value)
-    {
-        using var req = new HttpRequestMessage(method, string.Concat("API_PREFIX", path));
-        // DELETE requests go out with no body, so the value is ignored.
-        if (method != HttpMethod.Delete)
-        {
-            req.Content = JsonContent.Create(value, null, _json);
-        }
-        using var res = await _http.SendAsync(req);
-        await EnsureSuccessAsync(res, default);
     }
 }
