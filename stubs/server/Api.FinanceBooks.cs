@@ -86,20 +86,20 @@ public static partial class Api
     {
         var form = await request.ReadFormAsync();
         if (form.Files.GetFile("file") is not { } file)
-            return Refused(400, "file is required");
+            return FinanceRefusal(400, "file is required");
         using var reader = new StreamReader(file.OpenReadStream());
         var lines = (await reader.ReadToEndAsync()).Replace("\r", "").Split('\n');
         string Form(string key) => form[key].ToString();
         decimal Number(string key) => decimal.TryParse(Form(key), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : 0;
         long accountId = (long)Number("accountId");
         if (store.Find("financeAccounts", accountId) is not { } account)
-            return Refused(404, $"financeAccounts {accountId} not found");
+            return FinanceRefusal(404, $"financeAccounts {accountId} not found");
         var result = Reconcile(store, account, Form("startDate"), Form("endDate"), Form("isQrSettlement") == "true", (int)Number("settlementDelayDays"), Number("feeRate"), file.FileName, lines);
-        return result is null ? Refused(400, "no header row naming date and amount") : Gateway(result);
+        return result is null ? FinanceRefusal(400, "no header row naming date and amount") : Gateway(result);
     }
 
     /// <summary>A refusal both transports read: the gateway's msg and the core's message.</summary>
-    static IResult Refused(int status, string message) =>
+    static IResult FinanceRefusal(int status, string message) =>
         Results.Json(new JsonObject { ["code"] = status, ["msg"] = message, ["message"] = message }, statusCode: status);
 
     static JsonObject? Reconcile(Store store, JsonObject account, string start, string end, bool qr, int delayDays, decimal feeRate, string fileName, string[] lines)
