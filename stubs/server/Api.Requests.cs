@@ -66,7 +66,8 @@ public static partial class Api
 
     /// <summary>
     /// The customer list with the filters the client sends: keyword (name or contact), level and tax
-    /// level ("all" for any), manager, industry, active/inactive, then page and pageSize.
+    /// level ("all" for any), manager, industry, active/inactive, bookkeeping, deal, new this month,
+    /// then page and pageSize.
     /// </summary>
     public static IResult CustomerList(List<JsonObject> customers, IQueryCollection query)
     {
@@ -80,7 +81,10 @@ public static partial class Api
             (Text("managerId") == "" || Long(row, "managerId").ToString(CultureInfo.InvariantCulture) == Text("managerId")) &&
             (Text("industryId") == "" || Long(row, "industryId").ToString(CultureInfo.InvariantCulture) == Text("industryId")) &&
             (Text("active") != "true" || Long(row, "status") == 1) &&
-            (Text("inactive") != "true" || Long(row, "status") != 1)).ToList();
+            (Text("inactive") != "true" || Long(row, "status") != 1) &&
+            (Text("bookkeepingOnly") == "" || Deal(row) == (Text("bookkeepingOnly") == "true")) &&
+            (Text("deal") != "true" || Deal(row)) &&
+            (Text("newThisMonth") != "true" || NewThisMonth(row))).ToList();
         return Page(rows, int.TryParse(Text("page"), out var page) ? page : 1, int.TryParse(Text("pageSize"), out var size) ? size : 0);
     }
 

@@ -11,7 +11,7 @@ public static partial class Routes
     static void MapCustomers(WebApplication app, Store store)
     {
         app.MapGet("/api/customers", (HttpRequest request) => Api.CustomerList(store.All("customers"), request.Query));
-        app.MapGet("/in{id:long}", (long id) => Api.Record(store.All("customers"), id));
+        app.MapGet("/in{id:long}", (long id) => Api.Record(store.All("customers").Select(row => Api.WithRights(store, row)).ToList(), id));
         app.MapPost("/ig", (JsonObject body) => Api.Plain(new JsonObject { ["ih"] = Api.Number(store.Add("customers", Customer(body)), "id") }));
         app.MapPost("/ij{id:long}", (long id, JsonObject body) => store.Update("customers", id, Given(body)) is null ? Api.NotFound("customers", id) : Api.Plain(new JsonObject { ["ik"] = true }));
         app.MapGet("/uc{id:long}ud", (long id) => Api.Plain(Api.Array(store.All("customerFollows").Where(row => Api.Number(row, "customerId") == id))));
