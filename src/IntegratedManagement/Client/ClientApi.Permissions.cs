@@ -9,8 +9,8 @@ internal sealed partial class ClientApi
     /// <summary>A page or permission key the user may open: a loaded menu entry that can be viewed or managed.</summary>
     internal bool HasAccess(string key) => _moduleMenus.TryGetValue(key, out var menu) && (menu.CanView || menu.CanManage);
 
-    /// <summary>Write permission on a key: the same as CanManage, under the names the pages use.</summary>
-    internal bool CanWrite(string key) => CanManage(key);
+    /// <summary>Write permission on a key: the same as CanManage, under the names the pages use, bare or as the menus' rooted path.</summary>
+    internal bool CanWrite(string key) => CanManage(key) || CanManage(Normalize(key));
 
     internal bool a(string key) => CanManage(key);
 

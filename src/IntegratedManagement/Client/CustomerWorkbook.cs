@@ -1,7 +1,3 @@
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
-
 namespace IntegratedManagement.Client;
 
 /// <summary>The customer Excel files: the export of the list and the empty import template.</summary>
@@ -20,18 +16,10 @@ internal static class CustomerWorkbook
         row.IsBookkeeping ? "1" : "0", row.Status.ToString(), row.TaxLevel, row.FollowStatus, row.LastContactAt, row.NextFollowAt
     ];
 
-    /// <summary>Writes one sheet: the header row, then a row per record, every cell as text.</summary>
+    /// <summary>Writes one sheet (the shared workbook writer's): the header row, then a row per record; an existing file is replaced.</summary>
     internal static void Write(string fileName, IEnumerable<string> header, IEnumerable<IEnumerable<string>> rows)
     {
-        using var document = SpreadsheetDocument.Create(fileName, SpreadsheetDocumentType.Workbook);
-        var workbook = document.AddWorkbookPart();
-        workbook.Workbook = new Workbook();
-        var sheetPart = workbook.AddNewPart<WorksheetPart>();
-        var data = new SheetData();
-        foreach (var values in new[] { header }.Concat(rows))
-            data.Append(new Row(values.Select(value => new Cell { DataType = CellValues.InlineString, InlineString = new InlineString(new Text(value ?? string.Empty)) })));
-        sheetPart.Worksheet = new Worksheet(data);
-        workbook.Workbook.AppendChild(new Sheets(new Sheet { Id = workbook.GetIdOfPart(sheetPart), SheetId = 1U, Name = "Sheet1" }));
-        workbook.Workbook.Save();
+        File.Delete(fileName);
+        ReferenceExcel.Save(fileName, ("Sheet1", new[] { header }.Concat(rows).Select(row => row.ToArray()).ToArray()));
     }
 }
