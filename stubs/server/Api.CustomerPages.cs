@@ -118,6 +118,8 @@ public static partial class Api
     {
         if (file is null)
             return Results.Json(new { code = 400, message = "no file" }, statusCode: 400);
+        // The reader asks for the Windows code pages, which .NET holds apart.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         using var reader = ExcelReaderFactory.CreateReader(file.OpenReadStream());
         var errors = new JsonArray();
         var header = new List<string>();
@@ -226,7 +228,8 @@ public static partial class Api
 
     /// <summary>
     /// The contracts with their customers' names, filtered by keyword (customer, number or name) and
-    /// status ("all" for any), one page of them; a contract id asks for that one contract alone.
+    /// status ("all" for any), one page of them; a contract id asks for that one contract alone (none
+    /// when there is no such contract).
     /// </summary>
     public static IResult CustomerContracts(Store store, IQueryCollection query)
     {
@@ -241,7 +244,7 @@ public static partial class Api
         if (long.TryParse(query["contractId"], out var contractId) && contractId > 0)
         {
             if (rows.FirstOrDefault(row => Long(row, "id") == contractId) is not { } contract)
-                return NotFound("customerContracts", contractId);
+                return Plain(new JsonObject { ["ub"] = new JsonArray() });
             contract["ua"] = contractId;
             return Plain(new JsonObject { ["tz"] = contract });
         }

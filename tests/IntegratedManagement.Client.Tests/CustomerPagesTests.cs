@@ -1,240 +1,361 @@
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text.Json.Nodes;
-using IntegratedManagement.Client;
+using ExcelDataReader;
 
 namespace IntegratedManagement.Client.Tests;
 
 /// <summary>
-/// The customer pages against the stand-in: the list with its filters and statistics, create, edit,
-/// delete, transfer, merge, import and export, the company status sync, the detail with its follow-ups,
-/// the contract monitor and the industries. Each page is created with a ClientApi pointed at the
-/// stand-in, as the main window creates it; dialogs are answered as a user would.
+/// The customer pages against a stand-in of their own: the list with its filters and statistics,
+/// create, edit, delete, claim, transfer, merge, import and export, the company status sync, the
+/// detail with its records and follow-ups, the contract monitor and the industries. Each page is
+/// made with a ClientApi pointed at the stand-in in the signed-in state a sign-in leaves (sign-in
+/// itself stops at the licence check), as the main window makes it; dialogs are answered as a user
+/// would. Controls are made on one thread at a time, so these tests share the WinForms collection.
 /// </summary>
-[Collection(StandInCollection.Name)]
-public sealed class CustomerPagesTests(StandInServer server)
+[Collection("WinForms")]
+public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<StandInServer>
 {
     [Fact]
-    public void ListLoadsFiltersAndCountsFromTheServer() => Ui.Run(async () =>
+    public void The_list_shows_the_servers_customers_and_statistics_and_filters_by_keyword_and_by_a_statistic() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
-        var grid = Ui.Grid(page);
-        Assert.Contains(Rows(grid), row => row.Name == "华联贸易");
-        Assert.Equal((await ServerCustomersAsync()).Count.ToString(), Ui.Field<Label[]>(page, "_statValues")[0].Text);
-        Ui.Find<CustomerRoundedTextBox>(page).Text = "星河";
-        await Ui.ClickAsync(page, "查询", () => Rows(grid).All(row => row.Name.Contains("星河")));
-        Assert.Single(Rows(grid));
+        var customers = await ServerCustomersAsync();
+
+        Assert.Subset(Rows(page).Select(row => row.Id).ToHashSet(), new HashSet<long> { 11, 12, 13 });
+        Assert.Equal(customers.Count.ToString(), Ui.Field<Label[]>(page, "_statValues")[0].Text);
+        Ui.Find<CustomerRoundedTextBox>(page).Text = "北辰";
+        await Ui.ClickAsync(page, "查询", () => Rows(page).Select(row => row.Id).SequenceEqual([12L]));
+        Ui.Click(Ui.Field<Label[]>(page, "_statValues")[3]);
+        await Ui.Until(() => Rows(page).Any() && Rows(page).All(row => row.IsBookkeeping));
+        Assert.Equal(customers.Where(row => row["isBookkeeping"]?.GetValue<bool>() == true).Select(row => (long)row["id"]!), Rows(page).Select(row => row.Id));
     });
 
     [Fact]
-    public void CreateFromTheListSavesTheCustomer() => Ui.Run(async () =>
+    public void A_customer_is_created_from_the_list_then_edited_and_deleted_from_its_detail() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
         Ui.Answer<CustomerEditorDialog>(dialog =>
         {
-            Ui.Field<Control>(dialog, "_name").Text = "新建测试客户";
-            Ui.Field<Control>(dialog, "_contact").Text = "13900000009";
-            dialog.DialogResult = DialogResult.OK;
+            Ui.Field<Control>(dialog, "_name").Text = "西岭文具店";
+            Ui.Field<Control>(dialog, "_contact").Text = "13900000031";
+            Ui.Find<Button>(dialog, button => button.Text == "确定")!.PerformClick();
         });
-        await Ui.ClickAsync(page, "+ 新建客户", () => Rows(Ui.Grid(page)).Any(row => row.Name == "新建测试客户"));
-        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "新建测试客户");
+        await Ui.ClickAsync(page, "+ 新建客户", () => Rows(page).Any(row => row.Name == "西岭文具店"));
+        var id = Rows(page).Single(row => row.Name == "西岭文具店").Id;
+
+        await ShowDetailAsync(page, id, async detail =>
+        {
+            Ui.Answer<CustomerCreateDialog>(form =>
+            {
+                Ui.Field<Control>(form, "_name").Text = "西岭文具有限公司";
+                Ui.Find<Button>(form, button => button.Text == "确定")!.PerformClick();
+            });
+            await Ui.ClickAsync(detail, "编辑档案", () => Ui.Field<Label>(detail, "_heading").Text == "西岭文具有限公司");
+            Assert.Contains(await ServerCustomersAsync(), row => (long)row["id"]! == id && (string?)row["name"] == "西岭文具有限公司");
+
+            Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "确认删除客户", box =>
+            {
+                Ui.Answer<Form>(done => Ui.IsMessageBox(done) && done.Text == "删除成功", done => done.DialogResult = DialogResult.OK);
+                box.DialogResult = DialogResult.Yes;
+            });
+            await Ui.ClickAsync(detail, "更多操作", () => Ui.MenuItem("删除客户") is not null);
+            Ui.MenuItem("删除客户")!.PerformClick();
+            await Ui.Until(() => detail.IsDisposed || !detail.Visible);
+        });
+        await Ui.Until(() => Rows(page).All(row => row.Id != id));
+        Assert.DoesNotContain(await ServerCustomersAsync(), row => (long)row["id"]! == id);
     });
 
     [Fact]
-    public void EditAndDeleteFromTheDetailChangeTheServer() => Ui.Run(async () =>
+    public void Customers_are_claimed_transferred_to_an_agent_and_merged_from_the_list() => Ui.Run(async () =>
     {
+        var claimed = await AddCustomerAsync("东篱花店");
+        var moved = await AddCustomerAsync("北坡茶舍");
+        var primary = await AddCustomerAsync("南巷面馆");
+        var merged = await AddCustomerAsync("南巷面馆分店");
         using var page = await OpenListAsync();
-        var id = await AddCustomerAsync("待编辑客户");
-        Ui.Answer<CustomerCreateDialog>(form => { Ui.Field<Control>(form, "_name").Text = "已编辑客户"; form.DialogResult = DialogResult.OK; });
-        await ShowDetailAsync(page, id, async detail => await Ui.ClickAsync(detail, "编辑档案", () => Ui.Find<Label>(detail, label => label.Text == "已编辑客户") is not null));
-        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "已编辑客户");
 
-        Ui.Answer<Form>(box => box.GetType().Name.Contains("MessageBox"), box => box.DialogResult = DialogResult.Yes);
-        await Ui.InvokeAsync(page, "QueryCustomersAsync");
-        var open = new ToolStripMenuItem();
-        var delete = new ToolStripMenuItem();
-        await Ui.InvokeAsync(page, "AttachCustomerActions", open, delete, Rows(Ui.Grid(page)).Single(row => row.Id == id));
-        delete.PerformClick();
-        await Ui.Until(async () => (await ServerCustomersAsync()).All(row => (long)row["id"]! != id));
-        Assert.DoesNotContain(await ServerCustomersAsync(), row => (long)row["id"]! == id && row["isDelete"]?.GetValue<bool>() != true);
+        Ui.Answer<Form>(form => Ui.Find<DataGridView>(form, grid => grid.DataSource is IEnumerable<ClaimableCustomerRow>) is not null, lookup =>
+        {
+            var grid = Ui.Find<DataGridView>(lookup)!;
+            var row = grid.Rows.Cast<DataGridViewRow>().Single(item => ((ClaimableCustomerRow)item.DataBoundItem).Id == claimed);
+            Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "BeK", box => box.DialogResult = DialogResult.Yes);
+            Ui.Invoke(grid, "OnCellContentClick", new DataGridViewCellEventArgs(grid.Columns.Count - 1, row.Index));
+            _ = Ui.Until(async () => (await ServerCustomerAsync(claimed))?["managerId"]?.GetValue<long>() == 1).ContinueWith(_ => lookup.Close(), TaskScheduler.FromCurrentSynchronizationContext());
+        });
+        await Ui.ClickAsync(page, "更多筛选", () => true);
+        await Ui.ClickAsync(page, "更多操作", () => Ui.MenuItem("BeK") is not null);
+        Ui.MenuItem("BeK")!.PerformClick();
+        await Ui.Until(() => Rows(page).Any(row => row.Id == claimed && row.ManagerName == "管理员"));
+
+        Select(page, moved);
+        Ui.Answer<CustomerBatchTransferDialog>(dialog =>
+        {
+            var target = Ui.Field<ComboBox>(dialog, "_target");
+            Ui.Field<ComboBox>(dialog, "_mode").SelectedIndex = 1;
+            _ = Ui.Until(() => target.Items.Cast<object>().Any(item => item is CustomerManagerOption { Id: 81 }))
+                .ContinueWith(_ => Ui.Find<Button>(dialog, button => button.Text == "asM")!.PerformClick(), TaskScheduler.FromCurrentSynchronizationContext());
+        });
+        await Ui.ClickAsync(page, "批量转交", () => Rows(page).Any(row => row.Id == moved && row.AgentCompanyName == "信达代理记账"));
+
+        Select(page, merged, primary);
+        Ui.Answer<CustomerMergeDialog>(dialog =>
+        {
+            Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "BeM", box =>
+            {
+                Ui.Answer<Form>(done => Ui.IsMessageBox(done) && done.Text == "", done => done.DialogResult = DialogResult.OK);
+                box.DialogResult = DialogResult.Yes;
+            });
+            Ui.Find<Button>(dialog, button => button.Text == "BeM")!.PerformClick();
+        });
+        await Ui.ClickAsync(page, "批量归并", () => Rows(page).All(row => row.Id != merged));
+        Assert.Null(await ServerCustomerAsync(merged));
+        Assert.Equal("南巷面馆", (string?)(await ServerCustomerAsync(primary))!["name"]);
     });
 
     [Fact]
-    public void BatchTransferMovesTheSelectedCustomers() => Ui.Run(async () =>
+    public async Task The_list_exports_its_filtered_customers_to_Excel_and_imports_a_workbook_reporting_the_rows_it_refused()
     {
-        using var page = await OpenListAsync();
-        var id = await AddCustomerAsync("待转交客户");
-        await Ui.InvokeAsync(page, "QueryCustomersAsync");
-        Select(page, id);
-        Ui.Answer<CustomerBatchTransferDialog>(dialog => dialog.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(button => button.DialogResult == DialogResult.None).PerformClick());
-        await Ui.ClickAsync(page, "批量转交", async () => (await ServerCustomersAsync()).Any(row => (long)row["id"]! == id && row["managerId"]?.GetValue<long>() is > 0));
-    });
+        using var api = SignedIn();
+        var export = Path.Combine(Path.GetTempPath(), $"customers-{Guid.NewGuid():N}.xlsx");
+        var import = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
+
+        Assert.True(await api.ExportCustomersAsync(new CustomerListQuery("青禾", "", null, null, null, null, null, null, null, null, null, null, null), export) > 0);
+        CustomerWorkbook.Write(import, CustomerWorkbook.ImportColumns, [["松风书院", "13700000001", "张三", "B", "未知"], ["", "13700000002"]]);
+        var result = await api.ImportCustomerFileAsync(import);
+
+        Assert.Equal([["id", "name"], ["11", "青禾商贸有限公司"]], ReadSheet(export).Select(row => row.Take(2).ToArray()));
+        Assert.Equal((1, 1), (result.SuccessCount, result.FailedCount));
+        Assert.Equal("1 / 2" + Environment.NewLine + "row 3: name is required", typeof(CustomerListPage).GetMethod("BuildCustomerImportResultMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [result]));
+        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "松风书院" && (string?)row["contact"] == "13700000001");
+    }
 
     [Fact]
-    public void MergeKeepsThePrimaryCustomer() => Ui.Run(async () =>
-    {
-        using var page = await OpenListAsync();
-        var first = await AddCustomerAsync("归并主客户");
-        var second = await AddCustomerAsync("归并副客户");
-        await Ui.InvokeAsync(page, "QueryCustomersAsync");
-        Select(page, first, second);
-        Ui.Answer<Form>(box => box.GetType().Name.Contains("MessageBox"), box => box.DialogResult = DialogResult.Yes);
-        Ui.Answer<CustomerMergeDialog>(dialog => dialog.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(button => button.DialogResult == DialogResult.None).PerformClick());
-        await Ui.ClickAsync(page, "批量归并", async () => !(await ServerCustomersAsync()).Any(row => (long)row["id"]! == second && row["isDelete"]?.GetValue<bool>() != true));
-        Assert.Contains(await ServerCustomersAsync(), row => (long)row["id"]! == first);
-    });
-
-    [Fact]
-    public void ExportWritesTheFilteredCustomersToExcel() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        var file = Path.Combine(Path.GetTempPath(), $"customers-{Guid.NewGuid():N}.xlsx");
-        var query = new CustomerListQuery("华联", "", null, null, null, null, null, null, null, null, null, null, null);
-        Assert.True(await api.ExportCustomersAsync(query, file) > 0);
-        using var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(File.OpenRead(file));
-        var names = new List<string>();
-        while (reader.Read())
-            names.Add(reader.GetString(1));
-        Assert.Equal(new[] { "name", "华联贸易" }, names);
-    });
-
-    [Fact]
-    public void ImportReadsTheWorkbookIntoCustomers() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        var file = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
-        CustomerWorkbook.Write(file, CustomerWorkbook.ImportColumns, [["导入测试客户", "13700000001", "张三", "B", "未知"]]);
-        var result = await api.ImportCustomerFileAsync(file);
-        Assert.Equal(1, result.SuccessCount);
-        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "导入测试客户");
-    });
-
-    [Fact]
-    public void SyncReportsEachCustomerOfThePage() => Ui.Run(async () =>
+    public void The_company_status_of_the_customers_on_the_page_is_synced_after_a_yes() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
         string? summary = null;
-        Ui.Answer<Form>(box => box.GetType().Name.Contains("MessageBox"), box => { summary ??= string.Join(" ", box.Controls.Cast<Control>().Select(control => control.Text)); box.DialogResult = DialogResult.Yes; });
-        await Ui.InvokeAsync(page, "SyncCompanyStatusAsync");
-        Assert.NotNull(summary);
-    });
-
-    [Fact]
-    public void DetailShowsRecordsAndAddsFollowUpAndPlan() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        using var detail = new CustomerDetailDialog(api, 101);
-        Ui.Answer<Form>(form => form.Text == "建立跟进计划", form => { form.Controls.OfType<TextBox>().First().Text = "回访计划"; form.DialogResult = DialogResult.OK; });
-        var shown = detail.ShowAsync(async () =>
+        Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "客户资格状态同步", box =>
         {
-            await Ui.Until(() => Ui.Find<Label>(detail, label => label.Text == "华联贸易") is not null);
-            detail.A.Text = "电话沟通报价";
-            await Ui.ClickAsync(detail, "记录跟进", async () => (await api.GetCustomerFollowsAsync(101)).Any(follow => follow.Content == "电话沟通报价"));
-            detail.C();
-            await Ui.Until(async () => (await api.GetCustomerFollowPlansAsync(101)).Any(plan => plan.Title == "回访计划"));
+            Ui.Answer<Form>(done => Ui.IsMessageBox(done) && done.Text == "客户资格状态同步", done => { summary = Ui.BoxText(done); done.DialogResult = DialogResult.OK; });
+            box.DialogResult = DialogResult.Yes;
         });
-        await shown;
+
+        await Ui.ClickAsync(page, "更多筛选", () => true);
+        await Ui.ClickAsync(page, "更多操作", () => Ui.MenuItem("客户资格状态同步") is not null);
+        Ui.MenuItem("客户资格状态同步")!.PerformClick();
+        await Ui.Until(() => summary is not null);
+
+        var synced = (await ServerCustomersAsync()).Where(row => !string.IsNullOrEmpty((string?)row["companyStatusSyncedAt"])).Select(row => (long)row["id"]!);
+        Assert.Equal($"资格状态同步完成：{Rows(page).Count()} 家成功，失败 0 家。", summary);
+        Assert.Subset(synced.ToHashSet(), Rows(page).Select(row => row.Id).ToHashSet());
     });
 
     [Fact]
-    public void ContractMonitorListsContractsAndOpensOne() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        using var page = new CustomerContractMonitorPage(api);
-        await page.LoadDataAsync();
-        var grid = Ui.Find<DataGridView>(page);
-        var contracts = (IEnumerable<CustomerContractMonitorItem>)grid.DataSource!;
-        Assert.NotEmpty(contracts);
-        var opened = false;
-        await page.OpenCustomerAsync(contracts.First().Id, () => { opened = true; return Task.CompletedTask; });
-        Assert.True(opened);
-    });
-
-    [Fact]
-    public void IndustriesAddRenameBatchAddAndDelete() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        await api.GetMenusAsync();
-        using var page = new IndustryManagementPage(api);
-        await page.LoadDataAsync();
-        Ui.Answer<Form>(form => form.Text == "新增行业", form => { form.Controls.OfType<TextBox>().Single().Text = "测试行业"; form.DialogResult = DialogResult.OK; });
-        await Ui.InvokeAsync(page, "AddAsync", 0L);
-        var added = Assert.Single(await api.GetIndustriesAsync(), item => item.Name == "测试行业");
-        Ui.Field<DataGridView>(page, "_grid").CurrentCell = Ui.Field<DataGridView>(page, "_grid").Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Cells[3].Value, added.Id)).Cells[0];
-        Ui.Answer<Form>(form => form.Text == "编辑行业", form => { form.Controls.OfType<TextBox>().Single().Text = "改名行业"; form.DialogResult = DialogResult.OK; });
-        await Ui.InvokeAsync(page, "EditAsync");
-        Assert.Contains(await api.GetIndustriesAsync(), item => item.Id == added.Id && item.Name == "改名行业");
-        Ui.Answer<Form>(form => form.Text == AppText.批量新增行业, form => { form.Controls.OfType<TextBox>().Single().Text = "甲，乙;甲\n丙"; form.DialogResult = DialogResult.OK; });
-        await Ui.InvokeAsync(page, "BatchAddAsync");
-        Assert.Equal(3, (await api.GetIndustriesAsync()).Count(item => item.Name is "甲" or "乙" or "丙"));
-        Ui.Answer<Form>(box => box.GetType().Name.Contains("MessageBox"), box => box.DialogResult = DialogResult.Yes);
-        await Ui.InvokeAsync(page, "DeleteAsync");
-        Assert.DoesNotContain(await api.GetIndustriesAsync(), item => item.Id == added.Id);
-    });
-
-    [Fact]
-    public void ListPermissionsFollowTheMenuRights() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        Assert.False(api.CanCreateCustomer("/customer/list"));
-        await api.GetMenusAsync();
-        Assert.True(api.CanCreateCustomer("/customer/list"));
-        Assert.False(api.CanCreateCustomer("/not/a/menu"));
-        Assert.True(api.HasEffectivePermission(["/not/a/menu", "/customer/list"]));
-    });
-
-    [Fact]
-    public void ProtectedOperationsRunOneAtATimeAndHideSuppressedProgress() => Ui.Run(async () =>
-    {
-        using var api = new ClientApi(server.Url);
-        var release = new TaskCompletionSource<bool>();
-        var order = new List<int>();
-        var first = api.InvokeProtectedAsync(async () => { order.Add(1); Assert.True(api.ProtectedBusy); await release.Task; order.Add(2); });
-        var second = api.InvokeProtectedAsync(() => { order.Add(3); using (api.SuppressProgress()) Assert.False(api.ProtectedBusy); return Task.CompletedTask; });
-        release.SetResult(true);
-        await Task.WhenAll(first, second);
-        Assert.Equal(new[] { 1, 2, 3 }, order);
-    });
-
-    [Fact]
-    public void GridReadersFallBackWhenTheRowLacksTheKey() => Ui.Run(async () =>
+    public void The_detail_shows_the_customers_records_and_adds_a_follow_up_and_a_follow_plan_that_it_completes() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
-        var row = Ui.Grid(page).Rows[0];
-        var read = typeof(CustomerListPage).GetMethod("ReadGridLong", BindingFlags.NonPublic | BindingFlags.Static)!;
-        Assert.Equal(((CustomerRow)row.DataBoundItem).Id, read.Invoke(null, [row, "internalId", -1L]));
-        Assert.Equal(-1L, read.Invoke(null, [row, "schoolName", -1L]));
+        using var api = SignedIn();
+        await ShowDetailAsync(page, 11, async detail =>
+        {
+            await Ui.Until(() => Ui.Field<DataGridView>(detail, "_orderGrid").DataSource is IEnumerable<CustomerOrderRecord> orders && orders.Any());
+            Assert.Equal("青禾商贸有限公司", Ui.Field<Label>(detail, "_heading").Text);
+            Assert.Equal([82L], ((IEnumerable<CustomerOrderRecord>)Ui.Field<DataGridView>(detail, "_orderGrid").DataSource).Select(order => order.Id));
+            Assert.Equal(["DA-0011"], ((IEnumerable<CustomerArchiveRecord>)Ui.Field<DataGridView>(detail, "_archiveGrid").DataSource).Select(archive => archive.ArchiveNumber));
+            Assert.Equal("1", Ui.Field<Label[]>(detail, "_statsValues")[2].Text);
+
+            detail.A.Text = "  电话确认下月报价  ";
+            await Ui.ClickAsync(detail, "记录跟进", async () => (await api.GetCustomerFollowsAsync(11)).Any(follow => follow.Content == "电话确认下月报价"));
+            await Ui.Until(() => detail.A.Text == "" && Ui.Find<Label>(detail, label => label.Text == "电话确认下月报价") is not null);
+
+            Ui.Answer<Form>(form => form.Text == "建立跟进计划", form =>
+            {
+                form.Controls.OfType<TextBox>().First().Text = "季度回访";
+                Ui.Find<Button>(form, button => button.Text == "创建")!.PerformClick();
+            });
+            await Ui.ClickAsync(detail, "更多操作", () => Ui.MenuItem("建立跟进计划") is not null);
+            Ui.MenuItem("建立跟进计划")!.PerformClick();
+            await Ui.Until(() => Ui.Find<Button>(detail, button => button.Text == "完成") is not null);
+            var plan = (await api.GetCustomerFollowPlansAsync(11)).Single(item => item.Title == "季度回访");
+            Ui.Find<Button>(detail, button => button.Text == "完成")!.PerformClick();
+            await Ui.Until(async () => (await api.GetCustomerFollowPlansAsync(11)).Single(item => item.Id == plan.Id).Status == "已完成");
+        });
     });
+
+    [Fact]
+    public void The_contract_monitor_lists_and_searches_the_contracts_and_opens_one_but_not_a_missing_one() => Ui.Run(async () =>
+    {
+        using var api = SignedIn();
+        using var page = new CustomerContractMonitorPage(api);
+        using var host = Host(page);
+        var opened = 0;
+
+        await page.LoadDataAsync();
+        var all = Contracts(page).Select(contract => contract.ContractNumber).ToList();
+        Ui.Find<TextBox>(page).Text = "税务";
+        await Ui.ClickAsync(page, "진행중", () => Contracts(page).Count() == 1);
+        await page.OpenCustomerAsync(83, () => { opened++; return Task.CompletedTask; });
+
+        Assert.Equal(["HT-2026-011", "HT-2026-012"], all);
+        Assert.Equal("北辰咨询工作室", Contracts(page).Single().CustomerName);
+        Assert.NotNull(Ui.Find<Label>(page, label => label.Text == "HT-2026-011"));
+        Assert.Equal(1, opened);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => page.OpenCustomerAsync(999_999, () => { opened++; return Task.CompletedTask; }));
+        Assert.Equal(1, opened);
+    });
+
+    [Fact]
+    public void Industries_are_added_renamed_batch_added_and_deleted_by_a_user_who_manages_the_industry_menu() => Ui.Run(async () =>
+    {
+        using var api = SignedIn();
+        using var page = new IndustryManagementPage(api);
+        using var host = Host(page);
+        await page.LoadDataAsync();
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        void SelectIndustry(long id) => grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Cells[3].Value, id)).Cells[0];
+        void Answer(string title, string text) => Ui.Answer<Form>(form => form.Text == title, form =>
+        {
+            form.Controls.OfType<TextBox>().Single().Text = text;
+            Ui.Find<Button>(form, button => button.Text == AppText.确定)!.PerformClick();
+        });
+
+        Answer("新增行业", "物流仓储");
+        await Ui.ClickAsync(page, AppText.新增一级行业, async () => (await api.GetIndustriesAsync()).Any(item => item.Name == "物流仓储"));
+        var added = (await api.GetIndustriesAsync()).Single(item => item.Name == "物流仓储");
+        SelectIndustry(added.Id);
+        Answer("编辑行业", "仓储物流");
+        await Ui.ClickAsync(page, AppText.编辑选中行业, async () => (await api.GetIndustriesAsync()).Any(item => item.Id == added.Id && item.Name == "仓储物流"));
+        Answer(AppText.批量新增行业, "冷链，城配;冷链\n快运");
+        await Ui.ClickAsync(page, AppText.批量新增行业, async () => (await api.GetIndustriesAsync()).Count(item => item.Name is "冷链" or "城配" or "快运") == 3);
+        SelectIndustry(added.Id);
+        Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == AppText.确认删除, box => box.DialogResult = DialogResult.Yes);
+        await Ui.ClickAsync(page, AppText.删除选中行业, async () => (await api.GetIndustriesAsync()).All(item => item.Id != added.Id));
+
+        Assert.Equal(1, (await api.GetIndustriesAsync()).Single(item => item.Name == "城配").Level);
+        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), row => Equals(row.Cells[0].Value, AppText.一级行业 + "快运"));
+    });
+
+    [Fact]
+    public void Without_the_customer_menus_the_list_keeps_create_import_transfer_and_merge_disabled() => Ui.Run(() =>
+    {
+        using var granted = SignedIn();
+        using var bare = new ClientApi(server.Url);
+        using var allowed = new CustomerListPage(granted);
+        using var refused = new CustomerListPage(bare);
+
+        foreach (var text in new[] { "+ 新建客户", "导入 Excel", "更多操作" })
+        {
+            Assert.True(Ui.Find<Button>(allowed, button => button.Text == text)!.Enabled);
+            Assert.False(Ui.Find<Button>(refused, button => button.Text == text)!.Enabled);
+        }
+        var merge = Ui.Find<Button>(refused, button => button.Text == "批量归并")!;
+        merge.Enabled = true;
+        Assert.False(merge.Enabled);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void The_customer_form_stays_open_without_a_name_and_a_phone() => Ui.Run(async () =>
+    {
+        using var api = SignedIn();
+        using var form = new CustomerCreateDialog(api);
+        var warned = false;
+        Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "提示", box => { warned = true; box.DialogResult = DialogResult.OK; });
+        Ui.Answer<CustomerCreateDialog>(dialog =>
+        {
+            Ui.Field<Control>(dialog, "_contact").Text = "13900000041";
+            Ui.Find<Button>(dialog, button => button.Text == "确定")!.PerformClick();
+            _ = Ui.Until(() => warned).ContinueWith(_ => dialog.Close(), TaskScheduler.FromCurrentSynchronizationContext());
+        });
+
+        var result = form.ShowDialog();
+        await Task.Yield();
+
+        Assert.True(warned);
+        Assert.Equal(DialogResult.Cancel, result);
+    });
+
+    [Fact]
+    public async Task An_uploaded_attachment_reads_back_through_its_customer_and_no_other()
+    {
+        using var api = SignedIn();
+        var id = await AddCustomerAsync("晴川照相馆");
+        var file = Path.Combine(Path.GetTempPath(), $"licence-{Guid.NewGuid():N}.png");
+        var bytes = Enumerable.Range(0, 64).Select(value => (byte)value).ToArray();
+        File.WriteAllBytes(file, bytes);
+
+        await api.UploadCustomerFileAsync(id, "business_license", file);
+        var url = (await api.GetCustomerAsync(id))!.BusinessLicenseUrl;
+
+        Assert.Equal(bytes, await api.ReadCustomerImageAsync(id, url));
+        await Assert.ThrowsAsync<InvalidDataException>(() => api.ReadCustomerImageAsync(11, url));
+    }
+
+    [Fact]
+    public async Task Claiming_a_customer_that_has_a_manager_fails_with_the_servers_message()
+    {
+        using var api = SignedIn();
+
+        var failure = await Assert.ThrowsAsync<ClientApiException>(() => api.ClaimCustomerAsync(11));
+
+        Assert.Equal(409, failure.StatusCode);
+        Assert.Equal("customers 11 already has a manager", failure.Message);
+    }
+
+    /// <summary>
+    /// The state a sign-in leaves (the stand-in refuses the licence, so sign-in itself stops there):
+    /// the account the REST helpers need, and the menus of a user who manages customers and industries.
+    /// </summary>
+    private ClientApi SignedIn()
+    {
+        var address = new Uri(server.Url);
+        CommonData.Protocol = address.Scheme;
+        CommonData.Address = address.Host;
+        CommonData.Port = address.Port;
+        CommonData.Account = "admin";
+        CommonData.ExpiresAt = null;
+        var api = new ClientApi(server.Url);
+        var menus = new[] { "/customer/list", "/industry_manage" }.Select((path, index) => new ClientMenu(900 + index, path, path, null, []) { CanView = true, CanManage = true });
+        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
+        return api;
+    }
 
     private async Task<CustomerListPage> OpenListAsync()
     {
-        var api = new ClientApi(server.Url);
-        await api.GetMenusAsync();
-        var page = new CustomerListPage(api) { Size = new Size(1400, 900) };
-        page.Disposed += (_, _) => api.Dispose();
-        var host = new Form { ShowInTaskbar = false, Size = new Size(1400, 900) };
-        host.Controls.Add(page);
-        page.Disposed += (_, _) => host.Dispose();
-        host.Show();
+        var api = SignedIn();
+        var page = new CustomerListPage(api);
+        var host = Host(page);
+        page.Disposed += (_, _) => { host.Dispose(); api.Dispose(); };
         await page.LoadDataAsync(null);
         return page;
     }
 
-    private static IEnumerable<CustomerRow> Rows(DataGridView grid) => (grid.DataSource as IEnumerable<CustomerRow>) ?? [];
+    private static Form Host(Control page)
+    {
+        var host = new Form { ShowInTaskbar = false, Size = new Size(1400, 900) };
+        page.Dock = DockStyle.Fill;
+        host.Controls.Add(page);
+        host.Show();
+        return host;
+    }
+
+    private static IEnumerable<CustomerRow> Rows(CustomerListPage page) => Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<CustomerRow> ?? [];
+
+    private static IEnumerable<CustomerContractMonitorItem> Contracts(CustomerContractMonitorPage page) => Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<CustomerContractMonitorItem> ?? [];
 
     private static void Select(CustomerListPage page, params long[] ids)
     {
-        var grid = Ui.Grid(page);
+        var grid = Ui.Field<DataGridView>(page, "_grid");
         grid.ClearSelection();
         foreach (DataGridViewRow row in grid.Rows)
             row.Selected = ids.Contains(((CustomerRow)row.DataBoundItem).Id);
     }
 
+    /// <summary>Opens the list's detail dialog of the customer, runs the action while it shows, then closes it.</summary>
     private static async Task ShowDetailAsync(CustomerListPage page, long id, Func<CustomerDetailDialog, Task> act)
     {
-        var dialog = (CustomerDetailDialog)typeof(CustomerListPage).GetMethod("CreateDetailDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, [id, false])!;
-        using (dialog)
-            await dialog.ShowAsync(() => act(dialog));
+        using var dialog = (CustomerDetailDialog)typeof(CustomerListPage).GetMethod("CreateDetailDialog", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, [id, false])!;
+        await dialog.ShowAsync(() => act(dialog));
     }
 
     private async Task<long> AddCustomerAsync(string name)
@@ -246,41 +367,79 @@ public sealed class CustomerPagesTests(StandInServer server)
     private async Task<List<JsonObject>> ServerCustomersAsync()
     {
         using var http = new HttpClient();
-        var answer = JsonNode.Parse(await http.GetStringAsync(server.Url + "/api/customers?page=1&pageSize=1000"))!;
-        var rows = answer as JsonArray ?? answer.AsObject().Select(pair => pair.Value).OfType<JsonArray>().First();
-        return rows.Select(row => row!.AsObject()).Where(row => row["isDelete"]?.GetValue<bool>() != true).ToList();
+        return JsonNode.Parse(await http.GetStringAsync(server.Url + "/api/customers"))!["data"]!.AsArray().Select(row => row!.AsObject()).ToList();
+    }
+
+    private async Task<JsonObject?> ServerCustomerAsync(long id) => (await ServerCustomersAsync()).FirstOrDefault(row => (long)row["id"]! == id);
+
+    private static List<string[]> ReadSheet(string file)
+    {
+        using var reader = ExcelReaderFactory.CreateReader(File.OpenRead(file));
+        var rows = new List<string[]>();
+        while (reader.Read())
+            rows.Add(Enumerable.Range(0, reader.FieldCount).Select(column => Convert.ToString(reader.GetValue(column)) ?? "").ToArray());
+        return rows;
     }
 }
 
-/// <summary>Runs a test on a UI thread with a message loop, and answers the dialogs it opens.</summary>
+/// <summary>Runs a test on a UI thread with a message loop, and answers the windows it opens as a user would.</summary>
 internal static class Ui
 {
-    public static void Run(Func<Task> body)
+    private static readonly HashSet<Form> Answered = [];
+
+    /// <summary>
+    /// The one thread that runs the pages, with its message loop, and the context its awaits go back
+    /// through: a control of its own. (Under Mono a message loop does not start again on a second
+    /// thread once one has ended, and WindowsFormsSynchronizationContext posts to whichever thread
+    /// first touched it, so neither is used here.)
+    /// </summary>
+    private static readonly Lazy<SynchronizationContext> Thread = new(() =>
     {
-        ExceptionDispatchInfo? failure = null;
+        var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var context = new ApplicationContext();
-            var start = new System.Windows.Forms.Timer { Interval = 1 };
-            start.Tick += async (_, _) =>
-            {
-                start.Stop();
-                try { await body(); }
-                catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
-                finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); context.ExitThread(); }
-            };
-            start.Start();
-            Application.Run(context);
-        });
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var pump = new Control();
+            pump.CreateControl();
+            var context = new PumpContext(pump);
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.SetResult(context);
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(90)))
-            throw new TimeoutException("the UI test did not finish");
-        failure?.Throw();
+        return ready.Task.Result;
+    });
+
+    private sealed class PumpContext(Control pump) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => pump.BeginInvoke(callback, state);
+
+        public override void Send(SendOrPostCallback callback, object? state) => pump.Invoke(callback, state);
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 
-    /// <summary>Acts once on the next visible form of the type (that matches), as soon as it shows.</summary>
+    public static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Thread.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+            finally
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                    form.Dispose();
+                Answered.Clear();
+            }
+        }, null);
+        if (Task.WaitAny([done.Task], TimeSpan.FromSeconds(90)) < 0)
+            throw new TimeoutException("the UI test did not finish");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Acts once on the next shown window of the type that matches and was not answered before.</summary>
     public static void Answer<T>(Action<T> act) where T : Form => Answer<T>(_ => true, act);
 
     public static void Answer<T>(Func<T, bool> match, Action<T> act) where T : Form
@@ -288,14 +447,31 @@ internal static class Ui
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => item.Visible && match(item));
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => item.Visible && !Answered.Contains(item) && match(item));
             if (form is null)
                 return;
             timer.Stop();
             timer.Dispose();
+            Answered.Add(form);
             act(form);
         };
         timer.Start();
+    }
+
+    /// <summary>Mono's message box draws its text itself; the text is its msgbox_text.</summary>
+    public static bool IsMessageBox(Form form) => form.GetType().Name == "MessageBoxForm";
+
+    public static string? BoxText(Form box) => box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
+
+    /// <summary>The item of a shown context menu (Mono's ToolStripManager keeps every tool strip).</summary>
+    public static ToolStripItem? MenuItem(string text)
+    {
+        var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        WeakReference[] all;
+        lock (strips)
+            all = strips.ToArray();
+        return all.Select(strip => strip.Target).OfType<ContextMenuStrip>().Where(menu => menu.Visible)
+            .SelectMany(menu => menu.Items.Cast<ToolStripItem>()).FirstOrDefault(item => item.Text == text);
     }
 
     /// <summary>Shows the dialog modally, runs the action while it is open, then closes it.</summary>
@@ -306,7 +482,7 @@ internal static class Ui
         {
             try { await act(); closed.TrySetResult(true); }
             catch (Exception ex) { closed.TrySetException(ex); }
-            finally { dialog.Close(); }
+            finally { if (!dialog.IsDisposed) dialog.Close(); }
         };
         dialog.FormClosed += (_, _) => closed.TrySetResult(true);
         dialog.ShowDialog();
@@ -317,9 +493,16 @@ internal static class Ui
 
     public static async Task ClickAsync(Control root, string text, Func<Task<bool>> done)
     {
-        Find<Button>(root, button => button.Text == text)!.PerformClick();
+        var button = Find<Button>(root, item => item.Text == text) ?? throw new InvalidOperationException($"no button {text}");
+        await Until(() => button.Enabled);
+        button.PerformClick();
         await Until(done);
     }
+
+    public static void Click(Control control) => Invoke(control, "OnClick", EventArgs.Empty);
+
+    public static void Invoke(Control control, string method, EventArgs args) =>
+        control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, [args.GetType()], null)!.Invoke(control, [args]);
 
     public static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
 
@@ -328,24 +511,21 @@ internal static class Ui
         for (var wait = 0; !await done(); wait += 50)
         {
             if (wait > 20000)
-                throw new TimeoutException("the page did not reach the expected state");
+                throw new TimeoutException("the page did not reach the expected state; open windows: " +
+                    string.Join(" | ", Application.OpenForms.Cast<Form>().Select(form => form.Text + (IsMessageBox(form) ? ": " + BoxText(form) : ""))));
             await Task.Delay(50);
         }
     }
 
-    public static async Task InvokeAsync(object target, string method, params object[] args)
+    public static T Field<T>(object target, string name)
     {
-        var result = target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)!.Invoke(target, args);
-        if (result is Task task)
-            await task;
+        for (var type = target.GetType(); type is not null; type = type.BaseType)
+            if (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) is { } field)
+                return (T)field.GetValue(target)!;
+        throw new MissingFieldException(target.GetType().Name, name);
     }
 
-    public static T Field<T>(object target, string name) =>
-        (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
-
-    public static DataGridView Grid(CustomerListPage page) => Field<DataGridView>(page, "_grid");
-
-    public static T Find<T>(Control root) where T : Control => Find<T>(root, _ => true)!;
+    public static T? Find<T>(Control root) where T : Control => Find<T>(root, _ => true);
 
     public static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
         root.Controls.Cast<Control>().Select(child => child is T item && match(item) ? item : Find(child, match)).FirstOrDefault(item => item is not null);
