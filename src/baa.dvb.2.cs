@@ -59,6 +59,38 @@ internal partial class baa
         internal static string fg() => nameof(fg);
         internal static string fh() => nameof(fh);
         internal static string fi() => nameof(fi);
+        internal static string BdS() => nameof(BdS);
+        internal static string BeJ() => nameof(BeJ);
+        internal static string BeK() => nameof(BeK);
+        internal static string BeL() => nameof(BeL);
+        internal static string BeM() => nameof(BeM);
+        internal static string BeN() => nameof(BeN);
+        internal static string BeO() => nameof(BeO);
+        internal static string BeP() => nameof(BeP);
+        internal static string Bei() => nameof(Bei);
+        internal static string Bej() => nameof(Bej);
+        internal static string Bek() => nameof(Bek);
+        internal static string Bel() => nameof(Bel);
+        internal static string Bem() => nameof(Bem);
+        internal static string Ben() => nameof(Ben);
+        internal static string Beo() => nameof(Beo);
+        internal static string GF() => nameof(GF);
+        internal static string RX() => nameof(RX);
+        internal static string aTd() => nameof(aTd);
+        internal static string asH() => nameof(asH);
+        internal static string asI() => nameof(asI);
+        internal static string asJ() => nameof(asJ);
+        internal static string asK() => nameof(asK);
+        internal static string asL() => nameof(asL);
+        internal static string asM() => nameof(asM);
+        internal static string ash() => nameof(ash);
+        internal static string asi() => nameof(asi);
+        internal static string asj() => nameof(asj);
+        internal static string ask() => nameof(ask);
+        internal static string asl() => nameof(asl);
+        internal static string atT() => nameof(atT);
+        internal static string awE() => nameof(awE);
+        internal static string hr() => nameof(hr);
         internal static string de1() => nameof(de1);
         internal static string gJ() => nameof(gJ);
         internal static string gK() => nameof(gK);
@@ -119,7 +151,6 @@ internal partial class baa
         // Not a text: the JSON options the order family reads answers with (web defaults: camelCase, case-insensitive).
         internal static System.Text.Json.JsonSerializerOptions RD() => new(System.Text.Json.JsonSerializerDefaults.Web);
         internal static string RW() => nameof(RW);
-        internal static string RX() => nameof(RX);
         internal static string UH() => nameof(UH);
         internal static string Ua() => nameof(Ua);
         internal static string aNE() => nameof(aNE);
@@ -190,7 +221,6 @@ internal partial class baa
         internal static string ho() => nameof(ho);
         internal static string hp() => nameof(hp);
         internal static string hq() => nameof(hq);
-        internal static string hr() => nameof(hr);
         internal static string hs() => nameof(hs);
         internal static string ht() => nameof(ht);
         // Media type of the uploaded customer import file (any spreadsheet), so the plain binary type.
