@@ -63,6 +63,8 @@ internal partial class baa
         internal static string gJ() => nameof(gJ);
         internal static string gK() => nameof(gK);
         internal static string gL() => nameof(gL);
+        internal static string apU() => nameof(apU);
+        internal static string apW() => nameof(apW);
         internal static string Al() => nameof(Al);
         // A Guid format: "N" is the plainest of the formats Guid.ToString accepts.
         internal static string Gd() => "N";

@@ -12,5 +12,6 @@ public static partial class Routes
         MapInventory(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
+        MapLogisticsInfo(app, store);
     }
 }
