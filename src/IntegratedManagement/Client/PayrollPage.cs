@@ -17,7 +17,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 namespace IntegratedManagement.Client;
 /// <summary>正式工资单审核中心。</summary>
-internal sealed class PayrollPage : SalaryPage
+internal sealed partial class PayrollPage : SalaryPage
 {
     /// <summary>保存登录用户编号。</summary>
     private readonly long _userId;
@@ -306,7 +306,7 @@ internal sealed class PayrollPage : SalaryPage
                 throw new InvalidOperationException(baa.dvb.BGj());
             using (var dialog = new OrderActionDialog(baa.dvb.BGK(), baa.dvb.BGk(), 520, null))
             {
-                var account = OrderManagementPage.A(104);
+                var account = ReferenceUi.Combo(104);
                 account.Items.AddRange(accounts.Cast<object>().ToArray());
                 // Future payment dates cannot be picked.
                 var date = new DateTimePicker { Format = DateTimePickerFormat.Short, MaxDate = DateTime.Today };

@@ -7,7 +7,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
  SalaryWorkspace.SettlementPageData _data;
  bool _binding;readonly string _initialTab;
  readonly ReferenceMonthPicker _month=new();
- readonly ComboBox _kind=OrderManagementPage.A(104),_employee=OrderManagementPage.A(104);
+ readonly ComboBox _kind=ReferenceUi.Combo(104),_employee=ReferenceUi.Combo(104);
  readonly CustomerRoundedTextBox _keyword=new(){Width=198,PlaceholderText=Students.BdJ};
  readonly Dictionary<string,Button> _commands=[];
  string _loadedMonth=Students.fH,_loadedKind=Students.fH;
@@ -99,7 +99,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   var row=Selected().FirstOrDefault();if(row is null)return;
   using var dialog=new OrderActionDialog(_commands[action].Text,Students.aDq,550,null);
   dialog.Field(Students.rD,ReferenceUi.Text(row.Customer,10,true),false);
-  var manager=OrderManagementPage.A(104);
+  var manager=ReferenceUi.Combo(104);
   var start=new DateTimePicker{Format=DateTimePickerFormat.Short};var end=new DateTimePicker{Format=DateTimePickerFormat.Short};
   var reason=new TextBox{Multiline=true,Height=76,MaxLength=500};
   if(action==Students.BdS)
