@@ -14,5 +14,6 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapLogisticsInfo(app, store);
         MapGateway(app, store);
+        MapSalary(app, store);
     }
 }
