@@ -260,7 +260,7 @@ public static partial class Api
         var lines = (body["rows"] as JsonArray ?? []).OfType<JsonObject>().ToList();
         return Ok(store.Update("payrollStatements", SalaryData.Id(statement), new JsonObject
         {
-            ["lines"] = Array(lines), ["amount"] = lines.Sum(line => SalaryData.Money(line, "amount")), ["count"] = lines.Count
+            ["lines"] = Array(lines.Select(line => line.DeepClone().AsObject())), ["amount"] = lines.Sum(line => SalaryData.Money(line, "amount")), ["count"] = lines.Count
         }));
     }
 

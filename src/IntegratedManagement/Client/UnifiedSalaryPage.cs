@@ -200,9 +200,9 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   Add(_salesCard);
   var toolbar=ReferenceUi.Card(66,20);toolbar.Padding=new(18,10,18,8);Filters.Dock=DockStyle.Right;Filters.Height=44;Filters.Width=600;Filters.BackColor=Color.White;
   _settlementRoles.Dock=DockStyle.Left;_settlementRoles.Width=212;
-  // Button i selects kind item i, and that selection change triggers a reload. The three labels
-  // match the three kinds added in the constructor.
-  for(int i=0;i<_kind.Items.Count;i++){int index=i;var role=Button(new[]{Students.alJ,Students.tE,Students.azG}[i],()=>{_kind.SelectedIndex=index;return Task.CompletedTask;},false,60);_settlementRoles.Controls.Add(role);}
+  // Button i selects kind item i and loads it: the selection change's own reload is dropped while
+  // the click runs. The three labels match the three kinds added in the constructor.
+  for(int i=0;i<_kind.Items.Count;i++){int index=i;var role=Button(new[]{Students.alJ,Students.tE,Students.azG}[i],()=>{_kind.SelectedIndex=index;return LoadAsync();},false,60);_settlementRoles.Controls.Add(role);}
   // Keeps the filter bar between 220 and 600 px wide.
   toolbar.Controls.AddRange([Filters,_settlementRoles]);toolbar.Resize+=(_,_)=>Filters.Width=Math.Min(600,Math.Max(220,toolbar.Width-245));Add(toolbar);
   // The columns are captured before the action link columns are added, so the clones in sections 1
@@ -264,7 +264,8 @@ internal sealed class UnifiedSalaryPage:SalaryPage
  }
  static DataGridViewLinkColumn ActionColumn(string name,string command)=>new()
  {
-  HeaderText=name,AutoSizeMode=DataGridViewAutoSizeColumnMode.None,Width=94,LinkColor=command==Students.BdY?Color.IndianRed:Color.FromArgb(64,158,255),ActiveLinkColor=ReferenceUi.Blue,VisitedLinkColor=ReferenceUi.Blue,TrackVisitedState=false,LinkBehavior=LinkBehavior.HoverUnderline
+  // The link settings go on the cell template: Mono's column setters fail while the column has no grid.
+ HeaderText=name,AutoSizeMode=DataGridViewAutoSizeColumnMode.None,Width=94,CellTemplate=new DataGridViewLinkCell{LinkColor=command==Students.BdY?Color.IndianRed:Color.FromArgb(64,158,255),ActiveLinkColor=ReferenceUi.Blue,VisitedLinkColor=ReferenceUi.Blue,TrackVisitedState=false,LinkBehavior=LinkBehavior.HoverUnderline}
  };
  (string Action,string Label) RowAction(int sectionIndex,SalaryWorkspace.SettlementOrder row,bool secondary)
  {
