@@ -15,5 +15,6 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
+        MapSalary(app, store);
     }
 }
