@@ -10,10 +10,12 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
+        MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
+        MapSalary(app, store);
         MapFinanceBooks(app, store);
     }
 }

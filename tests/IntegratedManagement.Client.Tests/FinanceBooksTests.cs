@@ -8,7 +8,8 @@ namespace IntegratedManagement.Client.Tests;
 /// The finance books against the stand-in, through the pages as the main window creates them:
 /// records and the bank reconciliation, subjects and units, accounts, the income/expense summary,
 /// the ledger and the profit/loss report, and the finance remarks. Dialogs are answered as a user
-/// would. The pages run on a UI thread of their own, one test at a time with the other window tests.
+/// would. The pages run on the one thread that runs the window tests' pages (Ui.Run), one test at a
+/// time with the other window tests.
 /// </summary>
 [Collection("WinForms")]
 public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<StandInServer>
@@ -22,29 +23,29 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         Assert.Contains(Records(page), row => row.Remark == "商标代理" && row.Level1Subject == "代理服务费");
         Assert.Contains(Records(page), row => row.Type == "expense");
 
-        Ui.Field<ComboBox>(page, "_type").SelectedIndex = 2;
-        await Ui.ClickAsync(page, FinanceRecordTexts.Search, () => Records(page).All(row => row.Type == "expense"));
-        Ui.Field<TextBox>(page, "_keyword").Text = "打印纸";
-        await Ui.ClickAsync(page, FinanceRecordTexts.Search, () => Records(page).Count == 1);
-        Assert.Equal("1", Ui.Field<Label[]>(page, "_metrics")[3].Text);
+        Screen.Field<ComboBox>(page, "_type").SelectedIndex = 2;
+        await Screen.ClickAsync(page, FinanceRecordTexts.Search, () => Records(page).All(row => row.Type == "expense"));
+        Screen.Field<TextBox>(page, "_keyword").Text = "打印纸";
+        await Screen.ClickAsync(page, FinanceRecordTexts.Search, () => Records(page).Count == 1);
+        Assert.Equal("1", Screen.Field<Label[]>(page, "_metrics")[3].Text);
     });
 
     [Fact]
     public void Records_create_keeps_the_subjects_account_and_operator() => Ui.Run(async () =>
     {
         using var page = await OpenRecordsAsync();
-        await Ui.WhileShown(FinanceRecordTexts.NewRecord, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.NewRecord, async dialog =>
         {
-            var boxes = Ui.All(dialog).OfType<ComboBox>().ToList();
-            Ui.All(dialog).OfType<NumericUpDown>().Single().Value = 2600;
+            var boxes = Screen.All(dialog).OfType<ComboBox>().ToList();
+            Screen.All(dialog).OfType<NumericUpDown>().Single().Value = 2600;
             Choose(boxes[1], "主营业务收入");
             Choose(boxes[2], "代理服务费");
             Choose(boxes[3], "基本户");
-            Ui.Texts(dialog).Last().Text = "新增服务收入";
-            await Ui.SaveAsync(dialog, FinanceRecordTexts.Save);
-        }, () => Ui.Click(page, FinanceRecordTexts.NewRecord));
+            Screen.Texts(dialog).Last().Text = "新增服务收入";
+            await Screen.SaveAsync(dialog, FinanceRecordTexts.Save);
+        }, () => Screen.Click(page, FinanceRecordTexts.NewRecord));
 
-        await Ui.Until(() => Records(page).Any(item => item.Remark == "新增服务收入"));
+        await Screen.Until(() => Records(page).Any(item => item.Remark == "新增服务收入"));
         var row = Records(page).Single(item => item.Remark == "新增服务收入");
         Assert.Equal(("income", 2600m, "主营业务收入", "代理服务费", "基本户", "管理员"), (row.Type, row.Amount, row.Level1Subject, row.Level2Subject, row.AccountName, row.OperatorName));
     });
@@ -54,14 +55,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddRecordAsync("待修改记录", 300);
         using var page = await OpenRecordsAsync();
-        await Ui.WhileShown(FinanceRecordTexts.EditRecord, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.EditRecord, async dialog =>
         {
-            Ui.All(dialog).OfType<NumericUpDown>().Single().Value = 450;
-            Ui.Texts(dialog).Last().Text = "已修改记录";
-            await Ui.SaveAsync(dialog, FinanceRecordTexts.Save);
-        }, () => _ = Ui.Action(page, "Edit", Records(page).FindIndex(row => row.Id == id)));
+            Screen.All(dialog).OfType<NumericUpDown>().Single().Value = 450;
+            Screen.Texts(dialog).Last().Text = "已修改记录";
+            await Screen.SaveAsync(dialog, FinanceRecordTexts.Save);
+        }, () => _ = Screen.Action(page, "Edit", Records(page).FindIndex(row => row.Id == id)));
 
-        await Ui.Until(() => Records(page).Any(row => row.Id == id && row.Remark == "已修改记录" && row.Amount == 450m));
+        await Screen.Until(() => Records(page).Any(row => row.Id == id && row.Remark == "已修改记录" && row.Amount == 450m));
     });
 
     [Fact]
@@ -69,8 +70,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddRecordAsync("待删除记录", 80);
         using var page = await OpenRecordsAsync();
-        Ui.Confirm();
-        await Ui.Action(page, "Delete", Records(page).FindIndex(row => row.Id == id));
+        Screen.Confirm();
+        await Screen.Action(page, "Delete", Records(page).FindIndex(row => row.Id == id));
 
         Assert.DoesNotContain(Records(page), row => row.Id == id);
         Assert.DoesNotContain(await ServerRowsAsync("/EffectiveFinanceTransactionsPath", "{\"pageSize\":1000}"), row => (long)row!["id"]! == id);
@@ -81,29 +82,29 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var (account, sheet) = await ReconciliationCaseAsync("对账户一");
         using var page = await OpenRecordsAsync();
-        await Ui.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
         {
             await CheckAsync(dialog, account, sheet, FinanceRecordTexts.Verify);
             var (system, excel) = Grids(dialog);
             Assert.Equal(["对账支出"], Rows(system).Select(row => row.Remark));
             Assert.Equal(["银行手续费"], Rows(excel).Select(row => row.Remark));
             excel.Rows[0].Cells["Exclude"].Value = true;
-            Ui.Confirm();
-            Ui.Click(dialog, FinanceRecordTexts.SaveDraft);
-            await Ui.Until(() => Application.OpenForms.Cast<Form>().All(form => !form.GetType().Name.Contains("MessageBox")));
-        }, () => Ui.Click(page, FinanceRecordTexts.Reconciliation));
+            Screen.Confirm();
+            Screen.Click(dialog, FinanceRecordTexts.SaveDraft);
+            await Screen.Until(() => Application.OpenForms.Cast<Form>().All(form => !form.GetType().Name.Contains("MessageBox")));
+        }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
 
         using var api = Api();
         var draft = await api.GetFinanceReconciliationDraftAsync();
         Assert.Equal(account, draft!.Form.AccountId);
         Assert.Equal(1, draft.Result.Summary.MatchedCount);
         Assert.Equal(["excel-3"], draft.ExcludedExcelKeys);
-        await Ui.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
         {
             var (_, excel) = Grids(dialog);
-            await Ui.Until(() => excel.Rows.Count == 1);
+            await Screen.Until(() => excel.Rows.Count == 1);
             Assert.Equal(true, excel.Rows[0].Cells["Exclude"].Value);
-        }, () => Ui.Click(page, FinanceRecordTexts.Reconciliation));
+        }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
     });
 
     [Fact]
@@ -114,14 +115,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         var result = await api.VerifyFinanceReconciliationAsync(new FinanceReconciliationForm(account, "2024-03-01", "2024-03-31", false, 0, 0), sheet);
         await api.SaveFinanceReconciliationDraftAsync(new FinanceReconciliationForm(account, "2024-03-01", "2024-03-31", false, 0, 0), result, [], []);
         using var page = await OpenRecordsAsync();
-        await Ui.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
         {
             var (system, _) = Grids(dialog);
-            await Ui.Until(() => system.Rows.Count == 1);
-            Ui.Confirm();
-            Ui.Click(dialog, FinanceRecordTexts.DeleteDraft);
-            await Ui.Until(() => system.Rows.Count == 0);
-        }, () => Ui.Click(page, FinanceRecordTexts.Reconciliation));
+            await Screen.Until(() => system.Rows.Count == 1);
+            Screen.Confirm();
+            Screen.Click(dialog, FinanceRecordTexts.DeleteDraft);
+            await Screen.Until(() => system.Rows.Count == 0);
+        }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
 
         Assert.Null(await api.GetFinanceReconciliationDraftAsync());
     });
@@ -131,14 +132,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var (account, sheet) = await ReconciliationCaseAsync("对账户三");
         using var page = await OpenRecordsAsync();
-        await Ui.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
         {
             await CheckAsync(dialog, account, sheet, FinanceRecordTexts.ImportCsv);
             var (system, excel) = Grids(dialog);
             Assert.Single(Rows(system));
             Assert.Single(Rows(excel));
-            Assert.Contains("对账户三", Ui.All(dialog).OfType<Label>().Select(label => label.Text).First(text => text.Contains("2024-03-01")));
-        }, () => Ui.Click(page, FinanceRecordTexts.Reconciliation));
+            Assert.Contains("对账户三", Screen.All(dialog).OfType<Label>().Select(label => label.Text).First(text => text.Contains("2024-03-01")));
+        }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
     });
 
     [Fact]
@@ -149,24 +150,24 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         File.WriteAllText(sheet, "no header here\n1,2,3\n");
         using var page = await OpenRecordsAsync();
         var told = false;
-        await Ui.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.Reconciliation, async dialog =>
         {
-            Ui.Answer(FinanceRecordTexts.VerifyFailed, box => { told = true; box.Close(); });
-            Choose(Ui.All(dialog).OfType<ComboBox>().First(), "对账户四");
-            Ui.Texts(dialog).Single().Text = sheet;
-            Ui.Click(dialog, FinanceRecordTexts.Verify);
-            await Ui.Until(() => told);
+            Screen.Answer(FinanceRecordTexts.VerifyFailed, box => { told = true; box.Close(); });
+            Choose(Screen.All(dialog).OfType<ComboBox>().First(), "对账户四");
+            Screen.Texts(dialog).Single().Text = sheet;
+            Screen.Click(dialog, FinanceRecordTexts.Verify);
+            await Screen.Until(() => told);
             Assert.Equal(0, Grids(dialog).System.Rows.Count);
-        }, () => Ui.Click(page, FinanceRecordTexts.Reconciliation));
+        }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
     });
 
     [Fact]
     public void Records_without_the_write_right_offer_no_new_record_edit_or_delete() => Ui.Run(async () =>
     {
         using var page = await OpenRecordsAsync(manager: false);
-        Assert.False(Ui.Find<Button>(page, button => button.Text == FinanceRecordTexts.NewRecord)!.Enabled);
-        Assert.False(Ui.Find<Button>(page, button => button.Text == FinanceRecordTexts.Reconciliation)!.Enabled);
-        var grid = Ui.Field<DataGridView>(page, "_grid");
+        Assert.False(Screen.Find<Button>(page, button => button.Text == FinanceRecordTexts.NewRecord)!.Enabled);
+        Assert.False(Screen.Find<Button>(page, button => button.Text == FinanceRecordTexts.Reconciliation)!.Enabled);
+        var grid = Screen.Field<DataGridView>(page, "_grid");
         Assert.False(grid.Columns["Edit"].Visible);
         Assert.False(grid.Columns["Delete"].Visible);
         Assert.NotEmpty(Records(page));
@@ -179,25 +180,25 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var page = await OpenRecordsAsync();
         using (var api = Api()) await api.DeleteFinanceRecordAsync(id);
         var told = false;
-        await Ui.WhileShown(FinanceRecordTexts.EditRecord, async dialog =>
+        await Screen.WhileShown(FinanceRecordTexts.EditRecord, async dialog =>
         {
-            Ui.Answer(FinanceRecordTexts.SaveFailed, box => { told = true; box.Close(); });
-            Ui.Click(dialog, FinanceRecordTexts.Save);
-            await Ui.Until(() => told);
+            Screen.Answer(FinanceRecordTexts.SaveFailed, box => { told = true; box.Close(); });
+            Screen.Click(dialog, FinanceRecordTexts.Save);
+            await Screen.Until(() => told);
             Assert.True(dialog.Visible);
-        }, () => _ = Ui.Action(page, "Edit", Records(page).FindIndex(row => row.Id == id)));
+        }, () => _ = Screen.Action(page, "Edit", Records(page).FindIndex(row => row.Id == id)));
     });
 
     private async Task<FinanceRecordsPage> OpenRecordsAsync(bool manager = true)
     {
         var page = new FinanceRecordsPage(Api(manager), new ClientUser(1, "admin", "管理员", null, null, null, null), _ => Task.CompletedTask);
-        Ui.Host(page);
+        Screen.Host(page);
         await page.LoadOptionsAsync();
         await page.LoadDataAsync();
         return page;
     }
 
-    private static List<FinanceRecordRow> Records(FinanceRecordsPage page) => ((IEnumerable<FinanceRecordRow>?)Ui.Field<DataGridView>(page, "_grid").DataSource ?? []).ToList();
+    private static List<FinanceRecordRow> Records(FinanceRecordsPage page) => ((IEnumerable<FinanceRecordRow>?)Screen.Field<DataGridView>(page, "_grid").DataSource ?? []).ToList();
 
     private async Task<long> AddRecordAsync(string remark, decimal amount)
     {
@@ -226,20 +227,20 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     /// <summary>Fills the criteria (March 2024 of the account, the sheet) and runs the check of the button.</summary>
     private static async Task CheckAsync(Form dialog, long account, string sheet, string button)
     {
-        var box = Ui.All(dialog).OfType<ComboBox>().First();
+        var box = Screen.All(dialog).OfType<ComboBox>().First();
         box.SelectedItem = box.Items.Cast<object>().First(item => (long?)item.GetType().GetProperty("Id")!.GetValue(item) == account);
-        var dates = Ui.All(dialog).OfType<DateTimePicker>().ToList();
+        var dates = Screen.All(dialog).OfType<DateTimePicker>().ToList();
         dates[0].Value = new DateTime(2024, 3, 1);
         dates[1].Value = new DateTime(2024, 3, 31);
-        Ui.Texts(dialog).Single().Text = sheet;
+        Screen.Texts(dialog).Single().Text = sheet;
         var (system, _) = Grids(dialog);
-        Ui.Click(dialog, button);
-        await Ui.Until(() => system.DataSource is not null);
+        Screen.Click(dialog, button);
+        await Screen.Until(() => system.DataSource is not null);
     }
 
     private static (DataGridView System, DataGridView Excel) Grids(Form dialog)
     {
-        var grids = Ui.All(dialog).OfType<DataGridView>().ToList();
+        var grids = Screen.All(dialog).OfType<DataGridView>().ToList();
         return (grids[0], grids[1]);
     }
 
@@ -255,7 +256,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         Assert.Equal("代理服务费", rows[rows.FindIndex(row => row.Id == 1) + 1].Name);
         Assert.Equal("代理记账服务", rows[rows.FindIndex(row => row.Id == 301) + 1].Name);
 
-        await Ui.InvokeAsync(page, "ToggleExpansion", rows.Single(row => row.Id == 1));
+        await Screen.InvokeAsync(page, "ToggleExpansion", rows.Single(row => row.Id == 1));
         Assert.DoesNotContain(Subjects(page), row => row.Id == 2);
     });
 
@@ -263,16 +264,16 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Subjects_create_adds_a_level_2_subject_under_its_parent() => Ui.Run(async () =>
     {
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aWn(), async dialog =>
+        await Screen.WhileShown(baa.dvb.aWn(), async dialog =>
         {
-            Ui.Texts(dialog).First().Text = "专利代理费";
-            var boxes = Ui.All(dialog).OfType<ComboBox>().ToList();
+            Screen.Texts(dialog).First().Text = "专利代理费";
+            var boxes = Screen.All(dialog).OfType<ComboBox>().ToList();
             boxes[0].SelectedIndex = 1;
             Choose(boxes[2], "主营业务收入");
-            await Ui.SaveAsync(dialog, baa.dvb.Ix());
-        }, () => Ui.Click(page, baa.dvb.aar()));
+            await Screen.SaveAsync(dialog, baa.dvb.Ix());
+        }, () => Screen.Click(page, baa.dvb.aar()));
 
-        await Ui.Until(() => Subjects(page).Any(row => row.Name == "专利代理费"));
+        await Screen.Until(() => Subjects(page).Any(row => row.Name == "专利代理费"));
         var added = Subjects(page).Single(row => row.Name == "专利代理费");
         Assert.Equal((2, 1L), (added.Level, added.ParentId));
     });
@@ -282,13 +283,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddSubjectAsync("待改名科目");
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aWN(), async dialog =>
+        await Screen.WhileShown(baa.dvb.aWN(), async dialog =>
         {
-            Ui.Texts(dialog).First().Text = "已改名科目";
-            await Ui.SaveAsync(dialog, baa.dvb.Ix());
-        }, () => _ = Ui.InvokeAsync(page, "EditSubjectAsync", Subjects(page).Single(row => row.Id == id)));
+            Screen.Texts(dialog).First().Text = "已改名科目";
+            await Screen.SaveAsync(dialog, baa.dvb.Ix());
+        }, () => _ = Screen.InvokeAsync(page, "EditSubjectAsync", Subjects(page).Single(row => row.Id == id)));
 
-        await Ui.Until(() => Subjects(page).Single(row => row.Id == id).Name == "已改名科目");
+        await Screen.Until(() => Subjects(page).Single(row => row.Id == id).Name == "已改名科目");
     });
 
     [Fact]
@@ -296,8 +297,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddSubjectAsync("待删除科目");
         using var page = await OpenSubjectsAsync();
-        Ui.Confirm();
-        await Ui.InvokeAsync(page, "DeleteSubjectAsync", Subjects(page).Single(row => row.Id == id));
+        Screen.Confirm();
+        await Screen.InvokeAsync(page, "DeleteSubjectAsync", Subjects(page).Single(row => row.Id == id));
 
         Assert.DoesNotContain(Subjects(page), row => row.Id == id);
     });
@@ -310,9 +311,9 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var page = await OpenSubjectsAsync();
         Tick(page, first, second);
         var told = false;
-        Ui.Answer(baa.dvb.aWk(), box => box.DialogResult = DialogResult.Yes);
-        Ui.Answer(baa.dvb.aWM(), box => { told = true; box.Close(); });
-        await Ui.ClickAsync(page, baa.dvb.aaw(), () => told);
+        Screen.Answer(baa.dvb.aWk(), box => box.DialogResult = DialogResult.Yes);
+        Screen.Answer(baa.dvb.aWM(), box => { told = true; box.Close(); });
+        await Screen.ClickAsync(page, baa.dvb.aaw(), () => told);
         Assert.DoesNotContain(Subjects(page), row => row.Id == first || row.Id == second);
 
         using var api = Api();
@@ -323,21 +324,21 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Standard_subjects_take_a_new_child_under_a_level_1_subject() => Ui.Run(async () =>
     {
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aas(), async standard =>
+        await Screen.WhileShown(baa.dvb.aas(), async standard =>
         {
-            await Ui.WhileShown(baa.dvb.aBH(), async add =>
+            await Screen.WhileShown(baa.dvb.aBH(), async add =>
             {
-                Choose(Ui.All(add).OfType<ComboBox>().First(), "管理费用");
-                var texts = Ui.Texts(add).ToList();
+                Choose(Screen.All(add).OfType<ComboBox>().First(), "管理费用");
+                var texts = Screen.Texts(add).ToList();
                 texts[0].Text = "660201";
                 texts[1].Text = "办公用品";
-                await Ui.SaveAsync(add, baa.dvb.WO());
-            }, () => Ui.Click(standard, baa.dvb.aWw()));
-            IEnumerable<FinanceStandardSubjectRow> Rows() => (IEnumerable<FinanceStandardSubjectRow>)Ui.All(standard).OfType<DataGridView>().Single().DataSource!;
-            await Ui.Until(() => Rows().Any(row => row.Code == "660201"));
+                await Screen.SaveAsync(add, baa.dvb.WO());
+            }, () => Screen.Click(standard, baa.dvb.aWw()));
+            IEnumerable<FinanceStandardSubjectRow> Rows() => (IEnumerable<FinanceStandardSubjectRow>)Screen.All(standard).OfType<DataGridView>().Single().DataSource!;
+            await Screen.Until(() => Rows().Any(row => row.Code == "660201"));
             var child = Rows().Single(row => row.Code == "660201");
             Assert.Equal((2, 2L, "6602"), (child.Level, child.ParentId, child.ParentCode));
-        }, () => Ui.Click(page, baa.dvb.aas()));
+        }, () => Screen.Click(page, baa.dvb.aas()));
     });
 
     [Fact]
@@ -349,28 +350,28 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         var target = (await api.GetFinanceStandardSubjectsAsync()).Single(row => row.Code == "600199");
         using var page = await OpenSubjectsAsync();
         Tick(page, id);
-        await Ui.WhileShown(baa.dvb.aWs(), async dialog =>
+        await Screen.WhileShown(baa.dvb.aWs(), async dialog =>
         {
-            Ui.Texts(dialog).Single().Text = "600199";
-            await Ui.SaveAsync(dialog, baa.dvb.aWv());
-        }, () => Ui.Click(page, baa.dvb.aaW()));
+            Screen.Texts(dialog).Single().Text = "600199";
+            await Screen.SaveAsync(dialog, baa.dvb.aWv());
+        }, () => Screen.Click(page, baa.dvb.aaW()));
 
-        await Ui.Until(() => Subjects(page).Single(row => row.Id == id).StandardSubjectId == target.Id);
+        await Screen.Until(() => Subjects(page).Single(row => row.Id == id).StandardSubjectId == target.Id);
     });
 
     [Fact]
     public void Units_create_adds_an_accounting_unit() => Ui.Run(async () =>
     {
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aaT(), async units =>
+        await Screen.WhileShown(baa.dvb.aaT(), async units =>
         {
-            await Ui.WhileShown(baa.dvb.aWh(), async input =>
+            await Screen.WhileShown(baa.dvb.aWh(), async input =>
             {
-                Ui.Texts(input).Single().Text = "华南分公司";
-                await Ui.SaveAsync(input, baa.dvb.Ix());
-            }, () => Ui.Click(units, baa.dvb.aWy()));
-            await Ui.Until(() => UnitNames(units).Contains("华南分公司"));
-        }, () => Ui.Click(page, baa.dvb.aaT()));
+                Screen.Texts(input).Single().Text = "华南分公司";
+                await Screen.SaveAsync(input, baa.dvb.Ix());
+            }, () => Screen.Click(units, baa.dvb.aWy()));
+            await Screen.Until(() => UnitNames(units).Contains("华南分公司"));
+        }, () => Screen.Click(page, baa.dvb.aaT()));
     });
 
     [Fact]
@@ -378,16 +379,16 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddUnitAsync("待改名单位");
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aaT(), async units =>
+        await Screen.WhileShown(baa.dvb.aaT(), async units =>
         {
             Pick(units, id);
-            await Ui.WhileShown(baa.dvb.aWH(), async input =>
+            await Screen.WhileShown(baa.dvb.aWH(), async input =>
             {
-                Ui.Texts(input).Single().Text = "已改名单位";
-                await Ui.SaveAsync(input, baa.dvb.Ix());
-            }, () => Ui.Click(units, baa.dvb.SJ()));
-            await Ui.Until(() => UnitNames(units).Contains("已改名单位"));
-        }, () => Ui.Click(page, baa.dvb.aaT()));
+                Screen.Texts(input).Single().Text = "已改名单位";
+                await Screen.SaveAsync(input, baa.dvb.Ix());
+            }, () => Screen.Click(units, baa.dvb.SJ()));
+            await Screen.Until(() => UnitNames(units).Contains("已改名单位"));
+        }, () => Screen.Click(page, baa.dvb.aaT()));
     });
 
     [Fact]
@@ -395,13 +396,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddUnitAsync("待删除单位");
         using var page = await OpenSubjectsAsync();
-        await Ui.WhileShown(baa.dvb.aaT(), async units =>
+        await Screen.WhileShown(baa.dvb.aaT(), async units =>
         {
             Pick(units, id);
-            Ui.Confirm();
-            Ui.Click(units, baa.dvb.It());
-            await Ui.Until(() => !UnitNames(units).Contains("待删除单位"));
-        }, () => Ui.Click(page, baa.dvb.aaT()));
+            Screen.Confirm();
+            Screen.Click(units, baa.dvb.It());
+            await Screen.Until(() => !UnitNames(units).Contains("待删除单位"));
+        }, () => Screen.Click(page, baa.dvb.aaT()));
     });
 
     /// <summary>
@@ -411,13 +412,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private async Task<FinanceSubjectsPage> OpenSubjectsAsync()
     {
         var page = new FinanceSubjectsPage(Api());
-        Ui.Host(page);
+        Screen.Host(page);
         await page.LoadDataAsync();
-        Ui.Click(page, baa.dvb.rN());
+        Screen.Click(page, baa.dvb.rN());
         return page;
     }
 
-    private static List<FinanceSubjectRow> Subjects(FinanceSubjectsPage page) => ((IEnumerable<FinanceSubjectRow>)Ui.Field<DataGridView>(page, "_grid").DataSource!).ToList();
+    private static List<FinanceSubjectRow> Subjects(FinanceSubjectsPage page) => ((IEnumerable<FinanceSubjectRow>)Screen.Field<DataGridView>(page, "_grid").DataSource!).ToList();
 
     /// <summary>
     /// Ticks the rows' check boxes. The column is found by its exact name: the grid's name lookup
@@ -425,7 +426,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     /// </summary>
     private static void Tick(FinanceSubjectsPage page, params long[] ids)
     {
-        var grid = Ui.Field<DataGridView>(page, "_grid");
+        var grid = Screen.Field<DataGridView>(page, "_grid");
         var check = grid.Columns.Cast<DataGridViewColumn>().Single(column => column.Name == baa.dvb.aax()).Index;
         foreach (DataGridViewRow row in grid.Rows)
             if (ids.Contains(((FinanceSubjectRow)row.DataBoundItem).Id))
@@ -448,13 +449,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private static List<string> UnitNames(Form units)
     {
-        var grid = Ui.All(units).OfType<DataGridView>().Single();
+        var grid = Screen.All(units).OfType<DataGridView>().Single();
         return grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].FormattedValue?.ToString() ?? "").ToList();
     }
 
     private static void Pick(Form units, long id)
     {
-        var grid = Ui.All(units).OfType<DataGridView>().Single();
+        var grid = Screen.All(units).OfType<DataGridView>().Single();
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => ((FinanceUnitRow)row.DataBoundItem).Id == id).Cells[0];
     }
 
@@ -466,21 +467,21 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var page = await OpenAccountsAsync();
         var rows = Accounts(page);
         Assert.Contains(rows, row => row.Name == "支付宝" && row.Balance == 3000m && row.Code == "A02");
-        Assert.Equal(rows.Count.ToString("N0"), Ui.Field<Label[]>(page, "_metrics")[0].Text);
+        Assert.Equal(rows.Count.ToString("N0"), Screen.Field<Label[]>(page, "_metrics")[0].Text);
     });
 
     [Fact]
     public void Accounts_create_keeps_the_opening_balance() => Ui.Run(async () =>
     {
         using var page = await OpenAccountsAsync();
-        await Ui.WhileShown("حساب جدید", async dialog =>
+        await Screen.WhileShown("حساب جدید", async dialog =>
         {
-            Ui.Texts(dialog).First().Text = "新建账户";
-            Ui.All(dialog).OfType<NumericUpDown>().Single().Value = 8800;
-            await Ui.SaveAsync(dialog, AppStrings.Commands.Save);
-        }, () => Ui.Click(page, "حساب جدید"));
+            Screen.Texts(dialog).First().Text = "新建账户";
+            Screen.All(dialog).OfType<NumericUpDown>().Single().Value = 8800;
+            await Screen.SaveAsync(dialog, AppStrings.Commands.Save);
+        }, () => Screen.Click(page, "حساب جدید"));
 
-        await Ui.Until(() => Accounts(page).Any(item => item.Name == "新建账户"));
+        await Screen.Until(() => Accounts(page).Any(item => item.Name == "新建账户"));
         var row = Accounts(page).Single(item => item.Name == "新建账户");
         Assert.Equal((8800m, 8800m, 1), (row.Balance, row.CurrentBalance, row.Status));
     });
@@ -490,14 +491,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddAccountAsync("待修改账户");
         using var page = await OpenAccountsAsync();
-        await Ui.WhileShown("ویرایش حساب", async dialog =>
+        await Screen.WhileShown("ویرایش حساب", async dialog =>
         {
-            Ui.Texts(dialog).First().Text = "已修改账户";
-            Ui.All(dialog).OfType<CheckBox>().Single().Checked = false;
-            await Ui.SaveAsync(dialog, AppStrings.Commands.Save);
-        }, () => _ = Ui.Action(page, "Edit", Accounts(page).FindIndex(row => row.Id == id)));
+            Screen.Texts(dialog).First().Text = "已修改账户";
+            Screen.All(dialog).OfType<CheckBox>().Single().Checked = false;
+            await Screen.SaveAsync(dialog, AppStrings.Commands.Save);
+        }, () => _ = Screen.Action(page, "Edit", Accounts(page).FindIndex(row => row.Id == id)));
 
-        await Ui.Until(() => Accounts(page).Any(row => row.Id == id && row.Name == "已修改账户" && row.Status == 0));
+        await Screen.Until(() => Accounts(page).Any(row => row.Id == id && row.Name == "已修改账户" && row.Status == 0));
     });
 
     [Fact]
@@ -505,8 +506,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddAccountAsync("待删除账户");
         using var page = await OpenAccountsAsync();
-        Ui.Confirm();
-        await Ui.Action(page, "Delete", Accounts(page).FindIndex(row => row.Id == id));
+        Screen.Confirm();
+        await Screen.Action(page, "Delete", Accounts(page).FindIndex(row => row.Id == id));
 
         Assert.DoesNotContain(Accounts(page), row => row.Id == id);
     });
@@ -514,12 +515,12 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private async Task<FinanceAccountsPage> OpenAccountsAsync()
     {
         var page = new FinanceAccountsPage(Api());
-        Ui.Host(page);
+        Screen.Host(page);
         await page.LoadDataAsync();
         return page;
     }
 
-    private static List<FinanceAccountRow> Accounts(FinanceAccountsPage page) => ((IEnumerable<FinanceAccountRow>)Ui.Field<DataGridView>(page, "_grid").DataSource!).ToList();
+    private static List<FinanceAccountRow> Accounts(FinanceAccountsPage page) => ((IEnumerable<FinanceAccountRow>)Screen.Field<DataGridView>(page, "_grid").DataSource!).ToList();
 
     private async Task<long> AddAccountAsync(string name)
     {
@@ -555,12 +556,12 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         using var page = await OpenSummaryAsync(FinanceSummaryPage.CompanyScope);
         var file = Path.Combine(Path.GetTempPath(), $"summary-{Guid.NewGuid():N}.csv");
-        Ui.Answer(form => form.GetType().FullName!.Contains("DialogForm"), dialog =>
+        Screen.Answer(form => form.GetType().FullName!.Contains("DialogForm"), dialog =>
         {
-            Ui.All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            Screen.All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
             ((Button)dialog.AcceptButton!).PerformClick();
         });
-        Ui.Click(page, "엑셀 다운로드");
+        Screen.Click(page, "엑셀 다운로드");
 
         var lines = File.ReadAllLines(file);
         Assert.Equal(13, lines.Length);
@@ -571,7 +572,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Summary_print_lays_out_the_year_on_one_page() => Ui.Run(async () =>
     {
         using var page = await OpenSummaryAsync(FinanceSummaryPage.CompanyScope);
-        var (name, pages) = Preview(() => Ui.Click(page, "인쇄"));
+        var (name, pages) = Preview(() => Screen.Click(page, "인쇄"));
 
         Assert.StartsWith("연간 통계 - 2025", name);
         Assert.Equal(1, pages);
@@ -580,13 +581,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private async Task<FinanceSummaryPage> OpenSummaryAsync(string mode)
     {
         var page = new FinanceSummaryPage(Api(), mode);
-        Ui.Host(page);
-        Ui.Field<ComboBox>(page, "_year").SelectedItem = 2025;
+        Screen.Host(page);
+        Screen.Field<ComboBox>(page, "_year").SelectedItem = 2025;
         await page.LoadDataAsync();
         return page;
     }
 
-    private static List<FinanceSummaryRow> SummaryRows(FinanceSummaryPage page) => ((IEnumerable<FinanceSummaryRow>)Ui.Field<DataGridView>(page, "_grid").DataSource!).ToList();
+    private static List<FinanceSummaryRow> SummaryRows(FinanceSummaryPage page) => ((IEnumerable<FinanceSummaryRow>)Screen.Field<DataGridView>(page, "_grid").DataSource!).ToList();
 
     // ---- ledger and profit/loss ----
 
@@ -594,13 +595,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Ledger_of_a_year_lists_the_subject_tree_by_month() => Ui.Run(async () =>
     {
         using var page = await OpenLedgerAsync(cost: false);
-        var income = Ui.Field<DataGridView>(page, "_incomeGrid");
+        var income = Screen.Field<DataGridView>(page, "_incomeGrid");
         var captions = income.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[0].Value?.ToString()).ToList();
         Assert.EndsWith("主营业务收入", captions[0]);
         Assert.EndsWith("代理服务费", captions[1]);
-        Assert.Equal(FinanceReportView.Money(13000m), Ui.Field<DataGridView>(page, "_incomeAnnual").Rows[0].Cells[0].Value);
+        Assert.Equal(FinanceReportView.Money(13000m), Screen.Field<DataGridView>(page, "_incomeAnnual").Rows[0].Cells[0].Value);
         Assert.Equal(FinanceReportView.Amount(8000m), income.Rows[1].Cells[1].Value);
-        var expense = Ui.Field<DataGridView>(page, "_expenseGrid");
+        var expense = Screen.Field<DataGridView>(page, "_expenseGrid");
         Assert.EndsWith("办公费用", expense.Rows[0].Cells[0].Value?.ToString());
     });
 
@@ -608,25 +609,25 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Profit_and_loss_prints_its_expense_section() => Ui.Run(async () =>
     {
         using var page = await OpenLedgerAsync(cost: true);
-        Assert.Equal(0, Ui.Field<DataGridView>(page, "_incomeGrid").Rows.Count);
-        Assert.Equal(1, Preview(() => Ui.Click(page, baa.dvb.XO())).Pages);
+        Assert.Equal(0, Screen.Field<DataGridView>(page, "_incomeGrid").Rows.Count);
+        Assert.Equal(1, Preview(() => Screen.Click(page, baa.dvb.XO())).Pages);
     });
 
     [Fact]
     public void Ledger_print_starts_each_section_on_a_page_of_its_own() => Ui.Run(async () =>
     {
         using var page = await OpenLedgerAsync(cost: false);
-        Assert.Equal(2, Preview(() => Ui.Click(page, baa.dvb.XO())).Pages);
+        Assert.Equal(2, Preview(() => Screen.Click(page, baa.dvb.XO())).Pages);
     });
 
     [Fact]
     public void Ledger_folding_a_group_hides_its_children_but_not_from_the_total() => Ui.Run(async () =>
     {
         using var page = await OpenLedgerAsync(cost: false);
-        var income = Ui.Field<DataGridView>(page, "_incomeGrid");
+        var income = Screen.Field<DataGridView>(page, "_incomeGrid");
         var total = income.Rows[income.Rows.Count - 1].Cells[1].Value;
-        Ui.Field<HashSet<string>>(page, "_collapsed").Add("1" + true);
-        await Ui.InvokeAsync(page, "LoadTable", income, true);
+        Screen.Field<HashSet<string>>(page, "_collapsed").Add("1" + true);
+        await Screen.InvokeAsync(page, "LoadTable", income, true);
 
         Assert.Equal(2, income.Rows.Count);
         Assert.Equal(total, income.Rows[1].Cells[1].Value);
@@ -635,8 +636,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private async Task<FinanceLedgerPage> OpenLedgerAsync(bool cost)
     {
         var page = new FinanceLedgerPage(Api(), cost, _ => Task.CompletedTask);
-        Ui.Host(page);
-        Ui.Field<ComboBox>(page, "_year").SelectedIndex = DateTime.Today.Year - 2025;
+        Screen.Host(page);
+        Screen.Field<ComboBox>(page, "_year").SelectedIndex = DateTime.Today.Year - 2025;
         await page.LoadDataAsync();
         return page;
     }
@@ -645,7 +646,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private static (string Name, int Pages) Preview(Action print)
     {
         (string, int) shown = default;
-        Ui.Answer(form => form is PrintPreviewDialog, preview => { var document = ((PrintPreviewDialog)preview).Document; shown = (document.DocumentName, PrintedPages(document)); preview.Close(); });
+        Screen.Answer(form => form is PrintPreviewDialog, preview => { var document = ((PrintPreviewDialog)preview).Document; shown = (document.DocumentName, PrintedPages(document)); preview.Close(); });
         print();
         return shown;
     }
@@ -676,8 +677,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         using var page = await OpenRemarksAsync();
         Assert.Contains(Remarks(page), row => row.Remark == "月末统一对账");
-        Ui.Field<TextBox>(page, "_keyword").Text = "差旅";
-        await Ui.ClickAsync(page, Strings.Query, () => Remarks(page).Count == 1);
+        Screen.Field<TextBox>(page, "_keyword").Text = "差旅";
+        await Screen.ClickAsync(page, Strings.Query, () => Remarks(page).Count == 1);
         Assert.Equal("差旅需附发票", Remarks(page)[0].Remark);
     });
 
@@ -685,14 +686,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Remarks_create_adds_the_trimmed_remark() => Ui.Run(async () =>
     {
         using var page = await OpenRemarksAsync();
-        await Ui.WhileShown(Strings.ReasonAddCategory, async dialog =>
+        await Screen.WhileShown(Strings.ReasonAddCategory, async dialog =>
         {
-            Ui.Texts(dialog).Single().Text = "  新增备注  ";
-            Ui.All(dialog).OfType<ComboBox>().Single().SelectedIndex = 1;
-            await Ui.SaveAsync(dialog, Strings.Save);
-        }, () => Ui.Click(page, Strings.AddRemark));
+            Screen.Texts(dialog).Single().Text = "  新增备注  ";
+            Screen.All(dialog).OfType<ComboBox>().Single().SelectedIndex = 1;
+            await Screen.SaveAsync(dialog, Strings.Save);
+        }, () => Screen.Click(page, Strings.AddRemark));
 
-        await Ui.Until(() => Remarks(page).Any(row => row.Remark == "新增备注" && row.Type == Strings.AppType2));
+        await Screen.Until(() => Remarks(page).Any(row => row.Remark == "新增备注" && row.Type == Strings.AppType2));
     });
 
     [Fact]
@@ -701,13 +702,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var api = Api();
         await api.CreateFinanceRemarkAsync(new FinanceRemarkInput("待修改备注", Strings.AppType1));
         using var page = await OpenRemarksAsync();
-        await Ui.WhileShown(Strings.ReasonEditCategory, async dialog =>
+        await Screen.WhileShown(Strings.ReasonEditCategory, async dialog =>
         {
-            Ui.Texts(dialog).Single().Text = "已修改备注";
-            await Ui.SaveAsync(dialog, Strings.Save);
-        }, () => _ = Ui.InvokeAsync(page, "OpenEditAsync", Remarks(page).Single(row => row.Remark == "待修改备注")));
+            Screen.Texts(dialog).Single().Text = "已修改备注";
+            await Screen.SaveAsync(dialog, Strings.Save);
+        }, () => _ = Screen.InvokeAsync(page, "OpenEditAsync", Remarks(page).Single(row => row.Remark == "待修改备注")));
 
-        await Ui.Until(() => Remarks(page).Any(row => row.Remark == "已修改备注"));
+        await Screen.Until(() => Remarks(page).Any(row => row.Remark == "已修改备注"));
     });
 
     [Fact]
@@ -716,8 +717,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var api = Api();
         await api.CreateFinanceRemarkAsync(new FinanceRemarkInput("待删除备注", Strings.AppType1));
         using var page = await OpenRemarksAsync();
-        Ui.Confirm();
-        await Ui.InvokeAsync(page, "DeleteAsync", Remarks(page).Single(row => row.Remark == "待删除备注"));
+        Screen.Confirm();
+        await Screen.InvokeAsync(page, "DeleteAsync", Remarks(page).Single(row => row.Remark == "待删除备注"));
 
         Assert.DoesNotContain(Remarks(page), row => row.Remark == "待删除备注");
     });
@@ -728,13 +729,13 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         using var page = await OpenRemarksAsync();
         var count = (await ServerRowsAsync("/EffectiveFinanceRemarksPath", "{\"pageSize\":1000}")).Count;
         var told = false;
-        await Ui.WhileShown(Strings.ReasonAddCategory, async dialog =>
+        await Screen.WhileShown(Strings.ReasonAddCategory, async dialog =>
         {
-            Ui.Answer(Strings.Notice, box => { told = true; box.Close(); });
-            Ui.Texts(dialog).Single().Text = "   ";
-            Ui.Click(dialog, Strings.Save);
-            await Ui.Until(() => told);
-        }, () => Ui.Click(page, Strings.AddRemark));
+            Screen.Answer(Strings.Notice, box => { told = true; box.Close(); });
+            Screen.Texts(dialog).Single().Text = "   ";
+            Screen.Click(dialog, Strings.Save);
+            await Screen.Until(() => told);
+        }, () => Screen.Click(page, Strings.AddRemark));
 
         Assert.Equal(count, (await ServerRowsAsync("/EffectiveFinanceRemarksPath", "{\"pageSize\":1000}")).Count);
     });
@@ -742,12 +743,12 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     private async Task<FinanceRemarksPage> OpenRemarksAsync()
     {
         var page = new FinanceRemarksPage(Api());
-        Ui.Host(page);
+        Screen.Host(page);
         await page.LoadDataAsync();
         return page;
     }
 
-    private static List<FinanceRemarkRow> Remarks(FinanceRemarksPage page) => ((IEnumerable<FinanceRemarkRow>)Ui.Field<DataGridView>(page, "_grid").DataSource!).ToList();
+    private static List<FinanceRemarkRow> Remarks(FinanceRemarksPage page) => ((IEnumerable<FinanceRemarkRow>)Screen.Field<DataGridView>(page, "_grid").DataSource!).ToList();
 
     // ---- helpers ----
 
@@ -779,37 +780,12 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private static void Choose(ComboBox box, string text) => box.SelectedItem = box.Items.Cast<object>().First(item => box.GetItemText(item).Trim('\u3000') == text);
 
-    /// <summary>Runs a test on the test's thread, pumping its messages, and answers the dialogs it opens.</summary>
-    private static class Ui
+    /// <summary>
+    /// Helpers of the pages' tests, which run (through Screen.Run) on the one thread that runs the pages
+    /// with its message loop: they show a page, answer the dialogs it opens and reach its parts.
+    /// </summary>
+    private static class Screen
     {
-        /// <summary>
-        /// Runs the body with the thread's window messages pumped until it ends (Mono's Windows Forms
-        /// serves one window thread, so the tests stay on theirs), then closes what it left open.
-        /// </summary>
-        public static void Run(Func<Task> body)
-        {
-            var previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try
-            {
-                var task = body();
-                var until = DateTime.UtcNow.AddSeconds(60);
-                while (!task.IsCompleted)
-                {
-                    if (DateTime.UtcNow > until)
-                        throw new TimeoutException("the UI test did not finish");
-                    Application.DoEvents();
-                    Thread.Sleep(5);
-                }
-                task.GetAwaiter().GetResult();
-            }
-            finally
-            {
-                foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
         /// <summary>Shows the page in a window of its own, as the main window's content area does.</summary>
         public static void Host(Control page)
         {

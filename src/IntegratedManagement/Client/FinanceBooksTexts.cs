@@ -175,9 +175,3 @@ internal static class FinanceRecordTexts
     internal static string VerifyFailed => nameof(VerifyFailed);
     internal static string VerifyFirst => nameof(VerifyFirst);
 }
-
-/// <summary>The shared theme's font family, as the finance accounts page names it.</summary>
-internal static partial class AppTheme
-{
-    internal static string FontFamily => nameof(FontFamily);
-}
