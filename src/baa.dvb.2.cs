@@ -406,7 +406,7 @@ internal partial class baa
         internal static string Lp() => nameof(Lp);
         internal static string Oz() => nameof(Oz);
         internal static string SJ() => nameof(SJ);
-        internal static string Sb() => nameof(Sb);
+        internal static string Sb() => "Level"; // bound member: FinanceSubjectRow.Level
         // A ValueMember binding of FinanceStandardSubjectRow items: a real member name.
         internal static string TC() => nameof(IntegratedManagement.Client.FinanceStandardSubjectRow.Id);
         internal static string Th() => nameof(Th);
@@ -460,10 +460,10 @@ internal partial class baa
         internal static string aBK() => nameof(aBK);
         internal static string aBL() => nameof(aBL);
         internal static string aBM() => nameof(aBM);
-        internal static string aBa() => nameof(aBa);
-        internal static string aBb() => nameof(aBb);
-        internal static string aBc() => nameof(aBc);
-        internal static string aBd() => nameof(aBd);
+        internal static string aBa() => "CostPrice"; // bound member: FinanceSubjectRow.CostPrice
+        internal static string aBb() => "Unit"; // bound member: FinanceSubjectRow.Unit
+        internal static string aBc() => "IncludeInProfit"; // bound member: FinanceSubjectRow.IncludeInProfit
+        internal static string aBd() => "IncludeInSalary"; // bound member: FinanceSubjectRow.IncludeInSalary
         internal static string aBe() => nameof(aBe);
         internal static string aBf() => nameof(aBf);
         internal static string aBg() => nameof(aBg);
@@ -473,7 +473,7 @@ internal partial class baa
         internal static string aBk() => nameof(aBk);
         internal static string aBl() => nameof(aBl);
         internal static string aBm() => nameof(aBm);
-        internal static string aCd() => nameof(aCd);
+        internal static string aCd() => "Code"; // bound member: FinanceStandardSubjectRow.Code
         internal static string aWF() => nameof(aWF);
         internal static string aWG() => nameof(aWG);
         internal static string aWH() => nameof(aWH);
@@ -493,7 +493,7 @@ internal partial class baa
         internal static string aWV() => nameof(aWV);
         internal static string aWW() => nameof(aWW);
         internal static string aWX() => nameof(aWX);
-        internal static string aWY() => nameof(aWY);
+        internal static string aWY() => "MappingCount"; // bound member: FinanceStandardSubjectRow.MappingCount
         internal static string aWZ() => nameof(aWZ);
         internal static string aWf() => nameof(aWf);
         internal static string aWh() => nameof(aWh);
