@@ -343,7 +343,8 @@ internal partial class baa
         internal static string Ip() => nameof(Ip);
         internal static string KB() => nameof(KB);
         internal static string KN() => nameof(KN);
-        internal static string Kk() => nameof(Kk);
+        // A number format (counts: int.ToString(Kk()) on every page): "0" is the plainest that shows the number.
+        internal static string Kk() => "0";
         internal static string Km() => nameof(Km);
         internal static string UV() => nameof(UV);
         internal static string aHH() => nameof(aHH);
@@ -365,5 +366,36 @@ internal partial class baa
         internal static string to() => nameof(to);
         internal static string vX() => nameof(vX);
         internal static string wD() => nameof(wD);
+        internal static string GR() => nameof(GR);
+        internal static string UX() => nameof(UX);
+        // A number format (the dashboard's completion rate, decimal.ToString(Uw())): "0", the plainest that shows the number.
+        internal static string Uw() => "0";
+        internal static string aUA() => nameof(aUA);
+        internal static string aUB() => nameof(aUB);
+        internal static string aUC() => nameof(aUC);
+        internal static string aUa() => nameof(aUa);
+        internal static string aUb() => nameof(aUb);
+        internal static string arL() => nameof(arL);
+        internal static string atT() => nameof(atT);
+        internal static string atU() => nameof(atU);
+        internal static string atV() => nameof(atV);
+        internal static string atW() => nameof(atW);
+        internal static string atX() => nameof(atX);
+        internal static string atY() => nameof(atY);
+        internal static string atZ() => nameof(atZ);
+        internal static string ats() => nameof(ats);
+        internal static string att() => nameof(att);
+        internal static string atu() => nameof(atu);
+        internal static string atv() => nameof(atv);
+        internal static string atw() => nameof(atw);
+        internal static string atx() => nameof(atx);
+        internal static string aty() => nameof(aty);
+        internal static string atz() => nameof(atz);
+        internal static string jA() => nameof(jA);
+        internal static string lg() => nameof(lg);
+        internal static string tW() => nameof(tW);
+        // A date format of a month (the dashboard's period sent to the server; the payroll month read back): "yyyy-MM".
+        internal static string tZ() => "yyyy-MM";
+        internal static string wq() => nameof(wq);
     }
 }

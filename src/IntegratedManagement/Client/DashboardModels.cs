@@ -49,6 +49,9 @@ internal sealed record DashboardItem(
     bool IsRead = false,
     string Route = "")
 {
+    /// <summary>Settable, so an item read on the page shows as read without a reload.</summary>
+    public bool IsRead { get; set; } = IsRead;
+
     /// <summary>
     /// Unread items get a "* " prefix so they stand out in a plain text list. Id, Type, Status and
     /// Route are left out.

@@ -46,11 +46,11 @@ internal sealed partial class DashboardPage : UserControl
         {
             // IsRead changes only after the server call succeeds. A failure is swallowed, so the
             // item stays unread and a later click or Enter retries it.
-            await ApiClient.Instance.SetTodoIsReadAsync(item.ActionId, true).ConfigureAwait(true);
+            await _api.MarkDashboardItemReadAsync(item.Type, item.Id, item.Route).ConfigureAwait(true);
             item.IsRead = true;
             // Either way the repaint runs on the list's UI thread.
             if (_activityList.InvokeRequired)
-                _activityList.BeginInvoke(_activityList.Invalidate);
+                _activityList.BeginInvoke(new Action(_activityList.Invalidate));
             else
                 _activityList.Invalidate();
         }

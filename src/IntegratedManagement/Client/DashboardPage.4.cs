@@ -36,7 +36,6 @@ internal sealed partial class DashboardPage : UserControl
                 DateTime day = month.AddDays(i - firstDayOffset).Date;
                 Button button = dateButtons[i];
                 button.Visible = i < rowCount * 7;
-                button.Tag = day;
                 // Counts are keyed by the same date format used when saving. Null data or a
                 // missing key counts as 0.
                 int count = data?.Counts.GetValueOrDefault(day.ToString(Wt.Cp.cs(90))) ?? 0;
@@ -85,7 +84,7 @@ internal sealed partial class DashboardPage : UserControl
                 // deletion is confirmed.
                 delete.Click += async (_, _) =>
                 {
-                    if (await page.ConfirmDeleteScheduleAsync(schedule))
+                    if (await page.DeleteScheduleAsync(schedule))
                     {
                         await LoadMonthAsync();
                     }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using baa;
 
 namespace IntegratedManagement.Client;
 
@@ -136,23 +135,5 @@ internal sealed partial class DashboardPage : UserControl
             MainForm.C(baa.dvb.att(), ex.Message);
             return false;
         }
-    }
-
-    private async Task OpenTodoAsync(DashboardItem item)
-    {
-        string? route = item.Route;
-        // A blank route is derived only for the matching type. The Id must carry the prefix, and
-        // the characters after its first six must parse to a positive number: a "42" suffix routes
-        // to record 42.
-        if (string.IsNullOrWhiteSpace(route) && item.Type == baa.dvb.aUc()
-            && item.Id.StartsWith(baa.dvb.aUD(), StringComparison.Ordinal)
-            && long.TryParse(item.Id.AsSpan(6), out long recordId) && recordId > 0)
-        {
-            route = $"{baa.dvb.aUd()}{recordId}";
-        }
-        // Items with no route that could be derived are silently ignored.
-        if (string.IsNullOrWhiteSpace(route)) return;
-        try { await _openRoute(route); }
-        catch (Exception ex) { MainForm.C(baa.dvb.aUE(), ex.Message); }
     }
 }

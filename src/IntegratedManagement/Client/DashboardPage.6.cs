@@ -88,7 +88,7 @@ internal sealed partial class DashboardPage : UserControl
         {
             calendarGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 16.666666F));
         }
-        string[] headers = { "월", "화", "수", "목", "금", "토", "일" };
+        string[] headers = { "일", "월", "화", "수", "목", "금", "토" };
         for (var column = 0; column < headers.Length; column += 1)
         {
             calendarGrid.Controls.Add(new Label
@@ -121,7 +121,7 @@ internal sealed partial class DashboardPage : UserControl
             button.FlatAppearance.BorderSize = 1;
             dateButtons.Add(button);
             // Row 0 holds the weekday headers, so cells start at row 1. For example, index 15 goes
-            // to column 1, row 3. Column 0 is Monday, matching the headers.
+            // to column 1, row 3. Column 0 is Sunday, matching the headers and the day offsets of Render.
             calendarGrid.Controls.Add(button, index % 7, (index / 7) + 1);
         }
         // Docking is resolved from the last-added control, so the Top header must be added after
@@ -253,6 +253,30 @@ internal sealed partial class DashboardPage : UserControl
 
         // Date clicks are ignored while this is still null.
         DashboardData? data = null;
+        // The calendar panel loads and draws the month; these two hand it the month and day shown here.
+        var calendar = new DashboardCalendarPanel { page = this, dialog = dialog, monthLabel = monthLabel, selectedLabel = selectedLabel, calendarGrid = calendarGrid, dateButtons = dateButtons, items = items, titleInput = titleInput, descriptionInput = descriptionInput, startTime = startTime, endTime = endTime };
+        async Task Render()
+        {
+            calendar.month = month;
+            calendar.selectedDay = selectedDay;
+            await calendar.LoadMonthAsync();
+            data = new DashboardData(calendar.GridStart, calendar.data);
+        }
+        void SelectRender(DateTime previous, DateTime day, bool reload)
+        {
+            selectedDay = day;
+            // A day of another month (the grid's leading and trailing cells) shows that month.
+            if (reload || day.Year != month.Year || day.Month != month.Month)
+            {
+                month = new DateTime(day.Year, day.Month, 1);
+                _ = Render();
+            }
+            else if (previous != day)
+            {
+                calendar.selectedDay = day;
+                calendar.Render();
+            }
+        }
         foreach (var target in dateButtons)
         {
             target.Click += (_, _) =>

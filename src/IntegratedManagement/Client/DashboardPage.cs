@@ -39,16 +39,16 @@ internal sealed partial class DashboardPage : UserControl
     IReadOnlyList<DashboardItem> _todoItems = Array.Empty<DashboardItem>();
 
     /// <summary>
-    /// Builds the whole home-screen layout in code. openRoute and openTodo navigate elsewhere, and
-    /// notificationsLoaded may be null.
+    /// Builds the whole home-screen layout in code. openPath and openNotification navigate elsewhere,
+    /// and finishLoading may be null.
     /// </summary>
-    public DashboardPage(ClientApi api, ClientUser user, Func<string, Task> openRoute, Func<DashboardItem, Task> openTodo, Action<DashboardNotifications, long>? notificationsLoaded = null)
+    public DashboardPage(ClientApi api, ClientUser user, Func<string, Task> openPath, Func<DashboardItem, Task> openNotification, Action<DashboardNotifications, long>? finishLoading = null)
     {
         _api = api;
         _user = user;
-        _openRoute = openRoute;
-        _openTodo = openTodo;
-        _notificationsLoaded = notificationsLoaded;
+        _openRoute = openPath;
+        _openTodo = openNotification;
+        _notificationsLoaded = finishLoading;
         BackColor = Color.FromArgb(239, 244, 251);
         AutoScroll = true;
         // Falls back to the login name when RealName is null, empty or only whitespace.
@@ -157,13 +157,13 @@ internal sealed partial class DashboardPage : UserControl
             // the final x.
             var entry = tools[x];
             var h = Quick(entry.Title, entry.Glyph, entry.Soft);
-            h.Click += async (_, _) => await OpenDocumentToolAsync(entry.Fixed);
+            h.Click += async (_, _) => await OpenDocumentToolAsync(entry);
             // Two tools per row: tool x goes to column x % 2, row x / 2. Tool 4 lands at column 0,
             // row 2, and the three rows fill with six tools.
             grid.Controls.Add(h, x % 2, x / 2);
         }
         shortcuts.Controls.Add(grid);
-        var todo = Panel("我的待办", _todoList, new Point(0, 654), new Size(495, 210));
+        var todo = CreatePanel("我的待办", _todoList, new Point(0, 654), new Size(495, 210));
         var todoFilter = ReferenceUi.Button("全部", false, 88);
         todoFilter.Height = 27;
         todoFilter.Location = new Point(todo.Width - todoFilter.Width - 14, 10);
@@ -215,7 +215,7 @@ internal sealed partial class DashboardPage : UserControl
         _todoList.DrawMode = DrawMode.OwnerDrawFixed;
         _todoList.ItemHeight = 42;
         _todoList.DrawItem += DrawTodoItem;
-        var activity = Panel("最近客户跟进", _activityList, new Point(515, 654), new Size(495, 210));
+        var activity = CreatePanel("最近客户跟进", _activityList, new Point(515, 654), new Size(495, 210));
         _activityList.DrawMode = DrawMode.OwnerDrawFixed;
         _activityList.ItemHeight = 42;
         _activityList.DrawItem += DrawActivityItem;
