@@ -14,5 +14,6 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
+        MapDashboard(app, store);
     }
 }
