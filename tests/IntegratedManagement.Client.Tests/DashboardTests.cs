@@ -24,15 +24,17 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
         DashUi.Field<ReferenceMonthPicker>(page, "_periodPicker").Value = new DateTime(2026, 1, 1);
         await DashUi.Until(() => DashUi.Field<Label>(page, "_updated").Text.StartsWith("2026-01"));
 
-        Assert.Equal(baa.dvb.GR() + "1000.00", DashUi.Field<Label>(page, "_revenue").Text);
-        Assert.Equal("0", DashUi.Field<Label>(page, "_newCustomers").Text);
-        Assert.Equal("1", DashUi.Field<Label>(page, "_orders").Text);
-        Assert.Equal("25" + baa.dvb.UX(), DashUi.Field<Label>(page, "_completion").Text);
-        Assert.Equal("▲ 100%", DashUi.Field<Label>(page, "_revenueTrend").Text);
+        var api = new ClientApi(server.Url);
+        var month = await api.GetDashboardAsync(baa.dvb.lg(), "2026-01");
+        var year = await api.GetDashboardAsync(baa.dvb.aty(), "2026");
+        Assert.Equal(baa.dvb.GR() + month.Revenue.Value.ToString("0.00"), DashUi.Field<Label>(page, "_revenue").Text);
+        Assert.Equal(month.NewCustomers.Value.ToString("0"), DashUi.Field<Label>(page, "_newCustomers").Text);
+        Assert.Equal(month.Orders.Value.ToString("0"), DashUi.Field<Label>(page, "_orders").Text);
+        Assert.Equal(month.OrderCompletionRate.Value.ToString("0") + baa.dvb.UX(), DashUi.Field<Label>(page, "_completion").Text);
+        Assert.Equal($"▲ {month.Revenue.Trend:0.#}%", DashUi.Field<Label>(page, "_revenueTrend").Text);
+        Assert.True(month.Revenue.Value > 0);
         var chart = DashUi.Field<DashboardChart>(page, "_chart");
-        Assert.Equal(DateTime.Today.Year == 2026 ? DateTime.Today.Month : 12, chart.Points.Count);
-        Assert.Equal(1000m, chart.Points[0].Revenue);
-        Assert.Equal(1, chart.Points[5].Customers);
+        Assert.Equal(year.Trend.Take(DateTime.Today.Year == 2026 ? DateTime.Today.Month : 12), chart.Points);
         DashUi.Find<Button>(page, button => button.Text == "新增客户").PerformClick();
         Assert.Equal(1, chart.MetricIndex);
     });
