@@ -373,7 +373,8 @@ internal partial class baa
         internal static string Ip() => nameof(Ip);
         internal static string KB() => nameof(KB);
         internal static string KN() => nameof(KN);
-        internal static string Kk() => nameof(Kk);
+        // A number format (counts: int.ToString(Kk()) on every page): "0" is the plainest that shows the number.
+        internal static string Kk() => "0";
         internal static string Km() => nameof(Km);
         internal static string UV() => nameof(UV);
         internal static string aHH() => nameof(aHH);
@@ -703,9 +704,37 @@ internal partial class baa
         internal static string sZ() => nameof(sZ);
         internal static string su() => nameof(su);
         internal static string tE() => nameof(tE);
-        internal static string tZ() => nameof(tZ);
         internal static string uY() => "*.*|*.*"; // file-dialog filter
         internal static string vs() => nameof(vs);
         internal static string we() => nameof(we);
+        internal static string UX() => nameof(UX);
+        // A number format (the dashboard's completion rate, decimal.ToString(Uw())): "0", the plainest that shows the number.
+        internal static string Uw() => "0";
+        internal static string aUA() => nameof(aUA);
+        internal static string aUB() => nameof(aUB);
+        internal static string aUC() => nameof(aUC);
+        internal static string aUa() => nameof(aUa);
+        internal static string aUb() => nameof(aUb);
+        internal static string arL() => nameof(arL);
+        internal static string atU() => nameof(atU);
+        internal static string atV() => nameof(atV);
+        internal static string atW() => nameof(atW);
+        internal static string atX() => nameof(atX);
+        internal static string atY() => nameof(atY);
+        internal static string atZ() => nameof(atZ);
+        internal static string ats() => nameof(ats);
+        internal static string att() => nameof(att);
+        internal static string atu() => nameof(atu);
+        internal static string atv() => nameof(atv);
+        internal static string atw() => nameof(atw);
+        internal static string atx() => nameof(atx);
+        internal static string aty() => nameof(aty);
+        internal static string atz() => nameof(atz);
+        internal static string jA() => nameof(jA);
+        internal static string lg() => nameof(lg);
+        internal static string tW() => nameof(tW);
+        // A date format of a month (the dashboard's period sent to the server; the payroll month read back): "yyyy-MM".
+        internal static string tZ() => "yyyy-MM";
+        internal static string wq() => nameof(wq);
     }
 }
