@@ -16,6 +16,7 @@ public static partial class Routes
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
         MapSalary(app, store);
+        MapDashboard(app, store);
         MapFinanceBooks(app, store);
     }
 }

@@ -395,21 +395,20 @@ internal static class Ui
     /// </summary>
     private static readonly Lazy<SynchronizationContext> Thread = new(() =>
     {
-        var ready = new TaskCompletionSource<SynchronizationContext>();
-        var thread = new Thread(() =>
+        // The pump is made on the one UI thread of the window tests (DashUi starts it when the
+        // test assembly loads), so its message loop runs these pages too.
+        PumpContext context = null!;
+        DashUi.Context.Send(_ =>
         {
-            WindowsFormsSynchronizationContext.AutoInstall = false;
             var pump = new Control();
             pump.CreateControl();
-            var context = new PumpContext(pump);
-            SynchronizationContext.SetSynchronizationContext(context);
-            ready.SetResult(context);
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return ready.Task.Result;
+            context = new PumpContext(pump);
+        }, null);
+        return context;
     });
+
+    /// <summary>The context of the one UI thread, which every window test posts to.</summary>
+    public static SynchronizationContext Context => Thread.Value;
 
     private sealed class PumpContext(Control pump) : SynchronizationContext
     {
