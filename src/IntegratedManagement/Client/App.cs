@@ -369,7 +369,7 @@ internal sealed class ExpenseKeywordFilter : TextBox
     }
 }
 
-internal sealed class ExpenseFormCombo : ExpenseFilterCombo
+internal sealed partial class ExpenseFormCombo : ExpenseFilterCombo
 {
     public string Hint { get; set; }
 

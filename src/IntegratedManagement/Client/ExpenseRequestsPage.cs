@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using InventoryManagement;
+using static IntegratedManagement.Client.ExpenseRequestText;
 
 namespace IntegratedManagement.Client;
 

@@ -407,7 +407,7 @@ internal sealed partial class MainForm : Form
             var expenseId = GetRouteLong(requestedRoute, DataRoutes.RecordIdParameter);
             if (expenseId is > 0)
             {
-                await reimbursements.OpenRecordAsync(expenseId.Value, detailOpened);
+                await reimbursements.OpenDetailAsync(expenseId.Value, detailOpened);
             }
         }
         if (page is ExpenseManagementPage expenses)
