@@ -99,7 +99,7 @@ public static partial class Api
 
     /// <summary>The expense requests that match the filters of a list request.</summary>
     public static IEnumerable<JsonObject> ExpenseRequests(Store store, JsonObject f) => store.All("expenseRequests").Where(row =>
-        FieldIs(row, f, "status") && FieldIs(row, f, "subjectId") && FieldIs(row, f, "applyUser", "applicantName") && FieldHas(row, FieldText(f, "customer"), "customerName")
+        ExpenseStatusIs(row, f) && FieldIs(row, f, "subjectId") && FieldIs(row, f, "applyUser", "applicantName") && FieldHas(row, FieldText(f, "customer"), "customerName")
         && FieldHas(row, FieldText(f, "keyword"), "purpose", "subjectName", "orderName") && InDates(row, f, "requestDate"));
 
     /// <summary>The income/expense summary of a year from the stored transactions: by month ("yyyy-MM"), or by subject for mode "revenues".</summary>

@@ -16,5 +16,6 @@ public static partial class Routes
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
         MapSalary(app, store);
+        MapExpenses(app, store);
     }
 }

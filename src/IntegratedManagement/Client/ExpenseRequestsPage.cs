@@ -1082,10 +1082,12 @@ internal sealed class ExpenseRequestsPage : UserControl
 
     /// <summary>
     /// A box showing its placeholder counts as "no filter" and yields empty text. Anything else is
-    /// trimmed. The comparison is ordinal, so the placeholder must match exactly.
+    /// trimmed. The comparison is ordinal, so the placeholder must match exactly: the label the page
+    /// resets the box to, or the placeholder the filter box starts with (its AccessibleName).
     /// </summary>
     private static string Normalized(ComboBox combo, string all) =>
-        string.Equals(combo.Text, all, StringComparison.Ordinal) ? EmptyText.Text() : combo.Text.Trim();
+        string.Equals(combo.Text, all, StringComparison.Ordinal) || string.Equals(combo.Text, combo.AccessibleName, StringComparison.Ordinal)
+            ? EmptyText.Text() : combo.Text.Trim();
 
     private static Control InventoryDetailsCard(InventoryExpenseDetails details)
     {

@@ -1,0 +1,14 @@
+namespace StandIn.Server;
+
+/// <summary>
+/// The routes the expense pages call that the logistics-info and gateway routes do not answer:
+/// the employee options (ClientApi.GetEmployeeOptionsAsync asks the REST helpers' inventory area
+/// root with a query). The ticket pages' stand-in answers the same endpoint: one of the two stays.
+/// </summary>
+public static partial class Routes
+{
+    static void MapExpenses(WebApplication app, Store store)
+    {
+        app.MapGet("/api/desktop/inventory", (string? keyword, int? page, int? limit) => Api.EmployeeOptions(store, keyword, page ?? 1, limit ?? 20));
+    }
+}
