@@ -28,6 +28,178 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         await Ui.ClickAsync(page, "SearchButton", () => Ids(page).SequenceEqual([1L]));
     });
 
+    [Fact]
+    public void The_detail_of_a_request_shows_it_and_approving_it_there_changes_its_status_on_the_server() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("参会报名费", new JsonObject { ["canApprove"] = true });
+        using var page = await OpenAsync("余额流水");
+
+        await page.OpenDetailAsync(id);
+        var detail = Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName")!;
+        Assert.NotNull(Ui.Find<Label>(detail, label => label.Text == "参会报名费"));
+        Assert.Null(Ui.Find<Button>(detail, button => button.Text == "DeleteLabel"));
+        await Ui.ClickAsync(detail, "ApproveLabel", async () => await ServerStatusAsync(id) == "StatusApproved");
+        await Ui.Until(() => Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName") is null);
+    });
+
+    [Fact]
+    public void A_request_is_paid_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("展会物料", new JsonObject { ["status"] = "approved", ["canPay"] = true });
+        using var page = await OpenAsync("预存领取");
+        await page.OpenDetailAsync(id);
+        string? warning = null;
+        Ui.Answer<Form>(form => form.Text == "PaymentDialogTitle", dialog =>
+        {
+            // Saving without an account is refused before anything is sent.
+            Ui.Answer<Form>(Ui.IsMessageBox, box => { warning = Ui.BoxText(box); box.Close(); });
+            Ui.Find<Button>(dialog, button => button.Text == "SavePaymentLabel")!.PerformClick();
+            Ui.Until(() => warning is not null).ContinueWith(_ =>
+            {
+                var account = Ui.Find<ComboBox>(dialog)!;
+                account.SelectedItem = account.Items.Cast<FinanceAccountRow>().First();
+                Ui.Find<TextBox>(dialog)!.Text = "/files/receipt-1.pdf";
+                Ui.Find<Button>(dialog, button => button.Text == "SavePaymentLabel")!.PerformClick();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        });
+
+        await Ui.ClickAsync(page, "MarkPaid", async () => await ServerStatusAsync(id) == "paid");
+        Assert.Equal("SelectAccountMessage", warning);
+        var row = await ServerRequestAsync(id);
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string?)row["paymentDate"]);
+        Assert.Contains("receipt-1.pdf", (string?)row["paymentVouchers"]);
+    });
+
+    [Fact]
+    public void A_request_is_deleted_from_its_detail_only_once_the_question_is_answered_yes() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("临时打车", new JsonObject { ["canDelete"] = true });
+        using var page = await OpenAsync("申请");
+        await page.OpenDetailAsync(id);
+
+        Ui.Answer<Form>(Ui.IsMessageBox, box => Ui.Find<Button>(box, button => button.Text == "No")!.PerformClick());
+        await Ui.ClickAsync(page, "DeleteLabel", () => Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName") is null);
+        Assert.NotNull(await ServerRequestAsync(id));
+
+        await page.OpenDetailAsync(id);
+        Ui.Answer<Form>(Ui.IsMessageBox, box => Ui.Find<Button>(box, button => button.Text == "Yes")!.PerformClick());
+        await Ui.ClickAsync(page, "DeleteLabel", async () => await ServerRequestAsync(id) is null);
+        await Ui.Until(() => !Ids(page).Contains(id));
+    });
+
+    [Fact]
+    public void A_request_is_edited_from_its_detail_in_the_editor() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("办公耗材", new JsonObject { ["canEdit"] = true });
+        using var page = await OpenAsync("申请");
+        await page.OpenDetailAsync(id);
+
+        Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level2").SelectedItem is not null).ContinueWith(_ =>
+        {
+            Ui.Field<TextBox>(editor, "_purpose").Text = "办公耗材（硒鼓）";
+            Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick();
+        }, TaskScheduler.FromCurrentSynchronizationContext()));
+        await Ui.ClickAsync(page, "EditLabel", async () => (string?)(await ServerRequestAsync(id))!["purpose"] == "办公耗材（硒鼓）");
+        Assert.Equal(75m, (decimal)(await ServerRequestAsync(id))!["amount"]!);
+    });
+
+    [Fact]
+    public void A_new_request_is_created_in_the_accounting_view_with_an_uploaded_attachment() => Ui.Run(async () =>
+    {
+        var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".pdf");
+        File.WriteAllText(file, "%PDF-1.4 receipt");
+        using var page = await OpenAsync("accounting");
+        var before = Ids(page).Count;
+
+        Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
+        {
+            var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
+            level1.SelectedItem = level1.Items.OfType<FinanceSubjectRow>().First(subject => Ui.Field<List<FinanceSubjectRow>>(editor, "_subjects").Any(child => child.ParentId == subject.Id));
+            var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
+            level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
+            Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = 128.5m;
+            Ui.Field<TextBox>(editor, "_purpose").Text = "客户资料快递";
+            Ui.Answer<Form>(form => form.Text == "选择经费申请附件", dialog =>
+            {
+                Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+                Ui.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open")!.PerformClick();
+            });
+            Ui.Find<Button>(editor, button => button.Text == "上传附件")!.PerformClick();
+            Ui.Until(() => Ui.Field<System.Collections.IList>(editor, "_attachments").Count == 1).ContinueWith(_ =>
+                Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick(), TaskScheduler.FromCurrentSynchronizationContext());
+        }, TaskScheduler.FromCurrentSynchronizationContext()));
+        await Ui.ClickAsync(page, "NewRequestLabel", () => Ids(page).Count == before + 1);
+
+        var created = (await ServerRequestsAsync()).Single(row => (string?)row["purpose"] == "客户资料快递");
+        Assert.Equal(128.5m, (decimal)created["amount"]!);
+        Assert.Contains(Path.GetFileName(file), (string?)created["attachments"]);
+    });
+
+    [Fact]
+    public void The_finance_view_exports_a_request_to_a_quoted_csv() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("差旅\"补贴\"", new JsonObject { ["status"] = "approved" });
+        var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".csv");
+        using var page = await OpenAsync("finance");
+        await Ui.Until(() => Ids(page).Contains(id));
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        var row = Ids(page).IndexOf(id);
+        var column = grid.Columns["ActionsProperty"];
+
+        Ui.Answer<Form>(form => form.Text == "Save As", dialog =>
+        {
+            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Ui.Find<Button>(dialog, button => button.Text == "Save")!.PerformClick();
+        });
+        Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, row, column.Width - 5, 10, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+        await Ui.Until(() => File.Exists(file) && new FileInfo(file).Length > 0);
+
+        var lines = File.ReadAllText(file).Split(["\r\n"], StringSplitOptions.None);
+        Assert.Equal(2, lines.Length);
+        Assert.StartsWith("\"IdLabel\",", lines[0].TrimStart('\uFEFF'));
+        Assert.StartsWith($"\"{id}\",\"管理员\",\"75.00\",", lines[1]);
+        Assert.Contains("\"差旅\"\"补贴\"\"\"", lines[1]);
+    });
+
+    [Fact]
+    public void Expense_management_lists_shows_the_detail_and_creates_an_expense_on_an_order() => Ui.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = new ExpenseManagementPage(api);
+        var host = Host(page);
+        page.Disposed += (_, _) => { if (!host.Disposing && !host.IsDisposed) host.Dispose(); api.Dispose(); };
+        await page.LoadDataAsync();
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        Assert.Contains(1L, Managed(grid).Select(row => row.Id));
+
+        string? detail = null;
+        Ui.Answer<Form>(form => form.Text == "费用详情", dialog => { detail = string.Join("|", dialog.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<Label>().Select(label => label.Text)); dialog.Close(); });
+        Ui.Invoke(grid, "OnCellContentClick", new DataGridViewCellEventArgs(grid.Columns["action"].Index, Managed(grid).FindIndex(row => row.Id == 1)));
+        await Ui.Until(() => detail is not null);
+        Assert.Contains("商标注册官费", detail);
+
+        string? refusal = null;
+        Ui.Answer<Form>(form => form.Text == "新增费用", dialog =>
+        {
+            var save = Ui.Find<Button>(dialog, button => button.Text == "保存")!;
+            // Without an expense item nothing is sent.
+            Ui.Answer<Form>(Ui.IsMessageBox, box => { refusal = Ui.BoxText(box); box.Close(); });
+            save.PerformClick();
+            Ui.Until(() => refusal is not null).ContinueWith(_ =>
+            {
+                var order = Ui.Find<ComboBox>(dialog)!;
+                order.SelectedItem = order.Items.Cast<ManagedExpenseOrder>().Single(item => item.Id == 2);
+                Ui.Find<TextBox>(dialog, box => !box.Multiline)!.Text = "代理费";
+                Ui.Find<NumericUpDown>(dialog)!.Value = 880m;
+                save.PerformClick();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        });
+        await Ui.ClickAsync(page, "新增费用", () => Managed(grid).Any(row => row.Type == "代理费"));
+        Assert.Equal("请选择订单并填写费用项目。", refusal);
+        var created = Managed(grid).Single(row => row.Type == "代理费");
+        Assert.Equal((2L, "远山贸易", 880m), (created.OrderId, created.CustomerName, created.Amount));
+    });
+
     // ---- helpers ----
 
     /// <summary>
@@ -69,4 +241,37 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
 
     private static List<long> Ids(ExpenseRequestsPage page) =>
         (Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<ExpenseRequestRow> ?? []).Select(row => row.Id).ToList();
+
+    private static List<ManagedExpense> Managed(DataGridView grid) => (grid.DataSource as IEnumerable<ManagedExpense> ?? []).ToList();
+
+    /// <summary>A request of this test's own, stored through the logistics-info route, with the flags the server gives it.</summary>
+    private async Task<long> AddRequestAsync(string purpose, JsonObject fields)
+    {
+        var row = new JsonObject
+        {
+            ["applicantId"] = 1, ["applicantName"] = "管理员", ["subjectId"] = 304, ["subjectName"] = "差旅费", ["amount"] = 75,
+            ["purpose"] = purpose, ["requestDate"] = "2026-12-08", ["customerName"] = "", ["orderName"] = "", ["attachments"] = "[]",
+            ["paymentAccountName"] = "", ["paymentDate"] = ""
+        };
+        foreach (var field in fields)
+            row[field.Key] = field.Value?.DeepClone();
+        using var http = new HttpClient();
+        using var response = await http.PostAsync(server.Url + "/api/logistics-info/expense-requests", new StringContent(row.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
+        var id = (long)JsonNode.Parse(await response.Content.ReadAsStringAsync())!["data"]!["id"]!;
+        // The create route files every new request as pending; a test that needs another status sets it.
+        if (fields["status"] is { } status)
+            await http.PostAsync(server.Url + "/api/logistics-info/expense-requests/" + id, new StringContent(new JsonObject { ["status"] = status.DeepClone() }.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
+        return id;
+    }
+
+    private async Task<List<JsonObject>> ServerRequestsAsync()
+    {
+        using var http = new HttpClient();
+        var answer = await http.PostAsync(server.Url + "/EffectiveFinanceExpenseRequestsPath", new StringContent("{\"pageNum\":1,\"pageSize\":1000}", System.Text.Encoding.UTF8, "application/json"));
+        return JsonNode.Parse(await answer.Content.ReadAsStringAsync())!["data"]!["data"]!.AsArray().Select(row => row!.AsObject()).ToList();
+    }
+
+    private async Task<JsonObject?> ServerRequestAsync(long id) => (await ServerRequestsAsync()).FirstOrDefault(row => (long)row["id"]! == id);
+
+    private async Task<string?> ServerStatusAsync(long id) => (string?)(await ServerRequestAsync(id))?["status"];
 }
