@@ -17,5 +17,6 @@ public static partial class Routes
         MapLogisticsInfo(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
+        MapExpenses(app, store);
     }
 }
