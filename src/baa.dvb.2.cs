@@ -63,6 +63,8 @@ internal partial class baa
         internal static string gJ() => nameof(gJ);
         internal static string gK() => nameof(gK);
         internal static string gL() => nameof(gL);
+        internal static string apU() => nameof(apU);
+        internal static string apW() => nameof(apW);
         internal static string Al() => nameof(Al);
         // A Guid format: "N" is the plainest of the formats Guid.ToString accepts.
         internal static string Gd() => "N";
@@ -350,12 +352,8 @@ internal partial class baa
         internal static string abW() => nameof(abW);
         internal static string adM() => nameof(adM);
         internal static string afR() => nameof(afR);
-        internal static string ht() => nameof(ht);
         internal static string jK() => nameof(jK);
         internal static string jL() => nameof(jL);
-        internal static string jj() => nameof(jj);
-        internal static string jk() => nameof(jk);
-        internal static string jl() => nameof(jl);
         internal static string kB() => nameof(kB);
         internal static string rP() => nameof(rP);
         internal static string rV() => nameof(rV);
