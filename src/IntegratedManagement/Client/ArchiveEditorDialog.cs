@@ -544,7 +544,7 @@ internal sealed class ArchiveEditorDialog : Form
     /// </summary>
     private string BusinessNameSource => CategoryName switch { "资料台账" => ArchiveFormRules.Name, "医保资料" => ArchiveFormRules.MedicalInsuranceAccount, _ => string.Empty };
 
-    private bool HasBusinessName => BusinessNameSource.Length > 0 && _fieldDefinitions.Any(field => field.Key == BusinessNameSource || field.SourceKey == BusinessNameSource);
+    private bool HasBusinessName => BusinessNameSource.Length > 0 && _fieldDefinitions.Any(item => item.Key == BusinessNameSource || item.SourceKey == BusinessNameSource);
 
     private string SavedSourceValue(string source)
         => _fieldDefinitions.Where(field => field.Key == source || field.SourceKey == source).Select(field => ValueFor(field.Key)).FirstOrDefault(value => value.Length > 0) ?? string.Empty;

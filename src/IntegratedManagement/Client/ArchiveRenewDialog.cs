@@ -1,4 +1,3 @@
-using IntegratedManagement.Client.Models;
 using System;
 using System.Drawing;
 using System.Linq;

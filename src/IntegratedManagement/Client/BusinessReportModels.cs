@@ -23,7 +23,7 @@ namespace IntegratedManagement.Client
         /// </summary>
         public long? SalespersonId { get; init; }
 
-        public long? ReporterId { get; init; }
+        public long? ReporterId { get; set; }
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ internal sealed class ExpiryServicesPage : UserControl
             // If no scope is selected, the scope falls back to "module"; if no status is selected,
             // it is sent as null.
             var result = await _api.GetExpiryServicesAsync(_activeType, (_scope.SelectedItem as FilterOption)?.Value ?? "module", _activeStat,
-                _keyword.Text.Trim(), (_status.SelectedItem as FilterOption)?.Value, startDate, endDate, _page, _limit, manageUserId: (_manager.SelectedItem as ManagerOption)?.Id);
+                _keyword.Text.Trim(), (_status.SelectedItem as FilterOption)?.Value, startDate, endDate, _page, _limit, managerId: (_manager.SelectedItem as ManagerOption)?.Id);
             _rows = result.Items; _total = result.Total; _pager.Update(_total, _page, _limit);
             _statValues[0].Text = result.Year.ToString("N0"); _statValues[1].Text = result.Month.ToString("N0"); _statValues[2].Text = result.Overdue.ToString("N0");
             // Columns are rebuilt on each load because the column set depends on _activeType,

@@ -329,9 +329,9 @@ sealed class ReceivedDocumentPage : UserControl
     }
 
     /// <summary>Opens a record by its archive id.</summary>
-    internal async Task OpenByIdAsync(long id, Func<Task>? detailOpened = null)
+    internal async Task OpenRecordAsync(long id, Func<Task>? detailOpened = null)
     {
-        var result = await _api.GetReceivedDocumentsAsync(TrademarkDocumentCategory.All, page: 1, limit: 1, archiveId: id);
+        var result = await _api.GetReceivedDocumentsAsync(TrademarkDocumentCategory.All, "", "", null, null, _sort, 1, 1, archiveId: id);
         // Archive rows carry the id "archive:{id}". No match throws with the message shown to the
         // caller.
         var row = result.List.SingleOrDefault(x => x.Id == $"archive:{id}")
@@ -340,9 +340,9 @@ sealed class ReceivedDocumentPage : UserControl
     }
 
     /// <summary>Opens one document of an archive.</summary>
-    internal async Task OpenDocumentAsync(long archiveId, string documentId, Func<Task>? detailOpened = null)
+    internal async Task OpenRecordAsync(long archiveId, string documentId, Func<Task>? detailOpened = null)
     {
-        var result = await _api.GetReceivedDocumentsAsync(TrademarkDocumentCategory.All, page: 1, limit: 1, archiveId: archiveId, rowId: documentId);
+        var result = await _api.GetReceivedDocumentsAsync(TrademarkDocumentCategory.All, "", "", null, null, _sort, 1, 1, archiveId: archiveId, officialDocumentId: documentId);
         // Both the archive id and the document id must match the returned row.
         var row = result.List.SingleOrDefault(x => x.ArchiveId == archiveId && x.Id == documentId)
                   ?? throw new InvalidOperationException("문서 정보를 찾을 수 없습니다.");
@@ -394,7 +394,7 @@ sealed class ReceivedDocumentPage : UserControl
     }
 
     /// <summary>Downloads and opens the server-hosted original file.</summary>
-    private Task PreviewFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.PreviewFileAsync(this, _api, row);
+    private Task PreviewFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.A(this, _api, row);
 
     /// <summary>Converts a server path or URL to an absolute URI.</summary>
     private bool TryAbsoluteUri(string? value, out string uri)
@@ -408,7 +408,7 @@ sealed class ReceivedDocumentPage : UserControl
         return true;
     }
 
-    private Task DownloadFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.DownloadAsync(this, _api, row);
+    private Task DownloadFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.a(this, _api, row);
 
     private async Task EditSelectedAsync(ReceivedDocumentRow row, string? field)
     {

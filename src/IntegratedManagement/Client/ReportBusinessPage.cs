@@ -175,7 +175,7 @@ internal sealed class ReportBusinessPage : UserControl
             var data=await _api.GetBusinessReportsAsync(_category,_keyword.Text,paid,
                 _start.Checked?_start.Value.ToString(baa.dvb.gV()):null,
                 _end.Checked?_end.Value.ToString(baa.dvb.gV()):null,_page,_limit,
-                reporterId: FilterManagerId());
+                managerId: FilterManagerId());
             // Edit and delete rights come from each data response and gate every editing path.
             _rows=data.List;_total=data.Total;_canEdit=data.Permissions.CanEdit;_canDelete=data.Permissions.CanDelete;
             _grid.ReadOnly=false;
@@ -257,7 +257,7 @@ internal sealed class ReportBusinessPage : UserControl
                 ?Color.FromArgb(237,244,255):Enabled?Color.White:Color.FromArgb(245,247,250));
             e.Graphics.FillRectangle(brush,e.Bounds);
             var text=e.Index is>=0?GetItemText(Items[e.Index]):baa.dvb.fH();
-            TextRenderer.DrawText(e.Graphics,text,Font,new(e.Bounds.X+8,e.Bounds.Y,e.Bounds.Width-14,e.Bounds.Height),
+            TextRenderer.DrawText(e.Graphics,text,Font,new Rectangle(e.Bounds.X+8,e.Bounds.Y,e.Bounds.Width-14,e.Bounds.Height),
                 ReferenceUi.Ink,TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
         }
         protected override void WndProc(ref Message m)
@@ -371,7 +371,7 @@ internal sealed class ReportBusinessPage : UserControl
                 var data=await _api.GetBusinessReportsAsync(_category,_keyword.Text,paid,
                     _start.Checked?_start.Value.ToString(baa.dvb.gV()):null,
                     _end.Checked?_end.Value.ToString(baa.dvb.gV()):null,page,limit,
-                    reporterId: FilterManagerId());
+                    managerId: FilterManagerId());
                 rows.AddRange(data.List);
             }
             // Export columns come from the category's ShowInList fields, plus a trailing
@@ -480,7 +480,7 @@ internal sealed class ReportBusinessPage : UserControl
             // Only a combo cell holding an option with a positive Id sends a reporterId. The Id 0
             // and Id -1 options send null.
             await _api.UpdateReportCellAsync(_rows[rowIndex].Id,field.Key,value,
-                reporterId: cell.Value is ReportManagerOption{Id:>0} manager?manager.Id:null);
+                employeeId: cell.Value is ReportManagerOption{Id:>0} manager?manager.Id:null);
             succeeded=true;
         }
         catch(Exception error)

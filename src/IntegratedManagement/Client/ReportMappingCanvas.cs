@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.ComponentModel;
-using IntegratedManagement.WinClient;
 namespace IntegratedManagement.Client;
 internal sealed class ReportMappingCanvas : Control
 {

@@ -22,12 +22,12 @@ internal sealed class ServiceArchiveHubPage : UserControl
         grid.RowStyles.Add(new(SizeType.Percent, 50));
         // A card appears only when its path is somewhere in the user's menu tree, so the list
         // holds zero to three entries.
-        List<(string Title, string Description, string Path, Color Accent)> cards =
-        [
+        List<(string Title, string Description, string Path, Color Accent)> cards = new (string Title, string Description, string Path, Color Accent)[]
+        {
             ("상표국 서식자료", "상표 업무 서식획을 자료실에서 바로 확인합니다.", ServiceArchiveApi.TrademarkPath, Color.FromArgb(47, 109, 246)),
             ("특허국 서식자료", "특허 업무 서식획을 자료실에서 바로 확인합니다.", ServiceArchiveApi.PatentPath, Color.FromArgb(22, 154, 132)),
             ("기타 서식자료", "기타 업무 서식획을 자료실에서 바로 확인합니다.", ServiceArchiveApi.OtherPath, Color.FromArgb(220, 137, 52))
-        ].Where(x => HasMenu(x.Path, menus)).ToList();
+        }.Where(x => HasMenu(x.Path, menus)).ToList();
         for (int index = 0; index < cards.Count; index++)
         {
             (string title, string description, string path, Color accent) = cards[index];

@@ -1,4 +1,3 @@
-using IntegratedManagement.Client.Api;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

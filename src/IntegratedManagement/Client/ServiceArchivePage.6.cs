@@ -1,7 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
-using IntegratedManagement.Shared.Contracts;
 using SkiaSharp;
 
 namespace IntegratedManagement.Client;

@@ -1,4 +1,4 @@
-using IntegratedManagement.Client.Http;
+using ExcelDataReader;
 using static IntegratedManagement.Client.ReferenceUi;
 using BA=IntegratedManagement.Client.StringAssets;
 namespace IntegratedManagement.Client;
@@ -23,10 +23,10 @@ sealed partial class ServiceArchivePage:UserControl{
     var edit=Button(BA.IY(),true,90);edit.Click+=(_,_)=>_=DoEdit(result.Archive);actions.Add(edit);
     var renew=Button(BA.BbA(),false,90);renew.Click+=(_,_)=>_=DoRenew(result.Archive);actions.Add(renew);
     var cancel=Button(BA.Bba(),false,70);cancel.Click+=(_,_)=>_=Transition(id,BA.BAq()[0]);actions.Add(cancel);
-    var delete=Button(BA.It(),false,70);delete.ForeColor=Color.FromArgb(213,69,66);delete.Click+=(_,_)=>_=DeleteArchive(id);actions.Add(delete);
+    var delete=Button(BA.It(),false,70);delete.ForeColor=Color.FromArgb(213,69,66);delete.Click+=(_,_)=>_=DeleteArchiveAsync(result.Archive);actions.Add(delete);
    }
    var template=Button(BA.BBZ(),false,90);template.Click+=(_,_)=>_=DownloadTemplateAsync(id,result.Archive.Category);actions.Add(template);
-   if(actions.Count>0){foreach(var c in actions)bar.Controls.Add(c);bar.SizeChanged+=(_,_)=>LayoutActions();LayoutActions();}
+   if(actions.Count>0){foreach(var c in actions)bar.Controls.Add(c);bar.SizeChanged+=(_,_)=>LayoutActions(bar,actions);LayoutActions(bar,actions);}
    // The bar is added after the view so WinForms docks it first and it keeps the top strip.
    var view=A(result);_detail.Controls.Add(view);_detail.Controls.Add(bar);_list.Visible=false;_detail.Visible=true;_detail.BringToFront();
    if(detailOpened!=null)await detailOpened();
@@ -61,7 +61,7 @@ sealed partial class ServiceArchivePage:UserControl{
   searchBy.Items.AddRange(new object[]{BA.BbD(),BA.Bbd()});searchBy.SelectedIndex=0;var keyword=new TextBox{MaxLength=200};
   var status=ReferenceUi.Text(BA.BbE(),9f,false,Muted);status.MaximumSize=new(420,0);
   dialog.Field(BA.Bbe(),searchBy,false,true);dialog.Field(BA.Th(),keyword,true,true);dialog.Field(BA.BbF(),status,false,true);
-  dialog.Submit=async()=>{try{await A();return!0;}catch(Exception x){dialog.Error(x.Message);return!1;}};
+  var submit=WireArchiveTrademarkImport(dialog,searchBy,keyword,status);dialog.Submit=async()=>{try{return await submit();}catch(Exception x){dialog.Error(x.Message);return false;}};
   if(dialog.ShowDialog(this)==DialogResult.OK)await DoList(true);
  }
  async Task DoGazetteImport(){
@@ -76,18 +76,18 @@ sealed partial class ServiceArchivePage:UserControl{
   dialog.Field(BA.yL(),select,true,true);
   status=ReferenceUi.Text(BA.fH(),9f,false,Muted);status.MaximumSize=new(420,0);dialog.Field(BA.BbF(),status,false,true);
   dialog.Submit=async()=>{try{if(path==null)throw new InvalidOperationException(BA.Vr());
-    using var stream=WmExcelReader.OpenWorksheet(path,out var sheet);
-    var payload=new WmSpreadsheet{Sheets={new(){Name=sheet,Rows=WmExcelReader.ReadRows(stream,1,0)}}};
+    using var stream=ExcelReaderFactory.CreateReader(File.OpenRead(path));var sheet=stream.Name;var rows=new List<List<string>>();for(var row=0;stream.Read();row++)if(row>=1)rows.Add(Enumerable.Range(0,stream.FieldCount).Select(column=>Convert.ToString(stream.GetValue(column))??"").ToList());
+    var payload=new WmSpreadsheet{Sheets={new(){Name=sheet,Rows=rows}}};
     // Validation runs before the busy state and upload, so a malformed sheet never reaches the
     // server.
-    payload.ValidateForGazetteExchange();dialog.SetBusy(!0);
+    payload.ValidateForGazetteExchange();dialog.SetBusy(true);
     var result=await _api.UploadGazettesAsync(payload);
     if(result.Errors>0)dialog.Error(BA.BuK(result.Updated,result.Errors,result.FirstError));
     else{MainForm.C(BA.aVe(),BA.BuL(result.Updated));dialog.CloseAccepted();}
     // Always returns false. On success the dialog is already closed by CloseAccepted, and on row
     // errors it stays open with the message.
-    return!1;
-   }catch(Exception x){dialog.Error(x.Message);return!1;}finally{dialog.SetBusy(!1);}};
+    return false;
+   }catch(Exception x){dialog.Error(x.Message);return false;}finally{dialog.SetBusy(false);}};
   if(dialog.ShowDialog(this)==DialogResult.OK)await DoList(false);
  }
 }

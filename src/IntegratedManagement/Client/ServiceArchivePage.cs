@@ -64,7 +64,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             long typeId = type.Id;
             try { await ApplyArchiveListLayoutToFitDocumentTypeAsync(typeId); }
             catch (BusinessException error) { Notify.Error(error.Message); return; }
-            Route.Navigate($"/archive/create?documentTypeId={typeId}");
+            await OpenCreate(typeId);
         };
         ReferenceUi.Right(header, add);
         for (var i = 0; i < 5; i++) _stats.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20F));

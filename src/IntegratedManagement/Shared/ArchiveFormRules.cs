@@ -5,7 +5,7 @@ namespace IntegratedManagement.Shared;
 /// <summary>
 /// Category, key and source must match exactly and case-sensitively. Only labels are trimmed.
 /// </summary>
-public static class ArchiveFormRules
+public static partial class ArchiveFormRules
 {
     /// <summary>
     /// TypeSource treats the same three categories alike; keep both lists in step.

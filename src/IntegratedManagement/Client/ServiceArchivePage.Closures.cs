@@ -1,0 +1,28 @@
+namespace IntegratedManagement.Client;
+
+/// <summary>
+/// The captured state of the list-fitting and detail-action handlers of ServiceArchivePage.3/.4:
+/// the page and the layout panels they read.
+/// </summary>
+internal sealed partial class ServiceArchivePage : UserControl
+{
+    private sealed partial class djc
+    {
+        internal ServiceArchivePage txt;
+        internal bool fitting;
+        internal Control sidebar;
+        internal Panel side, main, content, body, header, tabHost, filters;
+        internal ScrollableControl viewport;
+    }
+
+    private sealed partial class djr
+    {
+        internal ActionOwner uaq;
+    }
+
+    /// <summary>The page whose detail actions (edit, renew, delete) the action bar runs.</summary>
+    private sealed class ActionOwner
+    {
+        internal ServiceArchivePage uaj;
+    }
+}
