@@ -161,15 +161,20 @@ internal static class ArchiveFieldKeys
     internal const string Number = nameof(Number);
 }
 
+/// <summary>The kind of the fields every category has: the kind the category editor gives them.</summary>
 internal static class ArchiveFieldKinds
 {
-    internal const string Common = nameof(Common);
+    internal static string Common => baa.dvb.hT();
 }
 
+/// <summary>
+/// The value types the editor treats specially, as the category editor offers them: a date, and
+/// the wide multi-line text.
+/// </summary>
 internal static class ArchiveFieldTypes
 {
-    internal const string MultiSelect = nameof(MultiSelect);
-    internal const string Date = nameof(Date);
+    internal static string MultiSelect => baa.dvb.FS();
+    internal static string Date => baa.dvb.eV();
     internal const string Integer = nameof(Integer);
 }
 
