@@ -54,6 +54,8 @@ public static partial class Api
     /// <summary>The rows of the first sheet of a workbook, cells as text.</summary>
     static List<string[]> Sheet(Stream content)
     {
+        // The workbook reader needs the legacy code pages, which .NET keeps in a provider.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         using var reader = ExcelReaderFactory.CreateReader(content);
         var rows = new List<string[]>();
         while (reader.Read())

@@ -71,7 +71,7 @@ internal class ExpenseFilterCombo : ComboBox
     protected override void WndProc(ref Message m)
     {
         base.WndProc(ref m);
-        if ((m.Msg == 0xF || m.Msg == 0x85) && IsHandleCreated)
+        if ((m.Msg == 0xF || m.Msg == 0x85) && IsHandleCreated && NativeFrame.Drawn)
         {
             var dc = GetWindowDC(Handle);
             try
@@ -352,7 +352,7 @@ internal sealed class ExpenseKeywordFilter : TextBox
     protected override void WndProc(ref Message m)
     {
         base.WndProc(ref m);
-        if ((m.Msg == 0xF || m.Msg == 0x85) && IsHandleCreated)
+        if ((m.Msg == 0xF || m.Msg == 0x85) && IsHandleCreated && NativeFrame.Drawn)
         {
             var dc = GetWindowDC(Handle);
             try
@@ -608,4 +608,13 @@ internal sealed class ExpenseCustomerFilter : ExpenseFilterCombo
 
         base.Dispose(disposing);
     }
+}
+
+/// <summary>
+/// The frames drawn through the window DC need user32, which Windows has and Mono does not; under
+/// Mono the managed paint draws the control and the frame is left out.
+/// </summary>
+internal static class NativeFrame
+{
+    public static readonly bool Drawn = Type.GetType("Mono.Runtime") is null;
 }

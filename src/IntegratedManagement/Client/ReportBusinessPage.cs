@@ -267,7 +267,7 @@ internal sealed class ReportBusinessPage : UserControl
             base.WndProc(ref m);
             // Redraws the one-pixel frame after the default painting. 15 is WM_PAINT, 0x85 is
             // WM_NCPAINT, and 791 and 792 are WM_PRINT and WM_PRINTCLIENT.
-            if(!IsHandleCreated||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
+            if(!IsHandleCreated||!NativeFrame.Drawn||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
             // For the print messages, WParam carries a device context owned by the caller, so it
             // is drawn on but never released. For paint messages the window DC is fetched here and
             // released in the finally block.
