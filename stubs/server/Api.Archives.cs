@@ -649,6 +649,7 @@ public static partial class Api
         var row = new JsonObject();
         foreach (var key in new[] { "reportDate", "category", "applicant", "name", "number", "class", "contact", "businessType", "salesperson", "reporter", "isPaid", "remark", "values", "salespersonId", "reporterId" })
             row[key] = body[key]?.DeepClone();
+        row["values"] = body["values"]?.DeepClone() ?? new JsonObject();
         row["paidAt"] = Flag(body, "isPaid") ? Today() : "";
         return row;
     }

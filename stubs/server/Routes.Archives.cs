@@ -68,6 +68,6 @@ public static partial class Routes
         app.MapGet("/api/received-documents", (HttpRequest request) => Api.ReceivedDocuments(store, request));
         app.MapPost("/api/received-documents/batch", (JsonObject body) => Api.BatchDocuments(store, body));
         app.MapPut("/api/received-documents/{id}", (string id, JsonObject body) => Api.UpdateDocument(store, id, body));
-        app.MapDelete("/api/received-documents/{id}", (string id, long? archiveId) => Api.DeleteDocument(store, id, archiveId));
+        app.MapDelete("/api/received-documents/{id}", (string id, string? archiveId) => Api.DeleteDocument(store, id, long.TryParse(archiveId, out var archive) ? archive : null));
     }
 }

@@ -147,7 +147,14 @@ internal sealed class ExpiryServicesPage : UserControl
     /// Name carries the action key that CellContentClick matches on, while HeaderText is what the
     /// user sees. UseColumnTextForLinkValue makes every row show the same link text.
     /// </summary>
-    private void LinkCol(string header, string text) => _grid.Columns.Add(new DataGridViewLinkColumn { Name = header, HeaderText = header == "续费催办" ? "记录数" : "All", Text = text, UseColumnTextForLinkValue = true, FillWeight = 52, MinimumWidth = header == "续费催办" ? 84 : 64, LinkColor = header == "归档" ? Color.FromArgb(224, 98, 99) : ReferenceUi.Blue, ActiveLinkColor = ReferenceUi.Blue, VisitedLinkColor = ReferenceUi.Blue, LinkBehavior = LinkBehavior.NeverUnderline });
+    private void LinkCol(string header, string text)
+    {
+        // The link look is set once the column is in the grid: Mono's setters reach into the grid.
+        var column = new DataGridViewLinkColumn { Name = header, HeaderText = header == "续费催办" ? "记录数" : "All", FillWeight = 52, MinimumWidth = header == "续费催办" ? 84 : 64 };
+        _grid.Columns.Add(column);
+        column.Text = text; column.UseColumnTextForLinkValue = true;
+        column.LinkColor = header == "归档" ? Color.FromArgb(224, 98, 99) : ReferenceUi.Blue; column.ActiveLinkColor = ReferenceUi.Blue; column.VisitedLinkColor = ReferenceUi.Blue; column.LinkBehavior = LinkBehavior.NeverUnderline;
+    }
     private async Task ShowFollowsAsync(ExpiryServiceRow row)
     {
         using var dialog = new Form { Text = "续费催办记录", Width = 560, Height = 510, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, BackColor = Color.White };

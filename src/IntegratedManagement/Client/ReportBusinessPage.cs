@@ -525,8 +525,9 @@ internal sealed class ReportBusinessPage : UserControl
                 _grid.Columns.Add(column);
             }
             // The link column is always added. CellContentClick finds it by this name.
-            _grid.Columns.Add(new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
-                SortMode=DataGridViewColumnSortMode.NotSortable,LinkColor=ReferenceUi.Blue,VisitedLinkColor=ReferenceUi.Blue,TrackVisitedState=false});
+            // The link colours are set once the column is in the grid: Mono's setters reach into the grid.
+            var link=new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
+                SortMode=DataGridViewColumnSortMode.NotSortable};_grid.Columns.Add(link);link.LinkColor=link.VisitedLinkColor=ReferenceUi.Blue;link.TrackVisitedState=false;
             if(_canDelete) _grid.Columns.Add(new DataGridViewButtonColumn{Name=baa.dvb.aad(),HeaderText=baa.dvb.fH(),
                 Text=baa.dvb.hP(),UseColumnTextForButtonValue=true,ReadOnly=true,AutoSizeMode=DataGridViewAutoSizeColumnMode.None,Width=40});
             foreach(var row in _rows)
