@@ -811,8 +811,6 @@ internal static class ArchiveUi
     }
 
     /// <summary>A click on a control that has no PerformClick (a panel, a label).</summary>
-    public static void T(string text) => File.AppendAllText("/tmp/pa/trace.txt", text + "\n");
-
     public static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
     public static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
