@@ -8,9 +8,8 @@ namespace StandIn.Server;
 
 /// <summary>
 /// The service-archive area: archives with their categories, files, renewals, remarks, official
-/// documents, imports and trademark syncs; the expiry follow-up; the business reports and their
-/// categories; the received documents. The client's REST helpers read {code, message, data}; the
-/// expiry follow-up reads the gateway envelope {code: 200, msg, data}. Query keys and state texts the
+/// documents, imports and trademark syncs; the business reports and their categories; the received
+/// documents. The client's REST helpers read {code, message, data}. Query keys and state texts the
 /// client sends under hidden names are read under those names; the states and permissions it
 /// compares are stored in the seed's settings.
 /// </summary>
@@ -503,65 +502,6 @@ public static partial class Api
             updated++;
         }
         return Ok(new JsonObject { ["updated"] = updated, ["errors"] = errors, ["firstError"] = first });
-    }
-
-    // ---- expiry follow-up (gateway envelope) ----
-
-    static IResult Gateway(JsonNode? data) => Results.Json(new JsonObject { ["code"] = 200, ["msg"] = "ok", ["data"] = data });
-
-    /// <summary>
-    /// The services of one type whose expiry matches the stat (Year: later this year, Month: later
-    /// this month, Overdue: past), the status (abandoned ones only when asked for), the keyword (in
-    /// the module name, or the company with the company scope), the expiry range and the manager.
-    /// The client takes the page and counts.
-    /// </summary>
-    public static IResult ExpiryServices(Store store, IQueryCollection query)
-    {
-        string Q(string key) => query[key].ToString();
-        var today = DateTime.Today;
-        var rows = store.All("expiryServices").Where(row =>
-        {
-            var expiry = Day(Str(row, "expiryDate"));
-            return Str(row, "type") == Q("type") &&
-                (Q("status") is "" or "All" ? Str(row, "status") != "Abandoned" : Str(row, "status") == Q("status")) &&
-                Q("stat") switch
-                {
-                    "Year" => expiry >= today && expiry?.Year == today.Year,
-                    "Month" => expiry >= today && expiry?.Year == today.Year && expiry?.Month == today.Month,
-                    "Overdue" => expiry < today,
-                    _ => true
-                } &&
-                (Q("keyword") == "" || Str(row, Q("scope") == "company" ? "companyName" : "name").Contains(Q("keyword"), StringComparison.OrdinalIgnoreCase)) &&
-                (Day(Q("startDate")) is not { } from || expiry >= from) && (Day(Q("endDate")) is not { } to || expiry <= to) &&
-                (Q("managerId") == "" || Long(row, "managerId").ToString(CultureInfo.InvariantCulture) == Q("managerId"));
-        });
-        return Gateway(Array(rows.OrderBy(row => Str(row, "expiryDate"))));
-    }
-
-    public static IResult ExpiryFollows(Store store, long archiveId) =>
-        Gateway(Array(store.All("expiryFollows").Where(row => Long(row, "archiveId") == archiveId).OrderByDescending(row => Long(row, "id"))));
-
-    /// <summary>A follow record marks the services of the archive as followed.</summary>
-    public static IResult FollowExpiry(Store store, JsonObject body)
-    {
-        var archiveId = Long(body, "archiveId");
-        var services = store.All("expiryServices").Where(row => Long(row, "archiveId") == archiveId).ToList();
-        if (services.Count == 0 || Str(body, "content").Trim().Length == 0)
-            return Results.Json(new JsonObject { ["code"] = 400, ["msg"] = "no such service, or an empty record" }, statusCode: 400);
-        store.Add("expiryFollows", new JsonObject { ["archiveId"] = archiveId, ["date"] = Now(), ["content"] = Str(body, "content").Trim(), ["operatorName"] = "admin" });
-        foreach (var service in services)
-            store.Update("expiryServices", Long(service, "id"), new JsonObject { ["isFollowing"] = true, ["status"] = "Following" });
-        return Gateway(null);
-    }
-
-    public static IResult AbandonExpiry(Store store, long archiveId, JsonObject body)
-    {
-        var services = store.All("expiryServices").Where(row => Long(row, "archiveId") == archiveId).ToList();
-        if (services.Count == 0)
-            return Results.Json(new JsonObject { ["code"] = 404, ["msg"] = $"no service of archive {archiveId}" }, statusCode: 404);
-        foreach (var service in services)
-            store.Update("expiryServices", Long(service, "id"), new JsonObject { ["status"] = "Abandoned", ["abandonReason"] = Uri.UnescapeDataString(Str(body, "reason")) });
-        return Gateway(null);
     }
 
     // ---- business reports ----

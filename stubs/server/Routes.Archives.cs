@@ -4,8 +4,8 @@ namespace StandIn.Server;
 
 /// <summary>
 /// The service-archive area (ServiceArchivePage and its dialogs, ArchiveCategoryPage,
-/// ExpiryServicesPage, ReportBusinessPage, ReceivedDocumentPage), on the collections of
-/// seed/archives.json. Paths are as the client requests them: the REST helpers send a path that is
+/// ReportBusinessPage, ReceivedDocumentPage), on the collections of seed/archives.json. The expiry
+/// follow-up (ExpiryServicesPage) is answered by the gateway routes (Routes.Gateway.cs). Paths are as the client requests them: the REST helpers send a path that is
 /// not an api route under /api/desktop/inventory (or /api/desktop/order-sales), its hidden parts
 /// under their names.
 /// </summary>
@@ -28,7 +28,7 @@ public static partial class Routes
         app.MapGet(I + "eT", () => Api.Ok(Api.Array(store.All("archiveManagers"))));
         app.MapGet(I + "eS", () => Api.Ok(Api.Array(store.All("archiveManagers").Where(row => row["accountant"]?.GetValue<bool>() == true))));
         app.MapGet(I + "eP{rest}", (HttpRequest request) => Api.ArchiveCustomers(store, Api.Parts(request, "inventoryeP")));
-        app.MapGet(I + "eQ{id:long}eR", (long id) => Api.Ok(Api.Array(store.All("archiveOrders").Where(row => Api.Long(row, "customerId") == id))));
+        app.MapGet(I + "eQ{id:long}eR", (long id) => Api.Ok(Api.Array(store.All("archiveOrders").Where(row => Api.Number(row, "customerId") == id))));
         app.MapGet("/api/archives/{id:long}", (long id, HttpRequest request) => Api.ArchiveDetail(store, request, id));
         app.MapPost("/api/archives", (JsonObject body) => Api.SaveArchive(store, null, body));
         app.MapPut("/api/archives/{id:long}", (long id, JsonObject body) => Api.SaveArchive(store, id, body));
@@ -48,11 +48,6 @@ public static partial class Routes
         app.MapPost(I + "fu", () => Api.SyncTrademarks(store));
         app.MapPost(I + "fv", (JsonObject body) => Api.SyncTrademark(store, body));
         app.MapGet(I + "fv{archiveId:long}fx{jobId}", (long archiveId, string jobId) => Api.SyncStatus(store, archiveId, jobId));
-        // expiry follow-up (owned gateway paths); the employee options are the user list of the ticket area
-        app.MapGet("/expense/ExpenseAccountService/StatisticalExpiryService", (HttpRequest request) => Api.ExpiryServices(store, request.Query));
-        app.MapGet("/ExpenseExpiryServiceFollow", (long archiveId) => Api.ExpiryFollows(store, archiveId));
-        app.MapPost("/ExpenseExpiryServiceFollow", (JsonObject body) => Api.FollowExpiry(store, body));
-        app.MapPost("/ExpenseExpiryServiceAbandon", (long archiveId, JsonObject body) => Api.AbandonExpiry(store, archiveId, body));
         // business reports and their categories
         app.MapGet(I + "eG", () => Api.ReportConfiguration(store));
         app.MapPost(I + "eI", (JsonObject body) => Api.SaveReportCategory(store, null, body));

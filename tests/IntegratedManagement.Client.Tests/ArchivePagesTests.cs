@@ -271,15 +271,17 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         using var page = new ExpiryServicesPage(api, Staff) { Size = new Size(1400, 900) };
         Host(page, api);
         await page.LoadDataAsync();
-        IEnumerable<string> Services() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows").Select(row => row.Name);
-        Assert.Equal(["工商年报", "商标续展"], Services());
+        IReadOnlyList<ExpiryServiceRow> Rows() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows");
+        var grid = ArchiveUi.Field<DataGridView>(page, "_grid");
+        Assert.Equal(["星河商标", "远山商标", "青松商标"], Rows().Select(row => row.Name).OrderBy(name => name, StringComparer.Ordinal));
+        Assert.True(grid.Columns.Contains("ApplicantContact"));
         ArchiveUi.Find<Button>(page, button => (string?)button.Tag == "EmployeeExpiryService")!.PerformClick();
-        await ArchiveUi.Until(() => Services().SequenceEqual(["社保年审"]));
+        await ArchiveUi.Until(() => !grid.Columns.Contains("ApplicantContact") && grid.Columns.Contains("ExpiryCountdown"));
         ArchiveUi.Find<Button>(page, button => (string?)button.Tag == "CompanyExpiryService")!.PerformClick();
-        await ArchiveUi.Until(() => Services().Count() == 2);
-        ArchiveUi.Field<TextBox>(page, "_keyword").Text = "商标";
+        await ArchiveUi.Until(() => grid.Columns.Contains("ApplicantContact"));
+        ArchiveUi.Field<TextBox>(page, "_keyword").Text = "远山";
         ArchiveUi.Find<Button>(page, button => button.Text == "搜索")!.PerformClick();
-        await ArchiveUi.Until(() => Services().SequenceEqual(["商标续展"]));
+        await ArchiveUi.Until(() => Rows().Select(row => row.Name).SequenceEqual(["远山商标"]));
 
         ArchiveUi.Answer(form => form.Text == "续费催办记录", form =>
         {
@@ -287,15 +289,25 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
             ArchiveUi.Find<Button>(form, button => button.Text == "保存记录")!.PerformClick();
             return Task.CompletedTask;
         });
-        await ArchiveUi.InvokeAsync(page, "ShowFollowsAsync", ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows").Single());
-        await ArchiveUi.Until(() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows").Single().IsFollowing);
-        Assert.Contains(await api.GetExpiryServiceFollowsAsync(1063), follow => follow.Content == "已发续费报价");
+        await ArchiveUi.InvokeAsync(page, "ShowFollowsAsync", Rows().Single());
+        await ArchiveUi.Until(() => Rows().Single().IsFollowing);
+        var shown = new List<string>();
+        ArchiveUi.Answer(form => form.Text == "续费催办记录", form =>
+        {
+            var records = ArchiveUi.Find<DataGridView>(form, _ => true)!;
+            shown.AddRange(records.Rows.Cast<DataGridViewRow>().SelectMany(row => records.Columns.Cast<DataGridViewColumn>().Where(column => column.HeaderText is "记录人" or "内容").Select(column => Convert.ToString(row.Cells[column.Index].Value) ?? "")));
+            form.Close();
+            return Task.CompletedTask;
+        });
+        await ArchiveUi.InvokeAsync(page, "ShowFollowsAsync", Rows().Single());
+        Assert.Contains("已发续费报价", shown);
+        Assert.Contains("管理员", shown);
 
         ArchiveUi.Find<Button>(page, button => button.Text == "重置筛选")!.PerformClick();
-        await ArchiveUi.Until(() => Services().Count() == 2);
+        await ArchiveUi.Until(() => Rows().Count == 3);
         ArchiveUi.AnswerMessage(DialogResult.Yes);
-        await ArchiveUi.InvokeAsync(page, "ArchiveAsync", ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows").Single(row => row.Name == "工商年报"));
-        Assert.Equal(["商标续展"], Services());
+        await ArchiveUi.InvokeAsync(page, "ArchiveAsync", Rows().Single(row => row.Name == "青松商标"));
+        Assert.DoesNotContain(Rows(), row => row.Name == "青松商标");
     });
 
     // ---- business reports ----

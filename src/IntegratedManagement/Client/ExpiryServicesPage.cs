@@ -160,8 +160,8 @@ internal sealed class ExpiryServicesPage : UserControl
         using var dialog = new Form { Text = "续费催办记录", Width = 560, Height = 510, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, BackColor = Color.White };
         var target = new Label { Text = "目标主体：" + (string.IsNullOrWhiteSpace(row.CompanyName) ? row.Applicant : row.CompanyName), Dock = DockStyle.Top, Height = 34, Padding = new Padding(16, 12, 0, 0), ForeColor = Color.FromArgb(52, 64, 84) };
         var records = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
-        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "时间", DataPropertyName = "Name", FillWeight = 85 });
-        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "记录人", DataPropertyName = "UserName", FillWeight = 170 });
+        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "时间", DataPropertyName = nameof(ExpiryServiceFollow.Date), FillWeight = 85 });
+        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "记录人", DataPropertyName = nameof(ExpiryServiceFollow.OperatorName), FillWeight = 170 });
         records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "内容", DataPropertyName = "Content", FillWeight = 70 });
         // If loading fails, the dialog still opens with an empty list, so a new record can still
         // be saved.
