@@ -87,6 +87,31 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
+    public void ALedgerRecordKeepsItsFile() => ArchiveUi.Run(async () =>
+    {
+        using var page = await OpenArchivesAsync();
+        var ledger = TempFile(".pdf", "%PDF-1.4\n% ledger\n%%EOF\n");
+        ArchiveUi.Answer(form => form is ArchiveEditorDialog, async form =>
+        {
+            await ArchiveUi.Until(() => ArchiveUi.Field<ArchiveImageEditor?>(form, "_imageEditor") is not null);
+            var customer = ArchiveUi.Field<ComboBox>(form, "_customer");
+            customer.Text = "星河";
+            await ArchiveUi.InvokeAsync(form, "SearchCustomersAsync");
+            customer.SelectedIndex = 0;
+            ArchiveUi.Field<TextBox>(form, "_name").Text = "年度台账";
+            ArchiveUi.Field<ComboBox>(form, "_manager").SelectedIndex = 0;
+            ArchiveUi.AnswerFile(ledger);
+            ArchiveUi.Find<Button>(ArchiveUi.Field<ArchiveImageEditor>(form, "_imageEditor"), button => button.Text == "选择 PDF")!.PerformClick();
+            ArchiveUi.Field<Button>(form, "_save").PerformClick();
+        });
+        await ArchiveUi.InvokeAsync(page, "OpenCreate", 1004L);
+        var created = (await ArchivesAsync(1004)).Single(row => (string?)row["name"] == "年度台账");
+        var file = (string)(await DataAsync($"/api/archives/{created["id"]}"))["extensionData"]!["档案文件"]!;
+        using var http = new HttpClient();
+        Assert.Equal(File.ReadAllText(ledger), await http.GetStringAsync(server.Url + file));
+    });
+
+    [Fact]
     public void RenewMovesTheEndDayAndLinksTheOrder() => ArchiveUi.Run(async () =>
     {
         using var page = await OpenArchivesAsync();
