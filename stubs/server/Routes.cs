@@ -18,5 +18,6 @@ public static partial class Routes
         MapSalary(app, store);
         MapDashboard(app, store);
         MapExpenses(app, store);
+        MapArchives(app, store);
     }
 }
