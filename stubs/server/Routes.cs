@@ -17,6 +17,8 @@ public static partial class Routes
         MapLogisticsInfo(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
+        MapExpenses(app, store);
+        MapArchives(app, store);
         MapFinanceBooks(app, store);
     }
 }

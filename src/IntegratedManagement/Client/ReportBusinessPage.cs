@@ -175,7 +175,7 @@ internal sealed class ReportBusinessPage : UserControl
             var data=await _api.GetBusinessReportsAsync(_category,_keyword.Text,paid,
                 _start.Checked?_start.Value.ToString(baa.dvb.gV()):null,
                 _end.Checked?_end.Value.ToString(baa.dvb.gV()):null,_page,_limit,
-                reporterId: FilterManagerId());
+                managerId: FilterManagerId());
             // Edit and delete rights come from each data response and gate every editing path.
             _rows=data.List;_total=data.Total;_canEdit=data.Permissions.CanEdit;_canDelete=data.Permissions.CanDelete;
             _grid.ReadOnly=false;
@@ -257,7 +257,7 @@ internal sealed class ReportBusinessPage : UserControl
                 ?Color.FromArgb(237,244,255):Enabled?Color.White:Color.FromArgb(245,247,250));
             e.Graphics.FillRectangle(brush,e.Bounds);
             var text=e.Index is>=0?GetItemText(Items[e.Index]):baa.dvb.fH();
-            TextRenderer.DrawText(e.Graphics,text,Font,new(e.Bounds.X+8,e.Bounds.Y,e.Bounds.Width-14,e.Bounds.Height),
+            TextRenderer.DrawText(e.Graphics,text,Font,new Rectangle(e.Bounds.X+8,e.Bounds.Y,e.Bounds.Width-14,e.Bounds.Height),
                 ReferenceUi.Ink,TextFormatFlags.VerticalCenter|TextFormatFlags.EndEllipsis);
         }
         protected override void WndProc(ref Message m)
@@ -267,7 +267,7 @@ internal sealed class ReportBusinessPage : UserControl
             base.WndProc(ref m);
             // Redraws the one-pixel frame after the default painting. 15 is WM_PAINT, 0x85 is
             // WM_NCPAINT, and 791 and 792 are WM_PRINT and WM_PRINTCLIENT.
-            if(!IsHandleCreated||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
+            if(!IsHandleCreated||!NativeFrame.Drawn||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
             // For the print messages, WParam carries a device context owned by the caller, so it
             // is drawn on but never released. For paint messages the window DC is fetched here and
             // released in the finally block.
@@ -371,7 +371,7 @@ internal sealed class ReportBusinessPage : UserControl
                 var data=await _api.GetBusinessReportsAsync(_category,_keyword.Text,paid,
                     _start.Checked?_start.Value.ToString(baa.dvb.gV()):null,
                     _end.Checked?_end.Value.ToString(baa.dvb.gV()):null,page,limit,
-                    reporterId: FilterManagerId());
+                    managerId: FilterManagerId());
                 rows.AddRange(data.List);
             }
             // Export columns come from the category's ShowInList fields, plus a trailing
@@ -480,7 +480,7 @@ internal sealed class ReportBusinessPage : UserControl
             // Only a combo cell holding an option with a positive Id sends a reporterId. The Id 0
             // and Id -1 options send null.
             await _api.UpdateReportCellAsync(_rows[rowIndex].Id,field.Key,value,
-                reporterId: cell.Value is ReportManagerOption{Id:>0} manager?manager.Id:null);
+                employeeId: cell.Value is ReportManagerOption{Id:>0} manager?manager.Id:null);
             succeeded=true;
         }
         catch(Exception error)
@@ -525,8 +525,9 @@ internal sealed class ReportBusinessPage : UserControl
                 _grid.Columns.Add(column);
             }
             // The link column is always added. CellContentClick finds it by this name.
-            _grid.Columns.Add(new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
-                SortMode=DataGridViewColumnSortMode.NotSortable,LinkColor=ReferenceUi.Blue,VisitedLinkColor=ReferenceUi.Blue,TrackVisitedState=false});
+            // The link colours are set once the column is in the grid: Mono's setters reach into the grid.
+            var link=new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
+                SortMode=DataGridViewColumnSortMode.NotSortable};_grid.Columns.Add(link);link.LinkColor=link.VisitedLinkColor=ReferenceUi.Blue;link.TrackVisitedState=false;
             if(_canDelete) _grid.Columns.Add(new DataGridViewButtonColumn{Name=baa.dvb.aad(),HeaderText=baa.dvb.fH(),
                 Text=baa.dvb.hP(),UseColumnTextForButtonValue=true,ReadOnly=true,AutoSizeMode=DataGridViewAutoSizeColumnMode.None,Width=40});
             foreach(var row in _rows)

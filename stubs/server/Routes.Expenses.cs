@@ -1,0 +1,15 @@
+namespace StandIn.Server;
+
+/// <summary>
+/// The routes the expense pages call that the logistics-info and gateway routes do not answer:
+/// the employee options (ClientApi.GetEmployeeOptionsAsync asks the REST helpers' inventory area
+/// root with a query). The ticket pages' stand-in answers the same endpoint: one of the two stays.
+/// Asked with a year, the same root is the finance ledger (FinanceLedgerPage's GetFinanceLedgerAsync).
+/// </summary>
+public static partial class Routes
+{
+    static void MapExpenses(WebApplication app, Store store)
+    {
+        app.MapGet("/api/desktop/inventory", (int? year, string? keyword, int? page, int? limit) => year is { } ledgerYear ? Api.Ok(Api.Ledger(store, ledgerYear)) : Api.EmployeeOptions(store, keyword, page ?? 1, limit ?? 20));
+    }
+}
