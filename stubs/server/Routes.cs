@@ -15,5 +15,11 @@ public static partial class Routes
         MapCustomers(app, store);
         MapOrganisation(app, store);
         MapLogisticsInfo(app, store);
+        MapGateway(app, store);
+        MapSalary(app, store);
+        MapDashboard(app, store);
+        MapExpenses(app, store);
+        MapArchives(app, store);
+        MapFinanceBooks(app, store);
     }
 }
