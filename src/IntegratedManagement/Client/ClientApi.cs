@@ -79,7 +79,7 @@ internal sealed partial class ClientApi : IDisposable
     public async Task<SoftwareUpdateList> GetSoftwareUpdatesAsync(CancellationToken token = default)
         => await _http.GetFromJsonAsync<SoftwareUpdateList>("/api/public/software-updates", _json, token) ?? new(null, null);
 
-    public async Task<(string kind, string target)> DownloadClientUpdateAsync(string currentVersion, CancellationToken token = default)
+    public async Task<(string Path, string Target)> DownloadClientUpdateAsync(string currentVersion, CancellationToken token = default)
     {
         const string helper = "IntegratedManagement-Update.exe";
         _ = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(helper))
@@ -161,7 +161,7 @@ internal sealed partial class ClientApi : IDisposable
             _ = Process.Start(startInfo);
             target = Application.ExecutablePath;
         }
-        return (kind, target);
+        return (file, target);
     }
 
     public async Task RequestServerUpdateAsync(CancellationToken token = default)

@@ -127,6 +127,8 @@ internal sealed record PersonalProfile
     public string ContractStartDate { get; init; } = "";
     public string ContractEndDate { get; init; } = "";
     public string Avatar { get; init; } = "";
+    /// <summary>Whether the account is bound to the mini program (the profile page's notification card).</summary>
+    public bool MiniBound { get; init; }
 }
 
 internal sealed record MenuIconUploadResult(string Url);

@@ -1,9 +1,6 @@
 using System.Drawing.Drawing2D;
-using IntegratedManagement.Client.PageBuilder;
-using IntegratedManagement.Client.Functions;
 using IntegratedManagement.Shared;
 using static IntegratedManagement.Client.ChineseLocale;
-using static IntegratedManagement.Client.IconGlyphs;
 
 namespace IntegratedManagement.Client;
 

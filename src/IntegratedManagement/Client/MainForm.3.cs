@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using IntegratedManagement.Shared;
-using IntegratedManagement.Client.Resources;
 
 namespace IntegratedManagement.Client;
 

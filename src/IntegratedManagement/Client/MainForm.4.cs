@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using IntegratedManagement.Client.Services;
 
 namespace IntegratedManagement.Client;
 
@@ -37,7 +36,7 @@ internal sealed partial class MainForm : Form
 
             _menu.EndUpdate();
             A(menus.Where(A).ToList());
-            await A(SessionStore.UserName, SessionStore.DisplayName);
+            await RefreshUserPanelAsync();
             await E();
         }
         catch (Exception ex)

@@ -42,24 +42,21 @@ internal sealed partial class MainForm : Form
         // pass at ResumeLayout.
         _content.SuspendLayout();
         // Controls.Clear only detaches controls and does not dispose them, so every page is
-        // disposed here first; every page is typed as ProfilePage, so this catches whichever page
-        // was shown.
-        foreach (var previous in _content.Controls.OfType<ProfilePage>().ToArray())
+        // disposed here first, whichever page was shown.
+        foreach (var previous in _content.Controls.OfType<Control>().ToArray())
         {
             previous.Dispose();
         }
         _content.Controls.Clear();
 
-        ProfilePage page;
+        Control page;
         if (path == ClientMenuCatalog.ProfilePath)
         {
-            // Session fields are updated before ApplySessionUser so the header shows the new
-            // values, and then the session is reloaded from the server.
+            // The session's user takes the profile before ApplySessionUser so the header shows the
+            // new values, and then the session is reloaded from the server.
             page = new ProfilePage(_api, async profile =>
             {
-                _session.User.DisplayName = profile.DisplayName;
-                _session.User.Role = profile.Role;
-                _session.User.Avatar = profile.Avatar;
+                await ApplyProfileAsync(profile);
                 ApplySessionUser();
                 await LoadSessionAsync();
                 ProfileEditorDialog.ApplyProfile(_account, profile);
@@ -72,7 +69,7 @@ internal sealed partial class MainForm : Form
                 _session.User,
                 openPath: NavigateFromDashboardAsync,
                 openNotification: OpenDashboardTodoAsync,
-                finishLoading: ApplySessionUser);
+                finishLoading: ApplyNotificationSnapshot);
         }
         else if (path == ClientMenuCatalog.ServiceArchiveHubPath)
         {

@@ -1,5 +1,3 @@
-using baa;
-
 namespace IntegratedManagement.Client;
 
 internal sealed partial class MainForm : Form
@@ -467,11 +465,6 @@ internal sealed partial class MainForm : Form
         _notificationBadge.Visible = count > 0;
         _notificationBadge.BringToFront();
         _notificationBadge.Invalidate();
-    }
-
-    internal static void ShowError(string message, string detail)
-    {
-        MessageBox.Show(message + Fields.eH() + detail, Fields.adM(), MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
 
     private void StartNotificationPolling()

@@ -1,4 +1,4 @@
-using baa;
+using static baa;
 
 namespace IntegratedManagement.Client;
 
