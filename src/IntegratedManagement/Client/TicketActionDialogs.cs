@@ -1,6 +1,6 @@
 namespace IntegratedManagement.Client;
 
-internal sealed class TicketSplitDialog : TicketModalDialog
+internal sealed partial class TicketSplitDialog : TicketModalDialog
 {
     private readonly string _baseName;
     private readonly List<TextBox> _inputs;
@@ -142,7 +142,7 @@ internal sealed class TicketSplitDialog : TicketModalDialog
     }
 }
 
-internal sealed class TicketClassificationDialog : TicketModalDialog
+internal sealed partial class TicketClassificationDialog : TicketModalDialog
 {
     private readonly ExpenseFormCombo _classification;
 }

@@ -13,4 +13,9 @@ internal sealed record TicketAttachment(
     long FileSize,
     string MimeType,
     long UploadedBy,
-    string UploadedAt);
+    string UploadedAt)
+{
+    /// <summary>Direct download paths on the server, when it gives one.</summary>
+    public string? AdminFileUrl { get; init; }
+    public string? MediaUrl { get; init; }
+}

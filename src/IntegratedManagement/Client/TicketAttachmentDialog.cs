@@ -139,7 +139,7 @@ internal sealed class TicketAttachmentDialog : Form
         // The cached file is reused only while it still exists. Otherwise it is fetched again and
         // the entry is replaced.
         if (_downloads.TryGetValue(item.Id, out var path) && File.Exists(path)) return path;
-        var downloaded = await _api.DownloadTicketAttachmentAsync(_subTicketId, item);
+        var downloaded = await _api.DownloadAttachmentToTempFileAsync(_subTicketId, item);
         _downloads[item.Id] = downloaded;
         return downloaded;
     }
@@ -160,7 +160,7 @@ internal sealed class TicketAttachmentDialog : Form
         try
         {
             string path = await EnsureDownloadedAsync(item);
-            await TicketCompletionFilePreview.A(this, path);
+            await TicketCompletionFilePreview.ShowAsync(this, path);
         }
         catch (Exception ex) { MainForm.C(baa.dvb.Bcj(), ex.Message); }
     }

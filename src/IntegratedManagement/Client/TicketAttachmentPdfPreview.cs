@@ -1,5 +1,4 @@
 using Microsoft.Web.WebView2.Core;
-using baa=IntegratedManagement.Client.dnercs;
 namespace IntegratedManagement.Client;
 
 internal static class TicketAttachmentPdfPreview

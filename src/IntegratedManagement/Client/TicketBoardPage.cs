@@ -16,7 +16,7 @@ sealed class TicketBoardPage : UserControl
     readonly ComboBox _filter = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 176 };
     TicketBoardResult? _data;
 
-    public TicketBoardPage(ClientApi api, ClientUser user, string title, string view, Func<string, Task>? navigateRoute = null)
+    public TicketBoardPage(ClientApi api, ClientUser user, string view, string title, Func<string, Task>? navigateRoute = null)
     {
         _api=api;_view=view;_navigate=navigateRoute;Tag="TicketBoard";Padding=new Padding(0);BackColor=ReferenceUi.Background;
         _stats=Enumerable.Range(0,4).Select(_=>ReferenceUi.Text("0",20,true)).ToArray();

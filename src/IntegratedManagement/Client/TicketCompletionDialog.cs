@@ -52,8 +52,8 @@ internal sealed class TicketCompletionDialog : Form
                 // selected class only. Per-class numbers are available only through
                 // TrademarkItems.
                 var number = TrademarkClasses.Count == 0 ? string.Empty : TrademarkClassNumber(TrademarkClasses[0]);
-                foreach (var field in _configured.Where(field => field.Key is Activitate.TrademarkClassNumberField or Activitate.TrademarkNiceClassField))
-                    values[field.Key] = number;
+                foreach (var configured in _configured.Where(item => item.Key is Activitate.TrademarkClassNumberField or Activitate.TrademarkNiceClassField))
+                    values[configured.Key] = number;
             }
             return values;
         }

@@ -18,7 +18,17 @@ internal sealed record TicketListItem(
     int SubTicketCount,     // 子工单数量
     string HandlerNames,    // 经办人列表
     string Title            // 工单标题
-);
+)
+{
+    // 列表表格与侧栏读取的字段
+    public string TicketNo { get; init; } = "";
+    public string RequiredStartTime { get; init; } = "";
+    public string ServiceDate { get; init; } = "";
+    public string TypeName { get; init; } = "";
+    public string SubmitterName { get; init; } = "";
+    public string AssigneeName { get; init; } = "";
+    public string CreatorName { get; init; } = "";
+}
 
 /// <summary>
 /// 工单列表页返回结果

@@ -69,7 +69,7 @@ internal sealed partial class TicketManagementPage : UserControl
         {
             // Options split on any of the listed separators, trimmed and without empties, so "A,
             // B;;C" gives A, B, C.
-            var fields = selectedFields.Where(x => x.Enabled.Checked).Select(x => new TicketCompletionField(x.Key, x.Label, x.Required.Checked) { Options = x.Options is null ? new List<string>() : x.Options.Text.Split(new[] { '、', ',', '，', ';', '；', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList() }).ToList();
+            var fields = selectedFields.Where(x => x.Enabled.Checked).Select(x => new TicketCompletionField(x.Key, x.Label, x.Required.Checked) { Options = x.Options is null ? new List<string>() : x.Options.Text.Split(new[] { '、', ',', '，', ';', '；', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToList() }).ToList();
             await _api.SaveTicketTypeAsync(new TicketTypeAdminInput(current?.Id ?? 0, name.Text.Trim(), o.Id, r.Id, (int)days.Value, (int)days.Value, cost.Value) { CompletionFields = fields });
             saved = true;
             dialog.DialogResult = DialogResult.OK;

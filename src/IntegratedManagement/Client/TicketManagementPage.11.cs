@@ -31,7 +31,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
             foreach (var sub in matches)
             {
-                yield return new CategoryTableRow(baa.dvb.aLz(), createdAt, item.CustomerName, sub.Name, item.SubjectName, item.SalesName, A(detail), sub.AssigneeName, detail?.Remark ?? string.Empty, item.Id);
+                yield return new CategoryTableRow(baa.dvb.aLz(), createdAt, item.CustomerName, sub.Name, item.SubjectName, item.SalesName, DetailStatusText(detail), sub.AssigneeName, detail?.Remark ?? string.Empty, item.Id);
             }
 
             yield break;
@@ -47,7 +47,7 @@ internal sealed partial class TicketManagementPage : UserControl
                 detail?.TaxLevel ?? baa.dvb.fH(),
                 detail?.ServiceAccountantName ?? baa.dvb.fH(),
                 item.SalesName,
-                D(item.Status),
+                TranslateCode(item.Status),
                 detail?.Remark ?? string.Empty,
                 item.Id);
             yield break;
@@ -60,8 +60,8 @@ internal sealed partial class TicketManagementPage : UserControl
             string.IsNullOrWhiteSpace(item.OrderName) ? item.Title : item.OrderName,
             item.SubjectName,
             item.HandlerNames,
-            A(subTickets),
-            A(subTickets),
+            SubStatusText(subTickets),
+            SubStatusText(subTickets),
             detail?.Remark ?? string.Empty,
             item.Id);
     }
@@ -85,7 +85,7 @@ internal sealed partial class TicketManagementPage : UserControl
             }
 
             await _api.CreateTicketAsync(dialog.Input);
-            await G();
+            await LoadTicketsAsync();
         }
         catch (Exception ex)
         {
@@ -118,7 +118,7 @@ internal sealed partial class TicketManagementPage : UserControl
             }
 
             await _api.CreateSubTicketAsync(ticketId, dialog.Input);
-            await A(ticketId, null);
+            await OpenTicketAsync(ticketId, null);
         }
         catch (Exception ex)
         {
@@ -128,7 +128,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
     private async Task DeleteSubTicketAsync()
     {
-        var sub = l();
+        var sub = GetSelectedSub();
         if (sub is null)
         {
             return;
@@ -140,6 +140,6 @@ internal sealed partial class TicketManagementPage : UserControl
             return;
         }
 
-        await A(() => _api.DeleteSubTicketAsync(sub.Id));
+        await RunActionAsync(() => _api.DeleteSubTicketAsync(sub.Id));
     }
 }

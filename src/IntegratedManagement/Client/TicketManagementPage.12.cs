@@ -17,8 +17,8 @@ internal sealed partial class TicketManagementPage : UserControl
             await _api.DeleteTicketAsync(deleteId);
             // The selection is cleared before the refresh so the deleted id is no longer held.
             _selectedId = null;
-            g();
-            await G();
+            ShowListView();
+            await LoadTicketsAsync();
         }
         catch (Exception ex) { MainForm.C(baa.dvb.BDR(), ex.Message); }
     }
@@ -38,33 +38,33 @@ internal sealed partial class TicketManagementPage : UserControl
             // or missing types start with no selection.
             using var dialog = new TicketClassificationDialog(choices, selectedTypes.Count == 1 ? selectedTypes[0] : null, async typeId =>
             {
-                await _api.UpdateTicketAsync(ticket.Id, typeId);
-                await A(ticket.Id);
+                await _api.UpdateTicketClassificationAsync(ticket.Id, typeId);
+                await OpenTicketAsync(ticket.Id);
             });
             if (dialog.ShowModal(FindForm()) == DialogResult.OK)
             {
-                await G();
-                await A(ticket.Id);
+                await LoadTicketsAsync();
+                await OpenTicketAsync(ticket.Id);
             }
         }
         catch (Exception ex) { MainForm.C(baa.dvb.BDr(), ex.Message); }
     }
     private async Task SaveDetailAsync()
     {
-        if (_selectedId is not { } id || A(baa.dvb.BDS(), baa.dvb.BDs()) is not { } description) return;
+        if (_selectedId is not { } id || PromptForText(baa.dvb.BDS(), baa.dvb.BDs()) is not { } description) return;
         try
         {
             await _api.UpdateTicketAsync(id, description);
-            await A(id);
+            await OpenTicketAsync(id);
         }
         catch (Exception ex) { MainForm.C(baa.dvb.BDT(), ex.Message); }
     }
     private async Task UploadAttachmentAsync()
     {
-        var sub = l();
+        var sub = GetSelectedSub();
         if (sub is null) return;
-        if (A(baa.dvb.BDt(), baa.dvb.BDm()) is not { } tracking) return;
-        await A(() => _api.UploadAttachmentAsync(sub.Value, tracking));
+        if (PromptForText(baa.dvb.BDt(), baa.dvb.BDm()) is not { } tracking) return;
+        await RunActionAsync(() => _api.UpdateSubTicketTrackingAsync(sub.Id, tracking));
     }
     private async Task LoadDataAsync()
     {
@@ -97,9 +97,9 @@ internal sealed partial class TicketManagementPage : UserControl
             }
             // Details are fetched for every row at once. If any fetch fails, the catch shows the
             // error and the existing category rows stay as they were.
-            var details = await Task.WhenAll(rows.Select(async item => (item, await _api.GetTicketAsync(item.TicketId))));
-            _categoryRows = details.SelectMany<(TicketListItem, TicketDetail), CategoryTableRow>(A).ToList();
-            E();
+            var details = await Task.WhenAll(rows.Select(async item => (item, await _api.GetTicketAsync(item.Id))));
+            _categoryRows = details.SelectMany<(TicketListItem, TicketDetail), CategoryTableRow>(x => BuildCategoryRows(x)).ToList();
+            RenderCategoryRows();
         }
         catch (Exception ex) { MainForm.C(baa.dvb.BDU(), ex.Message); }
     }
@@ -128,14 +128,14 @@ internal sealed partial class TicketManagementPage : UserControl
         // This restores the previous type choice. If that type is gone, FirstOrDefault yields 0,
         // the null "all" entry.
         _ticketTypeFilter.SelectedIndex = Math.Max(0, Enumerable.Range(0, _ticketTypeFilter.Items.Count).FirstOrDefault(i => ((TypeOption)_ticketTypeFilter.Items[i]).Value == selectedType));
-        await G();
+        await LoadTicketsAsync();
         // Startup arguments are checked in this order. A sub-ticket id opens its parent, and
         // nothing opens if no parent is returned.
-        if (c(baa.dvb.alT()) == baa.dvb.aHR())
-            await j();
-        else if (long.TryParse(c(baa.dvb.aeF()), out var requestedId))
-            await A(requestedId, detailOpened);
-        else if (long.TryParse(c(baa.dvb.BDu()), out var subId) && await _api.GetParentTicketIdAsync(subId) is { } parentId)
-            await A(parentId, detailOpened);
+        if (GetRouteParameter(baa.dvb.alT()) == baa.dvb.aHR())
+            await ShowTicketTypeManagerAsync();
+        else if (long.TryParse(GetRouteParameter(baa.dvb.aeF()), out var requestedId))
+            await OpenTicketAsync(requestedId, detailOpened);
+        else if (long.TryParse(GetRouteParameter(baa.dvb.BDu()), out var subId) && await _api.GetParentTicketIdAsync(subId) is { } parentId)
+            await OpenTicketAsync(parentId, detailOpened);
     }
 }

@@ -20,13 +20,13 @@ internal sealed partial class TicketManagementPage : UserControl
         try
         {
             var response = await this._api.GetTicketHandlingSummaryAsync();
-            this.A(response, (string)null);
+            this.ApplyHandlingSummary(response, (string)null);
         }
         catch (System.Exception)
         {
             if (!this.IsDisposed)
             {
-                this.A((TicketHandlingSummary)null, baa.dvb.BdB());
+                this.ApplyHandlingSummary((TicketHandlingSummary)null, baa.dvb.BdB());
             }
         }
     }
@@ -46,7 +46,7 @@ internal sealed partial class TicketManagementPage : UserControl
             // Roles are also limited to the first 200, and only these can be picked in the type
             // dialog.
             var managedRolesResponse = await this._api.GetManagedRolesAsync(null, 1, 200);
-            List<RoleListItem> roles = managedRolesResponse.Data;
+            List<ManagedRole> roles = managedRolesResponse.Data;
             var form = new Form
             {
                 Text = baa.dvb.Bdc(),
@@ -118,11 +118,11 @@ internal sealed partial class TicketManagementPage : UserControl
                     Padding = new Padding(10),
                     WrapContents = false
                 };
-                Button cancelButton = TicketManagementPage.d(baa.dvb.zs());
+                Button cancelButton = TicketManagementPage.CreateSecondaryButton(baa.dvb.zs());
                 cancelButton.DialogResult = DialogResult.Cancel;
-                Button newTypeButton = TicketManagementPage.d(baa.dvb.It());
-                Button editButton = TicketManagementPage.d(baa.dvb.SJ());
-                Button deleteButton = TicketManagementPage.E(baa.dvb.Bdd());
+                Button newTypeButton = TicketManagementPage.CreateSecondaryButton(baa.dvb.It());
+                Button editButton = TicketManagementPage.CreateSecondaryButton(baa.dvb.SJ());
+                Button deleteButton = TicketManagementPage.CreatePrimaryButton(baa.dvb.Bdd());
                 footer.Controls.AddRange(new Control[]
                 {
                     cancelButton,
@@ -135,102 +135,10 @@ internal sealed partial class TicketManagementPage : UserControl
                 // Together with DialogResult.Cancel on the button, this lets Esc or the cancel
                 // button close the dialog.
                 form.CancelButton = cancelButton;
-                async Task CreateTypeAsync()
-                {
-                    // A new type starts inactive ("0"), with no bookkeeping subject and no seed
-                    // snapshot.
-                    var detail = new TicketTypeAdminDetail
-                    {
-                        BookkeepingSubjectId = 0,
-                        AssigneeIsCreator = 0,
-                        IsActive = "0",
-                        PeriodUnit = baa.dvb.BDY(),
-                        SeedData = null
-                    };
-                    TicketTypeAdminDetail nullable = TicketTypeDialog.Show(form, baa.dvb.Bdc(), detail, subjects, roles);
-                    // A null result means the dialog was dismissed, and nothing is sent.
-                    if (nullable == null)
-                    {
-                        return;
-                    }
-                    await this._api.CreateTicketTypeAdminAsync(nullable);
-                    // After a successful save the page data reloads, then a new manager opens with
-                    // freshly loaded types. This dialog stays open underneath until closed.
-                    await this.c();
-                    await this.ShowTicketTypeManagerAsync();
-                }
-
-                async Task EditTypeAsync()
-                {
-                    TicketTypeItem row = this.A(view);
-                    // The anonymous object's property names serialize as written, so SeedData
-                    // carries the full row under snake_case keys, including fields not copied into
-                    // the detail's own properties.
-                    TicketTypeAdminDetail nullable = TicketTypeDialog.Show(form, baa.dvb.Bdl(), new TicketTypeAdminDetail
-                    {
-                        Id = row.Id,
-                        Name = row.Name,
-                        Code = row.Code,
-                        CreatorRoleId = row.CreatorRoleId,
-                        CreatorRoleName = row.CreatorRoleName,
-                        HandlerRoleId = row.HandlerRoleId,
-                        HandlerRoleName = row.HandlerRoleName,
-                        BookkeepingSubjectId = row.BookkeepingSubjectId,
-                        SeedData = JsonSerializer.Serialize(new
-                        {
-                            id = row.Id,
-                            name = row.Name,
-                            code = row.Code,
-                            creator_role_id = row.CreatorRoleId,
-                            creator_role_name = row.CreatorRoleName,
-                            handler_role_id = row.HandlerRoleId,
-                            handler_role_name = row.HandlerRoleName,
-                            bookkeeping_subject_id = row.BookkeepingSubjectId,
-                            handler_visible_column_name = row.HandlerVisibleColumnName,
-                            description = row.Description,
-                            period_unit = row.PeriodUnit,
-                            period_value = row.PeriodValue,
-                            assignee_is_creator = row.AssigneeIsCreator,
-                            handler_visible_column_width = row.HandlerVisibleColumnWidth,
-                            default_visible_column_name = row.DefaultVisibleColumnName,
-                            default_visible_column_width = row.DefaultVisibleColumnWidth,
-                            default_column_persist_all_tabs = row.DefaultColumnPersistAllTabs,
-                            is_auto_generated = row.IsAutoGenerated,
-                            is_active = row.IsActive,
-                            remark = row.Remark,
-                            sort_order = row.SortOrder,
-                            create_user = row.CreateUser,
-                            update_user = row.UpdateUser,
-                            create_time = row.CreateTime,
-                            update_time = row.UpdateTime,
-                            del_flag_name = row.DelFlagName,
-                            type_code = row.TypeCode
-                        })
-                    }, subjects, roles);
-                    if (nullable == null)
-                    {
-                        return;
-                    }
-                    // Id is forced back to the selected row's id, so the update always targets
-                    // that row whatever the dialog returned.
-                    nullable.Id = row.Id;
-                    await this._api.UpdateTicketTypeAdminAsync(nullable);
-                    await this.c();
-                    await this.ShowTicketTypeManagerAsync();
-                }
-
-                async Task DeleteTypeAsync()
-                {
-                    TicketTypeItem value = this.A(view);
-                    // Deletion proceeds only after the confirmation, which quotes the type name.
-                    if (!MainForm.A(baa.dvb.BDE(), baa.dvb.Bdm() + value.Name + baa.dvb.aPQ()))
-                    {
-                        return;
-                    }
-                    await this._api.DeleteTicketTypeAdminAsync(value.Id);
-                    await this.c();
-                    await this.ShowTicketTypeManagerAsync();
-                }
+                // New, edit and delete work on the grid in place; the editor is EditTypeAsync.
+                Task CreateTypeAsync() => AddTypeAsync(view, subjects, roles, form);
+                Task EditTypeAsync() => EditSelectedTypeAsync(view, subjects, roles, form);
+                Task DeleteTypeAsync() => DeleteSelectedTypeAsync(view, form);
 
                 // These are async void handlers. Without the catch, an exception would escape onto
                 // the UI thread unhandled. Each action reports under its own title.
@@ -289,13 +197,13 @@ internal sealed partial class TicketManagementPage : UserControl
     /// </summary>
     private async Task UpdateSelectedSubTicketWithReasonAsync()
     {
-        TicketSubItem sub = this.l();
+        TicketSubItem sub = this.GetSelectedSub();
         if (!(sub == null))
         {
-            string reason = TicketManagementPage.A(baa.dvb.Bde(), baa.dvb.BDj());
+            string reason = TicketManagementPage.PromptForText(baa.dvb.Bde(), baa.dvb.BDj());
             if (!string.IsNullOrWhiteSpace(reason))
             {
-                await this.A(async () =>
+                await this.RunActionAsync(async () =>
                 {
                     // Sends a fixed status value together with the entered reason.
                     await this._api.UpdateTicketSubValueAsync(sub.Id, new Dictionary<string, object?>
@@ -303,8 +211,8 @@ internal sealed partial class TicketManagementPage : UserControl
                         [baa.dvb.KP()] = "\u5728\u529e",
                         [baa.dvb.KC()] = reason
                     });
-                    await this.c();
-                    await this.A(sub.Id);
+                    await this.RefreshPageAsync();
+                    await this.OpenTicketAsync(sub.TicketId);
                 });
             }
         }
@@ -327,7 +235,7 @@ internal sealed partial class TicketManagementPage : UserControl
             this._listView.Visible = false;
             this._detailView.Visible = true;
             // The title uses OrderName, falling back to SubjectName when OrderName is blank.
-            this._detail.Text = $"{(string.IsNullOrWhiteSpace(ticketDetail.OrderName) ? ticketDetail.SubjectName : ticketDetail.OrderName)}{baa.dvb.BDv()}{ticketDetail.Id}{baa.dvb.BDW()}{TicketManagementPage.D(ticketDetail.Status)}{baa.dvb.BDw()}{ticketDetail.CustomerName}{baa.dvb.BDX()}{ticketDetail.CustomerId}{baa.dvb.BDx()}{ticketDetail.SubjectName}{baa.dvb.BDY()}{ticketDetail.OrderName}{baa.dvb.BDy()}{ticketDetail.SalesName}{baa.dvb.BDZ()}{ticketDetail.CreatedAt}{baa.dvb.BDz()}{ticketDetail.TotalCost.ToString(baa.dvb.Gr())}{baa.dvb.BdA()}{ticketDetail.Remark}";
+            this._detail.Text = $"{(string.IsNullOrWhiteSpace(ticketDetail.OrderName) ? ticketDetail.SubjectName : ticketDetail.OrderName)}{baa.dvb.BDv()}{ticketDetail.Id}{baa.dvb.BDW()}{TicketManagementPage.TranslateCode(ticketDetail.Status)}{baa.dvb.BDw()}{ticketDetail.CustomerName}{baa.dvb.BDX()}{ticketDetail.CustomerId}{baa.dvb.BDx()}{ticketDetail.SubjectName}{baa.dvb.BDY()}{ticketDetail.OrderName}{baa.dvb.BDy()}{ticketDetail.SalesName}{baa.dvb.BDZ()}{ticketDetail.CreatedAt}{baa.dvb.BDz()}{ticketDetail.TotalCost.ToString(baa.dvb.Gr())}{baa.dvb.BdA()}{ticketDetail.Remark}";
             // Sub-tasks in any of these four statuses go to the completed grid. Except yields the
             // remainder in source order, minus duplicates.
             List<TicketSubItem> completed = ticketDetail.SubTickets.Where(x => x.Status == baa.dvb.dJ() || x.Status == baa.dvb.YY() || x.Status == baa.dvb.aFG() || x.Status == baa.dvb.aFH()).ToList();
@@ -340,10 +248,10 @@ internal sealed partial class TicketManagementPage : UserControl
             this._completedGrid.DataSource = completed;
             this._auditGrid.DataSource = null;
             this._auditGrid.DataSource = ticketDetail.AuditLogs;
-            this.B(ticketDetail);
+            this.RenderDetail(ticketDetail);
             // Only a value that parses as a positive id selects a row. The break leaves only the
             // inner loop, so both grids are searched.
-            if (long.TryParse(this.c(baa.dvb.BDu()), out long prefSubId) && prefSubId > 0L)
+            if (long.TryParse(this.GetRouteParameter(baa.dvb.BDu()), out long prefSubId) && prefSubId > 0L)
             {
                 foreach (DataGridView grid in new DataGridView[]
                 {
@@ -385,7 +293,7 @@ internal sealed partial class TicketManagementPage : UserControl
             long? num = (this._ticketTypeFilter.SelectedItem as TicketManagementPage.TypeOption)?.Value;
             // Dates are sent only when their picker is checked. The sort falls back to a default
             // when none is chosen.
-            TicketListResult response = await this._api.GetTicketsAsync(baa.dvb.wB(), text, text2, this._keyword.Text, null, (this._handlerFilter.SelectedItem as TicketManagementPage.UserOption)?.Value, (this._creatorFilter.SelectedItem as TicketManagementPage.UserOption)?.Value, num, this._startDate.Checked ? this._startDate.Value.ToString(baa.dvb.gV()) : null, this._endDate.Checked ? this._endDate.Value.ToString(baa.dvb.gV()) : null, (this._sort.SelectedItem as TicketManagementPage.SortOption)?.Value ?? baa.dvb.YG(), this._page, this.F());
+            TicketListResult response = await this._api.GetTicketsAsync(baa.dvb.wB(), text, text2, this._keyword.Text, null, (this._handlerFilter.SelectedItem as TicketManagementPage.UserOption)?.Value, (this._creatorFilter.SelectedItem as TicketManagementPage.UserOption)?.Value, num, this._startDate.Checked ? this._startDate.Value.ToString(baa.dvb.gV()) : null, this._endDate.Checked ? this._endDate.Value.ToString(baa.dvb.gV()) : null, (this._sort.SelectedItem as TicketManagementPage.SortOption)?.Value ?? baa.dvb.YG(), this._page, this.PageSize());
             this._items = response.Items;
             this._total = response.Total;
             this._statValues[0].Text = response.AllCount.ToString(baa.dvb.Kk());
@@ -396,12 +304,12 @@ internal sealed partial class TicketManagementPage : UserControl
             // Uses RealName, or Username when RealName is blank. Both sidebar counts match by name
             // against the current page only.
             string displayName = (string.IsNullOrWhiteSpace(this._user.RealName) ? this._user.Username : this._user.RealName);
-            var num2 = Enumerable.Count(this._items, item => item.HandlerName == displayName);
+            var num2 = Enumerable.Count(this._items, item => item.HandlerNames == displayName);
             // When no item on this page has the user as handler, the server's pending count is
             // shown instead.
             this._sidebarPending.Text = ((num2 > 0) ? num2 : response.PendingCount).ToString(baa.dvb.Kk());
             this._sidebarCreated.Text = Enumerable.Count(this._items, item => item.CreatorName == displayName).ToString(baa.dvb.Kk());
-            this.A(response);
+            this.UpdateGroupTabs(response);
             this._pageSummary.Text = baa.dvb.Km() + this._total.ToString(baa.dvb.Kk()) + baa.dvb.Bdb() + this._page.ToString() + baa.dvb.aSe();
             // Cleared first so the grid rebinds to the new list.
             this._grid.DataSource = null;
@@ -415,11 +323,11 @@ internal sealed partial class TicketManagementPage : UserControl
 
             foreach (TicketListItem item2 in this._items)
             {
-                this._cards.Controls.Add(this.A(item2));
+                this._cards.Controls.Add(this.BuildTicketCard(item2));
             }
 
-            this.M();
-            await this.m();
+            this.SizeListView();
+            await this.LoadHandlingSummaryAsync();
             // Reselects the last opened ticket if it is on the loaded page; otherwise nothing is
             // selected.
             if (this._selectedId is long selectedId)
@@ -443,12 +351,12 @@ internal sealed partial class TicketManagementPage : UserControl
 
     private async Task OpenSelectedSubTicketAsync()
     {
-        TicketSubItem sub = this.l();
+        TicketSubItem sub = this.GetSelectedSub();
         // Nothing happens when no sub-task is selected.
         if (sub == null)
         {
             return;
         }
-        await this.A(sub.Id);
+        await this.ShowAttachmentsAsync(sub.Id);
     }
 }

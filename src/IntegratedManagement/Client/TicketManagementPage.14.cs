@@ -4,25 +4,25 @@ internal sealed partial class TicketManagementPage : UserControl
 {
     private async Task SplitTicketAsync()
     {
-        var sub = l();
+        var sub = GetSelectedSub();
         // Splitting needs a selected sub-ticket, a selected ticket id and the sub-ticket's
         // CanSplit flag; otherwise nothing happens.
         if (sub is not null && _selectedId is { } ticketId && sub.CanSplit)
         {
-            using var dialog = new TicketSplitDialog(ticketId, sub, _user.Id, async names => await m(sub, names));
+            using var dialog = new TicketSplitDialog(ticketId, sub, _user.Id, async names => await _api.SplitSubTicketAsync(sub.Id, names));
             if (dialog.ShowModal(FindForm()) == DialogResult.OK)
             {
-                await G();
-                await A(ticketId, null);
+                await LoadTicketsAsync();
+                await OpenTicketAsync(ticketId, null);
             }
         }
     }
 
     private async Task ReceiveOrWithdrawAsync(string action)
     {
-        var sub = l();
+        var sub = GetSelectedSub();
         if (sub is null) return;
-        var reason = action == baa.dvb.Bdg() ? A(baa.dvb.BdH(), baa.dvb.BDi()) : string.Empty;
+        var reason = action == baa.dvb.Bdg() ? PromptForText(baa.dvb.BdH(), baa.dvb.BDi()) : string.Empty;
         // Stop on a null reason, or on a blank reason for a withdraw. Receive goes on with empty
         // text.
         if (reason is null || action == baa.dvb.Bdg() && string.IsNullOrWhiteSpace(reason)) return;
@@ -37,13 +37,13 @@ internal sealed partial class TicketManagementPage : UserControl
 
     private async Task UpdateStatusAsync(string status)
     {
-        var sub = l();
+        var sub = GetSelectedSub();
         var text = string.Empty;
         if (sub is null) return;
 
-        var completionValues = (IReadOnlyList<TicketCompletionInput>?)null;
+        var completionValues = (Dictionary<string, string>?)null;
         var completionFiles = new List<string>();
-        var trademarkItems = (IReadOnlyList<TicketTrademarkItemInput>?)null;
+        var trademarkItems = (List<TicketTrademarkItem>?)null;
         // Only this status collects completion data. Other statuses send empty text, null values
         // and no files.
         if (status == baa.dvb.dJ())
@@ -83,7 +83,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         try
         {
-            var sub = l();
+            var sub = GetSelectedSub();
             // Upload rights come from the selected sub-ticket only when it is the one being shown;
             // otherwise false.
             var ownerCanUpload = sub is not null && sub.Id == subTicketId && sub.CanUploadAttachment;
@@ -106,13 +106,13 @@ internal sealed partial class TicketManagementPage : UserControl
             // the awaited status, and assigned to the user, manageable, or accepted by Z on the
             // user's roles.
             var ticket = await _api.GetTicketAsync(id);
-            var selected = l();
+            var selected = GetSelectedSub();
             if (ticket is null || selected is null
                                 || !ticket.SubTickets.Any(st => st.Id == selected.Id
                                                                 && st.Status == baa.dvb.BDj()
-                                                                && (st.AssigneeUserId == _user.Id
-                                                                    || st.CanManage
-                                                                    || Z(_user.Roles))))
+                                                                && (st.AssigneeId == _user.Id
+                                                                    || st.CanHandle
+                                                                    || st.ApproverId == _user.Id)))
                 throw new InvalidOperationException(baa.dvb.BdF());
             var users = await _api.GetEmployeeOptionsAsync();
             var candidates = users.Data
@@ -130,9 +130,9 @@ internal sealed partial class TicketManagementPage : UserControl
             await RunActionAsync(async () =>
             {
                 if (isApproval)
-                    await _api.ApproveStartApprovalAsync(selected.Id, dialog.ApproverUserId, dialog.Message);
+                    await _api.ApproveStartApprovalAsync(selected.Id, dialog.AssigneeId, dialog.Comment);
                 else
-                    await _api.RejectStartApprovalAsync(selected.Id, dialog.Message);
+                    await _api.RejectStartApprovalAsync(selected.Id, dialog.Comment);
             });
         }
         catch (Exception ex)
@@ -149,9 +149,9 @@ internal sealed partial class TicketManagementPage : UserControl
         try
         {
             await action();
-            await G();
+            await LoadTicketsAsync();
             if (_selectedId is { } id)
-                await A(id, null);
+                await OpenTicketAsync(id, null);
         }
         catch (Exception ex)
         {

@@ -37,7 +37,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
     private void BuildGrid()
     {
-        ConfigureTicketGrid(_grid);
+        StyleGrid(_grid);
         _grid.ScrollBars = ScrollBars.Horizontal;
         _grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
         _grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
@@ -66,7 +66,7 @@ internal sealed partial class TicketManagementPage : UserControl
             }
             // The badge painter draws from ticket.Status, not e.Value; this conversion only
             // changes the cell's formatted text.
-            if (column == nameof(TicketListItem.Status) && e.Value is string name) e.Value = TicketDisplayName(name);
+            if (column == nameof(TicketListItem.Status) && e.Value is string name) e.Value = TranslateCode(name);
         };
         _grid.CellPainting += (_, e) =>
         {
@@ -80,7 +80,7 @@ internal sealed partial class TicketManagementPage : UserControl
             if (_grid.Columns[e.ColumnIndex].Name == nameof(TicketListItem.Status))
             {
                 var (fore, back) = TicketStatusPalette(ticket.Status);
-                PaintBadge(e, TicketDisplayName(ticket.Status), fore, back);
+                PaintBadge(e, TranslateCode(ticket.Status), fore, back);
                 return;
             }
             if (_grid.Columns[e.ColumnIndex].Name != "Actions") return;
@@ -117,17 +117,17 @@ internal sealed partial class TicketManagementPage : UserControl
             // The click position is read from the live cursor and made relative to the cell's left
             // edge.
             var x = _grid.PointToClient(Cursor.Position).X - cell.Left;
-            if (x >= third * 2) await DeleteTicketAsync(ticket);
-            else if (x >= third) await EditTicketAsync(ticket);
+            if (x >= third * 2) { _selectedId = ticket.Id; await DeleteTicketAsync(); }
+            else if (x >= third) await OpenTicketCardAsync(ticket);
         };
         _grid.CellDoubleClick += async (_, e) =>
         {
             // A double-click anywhere in the actions cell opens the editor, whichever third it
             // lands in.
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || _grid.Rows[e.RowIndex].DataBoundItem is not TicketListItem ticket || _grid.Columns[e.ColumnIndex].Name != "Actions") return;
-            await EditTicketAsync(ticket);
+            await OpenTicketCardAsync(ticket);
         };
-        _cards.Click += async (_, _) => { if (ClickedRow(_cards, 86) is { DataBoundItem: TicketListItem ticket }) await EditTicketAsync(ticket); };
+        _cards.Click += Cards_Click;
     }
 
     /// <summary>
@@ -212,13 +212,13 @@ internal sealed partial class TicketManagementPage : UserControl
         var quick = WhiteCard();
         quick.Height = 102;
         quick.Controls.Add(new Label { Text = "快速操作", AutoSize = true, Font = new("Microsoft YaHei UI", 10, FontStyle.Bold), Location = new(16, 16) });
-        var newTicket = Button("新建工单"); newTicket.SetBounds(15, 48, 104, 32); newTicket.BackColor = Color.FromArgb(238, 245, 255); newTicket.ForeColor = Color.FromArgb(47, 115, 246); newTicket.Font = new("Microsoft YaHei UI", 9, FontStyle.Bold); newTicket.FlatAppearance.BorderSize = 0;
+        var newTicket = CreatePrimaryButton("新建工单"); newTicket.SetBounds(15, 48, 104, 32); newTicket.BackColor = Color.FromArgb(238, 245, 255); newTicket.ForeColor = Color.FromArgb(47, 115, 246); newTicket.Font = new("Microsoft YaHei UI", 9, FontStyle.Bold); newTicket.FlatAppearance.BorderSize = 0;
         // The rounded region is reapplied on every resize, because the sidebar handler changes the
         // button's width.
         newTicket.Resize += (_, _) => CustomerRoundedPanel.ApplyRegion(newTicket);
         CustomerRoundedPanel.ApplyRegion(newTicket);
         newTicket.Paint += DrawButtonRadiusPaint;
-        newTicket.Click += async (_, _) => await NewTicketAsync();
+        newTicket.Click += async (_, _) => await CreateTicketAsync();
         quick.Controls.Add(newTicket);
         side.Controls.Add(quick);
 
@@ -230,7 +230,7 @@ internal sealed partial class TicketManagementPage : UserControl
         _handlingCard.Controls.Add(_handlingRows);
         side.Controls.Add(_handlingCard);
         // Fills the card once before any data arrives.
-        UpdateHandlingCard(null, "本月处理中");
+        ApplyHandlingSummary(null, "本月处理中");
         side.SizeChanged += (_, _) =>
         {
             // Width never drops below 168. Example: client 260 minus 16 padding gives 240; each
@@ -257,7 +257,7 @@ internal sealed partial class TicketManagementPage : UserControl
         this.Cursor = Cursors.WaitCursor;
         try
         {
-            await LoadWorkbenchAsync();
+            await LoadUsersAndTypesAsync();
         }
         catch (Exception ex) when (WebNavigationGate.ShouldKeepCurrentPage(ex))
         {

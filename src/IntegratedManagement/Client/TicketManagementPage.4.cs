@@ -1,6 +1,3 @@
-using IntegratedManagement.Client.Configuration;
-using IntegratedManagement.Client.Features.Shared;
-using IntegratedManagement.Client.Infrastructure;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -13,6 +13,7 @@ internal sealed partial class TicketManagementPage : UserControl
         // The array snapshot is required because disposing a child removes it from Controls, which
         // would break a live enumeration.
         foreach (var c in _detailView.Controls.Cast<Control>().ToArray()) c.Dispose();
+        _shownTicket = ticket;
         _referenceSelectedSub = null;
         _detailView.Padding = new(14, 4, 14, 14);
         _detailView.BackColor = ReferenceUi.Background;
@@ -48,9 +49,9 @@ internal sealed partial class TicketManagementPage : UserControl
         var summaryHeading = ReferenceUi.Text("订单摘要", 12, true, null);
         summaryHeading.Location = new(20, 20);
         summary.Controls.Add(summaryHeading);
-        var edit = IconAction("编辑", () => Edit(ticket), false, 92);
+        var edit = CreateToolbarButton("编辑", () => EditClassificationAsync(ticket), false, 92);
         edit.Visible = ticket.CanEditClassification;
-        var del = IconAction("删除", Delete, false, 92);
+        var del = CreateToolbarButton("删除", DeleteTicketAsync, false, 92);
         del.Visible = ticket.CanDelete;
         del.ForeColor = Color.FromArgb(224, 100, 100);
         ReferenceUi.Right(summary, new Control[] { edit, del });
@@ -69,16 +70,16 @@ internal sealed partial class TicketManagementPage : UserControl
             ("工单分类", first?.TypeName + " / " + ticket.SubjectName),
             ("客户", ticket.CustomerName),
             ("工单编号", OrderNo(ticket)),
-            ("处理人", string.Join("、", ticket.SubTickets.Select(x => x.Operator).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct())),
+            ("处理人", string.Join("、", ticket.SubTickets.Select(x => x.AssigneeName).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct())),
             ("航司订单号", ticket.OrderName),
             ("创建日期", ticket.CreatedAt),
             ("销售人员", ticket.SalesName),
-            ("当前状态", LocalizeStatus(ticket.Status)),
+            ("当前状态", TranslateCode(ticket.Status)),
             ("合计", $"￥{ticket.TotalCost:F2}")
         }, 3, 60);
         fields.Dock = DockStyle.Bottom;
         summary.Controls.Add(fields);
-        Append(left, summary);
+        AddRoundedSelectionCard(left, summary);
 
         var activeSubs = ticket.SubTickets.Where(x => x.Status != "COMPLETED").ToList();
         // Except returns distinct elements, so duplicate sub-ticket entries appear once among the
@@ -105,11 +106,11 @@ internal sealed partial class TicketManagementPage : UserControl
             for (var r = 0; r < activeSubs.Count; r++)
             {
                 activeTable.RowStyles.Add(new RowStyle(SizeType.Absolute, 362));
-                activeTable.Controls.Add(SubCard(activeSubs[r], false, null), 0, r + 1);
+                activeTable.Controls.Add(BuildSubCard(activeSubs[r], false, null), 0, r + 1);
             }
         }
         active.Controls.Add(activeTable);
-        Append(left, active);
+        AddRoundedSelectionCard(left, active);
         var complete = ReferenceUi.Card(80 + Math.Max(1, doneSubs.Count) * 116, 18);
         var doneLabel = ReferenceUi.Text($"已完成子工单：{doneSubs.Count}", 12, true, null);
         doneLabel.Location = new(20, 18);
@@ -126,13 +127,13 @@ internal sealed partial class TicketManagementPage : UserControl
         else foreach (var sub in doneSubs)
         {
             // The callback re-runs the grid layout whenever this card asks for it.
-            var card = SubCard(sub, true, _ => ArrangeCompletedCards());
+            var card = BuildSubCard(sub, true, _ => ArrangeCompletedCards());
             card.Dock = DockStyle.None;
             card.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             doneCards.Add(card);
             complete.Controls.Add(card);
         }
-        Append(left, complete);
+        AddRoundedSelectionCard(left, complete);
         // Runs once now and again on every resize, because card positions depend on the card's
         // current width.
         if (doneCards.Count > 0) ArrangeCompletedCards();
@@ -145,11 +146,11 @@ internal sealed partial class TicketManagementPage : UserControl
         remarkText.AutoSize = false;
         remarkText.SetBounds(20, 60, 600, 64);
         remarkText.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-        var remarkEdit = IconAction("编辑", Edit, false, 92);
+        var remarkEdit = CreateToolbarButton("编辑", SaveDetailAsync, false, 92);
         remarkEdit.Visible = ticket.CanEdit;
         ReferenceUi.Right(remark, new Control[] { remarkEdit });
         remark.Controls.AddRange(new Control[] { remarkHeading, remarkText });
-        Append(left, remark);
+        AddRoundedSelectionCard(left, remark);
 
         // Lays out completed cards in one column, or two once the usable width reaches 768. For
         // example, width 1000 gives cardWidth (1000 - 12) / 2 = 494, and 5 cards give 3 rows, so
@@ -185,16 +186,16 @@ internal sealed partial class TicketManagementPage : UserControl
         {
             // Falls back to a generic label when the name is empty. Clicking loads that sub-ticket
             // by id into this same detail view and hides the sidebar.
-            var party = IconAction(sub.Name.Length > 0 ? sub.Name : "子工单", async () =>
+            var party = CreateToolbarButton(sub.Name.Length > 0 ? sub.Name : "子工单", async () =>
             {
                 _detailView.Visible = true;
                 if (_sidebar is not null) _sidebar.Visible = false;
-                await ShowAsync(sub.Id);
+                await ShowAttachmentsAsync(sub.Id);
             }, false, 160);
             buttons.Controls.Add(party);
         }
         parties.Controls.Add(buttons);
-        Append(left, parties);
+        AddRoundedSelectionCard(left, parties);
 
         var processing = ReferenceUi.Card(470, 18);
         var processingHeading = ReferenceUi.Text("工单处理时间线", 12, true, null);
@@ -203,15 +204,15 @@ internal sealed partial class TicketManagementPage : UserControl
         var end = string.IsNullOrWhiteSpace(ticket.UpdatedAt) ? ticket.CreatedAt : ticket.UpdatedAt;
         // Min and Max over nullable values skip nulls, so unparsable or missing dates give null
         // and display as "-".
-        var earliest = ticket.SubTickets.Where(x => !string.IsNullOrWhiteSpace(x.CreatedAt)).Select(x => DateTime.TryParse(x.CreatedAt, out var value) ? value : (DateTime?)null).Min();
-        var latest = ticket.SubTickets.Select(x => DateTime.TryParse(x.UpdatedAt, out var value) ? value : (DateTime?)null).Max();
+        var earliest = ticket.SubTickets.Select(x => x.CreatedAt).Min();
+        var latest = ticket.SubTickets.Select(x => x.ActualCompletionTime).Max();
         var metrics = new[]
         {
             ("订单总价格", $"￥{ticket.TotalCost:F2}", "￥"),
             ("提交日期", earliest?.ToString("yyyy-MM-dd") ?? "-", "date"),
             ("完成日期", latest?.ToString("yyyy-MM-dd") ?? "-", "check"),
             ("工单状态", ticket.Status == "COMPLETED" ? "已完成" : "处理中", "clock"),
-            ("处理人", string.Join("、", ticket.SubTickets.Select(x => x.Operator).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "user"),
+            ("处理人", string.Join("、", ticket.SubTickets.Select(x => x.AssigneeName).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "user"),
             ("外部单号", "系统审计记录", "order"),
             ("最后更新", end, "clock")
         };
@@ -235,7 +236,7 @@ internal sealed partial class TicketManagementPage : UserControl
             amount.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             processing.Controls.Add(mark); processing.Controls.Add(title); processing.Controls.Add(amount);
         }
-        Append(right, processing);
+        AddRoundedSelectionCard(right, processing);
 
         // Each audit entry takes a 100 px row. An empty log still reserves one row.
         var history = ReferenceUi.Card(70 + Math.Max(1, ticket.AuditLogs.Count) * 100, 18);
@@ -251,7 +252,7 @@ internal sealed partial class TicketManagementPage : UserControl
             row.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             history.Controls.Add(row);
         }
-        Append(right, history);
+        AddRoundedSelectionCard(right, history);
 
         columns.Controls.Add(left, 0, 0);
         columns.Controls.Add(right, 1, 0);

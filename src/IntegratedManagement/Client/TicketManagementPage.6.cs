@@ -46,7 +46,7 @@ internal sealed partial class TicketManagementPage : UserControl
         _handlingRows.Height = _handlingRows.RowStyles.Cast<RowStyle>().Sum(r => (int)r.Height);
         _handlingCard.Height = 92 + _handlingRows.Height;
         _handlingRows.ResumeLayout();
-        ApplyLayout();
+        SizeListView();
     }
     internal static void InitializeAuditGridColumn(DataGridView grid, string property, string label, int width)
     => grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = property, HeaderText = label, Width = width, SortMode = DataGridViewColumnSortMode.NotSortable });
@@ -71,34 +71,6 @@ internal sealed partial class TicketManagementPage : UserControl
         };
     }
 
-    private async Task<(TicketListItem Item, TicketDetail Detail)> ResolveSelectedItemAsync(TicketListItem item)
-    {
-        // 【历史详情兼容】从历史选择时先读最新详情，必要时按已存子模块 ID 定位行。
-        var detail = await _api.GetTicketDetailAsync(item.Id);
-        if (detail.SubModuleId <= 0)
-        {
-            // A sub-module ID already on the list item wins over the locally stored mapping, which
-            // is only consulted when the item has none.
-            detail = item.SubModuleId > 0 ? detail with { SubModuleId = item.SubModuleId } : LocalTicketSubModuleStore.ApplyTo(detail, item.Id);
-        }
-
-        if (detail.SubModuleId <= 0 && detail.Module == "450")
-        {
-            // 【450 历史修正】450 旧工单常缺直接关联字段；按“客户 + 零部件 + 零件号 + 当前模块名”从左树字典解析子模块 ID。
-            var subModuleId = await _api.ResolveTicketSubModuleIdAsync(detail.Module, detail.CustomerName, detail.ComponentName, detail.PartNumber, detail.SubModuleName);
-            if (subModuleId > 0) detail = detail with { SubModuleId = subModuleId };
-        }
-
-        // Returns default, a tuple of two nulls, when no sub-module ID can be found or the latest
-        // detail belongs to another module, so callers must check before using either value.
-        if (detail.SubModuleId <= 0 || detail.Module != item.Module) return default;
-        if (item.SubModuleId != detail.SubModuleId) item = item with { SubModuleId = detail.SubModuleId };
-        // Cached selections are replaced only when the IDs match, so a slow lookup for one ticket
-        // cannot overwrite a different ticket selected in the meantime.
-        if (_selectedItem?.Id == item.Id) _selectedItem = item;
-        if (_selectedDetail?.Id == detail.Id) _selectedDetail = detail;
-        return (item, detail);
-    }
     internal static void AddRoundedSelectionCard(TableLayoutPanel target, Control card)
     {
         card.Dock = DockStyle.Fill;

@@ -1,5 +1,3 @@
-using IntegratedManagement.Client.Api;
-
 namespace IntegratedManagement.Client;
 
 internal sealed partial class TicketManagementPage : UserControl
@@ -7,14 +5,14 @@ internal sealed partial class TicketManagementPage : UserControl
     private async void FirstPage_Click(object? sender, EventArgs e)
     {
         _page = 1;
-        await G();
+        await LoadTicketsAsync();
     }
 
     private async void NextPage_Click(object? sender, EventArgs e)
     {
-        if (_page * F() >= _total) return;
+        if (_page * PageSize() >= _total) return;
         _page++;
-        await G();
+        await LoadTicketsAsync();
     }
 
     private async void PreviousPage_Click(object? sender, EventArgs e)
@@ -22,23 +20,23 @@ internal sealed partial class TicketManagementPage : UserControl
         // Keeps the page number from going below 1.
         if (_page <= 1) return;
         _page--;
-        await G();
+        await LoadTicketsAsync();
     }
 
     private async void Grid_CellContentClick(object? sender, DataGridViewCellEventArgs e)
     {
         // A row index of -1 is the header; rows with no bound item are skipped.
-        if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is TicketListItem item) await A(item.Id, null);
+        if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is TicketListItem item) await OpenTicketAsync(item.Id, null);
     }
 
     private async void Grid_CellDoubleClick(object? sender, DataGridViewCellEventArgs e)
     {
-        if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is TicketListItem item) await A(item.Id, null);
+        if (e.RowIndex >= 0 && _grid.Rows[e.RowIndex].DataBoundItem is TicketListItem item) await OpenTicketAsync(item.Id, null);
     }
 
     private async void Cards_Click(object? sender, EventArgs e)
     {
-        if (_cards.Tag is TicketListItem item) await A(item.Id, null);
+        if (_cards.Tag is TicketListItem item) await OpenTicketAsync(item.Id, null);
     }
 
     private async Task<(TicketListItem Item, TicketDetail Ticket)> LoadDetailAsync(TicketListItem item) =>
@@ -87,9 +85,9 @@ internal sealed partial class TicketManagementPage : UserControl
         public Panel scroll = null!;
         public Action<int>? relayout;
 
-        internal void Refresh(object? sender, EventArgs e) => page.g();
+        internal void Refresh(object? sender, EventArgs e) => page.ShowListView();
 
-        internal Task Reload() => page.a(ticket);
+        internal Task Reload() => page.OpenTicketAsync(ticket.Id);
 
         internal void LayoutDoneCards()
         {

@@ -15,12 +15,12 @@ internal sealed partial class TicketManagementPage : UserControl
         card.Padding = new Padding(18);
         card.BackColor = Color.FromArgb(253, 254, 255);
         // A blank or whitespace-only sub-item name falls back to the parent ticket's OrderName.
-        var name = ReferenceUi.Text(baa.dvb.BDF() + (string.IsNullOrWhiteSpace(ticket.Name) ? this.ticket.OrderName : ticket.Name), 12f, true);
+        var name = ReferenceUi.Text(baa.dvb.BDF() + (string.IsNullOrWhiteSpace(ticket.Name) ? _shownTicket?.OrderName : ticket.Name), 12f, true);
         name.AutoSize = false;
         name.AutoEllipsis = true;
         name.SetBounds(18, 16, 580, 28);
         name.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
-        var tag = ReferenceUi.Text(D(ticket.Status), 9f, true, completed ? Color.FromArgb(66, 178, 129) : Color.FromArgb(225, 165, 58)); tag.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        var tag = ReferenceUi.Text(TranslateCode(ticket.Status), 9f, true, completed ? Color.FromArgb(66, 178, 129) : Color.FromArgb(225, 165, 58)); tag.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         // The tag is placed only from Resize, so it settles 20 px from the right edge once the
         // card gets its width.
         card.Resize += delegate { tag.Location = new Point(card.Width - tag.Width - 20, 18); };
@@ -31,10 +31,10 @@ internal sealed partial class TicketManagementPage : UserControl
             // If ActualCompletionTime is null, the ?. yields null. Concatenation treats that as
             // empty, so the text ends at the close label.
             var exec = ReferenceUi.Text(baa.dvb.BDG() + ticket.AssigneeName + baa.dvb.BDg() + ticket.ActualCompletionTime?.ToString(baa.dvb.alo()), 9f, false, Muted); exec.Location = new Point(110, 82); card.Controls.Add(exec);
-            var upload = uzx(baa.dvb.BDH(), async delegate
+            var upload = CreateToolbarButton(baa.dvb.BDH(), async delegate
             {
                 _referenceSelectedSub = ticket;
-                await A(ticket.Id);
+                await ShowAttachmentsAsync(ticket.Id);
             }, false, 82); upload.Location = new Point(18, 76); card.Controls.Add(upload);
             var expand = ReferenceUi.Button(baa.dvb.BDh(), false, 92); expand.Anchor = AnchorStyles.Top | AnchorStyles.Right; card.Controls.Add(expand); card.Resize += delegate { expand.Location = new Point(card.Width - expand.Width - 18, 82); };
             var progress = new TicketProgressControl(ticket) { Location = new Point(18, 112), Size = new Size(620, 112), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, Visible = false }; card.Controls.Add(progress); card.Resize += delegate { progress.Width = card.Width - 36; };
@@ -49,14 +49,14 @@ internal sealed partial class TicketManagementPage : UserControl
             // is offered only alongside confirm.
             if (ticket.Status == baa.dvb.dJ() && ticket.CanConfirmCompletion)
             {
-                confirmActions.Controls.Add(uzx(baa.dvb.alZ(), async delegate
+                confirmActions.Controls.Add(CreateToolbarButton(baa.dvb.alZ(), async delegate
                 {
                     _referenceSelectedSub = ticket;
-                    await C(baa.dvb.Bhe());
+                    await ReceiveOrWithdrawAsync(baa.dvb.Bhe());
                 }, true, 98));
-                if (ticket.CanRejectCompletion) confirmActions.Controls.Add(uzx(baa.dvb.BDi(), async delegate { await ff(); }, false, 98));
+                if (ticket.CanRejectCompletion) confirmActions.Controls.Add(CreateToolbarButton(baa.dvb.BDi(), async delegate { _referenceSelectedSub = ticket; await ReceiveOrWithdrawAsync(baa.dvb.Bdg()); }, false, 98));
             }
-            if (ticket.CanClose) confirmActions.Controls.Add(uzx(baa.dvb.zs(), async delegate { await fg(); }, false, 80));
+            if (ticket.CanClose) confirmActions.Controls.Add(CreateToolbarButton(baa.dvb.zs(), async delegate { _referenceSelectedSub = ticket; await UpdateStatusAsync(baa.dvb.aFH()); }, false, 80));
             var hasActions = confirmActions.Controls.Count > 0;
             card.Resize += delegate { confirmActions.Location = new Point(card.Width - confirmActions.Width - 18, 112); };
             card.Height = hasActions ? 158 : 108;
@@ -94,7 +94,7 @@ internal sealed partial class TicketManagementPage : UserControl
             void openDetail()
             {
                 _referenceSelectedSub = ticket;
-                _ = I();
+                _ = OpenSelectedSubTicketAsync();
             }
             // Child controls do not pass clicks to the card, so each visible label is wired to
             // open the detail separately.
@@ -113,50 +113,51 @@ internal sealed partial class TicketManagementPage : UserControl
             // Review buttons need both the exact status text from aFI() and CanReview.
             if (ticket.Status == baa.dvb.aFI() && ticket.CanReview)
             {
-                AddAction(baa.dvb.aey(), () => A(true), true);
-                AddAction(baa.dvb.alz(), () => A(false));
+                AddAction(baa.dvb.aey(), () => ReviewStartApprovalAsync(true), true);
+                AddAction(baa.dvb.alz(), () => ReviewStartApprovalAsync(false));
             }
             if (ticket.CanAccept)
             {
-                AddAction(baa.dvb.BDJ(), () => C(baa.dvb.alt()), true);
-                AddAction(baa.dvb.BDj(), H);
+                AddAction(baa.dvb.BDJ(), () => ReceiveOrWithdrawAsync(baa.dvb.alt()), true);
+                AddAction(baa.dvb.BDj(), UpdateSelectedSubTicketWithReasonAsync);
             }
-            if (ticket.CanComplete) AddAction(baa.dvb.akK(), () => b(baa.dvb.dJ()), true);
-            if (ticket.CanSplit) AddAction(baa.dvb.BDK(), i);
+            if (ticket.CanComplete) AddAction(baa.dvb.akK(), () => UpdateStatusAsync(baa.dvb.dJ()), true);
+            if (ticket.CanSplit) AddAction(baa.dvb.BDK(), SplitTicketAsync);
             // This action is added for every open card, regardless of flags.
-            AddAction(baa.dvb.BDk(), () => C(baa.dvb.BDN()));
-            if (ticket.CanClose) AddAction(baa.dvb.zs(), () => b(baa.dvb.aFH()));
-            if (ticket.CanDelete) AddAction(baa.dvb.It(), J);
+            AddAction(baa.dvb.BDk(), () => ReceiveOrWithdrawAsync(baa.dvb.BDN()));
+            if (ticket.CanClose) AddAction(baa.dvb.zs(), () => UpdateStatusAsync(baa.dvb.aFH()));
+            if (ticket.CanDelete) AddAction(baa.dvb.It(), DeleteSubTicketAsync);
             card.Controls.Add(actions);
             card.Resize += delegate { actions.Width = card.Width - 36; };
             // Buttons appear in the flow in the order of the AddAction calls above.
             void AddAction(string label, Func<Task> action, bool primary = false)
             {
-                var button = uzx(label, async delegate
+                var button = CreateToolbarButton(label, async delegate
                 {
+                    _referenceSelectedSub = ticket;
                     await action();
                 }, primary, 92);
                 actions.Controls.Add(button);
             }
             var meta2 = ReferenceUi.Text(baa.dvb.BDG() + ticket.AssigneeName + baa.dvb.BDL() + ticket.CostPrice.ToString(baa.dvb.Gr()), 9f, false, Muted); meta2.Location = new Point(18, 258); card.Controls.Add(meta2);
-            var flow = uzx(baa.dvb.BDl(), async delegate
+            var flow = CreateToolbarButton(baa.dvb.BDl(), async delegate
             {
                 _referenceSelectedSub = ticket;
-                await I();
+                await OpenSelectedSubTicketAsync();
             }, false, 92); flow.Location = new Point(18, 292); card.Controls.Add(flow);
-            var addFiles = uzx(baa.dvb.BDM(), async delegate
+            var addFiles = CreateToolbarButton(baa.dvb.BDM(), async delegate
             {
                 _referenceSelectedSub = ticket;
-                await I();
+                await OpenSelectedSubTicketAsync();
             }, false, 110); addFiles.Anchor = AnchorStyles.Top | AnchorStyles.Right; card.Controls.Add(addFiles); card.Resize += delegate { addFiles.Location = new Point(card.Width - addFiles.Width - 18, 292); };
             // The mailing button appears only when NeedMailing is set. It sits at x = 120, between
             // the left-hand button and the right-anchored upload button.
             if (ticket.NeedMailing)
             {
-                var mail = uzx(baa.dvb.BDm(), async delegate
+                var mail = CreateToolbarButton(baa.dvb.BDm(), async delegate
                 {
                     _referenceSelectedSub = ticket;
-                    await C(baa.dvb.Bhe());
+                    await ReceiveOrWithdrawAsync(baa.dvb.Bhe());
                 }, false, 92);
                 mail.Location = new Point(120, 292);
                 card.Controls.Add(mail);

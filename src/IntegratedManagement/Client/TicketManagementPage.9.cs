@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using baa;
+using static baa;
 
 namespace IntegratedManagement.Client;
 
@@ -33,7 +33,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // _referenceSelectedSub during its synchronous part already holds this
                         // sub.
                         owner.vfm.ven._referenceSelectedSub = owner.sub;
-                        awaiter = owner.vfm.ven.C(dvb.Bdg()).GetAwaiter();
+                        awaiter = owner.vfm.ven.ReceiveOrWithdrawAsync(dvb.Bdg()).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The struct moves to the heap on the first suspension, so the awaiter
@@ -102,7 +102,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // Stored before b starts, so anything b reads from _referenceSelectedSub
                         // already holds this sub.
                         current.vfm.ven._referenceSelectedSub = current.sub;
-                        awaiter = current.vfm.ven.b(dvb.aFH()).GetAwaiter();
+                        awaiter = current.vfm.ven.UpdateStatusAsync(dvb.aFH()).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -160,7 +160,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // Stored before h starts, so anything h reads from _referenceSelectedSub
                         // already holds this sub.
                         current.vfm.ven._referenceSelectedSub = current.sub;
-                        awaiter = current.vfm.ven.h().GetAwaiter();
+                        awaiter = current.vfm.ven.OpenSelectedSubTicketAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -454,7 +454,7 @@ internal sealed partial class TicketManagementPage : UserControl
                 if (text != null)
                 {
                     DataGridViewCellFormattingEventArgs args = e;
-                    ((ConvertEventArgs)(object)args).Value = ((!(text == dvb.Yc())) ? D(text) : dvb.Ww());
+                    ((ConvertEventArgs)(object)args).Value = ((!(text == dvb.Yc())) ? TranslateCode(text) : dvb.Ww());
                 }
             }
             // This check runs for every column. A value already turned into a string above is no
@@ -554,11 +554,11 @@ internal sealed partial class TicketManagementPage : UserControl
                         // and a() get the same mapped value.
                         int statusIndex = ((current.index == 4) ? 1 : current.index);
                         ((ListControl)current.page._statusGroup).SelectedIndex = statusIndex;
-                        current.page.a(statusIndex);
+                        current.page.SetGroupSelection(statusIndex);
                         // The page is reset before G runs, so the reload starts from the first
                         // page.
                         current.page._page = 1;
-                        awaiter = current.page.G().GetAwaiter();
+                        awaiter = current.page.LoadTicketsAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -617,9 +617,9 @@ internal sealed partial class TicketManagementPage : UserControl
                         // and a() receive the mapped value.
                         int statusIndex = ((current.index == 4) ? 1 : current.index);
                         ((ListControl)current.page._statusGroup).SelectedIndex = statusIndex;
-                        current.page.a(statusIndex);
+                        current.page.SetGroupSelection(statusIndex);
                         current.page._page = 1;
-                        awaiter = current.page.G().GetAwaiter();
+                        awaiter = current.page.LoadTicketsAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -730,7 +730,7 @@ internal sealed partial class TicketManagementPage : UserControl
             ((Control)(object)page._cards).Visible = !page._tableView;
             ((Control)(object)page._categoryGrid).Visible = false;
             ((Control)(object)switchView).Text = (page._tableView ? dvb.aLi() : dvb.agN());
-            page.M();
+            page.SizeListView();
         }
 
         [AsyncStateMachine(typeof(CategoryViewMachine))]
@@ -789,7 +789,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // Back to page 1 before the reload, so a narrower result is never asked
                         // for a page past its end.
                         current.page._page = 1;
-                        awaiter = current.page.G().GetAwaiter();
+                        awaiter = current.page.LoadTicketsAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -855,9 +855,9 @@ internal sealed partial class TicketManagementPage : UserControl
                         ((ListControl)current.page._sort).SelectedIndex = 0;
                         current.page._startDate.Checked = false;
                         current.page._endDate.Checked = false;
-                        current.page.a(0);
+                        current.page.SetGroupSelection(0);
                         current.page._page = 1;
-                        awaiter = current.page.G().GetAwaiter();
+                        awaiter = current.page.LoadTicketsAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -917,7 +917,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         ((Control)(object)current.page._categoryGrid).Visible = true;
                         // The views are switched before d is awaited, so the category grid shows
                         // during loading. If d throws, M is skipped.
-                        awaiter = current.page.d().GetAwaiter();
+                        awaiter = current.page.LoadDataAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -934,7 +934,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     }
                     awaiter.GetResult();
                     // Runs only after d finishes successfully.
-                    current.page.M();
+                    current.page.SizeListView();
                 }
                 catch (System.Exception exception)
                 {
@@ -1000,9 +1000,9 @@ internal sealed partial class TicketManagementPage : UserControl
                         ((ListControl)current.page._statusGroup).SelectedIndex = current.index;
                         // A tab index is used as is, without the 4-to-1 mapping the status cards
                         // apply.
-                        current.page.a(current.index);
+                        current.page.SetGroupSelection(current.index);
                         current.page._page = 1;
-                        awaiter = current.page.G().GetAwaiter();
+                        awaiter = current.page.LoadTicketsAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;

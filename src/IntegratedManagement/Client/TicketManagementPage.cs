@@ -98,11 +98,11 @@ internal sealed partial class TicketManagementPage : UserControl
         var heading = new Panel { Dock = DockStyle.Top, Height = 76, BackColor = Color.Transparent, Padding = new Padding(5, 4, 5, 0) };
         heading.Controls.Add(new Label { Text = ClientI18n.TicketManagement(), AutoSize = true, Font = new Font(ClientI18n.UiFont(), 18F, FontStyle.Bold), ForeColor = Color.FromArgb(27, 43, 75), Location = new Point(0, 2) });
         heading.Controls.Add(new Label { Text = ClientI18n.TicketManagementSubtitle(), AutoSize = true, Font = new Font(ClientI18n.UiFont(), 9F), ForeColor = Color.FromArgb(122, 138, 166), Location = new Point(1, 31) });
-        var create = SecondaryButton(ClientI18n.CreateTicket());
+        var create = CreateSecondaryButton(ClientI18n.CreateTicket());
         create.Size = new Size(108, 34);
         create.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-        create.Click += async (_, _) => await CreateCustomerTicketAsync();
-        var export = Button(ClientI18n.ExportList());
+        create.Click += async (_, _) => await CreateTicketAsync();
+        var export = CreatePrimaryButton(ClientI18n.ExportList());
         export.Size = new Size(100, 34);
         export.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         export.Click += (_, _) => ExportCurrentList();
@@ -146,11 +146,11 @@ internal sealed partial class TicketManagementPage : UserControl
         _filters = filters;
         // These handlers are attached before ConfigureMainSplit, so any size change made there
         // also reaches FitMainSplit.
-        filters.SizeChanged += (_, _) => FitMainSplit();
+        filters.SizeChanged += (_, _) => SizeListView();
         _listView.AutoScroll = true;
-        _listView.Resize += (_, _) => FitMainSplit();
-        mainSplit.SizeChanged += (_, _) => FitMainSplit();
-        ConfigureMainSplit(mainSplit, 0.78, 1015);
+        _listView.Resize += (_, _) => SizeListView();
+        mainSplit.SizeChanged += (_, _) => SizeListView();
+        BindSplitLayout(mainSplit, 1015, 0.78);
         InitializeSidebar();
 
         var listHost = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(6) };
@@ -158,7 +158,7 @@ internal sealed partial class TicketManagementPage : UserControl
         // The grid, category grid and card panel all fill listHost, and only one is meant to be
         // visible at a time. The grid starts visible and the other two start hidden.
         listHost.Controls.Add(_grid);
-        StyleGrid();
+        BuildGrid();
 
         _categoryGrid.Dock = DockStyle.Fill;
         _categoryGrid.Visible = false;
@@ -186,9 +186,9 @@ internal sealed partial class TicketManagementPage : UserControl
         mainSplit.Panel1.Controls.Add(listArea);
         mainSplit.Panel2.Controls.Add(BuildSidebar());
 
-        _grid.DataBindingComplete += (_, _) => FitMainSplit();
-        _categoryGrid.DataBindingComplete += (_, _) => FitMainSplit();
-        VisibleChanged += (_, _) => FitMainSplit();
+        _grid.DataBindingComplete += (_, _) => SizeListView();
+        _categoryGrid.DataBindingComplete += (_, _) => SizeListView();
+        VisibleChanged += (_, _) => SizeListView();
         // The timer and the title font are not child controls, so disposing the page would not
         // release them on its own.
         Disposed += (_, _) => { _customerSearchTimer.Dispose(); _ticketTitleFont.Dispose(); };
@@ -198,9 +198,9 @@ internal sealed partial class TicketManagementPage : UserControl
         _detailView.Tag = ClientI18n.ProhibitedAdaptiveWidth();
 
         // 模态框子表格数据表格化
-        StyleModalGrid(_subGrid);
-        StyleModalGrid(_completedGrid);
-        StyleModalGrid(_auditGrid);
+        StyleGrid(_subGrid);
+        StyleGrid(_completedGrid);
+        StyleGrid(_auditGrid);
 
         ConfigureDetailGrids();
 
@@ -221,14 +221,14 @@ internal sealed partial class TicketManagementPage : UserControl
             grid.AutoGenerateColumns = false;
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
             grid.RowTemplate.Height = 48;
-            AddWeightedColumn(grid, ClientI18n.SubCategoryCol(), nameof(TicketSubItem.SubCategory), 220);
-            AddWeightedColumn(grid, ClientI18n.CompanyCol(), nameof(TicketSubItem.ManufacturerName), 100);
-            AddWeightedColumn(grid, ClientI18n.ProcessCol(), nameof(TicketSubItem.ProcessName), 110);
-            AddWeightedColumn(grid, ClientI18n.MaterialCol(), nameof(TicketSubItem.MaterialCode), 90);
-            AddWeightedColumn(grid, ClientI18n.SerialCol(), nameof(TicketSubItem.SerialNumber), 150);
-            AddWeightedColumn(grid, ClientI18n.AssetCostCol(), nameof(TicketSubItem.FixedAssetCost), 180);
-            AddWeightedColumn(grid, ClientI18n.UnitCol(), nameof(TicketSubItem.Unit), 140);
-            AddWeightedColumn(grid, ClientI18n.QuantityCol(), nameof(TicketSubItem.UnitPriceText), 150);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.SubCategory), ClientI18n.SubCategoryCol(), 220);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.ManufacturerName), ClientI18n.CompanyCol(), 100);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.ProcessName), ClientI18n.ProcessCol(), 110);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.MaterialCode), ClientI18n.MaterialCol(), 90);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.SerialNumber), ClientI18n.SerialCol(), 150);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.FixedAssetCost), ClientI18n.AssetCostCol(), 180);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.Unit), ClientI18n.UnitCol(), 140);
+            InitializeAuditGridColumn(grid, nameof(TicketSubItem.UnitPriceText), ClientI18n.QuantityCol(), 150);
             // Null cells show a dash instead of staying blank. The ColumnIndex check leaves
             // row-header cells alone.
             grid.CellFormatting += (_, e) => { if (e.Value is null && e.ColumnIndex >= 0) e.Value = "——"; };
@@ -237,12 +237,12 @@ internal sealed partial class TicketManagementPage : UserControl
         // 审计轨迹表
         _auditGrid.AutoGenerateColumns = false;
         _auditGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-        AddWeightedColumn(_auditGrid, ClientI18n.ActionCol(), nameof(TicketAction.ActionCode), 80);
-        AddWeightedColumn(_auditGrid, ClientI18n.OperatorCol(), nameof(TicketAction.Operator), 110);
-        AddWeightedColumn(_auditGrid, ClientI18n.ProcessTimeCol(), nameof(TicketAction.CreatedTime), 180);
-        AddWeightedColumn(_auditGrid, ClientI18n.CommentsCol(), nameof(TicketAction.Comments), 130);
+        InitializeAuditGridColumn(_auditGrid, nameof(TicketAuditItem.Action), ClientI18n.ActionCol(), 80);
+        InitializeAuditGridColumn(_auditGrid, nameof(TicketAuditItem.OperatorName), ClientI18n.OperatorCol(), 110);
+        InitializeAuditGridColumn(_auditGrid, nameof(TicketAuditItem.CreatedAt), ClientI18n.ProcessTimeCol(), 180);
+        InitializeAuditGridColumn(_auditGrid, nameof(TicketAuditItem.Comment), ClientI18n.CommentsCol(), 130);
 
-        _auditGrid.CellFormatting += FormatAuditCell;
+        _auditGrid.CellFormatting += OnAuditGridCellFormatting;
     }
 
     /// <summary>统计卡片：图标、标题、数值与说明，点击卡片切换对应分组。</summary>
@@ -351,9 +351,9 @@ internal sealed partial class TicketManagementPage : UserControl
             new SortOption(ClientI18n.SortOldestKey(), ClientI18n.SortOldest())
         });
         _sort.SelectedIndex = 0;
-        var reset = SecondaryButton(ClientI18n.ResetFilters());
+        var reset = CreateSecondaryButton(ClientI18n.ResetFilters());
         reset.Click += async (_, _) => await ResetFiltersAsync();
-        var search = Button(ClientI18n.Search());
+        var search = CreatePrimaryButton(ClientI18n.Search());
         search.Click += async (_, _) => await SearchAsync();
         // Both date filters start unchecked so no date range applies until the user sets one.
         _startDate.Checked = false;
@@ -403,14 +403,14 @@ internal sealed partial class TicketManagementPage : UserControl
         AddGroupTab(tabs, ClientI18n.ProcessingGroup(), 2);
         AddGroupTab(tabs, ClientI18n.CompletedGroup(), 3);
         // This runs after all four tabs exist, since it selects by position in _groupTabs.
-        SelectGroupTab(0);
-        var switchView = Button(ClientI18n.SwitchToCardView());
+        SetGroupSelection(0);
+        var switchView = CreatePrimaryButton(ClientI18n.SwitchToCardView());
         switchView.Dock = DockStyle.Right;
         switchView.Click += (_, _) => ToggleListView(switchView);
         tabs.Controls.Add(switchView);
-        var categoryView = Button(ClientI18n.CategoryDetails());
+        var categoryView = CreatePrimaryButton(ClientI18n.CategoryDetails());
         categoryView.Dock = DockStyle.Right;
-        categoryView.Click += (_, _) => ShowCategoryView();
+        categoryView.Click += async (_, _) => await SelectCategoryTabAsync();
         tabs.Controls.Add(categoryView);
         _categoryMode.Width = 110;
         _categoryMode.Visible = false;
@@ -444,7 +444,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         // The tab's position in _groupTabs equals index only while callers add tabs in ascending
         // order.
-        var tab = Button(text);
+        var tab = CreatePrimaryButton(text);
         tab.Width = 92;
         tab.Height = 32;
         tab.Margin = new Padding(2, 2, 6, 2);

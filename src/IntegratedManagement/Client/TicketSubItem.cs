@@ -251,6 +251,18 @@ internal sealed record TicketSubItem
     public bool CanUploadAttachment { get; init; }
 
     /// <summary>
+    /// 子工单表格的明细列
+    /// </summary>
+    public string SubCategory { get; init; }
+    public string ManufacturerName { get; init; }
+    public string ProcessName { get; init; }
+    public string MaterialCode { get; init; }
+    public string SerialNumber { get; init; }
+    public string FixedAssetCost { get; init; }
+    public string Unit { get; init; }
+    public string UnitPriceText { get; init; }
+
+    /// <summary>
     /// 解构
     /// </summary>
     public void Deconstruct(out long Id, out long TicketId, out string Name, out string SubjectName, out string TypeName, out string Status, out long? AssigneeId, out string AssigneeName, out long? ApproverId, out DateTime? Deadline, out string ProgressDescription, out int AcceptStatus, out string RejectReason, out string RejectionReason, out string TrackingNumber, out string TrackingPhoto, out DateTime? ActualCompletionTime)

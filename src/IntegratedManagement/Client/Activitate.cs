@@ -1,0 +1,19 @@
+namespace IntegratedManagement.Client;
+
+/// <summary>
+/// Keys of the trademark completion fields that TicketCompletionDialog treats specially, and the
+/// date format of its date fields; each text is its own name.
+/// </summary>
+internal static class Activitate
+{
+    internal const string DateFormat = nameof(DateFormat);
+    internal const string TrademarkClassField = nameof(TrademarkClassField);
+    internal const string TrademarkClassNumberField = nameof(TrademarkClassNumberField);
+    internal const string TrademarkClientReferenceField = nameof(TrademarkClientReferenceField);
+    internal const string TrademarkFilingDateField = nameof(TrademarkFilingDateField);
+    internal const string TrademarkFilingNumberField = nameof(TrademarkFilingNumberField);
+    internal const string TrademarkNameField = nameof(TrademarkNameField);
+    internal const string TrademarkNiceClassField = nameof(TrademarkNiceClassField);
+    internal const string TrademarkReferenceField = nameof(TrademarkReferenceField);
+    internal const string TrademarkReferenceNumberField = nameof(TrademarkReferenceNumberField);
+}

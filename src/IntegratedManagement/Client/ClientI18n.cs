@@ -1,0 +1,72 @@
+namespace IntegratedManagement.Client;
+
+/// <summary>Text holder of the ticket management page; each text is its own name.</summary>
+internal static class ClientI18n
+{
+    internal static string ActionCol() => nameof(ActionCol);
+    internal static string AllCreators() => nameof(AllCreators);
+    internal static string AllGroups() => nameof(AllGroups);
+    internal static string AllHandlers() => nameof(AllHandlers);
+    internal static string AllStatuses() => nameof(AllStatuses);
+    internal static string AllTicketTypes() => nameof(AllTicketTypes);
+    internal static string AssetCostCol() => nameof(AssetCostCol);
+    internal static string CategoryDetails() => nameof(CategoryDetails);
+    internal static string CommentsCol() => nameof(CommentsCol);
+    internal static string CompanyCol() => nameof(CompanyCol);
+    internal static string CompletedGroup() => nameof(CompletedGroup);
+    internal static string CompletedIcon() => nameof(CompletedIcon);
+    internal static string CompletedNote() => nameof(CompletedNote);
+    internal static string CompletedStatusCode() => nameof(CompletedStatusCode);
+    internal static string CreateTicket() => nameof(CreateTicket);
+    internal static string CurrentLanguage() => nameof(CurrentLanguage);
+    internal static string EmptyStatValue() => nameof(EmptyStatValue);
+    /// <summary>A file-dialog filter needs the "text|pattern" form.</summary>
+    internal static string ExportFilter() => "*.csv|*.csv";
+    internal static string ExportList() => nameof(ExportList);
+    internal static string FirstPage() => nameof(FirstPage);
+    internal static string MaterialCol() => nameof(MaterialCol);
+    internal static string MonthlyIcon() => nameof(MonthlyIcon);
+    internal static string MonthlyNote() => nameof(MonthlyNote);
+    internal static string MonthlyTickets() => nameof(MonthlyTickets);
+    internal static string NextPage() => nameof(NextPage);
+    internal static string OperatorCol() => nameof(OperatorCol);
+    internal static string PendingGroup() => nameof(PendingGroup);
+    internal static string PendingIcon() => nameof(PendingIcon);
+    internal static string PendingNote() => nameof(PendingNote);
+    internal static string PendingStatusCode() => nameof(PendingStatusCode);
+    internal static string PreviousPage() => nameof(PreviousPage);
+    internal static string ProcessCol() => nameof(ProcessCol);
+    internal static string ProcessingGroup() => nameof(ProcessingGroup);
+    internal static string ProcessingIcon() => nameof(ProcessingIcon);
+    internal static string ProcessingNote() => nameof(ProcessingNote);
+    internal static string ProcessingStatus() => nameof(ProcessingStatus);
+    internal static string ProcessingStatusCode() => nameof(ProcessingStatusCode);
+    internal static string ProcessTimeCol() => nameof(ProcessTimeCol);
+    internal static string ProhibitedAdaptiveWidth() => nameof(ProhibitedAdaptiveWidth);
+    internal static string QuantityCol() => nameof(QuantityCol);
+    internal static string RejectedStatus() => nameof(RejectedStatus);
+    internal static string RejectedStatusCode() => nameof(RejectedStatusCode);
+    internal static string ResetFilters() => nameof(ResetFilters);
+    internal static string ResolvedStatus() => nameof(ResolvedStatus);
+    internal static string ResolvedStatusCode() => nameof(ResolvedStatusCode);
+    internal static string Search() => nameof(Search);
+    internal static string SerialCol() => nameof(SerialCol);
+    internal static string SortNewest() => nameof(SortNewest);
+    internal static string SortNewestKey() => nameof(SortNewestKey);
+    internal static string SortOldest() => nameof(SortOldest);
+    internal static string SortOldestKey() => nameof(SortOldestKey);
+    internal static string SubCategoryCol() => nameof(SubCategoryCol);
+    internal static string SubmittedStatus() => nameof(SubmittedStatus);
+    internal static string SubmittedStatusCode() => nameof(SubmittedStatusCode);
+    internal static string SwitchToCardView() => nameof(SwitchToCardView);
+    internal static string TicketEndDate() => nameof(TicketEndDate);
+    internal static string TicketKeywordPlaceholder() => nameof(TicketKeywordPlaceholder);
+    internal static string TicketManagement() => nameof(TicketManagement);
+    internal static string TicketManagementSubtitle() => nameof(TicketManagementSubtitle);
+    internal static string TicketStartDate() => nameof(TicketStartDate);
+    internal static string TotalTickets() => nameof(TotalTickets);
+    internal static string TotalTicketsIcon() => nameof(TotalTicketsIcon);
+    internal static string TotalTicketsNote() => nameof(TotalTicketsNote);
+    internal static string UiFont() => nameof(UiFont);
+    internal static string UnitCol() => nameof(UnitCol);
+}
