@@ -10,5 +10,7 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
+        MapCustomers(app, store);
+        MapOrganisation(app, store);
     }
 }
