@@ -231,7 +231,6 @@ internal partial class baa
         internal static string apW() => nameof(apW);
         internal static string Al() => nameof(Al);
         // A Guid format: "N" is the plainest of the formats Guid.ToString accepts.
-        internal static string Gd() => "N";
         internal static string HA() => nameof(HA);
         internal static string HB() => nameof(HB);
         internal static string HC() => nameof(HC);
@@ -261,7 +260,6 @@ internal partial class baa
         internal static string IW() => nameof(IW);
         internal static string IX() => nameof(IX);
         internal static string IY() => nameof(IY);
-        internal static string IZ() => nameof(IZ);
         internal static string Ia() => nameof(Ia);
         internal static string Ib() => nameof(Ib);
         internal static string Ic() => nameof(Ic);
@@ -283,7 +281,6 @@ internal partial class baa
         // Not a text: the JSON options the order family reads answers with (web defaults: camelCase, case-insensitive).
         internal static System.Text.Json.JsonSerializerOptions RD() => new(System.Text.Json.JsonSerializerDefaults.Web);
         internal static string RW() => nameof(RW);
-        internal static string RX() => nameof(RX);
         internal static string UH() => nameof(UH);
         internal static string Ua() => nameof(Ua);
         internal static string aNE() => nameof(aNE);
@@ -301,7 +298,6 @@ internal partial class baa
         internal static string eQ() => nameof(eQ);
         internal static string eR() => nameof(eR);
         internal static string eS() => nameof(eS);
-        internal static string eT() => nameof(eT);
         internal static string eU() => nameof(eU);
         internal static string eV() => nameof(eV);
         internal static string eW() => nameof(eW);
@@ -325,9 +321,6 @@ internal partial class baa
         internal static string gG() => nameof(gG);
         internal static string gH() => nameof(gH);
         internal static string gI() => nameof(gI);
-        internal static string gJ() => nameof(gJ);
-        internal static string gK() => nameof(gK);
-        internal static string gL() => nameof(gL);
         internal static string gM() => nameof(gM);
         internal static string gN() => nameof(gN);
         internal static string gO() => nameof(gO);
@@ -335,7 +328,6 @@ internal partial class baa
         internal static string gQ() => nameof(gQ);
         internal static string gT() => nameof(gT);
         internal static string gU() => nameof(gU);
-        internal static string gV() => nameof(gV);
         internal static string ga() => nameof(ga);
         internal static string gb() => nameof(gb);
         internal static string gc() => nameof(gc);
@@ -357,7 +349,6 @@ internal partial class baa
         internal static string ho() => nameof(ho);
         internal static string hp() => nameof(hp);
         internal static string hq() => nameof(hq);
-        internal static string hr() => nameof(hr);
         internal static string hs() => nameof(hs);
         internal static string ht() => nameof(ht);
         // Media type of the uploaded customer import file (any spreadsheet), so the plain binary type.
@@ -466,9 +457,7 @@ internal partial class baa
         internal static string gx() => nameof(gx);
         internal static string gy() => nameof(gy);
         internal static string gz() => nameof(gz);
-        internal static string hm() => nameof(hm);
         internal static string hm(string value) => nameof(hm);
-        internal static string hr() => nameof(hr);
         internal static string i9() => nameof(i9);
         internal static string El() => nameof(El);
         internal static string Ii() => nameof(Ii);
@@ -512,8 +501,6 @@ internal partial class baa
         internal static string Ip() => nameof(Ip);
         internal static string KB() => nameof(KB);
         internal static string KN() => nameof(KN);
-        internal static string Kk() => nameof(Kk);
-        internal static string Km() => nameof(Km);
         internal static string UV() => nameof(UV);
         internal static string aHH() => nameof(aHH);
         internal static string aHI() => nameof(aHI);
@@ -521,23 +508,15 @@ internal partial class baa
         internal static string abW() => nameof(abW);
         internal static string adM() => nameof(adM);
         internal static string afR() => nameof(afR);
-        internal static string gV() => nameof(gV);
-        internal static string ht() => nameof(ht);
         internal static string jK() => nameof(jK);
         internal static string jL() => nameof(jL);
-        internal static string jj() => nameof(jj);
-        internal static string jk() => nameof(jk);
-        internal static string jl() => nameof(jl);
-        internal static string kB() => nameof(kB);
         internal static string rP() => nameof(rP);
         internal static string rV() => nameof(rV);
         internal static string rW() => nameof(rW);
         internal static string rX() => nameof(rX);
         internal static string rv() => nameof(rv);
         internal static string rw() => nameof(rw);
-        internal static string sC() => nameof(sC);
         internal static string to() => nameof(to);
         internal static string vX() => nameof(vX);
-        internal static string wD() => nameof(wD);
     }
 }

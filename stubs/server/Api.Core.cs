@@ -58,5 +58,4 @@ public static partial class Api
     static JsonObject? FindUser(Store store, string? username) =>
         store.All("users").FirstOrDefault(user => string.Equals(user["username"]?.GetValue<string>(), username, StringComparison.OrdinalIgnoreCase));
 
-    static long Long(JsonObject args, string name) => args[name] is JsonValue value && value.TryGetValue<long>(out var number) ? number : 0;
 }
