@@ -13,5 +13,6 @@ public static partial class Routes
         MapCustomers(app, store);
         MapOrganisation(app, store);
         MapLogisticsInfo(app, store);
+        MapTickets(app, store);
     }
 }
