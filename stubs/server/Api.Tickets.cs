@@ -97,7 +97,8 @@ public static partial class Api
         view["serviceAccountantName"] = customer is null ? "" : LogiRow.Text(customer, "managerName");
         view["subTickets"] = Array(subs.Select(sub => SubView(store, sub, LogiRow.Text(view, "subjectName"))));
         view["auditLogs"] = ticket["auditLogs"]?.DeepClone() ?? new JsonArray();
-        view["canEditClassification"] = view["canReview"] = view["canDelete"] = view["canEdit"] = true;
+        foreach (var flag in new[] { "canEditClassification", "canReview", "canDelete", "canEdit" })
+            view[flag] = true;
         return view;
     }
 
@@ -126,8 +127,10 @@ public static partial class Api
         view["canSplit"] = !done;
         view["canDelete"] = true;
         view["canClose"] = status != StatusCode(store, "closed");
-        view["canReview"] = view["canHandle"] = view["canUploadAttachment"] = true;
-        view["canConfirmCompletion"] = view["canRejectCompletion"] = done && status != StatusCode(store, "closed");
+        foreach (var flag in new[] { "canReview", "canHandle", "canUploadAttachment" })
+            view[flag] = true;
+        view["canConfirmCompletion"] = done && status != StatusCode(store, "closed");
+        view["canRejectCompletion"] = done && status != StatusCode(store, "closed");
         return view;
     }
 
@@ -191,16 +194,19 @@ public static partial class Api
         }).ToList();
         var ticketBoard = mode == LogiRow.Text(Statuses(store), "ticketBoard");
         long Tickets(string group) => tickets.Count(row => LogiRow.Text(row, "status") == StatusCode(store, group));
-        return Ok(new JsonObject
+        var open = tasks.Where(task => !task["done"]!.GetValue<bool>()).ToList();
+        var board = new JsonObject
         {
-            ["tickets"] = ticketBoard ? Array(tickets) : new JsonArray(),
-            ["tasks"] = ticketBoard ? new JsonArray() : Array(tasks.Select(task => { task.Remove("done"); return task; })),
-            ["pending"] = ticketBoard ? Tickets("pending") : tasks.Count(task => task["done"]!.GetValue<bool>() is false && LogiRow.Num(task, "acceptStatus") == 0),
-            ["processing"] = ticketBoard ? Tickets("processing") : tasks.Count(task => task["done"]!.GetValue<bool>() is false && LogiRow.Num(task, "acceptStatus") == 1),
-            ["completed"] = ticketBoard ? Tickets("resolved") : tasks.Count(task => task["done"]!.GetValue<bool>()),
-            ["overdue"] = tasks.Count(task => task["done"]!.GetValue<bool>() is false && DateTime.TryParse(LogiRow.Text(task, "plannedCompletionTime"), out var due) && due < DateTime.Now),
+            ["pending"] = ticketBoard ? Tickets("pending") : open.Count(task => LogiRow.Num(task, "acceptStatus") == 0),
+            ["processing"] = ticketBoard ? Tickets("processing") : open.Count(task => LogiRow.Num(task, "acceptStatus") == 1),
+            ["completed"] = ticketBoard ? Tickets("resolved") : tasks.Count - open.Count,
+            ["overdue"] = open.Count(task => DateTime.TryParse(LogiRow.Text(task, "plannedCompletionTime"), out var due) && due < DateTime.Now),
             ["totalCost"] = tickets.Sum(row => LogiRow.Amount(row, "totalCost"))
-        });
+        };
+        foreach (var task in tasks) task.Remove("done");
+        board["tickets"] = ticketBoard ? Array(tickets) : new JsonArray();
+        board["tasks"] = ticketBoard ? new JsonArray() : Array(tasks);
+        return Ok(board);
     }
 
     /// <summary>This month's sub-tickets per handler: how many are done and how many are still open.</summary>
@@ -232,7 +238,8 @@ public static partial class Api
         {
             case "receive":
                 changes["acceptStatus"] = 1;
-                changes["acceptTime"] = changes["startTime"] = now;
+                changes["acceptTime"] = now;
+                changes["startTime"] = now;
                 break;
             case "withdraw":
                 changes["acceptStatus"] = 0;
@@ -240,7 +247,10 @@ public static partial class Api
                 break;
             case "status":
                 if (IsDone(store, new JsonObject { ["status"] = LogiRow.Text(body, "status") }))
-                    changes["actualCompletionTime"] = changes["finishTime"] = now;
+                {
+                    changes["actualCompletionTime"] = now;
+                    changes["finishTime"] = now;
+                }
                 if (LogiRow.Text(body, "status") == StatusCode(store, "closed"))
                     changes["closeTime"] = now;
                 break;
@@ -264,7 +274,7 @@ public static partial class Api
             return;
         var log = ticket["auditLogs"] as JsonArray ?? new JsonArray();
         log.Add(new JsonObject { ["action"] = action, ["comment"] = comment, ["operatorName"] = UserName(store, userId), ["createdAt"] = LogiRow.Now() });
-        store.Update("tickets", ticketId, new JsonObject { ["auditLogs"] = log, ["updatedAt"] = LogiRow.Now() });
+        store.Update("tickets", ticketId, new JsonObject { ["auditLogs"] = log.DeepClone(), ["updatedAt"] = LogiRow.Now() });
     }
 
     /// <summary>Splits a sub-ticket into the named parts: it keeps the first name, each further name is a copy of it.</summary>
