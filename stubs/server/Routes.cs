@@ -16,5 +16,6 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
+        MapTickets(app, store);
     }
 }
