@@ -17,5 +17,6 @@ public static partial class Routes
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
         MapTickets(app, store);
+        MapArchives(app, store);
     }
 }
