@@ -18,4 +18,7 @@ public sealed record OrderDetail(
 {
     /// <summary>出库单的物料清单与商品合计。未设置时为 null。</summary>
     public OrderInventoryDetails? Inventory { get; init; }
+    public List<OrderRelated> Details { get; init; } = [];
+    public List<OrderRelated> Invoices { get; init; } = [];
+    public List<OrderRelated> Milestones { get; init; } = [];
 }

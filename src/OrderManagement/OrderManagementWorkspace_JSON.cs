@@ -9,6 +9,8 @@ namespace OrderManagement;
 /// </summary>
 public sealed record OrderOption(long Id, string Name, long? ParentId = null)
 {
+    /// <summary>What the option stands for (a sales option's user), when the page sets it.</summary>
+    public object? Target { get; init; }
     /// <summary>
     /// 格式化显示
     /// </summary>

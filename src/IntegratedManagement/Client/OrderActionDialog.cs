@@ -17,6 +17,9 @@ internal sealed class OrderActionDialog :Form
     private readonly Button _submit;
     private readonly Button _cancel;
     private bool _submitting;
+    private readonly Label _statusText=new(){AutoSize=true,ForeColor=Color.Firebrick,Margin=new Padding(0,8,10,0)};
+    /// <summary>Shows a short status line beside the buttons; an empty text clears it.</summary>
+    public void ReportStatus(string text)=>_statusText.Text=text;
     public OrderActionDialog(string title, string action, int width = 600, string? subtitle = null)
     {
         _fields = new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=2,RowCount=0,GrowStyle=TableLayoutPanelGrowStyle.AddRows,Padding=new Padding(18,10,18,8)};
@@ -53,7 +56,7 @@ internal sealed class OrderActionDialog :Form
             // would fire FormClosing while submitting and the close would be cancelled.
             if(succeeded)DialogResult=DialogResult.OK;
         };
-        actions.Controls.AddRange(new Control[]{_submit,_cancel});Controls.AddRange(new Control[]{_body,actions});CancelButton=_cancel;
+        actions.Controls.AddRange(new Control[]{_submit,_cancel,_statusText});Controls.AddRange(new Control[]{_body,actions});CancelButton=_cancel;
         // Closing by the title bar or Escape is refused while the submit action runs.
         Shown+=(_,_)=>SizeToContent();FormClosing+=(_,e)=>{if(_submitting)e.Cancel=true;};
     }

@@ -78,7 +78,7 @@ internal sealed partial class OrderManagementPage : UserControl
         if (_grid.Rows[e.RowIndex].DataBoundItem is not OrderManagement.OrderItem order)
             return;
         // In batch mode every cell click goes to D and the action buttons are not hit-tested.
-        if (_batch != string.Empty)
+        if (_batch != baa.dvb.fH())
         {
             D(order);
             return;
@@ -182,14 +182,6 @@ internal sealed partial class OrderManagementPage : UserControl
     {
         if (_options == null || !item.CanEdit) return;
         await A(N);
-    }
-
-    private async Task CreateExpenseRequestAsync(OrderManagement.OrderItem order)
-    {
-        using ExpenseRequestEditor editor = new(_api, null, order.CustomerId, order.Customer, order.Id);
-        await editor.LoadOptionsAsync();
-        if (editor.ShowDialog(this) == DialogResult.OK && _detailHost.Visible)
-            await A(order.Id, 3);
     }
 
     private IEnumerable<(string Action, Rectangle Rect)> A(OrderManagement.OrderItem row, Rectangle box)

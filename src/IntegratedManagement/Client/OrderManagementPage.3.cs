@@ -29,14 +29,6 @@ internal sealed partial class OrderManagementPage : UserControl
         return card;
     }
 
-    /// <summary>Builds a bold section title label.</summary>
-    private static Label SectionTitle(string text)
-    {
-        var label = ReferenceUi.Text(text, 10, true, Ink);
-        label.Margin = new Padding(0, 0, 0, 10);
-        return label;
-    }
-
     /// <summary>Loads the order's detail and shows it in the detail host.</summary>
     private async Task LoadView(long id, int page = 0, Func<Task>? detailOpened = null)
     {
@@ -46,7 +38,7 @@ internal sealed partial class OrderManagementPage : UserControl
         // exception still propagates.
         try
         {
-            var baseInfo = await ApiClient.GetAsync<OrderManagement.OrderDetail>($"/api/orders/{id}/detail");
+            var baseInfo = await _api.GetOrderDetailAsync(id);
             // Order images are fetched before log images, one after the other.
             var detail = baseInfo with { Order = await WithImages(baseInfo.Order), Logs = await WithImages(baseInfo.Logs) };
             ShowDetail(detail, page);
@@ -74,6 +66,7 @@ internal sealed partial class OrderManagementPage : UserControl
         _detailHost.Visible = true;
         _detailHost.BringToFront();
         var order = detail.Order;
+        _detailHost.Tag = order;
         // AutoScroll is on this viewport, so a tall detail scrolls here rather than in the host.
         var detailViewport = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(8, 15, 8, 0), BackColor = Surface };
         var root = Block();
@@ -117,7 +110,7 @@ internal sealed partial class OrderManagementPage : UserControl
             // An out-of-range page from a caller lands on the first or last tab instead of
             // throwing.
             n = Math.Clamp(n, 0, names.Length - 1);
-            for (var i = 0; i < buttons.Length; i++) buttons[i].Selected = i == n;
+            for (var i = 0; i < buttons.Length; i++) buttons[i].SetActive(i == n);
             main.Controls.Clear();
             rail.Controls.Clear();
             // 7 is the logs branch of Show; 2 is the line-item branch.
@@ -303,7 +296,7 @@ internal sealed partial class OrderManagementPage : UserControl
             item.Click += async (_, _) => await action();
             menu.Items.Add(item);
         }
-        if (read) E(baa.dvb.aFM(), async () => await OrderManagementPage.Detail(baa.dvb.aFW() + row.Id), default(Color?));
+        if (read) E(baa.dvb.aFM(), async () => await Detail(baa.dvb.aFW() + row.Id), default(Color?));
         // Edit and approve appear in the menu only in compact grid mode and only when read is
         // true.
         if (read && _compactGrid && row.CanEdit) E(baa.dvb.aEy(), () => Edit(row), default(Color?));
@@ -313,7 +306,7 @@ internal sealed partial class OrderManagementPage : UserControl
         E(baa.dvb.vQ(), () => Download(row), default(Color?));
         E(baa.dvb.aFO(), () => ExportOrder(row), default(Color?));
         // Reload only after the user confirms and the delete reports success.
-        if (row.CanDelete) E(baa.dvb.aFo(), async () => { if (ReferenceUi.Ask(baa.dvb.aFp() + row.Name + baa.dvb.OF()) && await Web.DeleteAsync(baa.dvb.aFX() + row.Id)) await Load(); }, Color.Firebrick);
+        if (row.CanDelete) E(baa.dvb.aFo(), async () => { if (ReferenceUi.Ask(baa.dvb.aFp() + row.Name + baa.dvb.OF()) && await A(() => _api.DeleteOrderAsync(row.Id))) await Load(); }, Color.Firebrick);
         // Batch delete also needs read to be true and the matching batch mode.
         if (row.CanDelete && _batch == baa.dvb.fH() && read) E(baa.dvb.aaw(), () => DeleteBatch(row, "/api/orders", BatchConfirm), Color.Firebrick);
         // The menu is disposed on close, so each call builds a fresh one.
@@ -335,7 +328,7 @@ internal sealed partial class OrderManagementPage : UserControl
             ReferenceUi.Right(head, upload);
             head.Height = 56;
             // Reload only when a file was picked and the upload succeeded.
-            upload.Click += async (_, _) => { if (ReferenceUi.Pick(baa.dvb.aFY(), "*.jpg;*.jpeg;*.png;*.pdf;*.doc;*.docx;*.xls;*.xlsx;*.rar;*.7z", out var file) && await Web.UploadOrder($"/api/orders/{order.Id}/attachments", file)) await Load(); };
+            upload.Click += async (_, _) => { if (ReferenceUi.Pick(baa.dvb.aFY(), "*.jpg;*.jpeg;*.png;*.pdf;*.doc;*.docx;*.xls;*.xlsx;*.rar;*.7z", out var file) && await UploadAttachment(order.Id, file)) await Load(); };
         }
         Add(outer, head);
         if (attachments.Count == 0) Add(outer, ReferenceUi.Text(baa.dvb.aFQ(), 9, color: Muted));

@@ -20,7 +20,7 @@ internal sealed partial class OrderManagementPage : UserControl
     }
 
     /// <summary>按当前筛选值加载订单。</summary>
-    private async void Search() => await LoadAsync();
+    private async Task Search() => await LoadAsync();
 
     /// <summary>对选中订单执行当前批量操作。</summary>
     private async void RunBatch() => await ApplyBatchAsync(_selection.ToList(), _batch == ApexText.BatchApprove());
@@ -140,6 +140,7 @@ internal sealed partial class OrderManagementPage : UserControl
     private sealed class DetailPill : Control
     {
         private readonly Color _tint;
+        internal bool suppressLayout;
 
         public DetailPill(string text, Color accent, Color tint, int minimumWidth = 0)
         {

@@ -1,4 +1,3 @@
-using IntegratedManagement.Contracts;
 
 namespace IntegratedManagement.Client;
 

@@ -135,7 +135,7 @@ internal sealed partial class OrderManagementPage : UserControl
         var summary = new Label { AutoSize = true };
         // Orders with the most unpaid, unreserved amount come first.
         orders.Items.AddRange([.. (await _api.GetPaymentOrderOptionsAsync()).OrderByDescending(x => x.TotalAmount - x.PaidAmount - x.ReservedAmount)]);
-        account.Items.AddRange([.. (await _api.GetPaymentAccountOptionsAsync()).OrderByDescending(x => x.Maximum)]);
+        account.Items.AddRange([.. (await _api.GetPaymentAccountOptionsAsync()).OrderByDescending(x => x.Balance)]);
         if (orders.Items.Count == 0 || account.Items.Count == 0)
             throw new InvalidOperationException(baa.dvb.BGb());
         if (order is not null) orders.SelectedItem = orders.Items.OfType<PaymentOrderOption>().FirstOrDefault(x => x.Id == order.Id);
