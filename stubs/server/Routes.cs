@@ -17,6 +17,7 @@ public static partial class Routes
         MapGateway(app, store);
         MapLogisticsInfo(app, store);
         MapTickets(app, store);
+        MapOrders(app, store);
         MapArchives(app, store);
     }
 }
