@@ -244,7 +244,7 @@ internal partial class baa
         internal static string eT() => nameof(eT);
         internal static string es() => nameof(es);
         internal static string fS() => nameof(fS);
-        internal static string gV() => nameof(gV);
+        internal static string gV() => "yyyy-MM-dd"; // date format: every use formats a picked date for a request
         internal static string kB() => nameof(kB);
         internal static string sC() => nameof(sC);
         internal static string uA() => nameof(uA);
@@ -1027,7 +1027,7 @@ internal partial class baa
         internal static string aGx() => nameof(aGx);
         internal static string aYU() => nameof(aYU);
         internal static string aYV() => nameof(aYV);
-        internal static string aYW() => nameof(aYW);
+        internal static string aYW() => "*.*|*.*"; // file-dialog filter (the order import's workbook)
         internal static string aYr() => nameof(aYr);
         internal static string aYt() => nameof(aYt);
         internal static string aYu() => nameof(aYu);
@@ -1049,7 +1049,7 @@ internal partial class baa
         internal static string aeL() => nameof(aeL);
         internal static string aeM() => nameof(aeM);
         internal static string aeN() => nameof(aeN);
-        internal static string aeO() => nameof(aeO);
+        internal static string aeO() => "Sales"; // bound member: OrderItem.Sales (the order list's column)
         internal static string aeP() => nameof(aeP);
         internal static string aeQ() => nameof(aeQ);
         internal static string aeR() => nameof(aeR);
@@ -1073,7 +1073,7 @@ internal partial class baa
         internal static string ael() => nameof(ael);
         internal static string aem() => nameof(aem);
         internal static string aen() => nameof(aen);
-        internal static string aeo() => nameof(aeo);
+        internal static string aeo() => "Agent"; // bound member: OrderItem.Agent (the order list's column)
         internal static string aep() => nameof(aep);
         internal static string aeq() => nameof(aeq);
         internal static string aer() => nameof(aer);
@@ -1097,7 +1097,7 @@ internal partial class baa
         internal static string vH() => nameof(vH);
         internal static string vQ() => nameof(vQ);
         internal static string vg() => nameof(vg);
-        internal static string wG() => nameof(wG);
+        internal static string wG() => "Status"; // bound member: OrderItem.Status (the order list's column)
         internal static string AYI() => nameof(AYI);
         internal static string YB() => nameof(YB);
     }
