@@ -146,6 +146,9 @@ internal sealed partial class OrderManagementPage : UserControl
 
         string html = string.Empty;
         bool previewReady = false;
+        // The editor fills the content from the chosen template and sends the contract.
+        var editor = new ContractEditor { page = this, order = order, dialog = dialog, template = template, day = day, content = content, remark = remark, preview = preview };
+        template.SelectedIndexChanged += editor.TemplateChanged;
         template.SelectedIndexChanged += (_, _) => dialog.ReportStatus("");
         content.Leave += (_, _) => dialog.Refresh();
         template.SelectedIndex = 0;
@@ -166,7 +169,7 @@ internal sealed partial class OrderManagementPage : UserControl
             template.SelectedIndex >= 0 && day.Value > DateTime.Today &&
             day.Value <= DateTime.Today.AddYears(1) &&
             !string.IsNullOrWhiteSpace(content.Text) &&
-            remark.Text.Trim().Length <= 500;
+            remark.Text.Trim().Length <= 500 && await editor.GenerateContract();
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
         if (_detailHost.Visible) await A(order.Id, 1);

@@ -183,8 +183,9 @@ internal sealed partial class OrderManagementPage
 
     private async Task<bool?> DecisionAsync(OrderItem order)
     {
+        // ApproveAsync reopens the order itself once the review is sent.
         await ApproveAsync(order);
-        return true;
+        return false;
     }
 
     private Task Edit(OrderItem row) => A(row);
@@ -235,7 +236,7 @@ internal sealed partial class OrderManagementPage
         if (dialog.ShowDialog(this) == DialogResult.OK) await ShowDetail(order.Id, 7, null);
     }
 
-    private Task Allocate(OrderItem row) => A(row);
+    private Task Allocate(OrderItem row) => A(OpenInventoryAsync);
     private Task Send(OrderItem row) => A(async () => { SelectRow(row); await A(); });
     private Task Download(OrderItem row) => A(async () => await Export(await _api.GetOrderDetailAsync(row.Id)));
     private Task ExportOrder(OrderItem row) => Download(row);
