@@ -122,6 +122,7 @@ internal sealed partial class OrderManagementPage
     {
         var box = Combo(220);
         box.AccessibleName = hint;
+        _pendingFields.Add(box);
         _ = A(async () =>
         {
             var items = (await _api.GetTicketTypesAsync()).OfType<T>().Where(keep).Cast<object>().ToArray();
@@ -132,11 +133,21 @@ internal sealed partial class OrderManagementPage
         return box;
     }
 
-    private static ExpenseDateFilter C(string placeholder, bool isChecked) => new() { Placeholder = placeholder, Checked = isChecked, Value = DateTime.Today.AddDays(7), Height = 32 };
+    private ExpenseDateFilter C(string placeholder, bool isChecked)
+    {
+        var date = new ExpenseDateFilter { Placeholder = placeholder, AccessibleName = placeholder, Checked = isChecked, Value = DateTime.Today.AddDays(7), Height = 32 };
+        _pendingFields.Add(date);
+        return date;
+    }
+
+    /// <summary>The fields made since the last dialog (A&lt;T&gt;, C(string, bool)), in a new dialog.</summary>
+    private readonly List<Control> _pendingFields = [];
 
     private OrderActionDialog C(string title, string action)
     {
         var dialog = new OrderActionDialog(title, action, 520, null);
+        foreach (var field in _pendingFields) dialog.Field(field.AccessibleName ?? string.Empty, field, true);
+        _pendingFields.Clear();
         return dialog;
     }
     private static ComboBoxStyle NativeInputStyle() => ComboBoxStyle.DropDownList;

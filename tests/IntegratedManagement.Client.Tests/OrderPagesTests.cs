@@ -1,0 +1,243 @@
+using System.Reflection;
+using OrderManagement;
+
+namespace IntegratedManagement.Client.Tests;
+
+/// <summary>
+/// The order page against a stand-in of its own: the list with its filters, the detail opened from
+/// a route, create, edit, approval and batch review, the Excel import, a contract from a template,
+/// notes, attachments, a payment application and a ticket from an order. The page is made as the
+/// main window makes it, with a ClientApi pointed at the stand-in in the state a sign-in leaves
+/// (sign-in itself stops at the licence check); dialogs are answered as a user would.
+/// </summary>
+[Collection("WinForms")]
+public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandInServer>
+{
+    [Fact]
+    public void The_list_shows_the_stored_orders_and_filters_by_keyword_and_status() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        Assert.Subset(Rows(page).Select(row => row.Id).ToHashSet(), new HashSet<long> { 401, 402, 403 });
+
+        Ui.Field<CustomerRoundedTextBox>(page, "_keyword").Text = "商标";
+        await Ui.ClickAsync(page, "ky", () => Rows(page).Select(row => row.Id).SequenceEqual([402L]));
+
+        Ui.Field<CustomerRoundedTextBox>(page, "_keyword").Text = "";
+        Ui.Click(Ui.Field<Button[]>(page, "_statusTabs")[4]);
+        await Ui.Until(() => Rows(page).Count == 0);
+        Ui.Click(Ui.Field<Button[]>(page, "_statusTabs")[1]);
+        await Ui.Until(() => Rows(page).Count >= 3 && Rows(page).All(row => row.ReviewStatus == "UnderReview"));
+    });
+
+    [Fact]
+    public void A_route_naming_an_order_opens_its_detail_after_the_list() => Ui.Run(async () =>
+    {
+        var opened = false;
+        using var page = await OpenAsync("orders?aeF=402", () => { opened = true; return Task.CompletedTask; });
+
+        Assert.True(opened);
+        Assert.True(Ui.Field<Panel>(page, "_detailHost").Visible);
+        Assert.Equal(402, ((OrderItem)Ui.Field<Panel>(page, "_detailHost").Tag!).Id);
+    });
+
+    [Fact]
+    public void An_order_is_created_from_the_toolbar_then_edited_from_the_list() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Ui.Find<CustomerLookupBox>(dialog)!.SetCustomer(12, "北辰咨询工作室");
+            var combos = Combos(dialog);
+            combos[0].SelectedItem = combos[0].Items.OfType<OrderOption>().First(option => option.Id == 301);
+            combos[1].SelectedItem = combos[1].Items.OfType<OrderOption>().First(option => option.Id == 302);
+            Ui.Find<TextBox>(dialog, box => !box.Multiline)!.Text = "2027年度代理记账";
+            Ui.Find<NumericUpDown>(dialog)!.Value = 9600;
+            Ui.Find<Button>(dialog, button => button.Text == "aec")!.PerformClick();
+        });
+        Ui.Click(Ui.Field<Button>(page, "_add"));
+        await Ui.Until(() => Rows(page).Any(row => row.Name == "2027年度代理记账"));
+        var created = Rows(page).Single(row => row.Name == "2027年度代理记账");
+        Assert.Equal((12L, 302L, 9600m, "UnderReview"), (created.CustomerId, created.SubjectId, created.Amount, created.ReviewStatus));
+
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Ui.Find<TextBox>(dialog, box => box.Text == "2027年度代理记账")!.Text = "2027年度代理记账（含年报）";
+            Ui.Find<Button>(dialog, button => button.Text == "BfU")!.PerformClick();
+        });
+        await Invoke(page, "Edit", created);
+        await Ui.Until(() => Rows(page).Any(row => row.Id == created.Id && row.Name == "2027年度代理记账（含年报）"));
+    });
+
+    [Fact]
+    public void An_order_is_approved_with_a_remark_and_a_second_review_is_refused() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        var order = Rows(page).Single(row => row.Id == 403);
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Ui.Find<TextBox>(dialog)!.Text = new string('长', 241);
+            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
+            Assert.True(dialog.Visible);
+            Ui.Find<TextBox>(dialog)!.Text = "资料齐全";
+            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
+        });
+        await Invoke(page, "ApproveAsync", order);
+        Assert.Equal("Approved", (await Api().GetOrderDetailAsync(403)).Order.ReviewStatus);
+
+        string? refusal = null;
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Ui.Answer<Form>(Ui.IsMessageBox, box => { refusal = Ui.BoxText(box); box.Close(); dialog.Close(); });
+            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
+        });
+        await Invoke(page, "ApproveAsync", order);
+        Assert.Equal("order 403 was already reviewed", refusal);
+    });
+
+    [Fact]
+    public void Batch_review_approves_the_selected_orders_and_batch_delete_removes_them() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        Ui.Click(Ui.Field<Button>(page, "_review"));
+        Ui.Field<HashSet<long>>(page, "_selection").UnionWith([401, 402]);
+        Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
+        Ui.Field<Button>(page, "_batchCommit").Enabled = true;
+        Ui.Click(Ui.Field<Button>(page, "_batchCommit"));
+        await Ui.Until(() => Rows(page).Where(row => row.Id is 401 or 402).All(row => row.ReviewStatus == "Approved"));
+        Assert.Equal("UnderReview", Rows(page).Single(row => row.Id == 403).ReviewStatus);
+
+        Invoke(page, "Batch", "uL");
+        Ui.Field<HashSet<long>>(page, "_selection").Add(402);
+        Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
+        await Invoke(page, "Commit");
+        await Ui.Until(() => Rows(page).All(row => row.Id != 402));
+    });
+
+    [Fact]
+    public void Orders_are_imported_from_a_workbook_and_a_row_without_a_known_customer_is_reported() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        var file = Path.Combine(Path.GetTempPath(), $"orders-{Guid.NewGuid():N}.xlsx");
+        ReferenceExcel.Save(file, [("orders", new[]
+        {
+            new[] { "aYu", "sZ", "vH", "aYV", "FJ", "Fr", "aYv", "acj", "aYr" },
+            new[] { "青禾商贸有限公司", "账务整理", "代理记账服务", "", "1800", "", "1", "2026-12-01", "" },
+            new[] { "无此客户", "年报代办", "代理记账服务", "", "300", "", "1", "2026-12-01", "" }
+        })]);
+        string? report = null;
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            dialog.Submit!.Target!.GetType().GetMethod("SelectFile", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dialog.Submit.Target, [file]);
+            Ui.Answer<Form>(form => form.Controls.OfType<TextBox>().Any(), form => { report = form.Text + "|" + form.Controls.OfType<TextBox>().Single().Text; form.Close(); });
+            Ui.Find<Button>(dialog, button => button.Text == "aeD" && button.Parent is FlowLayoutPanel)!.PerformClick();
+        });
+        Ui.Click(Ui.Field<Button>(page, "_import"));
+        await Ui.Until(() => Rows(page).Any(row => row.Name == "账务整理"));
+        Assert.Equal("Bfr1BfS1Bfs1|row 3: unknown customer or no name", report);
+        Assert.DoesNotContain(Rows(page), row => row.Name == "年报代办");
+    });
+
+    [Fact]
+    public void A_contract_is_generated_from_a_template_with_the_templates_content() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Assert.Equal("<p>甲方委托乙方提供代理记账服务。</p>", Ui.Find<TextBox>(dialog, box => box.Multiline && box.Height > 200)!.Text);
+            Ui.Find<Button>(dialog, button => button.Text == "生成合同" && button.Parent is FlowLayoutPanel)!.PerformClick();
+        });
+        await Invoke(page, "GenerateContractAsync", Rows(page).Single(row => row.Id == 401));
+
+        var contract = Assert.Single((await Api().GetOrderDetailAsync(401)).Contracts);
+        Assert.Equal("代理记账服务合同", contract.Name);
+    });
+
+    [Fact]
+    public void A_note_is_added_and_an_attachment_deleted_from_the_detail() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync("orders?aeF=401");
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Ui.Find<TextBox>(dialog)!.Text = "客户补交了银行流水";
+            Ui.Find<Button>(dialog, button => button.Text == "aFz" && button.Parent is FlowLayoutPanel)!.PerformClick();
+        });
+        await Invoke(page, "Post", "/api/orders/401/logs");
+        Assert.Contains((await Api().GetOrderDetailAsync(401)).Records, record => record.Name == "客户补交了银行流水");
+
+        var file = Path.Combine(Path.GetTempPath(), "营业执照.pdf");
+        File.WriteAllText(file, "%PDF-1.4");
+        await Api().UploadOrderAttachmentAsync(401, file);
+        var attachment = Assert.Single((await Api().GetOrderDetailAsync(401)).Attachments);
+        Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
+        await Invoke(page, "DeleteAttachment", attachment);
+        Assert.Empty((await Api().GetOrderDetailAsync(401)).Attachments);
+    });
+
+    [Fact]
+    public void A_payment_application_is_created_for_the_order_with_the_most_left_to_pay() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync("orders?aeF=401");
+        var before = (await Api().GetPaymentApplicationsAsync(1, 100, null, null, null, null, null, null)).Total;
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            Assert.Equal(4000m, Ui.Find<NumericUpDown>(dialog)!.Value);
+            Ui.Find<Button>(dialog, button => button.Text == "AEV")!.PerformClick();
+        });
+        await Invoke(page, "Post", "/api/orders/401/invoices");
+        await Ui.Until(async () => (await Api().GetPaymentApplicationsAsync(1, 100, null, null, null, null, null, null)).Total == before + 1);
+    });
+
+    [Fact]
+    public void A_ticket_from_an_order_adds_a_step_to_its_open_ticket() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync("orders?aeF=401");
+        Ui.Answer<OrderActionDialog>(async dialog =>
+        {
+            await Ui.Until(() => Combos(dialog).Any(box => box.SelectedItem is TicketTypeItem));
+            Ui.Find<Button>(dialog, button => button.Text == "BGf")!.PerformClick();
+        });
+        await Invoke(page, "Post", "/api/orders/401/milestones");
+
+        var ticket = Assert.Single((await Api().GetOrderDetailAsync(401)).Tickets);
+        Assert.Equal(381, ticket.Id);
+    });
+
+    private static List<OrderItem> Rows(OrderManagementPage page) => Ui.Field<List<OrderItem>>(page, "_rows");
+
+    private static List<ComboBox> Combos(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => (child is ComboBox box && child is not CustomerLookupBox ? [box] : new List<ComboBox>()).Concat(Combos(child))).ToList();
+
+    private static Task Invoke(OrderManagementPage page, string name, params object[] args)
+    {
+        var method = typeof(OrderManagementPage).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+            .First(m => m.Name == name && m.GetParameters().Length == args.Length && m.GetParameters().Zip(args, (p, a) => p.ParameterType.IsInstanceOfType(a)).All(ok => ok));
+        return method.Invoke(page, args) as Task ?? Task.CompletedTask;
+    }
+
+    /// <summary>The state a sign-in leaves: the account the REST helpers need.</summary>
+    private ClientApi Api()
+    {
+        var address = new Uri(server.Url);
+        CommonData.Protocol = address.Scheme;
+        CommonData.Address = address.Host;
+        CommonData.Port = address.Port;
+        CommonData.Account = "admin";
+        CommonData.ExpiresAt = null;
+        var api = new ClientApi(server.Url);
+        App.API = api;
+        return api;
+    }
+
+    private async Task<OrderManagementPage> OpenAsync(string route = "orders", Func<Task>? detailOpened = null)
+    {
+        var api = Api();
+        var page = new OrderManagementPage(api, new ClientUser(1, "admin", "管理员", "总经办", null, null, null), route, _ => Task.CompletedTask);
+        var host = new Form { ShowInTaskbar = false, Size = new Size(1400, 900) };
+        page.Dock = DockStyle.Fill;
+        host.Controls.Add(page);
+        host.Show();
+        page.Disposed += (_, _) => { host.Dispose(); api.Dispose(); };
+        await page.LoadDataAsync(detailOpened);
+        return page;
+    }
+}
