@@ -102,8 +102,14 @@ public static partial class Api
         });
     }
 
-    static void Log(JsonObject row, string what) =>
+    /// <summary>Adds a log entry and stores the row (the store hands out copies).</summary>
+    static void Log(Store store, JsonObject row, string what)
+    {
         Related(row, "logs").Add(new JsonObject { ["id"] = Related(row, "logs").Count + 1, ["name"] = what, ["status"] = Str(row["reviewStatus"]), ["date"] = NowText() });
+        Keep(store, row);
+    }
+
+    static void Keep(Store store, JsonObject row) => store.Update("orders", row["id"]!.GetValue<long>(), row);
 
     /// <summary>An order written by the create or edit dialog (OrderWriteInputClient, its property names as sent).</summary>
     public static IResult OrderWrite(Store store, long? id, JsonObject body)
@@ -122,11 +128,11 @@ public static partial class Api
         if (id is null)
         {
             changes["reviewStatus"] = "UnderReview"; changes["createdAt"] = NowText(); changes["code"] = $"OD-{DateTime.Today:yyyy}-{store.All("orders").Count + 401}";
-            var added = store.Add("orders", changes); Log(added, "created"); return Ok(new JsonObject { ["id"] = added["id"]!.DeepClone() });
+            var added = store.Add("orders", changes); Log(store, added, "created"); return Ok(new JsonObject { ["id"] = added["id"]!.DeepClone() });
         }
         if (store.Find("orders", id.Value) is not { } row) return NotFound("orders", id.Value);
         if (Str(row["reviewStatus"]) == "Approved") return Results.Json(new JsonObject { ["code"] = 409, ["message"] = $"order {id} is approved and cannot be edited" }, statusCode: 409);
-        store.Update("orders", id.Value, changes); Log(row, "edited"); return Ok(null);
+        Log(store, store.Update("orders", id.Value, changes)!, "edited"); return Ok(null);
     }
 
     /// <summary>A review: approve unless the body says otherwise; only an order under review can be reviewed.</summary>
@@ -136,13 +142,13 @@ public static partial class Api
         if (Str(row["reviewStatus"]) is "Approved" or "Rejected") return Results.Json(new JsonObject { ["code"] = 409, ["message"] = $"order {id} was already reviewed" }, statusCode: 409);
         var approve = body is null || Str(OrderField(body, "approve")) != "false";
         row["reviewStatus"] = approve ? "Approved" : "Rejected"; row["reviewComment"] = Str(body is null ? null : OrderField(body, "comment"));
-        Log(row, approve ? "approved" : "rejected"); return Ok(null);
+        Log(store, row, approve ? "approved" : "rejected"); return Ok(null);
     }
 
     public static IResult OrdersApprove(Store store, string ids)
     {
         foreach (var id in ids.Split(',').Select(long.Parse))
-            if (store.Find("orders", id) is { } row && Str(row["reviewStatus"]) is not ("Approved" or "Rejected")) { row["reviewStatus"] = "Approved"; Log(row, "approved"); }
+            if (store.Find("orders", id) is { } row && Str(row["reviewStatus"]) is not ("Approved" or "Rejected")) { row["reviewStatus"] = "Approved"; Log(store, row, "approved"); }
         return Ok(null);
     }
 
@@ -174,7 +180,7 @@ public static partial class Api
                 ["customerId"] = customer["id"]!.DeepClone(), ["customerName"] = customer["name"]?.DeepClone(), ["name"] = Cell(r, "sZ"), ["subjectId"] = subject?["id"]?.DeepClone(), ["subjectName"] = subject?["name"]?.DeepClone() ?? Cell(r, "vH"),
                 ["totalAmount"] = Money(Cell(r, "FJ")), ["remark"] = Cell(r, "Fr"), ["trademarkClass"] = Cell(r, "aYV"), ["orderDate"] = Cell(r, "acj"), ["reviewStatus"] = "UnderReview", ["createdAt"] = NowText()
             });
-            Log(row, "imported"); imported++;
+            Log(store, row, "imported"); imported++;
         }
         return Ok(new JsonObject { ["imported"] = imported, ["skipped"] = errors.Count, ["errors"] = errors });
     }
@@ -190,7 +196,7 @@ public static partial class Api
         if (Str(OrderField(body, "content")).Trim().Length == 0) return Results.Json(new JsonObject { ["code"] = 400, ["message"] = "the contract has no content" }, statusCode: 400);
         var contracts = Related(row, "contracts");
         contracts.Add(new JsonObject { ["id"] = contracts.Count + 1, ["name"] = Str(template["name"]), ["status"] = "generated", ["date"] = Str(OrderField(body, "endDate")), ["content"] = Str(OrderField(body, "content")), ["remark"] = Str(OrderField(body, "remark")) });
-        Log(row, "contract"); return Ok(null);
+        Log(store, row, "contract"); return Ok(null);
     }
 
     public static IResult OrderRecord(Store store, long id, JsonObject body)
@@ -198,7 +204,7 @@ public static partial class Api
         if (store.Find("orders", id) is not { } row) return NotFound("orders", id);
         var records = Related(row, "records");
         records.Add(new JsonObject { ["id"] = records.Count + 1, ["name"] = Str(OrderField(body, "content")), ["status"] = "note", ["date"] = NowText() });
-        return Ok(null);
+        Keep(store, row); return Ok(null);
     }
 
     public static async Task<IResult> OrderUpload(Store store, long id, HttpRequest request)
@@ -208,7 +214,7 @@ public static partial class Api
         if (file is null) return Results.Json(new JsonObject { ["code"] = 400, ["message"] = "no file" }, statusCode: 400);
         using var bytes = new MemoryStream(); await file.CopyToAsync(bytes);
         Related(row, "attachments").Add(new JsonObject { ["key"] = Guid.NewGuid().ToString("N"), ["name"] = file.FileName, ["uploader"] = Str(store.Find("users", 1)?["name"]), ["date"] = NowText(), ["content"] = Convert.ToBase64String(bytes.ToArray()) });
-        return Ok(null);
+        Keep(store, row); return Ok(null);
     }
 
     static JsonObject? Attachment(Store store, long id, string key) =>
@@ -217,6 +223,9 @@ public static partial class Api
     public static IResult OrderAttachmentFile(Store store, long id, string key) =>
         Attachment(store, id, key) is { } a ? Results.Bytes(Convert.FromBase64String(Str(a["content"])), "application/octet-stream", Str(a["name"])) : NotFound("attachments", id);
 
-    public static IResult OrderAttachmentDelete(Store store, long id, string key) =>
-        Attachment(store, id, key) is { } a && Related(store.Find("orders", id)!, "attachments").Remove(a) ? Ok(null) : NotFound("attachments", id);
+    public static IResult OrderAttachmentDelete(Store store, long id, string key)
+    {
+        if (store.Find("orders", id) is not { } row || Related(row, "attachments").OfType<JsonObject>().FirstOrDefault(a => Str(a["key"]) == key) is not { } attachment) return NotFound("attachments", id);
+        Related(row, "attachments").Remove(attachment); Keep(store, row); return Ok(null);
+    }
 }
