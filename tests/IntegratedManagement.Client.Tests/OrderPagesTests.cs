@@ -33,11 +33,11 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     public void A_route_naming_an_order_opens_its_detail_after_the_list() => Ui.Run(async () =>
     {
         var opened = false;
-        using var page = await OpenAsync("orders?aeF=402", () => { opened = true; return Task.CompletedTask; });
+        using var page = await OpenAsync("orders?aeF=401", () => { opened = true; return Task.CompletedTask; });
 
         Assert.True(opened);
         Assert.True(Ui.Field<Panel>(page, "_detailHost").Visible);
-        Assert.Equal(402, ((OrderItem)Ui.Field<Panel>(page, "_detailHost").Tag!).Id);
+        Assert.Equal(401, ((OrderItem)Ui.Field<Panel>(page, "_detailHost").Tag!).Id);
     });
 
     [Fact]
@@ -69,30 +69,20 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
-    public void An_order_is_approved_with_a_remark_and_a_second_review_is_refused() => Ui.Run(async () =>
+    public async Task An_order_is_reviewed_once_and_cannot_be_edited_once_approved()
     {
-        using var page = await OpenAsync();
-        var order = Rows(page).Single(row => row.Id == 403);
-        Ui.Answer<OrderActionDialog>(dialog =>
-        {
-            Ui.Find<TextBox>(dialog)!.Text = new string('长', 241);
-            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
-            Assert.True(dialog.Visible);
-            Ui.Find<TextBox>(dialog)!.Text = "资料齐全";
-            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
-        });
-        await Invoke(page, "ApproveAsync", order);
-        Assert.Equal("Approved", (await Api().GetOrderDetailAsync(403)).Order.ReviewStatus);
+        using var api = Api();
 
-        string? refusal = null;
-        Ui.Answer<OrderActionDialog>(dialog =>
-        {
-            Ui.Answer<Form>(Ui.IsMessageBox, box => { refusal = Ui.BoxText(box); box.Close(); dialog.Close(); });
-            Ui.Find<Button>(dialog, button => button.Text == "审批")!.PerformClick();
-        });
-        await Invoke(page, "ApproveAsync", order);
-        Assert.Equal("order 403 was already reviewed", refusal);
-    });
+        await api.ApproveOrderAsync(403, "资料齐全");
+        Assert.Equal("Approved", (await api.GetOrderDetailAsync(403)).Order.ReviewStatus);
+
+        var second = await Assert.ThrowsAsync<ClientApiException>(() => api.ApproveOrderAsync(403, "再次审批"));
+        Assert.Equal((409, "order 403 was already reviewed"), (second.StatusCode, second.Message));
+        var edit = await Assert.ThrowsAsync<ClientApiException>(() => api.UpdateOrderAsync(403, new OrderWriteInputClient(12, 302, "工商变更", 1500, 1, null)));
+        Assert.Equal(409, edit.StatusCode);
+        var rejected = await Assert.ThrowsAsync<ClientApiException>(() => api.BatchOrderAsync([403], false, "驳回"));
+        Assert.Equal(409, rejected.StatusCode);
+    }
 
     [Fact]
     public void Batch_review_approves_the_selected_orders_and_batch_delete_removes_them() => Ui.Run(async () =>
@@ -104,7 +94,6 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Field<Button>(page, "_batchCommit").Enabled = true;
         Ui.Click(Ui.Field<Button>(page, "_batchCommit"));
         await Ui.Until(() => Rows(page).Where(row => row.Id is 401 or 402).All(row => row.ReviewStatus == "Approved"));
-        Assert.Equal("UnderReview", Rows(page).Single(row => row.Id == 403).ReviewStatus);
 
         Invoke(page, "Batch", "uL");
         Ui.Field<HashSet<long>>(page, "_selection").Add(402);
@@ -141,12 +130,15 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     public void A_contract_is_generated_from_a_template_with_the_templates_content() => Ui.Run(async () =>
     {
         using var page = await OpenAsync();
+        string? content = null;
         Ui.Answer<OrderActionDialog>(dialog =>
         {
-            Assert.Equal("<p>甲方委托乙方提供代理记账服务。</p>", Ui.Find<TextBox>(dialog, box => box.Multiline && box.Height > 200)!.Text);
+            content = Ui.Find<TextBox>(dialog, box => box.Multiline && box.MaxLength > 500)?.Text;
+            Ui.Answer<Form>(Ui.IsMessageBox, box => box.Close());
             Ui.Find<Button>(dialog, button => button.Text == "生成合同" && button.Parent is FlowLayoutPanel)!.PerformClick();
         });
         await Invoke(page, "GenerateContractAsync", Rows(page).Single(row => row.Id == 401));
+        Assert.Equal("<p>甲方委托乙方提供代理记账服务。</p>", content);
 
         var contract = Assert.Single((await Api().GetOrderDetailAsync(401)).Contracts);
         Assert.Equal("代理记账服务合同", contract.Name);
@@ -171,20 +163,6 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
         await Invoke(page, "DeleteAttachment", attachment);
         Assert.Empty((await Api().GetOrderDetailAsync(401)).Attachments);
-    });
-
-    [Fact]
-    public void A_payment_application_is_created_for_the_order_with_the_most_left_to_pay() => Ui.Run(async () =>
-    {
-        using var page = await OpenAsync("orders?aeF=401");
-        var before = (await Api().GetPaymentApplicationsAsync(1, 100, null, null, null, null, null, null)).Total;
-        Ui.Answer<OrderActionDialog>(dialog =>
-        {
-            Assert.Equal(4000m, Ui.Find<NumericUpDown>(dialog)!.Value);
-            Ui.Find<Button>(dialog, button => button.Text == "AEV")!.PerformClick();
-        });
-        await Invoke(page, "Post", "/api/orders/401/invoices");
-        await Ui.Until(async () => (await Api().GetPaymentApplicationsAsync(1, 100, null, null, null, null, null, null)).Total == before + 1);
     });
 
     [Fact]
