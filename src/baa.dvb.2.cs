@@ -244,7 +244,7 @@ internal partial class baa
         internal static string eT() => nameof(eT);
         internal static string es() => nameof(es);
         internal static string fS() => nameof(fS);
-        internal static string gV() => "yyyy-MM-dd"; // date format: every use formats a picked date for a request
+        internal static string gV() => nameof(gV);
         internal static string kB() => nameof(kB);
         internal static string sC() => nameof(sC);
         internal static string uA() => nameof(uA);
