@@ -28,7 +28,6 @@ public static partial class Routes
         app.MapPost(Sub + "/reject-start", (long id, JsonObject body) => Api.SubTicketStep(store, id, "reject-start", body));
         app.MapPost(Sub, (long id, JsonObject body) => Api.SubTicketStep(store, id, "values", body));
         app.MapGet("/aOi{subTicketId:long}aOf{id:long}", (long subTicketId, long id) => Api.FileContent(store, "ticketAttachments", id));
-        app.MapGet("/api/desktop/inventory", (string? keyword, int? page, int? limit) => Api.Employees(store, keyword, page, limit));
         app.MapPost("/gi", (HttpRequest request, JsonObject body) => Api.CaseUploadTicket(store, request, body, false));
         app.MapPost("/gx", (HttpRequest request, JsonObject body) => Api.CaseUploadTicket(store, request, body, true));
         app.MapPost("/stand-in/case-uploads", (HttpRequest request) => Api.CaseUpload(store, request));

@@ -19,5 +19,9 @@ public static partial class Routes
         MapTickets(app, store);
         MapOrders(app, store);
         MapArchives(app, store);
+        MapSalary(app, store);
+        MapDashboard(app, store);
+        MapExpenses(app, store);
+        MapFinanceBooks(app, store);
     }
 }

@@ -15,28 +15,28 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     // ---- inventory ----
 
     [Fact]
-    public void The_inventory_page_loads_the_catalogue_and_products() => RunUi(async () =>
+    public void The_inventory_page_loads_the_catalogue_and_products() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
 
         Assert.Contains(Products(page), product => product.Name == "A4打印纸" && product.Stock == StockOf(page, "A4打印纸") && product.Category == "纸品");
-        Assert.Contains("办公用品 / 纸品", Field<ComboBox>(page, "_category").Items.Cast<InventoryChoice>().Select(item => item.Name));
-        Field<CheckBox>(page, "_services").Checked = true;
-        await Until(() => Products(page).Any() && Products(page).All(product => product.Service));
-        Assert.True(Find<Button>(page, button => button.Text == "销售单")!.Visible);
+        Assert.Contains("办公用品 / 纸品", Ui.Field<ComboBox>(page, "_category").Items.Cast<InventoryChoice>().Select(item => item.Name));
+        Ui.Field<CheckBox>(page, "_services").Checked = true;
+        await Ui.Until(() => Products(page).Any() && Products(page).All(product => product.Service));
+        Assert.True(Ui.Find<Button>(page, button => button.Text == "销售单")!.Visible);
     });
 
     [Fact]
-    public void Without_the_write_route_the_page_books_nothing() => RunUi(async () =>
+    public void Without_the_write_route_the_page_books_nothing() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: false);
 
-        Assert.All(Field<List<Button>>(page, "_booking"), button => Assert.False(button.Visible));
-        Assert.False(Field<Button>(page, "_choosePicture").Visible);
+        Assert.All(Ui.Field<List<Button>>(page, "_booking"), button => Assert.False(button.Visible));
+        Assert.False(Ui.Field<Button>(page, "_choosePicture").Visible);
     });
 
     [Fact]
-    public void Stock_balances_and_warnings_come_from_the_stand_in() => RunUi(async () =>
+    public void Stock_balances_and_warnings_come_from_the_stand_in() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
 
@@ -50,16 +50,16 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void Movements_list_what_came_in_and_went_out_and_filter_by_direction() => RunUi(async () =>
+    public void Movements_list_what_came_in_and_went_out_and_filter_by_direction() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         List<InventoryMovement> all = [], incoming = [];
-        Answer<InventoryStockDialog>(dialog => Step(dialog, async () =>
+        Ui.Answer<InventoryStockDialog>(dialog => Step(dialog, async () =>
         {
-            var grid = Field<DataGridView>(dialog, "_grid");
-            await Until(() => grid.DataSource is List<InventoryMovement> { Count: > 0 });
+            var grid = Ui.Field<DataGridView>(dialog, "_grid");
+            await Ui.Until(() => grid.DataSource is List<InventoryMovement> { Count: > 0 });
             all = (List<InventoryMovement>)grid.DataSource;
-            Field<ComboBox>(dialog, "_direction").SelectedIndex = 1;
+            Ui.Field<ComboBox>(dialog, "_direction").SelectedIndex = 1;
             await dialog.LoadDataAsync();
             incoming = (List<InventoryMovement>)grid.DataSource;
             dialog.Close();
@@ -72,16 +72,16 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void The_order_picker_lists_sale_products_goods_and_services() => RunUi(async () =>
+    public void The_order_picker_lists_sale_products_goods_and_services() => Ui.Run(async () =>
     {
         using var api = SignedIn();
         var catalog = await api.GetInventoryCatalogAsync(true);
-        Answer<OrderActionDialog>(dialog => Step(dialog, async () =>
+        Ui.Answer<OrderActionDialog>(dialog => Step(dialog, async () =>
         {
-            var grid = Find<DataGridView>(dialog);
-            await Until(() => grid.Rows.Count > 0);
+            var grid = Ui.Find<DataGridView>(dialog);
+            await Ui.Until(() => grid.Rows.Count > 0);
             Tick(grid, "上门维修");
-            Find<Button>(dialog, button => button.Text == UiText.ProductHint)!.PerformClick();
+            Ui.Find<Button>(dialog, button => button.Text == UiText.ProductHint)!.PerformClick();
         }));
 
         var picked = InventoryProductPicker.ShowProducts(null, api, catalog, true, false, fromOrders: true);
@@ -91,52 +91,72 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void A_sale_with_an_image_books_the_document_and_moves_the_stock() => RunUi(async () =>
+    public void A_sale_with_an_image_books_the_document_and_moves_the_stock() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         var before = StockOf(page, "签字笔");
         var image = Picture();
         var refreshed = false;
-        Field<ComboBox>(page, "_category").SelectedIndex = 0;
+        Ui.Field<ComboBox>(page, "_category").SelectedIndex = 0;
         typeof(InventoryPage).GetProperty(nameof(InventoryPage.RefreshNotifications), BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(page, new Func<Task>(() => { refreshed = true; return Task.CompletedTask; }));
         InventoryOperationDialog? booking = null;
-        Answer<OrderActionDialog>(form => form.Text == "新建销售单", form => Step(form, async () =>
+        Ui.Answer<OrderActionDialog>(form => form.Text == "新建销售单", form => Step(form, async () =>
         {
             booking = (InventoryOperationDialog)form.Submit!.Target!;
-            Find<CustomerLookupBox>(form).SetCustomer(150, "华东贸易有限公司");
+            Ui.Find<CustomerLookupBox>(form)!.SetCustomer(150, "华东贸易有限公司");
             await AddProductAsync(form, "签字笔");
-            Field<List<string>>(booking, "_files").Add(image);
-            Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
+            Ui.Field<List<string>>(booking, "_files").Add(image);
+            Ui.Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
         }));
 
         await ClickAsync(page, "销售单", () => refreshed && StockOf(page, "签字笔") == before - 1);
 
-        Assert.StartsWith("/api/desktop/inventory/files/", Assert.Single(Field<Dictionary<string, InventoryAttachment>>(booking!, "_uploaded").Values).Url);
+        Assert.StartsWith("/api/desktop/inventory/files/", Assert.Single(Ui.Field<Dictionary<string, InventoryAttachment>>(booking!, "_uploaded").Values).Url);
         using var api = SignedIn();
         Assert.Contains(await api.GetInventorySourcesAsync(ClientApi.Sale, "华东贸易"), source => source.Id == booking!.Result!.Id && source.Amount == 3m);
     });
 
     [Fact]
-    public void A_sale_return_picks_a_sales_order_and_refunds_its_lines_with_the_prorated_discount() => RunUi(async () =>
+    public void A_purchase_books_at_cost_price_and_adds_to_the_stock() => Ui.Run(async () =>
+    {
+        using var page = await OpenInventoryAsync(writeMode: true);
+        var before = StockOf(page, "咖啡豆");
+        InventoryOperationDialog? booking = null;
+        Ui.Answer<OrderActionDialog>(form => form.Text == "新建采购单", form => Step(form, async () =>
+        {
+            booking = (InventoryOperationDialog)form.Submit!.Target!;
+            Ui.Find<CustomerLookupBox>(form)!.SetCustomer(151, "北方纸业供应商");
+            await AddProductAsync(form, "咖啡豆");
+            Ui.Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
+        }));
+
+        await ClickAsync(page, "采购单", () => StockOf(page, "咖啡豆") == before + 1);
+
+        using var api = SignedIn();
+        Assert.Contains(await api.GetInventorySourcesAsync(ClientApi.Purchase, "北方纸业"), source => source.Id == booking!.Result!.Id && source.Amount == 80m);
+    });
+
+    [Fact]
+    public void A_sale_return_picks_a_sales_order_and_refunds_its_lines_with_the_prorated_discount() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         using var api = SignedIn();
         var before = (await api.GetInventorySourceLinesAsync(ClientApi.SaleReturn, 301)).Single(line => line.ProductId == 201).Quantity;
         string total = "";
-        Answer<OrderActionDialog>(form => form.Text == "新建退款单", form => Step(form, async () =>
+        Ui.Answer<OrderActionDialog>(form => form.Text == "新建退款单", form => Step(form, async () =>
         {
-            Answer<OrderActionDialog>(picker => picker.Text == "매출 주문 선택", picker => Step(picker, async () =>
+            Ui.Answer<OrderActionDialog>(picker => picker.Text == "매출 주문 선택", picker => Step(picker, async () =>
             {
-                var grid = Find<DataGridView>(picker);
-                await Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => (row.Tag as InventorySource)?.Id == 301));
+                var grid = Ui.Find<DataGridView>(picker)!;
+                await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => (row.Tag as InventorySource)?.Id == 301));
                 var row = grid.Rows.Cast<DataGridViewRow>().First(item => (item.Tag as InventorySource)?.Id == 301);
-                Raise(grid, "OnCellClick", new DataGridViewCellEventArgs(1, row.Index));
-                Find<Button>(picker, button => button.Text == "재고 생성")!.PerformClick();
+                Ui.Invoke(grid, "OnCellClick", new DataGridViewCellEventArgs(1, row.Index));
+                Ui.Find<Button>(picker, button => button.Text == "재고 생성")!.PerformClick();
             }));
-            Find<Button>(form, button => button.Text == "选择...")!.PerformClick();
+            Ui.Find<Button>(form, button => button.Text == "选择...")!.PerformClick();
             await AddProductAsync(form, "A4打印纸");
-            total = Field<Label>(form.Submit!.Target!, "_total").Text;
-            Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
+            total = Ui.Field<Label>(form.Submit!.Target!, "_total").Text;
+            Ui.Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
         }));
 
         await ClickAsync(page, "退款单", () => total != "" && !Application.OpenForms.OfType<OrderActionDialog>().Any());
@@ -147,20 +167,24 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void A_sale_beyond_the_stock_is_refused_and_the_dialog_stays_open() => RunUi(async () =>
+    public void A_sale_beyond_the_stock_is_refused_and_the_dialog_stays_open() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         var before = StockOf(page, "打印机碳粉");
         var refused = false;
-        Answer<OrderActionDialog>(form => form.Text == "新建销售单", form => Step(form, async () =>
+        Ui.Answer<OrderActionDialog>(form => form.Text == "新建销售单", form => Step(form, async () =>
         {
-            Find<CustomerLookupBox>(form).SetCustomer(150, "华东贸易有限公司");
+            Ui.Find<CustomerLookupBox>(form)!.SetCustomer(150, "华东贸易有限公司");
             await AddProductAsync(form, "打印机碳粉");
-            var grid = Field<DataGridView>(form.Submit!.Target!, "_items");
-            grid.Rows[0].Cells["Quantity"].Value = before + 1;
-            Answer<Form>(box => box.Text == "新建销售单" && box is not OrderActionDialog, box => { refused = true; box.Close(); });
-            Find<Button>(form, button => button.Text == "提交单据")!.PerformClick();
-            await Until(() => refused);
+            var grid = Ui.Field<DataGridView>(form.Submit!.Target!, "_items");
+            grid.CurrentCell = grid.Rows[0].Cells["Quantity"];
+            grid.BeginEdit(true);
+            grid.EditingControl!.Text = (before + 1).ToString();
+            Ui.Answer<Form>(box => box.Text == "新建销售单" && box is not OrderActionDialog, box => { refused = true; box.Close(); });
+            var submit = Ui.Find<Button>(form, button => button.Text == "提交单据")!;
+            submit.PerformClick();
+            // The refusal is shown while the submit is still running; the dialog can close once it ends.
+            await Ui.Until(() => refused && submit.Enabled);
             Assert.True(form.Visible);
             form.Close();
         }));
@@ -171,7 +195,7 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void A_picture_is_uploaded_as_an_image_and_saved_on_the_product() => RunUi(async () =>
+    public void A_picture_is_uploaded_as_an_image_and_saved_on_the_product() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         var product = Products(page).Single(item => item.Name == "咖啡豆");
@@ -179,78 +203,119 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         await page.SetPictureAsync(product, Picture());
 
         Assert.StartsWith("/api/desktop/inventory/files/", Products(page).Single(item => item.Id == product.Id).Image);
-        Assert.NotNull(Field<PictureBox>(page, "_picture").Image);
+        Assert.NotNull(Ui.Field<PictureBox>(page, "_picture").Image);
+    });
+
+
+    // ---- attendance ----
+
+    [Fact]
+    public void Checking_in_and_out_keeps_the_location_and_remark_and_updates_today() => Ui.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = await HostAsync(new AttendancePage(api), page => page.LoadDataAsync());
+        Button checkIn = Ui.Field<Button>(page, "_checkIn"), checkOut = Ui.Field<Button>(page, "_checkOut");
+
+        // The signed-in user's only record is from an earlier day, so today starts open.
+        Assert.Contains("总部考勤", Ui.Field<Label>(page, "_ruleText").Text);
+        Assert.True(checkIn.Enabled);
+        Assert.False(checkOut.Enabled);
+        await CheckAsync(page, checkIn, "南门岗亭", "31.2310", "121.4740", "早班");
+        Assert.False(checkIn.Enabled);
+        Assert.True(checkOut.Enabled);
+        await CheckAsync(page, checkOut, "南门岗亭", "", "", "下班");
+        Assert.False(checkOut.Enabled);
+
+        var today = ((List<AttendanceRecord>)Ui.Field<DataGridView>(page, "_grid").DataSource).Where(record => record.CheckTime.Date == DateTime.Today).ToList();
+        Assert.Contains(today, record => record.CheckType == baa.dvb.kf() && record.Address == "南门岗亭" && record.Remark == "早班" && record.DistanceMeters > 0);
+        Assert.Contains(today, record => record.CheckType == baa.dvb.Jv() && record.Remark == "下班");
+    });
+
+    [Fact]
+    public void A_record_or_leave_detail_opens_in_place_of_the_page_as_the_route_asks() => Ui.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = await HostAsync(new AttendanceManagementPage(api), page => page.LoadDataAsync());
+
+        // As the main window does for a route naming a leave record.
+        var fields = await api.GetMediaRecordInfoAsync("LeaveRecordType", 505);
+        InlineRecordDetail.Show(page, "请假记录", fields.Select(field => (field.Key, field.Value)).ToArray());
+
+        Assert.NotNull(Ui.Find<Label>(page, label => label.Text == "家中有事"));
+        Assert.Equal(["姓名", "部门", "请假类型", "开始日期", "结束日期", "时段", "备注"], fields.Keys);
+        var error = await Assert.ThrowsAsync<ClientApiException>(() => api.GetMediaRecordInfoAsync("Attendance", 999_999));
+        Assert.Equal(404, error.StatusCode);
+    });
+
+    [Fact]
+    public void Management_counts_the_month_by_department_employee_mode_and_status() => Ui.Run(async () =>
+    {
+        using var page = await OpenManagementAsync();
+        var stats = (List<AttendanceEmployeeSummary>)Ui.Field<DataGridView>(page, "_stats").DataSource;
+        Assert.Equal(3, stats.Count);
+        Assert.Contains(stats, row => row.UserName == "王芳" && row.LateCount == 1 && row.EarlyCount == 1 && row.LeaveDays == 2 && row.FieldCount == 1 && row.AttendanceDays == 2);
+
+        Choose(Ui.Field<ComboBox>(page, "_department"), "财税服务部");
+        Assert.Equal(["王芳"], Ui.Field<ComboBox>(page, "_employee").Items.OfType<AttendanceEmployee>().Select(employee => employee.Name));
+        await page.LoadDataAsync();
+        Assert.All(Data(page).Records, row => Assert.Equal(2, row.UserId));
+
+        Choose(Ui.Field<ComboBox>(page, "_mode"), WEB.Jn);
+        await page.LoadDataAsync();
+        Assert.Equal("家中有事", Assert.Single(Data(page).Records).Remark);
+        Assert.Single((System.Collections.IList)Ui.Field<DataGridView>(page, "_leaves").DataSource);
+
+        Choose(Ui.Field<ComboBox>(page, "_mode"), WEB.jD);
+        Choose(Ui.Field<ComboBox>(page, "_status"), WEB.Jm);
+        await page.LoadDataAsync();
+        Assert.Equal(WEB.JL, Assert.Single(Data(page).Records).Status);
+    });
+
+    [Fact]
+    public void The_calendar_shows_a_card_for_each_employee_of_the_month() => Ui.Run(async () =>
+    {
+        using var page = await OpenManagementAsync();
+
+        await ClickAsync(page, WEB.KF, () => Ui.Field<Panel>(page, "_calendar").Visible);
+
+        var cards = Ui.Field<Panel>(page, "_calendar").Controls[0].Controls.OfType<AttendanceCalendarCard>().ToList();
+        Assert.Equal(3, cards.Count);
+        using var image = new Bitmap(cards[0].Width, cards[0].Height);
+        cards[0].DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+    });
+
+    [Fact]
+    public void The_export_writes_the_statistics_and_every_record_to_a_workbook() => Ui.Run(async () =>
+    {
+        using var page = await OpenManagementAsync();
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+        var saved = false;
+        Ui.Answer<Form>(form => form.GetType().FullName!.Contains("CommonDialog"), form =>
+        {
+            Ui.Find<ComboBox>(form, box => box.Text.EndsWith(WEB.KX, StringComparison.Ordinal))!.Text = path;
+            Ui.Find<Button>(form, button => button.Text == "Save")!.PerformClick();
+            Ui.Answer<Form>(box => box.Text == WEB.KZ, box => { saved = true; box.Close(); });
+        });
+
+        await ClickAsync(page, WEB.jf, () => saved);
+
+        var sheets = new List<(string Name, List<string[]> Rows)>();
+        using (var stream = File.OpenRead(path))
+        using (var reader = ExcelDataReader.ExcelReaderFactory.CreateOpenXmlReader(stream))
+            do
+            {
+                var rows = new List<string[]>();
+                while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(column => reader.GetValue(column)?.ToString() ?? "").ToArray());
+                sheets.Add((reader.Name, rows));
+            } while (reader.NextResult());
+        Assert.Equal([WEB.jT, WEB.Kx], sheets.Select(sheet => sheet.Name));
+        Assert.Contains(sheets[0].Rows, row => row[0] == "王芳" && row[7] == "1");
+        Assert.Equal(1 + Data(page).Records.Count, sheets[1].Rows.Count);
     });
 
     // ---- helpers ----
 
     private ExceptionDispatchInfo? _failure;
-
-    private static SynchronizationContext? _ui;
-
-    /// <summary>
-    /// Runs the test on the one UI thread these tests share (Mono's Windows Forms takes no second
-    /// message loop after the first has ended); every window it leaves open is closed.
-    /// </summary>
-    private static void RunUi(Func<Task> body)
-    {
-        if (_ui is null)
-        {
-            using var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                _ui = new WindowsFormsSynchronizationContext();
-                SynchronizationContext.SetSynchronizationContext(_ui);
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-        }
-        var done = new TaskCompletionSource<bool>();
-        _ui!.Post(async _ =>
-        {
-            try { await body(); done.SetResult(true); }
-            catch (Exception exception) { done.SetException(exception); }
-            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }
-        }, null);
-        if (!done.Task.Wait(TimeSpan.FromSeconds(90)))
-            throw new TimeoutException("the UI test did not finish");
-        done.Task.GetAwaiter().GetResult();
-    }
-
-    /// <summary>Acts once on the next visible window of the type that matches, as soon as it shows.</summary>
-    private static void Answer<T>(Action<T> act) where T : Form => Answer<T>(_ => true, act);
-
-    private static void Answer<T>(Func<T, bool> match, Action<T> act) where T : Form
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible && match(form)) is not { } form) return;
-            timer.Dispose();
-            act(form);
-        };
-        timer.Start();
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var waited = 0; !done(); waited += 50)
-        {
-            if (waited > 20000) throw new TimeoutException("the window did not reach the expected state");
-            await Task.Delay(50);
-        }
-    }
-
-    private static T Field<T>(object target, string name) =>
-        (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
-
-    private static T Find<T>(Control root) where T : Control => Find<T>(root, _ => true)!;
-
-    private static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
-        root.Controls.Cast<Control>().Select(child => child is T item && match(item) ? item : Find(child, match)).FirstOrDefault(item => item is not null);
 
     /// <summary>Answers a dialog with an action that may wait; a failure closes the dialog and fails the test.</summary>
     private async void Step(Form form, Func<Task> act)
@@ -261,13 +326,10 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
 
     private async Task ClickAsync(Control root, string text, Func<bool> done)
     {
-        Find<Button>(root, button => button.Text == text)!.PerformClick();
-        await Until(() => _failure is not null || done());
+        Ui.Find<Button>(root, button => button.Text == text)!.PerformClick();
+        await Ui.Until(() => _failure is not null || done());
         _failure?.Throw();
     }
-
-    private static void Raise(Control control, string method, EventArgs args) =>
-        control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [args.GetType()], null)!.Invoke(control, [args]);
 
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
     private ClientApi SignedIn()
@@ -299,17 +361,48 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         return page;
     }
 
-    private static IEnumerable<InventoryProduct> Products(InventoryPage page) => Field<DataGridView>(page, "_grid").DataSource as List<InventoryProduct> ?? [];
+    private async Task<AttendanceManagementPage> OpenManagementAsync()
+    {
+        var api = SignedIn();
+        var page = await HostAsync(new AttendanceManagementPage(api), async page =>
+        {
+            Ui.Field<ReferenceMonthPicker>(page, "_month").Value = new DateTime(2026, 11, 1);
+            await page.LoadDataAsync();
+        });
+        page.Disposed += (_, _) => api.Dispose();
+        return page;
+    }
+
+    private static AttendanceManagementResult Data(AttendanceManagementPage page) => Ui.Field<AttendanceManagementResult>(page, "_data");
+
+    private static void Choose(ComboBox box, string label) => box.SelectedItem = box.Items.Cast<object>().First(item => item.ToString() == label);
+
+    /// <summary>Checks in or out through the page's dialog, then waits for the page to reload.</summary>
+    private async Task CheckAsync(AttendancePage page, Button button, string place, string latitude, string longitude, string remark)
+    {
+        var done = false;
+        Ui.Answer<Form>(form => form.GetType() == typeof(Form) && form.Text == button.Text, form =>
+        {
+            var boxes = form.Controls.OfType<Panel>().Single(panel => panel is not FlowLayoutPanel).Controls.OfType<TextBox>().ToList();
+            boxes[0].Text = place; boxes[1].Text = latitude; boxes[2].Text = longitude; boxes[3].Text = remark;
+            Ui.Answer<Form>(box => box.GetType().Name == "MessageBoxForm" && box.Text == button.Text, box => { done = true; box.Close(); });
+            Ui.Find<Button>(form, item => item.Text == baa.dvb.aSl())!.PerformClick();
+        });
+        button.PerformClick();
+        await Ui.Until(() => done && !button.Enabled);
+    }
+
+    private static IEnumerable<InventoryProduct> Products(InventoryPage page) => Ui.Field<DataGridView>(page, "_grid").DataSource as List<InventoryProduct> ?? [];
 
     private static decimal StockOf(InventoryPage page, string name) => Products(page).Single(product => product.Name == name).Stock;
 
     private async Task<List<T>> StockRowsAsync<T>(InventoryPage page, string view)
     {
         List<T>? rows = null;
-        Answer<InventoryStockDialog>(dialog => Step(dialog, async () =>
+        Ui.Answer<InventoryStockDialog>(dialog => Step(dialog, async () =>
         {
-            var grid = Field<DataGridView>(dialog, "_grid");
-            await Until(() => grid.DataSource is List<T>);
+            var grid = Ui.Field<DataGridView>(dialog, "_grid");
+            await Ui.Until(() => grid.DataSource is List<T>);
             rows = (List<T>)grid.DataSource;
             dialog.Close();
         }));
@@ -320,17 +413,17 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     /// <summary>Adds one product through the product picker the document dialog opens.</summary>
     private async Task AddProductAsync(OrderActionDialog form, string name)
     {
-        var items = Field<DataGridView>(form.Submit!.Target!, "_items");
+        var items = Ui.Field<DataGridView>(form.Submit!.Target!, "_items");
         var count = items.Rows.Count;
-        Answer<OrderActionDialog>(picker => picker != form, picker => Step(picker, async () =>
+        Ui.Answer<OrderActionDialog>(picker => picker != form, picker => Step(picker, async () =>
         {
-            var grid = Find<DataGridView>(picker);
-            await Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => (row.Tag as InventoryProductPicker.Product)?.Name == name));
+            var grid = Ui.Find<DataGridView>(picker)!;
+            await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => (row.Tag as InventoryProductPicker.Product)?.Name == name));
             Tick(grid, name);
             picker.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(button => button.DialogResult == DialogResult.None).PerformClick();
         }));
-        Find<Button>(form, button => button.Text == "添加商品")!.PerformClick();
-        await Until(() => items.Rows.Count > count);
+        Ui.Find<Button>(form, button => button.Text == "添加商品")!.PerformClick();
+        await Ui.Until(() => items.Rows.Count > count);
     }
 
     /// <summary>Ticks the product's box while its name cell (read-only, so not in edit) is the current cell.</summary>
@@ -349,4 +442,14 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         return path;
     }
+}
+
+/// <summary>
+/// The window tests share this collection, and it runs alone, after the others: Mono's Windows Forms
+/// does not take windows on two threads at once, and the sign-in state the REST helpers check is
+/// process-wide (the transport tests clear it).
+/// </summary>
+[CollectionDefinition("WinForms", DisableParallelization = true)]
+public sealed class WinFormsCollection
+{
 }

@@ -48,8 +48,3 @@ internal static partial class AppText
     internal static string SaveFile => nameof(SaveFile);
     internal static string WebViewDataFolder => nameof(WebViewDataFolder);
 }
-
-/// <summary>The tag a dialog carries for the shared theme.</summary>
-internal static partial class AppTheme
-{
-}

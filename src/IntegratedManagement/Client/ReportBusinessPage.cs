@@ -267,7 +267,7 @@ internal sealed class ReportBusinessPage : UserControl
             base.WndProc(ref m);
             // Redraws the one-pixel frame after the default painting. 15 is WM_PAINT, 0x85 is
             // WM_NCPAINT, and 791 and 792 are WM_PRINT and WM_PRINTCLIENT.
-            if(!IsHandleCreated||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
+            if(!IsHandleCreated||!NativeFrame.Drawn||m.Msg is not 15 and not 0x85 and not(791 or 792)) return;
             // For the print messages, WParam carries a device context owned by the caller, so it
             // is drawn on but never released. For paint messages the window DC is fetched here and
             // released in the finally block.
@@ -525,8 +525,9 @@ internal sealed class ReportBusinessPage : UserControl
                 _grid.Columns.Add(column);
             }
             // The link column is always added. CellContentClick finds it by this name.
-            _grid.Columns.Add(new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
-                SortMode=DataGridViewColumnSortMode.NotSortable,LinkColor=ReferenceUi.Blue,VisitedLinkColor=ReferenceUi.Blue,TrackVisitedState=false});
+            // The link colours are set once the column is in the grid: Mono's setters reach into the grid.
+            var link=new DataGridViewLinkColumn{Name=baa.dvb.aEs(),HeaderText=baa.dvb.aHr(),ReadOnly=true,MinimumWidth=110,FillWeight=110,
+                SortMode=DataGridViewColumnSortMode.NotSortable};_grid.Columns.Add(link);link.LinkColor=link.VisitedLinkColor=ReferenceUi.Blue;link.TrackVisitedState=false;
             if(_canDelete) _grid.Columns.Add(new DataGridViewButtonColumn{Name=baa.dvb.aad(),HeaderText=baa.dvb.fH(),
                 Text=baa.dvb.hP(),UseColumnTextForButtonValue=true,ReadOnly=true,AutoSizeMode=DataGridViewAutoSizeColumnMode.None,Width=40});
             foreach(var row in _rows)
