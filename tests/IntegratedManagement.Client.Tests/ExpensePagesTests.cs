@@ -100,14 +100,13 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         Assert.Equal(75m, (decimal)(await ServerRequestAsync(id))!["amount"]!);
     });
 
-    [Fact(Skip = "Under Mono the accounting and finance views do not finish their first load here (the request view does); not yet traced")]
+    [Fact]
     public void A_new_request_is_created_in_the_accounting_view_with_an_uploaded_attachment() => Ui.Run(async () =>
     {
         var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".pdf");
         File.WriteAllText(file, "%PDF-1.4 receipt");
         using var page = await OpenAsync("accounting");
         var before = Ids(page).Count;
-        string? box = null;
 
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
         {
@@ -122,20 +121,19 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
                 Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
                 Ui.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open")!.PerformClick();
             });
-            Ui.Answer<Form>(Ui.IsMessageBox, form => { box = Ui.BoxText(form); form.Close(); });
             Ui.Find<Button>(editor, button => button.Text == "上传附件")!.PerformClick();
-            Ui.Until(() => box is not null || Ui.Field<System.Collections.IList>(editor, "_attachments").Count == 1).ContinueWith(_ =>
+            Ui.Until(() => Box() is not null || Ui.Field<System.Collections.IList>(editor, "_attachments").Count == 1).ContinueWith(_ =>
                 Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick(), TaskScheduler.FromCurrentSynchronizationContext());
         }, TaskScheduler.FromCurrentSynchronizationContext()));
-        await Ui.ClickAsync(page, "NewRequestLabel", () => box is not null || Ids(page).Count == before + 1);
-        Assert.Null(box);
+        await Ui.ClickAsync(page, "NewRequestLabel", () => Box() is not null || Ids(page).Count == before + 1);
+        Assert.Null(Box());
 
         var created = (await ServerRequestsAsync()).Single(row => (string?)row["purpose"] == "客户资料快递");
         Assert.Equal(128.5m, (decimal)created["amount"]!);
         Assert.Contains(Path.GetFileName(file), (string?)created["attachments"]);
     });
 
-    [Fact(Skip = "Under Mono the accounting and finance views do not finish their first load here (the request view does); not yet traced")]
+    [Fact]
     public void The_finance_view_exports_a_request_to_a_quoted_csv() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("差旅\"补贴\"", new JsonObject { ["status"] = "approved" });
@@ -144,18 +142,16 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         await Ui.Until(() => Ids(page).Contains(id));
         var grid = Ui.Field<DataGridView>(page, "_grid");
         var row = Ids(page).IndexOf(id);
-        var column = grid.Columns["ActionsProperty"];
+        var column = grid.Columns.Cast<DataGridViewColumn>().Single(item => item.DataPropertyName == "ActionsProperty");
 
-        string? box = null;
-        Ui.Answer<Form>(Ui.IsMessageBox, form => { box = Ui.BoxText(form); form.Close(); });
         Ui.Answer<Form>(form => form.Text == "Save As", dialog =>
         {
             Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
             Ui.Find<Button>(dialog, button => button.Text == "Save")!.PerformClick();
         });
         Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, row, column.Width - 5, 10, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
-        await Ui.Until(() => box is not null || File.Exists(file) && new FileInfo(file).Length > 0);
-        Assert.Null(box);
+        await Ui.Until(() => Box() is not null || File.Exists(file) && new FileInfo(file).Length > 0);
+        Assert.Null(Box());
 
         var lines = File.ReadAllText(file).Split(["\r\n"], StringSplitOptions.None);
         Assert.Equal(2, lines.Length);
@@ -244,6 +240,9 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
 
     private static List<long> Ids(ExpenseRequestsPage page) =>
         (Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<ExpenseRequestRow> ?? []).Select(row => row.Id).ToList();
+
+    /// <summary>The text of an open message box (an error the page reports), without answering it.</summary>
+    private static string? Box() => Application.OpenForms.Cast<Form>().Where(Ui.IsMessageBox).Select(Ui.BoxText).FirstOrDefault();
 
     private static List<ManagedExpense> Managed(DataGridView grid) => (grid.DataSource as IEnumerable<ManagedExpense> ?? []).ToList();
 
