@@ -26,10 +26,11 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void The_detail_of_a_request_shows_it_and_approving_it_there_changes_its_status_on_the_server() => Ui.Run(async () =>
+    public void The_balance_flow_lists_the_requests_and_approving_one_from_its_detail_changes_its_status_on_the_server() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("参会报名费", new JsonObject { ["canApprove"] = true });
         using var page = await OpenAsync("余额流水");
+        Assert.Contains(1L, Ids(page));
 
         await page.OpenDetailAsync(id);
         var detail = Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName")!;
@@ -40,10 +41,11 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void A_request_is_paid_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
+    public void The_prepaid_view_lists_the_requests_and_pays_one_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("展会物料", new JsonObject { ["status"] = "approved", ["canPay"] = true });
         using var page = await OpenAsync("预存领取");
+        Assert.Contains(1L, Ids(page));
         await page.OpenDetailAsync(id);
         string? warning = null;
         Ui.Answer<Form>(form => form.Text == "PaymentDialogTitle", dialog =>
