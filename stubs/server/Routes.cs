@@ -14,12 +14,14 @@ public static partial class Routes
         MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
-        MapLogisticsInfo(app, store);
         MapGateway(app, store);
+        MapLogisticsInfo(app, store);
+        MapTickets(app, store);
+        MapOrders(app, store);
+        MapArchives(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
         MapExpenses(app, store);
-        MapArchives(app, store);
         MapFinanceBooks(app, store);
     }
 }
