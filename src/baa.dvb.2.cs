@@ -1416,7 +1416,6 @@ internal partial class baa
         internal static string vm() => nameof(vm);
         internal static string BAU() => nameof(BAU);
         internal static string BAV() => nameof(BAV);
-        internal static string BAW() => nameof(BAW);
         internal static string BAX() => nameof(BAX);
         internal static string BAY() => nameof(BAY);
         internal static string BAZ() => nameof(BAZ);
@@ -1428,8 +1427,6 @@ internal partial class baa
         internal static string BAy() => nameof(BAy);
         internal static string BAz() => nameof(BAz);
         internal static string BaA() => nameof(BaA);
-        internal static string Da() => nameof(Da);
-        internal static string HV() => nameof(HV);
         internal static string Lq() => nameof(Lq);
         internal static string TS() => nameof(TS);
         internal static string TW() => nameof(TW);
@@ -1478,7 +1475,6 @@ internal partial class baa
         internal static string amm() => nameof(amm);
         internal static string amq() => nameof(amq);
         internal static string amt() => nameof(amt);
-        internal static string dM() => nameof(dM);
         internal static string rS() => nameof(rS);
         internal static string ru() => nameof(ru);
         internal static string tB() => nameof(tB);
@@ -1576,7 +1572,6 @@ internal partial class baa
         internal static string aFx() => nameof(aFx);
         internal static string aFy() => nameof(aFy);
         internal static string aFz() => nameof(aFz);
-        internal static string aGx() => nameof(aGx);
         internal static string aYU() => nameof(aYU);
         internal static string aYV() => nameof(aYV);
         internal static string aYW() => "*.*|*.*"; // file-dialog filter (the order import's workbook)
