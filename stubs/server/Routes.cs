@@ -23,5 +23,6 @@ public static partial class Routes
         MapDashboard(app, store);
         MapExpenses(app, store);
         MapFinanceBooks(app, store);
+        MapMainWindow(app, store);
     }
 }
