@@ -28,6 +28,7 @@ internal sealed partial class MainForm : Form
     private readonly PictureBox _avatarPicture = new() { Size = new Size(36, 36), SizeMode = PictureBoxSizeMode.Zoom, Visible = false, Cursor = Cursors.Hand };
     private readonly Panel _avatarFallback = new() { Size = new Size(36, 36), Cursor = Cursors.Hand };
     private readonly ToolStripMenuItem _account = new() { Enabled = false };
+    private readonly ContextMenuStrip _accountMenu = new();
     private readonly System.Windows.Forms.Timer _notificationTimer = new();
     private readonly System.Windows.Forms.Timer _accessHeartbeatTimer = new();
     private readonly CancellationTokenSource _notificationLifetime = new();
@@ -97,7 +98,7 @@ internal sealed partial class MainForm : Form
         _userText.TextChanged += layout.OnUserTextChanged;
         _userSubtitle.TextChanged += layout.OnUserSubtitleChanged;
 
-        var accountMenu = new ContextMenuStrip();
+        var accountMenu = _accountMenu;
         accountMenu.Items.Add(_account);
         accountMenu.Items.Add(UiText.ProfileLabel(), null, async (_, _) => await OpenRouteAsync(ClientMenuCatalog.ProfilePath, UiText.ProfileLabel()));
         accountMenu.Items.Add(UiText.LogoutLabel(), null, (_, _) => Logout());
