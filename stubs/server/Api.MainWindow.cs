@@ -4,7 +4,7 @@ namespace StandIn.Server;
 
 /// <summary>
 /// The main window's answers: the profile of the signed-in user (the store's first user), avatars
-/// kept in memory as uploaded, the software releases of seed/main-window.json (an update is available
+/// kept in memory as uploaded, the software releases of seed/shell.json (an update is available
 /// when a release's version is above the version it reports as current) and the server update
 /// requests, kept as rows.
 /// </summary>

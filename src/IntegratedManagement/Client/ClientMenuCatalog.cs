@@ -2,7 +2,7 @@ namespace IntegratedManagement.Client;
 
 /// <summary>
 /// The routes of the main window's menus: each path that NavigateAsync opens a page for. The server's
-/// menu list names the same paths (the stand-in's in stubs/server/seed/main-window.json).
+/// menu list names the same paths (the stand-in's in stubs/server/seed/shell.json).
 /// </summary>
 internal static class ClientMenuCatalog
 {
