@@ -204,7 +204,7 @@ internal sealed class AiBillingPage : UserControl
             polling = true;
             try
             {
-                var state = await _api.GetAiRechargeAsync(order.OrderNo);
+                var state = await _api.GetAiRechargeStateAsync(order.OrderNo);
                 // The window may have been closed during the request.
                 if (window.IsDisposed) return;
                 // Paid closes the window. Expired stops polling and disables the check button,

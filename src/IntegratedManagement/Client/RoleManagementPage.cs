@@ -189,10 +189,10 @@ internal sealed class RoleManagementPage : UserControl
 
         var table = SystemWorkspaceUi.Section("新增或编辑角色；角色与权限不直接绑定，权限绑定菜单或接口；用户把角色配置为菜单权限和按钮权限", gridHost, [
             RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.Has("role:perm")),
-            SystemWorkspaceUi.Command("刷新", () => LoadRolesAsync(), kind: 76)
+            SystemWorkspaceUi.Command("刷新", () => LoadRolesAsync(), width: 76)
         ]);
         var hero = SystemWorkspaceUi.Hero("角色权限配置", "新增或编辑角色；角色与权限不直接绑定，权限绑定菜单或接口；用户把角色配置为菜单权限和按钮权限", "系统管理 / 角色管理", [
-            SystemWorkspaceUi.Command("菜单配置菜单", () => LoadRolesAsync(), kind: 105),
+            SystemWorkspaceUi.Command("菜单配置菜单", () => LoadRolesAsync(), width: 105),
             RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.Has("role:perm"))
         ]);
         var stats = SystemWorkspaceUi.Stats([

@@ -32,16 +32,16 @@ namespace IntegratedManagement.Client
 			// entries.
 			_admin = user.RoleId == 1;
 			_keyword = new CustomerRoundedTextBox { Width = 235, PlaceholderText = "输入知识关键词" };
-			_source = OrderManagementPage.A(125); _department = OrderManagementPage.A(165);
+			_source = OrderManagementPage.Combo(125); _department = OrderManagementPage.Combo(165);
 			_stats = [new(), new(), new(), new()];
 			_ranking = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
 			_pager = new();
-			_grid = MakeGrid(("标题", "Title", 160), ("原文链接", "SourceUrl", 180), ("来源", "SourceType", 75), ("所属部门", "DepartmentName", 75), ("所属分类", "ParentCategory", 82), ("二级分类", "Category", 60), ("子分类", "SubCategory", 85), ("关键词", "Keywords", 125));
-			RowAction(_grid, "查看", row => EditAsync(row, false));
+			_grid = MakeGrid(("Title", "标题", 160), ("SourceUrl", "原文链接", 180), ("SourceType", "来源", 75), ("DepartmentName", "所属部门", 75), ("ParentCategory", "所属分类", 82), ("Category", "二级分类", 60), ("SubCategory", "子分类", 85), ("Keywords", "关键词", 125));
+			RowAction<SystemWorkspace.KnowledgeItem>(_grid, "查看", row => EditAsync(row, false));
 			if (_admin)
 			{
-				RowAction(_grid, "编辑", row => EditAsync(row, true));
-				RowAction(_grid, "删除", row => RemoveAsync("/api/system/knowledge/" + row.Id, row.Title, LoadAsync), true);
+				RowAction<SystemWorkspace.KnowledgeItem>(_grid, "编辑", row => EditAsync(row, true));
+				RowAction<SystemWorkspace.KnowledgeItem>(_grid, "删除", row => RemoveAsync("/api/system/knowledge/" + row.Id, row.Title, LoadAsync), true);
 			}
 			_source.Items.AddRange(["全部", "手动知识", "原文链接", "TXT", "DOCX"]); _source.SelectedIndex = 0;
 			_department.Items.Add(new SystemWorkspace.WorkspaceOption(0, "全部部门")); _department.SelectedIndex = 0;

@@ -1,0 +1,36 @@
+using System.Text.Json;
+
+namespace IntegratedManagement.Client;
+
+internal sealed partial class ClientApi : IDisposable
+{
+    /// <summary>
+    /// Where RotateLocalAiKeyAsync writes the AI settings: beside the client's own settings file.
+    /// </summary>
+    internal static readonly string LocalAiSettingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IntegratedManagement", "Client", "ai-settings.json");
+
+    /// <summary>
+    /// Department edits need the manage right of the system module.
+    /// </summary>
+    internal bool CanEdit => CanManage(Api.ApiModulePaths.System);
+
+    internal bool CanManagePermission(string key) => CanManage(key);
+
+    internal bool Has(string key) => CanManage(key);
+
+    /// <summary>
+    /// A loaded menu entry that may be viewed or managed gives access; a key with no entry does not.
+    /// </summary>
+    internal bool HasAccess(string key) => _moduleMenus.TryGetValue(key, out var menu) && (menu.CanView || menu.CanManage);
+
+    /// <summary>
+    /// Asks the server for the AI settings of this client, with a new API key when rotate is set,
+    /// and writes them to the local settings file, replacing what it held.
+    /// </summary>
+    internal async Task RotateLocalAiKeyAsync(bool rotate)
+    {
+        var settings = await GetAiRechargeSettingsAsync(rotate);
+        Directory.CreateDirectory(Path.GetDirectoryName(LocalAiSettingsPath)!);
+        File.WriteAllText(LocalAiSettingsPath, JsonSerializer.Serialize(settings, _json));
+    }
+}
