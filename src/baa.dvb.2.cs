@@ -184,9 +184,7 @@ internal partial class baa
         internal static string BaL() => nameof(BaL);
         internal static string Bal() => nameof(Bal);
         internal static string Ip() => nameof(Ip);
-        internal static string KB() => nameof(KB);
         internal static string KN() => nameof(KN);
-        internal static string Kk() => nameof(Kk);
         internal static string Km() => nameof(Km);
         internal static string UV() => nameof(UV);
         internal static string aHH() => nameof(aHH);
@@ -231,7 +229,6 @@ internal partial class baa
         internal static string hq() => nameof(hq);
         internal static string hr() => nameof(hr);
         internal static string hs() => nameof(hs);
-        internal static string ht() => nameof(ht);
         // Media type of the uploaded customer import file (any spreadsheet), so the plain binary type.
         internal static string hu() => "application/octet-stream";
         internal static string hv() => nameof(hv);
@@ -269,9 +266,6 @@ internal partial class baa
         internal static string ja() => nameof(ja);
         internal static string jb() => nameof(jb);
         internal static string ji() => nameof(ji);
-        internal static string jj() => nameof(jj);
-        internal static string jk() => nameof(jk);
-        internal static string jl() => nameof(jl);
         internal static string jm() => nameof(jm);
         internal static string jn() => nameof(jn);
         internal static string jo() => nameof(jo);
@@ -305,7 +299,6 @@ internal partial class baa
         internal static string ta() => "application/json";
         internal static string tz() => nameof(tz);
         internal static string ua() => nameof(ua);
-        internal static string ub() => nameof(ub);
         internal static string uc() => nameof(uc);
         internal static string ud() => nameof(ud);
         internal static string ue() => nameof(ue);
