@@ -8,5 +8,6 @@ public static partial class Routes
 {
     public static void Map(WebApplication app, Store store)
     {
+        MapSystemAdmin(app, store);
     }
 }

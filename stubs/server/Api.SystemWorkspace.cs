@@ -1,0 +1,186 @@
+using System.Text.Json.Nodes;
+
+namespace StandIn.Server;
+
+/// <summary>
+/// Answers of the system workspace family (knowledge base, agents, AI tools catalog, AI billing),
+/// which ClientApi reads as the bare object, with no envelope. Writes answer with the common
+/// envelope.
+/// </summary>
+public static partial class Api
+{
+    const int KnowledgePageSize = 20, BillPageSize = 10;
+
+    public static IResult KnowledgePage(Store store, int page, string? type, string? keyword, long? departmentId)
+    {
+        var rows = store.All("knowledge")
+            .Where(row => string.IsNullOrEmpty(type) || Text(row, "sourceType") == type)
+            .Where(row => string.IsNullOrWhiteSpace(keyword) || new[] { "title", "content", "keywords" }.Any(key => Text(row, key).Contains(keyword, StringComparison.OrdinalIgnoreCase)))
+            .Where(row => departmentId is null || Number(row, "departmentId") == departmentId)
+            .OrderByDescending(row => Number(row, "id")).ToList();
+        var shown = rows.Skip((Math.Max(1, page) - 1) * KnowledgePageSize).Take(KnowledgePageSize).Select(WithDepartment(store)).ToList();
+        return Results.Json(new JsonObject
+        {
+            ["rows"] = Array(shown),
+            ["total"] = rows.Count,
+            ["shared"] = shown.Count(row => Text(row, "sourceType") == "MANUAL"),
+            ["entries"] = rows.Count(row => Text(row, "sourceType") != "MANUAL"),
+            ["chunks"] = rows.Sum(row => Number(row, "chunks") ?? 0),
+            ["departments"] = Array(store.All("departments").Select(row => new JsonObject { ["id"] = Number(row, "id"), ["name"] = Text(row, "name") })),
+            // The ranking lists categories by how many entries they hold; the count rides in id.
+            ["ranking"] = Array(rows.GroupBy(row => Text(row, "category")).OrderByDescending(group => group.Count()).Take(10)
+                .Select(group => new JsonObject { ["id"] = group.Count(), ["name"] = group.Key }))
+        });
+    }
+
+    public static IResult Bare(JsonObject? row, string collection, long id) => row is null ? NotFound(collection, id) : Results.Json(row);
+
+    /// <summary>A manual entry: id 0 adds it, any other id updates that entry.</summary>
+    public static IResult SaveKnowledge(Store store, JsonObject body)
+    {
+        var entry = Camel(body);
+        entry["chunks"] = Chunks(Text(entry, "content"));
+        entry["updated"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+        return Save(store, "knowledge", entry, added => added["sourceType"] = "MANUAL");
+    }
+
+    /// <summary>
+    /// A document: a Word file is kept by name, any other file as its text, cut into chunks of 500
+    /// characters.
+    /// </summary>
+    public static async Task<IResult> UploadKnowledge(Store store, HttpRequest request)
+    {
+        var form = await request.ReadFormAsync();
+        if (form.Files.Count == 0) return Results.Json(new { code = 400, message = "no file" }, statusCode: 400);
+        var file = form.Files[0];
+        var word = file.FileName.EndsWith(".docx", StringComparison.OrdinalIgnoreCase);
+        using var reader = new StreamReader(file.OpenReadStream());
+        var content = word ? file.FileName : await reader.ReadToEndAsync();
+        var title = form["title"].ToString();
+        return Ok(store.Add("knowledge", new JsonObject
+        {
+            ["title"] = title.Length > 0 ? title : Path.GetFileNameWithoutExtension(file.FileName),
+            ["content"] = content, ["sourceUrl"] = file.FileName, ["sourceType"] = word ? "DOCX" : "TXT",
+            ["category"] = form["category"].ToString(),
+            ["departmentId"] = long.TryParse(form["departmentId"], out var department) ? department : null,
+            ["chunks"] = Chunks(content), ["updated"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm")
+        }));
+    }
+
+    public static IResult Removed(Store store, string collection, long id) => store.Remove(collection, id) ? Ok(null) : NotFound(collection, id);
+
+    /// <summary>Accounts (with their level and owner names, never a password), levels, owners and products.</summary>
+    public static IResult AgentWorkspace(Store store)
+    {
+        var levels = store.All("agentLevels");
+        var owners = store.All("users").Select(row => new JsonObject { ["id"] = Number(row, "id"), ["name"] = Text(row, "name") }).ToList();
+        var accounts = store.All("agentAccounts").Select(row =>
+        {
+            row.Remove("password");
+            row["levelName"] = levels.FirstOrDefault(level => Number(level, "id") == Number(row, "levelId")) is { } level ? Text(level, "name") : "";
+            row["ownerName"] = owners.FirstOrDefault(owner => Number(owner, "id") == Number(row, "ownerId")) is { } owner ? Text(owner, "name") : "";
+            return row;
+        });
+        return Results.Json(new JsonObject
+        {
+            ["accounts"] = Array(accounts), ["levels"] = Array(levels), ["owners"] = Array(owners),
+            ["products"] = Array(store.All("agentProducts")), ["roleName"] = store.Settings["agentRoleName"]?.DeepClone()
+        });
+    }
+
+    /// <summary>An agent account; on an update a blank password keeps the stored one.</summary>
+    public static IResult SaveAgentAccount(Store store, JsonObject body)
+    {
+        var account = Camel(body);
+        if (Text(account, "password").Length == 0) account.Remove("password");
+        account.Remove("levelName"); account.Remove("ownerName");
+        return Save(store, "agentAccounts", account, _ => { });
+    }
+
+    /// <summary>The two delete routes differ only in case, which routing ignores, so the path tells them apart.</summary>
+    public static IResult RemoveAgentRow(Store store, HttpRequest request, long id) =>
+        Removed(store, request.Path.Value!.StartsWith("/BCB", StringComparison.Ordinal) ? "agentAccounts" : "agentLevels", id);
+
+    public static IResult Catalog(Store store, string section) => Results.Json(Array(store.All(section).OrderBy(row => Number(row, "sort"))));
+
+    public static IResult SaveCatalog(Store store, string section, JsonObject entry) =>
+        section is "Tp" or "Ti" ? Save(store, section, entry, _ => { }) : Results.Json(new { code = 404, message = $"no section {section}" }, statusCode: 404);
+
+    /// <summary>
+    /// The account page and the recharge state share a route that differs only in case, so the
+    /// path tells them apart.
+    /// </summary>
+    public static IResult AiBilling(Store store, HttpRequest request, string key) =>
+        request.Path.Value!.StartsWith("/gF", StringComparison.Ordinal) ? AiAccount(store, int.TryParse(key, out var page) ? page : 1)
+            : store.All("aiRecharges").FirstOrDefault(row => Text(row, "orderNo") == key) is { } order ? Results.Json(new JsonObject { ["status"] = Text(order, "status") })
+            : NotFound("aiRecharges", 0);
+
+    static IResult AiAccount(Store store, int page)
+    {
+        var account = store.Find("aiAccounts", 1)!;
+        var bills = store.All("aiBills").OrderByDescending(row => Number(row, "id")).ToList();
+        var key = Text(account, "apiKey");
+        account["status"] = key.Length > 0 ? "configured" : "pending";
+        account["rechargeAvailable"] = true;
+        account["total"] = bills.Count; account["page"] = page; account["limit"] = BillPageSize;
+        account["bills"] = Array(bills.Skip((Math.Max(1, page) - 1) * BillPageSize).Take(BillPageSize));
+        return Results.Json(account);
+    }
+
+    /// <summary>
+    /// A recharge order of the payment stand-in: it stays unpaid until a test marks it paid, and
+    /// shows the stored QR image.
+    /// </summary>
+    public static JsonObject CreateAiRecharge(Store store, long amountCents) => store.Add("aiRecharges", new JsonObject
+    {
+        ["orderNo"] = "R" + Guid.NewGuid().ToString("N")[..16], ["amountCents"] = amountCents, ["status"] = "unpaid",
+        ["expiresAt"] = DateTimeOffset.UtcNow.AddMinutes(15).ToUnixTimeMilliseconds(), ["qrImage"] = store.Settings["rechargeQrImage"]?.DeepClone()
+    });
+
+    /// <summary>Test-only: the payment arrives, so the order is paid and the balance grows by its amount.</summary>
+    public static IResult PayAiRecharge(Store store, string orderNo)
+    {
+        if (store.All("aiRecharges").FirstOrDefault(row => Text(row, "orderNo") == orderNo) is not { } order) return NotFound("aiRecharges", 0);
+        if (Text(order, "status") == "paid") return Ok(order);
+        var balance = (Number(store.Find("aiAccounts", 1)!, "balanceCents") ?? 0) + (Number(order, "amountCents") ?? 0);
+        store.Update("aiRecharges", Number(order, "id")!.Value, new JsonObject { ["status"] = "paid" });
+        store.Update("aiAccounts", 1, new JsonObject { ["balanceCents"] = balance });
+        store.Add("aiBills", new JsonObject { ["amountCents"] = Number(order, "amountCents"), ["balanceAfterCents"] = balance, ["entryType"] = "recharge", ["note"] = orderNo, ["createdAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+        return Ok(store.Find("aiRecharges", Number(order, "id")!.Value));
+    }
+
+    /// <summary>The AI settings the client writes locally; a refresh issues a new API key first.</summary>
+    public static JsonObject AiSettings(Store store, HttpRequest request, bool refresh)
+    {
+        if (refresh) store.Update("aiAccounts", 1, new JsonObject { ["apiKey"] = "sk-" + Guid.NewGuid().ToString("N") });
+        return new JsonObject { ["apiKey"] = Text(store.Find("aiAccounts", 1)!, "apiKey"), ["baseUrl"] = $"{request.Scheme}://{request.Host}" };
+    }
+
+    public static IResult Save(Store store, string collection, JsonObject body, Action<JsonObject> onAdd)
+    {
+        var row = Camel(body);
+        var id = Number(row, "id") ?? 0;
+        if (id > 0) return store.Update(collection, id, row) is { } updated ? Ok(updated) : NotFound(collection, id);
+        row.Remove("id");
+        onAdd(row);
+        return Ok(store.Add(collection, row));
+    }
+
+    static Func<JsonObject, JsonObject> WithDepartment(Store store) => row =>
+    {
+        row["department"] = Number(row, "departmentId") is { } id && store.Find("departments", id) is { } department ? Text(department, "name") : "";
+        return row;
+    };
+
+    static int Chunks(string content) => Math.Max(1, (content.Length + 499) / 500);
+
+    static string Text(JsonObject row, string key) => row.TryGetPropertyValue(key, out var value) && value is JsonValue text && text.TryGetValue<string>(out var s) ? s : "";
+
+    static long? Number(JsonObject row, string key) =>
+        row.TryGetPropertyValue(key, out var value) && value is JsonValue number && number.GetValueKind() == System.Text.Json.JsonValueKind.Number
+            ? (long)decimal.Parse(number.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture) : null;
+
+    /// <summary>Rows keep camel-case keys, whichever case the client wrote.</summary>
+    static JsonObject Camel(JsonObject row) =>
+        new(row.Select(pair => KeyValuePair.Create(char.ToLowerInvariant(pair.Key[0]) + pair.Key[1..], pair.Value?.DeepClone())));
+}
