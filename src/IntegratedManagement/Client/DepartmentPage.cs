@@ -119,7 +119,7 @@ sealed class DepartmentPage : UserControl
         if (!_api.CanEdit) return;
         using var dialog = new OrderActionDialog(item is null ? "Create Department" : "Edit Department", "Save", 500);
         var name = new TextBox { Text = item?.Name ?? "", PlaceholderText = "Enter department name", MaxLength = 100 };
-        var parents = OrderManagementPage.Combo(104);
+        var parents = ReferenceUi.Combo(104);
         var excluded = new HashSet<long>();
         if (item is not null)
         {

@@ -75,7 +75,7 @@ internal abstract class SystemCatalogPage : UserControl
     };
     protected static ComboBox Options(IEnumerable<SystemWorkspace.WorkspaceOption> options, long? selected, string blank)
     {
-        var box = OrderManagementPage.Combo(width: 104);
+        var box = ReferenceUi.Combo(width: 104);
         box.Items.Add(new SystemWorkspace.WorkspaceOption(0, blank));
         box.Items.AddRange(options.Cast<object>().ToArray());
         // The blank entry (Id 0) is selected whenever no option has the given Id, including when

@@ -112,7 +112,7 @@ internal sealed class MenuManagementPage : UserControl
             try { icon.Text = await _api.UploadMenuIconAsync(chooser.FileName); }
             catch (Exception ex) { MainForm.Error("图标上传失败", ex.Message); }
         };
-        var parents = OrderManagementPage.Combo(104);
+        var parents = ReferenceUi.Combo(104);
         // A menu cannot move under itself or one of its own descendants.
         var excluded = menu is null ? new HashSet<long>() : new HashSet<long>(Flatten([menu]).Select(item => item.Id));
         parents.Items.Add(new OrderManagement.OrderOption(0, "顶级菜单"));

@@ -25,7 +25,7 @@ internal sealed record RoleListResponse(
 /// Unlike ManagedRole, this input carries no DataScope.
 /// </summary>
 internal sealed record ManagedRoleInput(
-    long? Id,
+    long Id,
     string Name,
     string Code,
     string Description,

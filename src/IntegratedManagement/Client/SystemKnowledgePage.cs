@@ -32,7 +32,7 @@ namespace IntegratedManagement.Client
 			// entries.
 			_admin = user.RoleId == 1;
 			_keyword = new CustomerRoundedTextBox { Width = 235, PlaceholderText = "输入知识关键词" };
-			_source = OrderManagementPage.Combo(125); _department = OrderManagementPage.Combo(165);
+			_source = ReferenceUi.Combo(125); _department = ReferenceUi.Combo(165);
 			_stats = [new(), new(), new(), new()];
 			_ranking = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
 			_pager = new();
