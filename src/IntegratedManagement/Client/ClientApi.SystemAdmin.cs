@@ -12,20 +12,7 @@ internal sealed partial class ClientApi : IDisposable
     /// <summary>
     /// Department edits need the manage right of the system module.
     /// </summary>
-    internal bool CanEdit => CanManagePermission(Api.ApiModulePaths.System);
-
-    /// <summary>
-    /// The loaded menus are keyed by their rooted path, so a key is looked up as given and rooted.
-    /// </summary>
-    internal bool CanManagePermission(string key) => CanManage(key) || CanManage(Normalize(key));
-
-    internal bool Has(string key) => CanManagePermission(key);
-
-    /// <summary>
-    /// A loaded menu entry that may be viewed or managed gives access; a key with no entry does not.
-    /// </summary>
-    internal bool HasAccess(string key) =>
-        (_moduleMenus.TryGetValue(key, out var menu) || _moduleMenus.TryGetValue(Normalize(key), out menu)) && (menu.CanView || menu.CanManage);
+    internal bool CanEdit => CanManage(Api.ApiModulePaths.System);
 
     /// <summary>
     /// Asks the server for the AI settings of this client, with a new API key when rotate is set,
