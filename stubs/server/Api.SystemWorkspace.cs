@@ -11,6 +11,26 @@ public static partial class Api
 {
     const int KnowledgePageSize = 20, BillPageSize = 10;
 
+    /// <summary>Adds an operation of the desktop SQL channel.</summary>
+    public static void Operation(string name, Func<Store, JsonObject, IResult> run) => Operations[name] = run;
+
+    /// <summary>The stored settings of one group (REST envelope); a key counts as configured when its value is not blank.</summary>
+    public static IResult WorkspaceSettings(Store store, string group) =>
+        Ok(Array(store.All("workspaceSettings").Where(row => Text(row, "group") == group)
+            .Select(row => new JsonObject { ["key"] = Text(row, "key"), ["value"] = Text(row, "value"), ["configured"] = Text(row, "value").Length > 0 })));
+
+    /// <summary>Stores each changed key of the group, adding the keys it did not hold yet.</summary>
+    public static IResult SaveWorkspaceSettings(Store store, string group, Dictionary<string, string> changes)
+    {
+        var rows = store.All("workspaceSettings").Where(row => Text(row, "group") == group).ToList();
+        foreach (var (key, value) in changes)
+        {
+            if (rows.FirstOrDefault(row => Text(row, "key") == key) is { } row) store.Update("workspaceSettings", Number(row, "id")!.Value, new JsonObject { ["value"] = value });
+            else store.Add("workspaceSettings", new JsonObject { ["group"] = group, ["key"] = key, ["value"] = value });
+        }
+        return Ok(null);
+    }
+
     public static IResult KnowledgePage(Store store, int page, string? type, string? keyword, long? departmentId)
     {
         var rows = store.All("knowledge")
@@ -150,10 +170,11 @@ public static partial class Api
     }
 
     /// <summary>The AI settings the client writes locally; a refresh issues a new API key first.</summary>
-    public static JsonObject AiSettings(Store store, HttpRequest request, bool refresh)
+    public static JsonObject AiSettings(Store store, bool refresh)
     {
         if (refresh) store.Update("aiAccounts", 1, new JsonObject { ["apiKey"] = "sk-" + Guid.NewGuid().ToString("N") });
-        return new JsonObject { ["apiKey"] = Text(store.Find("aiAccounts", 1)!, "apiKey"), ["baseUrl"] = $"{request.Scheme}://{request.Host}" };
+        var account = store.Find("aiAccounts", 1)!;
+        return new JsonObject { ["apiKey"] = Text(account, "apiKey"), ["baseUrl"] = Text(account, "baseUrl") };
     }
 
     public static IResult Save(Store store, string collection, JsonObject body, Action<JsonObject> onAdd)

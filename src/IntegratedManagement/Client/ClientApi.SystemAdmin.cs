@@ -10,11 +10,6 @@ internal sealed partial class ClientApi : IDisposable
     internal static readonly string LocalAiSettingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IntegratedManagement", "Client", "ai-settings.json");
 
     /// <summary>
-    /// Department edits need the manage right of the system module.
-    /// </summary>
-    internal bool CanEdit => CanManage(Api.ApiModulePaths.System);
-
-    /// <summary>
     /// Asks the server for the AI settings of this client, with a new API key when rotate is set,
     /// and writes them to the local settings file, replacing what it held.
     /// </summary>
