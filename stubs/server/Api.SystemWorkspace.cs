@@ -16,16 +16,16 @@ public static partial class Api
 
     /// <summary>The stored settings of one group (REST envelope); a key counts as configured when its value is not blank.</summary>
     public static IResult WorkspaceSettings(Store store, string group) =>
-        Ok(Array(store.All("workspaceSettings").Where(row => Text(row, "group") == group)
-            .Select(row => new JsonObject { ["key"] = Text(row, "key"), ["value"] = Text(row, "value"), ["configured"] = Text(row, "value").Length > 0 })));
+        Ok(Array(store.All("workspaceSettings").Where(row => WorkspaceText(row, "group") == group)
+            .Select(row => new JsonObject { ["key"] = WorkspaceText(row, "key"), ["value"] = WorkspaceText(row, "value"), ["configured"] = WorkspaceText(row, "value").Length > 0 })));
 
     /// <summary>Stores each changed key of the group, adding the keys it did not hold yet.</summary>
     public static IResult SaveWorkspaceSettings(Store store, string group, Dictionary<string, string> changes)
     {
-        var rows = store.All("workspaceSettings").Where(row => Text(row, "group") == group).ToList();
+        var rows = store.All("workspaceSettings").Where(row => WorkspaceText(row, "group") == group).ToList();
         foreach (var (key, value) in changes)
         {
-            if (rows.FirstOrDefault(row => Text(row, "key") == key) is { } row) store.Update("workspaceSettings", Number(row, "id")!.Value, new JsonObject { ["value"] = value });
+            if (rows.FirstOrDefault(row => WorkspaceText(row, "key") == key) is { } row) store.Update("workspaceSettings", WorkspaceNumber(row, "id")!.Value, new JsonObject { ["value"] = value });
             else store.Add("workspaceSettings", new JsonObject { ["group"] = group, ["key"] = key, ["value"] = value });
         }
         return Ok(null);
@@ -34,21 +34,21 @@ public static partial class Api
     public static IResult KnowledgePage(Store store, int page, string? type, string? keyword, long? departmentId)
     {
         var rows = store.All("knowledge")
-            .Where(row => string.IsNullOrEmpty(type) || Text(row, "sourceType") == type)
-            .Where(row => string.IsNullOrWhiteSpace(keyword) || new[] { "title", "content", "keywords" }.Any(key => Text(row, key).Contains(keyword, StringComparison.OrdinalIgnoreCase)))
-            .Where(row => departmentId is null || Number(row, "departmentId") == departmentId)
-            .OrderByDescending(row => Number(row, "id")).ToList();
+            .Where(row => string.IsNullOrEmpty(type) || WorkspaceText(row, "sourceType") == type)
+            .Where(row => string.IsNullOrWhiteSpace(keyword) || new[] { "title", "content", "keywords" }.Any(key => WorkspaceText(row, key).Contains(keyword, StringComparison.OrdinalIgnoreCase)))
+            .Where(row => departmentId is null || WorkspaceNumber(row, "departmentId") == departmentId)
+            .OrderByDescending(row => WorkspaceNumber(row, "id")).ToList();
         var shown = rows.Skip((Math.Max(1, page) - 1) * KnowledgePageSize).Take(KnowledgePageSize).Select(WithDepartment(store)).ToList();
         return Results.Json(new JsonObject
         {
             ["rows"] = Array(shown),
             ["total"] = rows.Count,
-            ["shared"] = shown.Count(row => Text(row, "sourceType") == "MANUAL"),
-            ["entries"] = rows.Count(row => Text(row, "sourceType") != "MANUAL"),
-            ["chunks"] = rows.Sum(row => Number(row, "chunks") ?? 0),
-            ["departments"] = Array(store.All("departments").Select(row => new JsonObject { ["id"] = Number(row, "id"), ["name"] = Text(row, "name") })),
+            ["shared"] = shown.Count(row => WorkspaceText(row, "sourceType") == "MANUAL"),
+            ["entries"] = rows.Count(row => WorkspaceText(row, "sourceType") != "MANUAL"),
+            ["chunks"] = rows.Sum(row => WorkspaceNumber(row, "chunks") ?? 0),
+            ["departments"] = Array(store.All("departments").Select(row => new JsonObject { ["id"] = WorkspaceNumber(row, "id"), ["name"] = WorkspaceText(row, "name") })),
             // The ranking lists categories by how many entries they hold; the count rides in id.
-            ["ranking"] = Array(rows.GroupBy(row => Text(row, "category")).OrderByDescending(group => group.Count()).Take(10)
+            ["ranking"] = Array(rows.GroupBy(row => WorkspaceText(row, "category")).OrderByDescending(group => group.Count()).Take(10)
                 .Select(group => new JsonObject { ["id"] = group.Count(), ["name"] = group.Key }))
         });
     }
@@ -58,8 +58,8 @@ public static partial class Api
     /// <summary>A manual entry: id 0 adds it, any other id updates that entry.</summary>
     public static IResult SaveKnowledge(Store store, JsonObject body)
     {
-        var entry = Camel(body);
-        entry["chunks"] = Chunks(Text(entry, "content"));
+        var entry = WorkspaceRow(body);
+        entry["chunks"] = Chunks(WorkspaceText(entry, "content"));
         entry["updated"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
         return Save(store, "knowledge", entry, added => added["sourceType"] = "MANUAL");
     }
@@ -93,12 +93,12 @@ public static partial class Api
     public static IResult AgentWorkspace(Store store)
     {
         var levels = store.All("agentLevels");
-        var owners = store.All("users").Select(row => new JsonObject { ["id"] = Number(row, "id"), ["name"] = Text(row, "name") }).ToList();
+        var owners = store.All("users").Select(row => new JsonObject { ["id"] = WorkspaceNumber(row, "id"), ["name"] = WorkspaceText(row, "name") }).ToList();
         var accounts = store.All("agentAccounts").Select(row =>
         {
             row.Remove("password");
-            row["levelName"] = levels.FirstOrDefault(level => Number(level, "id") == Number(row, "levelId")) is { } level ? Text(level, "name") : "";
-            row["ownerName"] = owners.FirstOrDefault(owner => Number(owner, "id") == Number(row, "ownerId")) is { } owner ? Text(owner, "name") : "";
+            row["levelName"] = levels.FirstOrDefault(level => WorkspaceNumber(level, "id") == WorkspaceNumber(row, "levelId")) is { } level ? WorkspaceText(level, "name") : "";
+            row["ownerName"] = owners.FirstOrDefault(owner => WorkspaceNumber(owner, "id") == WorkspaceNumber(row, "ownerId")) is { } owner ? WorkspaceText(owner, "name") : "";
             return row;
         });
         return Results.Json(new JsonObject
@@ -111,8 +111,8 @@ public static partial class Api
     /// <summary>An agent account; on an update a blank password keeps the stored one.</summary>
     public static IResult SaveAgentAccount(Store store, JsonObject body)
     {
-        var account = Camel(body);
-        if (Text(account, "password").Length == 0) account.Remove("password");
+        var account = WorkspaceRow(body);
+        if (WorkspaceText(account, "password").Length == 0) account.Remove("password");
         account.Remove("levelName"); account.Remove("ownerName");
         return Save(store, "agentAccounts", account, _ => { });
     }
@@ -121,7 +121,7 @@ public static partial class Api
     public static IResult RemoveAgentRow(Store store, HttpRequest request, long id) =>
         Removed(store, request.Path.Value!.StartsWith("/BCB", StringComparison.Ordinal) ? "agentAccounts" : "agentLevels", id);
 
-    public static IResult Catalog(Store store, string section) => Results.Json(Array(store.All(section).OrderBy(row => Number(row, "sort"))));
+    public static IResult Catalog(Store store, string section) => Results.Json(Array(store.All(section).OrderBy(row => WorkspaceNumber(row, "sort"))));
 
     public static IResult SaveCatalog(Store store, string section, JsonObject entry) =>
         section is "Tp" or "Ti" ? Save(store, section, entry, _ => { }) : Results.Json(new { code = 404, message = $"no section {section}" }, statusCode: 404);
@@ -132,14 +132,14 @@ public static partial class Api
     /// </summary>
     public static IResult AiBilling(Store store, HttpRequest request, string key) =>
         request.Path.Value!.StartsWith("/gF", StringComparison.Ordinal) ? AiAccount(store, int.TryParse(key, out var page) ? page : 1)
-            : store.All("aiRecharges").FirstOrDefault(row => Text(row, "orderNo") == key) is { } order ? Results.Json(new JsonObject { ["status"] = Text(order, "status") })
+            : store.All("aiRecharges").FirstOrDefault(row => WorkspaceText(row, "orderNo") == key) is { } order ? Results.Json(new JsonObject { ["status"] = WorkspaceText(order, "status") })
             : NotFound("aiRecharges", 0);
 
     static IResult AiAccount(Store store, int page)
     {
         var account = store.Find("aiAccounts", 1)!;
-        var bills = store.All("aiBills").OrderByDescending(row => Number(row, "id")).ToList();
-        var key = Text(account, "apiKey");
+        var bills = store.All("aiBills").OrderByDescending(row => WorkspaceNumber(row, "id")).ToList();
+        var key = WorkspaceText(account, "apiKey");
         account["status"] = key.Length > 0 ? "configured" : "pending";
         account["rechargeAvailable"] = true;
         account["total"] = bills.Count; account["page"] = page; account["limit"] = BillPageSize;
@@ -160,13 +160,13 @@ public static partial class Api
     /// <summary>Test-only: the payment arrives, so the order is paid and the balance grows by its amount.</summary>
     public static IResult PayAiRecharge(Store store, string orderNo)
     {
-        if (store.All("aiRecharges").FirstOrDefault(row => Text(row, "orderNo") == orderNo) is not { } order) return NotFound("aiRecharges", 0);
-        if (Text(order, "status") == "paid") return Ok(order);
-        var balance = (Number(store.Find("aiAccounts", 1)!, "balanceCents") ?? 0) + (Number(order, "amountCents") ?? 0);
-        store.Update("aiRecharges", Number(order, "id")!.Value, new JsonObject { ["status"] = "paid" });
+        if (store.All("aiRecharges").FirstOrDefault(row => WorkspaceText(row, "orderNo") == orderNo) is not { } order) return NotFound("aiRecharges", 0);
+        if (WorkspaceText(order, "status") == "paid") return Ok(order);
+        var balance = (WorkspaceNumber(store.Find("aiAccounts", 1)!, "balanceCents") ?? 0) + (WorkspaceNumber(order, "amountCents") ?? 0);
+        store.Update("aiRecharges", WorkspaceNumber(order, "id")!.Value, new JsonObject { ["status"] = "paid" });
         store.Update("aiAccounts", 1, new JsonObject { ["balanceCents"] = balance });
-        store.Add("aiBills", new JsonObject { ["amountCents"] = Number(order, "amountCents"), ["balanceAfterCents"] = balance, ["entryType"] = "recharge", ["note"] = orderNo, ["createdAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
-        return Ok(store.Find("aiRecharges", Number(order, "id")!.Value));
+        store.Add("aiBills", new JsonObject { ["amountCents"] = WorkspaceNumber(order, "amountCents"), ["balanceAfterCents"] = balance, ["entryType"] = "recharge", ["note"] = orderNo, ["createdAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+        return Ok(store.Find("aiRecharges", WorkspaceNumber(order, "id")!.Value));
     }
 
     /// <summary>The AI settings the client writes locally; a refresh issues a new API key first.</summary>
@@ -174,13 +174,13 @@ public static partial class Api
     {
         if (refresh) store.Update("aiAccounts", 1, new JsonObject { ["apiKey"] = "sk-" + Guid.NewGuid().ToString("N") });
         var account = store.Find("aiAccounts", 1)!;
-        return new JsonObject { ["apiKey"] = Text(account, "apiKey"), ["baseUrl"] = Text(account, "baseUrl") };
+        return new JsonObject { ["apiKey"] = WorkspaceText(account, "apiKey"), ["baseUrl"] = WorkspaceText(account, "baseUrl") };
     }
 
     public static IResult Save(Store store, string collection, JsonObject body, Action<JsonObject> onAdd)
     {
-        var row = Camel(body);
-        var id = Number(row, "id") ?? 0;
+        var row = WorkspaceRow(body);
+        var id = WorkspaceNumber(row, "id") ?? 0;
         if (id > 0) return store.Update(collection, id, row) is { } updated ? Ok(updated) : NotFound(collection, id);
         row.Remove("id");
         onAdd(row);
@@ -189,19 +189,19 @@ public static partial class Api
 
     static Func<JsonObject, JsonObject> WithDepartment(Store store) => row =>
     {
-        row["department"] = Number(row, "departmentId") is { } id && store.Find("departments", id) is { } department ? Text(department, "name") : "";
+        row["department"] = WorkspaceNumber(row, "departmentId") is { } id && store.Find("departments", id) is { } department ? WorkspaceText(department, "name") : "";
         return row;
     };
 
     static int Chunks(string content) => Math.Max(1, (content.Length + 499) / 500);
 
-    static string Text(JsonObject row, string key) => row.TryGetPropertyValue(key, out var value) && value is JsonValue text && text.TryGetValue<string>(out var s) ? s : "";
+    static string WorkspaceText(JsonObject row, string key) => row.TryGetPropertyValue(key, out var value) && value is JsonValue text && text.TryGetValue<string>(out var s) ? s : "";
 
-    static long? Number(JsonObject row, string key) =>
+    static long? WorkspaceNumber(JsonObject row, string key) =>
         row.TryGetPropertyValue(key, out var value) && value is JsonValue number && number.GetValueKind() == System.Text.Json.JsonValueKind.Number
             ? (long)decimal.Parse(number.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture) : null;
 
     /// <summary>Rows keep camel-case keys, whichever case the client wrote.</summary>
-    static JsonObject Camel(JsonObject row) =>
+    static JsonObject WorkspaceRow(JsonObject row) =>
         new(row.Select(pair => KeyValuePair.Create(char.ToLowerInvariant(pair.Key[0]) + pair.Key[1..], pair.Value?.DeepClone())));
 }

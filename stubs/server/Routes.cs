@@ -10,6 +10,8 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
+        MapCustomers(app, store);
+        MapOrganisation(app, store);
         MapSystemAdmin(app, store);
     }
 }
