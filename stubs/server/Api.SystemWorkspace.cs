@@ -119,7 +119,7 @@ public static partial class Api
 
     /// <summary>The two delete routes differ only in case, which routing ignores, so the path tells them apart.</summary>
     public static IResult RemoveAgentRow(Store store, HttpRequest request, long id) =>
-        Removed(store, request.Path.Value!.StartsWith("/BCB", StringComparison.Ordinal) ? "agentAccounts" : "agentLevels", id);
+        Removed(store, request.Path.Value!.Contains("BCB", StringComparison.Ordinal) ? "agentAccounts" : "agentLevels", id);
 
     public static IResult Catalog(Store store, string section) => Results.Json(Array(store.All(section).OrderBy(row => WorkspaceNumber(row, "sort"))));
 

@@ -55,13 +55,14 @@ internal abstract class SystemCatalogPage : UserControl
     {
         var column = new DataGridViewLinkColumn
         {
-            Visible = _api.HasAccess(ModulePath), HeaderText = string.Empty, Text = title, UseColumnTextForLinkValue = true,
-            AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = 58,
-            LinkColor = destructive ? Color.IndianRed : ReferenceUi.Blue, ActiveLinkColor = ReferenceUi.Blue,
-            VisitedLinkColor = destructive ? Color.IndianRed : ReferenceUi.Blue, TrackVisitedState = false,
-            LinkBehavior = LinkBehavior.HoverUnderline
+            Visible = _api.HasAccess(ModulePath), HeaderText = string.Empty,
+            AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = 58
         };
         grid.Columns.Add(column);
+        // Mono's link column reaches for its grid when these are set, so they follow the Add.
+        column.Text = title; column.UseColumnTextForLinkValue = true; column.ActiveLinkColor = ReferenceUi.Blue;
+        column.LinkColor = column.VisitedLinkColor = destructive ? Color.IndianRed : ReferenceUi.Blue;
+        column.TrackVisitedState = false; column.LinkBehavior = LinkBehavior.HoverUnderline;
         grid.CellContentClick += async (_, e) =>
         {
             // RowIndex -1 is the header row. Rows whose bound item is not T are ignored.

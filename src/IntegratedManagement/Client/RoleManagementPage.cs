@@ -267,20 +267,20 @@ internal sealed class RoleManagementPage : UserControl
         {
             // Link columns carry no DataPropertyName, so they bind to no data and show their own
             // text in every row.
-            _grid.Columns.Add(new DataGridViewLinkColumn
+            var column = new DataGridViewLinkColumn
             {
                 Name = name,
-                Text = header,
                 HeaderText = name == "op_edit" ? "权限" : "操作",
                 Width = width,
-                AutoSizeMode = DataGridViewAutoSizeColumnMode.None,
-                UseColumnTextForLinkValue = true,
-                LinkColor = linkColor.Value,
-                ActiveLinkColor = linkColor.Value,
-                VisitedLinkColor = linkColor.Value,
-                TrackVisitedState = false,
-                LinkBehavior = LinkBehavior.HoverUnderline
-            });
+                AutoSizeMode = DataGridViewAutoSizeColumnMode.None
+            };
+            _grid.Columns.Add(column);
+            // Mono's link column reaches for its grid when these are set, so they follow the Add.
+            column.Text = header;
+            column.UseColumnTextForLinkValue = true;
+            column.LinkColor = column.ActiveLinkColor = column.VisitedLinkColor = linkColor.Value;
+            column.TrackVisitedState = false;
+            column.LinkBehavior = LinkBehavior.HoverUnderline;
         }
     }
 

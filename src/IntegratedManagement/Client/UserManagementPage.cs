@@ -207,8 +207,10 @@ internal sealed class UserManagementPage : UserControl
     {
         // With UseColumnTextForLinkValue set, every cell shows the fixed text rather than a bound
         // value. Only the action column gets a header.
-        DataGridViewLinkColumn column = new() { Name = name, HeaderText = name == "action" ? "操作" : "", Text = text, UseColumnTextForLinkValue = true, AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = width + 4, LinkColor = color, ActiveLinkColor = color, VisitedLinkColor = color, TrackVisitedState = false, LinkBehavior = LinkBehavior.HoverUnderline };
+        DataGridViewLinkColumn column = new() { Name = name, HeaderText = name == "action" ? "操作" : "", AutoSizeMode = DataGridViewAutoSizeColumnMode.None, Width = width + 4 };
         _grid.Columns.Add(column);
+        // Mono's link column reaches for its grid when these are set, so they follow the Add.
+        column.Text = text; column.UseColumnTextForLinkValue = true; column.LinkColor = column.ActiveLinkColor = column.VisitedLinkColor = color; column.TrackVisitedState = false; column.LinkBehavior = LinkBehavior.HoverUnderline;
         return column;
     }
     private static Button UserButton(string text, int width, Color back, Color fore)

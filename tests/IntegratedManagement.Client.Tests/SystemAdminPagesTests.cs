@@ -1,0 +1,673 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using IntegratedManagement.Client.I18n;
+
+namespace IntegratedManagement.Client.Tests;
+
+/// <summary>
+/// The system administration pages against the stand-in: settings, departments, positions, users,
+/// roles, menus, knowledge base, agents, AI tools and AI billing. Each page is created as the main
+/// window creates it, with a ClientApi pointed at the stand-in whose menus were loaded (sign-in
+/// itself stops at the licence check, so the tests begin behind it); dialogs are answered as a user
+/// would answer them.
+/// </summary>
+[Collection(StandInCollection.Name)]
+public sealed class SystemAdminPagesTests(StandInServer server)
+{
+    private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
+
+    // ---- settings ----
+
+    [Fact]
+    public void Settings_load_the_software_group_and_save_a_changed_field() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemConfigPage(api, true);
+        var saved = false;
+        page.BrandingSaved += (_, _) => saved = true;
+        using var host = AdminUi.Host(page);
+        var execute = AdminUi.Input<TextBox>(page, R.Strings.WorkspaceSoftwareExecuteHint);
+        await AdminUi.Until(() => execute.Text == "每日执行");
+
+        execute.Text = "每周执行";
+        await AdminUi.ClickAsync(page, baa.dvb.aKE(), () => saved);
+
+        var stored = await api.GetWorkspaceSettingsAsync(baa.dvb.Cv());
+        Assert.Equal("每周执行", stored.Single(item => item.Key == "Workspace:SoftwarePolicyExecute").Value);
+    });
+
+    // ---- departments ----
+
+    [Fact]
+    public void Departments_show_as_a_tree_under_their_parents() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new DepartmentPage(api);
+        using var host = AdminUi.Host(page);
+        var tree = AdminUi.Field<TreeView>(page, "_tree");
+        await AdminUi.Until(() => tree.Nodes.Count > 0);
+
+        var root = tree.Nodes.Cast<TreeNode>().Single(node => node.Text == "总经办");
+        Assert.Contains("财税服务部", root.Nodes.Cast<TreeNode>().Select(node => node.Text));
+    });
+
+    [Fact]
+    public void Departments_add_edit_and_delete() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new DepartmentPage(api);
+        using var host = AdminUi.Host(page);
+        var tree = AdminUi.Field<TreeView>(page, "_tree");
+        await AdminUi.Until(() => tree.Nodes.Count > 0);
+
+        AdminUi.Answer<OrderActionDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "➡️ Department Name").Text = "测试部"; AdminUi.Button(dialog, "Save").PerformClick(); });
+        await AdminUi.ClickAsync(page, "▰ Edit", async () => (await api.GetDepartmentsAsync()).Any(item => item.Name == "测试部"));
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_loading") && Nodes(tree).Any(node => node.Text == "测试部"));
+
+        tree.SelectedNode = Nodes(tree).Single(node => node.Text == "测试部");
+        AdminUi.Answer<OrderActionDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "➡️ Department Name").Text = "测试二部"; AdminUi.Button(dialog, "Save").PerformClick(); });
+        AdminUi.Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.F2));
+        await AdminUi.Until(async () => (await api.GetDepartmentsAsync()).Any(item => item.Name == "测试二部"));
+
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_loading") && Nodes(tree).Any(node => node.Text == "测试二部"));
+        var node = Nodes(tree).Single(node => node.Text == "测试二部");
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.Raise(tree, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, tree.ClientSize.Width - 10, node.Bounds.Top + 5, 0));
+        await AdminUi.Until(async () => (await api.GetDepartmentsAsync()).All(item => item.Name != "测试二部"));
+    });
+
+    [Fact]
+    public void A_department_without_a_name_is_not_saved_and_the_editor_stays_open() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new DepartmentPage(api);
+        using var host = AdminUi.Host(page);
+        await AdminUi.Until(() => AdminUi.Field<TreeView>(page, "_tree").Nodes.Count > 0);
+        var before = (await api.GetDepartmentsAsync()).Count;
+        string? refusal = null;
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.AnswerBox(DialogResult.OK, box => { refusal = box.Text; AdminUi.Later(() => { Assert.True(dialog.Visible); dialog.Close(); }); });
+            AdminUi.Button(dialog, "Save").PerformClick();
+        });
+        AdminUi.Button(page, "▰ Edit").PerformClick();
+        await AdminUi.Until(() => refusal is not null && Application.OpenForms.OfType<OrderActionDialog>().Count() == 0);
+
+        Assert.Equal("Create Department", refusal);
+        Assert.Equal(before, (await api.GetDepartmentsAsync()).Count);
+    });
+
+    // ---- positions ----
+
+    [Fact]
+    public void Positions_list_from_the_server() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new PositionPage(api);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+
+        await AdminUi.Until(() => Rows<PositionItem>(grid).Any(row => row.Name == "会计" && row.DepartmentName == "财税服务部"));
+    });
+
+    [Fact]
+    public void Positions_add_edit_and_delete() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new PositionPage(api);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => grid.Rows.Count > 0);
+
+        AdminUi.Answer<PositionEditDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, FrontUi.Strings.PositionGridName).Text = "出纳";
+            var department = AdminUi.Input<ComboBox>(dialog, FrontUi.Strings.PositionGridDepartment);
+            department.SelectedItem = department.Items.Cast<OrderManagement.OrderOption>().Single(option => option.Name == "财税服务部");
+            AdminUi.Button(dialog, FrontUi.Strings.CommonConfirm).PerformClick();
+        });
+        await AdminUi.ClickAsync(page, FrontUi.Strings.PositionAdd, async () => (await Positions(api)).Any(item => item.Name == "出纳" && item.DepartmentName == "财税服务部"));
+
+        AdminUi.Field<TextBox>(page, "_keyword").Text = "出纳";
+        await AdminUi.ClickAsync(page, FrontUi.Strings.CustomerSearch, () => Rows<PositionItem>(grid).Count() == 1);
+        AdminUi.Answer<PositionEditDialog>(dialog => { AdminUi.Input<TextBox>(dialog, FrontUi.Strings.PositionGridDescription).Text = "现金收付"; AdminUi.Button(dialog, FrontUi.Strings.CommonConfirm).PerformClick(); });
+        AdminUi.CellClick(grid, "Edit", 0);
+        await AdminUi.Until(async () => (await Positions(api)).Any(item => item.Name == "出纳" && item.Description == "现金收付"));
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "Delete", 0);
+        await AdminUi.Until(async () => (await Positions(api)).All(item => item.Name != "出纳"));
+    });
+
+    // ---- knowledge base ----
+
+    [Fact]
+    public void Knowledge_lists_the_entries_with_the_departments_to_filter_by() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemKnowledgePage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+
+        await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "发票开具流程"));
+        Assert.Contains("总经办", AdminUi.Field<ComboBox>(page, "_department").Items.Cast<object>().Select(item => item.ToString()));
+    });
+
+    [Fact]
+    public void Knowledge_add_edit_and_delete_a_manual_entry() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemKnowledgePage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => grid.Rows.Count > 0);
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, "标题").Text = "报销须知";
+            AdminUi.Input<TextBox>(dialog, "正文").Text = "报销需附发票原件。";
+            AdminUi.Button(dialog, "保存修改").PerformClick();
+        });
+        AdminUi.Button(page, "上传知识").PerformClick();
+        await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "报销须知"));
+
+        var index = Rows<SystemWorkspace.KnowledgeItem>(grid).ToList().FindIndex(row => row.Title == "报销须知");
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            Assert.Equal("报销需附发票原件。", AdminUi.Input<TextBox>(dialog, "正文").Text);
+            AdminUi.Input<TextBox>(dialog, "标题").Text = "报销须知（新）";
+            AdminUi.Button(dialog, "保存修改").PerformClick();
+        });
+        AdminUi.CellClick(grid, "编辑", index);
+        await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "报销须知（新）"));
+
+        index = Rows<SystemWorkspace.KnowledgeItem>(grid).ToList().FindIndex(row => row.Title == "报销须知（新）");
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "删除", index);
+        await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).All(row => row.Title != "报销须知（新）"));
+    });
+
+    [Fact]
+    public void Knowledge_uploads_a_document_as_a_text_entry() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemKnowledgePage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => grid.Rows.Count > 0);
+        var file = Path.Combine(Path.GetTempPath(), $"guide-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(file, "开户流程：提交资料，银行审核。");
+
+        AdminUi.AnswerFile(file);
+        AdminUi.Answer<OrderActionDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "标题").Text = "开户指南"; AdminUi.Button(dialog, "上传并分片").PerformClick(); });
+        await AdminUi.ClickAsync(page, "上传文档", () => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "开户指南"));
+
+        var row = Rows<SystemWorkspace.KnowledgeItem>(grid).Single(row => row.Title == "开户指南");
+        Assert.Equal("TXT", row.SourceType);
+        var entry = await api.GetSystemWorkspaceAsync<SystemWorkspace.KnowledgeEntry>("/api/system/knowledge/" + row.Id);
+        Assert.Equal("开户流程：提交资料，银行审核。", entry.Content);
+    });
+
+    [Fact]
+    public void An_imported_knowledge_entry_is_not_opened_for_editing() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemKnowledgePage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "商标注册指南"));
+        string? refusal = null;
+
+        AdminUi.AnswerBox(DialogResult.OK, box => refusal = box.Text);
+        AdminUi.CellClick(grid, "编辑", Rows<SystemWorkspace.KnowledgeItem>(grid).ToList().FindIndex(row => row.Title == "商标注册指南"));
+        await AdminUi.Until(() => refusal is not null);
+
+        Assert.Equal("无法编辑", refusal);
+        Assert.Empty(Application.OpenForms.OfType<OrderActionDialog>());
+    });
+
+    [Fact]
+    public void A_document_over_15_MB_is_refused_before_anything_is_sent() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemKnowledgePage(api, Admin);
+        using var host = AdminUi.Host(page);
+        await AdminUi.Until(() => AdminUi.Field<DataGridView>(page, "_grid").Rows.Count > 0);
+        var file = Path.Combine(Path.GetTempPath(), $"large-{Guid.NewGuid():N}.txt");
+        using (var stream = File.Create(file)) stream.SetLength(15_000_001);
+        var total = (await api.GetSystemWorkspaceAsync<SystemWorkspace.KnowledgePage>("/api/system/knowledge?page=1&type=&keyword=")).Total;
+        string? error = null;
+
+        AdminUi.AnswerFile(file);
+        AdminUi.AnswerBox(DialogResult.OK, box => error = box.Text);
+        AdminUi.Button(page, "上传文档").PerformClick();
+        await AdminUi.Until(() => error is not null);
+
+        Assert.Empty(Application.OpenForms.OfType<OrderActionDialog>());
+        Assert.Equal(total, (await api.GetSystemWorkspaceAsync<SystemWorkspace.KnowledgePage>("/api/system/knowledge?page=1&type=&keyword=")).Total);
+        File.Delete(file);
+    });
+
+    // ---- agents and levels ----
+
+    [Fact]
+    public void Agents_list_the_accounts_and_levels_with_their_counts() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemAgentPage(api);
+        using var host = AdminUi.Host(page);
+        var accounts = AdminUi.Field<DataGridView>(page, "_accounts");
+
+        await AdminUi.Until(() => Rows<SystemWorkspace.AgentAccount>(accounts).Any(row => row.Username == "agent01" && row.LevelName == "金牌代理"));
+        var data = AdminUi.Field<SystemWorkspace.AgentWorkspace>(page, "_data");
+        Assert.Equal(data.Accounts.Count.ToString(baa.dvb.Kk()), AdminUi.Field<Label[]>(page, "_stats")[0].Text);
+        Assert.Contains(Rows<SystemWorkspace.AgentLevel>(AdminUi.Field<DataGridView>(page, "_levels")), level => level.Name == "金牌代理" && level.Count == 1);
+    });
+
+    [Fact]
+    public void Agents_save_an_account_and_a_level_and_delete_the_account() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemAgentPage(api);
+        using var host = AdminUi.Host(page);
+        var accounts = AdminUi.Field<DataGridView>(page, "_accounts");
+        var levels = AdminUi.Field<DataGridView>(page, "_levels");
+        await AdminUi.Until(() => accounts.Rows.Count > 0);
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, baa.dvb.aDn()).Text = "agent02";
+            AdminUi.Input<TextBox>(dialog, baa.dvb.BHj()).Text = "secret88";
+            AdminUi.Input<TextBox>(dialog, baa.dvb.BHK()).Text = "华南代理";
+            AdminUi.Button(dialog, baa.dvb.Ix()).PerformClick();
+        });
+        await AdminUi.ClickAsync(page, baa.dvb.BbV(), () => Rows<SystemWorkspace.AgentAccount>(accounts).Any(row => row.Username == "agent02" && row.Company == "华南代理"));
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, baa.dvb.BbT()).Text = "银牌代理";
+            // A price per product, as typed into the price column of the grid.
+            foreach (var price in (System.Collections.IList)AdminUi.Find<DataGridView>(dialog)!.DataSource)
+                price.GetType().GetProperty("Price")!.SetValue(price, "900");
+            AdminUi.Button(dialog, baa.dvb.Ix()).PerformClick();
+        });
+        await AdminUi.ClickAsync(page, baa.dvb.BbW(), () => Rows<SystemWorkspace.AgentLevel>(levels).Any(row => row.Name == "银牌代理" && row.Active));
+        var level = Rows<SystemWorkspace.AgentLevel>(levels).Single(row => row.Name == "银牌代理");
+        Assert.Equal(AdminUi.Field<SystemWorkspace.AgentWorkspace>(page, "_data").Products.Count, level.Count);
+        Assert.All(level.Prices, price => Assert.Equal(900m, price.Price));
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(accounts, baa.dvb.It(), Rows<SystemWorkspace.AgentAccount>(accounts).ToList().FindIndex(row => row.Username == "agent02"));
+        await AdminUi.Until(() => Rows<SystemWorkspace.AgentAccount>(accounts).All(row => row.Username != "agent02"));
+    });
+
+    // ---- AI tools ----
+
+    [Fact]
+    public void Ai_tools_list_the_sources_and_the_tools_in_their_order() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemAiToolsPage(api);
+        using var host = AdminUi.Host(page);
+        var tools = AdminUi.Field<DataGridView>(page, "_tools");
+
+        await AdminUi.Until(() => tools.Rows.Count > 0);
+        Assert.Equal(["合同审查助手", "发票识别"], Rows<SystemWorkspace.WorkspaceCatalogEntry>(tools).Select(row => row.Name).Take(2));
+        Assert.Equal("合同审查助手", tools.Rows[0].Cells[WorkspaceJsonKeys.NaM].FormattedValue);
+        Assert.Contains(Rows<SystemWorkspace.WorkspaceCatalogEntry>(AdminUi.Field<DataGridView>(page, "_sources")), row => row.Name == "行业资讯源");
+    });
+
+    [Fact]
+    public void Ai_tools_save_a_source_and_delete_it() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new SystemAiToolsPage(api);
+        using var host = AdminUi.Host(page);
+        var sources = AdminUi.Field<DataGridView>(page, "_sources");
+        await AdminUi.Until(() => sources.Rows.Count > 0);
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, "AiSd0TdEC7OC7oFKgHk88").Text = "政策法规源";
+            AdminUi.Input<TextBox>(dialog, "AiSd0TdECbPr1YgctoSpY").Text = "https://law.example.com";
+            AdminUi.Button(dialog, "AiSd0TdECZ5I4rICXhdLy").PerformClick();
+        });
+        await AdminUi.ClickAsync(page, "AiSd0TdECQ9ckSAWOWjVv", () => Rows<SystemWorkspace.WorkspaceCatalogEntry>(sources).Any(row => row.Name == "政策法规源" && row.Address == "https://law.example.com" && row.Enabled));
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(sources, "AiSd0TdECOIcqRA6lxAnf", Rows<SystemWorkspace.WorkspaceCatalogEntry>(sources).ToList().FindIndex(row => row.Name == "政策法规源"));
+        await AdminUi.Until(() => Rows<SystemWorkspace.WorkspaceCatalogEntry>(sources).All(row => row.Name != "政策法规源"));
+    });
+
+    [Fact]
+    public void Deleting_a_catalog_entry_the_server_no_longer_holds_shows_the_error_and_keeps_the_list() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        await api.SaveSystemWorkspaceAsync(WorkspaceJsonKeys.WcIa + WorkspaceJsonKeys.Ti, new SystemWorkspace.WorkspaceCatalogEntry(0, "临时工具", "https://tmp.example.com", "", "", "", "", 9, true));
+        var page = new SystemAiToolsPage(api);
+        using var host = AdminUi.Host(page);
+        var tools = AdminUi.Field<DataGridView>(page, "_tools");
+        await AdminUi.Until(() => Rows<SystemWorkspace.WorkspaceCatalogEntry>(tools).Any(row => row.Name == "临时工具"));
+        var entry = Rows<SystemWorkspace.WorkspaceCatalogEntry>(tools).Single(row => row.Name == "临时工具");
+        await api.DeleteSystemWorkspaceAsync(WorkspaceJsonKeys.WcIa + WorkspaceJsonKeys.Ti + WorkspaceJsonKeys.ItemSeparator + entry.Id);
+        string? error = null;
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.AnswerBox(DialogResult.OK, box => error = AdminUi.Message(box));
+        AdminUi.CellClick(tools, "AiSd0TdECOIcqRA6lxAnf", Rows<SystemWorkspace.WorkspaceCatalogEntry>(tools).ToList().IndexOf(entry));
+        await AdminUi.Until(() => error is not null);
+
+        Assert.Contains("Ti " + entry.Id + " not found", error);
+        Assert.Contains(Rows<SystemWorkspace.WorkspaceCatalogEntry>(tools), row => row.Name == "临时工具");
+    });
+
+    // ---- AI billing ----
+
+    [Fact]
+    public void Ai_billing_shows_the_balance_todays_use_and_the_bills() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new AiBillingPage(api);
+        using var host = AdminUi.Host(page);
+        var bills = AdminUi.Field<DataGridView>(page, "_bills");
+        await AdminUi.Until(() => bills.Rows.Count > 0);
+
+        var account = await api.GetAiBillingAccountAsync(1);
+        Assert.Equal($"{account.BalanceCents / 100m:0.00} 元", AdminUi.Field<Label>(page, "_balance").Text);
+        Assert.Equal("0.35 元", AdminUi.Field<Label>(page, "_today").Text);
+        Assert.Equal(account.Bills.Select(bill => bill.AmountCents), Rows<AiBillRow>(bills).Select(bill => bill.AmountCents));
+        Assert.Equal(account.ApiKey, AdminUi.Field<TextBox>(page, "_key").Text);
+    });
+
+    [Fact]
+    public void Ai_recharge_creates_an_order_that_stays_unpaid() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new AiBillingPage(api);
+        using var host = AdminUi.Host(page);
+        await AdminUi.Until(() => AdminUi.Field<Button>(page, "_recharge").Enabled);
+        var balance = (await api.GetAiBillingAccountAsync(1)).BalanceCents;
+        var before = (await RechargesAsync()).Count;
+        var stillOpen = false;
+
+        AdminUi.Answer<Form>(form => form.Text == "充值", form => { AdminUi.Find<NumericUpDown>(form)!.Value = 25.5m; AdminUi.Button(form, "创建订单").PerformClick(); });
+        AdminUi.Answer<Form>(form => form.Text == "扫码支付", form =>
+        {
+            AdminUi.Button(form, "确认支付").PerformClick();
+            AdminUi.Later(() => { stillOpen = form.Visible; form.Close(); }, 1500);
+        });
+        AdminUi.Field<Button>(page, "_recharge").PerformClick();
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_working"));
+
+        Assert.True(stillOpen);
+        var order = (await RechargesAsync()).Skip(before).Single();
+        Assert.Equal(2550, (long)order["amountCents"]!);
+        Assert.Equal("unpaid", (string)order["status"]!);
+        Assert.Equal(balance, (await api.GetAiBillingAccountAsync(1)).BalanceCents);
+    });
+
+    [Fact]
+    public void A_recharge_paid_at_the_payment_service_closes_the_window_and_adds_to_the_balance() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new AiBillingPage(api);
+        using var host = AdminUi.Host(page);
+        await AdminUi.Until(() => AdminUi.Field<Button>(page, "_recharge").Enabled);
+        var balance = (await api.GetAiBillingAccountAsync(1)).BalanceCents;
+        var before = (await RechargesAsync()).Count;
+
+        AdminUi.Answer<Form>(form => form.Text == "充值", form => { AdminUi.Find<NumericUpDown>(form)!.Value = 10m; AdminUi.Button(form, "创建订单").PerformClick(); });
+        AdminUi.Answer<Form>(form => form.Text == "扫码支付", form => AdminUi.Later(async () =>
+        {
+            var order = (await RechargesAsync()).Skip(before).Single();
+            using var http = new HttpClient();
+            (await http.PostAsync($"{server.Url}/stand-in/ai-recharges/{order["orderNo"]}/paid", null)).EnsureSuccessStatusCode();
+            AdminUi.Button(form, "确认支付").PerformClick();
+        }));
+        AdminUi.Field<Button>(page, "_recharge").PerformClick();
+        await AdminUi.Until(() => AdminUi.Field<Label>(page, "_status").Text == "支付已确认，账户余额已更新。");
+
+        Assert.Equal(balance + 1000, (await api.GetAiBillingAccountAsync(1)).BalanceCents);
+        Assert.Equal($"{(balance + 1000) / 100m:0.00} 元", AdminUi.Field<Label>(page, "_balance").Text);
+    });
+
+    [Fact]
+    public void Rotating_the_api_key_asks_first_then_writes_the_new_key_locally() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new AiBillingPage(api);
+        using var host = AdminUi.Host(page);
+        var key = AdminUi.Field<TextBox>(page, "_key");
+        await AdminUi.Until(() => key.Text.Length > 0);
+        var old = key.Text;
+
+        AdminUi.AnswerBox(DialogResult.OK);
+        AdminUi.Field<Button>(page, "_write").PerformClick();
+        await AdminUi.Until(() => key.Text != old && AdminUi.Field<Label>(page, "_status").Text == "配置已写入。");
+
+        Assert.Equal((await api.GetAiBillingAccountAsync(1)).ApiKey, key.Text);
+        Assert.Contains(key.Text, File.ReadAllText(ClientApi.LocalAiSettingsPath));
+    });
+
+    [Fact]
+    public void Declining_the_rotation_keeps_the_old_key() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new AiBillingPage(api);
+        using var host = AdminUi.Host(page);
+        var key = AdminUi.Field<TextBox>(page, "_key");
+        await AdminUi.Until(() => key.Text.Length > 0);
+        var old = key.Text;
+        var asked = false;
+
+        AdminUi.AnswerBox(DialogResult.Cancel, _ => asked = true);
+        AdminUi.Field<Button>(page, "_write").PerformClick();
+        await AdminUi.Until(() => asked && !AdminUi.Field<bool>(page, "_working"));
+
+        Assert.Equal(old, (await api.GetAiBillingAccountAsync(1)).ApiKey);
+    });
+
+    // ---- helpers ----
+
+    /// <summary>The state a sign-in leaves (sign-in itself stops at the licence check), with the menus loaded as the main window loads them.</summary>
+    private async Task<ClientApi> SignedInAsync()
+    {
+        var address = new Uri(server.Url);
+        CommonData.Protocol = address.Scheme;
+        CommonData.Address = address.Host;
+        CommonData.Port = address.Port;
+        CommonData.Account = "admin";
+        CommonData.ExpiresAt = null;
+        var api = new ClientApi(server.Url);
+        await api.GetMenusAsync();
+        return api;
+    }
+
+    /// <summary>The recharge orders the payment stand-in holds, oldest first (a route only tests call).</summary>
+    private async Task<List<System.Text.Json.Nodes.JsonNode>> RechargesAsync()
+    {
+        using var http = new HttpClient();
+        return System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync(server.Url + "/stand-in/ai-recharges"))!.AsArray().Select(order => order!).ToList();
+    }
+
+    private static async Task<List<PositionItem>> Positions(ClientApi api) => (await api.GetPositionsAsync(null, null, 1, 100)).Data;
+
+    private static IEnumerable<TreeNode> Nodes(TreeView tree) => tree.Nodes.Cast<TreeNode>().SelectMany(Descendants);
+
+    private static IEnumerable<TreeNode> Descendants(TreeNode node) => node.Nodes.Cast<TreeNode>().SelectMany(Descendants).Prepend(node);
+
+    private static IEnumerable<T> Rows<T>(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Select(row => row.DataBoundItem).OfType<T>();
+}
+
+/// <summary>
+/// Runs page tests on the one UI thread and answers the windows they open. Mono's Windows Forms
+/// runs the message loop of the first thread that uses it and no other, so that thread is started
+/// when the test assembly loads, before any test makes a control, and every page test runs there.
+/// </summary>
+internal static class AdminUi
+{
+    private static Control _marshal = null!;
+    private static ExceptionDispatchInfo? _handlerFailure;
+
+    /// <summary>The answers still waiting for their window; a test's leftovers are dropped when it ends.</summary>
+    private static readonly List<IDisposable> Pending = [];
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartUiThread()
+    {
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            // An exception thrown in an event handler (an answer, say) fails the test rather than
+            // showing the framework's error window, which would wait for a click.
+            Application.ThreadException += (_, e) => _handlerFailure ??= ExceptionDispatchInfo.Capture(e.Exception);
+            _marshal = new Control();
+            _marshal.CreateControl();
+            _ = _marshal.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true, Name = "UI" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+    }
+
+    public static void Run(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<ExceptionDispatchInfo?>();
+        _marshal.BeginInvoke(new Action(async () =>
+        {
+            _handlerFailure = null;
+            ExceptionDispatchInfo? failure = null;
+            try { await body(); }
+            catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
+            finally { CloseWindows(); }
+            done.SetResult(failure ?? _handlerFailure);
+        }));
+        if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
+        {
+            // A window nobody answered holds the loop; closing it lets the next test run.
+            _marshal.BeginInvoke(new Action(CloseWindows));
+            throw new TimeoutException("the UI test did not finish");
+        }
+        done.Task.Result?.Throw();
+    }
+
+    /// <summary>Closes the windows this thread opened (other tests may hold windows of their own).</summary>
+    private static void CloseWindows()
+    {
+        foreach (var answer in Pending.ToList())
+            answer.Dispose();
+        Pending.Clear();
+        foreach (var form in Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList())
+            form.Dispose();
+    }
+
+    /// <summary>Shows the page in a window, as the main window's content area shows it.</summary>
+    public static Form Host(Control page)
+    {
+        var window = new Form { ClientSize = new Size(1280, 900), ShowInTaskbar = false };
+        page.Dock = DockStyle.Fill;
+        window.Controls.Add(page);
+        window.Show();
+        return window;
+    }
+
+    /// <summary>Acts once on the next visible form of the type (that matches), as soon as it shows.</summary>
+    public static void Answer<T>(Action<T> act) where T : Form => Answer<T>(_ => true, act);
+
+    public static void Answer<T>(Func<T, bool> match, Action<T> act) where T : Form
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => !item.InvokeRequired && item.Visible && match(item));
+            if (form is null)
+                return;
+            Pending.Remove(timer);
+            timer.Dispose();
+            act(form);
+        };
+        Pending.Add(timer);
+        timer.Start();
+    }
+
+    /// <summary>Answers the next message box; seen gets the box (its title is its Text).</summary>
+    public static void AnswerBox(DialogResult result, Action<Form>? seen = null) =>
+        Answer<Form>(form => form.GetType().Name.Contains("MessageBox"), box => { seen?.Invoke(box); box.DialogResult = result; });
+
+    /// <summary>Picks the file in the next file dialog, as a user types its name and opens it.</summary>
+    public static void AnswerFile(string file) =>
+        Answer<Form>(form => form.GetType().Name == "DialogForm", dialog =>
+        {
+            Find<ComboBox>(dialog, combo => combo.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open")!.PerformClick();
+        });
+
+    /// <summary>The text of a message box (Mono keeps it in a field of the box).</summary>
+    public static string Message(Form box) =>
+        box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(field => field.FieldType == typeof(string))
+            .Select(field => (string?)field.GetValue(box)).FirstOrDefault(text => !string.IsNullOrEmpty(text) && text != box.Text) ?? "";
+
+    /// <summary>Runs the action on the UI thread after the delay, while a modal window may be open.</summary>
+    public static void Later(Action act, int milliseconds = 100) => Later(() => { act(); return Task.CompletedTask; }, milliseconds);
+
+    public static void Later(Func<Task> act, int milliseconds = 100)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = milliseconds };
+        timer.Tick += async (_, _) => { Pending.Remove(timer); timer.Dispose(); await act(); };
+        Pending.Add(timer);
+        timer.Start();
+    }
+
+    public static async Task ClickAsync(Control root, string text, Func<bool> done) => await ClickAsync(root, text, () => Task.FromResult(done()));
+
+    public static async Task ClickAsync(Control root, string text, Func<Task<bool>> done)
+    {
+        Button(root, text).PerformClick();
+        await Until(done);
+    }
+
+    public static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
+
+    public static async Task Until(Func<Task<bool>> done)
+    {
+        for (var wait = 0; !await done(); wait += 50)
+        {
+            if (wait > 20000)
+                throw new TimeoutException("the page did not reach the expected state");
+            await Task.Delay(50);
+        }
+    }
+
+    /// <summary>Clicks a cell of a grid's link or button column, found by its name or its link text.</summary>
+    public static void CellClick(DataGridView grid, string column, int row)
+    {
+        var index = grid.Columns.Cast<DataGridViewColumn>().First(item => item.Name == column || (item as DataGridViewLinkColumn)?.Text == column).Index;
+        Raise(grid, "OnCellContentClick", new DataGridViewCellEventArgs(index, row));
+    }
+
+    /// <summary>Raises a control event through its protected On method, as the input would.</summary>
+    public static void Raise(Control control, string method, EventArgs args) =>
+        control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, [args.GetType()], null)!.Invoke(control, [args]);
+
+    public static T Field<T>(object target, string name)
+    {
+        for (var type = target.GetType(); type is not null; type = type.BaseType)
+            if (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) is { } field)
+                return (T)field.GetValue(target)!;
+        throw new MissingFieldException(target.GetType().Name, name);
+    }
+
+    public static Button Button(Control root, string text) => Find<Button>(root, button => button.Text == text) ?? throw new InvalidOperationException("no button " + text);
+
+    /// <summary>An input by its caption, which the dialogs give it as its accessible name.</summary>
+    public static T Input<T>(Control root, string caption) where T : Control => Find<T>(root, input => input.AccessibleName == caption) ?? throw new InvalidOperationException("no input " + caption);
+
+    public static T? Find<T>(Control root) where T : Control => Find<T>(root, _ => true);
+
+    public static T? Find<T>(Control root, Func<T, bool> match) where T : Control =>
+        root.Controls.Cast<Control>().Select(child => child is T item && match(item) ? item : Find(child, match)).FirstOrDefault(item => item is not null);
+}
