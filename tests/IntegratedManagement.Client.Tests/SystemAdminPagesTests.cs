@@ -468,6 +468,55 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         Assert.Equal(old, (await api.GetAiBillingAccountAsync(1)).ApiKey);
     });
 
+    // ---- dialog rules ----
+
+    [Fact]
+    public void Role_permissions_check_a_menus_children_and_keep_the_parents_of_a_checked_child() => AdminUi.Run(() =>
+    {
+        RoleMenuNode Menu(long id, params RoleMenuNode[] children) => new(id, "m" + id, "/m" + id, [.. children]);
+        var menus = new List<RoleMenuNode> { Menu(1, Menu(2, Menu(3)), Menu(4)), Menu(5) };
+        var granted = new RolePermissions("all", "self", [5], new() { ["5"] = ["view"] });
+        using var dialog = new RolePermissionsDialog(menus, granted);
+        var tree = AdminUi.Find<TreeView>(dialog)!;
+        Assert.True(tree.Nodes[1].Checked);
+
+        tree.Nodes[0].Nodes[0].Checked = true;
+        tree.Nodes[1].Checked = false;
+
+        Assert.True(tree.Nodes[0].Nodes[0].Nodes[0].Checked);
+        Assert.False(tree.Nodes[0].Checked);
+        Assert.Equal([1L, 2L, 3L], dialog.Value.MenuPermissions);
+        Assert.Equal(("all", "self"), (dialog.Value.UserScope, dialog.Value.DataScope));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void A_new_user_needs_a_password_of_6_to_32_characters_but_an_edit_may_leave_it_blank() => AdminUi.Run(async () =>
+    {
+        var options = new UserManagementOptions([], [], [new RoleOption(2, "会计")]);
+        string? refusal = null;
+        using (var create = new ManagedUserDialog(options, null))
+        {
+            AdminUi.Answer<ManagedUserDialog>(dialog =>
+            {
+                AdminUi.Input<TextBox>(dialog, "用户名").Text = "zhang";
+                AdminUi.Input<TextBox>(dialog, "真实姓名").Text = "张三";
+                AdminUi.Input<TextBox>(dialog, "密码").Text = "12345";
+                AdminUi.AnswerBox(DialogResult.OK, box => { refusal = AdminUi.Message(box); AdminUi.Later(dialog.Close); });
+                AdminUi.Button(dialog, "保存").PerformClick();
+            });
+            Assert.Equal(DialogResult.Cancel, create.ShowDialog());
+        }
+        Assert.Equal("密码长度为 6 到 32 个字符。", refusal);
+
+        var user = new ManagedUser(7, "li", "李四", null, null, null, null, 2, "会计", "正常", "li@example.com", "13800000007");
+        using var edit = new ManagedUserDialog(options, user);
+        AdminUi.Answer<ManagedUserDialog>(dialog => AdminUi.Button(dialog, "保存").PerformClick());
+        Assert.Equal(DialogResult.OK, edit.ShowDialog());
+        Assert.Equal((7L, "", 2L, "正常"), (edit.Value.Id, edit.Value.Password, edit.Value.RoleId, edit.Value.Status));
+        await Task.CompletedTask;
+    });
+
     // ---- helpers ----
 
     /// <summary>The state a sign-in leaves (sign-in itself stops at the licence check), with the menus loaded as the main window loads them.</summary>
