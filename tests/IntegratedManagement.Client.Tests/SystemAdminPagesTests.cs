@@ -14,6 +14,12 @@ namespace IntegratedManagement.Client.Tests;
 [Collection(StandInCollection.Name)]
 public sealed class SystemAdminPagesTests(StandInServer server)
 {
+    /// <summary>
+    /// The users, roles and menus calls (ClientApi.3) are answered by the core's part of the stand-in,
+    /// which does not map them yet; these tests ran against a stand-in that did.
+    /// </summary>
+    private const string AwaitsCoreRoutes = "awaits the core's users, roles and menus routes in the stand-in";
+
     private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
 
     // ---- settings ----
@@ -138,6 +144,209 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.AnswerBox(DialogResult.Yes);
         AdminUi.CellClick(grid, "Delete", 0);
         await AdminUi.Until(async () => (await Positions(api)).All(item => item.Name != "出纳"));
+    });
+
+    // ---- users ----
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Users_list_and_search_by_keyword() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        await api.SaveManagedUserAsync(new ManagedUserInput(0, "qianqi", "qian1234", "钱七", null, null, null, "正常", "", ""));
+        var page = new UserManagementPage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Count() > 1);
+
+        AdminUi.Field<TextBox>(page, "_keyword").Text = "qianqi";
+        await AdminUi.ClickAsync(page, "搜索", () => Rows<ManagedUser>(grid).Select(row => row.Username).SequenceEqual(["qianqi"]));
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Users_add_and_edit_an_account() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new UserManagementPage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => grid.Rows.Count > 0);
+
+        AdminUi.Answer<ManagedUserDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, "用户名").Text = "wang";
+            AdminUi.Input<TextBox>(dialog, "密码").Text = "wang1234";
+            AdminUi.Input<TextBox>(dialog, "真实姓名").Text = "王五";
+            AdminUi.Button(dialog, "保存").PerformClick();
+        });
+        await AdminUi.ClickAsync(page, "新增用户", async () => (await UserAsync(api, "wang")) is { RealName: "王五" });
+
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "wang"));
+        AdminUi.Answer<ManagedUserDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "真实姓名").Text = "王五一"; AdminUi.Button(dialog, "保存").PerformClick(); });
+        AdminUi.CellClick(grid, "action", Rows<ManagedUser>(grid).ToList().FindIndex(row => row.Username == "wang"));
+        await AdminUi.Until(async () => (await UserAsync(api, "wang")) is { RealName: "王五一" });
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Users_disable_enable_and_delete_an_account() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        await api.SaveManagedUserAsync(new ManagedUserInput(0, "zhao", "zhao1234", "赵六", null, null, null, "正常", "", ""));
+        var page = new UserManagementPage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "zhao"));
+        int Row() => Rows<ManagedUser>(grid).ToList().FindIndex(row => row.Username == "zhao");
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "status", Row());
+        await AdminUi.Until(async () => (await UserAsync(api, "zhao"))?.Status == "禁用");
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "zhao" && row.Status == "禁用"));
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "status", Row());
+        await AdminUi.Until(async () => (await UserAsync(api, "zhao"))?.Status == "正常");
+
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "zhao" && row.Status == "正常"));
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "delete", Row());
+        await AdminUi.Until(async () => await UserAsync(api, "zhao") is null);
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Users_salary_and_commission_are_saved_for_the_account() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new UserManagementPage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "li"));
+        var row = Rows<ManagedUser>(grid).ToList().FindIndex(user => user.Username == "li");
+        var id = Rows<ManagedUser>(grid).ElementAt(row).Id;
+
+        AdminUi.Answer<SalaryDialog>(dialog => { AdminUi.Input<NumericUpDown>(dialog, "基本工资").Value = 6500m; AdminUi.Button(dialog, "保存").PerformClick(); });
+        AdminUi.CellClick(grid, "salary", row);
+        await AdminUi.Until(async () => (await api.GetUserSalaryAsync(id)).BaseSalary == 6500m);
+
+        AdminUi.Answer<CommissionDialog>(dialog => { AdminUi.Input<NumericUpDown>(dialog, "销售任务").Value = 120000m; AdminUi.Button(dialog, "保存").PerformClick(); });
+        AdminUi.CellClick(grid, "commission", row);
+        await AdminUi.Until(async () => (await api.GetUserCommissionAsync(id)).SalesTask == 120000m);
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void A_super_administrator_is_not_deleted_or_disabled_from_the_list() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new UserManagementPage(api, Admin);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.IsSuperAdmin));
+        var row = Rows<ManagedUser>(grid).ToList().FindIndex(user => user.IsSuperAdmin);
+        var user = Rows<ManagedUser>(grid).ElementAt(row);
+
+        AdminUi.CellClick(grid, "delete", row);
+        AdminUi.CellClick(grid, "status", row);
+        await Task.Delay(300);
+
+        Assert.Empty(Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name.Contains("MessageBox")));
+        Assert.Equal(user.Status, (await UserAsync(api, user.Username))!.Status);
+    });
+
+    // ---- roles ----
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Roles_list_add_edit_and_delete() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new RoleManagementPage(api);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "会计"));
+
+        AdminUi.Answer<ManagedRoleDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, "角色名称").Text = "出纳员";
+            AdminUi.Input<TextBox>(dialog, "角色编码").Text = "cashier";
+            AdminUi.Button(dialog, "保存").PerformClick();
+        });
+        await AdminUi.ClickAsync(page, "添加角色", () => Rows<ManagedRole>(grid).Any(row => row.Name == "出纳员" && row.Code == "cashier" && row.Status == 1));
+
+        AdminUi.Answer<ManagedRoleDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "描述").Text = "现金"; AdminUi.Button(dialog, "保存").PerformClick(); });
+        AdminUi.CellClick(grid, "op_edit", Rows<ManagedRole>(grid).ToList().FindIndex(row => row.Name == "出纳员"));
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "出纳员" && row.Description == "现金"));
+
+        AdminUi.AnswerBox(DialogResult.Yes);
+        AdminUi.CellClick(grid, "op_delete", Rows<ManagedRole>(grid).ToList().FindIndex(row => row.Name == "出纳员"));
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).All(row => row.Name != "出纳员"));
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Roles_permissions_are_saved_from_the_menu_tree() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new RoleManagementPage(api);
+        using var host = AdminUi.Host(page);
+        var grid = AdminUi.Field<DataGridView>(page, "_grid");
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "会计"));
+        var role = Rows<ManagedRole>(grid).Single(row => row.Name == "会计");
+        var menus = await api.GetRoleMenuTreeAsync();
+
+        AdminUi.Answer<RolePermissionsDialog>(dialog => { AdminUi.Find<TreeView>(dialog)!.Nodes[0].Checked = true; AdminUi.Button(dialog, "保存").PerformClick(); });
+        AdminUi.CellClick(grid, "op_permissions", Rows<ManagedRole>(grid).ToList().IndexOf(role));
+
+        await AdminUi.Until(async () => (await api.GetRolePermissionsAsync(role.Id)).MenuPermissions?.Contains(menus[0].Id) == true);
+    });
+
+    // ---- menus ----
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Menus_show_as_a_tree() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new MenuManagementPage(api);
+        using var host = AdminUi.Host(page);
+        var tree = AdminUi.Field<TreeView>(page, "_tree");
+        var menus = await api.GetManagedMenuTreeAsync();
+
+        await AdminUi.Until(() => tree.Nodes.Count == menus.Count);
+        var first = menus.OrderBy(menu => menu.Sort).First();
+        Assert.Equal(first.Name, tree.Nodes[0].Text);
+        Assert.Equal(first.Children.Count, tree.Nodes[0].Nodes.Count);
+    });
+
+    [Fact(Skip = AwaitsCoreRoutes)]
+    public void Menus_add_a_child_with_an_uploaded_icon_edit_and_delete_it() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new MenuManagementPage(api);
+        using var host = AdminUi.Host(page);
+        var tree = AdminUi.Field<TreeView>(page, "_tree");
+        await AdminUi.Until(() => tree.Nodes.Count > 0);
+        var parent = (ManagedMenuNode)tree.Nodes[0].Tag;
+        var icon = Path.Combine(Path.GetTempPath(), $"icon-{Guid.NewGuid():N}.png");
+        File.WriteAllBytes(icon, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAAAAADhZOFXAAAAE0lEQVR4nGP4zwCBDAz/0SBJIgB8BB/hqRvM5AAAAABJRU5ErkJggg=="));
+        tree.SelectedNode = tree.Nodes[0];
+
+        AdminUi.Answer<OrderActionDialog>(dialog =>
+        {
+            AdminUi.Input<TextBox>(dialog, "菜单名称").Text = "操作日志";
+            AdminUi.Input<TextBox>(dialog, "路由路径").Text = "/system/logs";
+            AdminUi.AnswerFile(icon);
+            AdminUi.Button(dialog, "上传图标").PerformClick();
+            AdminUi.Later(() => AdminUi.Button(dialog, "保存").PerformClick(), 1000);
+        });
+        await AdminUi.ClickAsync(page, "新增子菜单", async () => Flatten(await api.GetManagedMenuTreeAsync()).Any(menu => menu.Name == "操作日志"));
+        var added = Flatten(await api.GetManagedMenuTreeAsync()).Single(menu => menu.Name == "操作日志");
+        Assert.Equal((parent.Id, "/system/logs"), (added.ParentId, added.Path));
+        Assert.EndsWith(Path.GetFileName(icon), added.Icon);
+
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_loading") && Nodes(tree).Any(node => (node.Tag as ManagedMenuNode)?.Id == added.Id));
+        tree.SelectedNode = Nodes(tree).Single(node => (node.Tag as ManagedMenuNode)?.Id == added.Id);
+        AdminUi.Answer<OrderActionDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "菜单名称").Text = "审计日志"; AdminUi.Button(dialog, "保存").PerformClick(); });
+        await AdminUi.ClickAsync(page, "编辑", async () => Flatten(await api.GetManagedMenuTreeAsync()).Any(menu => menu.Id == added.Id && menu.Name == "审计日志"));
+
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_loading") && Nodes(tree).Any(node => (node.Tag as ManagedMenuNode)?.Name == "审计日志"));
+        tree.SelectedNode = Nodes(tree).Single(node => (node.Tag as ManagedMenuNode)?.Id == added.Id);
+        AdminUi.AnswerBox(DialogResult.Yes);
+        await AdminUi.ClickAsync(page, "删除", async () => Flatten(await api.GetManagedMenuTreeAsync()).All(menu => menu.Id != added.Id));
     });
 
     // ---- knowledge base ----
@@ -539,6 +748,11 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         using var http = new HttpClient();
         return System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync(server.Url + "/stand-in/ai-recharges"))!.AsArray().Select(order => order!).ToList();
     }
+
+    private static async Task<ManagedUser?> UserAsync(ClientApi api, string username) =>
+        (await api.GetManagedUsersAsync(username, null, 1, 100)).Data.SingleOrDefault(user => user.Username == username);
+
+    private static IEnumerable<ManagedMenuNode> Flatten(IEnumerable<ManagedMenuNode> menus) => menus.SelectMany(menu => Flatten(menu.Children ?? []).Prepend(menu));
 
     private static async Task<List<PositionItem>> Positions(ClientApi api) => (await api.GetPositionsAsync(null, null, 1, 100)).Data;
 
