@@ -11,8 +11,8 @@ namespace StandIn.Server;
 public static partial class Routes
 {
     /// <summary>
-    /// ClientApi sends a write whose route is not rooted under the inventory area, so the writes of
-    /// these route getters arrive there; their reads are sent as written.
+    /// ClientApi sends a write whose route names no api path under the inventory area (its Route), so
+    /// the writes of these route getters arrive there; their reads are sent as written.
     /// </summary>
     const string Workspace = "/api/desktop/inventory";
 
