@@ -15,5 +15,12 @@ public static partial class Routes
         MapSystemAdmin(app, store);
         MapLogisticsInfo(app, store);
         MapGateway(app, store);
+        MapAttendance(app, store);
+        MapCustomerPages(app, store);
+        MapSalary(app, store);
+        MapDashboard(app, store);
+        MapExpenses(app, store);
+        MapArchives(app, store);
+        MapFinanceBooks(app, store);
     }
 }

@@ -14,12 +14,6 @@ namespace IntegratedManagement.Client.Tests;
 [Collection(StandInCollection.Name)]
 public sealed class SystemAdminPagesTests(StandInServer server)
 {
-    /// <summary>
-    /// The users, roles and menus calls (ClientApi.3) are answered by the core's part of the stand-in,
-    /// which does not map them yet; these tests ran against a stand-in that did.
-    /// </summary>
-    private const string AwaitsCoreRoutes = "awaits the core's users, roles and menus routes in the stand-in";
-
     private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
 
     // ---- settings ----
@@ -80,6 +74,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.AnswerBox(DialogResult.Yes);
         AdminUi.Raise(tree, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, tree.ClientSize.Width - 10, node.Bounds.Top + 5, 0));
         await AdminUi.Until(async () => (await api.GetDepartmentsAsync()).All(item => item.Name != "测试二部"));
+        await AdminUi.Until(() => !AdminUi.Field<bool>(page, "_loading") && Nodes(tree).All(node => node.Text != "测试二部"));
     });
 
     [Fact]
@@ -144,11 +139,12 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.AnswerBox(DialogResult.Yes);
         AdminUi.CellClick(grid, "Delete", 0);
         await AdminUi.Until(async () => (await Positions(api)).All(item => item.Name != "出纳"));
+        await AdminUi.Until(() => Rows<PositionItem>(grid).All(row => row.Name != "出纳"));
     });
 
     // ---- users ----
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Users_list_and_search_by_keyword() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -162,7 +158,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         await AdminUi.ClickAsync(page, "搜索", () => Rows<ManagedUser>(grid).Select(row => row.Username).SequenceEqual(["qianqi"]));
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Users_add_and_edit_an_account() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -184,9 +180,10 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.Answer<ManagedUserDialog>(dialog => { AdminUi.Input<TextBox>(dialog, "真实姓名").Text = "王五一"; AdminUi.Button(dialog, "保存").PerformClick(); });
         AdminUi.CellClick(grid, "action", Rows<ManagedUser>(grid).ToList().FindIndex(row => row.Username == "wang"));
         await AdminUi.Until(async () => (await UserAsync(api, "wang")) is { RealName: "王五一" });
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.RealName == "王五一"));
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Users_disable_enable_and_delete_an_account() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -209,9 +206,10 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.AnswerBox(DialogResult.Yes);
         AdminUi.CellClick(grid, "delete", Row());
         await AdminUi.Until(async () => await UserAsync(api, "zhao") is null);
+        await AdminUi.Until(() => Rows<ManagedUser>(grid).All(row => row.Username != "zhao"));
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Users_salary_and_commission_are_saved_for_the_account() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -231,7 +229,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         await AdminUi.Until(async () => (await api.GetUserCommissionAsync(id)).SalesTask == 120000m);
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void A_super_administrator_is_not_deleted_or_disabled_from_the_list() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -252,14 +250,14 @@ public sealed class SystemAdminPagesTests(StandInServer server)
 
     // ---- roles ----
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Roles_list_add_edit_and_delete() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
         var page = new RoleManagementPage(api);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
-        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "会计"));
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "财务主管"));
 
         AdminUi.Answer<ManagedRoleDialog>(dialog =>
         {
@@ -278,15 +276,15 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         await AdminUi.Until(() => Rows<ManagedRole>(grid).All(row => row.Name != "出纳员"));
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Roles_permissions_are_saved_from_the_menu_tree() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
         var page = new RoleManagementPage(api);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
-        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "会计"));
-        var role = Rows<ManagedRole>(grid).Single(row => row.Name == "会计");
+        await AdminUi.Until(() => Rows<ManagedRole>(grid).Any(row => row.Name == "财务主管"));
+        var role = Rows<ManagedRole>(grid).Single(row => row.Name == "财务主管");
         var menus = await api.GetRoleMenuTreeAsync();
 
         AdminUi.Answer<RolePermissionsDialog>(dialog => { AdminUi.Find<TreeView>(dialog)!.Nodes[0].Checked = true; AdminUi.Button(dialog, "保存").PerformClick(); });
@@ -297,7 +295,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
 
     // ---- menus ----
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Menus_show_as_a_tree() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -312,7 +310,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         Assert.Equal(first.Children.Count, tree.Nodes[0].Nodes.Count);
     });
 
-    [Fact(Skip = AwaitsCoreRoutes)]
+    [Fact]
     public void Menus_add_a_child_with_an_uploaded_icon_edit_and_delete_it() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -347,6 +345,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         tree.SelectedNode = Nodes(tree).Single(node => (node.Tag as ManagedMenuNode)?.Id == added.Id);
         AdminUi.AnswerBox(DialogResult.Yes);
         await AdminUi.ClickAsync(page, "删除", async () => Flatten(await api.GetManagedMenuTreeAsync()).All(menu => menu.Id != added.Id));
+        await AdminUi.Until(() => Nodes(tree).All(node => (node.Tag as ManagedMenuNode)?.Id != added.Id));
     });
 
     // ---- knowledge base ----
@@ -764,38 +763,32 @@ public sealed class SystemAdminPagesTests(StandInServer server)
 }
 
 /// <summary>
-/// Runs page tests on the one UI thread and answers the windows they open. Mono's Windows Forms
-/// runs the message loop of the first thread that uses it and no other, so that thread is started
-/// when the test assembly loads, before any test makes a control, and every page test runs there.
+/// Runs page tests on the one UI thread of the window tests and answers the windows they open.
+/// Mono's Windows Forms runs the message loop of the first thread that uses it and no other, so
+/// these tests post to the thread DashUi starts when the test assembly loads.
 /// </summary>
 internal static class AdminUi
 {
-    private static Control _marshal = null!;
-    private static ExceptionDispatchInfo? _handlerFailure;
-
-    /// <summary>The answers still waiting for their window; a test's leftovers are dropped when it ends.</summary>
-    private static readonly List<IDisposable> Pending = [];
-
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void StartUiThread()
+    private static readonly Lazy<Control> Loop = new(() =>
     {
-        using var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        Control marshal = null!;
+        DashUi.Context.Send(_ =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             // An exception thrown in an event handler (an answer, say) fails the test rather than
             // showing the framework's error window, which would wait for a click.
             Application.ThreadException += (_, e) => _handlerFailure ??= ExceptionDispatchInfo.Capture(e.Exception);
-            _marshal = new Control();
-            _marshal.CreateControl();
-            _ = _marshal.Handle;
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true, Name = "UI" };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-    }
+            marshal = new Control();
+            _ = marshal.Handle;
+        }, null);
+        return marshal;
+    });
+
+    private static Control _marshal => Loop.Value;
+    private static ExceptionDispatchInfo? _handlerFailure;
+
+    /// <summary>The answers still waiting for their window; a test's leftovers are dropped when it ends.</summary>
+    private static readonly List<Waiting> Pending = [];
+    private static readonly HashSet<Form> Answered = [];
 
     public static void Run(Func<Task> body)
     {
@@ -812,8 +805,10 @@ internal static class AdminUi
         if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
         {
             // A window nobody answered holds the loop; closing it lets the next test run.
+            var open = "";
+            _marshal.Invoke(new Action(() => open = string.Join(", ", Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).Select(form => $"{form.GetType().Name} '{form.Text}' {Message(form)}"))));
             _marshal.BeginInvoke(new Action(CloseWindows));
-            throw new TimeoutException("the UI test did not finish");
+            throw new TimeoutException("the UI test did not finish; open: " + open);
         }
         done.Task.Result?.Throw();
     }
@@ -824,6 +819,7 @@ internal static class AdminUi
         foreach (var answer in Pending.ToList())
             answer.Dispose();
         Pending.Clear();
+        Answered.Clear();
         foreach (var form in Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList())
             form.Dispose();
     }
@@ -843,23 +839,65 @@ internal static class AdminUi
 
     public static void Answer<T>(Func<T, bool> match, Action<T> act) where T : Form
     {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        Waiting? waiting = null;
+        void Look()
         {
-            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => !item.InvokeRequired && item.Visible && match(item));
+            // Answers are given in the order they were asked for, as their windows open.
+            if (waiting!.Done || Pending.First(item => item.Answers) != waiting)
+                return;
+            var form = Application.OpenForms.OfType<T>().FirstOrDefault(item => !item.InvokeRequired && item.Visible && !Answered.Contains(item) && match(item));
             if (form is null)
                 return;
-            Pending.Remove(timer);
-            timer.Dispose();
+            // A window closes a moment after its answer; meanwhile no other answer may take it.
+            Answered.Add(form);
+            waiting.Dispose();
             act(form);
-        };
-        Pending.Add(timer);
-        timer.Start();
+        }
+        waiting = new Waiting(Look, true);
+    }
+
+    /// <summary>
+    /// An answer still waiting for its window. It looks every 50 ms from a pool thread through the
+    /// UI thread's invoke queue: Mono sometimes fires neither timers nor idle turns in the loop of a
+    /// message box shown over a page, but it still runs what is invoked.
+    /// </summary>
+    private sealed class Waiting : IDisposable
+    {
+        private readonly System.Threading.Timer _timer;
+
+        public Waiting(Action look, bool answers)
+        {
+            Answers = answers;
+            Pending.Add(this);
+            _timer = new System.Threading.Timer(_ => { if (!Done) _marshal.BeginInvoke(look); }, null, 50, 50);
+        }
+
+        public bool Done { get; private set; }
+
+        /// <summary>Whether this answers a window (else it runs an action later).</summary>
+        public bool Answers { get; }
+
+        public void Dispose()
+        {
+            Done = true;
+            Pending.Remove(this);
+            _timer.Dispose();
+        }
     }
 
     /// <summary>Answers the next message box; seen gets the box (its title is its Text).</summary>
     public static void AnswerBox(DialogResult result, Action<Form>? seen = null) =>
-        Answer<Form>(form => form.GetType().Name.Contains("MessageBox"), box => { seen?.Invoke(box); box.DialogResult = result; });
+        Answer<Form>(form => form.GetType().Name.Contains("MessageBox"), box => { seen?.Invoke(box); Close(box, result); });
+
+    /// <summary>
+    /// Gives the box its result; a box caught as it shows resets the result when its loop starts,
+    /// so it is given again until it closes.
+    /// </summary>
+    private static void Close(Form box, DialogResult result)
+    {
+        box.DialogResult = result;
+        Later(() => { if (!box.IsDisposed && box.Visible) Close(box, result); }, 200);
+    }
 
     /// <summary>Picks the file in the next file dialog, as a user types its name and opens it.</summary>
     public static void AnswerFile(string file) =>
@@ -879,10 +917,16 @@ internal static class AdminUi
 
     public static void Later(Func<Task> act, int milliseconds = 100)
     {
-        var timer = new System.Windows.Forms.Timer { Interval = milliseconds };
-        timer.Tick += async (_, _) => { Pending.Remove(timer); timer.Dispose(); await act(); };
-        Pending.Add(timer);
-        timer.Start();
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        Waiting? waiting = null;
+        async void Look()
+        {
+            if (waiting!.Done || stopwatch.ElapsedMilliseconds < milliseconds)
+                return;
+            waiting.Dispose();
+            await act();
+        }
+        waiting = new Waiting(Look, false);
     }
 
     public static async Task ClickAsync(Control root, string text, Func<bool> done) => await ClickAsync(root, text, () => Task.FromResult(done()));

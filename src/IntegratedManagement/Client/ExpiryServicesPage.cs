@@ -82,7 +82,7 @@ internal sealed class ExpiryServicesPage : UserControl
             // If no scope is selected, the scope falls back to "module"; if no status is selected,
             // it is sent as null.
             var result = await _api.GetExpiryServicesAsync(_activeType, (_scope.SelectedItem as FilterOption)?.Value ?? "module", _activeStat,
-                _keyword.Text.Trim(), (_status.SelectedItem as FilterOption)?.Value, startDate, endDate, _page, _limit, manageUserId: (_manager.SelectedItem as ManagerOption)?.Id);
+                _keyword.Text.Trim(), (_status.SelectedItem as FilterOption)?.Value, startDate, endDate, _page, _limit, managerId: (_manager.SelectedItem as ManagerOption)?.Id);
             _rows = result.Items; _total = result.Total; _pager.Update(_total, _page, _limit);
             _statValues[0].Text = result.Year.ToString("N0"); _statValues[1].Text = result.Month.ToString("N0"); _statValues[2].Text = result.Overdue.ToString("N0");
             // Columns are rebuilt on each load because the column set depends on _activeType,
@@ -147,14 +147,21 @@ internal sealed class ExpiryServicesPage : UserControl
     /// Name carries the action key that CellContentClick matches on, while HeaderText is what the
     /// user sees. UseColumnTextForLinkValue makes every row show the same link text.
     /// </summary>
-    private void LinkCol(string header, string text) => _grid.Columns.Add(new DataGridViewLinkColumn { Name = header, HeaderText = header == "续费催办" ? "记录数" : "All", Text = text, UseColumnTextForLinkValue = true, FillWeight = 52, MinimumWidth = header == "续费催办" ? 84 : 64, LinkColor = header == "归档" ? Color.FromArgb(224, 98, 99) : ReferenceUi.Blue, ActiveLinkColor = ReferenceUi.Blue, VisitedLinkColor = ReferenceUi.Blue, LinkBehavior = LinkBehavior.NeverUnderline });
+    private void LinkCol(string header, string text)
+    {
+        // The link look is set once the column is in the grid: Mono's setters reach into the grid.
+        var column = new DataGridViewLinkColumn { Name = header, HeaderText = header == "续费催办" ? "记录数" : "All", FillWeight = 52, MinimumWidth = header == "续费催办" ? 84 : 64 };
+        _grid.Columns.Add(column);
+        column.Text = text; column.UseColumnTextForLinkValue = true;
+        column.LinkColor = header == "归档" ? Color.FromArgb(224, 98, 99) : ReferenceUi.Blue; column.ActiveLinkColor = ReferenceUi.Blue; column.VisitedLinkColor = ReferenceUi.Blue; column.LinkBehavior = LinkBehavior.NeverUnderline;
+    }
     private async Task ShowFollowsAsync(ExpiryServiceRow row)
     {
         using var dialog = new Form { Text = "续费催办记录", Width = 560, Height = 510, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, BackColor = Color.White };
         var target = new Label { Text = "目标主体：" + (string.IsNullOrWhiteSpace(row.CompanyName) ? row.Applicant : row.CompanyName), Dock = DockStyle.Top, Height = 34, Padding = new Padding(16, 12, 0, 0), ForeColor = Color.FromArgb(52, 64, 84) };
         var records = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
-        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "时间", DataPropertyName = "Name", FillWeight = 85 });
-        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "记录人", DataPropertyName = "UserName", FillWeight = 170 });
+        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "时间", DataPropertyName = nameof(ExpiryServiceFollow.Date), FillWeight = 85 });
+        records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "记录人", DataPropertyName = nameof(ExpiryServiceFollow.OperatorName), FillWeight = 170 });
         records.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "内容", DataPropertyName = "Content", FillWeight = 70 });
         // If loading fails, the dialog still opens with an empty list, so a new record can still
         // be saved.
