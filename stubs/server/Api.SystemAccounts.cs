@@ -4,7 +4,8 @@ namespace StandIn.Server;
 
 /// <summary>
 /// The answers of user, role and menu management (ClientApi.3 under the REST helpers' inventory
-/// area). Users are the stored "users" rows (status 1 or 0, shown as 正常 or 禁用), roles the "roles"
+/// area). Users are the stored "users" rows (status 1 or 0, shown as 正常 or 禁用; a status stored as a
+/// word is shown as it is), roles the "roles"
 /// rows with their permissions, menus the stored "menus" tree (children nested in their parent).
 /// </summary>
 public static partial class Api
@@ -28,7 +29,7 @@ public static partial class Api
         var row = user.DeepClone().AsObject();
         row.Remove("password");
         row["realName"] = user["name"]?.DeepClone();
-        row["status"] = FieldInt(user, "status") == 0 ? Disabled : Enabled;
+        row["status"] = FieldInt(user, "status") is { } status ? status == 0 ? Disabled : Enabled : FieldText(user, "status");
         return row;
     }
 

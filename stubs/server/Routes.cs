@@ -17,10 +17,12 @@ public static partial class Routes
         MapGateway(app, store);
         MapAttendance(app, store);
         MapCustomerPages(app, store);
+        MapTickets(app, store);
+        MapOrders(app, store);
+        MapArchives(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
         MapExpenses(app, store);
-        MapArchives(app, store);
         MapFinanceBooks(app, store);
     }
 }

@@ -78,7 +78,7 @@ internal sealed partial class OrderManagementPage : UserControl
         if (_grid.Rows[e.RowIndex].DataBoundItem is not OrderManagement.OrderItem order)
             return;
         // In batch mode every cell click goes to D and the action buttons are not hit-tested.
-        if (_batch != string.Empty)
+        if (_batch != baa.dvb.fH())
         {
             D(order);
             return;
@@ -146,6 +146,9 @@ internal sealed partial class OrderManagementPage : UserControl
 
         string html = string.Empty;
         bool previewReady = false;
+        // The editor fills the content from the chosen template and sends the contract.
+        var editor = new ContractEditor { page = this, order = order, dialog = dialog, template = template, day = day, content = content, remark = remark, preview = preview };
+        template.SelectedIndexChanged += editor.TemplateChanged;
         template.SelectedIndexChanged += (_, _) => dialog.ReportStatus("");
         content.Leave += (_, _) => dialog.Refresh();
         template.SelectedIndex = 0;
@@ -166,7 +169,7 @@ internal sealed partial class OrderManagementPage : UserControl
             template.SelectedIndex >= 0 && day.Value > DateTime.Today &&
             day.Value <= DateTime.Today.AddYears(1) &&
             !string.IsNullOrWhiteSpace(content.Text) &&
-            remark.Text.Trim().Length <= 500;
+            remark.Text.Trim().Length <= 500 && await editor.GenerateContract();
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
         if (_detailHost.Visible) await A(order.Id, 1);
@@ -182,14 +185,6 @@ internal sealed partial class OrderManagementPage : UserControl
     {
         if (_options == null || !item.CanEdit) return;
         await A(N);
-    }
-
-    private async Task CreateExpenseRequestAsync(OrderManagement.OrderItem order)
-    {
-        using ExpenseRequestEditor editor = new(_api, null, order.CustomerId, order.Customer, order.Id);
-        await editor.LoadOptionsAsync();
-        if (editor.ShowDialog(this) == DialogResult.OK && _detailHost.Visible)
-            await A(order.Id, 3);
     }
 
     private IEnumerable<(string Action, Rectangle Rect)> A(OrderManagement.OrderItem row, Rectangle box)
