@@ -4,8 +4,7 @@ namespace StandIn.Server;
 /// The routes the expense pages call that the logistics-info and gateway routes do not answer:
 /// the employee options (ClientApi.GetEmployeeOptionsAsync asks the REST helpers' inventory area
 /// root with a query), which is also the user management list (GetManagedUsersAsync, answered by
-/// Api.ManagedUsers of the system area). The ticket pages' stand-in answers the same endpoint: one of the two stays.
-/// Asked with a year, the same root is the finance ledger (FinanceLedgerPage's GetFinanceLedgerAsync),
+/// Api.ManagedUsers of the system area) and the ticket pages' employee list. Asked with a year, the same root is the finance ledger (FinanceLedgerPage's GetFinanceLedgerAsync),
 /// and with a month the attendance management view (Routes.Attendance.cs).
 /// </summary>
 public static partial class Routes
