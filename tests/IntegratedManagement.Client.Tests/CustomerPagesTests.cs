@@ -92,9 +92,13 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         Ui.Answer<CustomerBatchTransferDialog>(dialog =>
         {
             var target = Ui.Field<ComboBox>(dialog, "_target");
-            Ui.Field<ComboBox>(dialog, "_mode").SelectedIndex = 1;
-            _ = Ui.Until(() => target.Items.Cast<object>().Any(item => item is CustomerManagerOption { Id: 81 }))
-                .ContinueWith(_ => Ui.Find<Button>(dialog, button => button.Text == "asM")!.PerformClick(), TaskScheduler.FromCurrentSynchronizationContext());
+            // The agent mode is picked once the dialog's own load has set the manager mode.
+            _ = Ui.Until(() => Ui.Field<object>(dialog, "_managers") is not null).ContinueWith(async _ =>
+            {
+                Ui.Field<ComboBox>(dialog, "_mode").SelectedIndex = 1;
+                await Ui.Until(() => target.Items.Cast<object>().Any(item => item is CustomerManagerOption { Id: 81 }));
+                Ui.Find<Button>(dialog, button => button.Text == "asM")!.PerformClick();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         });
         await Ui.ClickAsync(page, "批量转交", () => Rows(page).Any(row => row.Id == moved && row.AgentCompanyName == "信达代理记账"));
 
