@@ -10,12 +10,13 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
-        MapAttendance(app, store);
-        MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
-        MapGateway(app, store);
+        MapSystemAdmin(app, store);
         MapLogisticsInfo(app, store);
+        MapGateway(app, store);
+        MapAttendance(app, store);
+        MapCustomerPages(app, store);
         MapTickets(app, store);
         MapOrders(app, store);
         MapArchives(app, store);
