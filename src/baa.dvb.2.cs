@@ -1542,7 +1542,6 @@ internal partial class baa
         internal static string UL() => nameof(UL);
         internal static string VB() => nameof(VB);
         internal static string aDT() => nameof(aDT);
-        internal static string aDn() => nameof(aDn);
         internal static string aDs() => nameof(aDs);
         internal static string aGY() => nameof(aGY);
         internal static string aGZ() => nameof(aGZ);
@@ -1578,7 +1577,6 @@ internal partial class baa
         internal static string amE() => nameof(amE);
         internal static string amF() => nameof(amF);
         internal static string amG() => nameof(amG);
-        internal static string amM() => nameof(amM);
         internal static string amU() => nameof(amU);
         internal static string amm() => nameof(amm);
         internal static string amq() => nameof(amq);
