@@ -1280,5 +1280,36 @@ internal partial class baa
         internal static string jw() => nameof(jw);
         internal static string rl() => nameof(rl);
         internal static string vm() => nameof(vm);
+        internal static string BFJ() => nameof(BFJ);
+        internal static string BFK() => nameof(BFK);
+        internal static string BFL() => nameof(BFL);
+        internal static string BFM() => nameof(BFM);
+        internal static string BFN() => nameof(BFN);
+        internal static string BFO() => nameof(BFO);
+        internal static string BFP() => nameof(BFP);
+        internal static string BFQ() => nameof(BFQ);
+        internal static string BFR() => nameof(BFR);
+        internal static string BFS() => nameof(BFS);
+        internal static string BFT() => nameof(BFT);
+        internal static string BFU() => nameof(BFU);
+        internal static string BFV() => nameof(BFV);
+        internal static string BFW() => nameof(BFW);
+        internal static string BFi() => nameof(BFi);
+        internal static string BFj() => nameof(BFj);
+        internal static string BFk() => nameof(BFk);
+        internal static string BFl() => nameof(BFl);
+        internal static string BFm() => nameof(BFm);
+        internal static string BFn() => nameof(BFn);
+        internal static string BFo() => nameof(BFo);
+        internal static string BFp() => nameof(BFp);
+        internal static string BFq() => nameof(BFq);
+        internal static string BFr() => nameof(BFr);
+        internal static string BFs() => nameof(BFs);
+        internal static string BFt() => nameof(BFt);
+        internal static string BFu() => nameof(BFu);
+        internal static string BFv() => nameof(BFv);
+        internal static string BFw() => nameof(BFw);
+        internal static string aVH() => nameof(aVH);
+        internal static string aVR() => nameof(aVR);
     }
 }

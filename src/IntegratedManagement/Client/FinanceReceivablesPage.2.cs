@@ -155,46 +155,6 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         };
     }
 
-    public async Task LoadDataAsync()
-    {
-        var agents = await FinanceApi.GetAsync<List<string>>("receivables/filters/agents");
-        // A failed or null response leaves the combo with only its "all" entry.
-        var agentNames = agents.IsSuccess && agents.Value != null ? agents.Value : new List<string>();
-        FillCombo(_agent, "전체 대행사", agentNames);
-        var receiptStatuses = await FinanceApi.GetAsync<List<string>>("receivables/filters/receipt-statuses");
-        var receiptStatusNames = receiptStatuses.IsSuccess && receiptStatuses.Value != null ? receiptStatuses.Value : new List<string>();
-        FillCombo(_receiptStatus, "영업상태", receiptStatusNames);
-        // The list is loaded before the tab counts and loaded again after the tab texts and styles
-        // are updated.
-        await RefreshListAsync();
-        var counts = await FinanceApi.GetAsync<Dictionary<string, int>>("receivables/tab-counts?year=" + _month.Value.Year + "&month=" + _month.Value.Month + "&agentId=" + SelectedId(_agent) + "&status=" + ((_status.SelectedItem as FinanceReceivablesPage.Option)?.Value ?? "") + "&receiptStatus=" + ((_receiptStatus.SelectedItem as FinanceReceivablesPage.Option)?.Value ?? "") + "&sort=" + ((_sort.SelectedItem as FinanceReceivablesPage.Option)?.Value ?? ""));
-        var countMap = ((counts.IsSuccess && counts.Value != null)
-            ? counts.Value
-            : new Dictionary<string, int>());
-        for (int t = 0; t < 4; t++)
-        {
-            // Tab index to count key: 0 → 인보이스요청, 1 → 인보이스완료, 2 → 보관, 3 → 여신한도 초과. The count tabs
-            // are assumed to be at these positions.
-            var key = ((t == 0)
-                ? "인보이스요청"
-                : (t == 1)
-                ? "인보이스완료"
-                : (t != 2)
-                    ? "여신한도 초과"
-                    : "보관");
-            // Empty tab slots are skipped. A key absent from the response shows as 0.
-            if (_tabs[t] != null)
-            {
-                int count = countMap.TryGetValue(key, out var value)
-                    ? value
-                    : 0;
-                _tabs[t].Text = key + " " + count;
-            }
-        }
-        UpdateTabStyles();
-        await RefreshListAsync();
-    }
-
     private static void FillCombo(ComboBox box, string allLabel, IEnumerable<string> values)
     {
         var selected = (box.SelectedItem as FinanceReceivablesPage.Option)?.Value ?? "";
@@ -270,83 +230,6 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         form.ShowDialog(FindForm());
     }
 
-    private async Task RefreshListAsync()
-    {
-        var status = SelectedStatus();
-        var query = $"receivables?year={_month.Value.Year}&month={_month.Value.Month}";
-        if (_month.Value.Year == DateTime.Today.Year && _month.Value.Month == DateTime.Today.Month)
-            query += "&prioritizeCurrentMonth=true";
-        // A null status is sent as "거래발생" and a missing sort as "recent". A null agent id prints
-        // as an empty agentId value.
-        var result = await FinanceApi.GetAsync<ReceivablePage>($"{query}&agentId={SelectedId(_agent)}&status={Uri.EscapeDataString(status ?? "거래발생")}&sort={(_sort.SelectedItem as FinanceReceivablesPage.Option)?.Value ?? "recent"}");
-        // On failure the previous _data and grid contents stay as they were.
-        if (!result.IsSuccess) return;
-        _data = result.Value ?? new ReceivablePage();
-        _grid.DataSource = _data.List;
-        // These lookups need columns named "_detail", "balance" and "overdueAmount" to exist, or
-        // the indexer yields null and the assignment throws.
-        _grid.Columns["_detail"].Visible =
-            !(_activeTab == "정상");
-        _grid.Columns["balance"].Visible =
-            !(_activeTab == "여신한도 초과");
-        _grid.Columns["overdueAmount"].Visible =
-            !(_activeTab == "여신한도 초과");
-        _grid.Columns["balance"].HeaderText =
-            (_activeTab == "정상")
-            ? "매출금액"
-            : "잔액";
-        _grid.Columns["overdueAmount"].HeaderText =
-            (_activeTab == "정상")
-            ? "수금예정"
-            : "연체금액";
-    }
-
-    private async Task ShowOrderDetailAsync(ReceivableRow selected)
-    {
-        var result = await FinanceApi.GetAsync<ReceivableOrderDetail>($"receivables/{selected.Id}/orders");
-        if (!result.IsSuccess) return;
-        var detail = result.Value ?? new ReceivableOrderDetail();
-        var html = new StringBuilder("<html><head><meta charset=\"utf-8\"><style>body{font-family:'Malgun Gothic',sans-serif;padding:24px;color:#111827}dl{display:grid;grid-template-columns:120px 1fr;gap:9px 18px}dt{color:#64748b}dd{margin:0}</style></head><body><h2>" + WebUtility.HtmlEncode(detail.CompanyName) + "</h2><dl>");
-        var fields = new (string Label, string Value)[]
-        {
-            ("영업명", detail.RecordName),
-            ("대행사", detail.AgentName),
-            ("발행일", detail.IssueDate?.ToString("G") ?? "")
-        };
-        foreach (var field in fields)
-        {
-            // Labels are fixed strings and go in unencoded. Only the values are HTML-encoded.
-            html.Append("<dt>" + field.Label + "</dt><dd>" + WebUtility.HtmlEncode(field.Value ?? "") + "</dd>");
-        }
-        html.Append("</dl><div style=\"margin:24px 0 12px;border:1px solid #d8dee8;border-top:3px solid #3168e4;border-radius:8px;padding:14px 5px 5px;overflow:hidden\"><strong>영업 정보</strong><div style=\"margin-top:9px;padding:0 10px;text-align:right;color:#96a2b5;font-size:12px\">* 금액 단위는 원 입니다.</div><div style=\"overflow:hidden;margin-top:8px\">");
-        // A blank record name adds a warning block above the table. The table itself is still
-        // written.
-        if (string.IsNullOrWhiteSpace(detail.RecordName)) html.Append("<p style=\"margin:0 12px 10px;padding:10px 12px;border-left:4px solid #f87171;background:#fff5f5;color:#b91c1c\">영업 기회명이 비어 있어 출력 결과가 올바르지 않을 수 있습니다.<br />OBLAREL 기존 영업등록 내용 중 영업 기회명이 비어 있는 건입니다.<br />OBLAREL 수정 후 다시 출력해 주세요.</p>");
-        html.Append("<table style=\"width:100%;border-collapse:collapse;margin-top:8px;font-size:12.5px\"><thead><tr style=\"background:#eef3f8;color:#334155\"><th style=\"border-top:1px solid #d8dee8;border-bottom:1px solid #d8dee8;padding:9px\">영업 기회명</th><th style=\"border-top:1px solid #d8dee8;border-bottom:1px solid #d8dee8;padding:9px\">영업담당자</th><th style=\"border-top:1px solid #d8dee8;border-bottom:1px solid #d8dee8;padding:9px\">주문번호</th><th style=\"border-top:1px solid #d8dee8;border-bottom:1px solid #d8dee8;padding:9px\">재발행 여부</th></tr></thead><tbody><tr><td style=\"border-bottom:1px solid #e2e8f0;padding:10px\">" + WebUtility.HtmlEncode(detail.RecordName ?? "") + "</td><td style=\"border-bottom:1px solid #e2e8f0;padding:10px\">" + WebUtility.HtmlEncode(detail.AssignedUserName ?? "") + "</td><td style=\"border-bottom:1px solid #e2e8f0;padding:10px\">" + WebUtility.HtmlEncode(detail.OrderNo ?? "") + "</td><td style=\"border-bottom:1px solid #e2e8f0;padding:10px\">" + (detail.ReissueYn ? "예" : "아니오") + "</td></tr></tbody></table></div></div></body></html>");
-        // Invalid file-name characters become '_'. The company name is trimmed after sanitising
-        // and the record name before. The same company and record always map to the same file,
-        // which is overwritten each time.
-        var path = FinanceApp.TempDir + "/Receivable_" + SafeFileName(detail.CompanyName ?? "").Trim() + "_" + SafeFileName((detail.RecordName ?? "").Trim()) + ".html";
-        await File.WriteAllTextAsync(path, html.ToString());
-        var viewer = new Form
-        {
-            Text = detail.CompanyName,
-            Width = 900,
-            Height = 700,
-            StartPosition = FormStartPosition.CenterParent,
-            BackColor = Color.White
-        };
-        var browser = new WebView2 { Dock = DockStyle.Fill };
-        viewer.Controls.Add(browser);
-        viewer.Show(FindForm());
-        // Yielding lets the message loop process the viewer's Show before the WebView2 environment
-        // is created.
-        await Task.Yield();
-        await browser.EnsureCoreWebView2Async();
-        // new Uri throws for a relative path, so TempDir has to yield an absolute path here.
-        browser.Source = new Uri(path);
-    }
-
     private async Task ExportInvoiceListAsync()
     {
         // An empty list warns and returns before any file dialog is shown.
@@ -391,22 +274,13 @@ internal sealed partial class FinanceReceivablesPage : UserControl
     {
         var sb = new StringBuilder("<!doctype html><html lang=\"ko\"><head><meta charset=\"utf-8\"><style>body{font-family:'Malgun Gothic',sans-serif;margin:24px;color:#111}h1{font-size:18px;margin:0 0 14px}table{width:100%;border-collapse:collapse}th,td{border:1px solid #111;text-align:center;padding:7px;font-size:12px}.num{text-align:right}tfoot td{font-weight:bold;background:#f4f4f5}@media print{a{display:none}}</style></head><body><h1>[" + System.Net.WebUtility.HtmlEncode(bills.CompanyName) + "]</h1><table><thead><tr><th style=\"width:34%\">항목명</th><th style=\"width:18%\">금액</th><th style=\"width:18%\">수금</th><th style=\"width:16%\">잔액</th><th>수금예정일/결제형태</th></tr></thead><tbody>");
         foreach (var t in bills.Bills)
-            sb.Append("<tr><td>" + System.Net.WebUtility.HtmlEncode(t.Date) + " | " + System.Net.WebUtility.HtmlEncode(t.OrderName) + "</td><td class=\"num\">" + t.OrderAmount.ToString("N0") + "</td><td>" + System.Net.WebUtility.HtmlEncode(t.PaymentTerms) + "</td><td class=\"num\">" + t.ReceivedAmount.ToString("N0") + "</td><td class=\"num\">" + t.Balance.ToString("N0") + " 원</td></tr>");
+            sb.Append("<tr><td>" + System.Net.WebUtility.HtmlEncode(t.Date) + " | " + System.Net.WebUtility.HtmlEncode(t.OrderName) + "</td><td class=\"num\">" + t.OrderAmount.ToString("N0") + "</td><td>" + System.Net.WebUtility.HtmlEncode(t.PaymentTerms.ToString()) + "</td><td class=\"num\">" + t.ReceivedAmount.ToString("N0") + "</td><td class=\"num\">" + t.Balance.ToString("N0") + " 원</td></tr>");
         // With no bills a single row spanning all five columns is written instead.
         if (bills.Bills.Count == 0) sb.Append("<tr><td colspan=\"5\">미수금 내역이 없습니다.</td></tr>");
         // The footer shows the TotalBalance supplied with bills. It is not summed from the rows
         // here.
         sb.Append("</tbody><tfoot><tr><td colspan=\"3\">총합계</td><td>" + bills.TotalBalance.ToString("N0") + "</td><td></td></tr></tfoot></table></body></html>");
         return sb.ToString();
-    }
-
-    private async Task DownloadInvoiceEmailsAsync(ReceivableRow? target = null)
-    {
-        // With no explicit target this falls back to the grid's current row, which can still be
-        // null.
-        target ??= _grid.CurrentRow?.DataBoundItem as ReceivableRow;
-
-        await InvoiceCopy.RunWithRetryAsync(FindForm(), (_, bar, label, retry) => FinanceUi.Label(_month.Value.Month + "월 임시송장 이메일 다운로드", new(22, 20), 12.5f, bold: true));
     }
 
     private static void AddColumn(DataGridView grid, string dataPropertyName, string headerText, float fillWeight) => grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = dataPropertyName, HeaderText = headerText, FillWeight = fillWeight, SortMode = DataGridViewColumnSortMode.NotSortable });

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using baa;
 
 namespace IntegratedManagement.Client;
 
@@ -15,8 +14,8 @@ sealed partial class FinanceReceivablesPage : UserControl
         {
             selectedCustomer = customer;
             // Pending excludes records whose status is "issued".
-            pendingGrid.DataSource = (await odr.odo._api.GetReceivableCustomerRecordsAsync(customer.Id)).Where(item => item.Record.Status != "issued").ToList();
-            historyGrid.DataSource = (await odr.odo._api.GetReceivableCustomerHistoryAsync(customer.Id)).ToList();
+            pendingGrid.DataSource = (await odr.odo._api.GetReceivableCustomerRecordsAsync(customer.CustomerId ?? 0)).Where(item => item.Record.Status != "issued").ToList();
+            historyGrid.DataSource = (await odr.odo._api.GetReceivableCustomerHistoryAsync(customer.CustomerId ?? 0)).ToList();
             // Columns exist only after binding, so Id is hidden afterwards.
             pendingGrid.Columns["Id"].Visible = false;
             historyGrid.Columns["Id"].Visible = false;

@@ -93,11 +93,11 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         IReadOnlyList<ReceivableCustomer>? customers = await _customersTask;
         // Matches on company name. If nothing matches, falls back to the row's own id and name
         // with blank contact fields.
-        ReceivableCustomer? customer = customers?.FirstOrDefault(x => string.Equals(x.CompanyName, target.CompanyName, StringComparison.CurrentCulture))
-            ?? new ReceivableCustomer(target.CustomerId, target.CompanyName, "", "");
+        ReceivableCustomer? customer = customers?.FirstOrDefault(x => string.Equals(x.CustomerName, target.CompanyName, StringComparison.CurrentCulture))
+            ?? new ReceivableCustomer(target.CompanyName, target.CustomerId, "", "", target.Balance);
         if (_exportMenu.Items.Count > 2)
         {
-            _exportMenu.Items[2].Text = $"导出选中款项（¥{target.Receivable:N2}）。";
+            _exportMenu.Items[2].Text = $"导出选中款项（¥{target.Balance:N2}）。";
         }
         try
         {

@@ -43,7 +43,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         {
             // Copy the edited text onto the reloaded record so the update carries every other
             // field as loaded.
-            latest.Remarks = remarks.Text;
+            latest = latest with { Remarks = remarks.Text };
             await _api.UpdateReceivableAsync(latest);
         }), _api.a("finance:received:update"));
         // This button's own action does nothing; the Click handler below closes the dialog.

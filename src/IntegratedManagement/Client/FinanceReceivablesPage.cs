@@ -184,6 +184,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         // This column is added directly rather than through Col because its value is computed from
         // the row in CellFormatting.
         _grid.Columns.Add(new DataGridViewTextBoxColumn{Name=WebText.OverdueValue(),HeaderText=WebText.RemainingReceivable(),FillWeight=92,MinimumWidth=64,SortMode=DataGridViewColumnSortMode.NotSortable});Col(WebText.Status(),WebText.StatusTitle(),78);Col(WebText.Ywqxr(),WebText.OverdueDays(),84);Col(WebText.Jada(),WebText.Ganm());Col(WebText.Yheph(),WebText.OverdueRemark());
+        AddLinkColumn(WebText.Hvd(), WebText.Hvd()); AddLinkColumn(WebText.Arab(), WebText.Arab());
         // A negative row index is the header row. Rows not bound to a ReceivableRow keep their raw
         // value.
         _grid.CellFormatting += (_,e)=>{if(e.RowIndex<0||_grid.Rows[e.RowIndex].DataBoundItem is not ReceivableRow row)return;

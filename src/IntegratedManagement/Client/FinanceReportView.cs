@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace IntegratedManagement.Client
 {
-    internal static class FinanceReportView
+    internal static partial class FinanceReportView
     {
         internal static readonly Color Text = Color.FromArgb(51, 65, 85);
         internal static readonly Color Heading = Color.FromArgb(18, 43, 73);

@@ -59,7 +59,7 @@ namespace IntegratedManagement.Client {
             _month.Items.Add(new MonthOption(null, R.S("abb01218-30fe-42c5-8d3c-58b13500e500")));
             for (var m = 1; m <= 12; m++) _month.Items.Add(new MonthOption(m, $"{m:00}{R.S("d1ccdf25-df83-43b3-b1e6-86128dd5c32c")}"));
             _month.SelectedIndex = 0;
-            var search = ReferenceUi.Button(R.S("fc2311bb-53c6-43dd-b54e-0d44df4d9ba0"), true, 77), reset = ReferenceUi.Button(R.S("973a3b0f-e178-448b-8566-1c9d594b0279"), false, 77), excel = ReferenceUi.Button(R.S("6bd88c92-6a51-460d-88e3-62dee29b70dd"), false, 90), print = ReferenceUi.Button(R.S("015a2de0-70b8-42e9-8f95-4e0d06ac0db3"), true, 100), openPayroll = ReferenceUi.Button(R.S("30cb7a23-18d2-496a-aca9-31cdd01b1902"), false, 90), openDispatch = ReferenceUi.Button(R.S("4fc7113c-6414-4be2-85cd-007037e521dd"), false, 90);
+            Button search = ReferenceUi.Button(R.S("fc2311bb-53c6-43dd-b54e-0d44df4d9ba0"), true, 77), reset = ReferenceUi.Button(R.S("973a3b0f-e178-448b-8566-1c9d594b0279"), false, 77), excel = ReferenceUi.Button(R.S("6bd88c92-6a51-460d-88e3-62dee29b70dd"), false, 90), print = ReferenceUi.Button(R.S("015a2de0-70b8-42e9-8f95-4e0d06ac0db3"), true, 100), openPayroll = ReferenceUi.Button(R.S("30cb7a23-18d2-496a-aca9-31cdd01b1902"), false, 90), openDispatch = ReferenceUi.Button(R.S("4fc7113c-6414-4be2-85cd-007037e521dd"), false, 90);
             search.Click += async (_, _) => await LoadDataAsync();
             reset.Click += async (_, _) => { _year.SelectedIndex = 0; _month.SelectedIndex = 0; await LoadDataAsync(); };
             excel.Click += (_, _) => ExportCsv();
