@@ -28,20 +28,22 @@ internal sealed partial class FinanceReceivablesPage : UserControl
 
     private void AddLinkColumn(string name, string text)
     {
-        this._grid.Columns.Add(new DataGridViewLinkColumn
+        var column = new DataGridViewLinkColumn
         {
             Name = name,
             HeaderText = "",
-            Text = text,
-            UseColumnTextForLinkValue = true,
-            TrackVisitedState = false,
-            LinkColor = Color.FromArgb(49, 104, 228),
-            ActiveLinkColor = Color.FromArgb(37, 99, 235),
-            VisitedLinkColor = Color.FromArgb(49, 104, 228),
             FillWeight = 48f,
             MinimumWidth = 48,
             SortMode = DataGridViewColumnSortMode.NotSortable
-        });
+        };
+        this._grid.Columns.Add(column);
+        // The link settings reach into the grid under Mono, so they are set once the column is in it.
+        column.Text = text;
+        column.UseColumnTextForLinkValue = true;
+        column.TrackVisitedState = false;
+        column.LinkColor = Color.FromArgb(49, 104, 228);
+        column.ActiveLinkColor = Color.FromArgb(37, 99, 235);
+        column.VisitedLinkColor = Color.FromArgb(49, 104, 228);
     }
 
     /// <summary>

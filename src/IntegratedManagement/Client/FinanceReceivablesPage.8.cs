@@ -62,7 +62,10 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         {
             var ranking = await _api.GetReceivableRankingAsync();
             using var form = new Form { Text = "客户应收排行", Width = 900, Height = 620, StartPosition = FormStartPosition.CenterParent, BackColor = Color.White };
-            var grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, DataSource = ranking.ToList() };
+            var grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+            // The grid makes its columns once it is bound in a form, so it joins the form first.
+            form.Controls.Add(grid);
+            grid.DataSource = ranking.ToList();
             grid.Columns[nameof(ReceivableRanking.CompanyId)].HeaderText = "客户ID";
             grid.Columns[nameof(ReceivableRanking.CustomerName)].HeaderText = "客户名称";
             grid.Columns[nameof(ReceivableRanking.OutstandingAmount)].HeaderText = "没有收的款项";
@@ -86,7 +89,6 @@ internal sealed partial class FinanceReceivablesPage : UserControl
                 else if (grid.Columns[e.ColumnIndex].DataPropertyName == nameof(ReceivableRanking.ConfirmedCount) && e.Value is int count)
                     e.Value = count > 0 ? count.ToString(CultureInfo.CurrentCulture) : "0";
             };
-            form.Controls.Add(grid);
             form.ShowDialog(FindForm());
         }
         catch (Exception exception)
