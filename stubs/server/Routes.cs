@@ -10,16 +10,19 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
-        MapAttendance(app, store);
-        MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
+        MapSystemAdmin(app, store);
         MapLogisticsInfo(app, store);
         MapGateway(app, store);
+        MapAttendance(app, store);
+        MapCustomerPages(app, store);
+        MapTickets(app, store);
+        MapOrders(app, store);
+        MapArchives(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
         MapExpenses(app, store);
-        MapArchives(app, store);
         MapFinanceBooks(app, store);
     }
 }

@@ -74,7 +74,7 @@ internal sealed partial class ClientApi : IDisposable
             new ManagedUserStatusInput(enabled), token);
 
     public Task<RoleListResponse> GetManagedRolesAsync(string keyword, int page, int limit, CancellationToken token = default) =>
-        GetAsync<RoleListResponse>("?keyword=" + Uri.EscapeDataString(keyword ?? string.Empty)
+        GetAsync<RoleListResponse>("/roles?keyword=" + Uri.EscapeDataString(keyword ?? string.Empty)
             + "&page=" + page + "&limit=" + limit, token);
 
     public Task SaveManagedRoleAsync(ManagedRoleInput input, CancellationToken token = default) =>
