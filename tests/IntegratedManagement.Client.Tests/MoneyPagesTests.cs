@@ -268,6 +268,33 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         Assert.Equal(MoneyTexts.NothingChosen, told);
     });
 
+    [Fact]
+    public void Payment_attachments_are_uploaded_and_downloaded_from_the_detail() => Ui.Run(async () =>
+    {
+        using var api = Api();
+        var id = await AddPaymentAsync(api, "附件辛");
+        var file = TempFile(".txt");
+        File.WriteAllText(file, "付款凭证内容");
+        using var page = await OpenPaymentsAsync(api, "附件辛");
+        string? told = null;
+        await WhileShownAsync(MoneyTexts.PaymentDetail, async dialog =>
+        {
+            var list = Ui.Find<ListBox>(dialog)!;
+            Ui.Answer<Form>(form => form.Text == "Open", open =>
+            {
+                Ui.Find<ComboBox>(open, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+                Ui.Find<Button>(open, button => button.Text == "Open")!.PerformClick();
+            });
+            await Ui.ClickAsync(dialog, MoneyTexts.Upload, () => list.Items.Count == 1);
+            Assert.Equal(Path.GetFileName(file), ((PaymentAttachmentRow)list.Items[0]).FileName);
+            list.SelectedIndex = 0;
+            Ui.Answer<Form>(Ui.IsMessageBox, box => { told = Ui.BoxText(box); box.DialogResult = DialogResult.OK; });
+            await Ui.ClickAsync(dialog, MoneyTexts.Download, () => told is not null);
+        }, () => _ = page.OpenRecordAsync(id));
+
+        Assert.Contains(Directory.GetFiles(told!), path => File.ReadAllText(path) == "付款凭证内容");
+    });
+
     // ---- invoices ----
 
     [Fact]
@@ -383,7 +410,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
 
     // ---- helpers ----
 
-    /// <summary>A ClientApi pointed at the stand-in in the state a sign-in leaves, with the receivables' update right (and the payments' write right) when manager.</summary>
+    /// <summary>A ClientApi pointed at the stand-in in the state a sign-in leaves, with the receivables' update right when manager.</summary>
     private ClientApi Api(bool manager = true)
     {
         var address = new Uri(server.Url);
@@ -393,7 +420,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         CommonData.Account = "admin";
         CommonData.ExpiresAt = null;
         var api = new ClientApi(server.Url);
-        var menus = new[] { "finance:received:update", MoneyTexts.PaymentPermission }
+        var menus = new[] { "finance:received:update" }
             .Select((path, index) => new ClientMenu(950 + index, path, path, null, []) { CanView = true, CanManage = manager }).ToList();
         typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
         return api;

@@ -53,7 +53,6 @@ internal static class MoneyTexts
     internal const string PaymentDetail = nameof(PaymentDetail);
     internal const string PaymentKeyword = nameof(PaymentKeyword);
     internal const string PaymentManagement = nameof(PaymentManagement);
-    internal const string PaymentPermission = nameof(PaymentPermission);
     internal const string PaymentTerm = nameof(PaymentTerm);
     internal const string Pending = nameof(Pending);
     internal const string Preview = nameof(Preview);

@@ -34,7 +34,7 @@ internal sealed class PaymentManagementPage : UserControl
         _status.SelectedIndex = 0;
         var search = ReferenceUi.Button(MoneyTexts.Search, true, 77);
         search.Click += async (_, _) => await LoadDataAsync(1);
-        var batch = RolePermissionUi.A(ReferenceUi.Button(MoneyTexts.BatchApprove, false, 100), _api.a(MoneyTexts.PaymentPermission));
+        var batch = ReferenceUi.Button(MoneyTexts.BatchApprove, false, 100);
         batch.Click += async (_, _) => await BatchApproveAsync();
         var filters = ReferenceUi.Flow(45);
         filters.Controls.AddRange([_keyword, _status, search, batch, _summary]);
