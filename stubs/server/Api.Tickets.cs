@@ -84,7 +84,7 @@ public static partial class Api
             ["handlerNames"] = handlers,
             ["title"] = subs.Count > 0 ? LogiRow.Text(subs[0], "name") : "",
             ["ticketNo"] = $"T{id:D6}",
-            ["typeName"] = types.FirstOrDefault() is { } first ? LogiRow.Text(first, "name") : "",
+            ["typeName"] = (store.Find("ticketTypes", LogiRow.Num(ticket, "ticketTypeId")) ?? types.FirstOrDefault()) is { } type ? LogiRow.Text(type, "name") : "",
             ["assigneeName"] = handlers,
             ["requiredStartTime"] = subs.Count > 0 ? LogiRow.Text(subs[0], "deadline") : "",
             ["creatorName"] = UserName(store, LogiRow.Num(ticket, "creatorId"))
@@ -454,12 +454,25 @@ public static partial class Api
         return Results.Ok();
     }
 
-    /// <summary>The employee list (UserListResponse): each user with a text status, as the client reads it.</summary>
-    public static IResult Employees(Store store, string? keyword, int? page, int? limit)
+    /// <summary>
+    /// The client asks for the employee pick list and for the role list under this one path (the
+    /// query fragments of ClientApi.3); the pick list is its one fixed page of 500. Employees come
+    /// with their status as text (UserListResponse), roles as RoleListResponse.
+    /// </summary>
+    public static IResult UsersOrRoles(Store store, string? keyword, int? page, int? limit)
     {
-        var users = LogiMatching(store.All("users"), keyword, "name", "username").ToList();
         var size = Math.Max(1, limit ?? 20);
-        var rows = users.Skip((Math.Max(1, page ?? 1) - 1) * size).Take(size).Select(user => new JsonObject
+        var first = (Math.Max(1, page ?? 1) - 1) * size;
+        var pagination = new JsonObject { ["page"] = Math.Max(1, page ?? 1), ["limit"] = size };
+        if (limit != 500)
+        {
+            var roles = LogiMatching(store.All("roles"), keyword, "name").ToList();
+            pagination["total"] = roles.Count;
+            return Ok(new JsonObject { ["data"] = Array(roles.Skip(first).Take(size)), ["pagination"] = pagination });
+        }
+        var users = LogiMatching(store.All("users"), keyword, "name", "username").ToList();
+        pagination["total"] = users.Count;
+        var rows = users.Skip(first).Take(size).Select(user => new JsonObject
         {
             ["id"] = LogiRow.Num(user, "id"),
             ["username"] = LogiRow.Text(user, "username"),
@@ -470,6 +483,6 @@ public static partial class Api
             ["email"] = "",
             ["phone"] = ""
         });
-        return Ok(new JsonObject { ["data"] = Array(rows), ["pagination"] = new JsonObject { ["page"] = Math.Max(1, page ?? 1), ["limit"] = size, ["total"] = users.Count } });
+        return Ok(new JsonObject { ["data"] = Array(rows), ["pagination"] = pagination });
     }
 }

@@ -7,7 +7,7 @@ namespace StandIn.Server;
 /// and the handling summary (ClientApi.3), the sub-ticket split/delete/tracking requests
 /// (ClientApi.2), the workflow steps and value updates (ClientApi.Tickets), the attachment download
 /// (its route pieces aOi/aOf are the client's getters, which return their own names), the employee
-/// list, and the case-writing uploads; plus the ticket.* and case SQL operations.
+/// and role lists, and the case-writing uploads; plus the ticket.* and case SQL operations.
 /// </summary>
 public static partial class Routes
 {
@@ -28,7 +28,7 @@ public static partial class Routes
         app.MapPost(Sub + "/reject-start", (long id, JsonObject body) => Api.SubTicketStep(store, id, "reject-start", body));
         app.MapPost(Sub, (long id, JsonObject body) => Api.SubTicketStep(store, id, "values", body));
         app.MapGet("/aOi{subTicketId:long}aOf{id:long}", (long subTicketId, long id) => Api.FileContent(store, "ticketAttachments", id));
-        app.MapGet("/api/desktop/inventory", (string? keyword, int? page, int? limit) => Api.Employees(store, keyword, page, limit));
+        app.MapGet("/api/desktop/inventory", (string? keyword, int? page, int? limit) => Api.UsersOrRoles(store, keyword, page, limit));
         app.MapPost("/gi", (HttpRequest request, JsonObject body) => Api.CaseUploadTicket(store, request, body, false));
         app.MapPost("/gx", (HttpRequest request, JsonObject body) => Api.CaseUploadTicket(store, request, body, true));
         app.MapPost("/stand-in/case-uploads", (HttpRequest request) => Api.CaseUpload(store, request));

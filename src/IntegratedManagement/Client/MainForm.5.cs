@@ -147,6 +147,10 @@ internal sealed partial class MainForm : Form
         {
             page = new TicketBoardPage(_api, _session.User, BusinessRoutes.Processing, "专属池", NavigateFromDashboardAsync);
         }
+        else if (path == ClientMenuCatalog.CaseWritingPath)
+        {
+            page = new CaseWritingPage(_api);
+        }
         else if (path == ClientMenuCatalog.ExpiryServicesPath)
         {
             page = new ExpiryServicesPage(_api, _session.User, NavigateFromDashboardAsync);
@@ -313,6 +317,10 @@ internal sealed partial class MainForm : Form
         if (page is TicketManagementPage tickets)
         {
             await tickets.LoadDataAsync(detailOpened);
+        }
+        if (page is CaseWritingPage caseWriting)
+        {
+            await caseWriting.LoadDataAsync();
         }
         if (page is TicketBoardPage ticketBoard)
         {

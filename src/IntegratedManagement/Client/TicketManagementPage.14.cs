@@ -69,6 +69,12 @@ internal sealed partial class TicketManagementPage : UserControl
                 completionValues = dialog.Values;
                 completionFiles = dialog.Files;
                 trademarkItems = dialog.TrademarkItems;
+                // Trademark items not given by name and class in the completion form are entered item by item.
+                if (trademarkItems is null && fields.Any(field => field.Key == Activitate.TrademarkClassField))
+                {
+                    using var items = new TrademarkItemsDialog();
+                    if (items.ShowDialog(this) == DialogResult.OK) trademarkItems = items.Items.ToList();
+                }
             }
             catch (Exception ex)
             {

@@ -383,7 +383,8 @@ internal sealed partial class TicketManagementPage : UserControl
         {
             child.SizeChanged += (_, _) => FitDates();
         }
-        dates.DpiChangedAfterParent += (_, _) => FitDates();
+        // Mono's Control has no DpiChangedAfterParent, so the event is joined where it exists.
+        typeof(Control).GetEvent("DpiChangedAfterParent")?.AddEventHandler(dates, new EventHandler((_, _) => FitDates()));
         FitDates();
 
         // The array order is the left-to-right order in which the fields wrap. Every field gets
