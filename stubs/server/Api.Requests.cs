@@ -66,7 +66,8 @@ public static partial class Api
 
     /// <summary>
     /// The customer list with the filters the client sends: keyword (name or contact), level and tax
-    /// level ("all" for any), manager, industry, active/inactive, then page and pageSize.
+    /// level ("all" for any), manager, industry, active/inactive, bookkeeping, deal, new this month,
+    /// then page and pageSize.
     /// </summary>
     public static IResult CustomerList(List<JsonObject> customers, IQueryCollection query)
     {
@@ -80,7 +81,10 @@ public static partial class Api
             (Text("managerId") == "" || Long(row, "managerId").ToString(CultureInfo.InvariantCulture) == Text("managerId")) &&
             (Text("industryId") == "" || Long(row, "industryId").ToString(CultureInfo.InvariantCulture) == Text("industryId")) &&
             (Text("active") != "true" || Long(row, "status") == 1) &&
-            (Text("inactive") != "true" || Long(row, "status") != 1)).ToList();
+            (Text("inactive") != "true" || Long(row, "status") != 1) &&
+            (Text("bookkeepingOnly") == "" || Deal(row) == (Text("bookkeepingOnly") == "true")) &&
+            (Text("deal") != "true" || Deal(row)) &&
+            (Text("newThisMonth") != "true" || NewThisMonth(row))).ToList();
         return Page(rows, int.TryParse(Text("page"), out var page) ? page : 1, int.TryParse(Text("pageSize"), out var size) ? size : 0);
     }
 
@@ -107,8 +111,8 @@ public static partial class Api
         return Ok(existing is null ? store.Add("systemConfigs", item) : store.Update("systemConfigs", Long(existing, "id"), item));
     }
 
-    public static long Long(JsonObject row, string key) =>
-        row[key] is JsonValue value && value.TryGetValue<long>(out var number) ? number : 0;
+    /// <summary>The row's number under the key (0 when absent), for the routes.</summary>
+    public static long Number(JsonObject row, string key) => Long(row, key);
 
     static bool Contains(JsonObject row, string key, string text) =>
         row[key]?.ToString().Contains(text, StringComparison.OrdinalIgnoreCase) == true;

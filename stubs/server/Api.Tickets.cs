@@ -48,7 +48,10 @@ public static partial class Api
     static List<JsonObject> SubsOf(Store store, long ticketId) =>
         store.All("subTickets").Where(sub => LogiRow.Num(sub, "ticketId") == ticketId).ToList();
 
-    static string UserName(Store store, long id) => store.Find("users", id) is { } user ? LogiRow.Text(user, "name") : "";
+    /// <summary>The staff who handle tickets: the users, and the employees kept beside them ("staff").</summary>
+    static IEnumerable<JsonObject> Staff(Store store) => store.All("users").Concat(store.All("staff"));
+
+    static string UserName(Store store, long id) => Staff(store).FirstOrDefault(user => LogiRow.Num(user, "id") == id) is { } user ? LogiRow.Text(user, "name") : "";
 
     static string Iso(string text) => DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) : null!;
 
@@ -470,7 +473,7 @@ public static partial class Api
             pagination["total"] = roles.Count;
             return Ok(new JsonObject { ["data"] = Array(roles.Skip(first).Take(size)), ["pagination"] = pagination });
         }
-        var users = LogiMatching(store.All("users"), keyword, "name", "username").ToList();
+        var users = LogiMatching(Staff(store), keyword, "name", "username").ToList();
         pagination["total"] = users.Count;
         var rows = users.Skip(first).Take(size).Select(user => new JsonObject
         {

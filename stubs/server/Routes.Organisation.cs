@@ -26,14 +26,14 @@ public static partial class Routes
     /// <summary>An industry under parent 0 is level 1, any other level 2.</summary>
     static JsonObject Industry(JsonObject body)
     {
-        body["level"] = Api.Long(body, "parentId") == 0 ? 1 : 2;
+        body["level"] = Api.Number(body, "parentId") == 0 ? 1 : 2;
         return body;
     }
 
     /// <summary>A new department is stamped with its creation time.</summary>
     static JsonObject Department(JsonObject body)
     {
-        if (Api.Long(body, "id") <= 0)
+        if (Api.Number(body, "id") <= 0)
             body["createdAt"] = Api.Now();
         return body;
     }
@@ -41,7 +41,7 @@ public static partial class Routes
     /// <summary>A position carries its department's name.</summary>
     static JsonObject Position(Store store, JsonObject body)
     {
-        body["departmentName"] = store.Find("departments", Api.Long(body, "departmentId"))?["name"]?.DeepClone();
+        body["departmentName"] = store.Find("departments", Api.Number(body, "departmentId"))?["name"]?.DeepClone();
         return body;
     }
 }

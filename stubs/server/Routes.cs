@@ -14,5 +14,9 @@ public static partial class Routes
         MapOrganisation(app, store);
         MapLogisticsInfo(app, store);
         MapTickets(app, store);
+        MapCustomerPages(app, store);
+        MapGateway(app, store);
+        MapSalary(app, store);
+        MapDashboard(app, store);
     }
 }
