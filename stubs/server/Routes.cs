@@ -18,5 +18,7 @@ public static partial class Routes
         MapGateway(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
+        MapExpenses(app, store);
+        MapArchives(app, store);
     }
 }
