@@ -25,7 +25,7 @@ public static partial class Api
         if (!DateTime.TryParseExact(period, yearly ? "yyyy" : "yyyy-MM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var start))
             return SqlError(400, $"period {period} is neither a month (yyyy-MM) nor a year (yyyy)");
         DateTime Next(DateTime from) => yearly ? from.AddYears(1) : from.AddMonths(1);
-        var sources = new DashboardSources(store.All("customers"), store.All("orders"), store.All("financeRecords"), store.All("receivables"));
+        var sources = new DashboardSources(store.All("customers"), store.All("orders"), store.All("financeTransactions"), store.All("receivables"));
         var before = yearly ? start.AddYears(-1) : start.AddMonths(-1);
         var now = sources.Figures(start, Next(start));
         var previous = sources.Figures(before, start);

@@ -4,12 +4,13 @@ namespace StandIn.Server;
 /// The routes the expense pages call that the logistics-info and gateway routes do not answer:
 /// the employee options (ClientApi.GetEmployeeOptionsAsync asks the REST helpers' inventory area
 /// root with a query). The ticket pages ask the same endpoint for the employees and the roles, so it
-/// is answered by their Api.UsersOrRoles.
+/// is answered by their Api.UsersOrRoles. Asked with a year, the same root is the finance ledger
+/// (FinanceLedgerPage's GetFinanceLedgerAsync).
 /// </summary>
 public static partial class Routes
 {
     static void MapExpenses(WebApplication app, Store store)
     {
-        app.MapGet("/api/desktop/inventory", (string? keyword, int? page, int? limit) => Api.UsersOrRoles(store, keyword, page, limit));
+        app.MapGet("/api/desktop/inventory", (int? year, string? keyword, int? page, int? limit) => year is { } ledgerYear ? Api.Ok(Api.Ledger(store, ledgerYear)) : Api.UsersOrRoles(store, keyword, page, limit));
     }
 }

@@ -20,5 +20,6 @@ public static partial class Routes
         MapDashboard(app, store);
         MapExpenses(app, store);
         MapArchives(app, store);
+        MapFinanceBooks(app, store);
     }
 }
