@@ -21,5 +21,6 @@ public static partial class Routes
         MapExpenses(app, store);
         MapArchives(app, store);
         MapFinanceBooks(app, store);
+        MapAttendance(app, store);
     }
 }
