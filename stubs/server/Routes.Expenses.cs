@@ -5,7 +5,8 @@ namespace StandIn.Server;
 /// the employee options (ClientApi.GetEmployeeOptionsAsync asks the REST helpers' inventory area
 /// root with a query). The ticket pages ask the same endpoint for the employees and the roles, so it
 /// is answered by their Api.UsersOrRoles. Asked with a year, the same root is the finance ledger
-/// (FinanceLedgerPage's GetFinanceLedgerAsync); asked with a month, the attendance management view.
+/// (FinanceLedgerPage's GetFinanceLedgerAsync); asked with a month, the attendance management view
+/// (Routes.Attendance.cs).
 /// </summary>
 public static partial class Routes
 {

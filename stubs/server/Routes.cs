@@ -10,17 +10,17 @@ public static partial class Routes
     {
         MapSession(app, store);
         MapInventory(app, store);
+        MapAttendance(app, store);
+        MapCustomerPages(app, store);
         MapCustomers(app, store);
         MapOrganisation(app, store);
         MapLogisticsInfo(app, store);
         MapTickets(app, store);
-        MapCustomerPages(app, store);
         MapGateway(app, store);
         MapSalary(app, store);
         MapDashboard(app, store);
         MapExpenses(app, store);
         MapArchives(app, store);
         MapFinanceBooks(app, store);
-        MapAttendance(app, store);
     }
 }
