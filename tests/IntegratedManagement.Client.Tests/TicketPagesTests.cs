@@ -1,0 +1,439 @@
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using static IntegratedManagement.Client.Tests.ArchiveUi;
+
+namespace IntegratedManagement.Client.Tests;
+
+/// <summary>
+/// The ticket pages (issue 7) against the stand-in: each page is made as the main window makes it,
+/// on the one UI thread, and its dialogs are answered as a user would.
+/// </summary>
+[Collection("WinForms")]
+public sealed class TicketPagesTests(StandInServer server) : IClassFixture<StandInServer>
+{
+    private static readonly ClientUser Admin = new(1, "admin", "管理员", null, null, null, null);
+
+    // ---- the ticket list ----
+
+    [Fact]
+    public void The_page_lists_tickets_filters_them_and_opens_the_routed_one() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7101");
+
+        Assert.Contains(Field<IReadOnlyList<TicketListItem>>(page, "_items"), item => item.Id == 7102);
+        Assert.Equal(7101L, Field<long?>(page, "_selectedId"));
+        Assert.Contains(Subs(page), sub => sub.Id == 7201);
+        Field<ComboBox>(page, "_ticketTypeFilter").SelectedItem = Field<ComboBox>(page, "_ticketTypeFilter").Items.Cast<object>().Single(item => item.ToString() == "代理记账年报");
+        await InvokeAsync(page, "LoadTicketsAsync");
+        Assert.DoesNotContain(Field<IReadOnlyList<TicketListItem>>(page, "_items"), item => item.Id == 7102);
+    });
+
+    [Fact]
+    public void A_sub_ticket_route_opens_its_parent() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?BDu=7205");
+
+        Assert.Equal(7103L, Field<long?>(page, "_selectedId"));
+    });
+
+    // ---- creating ----
+
+    [Fact]
+    public void A_new_ticket_and_a_sub_ticket_are_stored() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets");
+        var before = Field<IReadOnlyList<TicketListItem>>(page, "_items").Select(item => item.Id).ToList();
+        Answer<TicketCreateDialog>(dialog =>
+        {
+            Find<NumericUpDown>(dialog, _ => true)!.Value = 12;
+            Find<TextBox>(dialog, box => box.MaxLength == 200)!.Text = "新建年报";
+            Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
+        });
+        await InvokeAsync(page, "CreateTicketAsync");
+        var created = Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => !before.Contains(item.Id));
+
+        await InvokeAsync(page, "OpenTicketAsync", created.Id, null);
+        Answer<TicketSubCreateDialog>(dialog =>
+        {
+            Find<TextBox>(dialog, _ => true)!.Text = "补充子工单";
+            Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
+        });
+        await InvokeAsync(page, "CreateSubTicketAsync");
+
+        Assert.Equal(new[] { "新建年报", "补充子工单" }, Subs(page).Select(sub => sub.Name).OrderBy(name => name.Length).ThenBy(name => name));
+    });
+
+    [Fact]
+    public void A_ticket_without_a_customer_number_is_refused_in_the_dialog() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets");
+        var total = Field<long>(page, "_total");
+        var error = "";
+        Answer<TicketCreateDialog>(dialog =>
+        {
+            Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
+            error = Find<Label>(dialog, label => label.Visible && label.Text == "请填写客户编号")?.Text ?? "none";
+            dialog.Close();
+        });
+        await InvokeAsync(page, "CreateTicketAsync");
+
+        Assert.Equal("请填写客户编号", error);
+        Assert.Equal(total, Field<long>(page, "_total"));
+    });
+
+    // ---- the sub-ticket steps ----
+
+    [Fact]
+    public void Receiving_and_withdrawing_change_the_sub_ticket() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7101");
+        Select(page, 7201);
+        await InvokeAsync(page, "ReceiveOrWithdrawAsync", baa.dvb.alt());
+        Assert.Equal(1L, Subs(page).Single(sub => sub.Id == 7201).AssigneeId);
+
+        Select(page, 7202);
+        Answer(form => form.Text == baa.dvb.BDi(), form =>
+        {
+            Find<TextBox>(form, _ => true)!.Text = "资料不全";
+            ((Button)form.AcceptButton!).PerformClick();
+            return Task.CompletedTask;
+        });
+        await InvokeAsync(page, "ReceiveOrWithdrawAsync", baa.dvb.Bdg());
+        var withdrawn = Subs(page).Single(sub => sub.Id == 7202);
+        Assert.NotEqual(7001L, withdrawn.AssigneeId);
+    });
+
+    [Fact]
+    public void A_withdraw_without_a_reason_sends_nothing() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7103");
+        Select(page, 7205);
+        Answer(form => form.Text == baa.dvb.BDi(), form => { ((Button)form.AcceptButton!).PerformClick(); return Task.CompletedTask; });
+        await InvokeAsync(page, "ReceiveOrWithdrawAsync", baa.dvb.Bdg());
+
+        Assert.Equal(7001L, Subs(page).Single(sub => sub.Id == 7205).AssigneeId);
+    });
+
+    [Fact]
+    public void Completing_sends_the_completion_values_and_files() => Run(async () =>
+    {
+        var file = Path.Combine(Path.GetTempPath(), "完成文件-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(file, "完成");
+        using var page = await OpenAsync("tickets?aeF=7105");
+        Select(page, 7207);
+        Answer<TicketCompletionDialog>(dialog =>
+        {
+            Field<List<string>>(dialog, "_selectedFiles").Add(file);
+            // The description, and the type's own fields (numbers and references take digits).
+            foreach (var box in All(dialog).OfType<TextBox>().Where(box => box.Visible || box.Multiline)) box.Text = box.Multiline ? "已归档" : "1";
+            Find<Button>(dialog, button => button.Text == "Salvează & Finalizează")!.PerformClick();
+        });
+        await InvokeAsync(page, "UpdateStatusAsync", baa.dvb.dJ());
+
+        var done = ((IEnumerable<TicketSubItem>)Field<DataGridView>(page, "_completedGrid").DataSource).Single(sub => sub.Id == 7207);
+        Assert.Equal(baa.dvb.dJ(), done.Status);
+        using var api = SignedIn();
+        Assert.Contains(await api.GetTicketAttachmentsAsync(7207), attachment => attachment.FileName == Path.GetFileName(file));
+    });
+
+    [Fact]
+    public void Completing_a_sub_ticket_without_a_type_is_refused() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7105");
+        Select(page, 7209);
+        var texts = new List<string>();
+        AnswerMessageText(texts);
+        await InvokeAsync(page, "UpdateStatusAsync", baa.dvb.dJ());
+
+        Assert.Equal([baa.dvb.BdI()], texts);
+        Assert.Contains(Subs(page), sub => sub.Id == 7209 && sub.Status == "pending");
+    });
+
+    [Fact]
+    public void Approving_and_rejecting_the_start_move_the_sub_tickets() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7102");
+        Select(page, 7203);
+        Answer<TicketReviewDialog>(dialog => { dialog.DialogResult = DialogResult.Yes; });
+        await InvokeAsync(page, "ReviewStartApprovalAsync", true);
+        Select(page, 7208);
+        Answer<TicketReviewDialog>(dialog => { dialog.DialogResult = DialogResult.No; });
+        await InvokeAsync(page, "ReviewStartApprovalAsync", false);
+
+        using var api = SignedIn();
+        var subs = (await api.GetTicketAsync(7102)).SubTickets.ToDictionary(sub => sub.Id);
+        Assert.NotNull(subs[7203].ReviewTime);
+        Assert.NotNull(subs[7208].ReviewTime);
+        // Approving hands the sub-ticket's start to its handler as approver; rejecting keeps the approver.
+        Assert.Equal(7002L, subs[7203].ApproverId);
+        Assert.Equal(1L, subs[7208].ApproverId);
+    });
+
+    [Fact]
+    public void Splitting_makes_a_sub_ticket_per_name() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7103");
+        Select(page, 7205);
+        Answer<TicketSplitDialog>(dialog => Find<Button>(dialog, button => button.Text == baa.dvb.BDK() && button.Parent is FlowLayoutPanel && button.Width == 88)!.PerformClick());
+        await InvokeAsync(page, "SplitTicketAsync");
+
+        using var api = SignedIn();
+        var names = (await api.GetTicketAsync(7103)).SubTickets.Select(sub => sub.Name).ToList();
+        Assert.Contains("季度申报" + baa.dvb.sC() + 1, names);
+        Assert.Contains("季度申报" + baa.dvb.sC() + 2, names);
+    });
+
+    [Fact]
+    public void Classifying_sets_the_type_of_the_ticket() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7105");
+        using var api = SignedIn();
+        var ticket = await api.GetTicketAsync(7105);
+        var before = Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => item.Id == 7105).TypeName;
+        var chosen = "";
+        Answer<TicketClassificationDialog>(dialog =>
+        {
+            var combo = Find<ComboBox>(dialog, _ => true)!;
+            combo.SelectedItem = combo.Items.Cast<TicketTypeItem>().First(type => type.Name != before);
+            chosen = ((TicketTypeItem)combo.SelectedItem).Name;
+            Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
+        });
+        await InvokeAsync(page, "EditClassificationAsync", ticket);
+
+        Assert.Equal(chosen, Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => item.Id == 7105).TypeName);
+    });
+
+    [Fact]
+    public void A_sub_ticket_and_a_ticket_are_deleted_after_confirmation() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7104");
+        Select(page, 7206);
+        AnswerMessage(DialogResult.Yes);
+        await InvokeAsync(page, "DeleteSubTicketAsync");
+        Assert.DoesNotContain(Subs(page), sub => sub.Id == 7206);
+
+        AnswerMessage(DialogResult.Yes);
+        await InvokeAsync(page, "DeleteTicketAsync");
+        Assert.DoesNotContain(Field<IReadOnlyList<TicketListItem>>(page, "_items"), item => item.Id == 7104);
+    });
+
+    // ---- attachments ----
+
+    [Fact]
+    public void An_attachment_is_uploaded_and_deleted_in_the_attachment_dialog() => Run(async () =>
+    {
+        var file = Path.Combine(Path.GetTempPath(), "附件-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(file, "附件内容");
+        using var page = await OpenAsync("tickets?aeF=7105");
+        Select(page, 7207);
+        var listed = new List<string>();
+        Answer<TicketAttachmentDialog>(dialog => _ = AttachAsync(dialog));
+        async Task AttachAsync(TicketAttachmentDialog dialog)
+        {
+            await Until(() => Names(dialog).Contains("归档清单.txt"));
+            AnswerFile(file);
+            Field<Button>(dialog, "_upload").PerformClick();
+            await Until(() => Names(dialog).Contains(Path.GetFileName(file)));
+            AnswerMessage(DialogResult.Yes);
+            var row = Find<LinkLabel>(dialog, link => link.Text == Path.GetFileName(file))!.Parent!;
+            Find<Button>(row, button => button.Text == baa.dvb.It())!.PerformClick();
+            await Until(() => !Names(dialog).Contains(Path.GetFileName(file)));
+            listed = Names(dialog);
+            dialog.Close();
+        }
+        await InvokeAsync(page, "ShowAttachmentsAsync", 7207L);
+
+        Assert.Contains("归档清单.txt", listed);
+        using var api = SignedIn();
+        Assert.DoesNotContain(await api.GetTicketAttachmentsAsync(7207), item => item.FileName == Path.GetFileName(file));
+    });
+
+    [Fact]
+    public void Completion_files_preview_a_word_document_and_open_a_pdf_in_the_web_view() => Run(async () =>
+    {
+        var word = Path.Combine(Path.GetTempPath(), "说明-" + Guid.NewGuid().ToString("N") + ".docx");
+        using (var document = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(word, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            document.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+                new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text("完成说明正文")))));
+        }
+        var pdf = Path.ChangeExtension(word, ".pdf");
+        File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+        using var page = await OpenAsync("tickets?aeF=7101");
+        Select(page, 7202);
+        string shown = "", pdfState = "";
+        Answer<TicketCompletionDialog>(dialog => _ = PreviewAsync(dialog));
+        async Task PreviewAsync(TicketCompletionDialog dialog)
+        {
+            Field<List<string>>(dialog, "_selectedFiles").AddRange([word, pdf]);
+            InvokeAsync(dialog, "RefreshFiles").Wait();
+            Answer(form => form.Text.Contains(Path.GetFileName(word)), form => { shown = Find<RichTextBox>(form, _ => true)!.Text; form.Close(); return Task.CompletedTask; });
+            Find<Button>(Find<LinkLabel>(dialog, link => link.Text == Path.GetFileName(word))!.Parent!, button => button.Text == "Vizualizare")!.PerformClick();
+            Answer(form => form.Text == baa.dvb.aKT() + Path.GetFileName(pdf), async form =>
+            {
+                var status = Find<Label>(form, _ => true)!;
+                await Until(() => status.Text != baa.dvb.aKt() || !status.Visible);
+                pdfState = status.Visible ? status.Text : "shown";
+                form.Close();
+            });
+            Find<Button>(Find<LinkLabel>(dialog, link => link.Text == Path.GetFileName(pdf))!.Parent!, button => button.Text == "Vizualizare")!.PerformClick();
+            await Until(() => pdfState.Length > 0);
+            dialog.Close();
+        }
+        await InvokeAsync(page, "UpdateStatusAsync", baa.dvb.dJ());
+
+        Assert.Equal("完成说明正文", shown);
+        // The WebView2 engine cannot start under Mono: the window reports why instead of the PDF.
+        Assert.StartsWith(baa.dvb.BhB(), pdfState);
+        Assert.Contains(Subs(page), sub => sub.Id == 7202 && sub.Status != baa.dvb.dJ());
+    });
+
+    // ---- ticket types ----
+
+    [Fact]
+    public void Ticket_types_are_listed_created_edited_and_deleted() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets");
+        var name = "类型-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var names = new List<string>();
+        Answer(form => form.Text == baa.dvb.Bdc(), form => ManageAsync(form));
+        async Task ManageAsync(Form manager)
+        {
+            var grid = Find<DataGridView>(manager, _ => true)!;
+            List<string> Rows() => ((IEnumerable<TicketTypeAdminRow>)grid.DataSource).Select(row => row.Name).ToList();
+            names.AddRange(Rows());
+            Answer(form => form.Text == "新建工单类型", editor => Edit(editor, name));
+            Find<Button>(manager, button => button.Text == baa.dvb.It())!.PerformClick();
+            await Until(() => Rows().Contains(name));
+            grid.CurrentCell = grid.Rows[Rows().IndexOf(name)].Cells[0];
+            Answer(form => form.Text == "编辑工单类型", editor => Edit(editor, name + "改"));
+            Find<Button>(manager, button => button.Text == baa.dvb.SJ())!.PerformClick();
+            await Until(() => Rows().Contains(name + "改"));
+            grid.CurrentCell = grid.Rows[Rows().IndexOf(name + "改")].Cells[0];
+            AnswerMessage(DialogResult.Yes);
+            Find<Button>(manager, button => button.Text == baa.dvb.Bdd())!.PerformClick();
+            await Until(() => !Rows().Contains(name + "改"));
+            manager.Close();
+        }
+        await InvokeAsync(page, "ShowTicketTypeManagerAsync");
+
+        Assert.Contains("代理记账年报", names);
+        using var api = SignedIn();
+        Assert.DoesNotContain((await api.GetTicketTypeAdminListAsync()).List, row => row.Name.StartsWith(name));
+    });
+
+    // ---- the pools ----
+
+    [Fact]
+    public void The_public_pool_lists_tickets_and_my_pool_lists_my_tasks() => Run(async () =>
+    {
+        using var api = SignedIn();
+        using var pool = new TicketBoardPage(api, Admin, BusinessRoutes.Coordinator, "公共池", _ => Task.CompletedTask);
+        using var mine = new TicketBoardPage(api, Admin, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
+        await pool.LoadDataAsync();
+        await mine.LoadDataAsync();
+
+        Assert.Contains((IEnumerable<TicketListItem>)Field<DataGridView>(pool, "_grid").DataSource, ticket => ticket.Id == 7102);
+        Assert.NotEmpty((IEnumerable<TicketBoardTask>)Field<DataGridView>(mine, "_grid").DataSource);
+    });
+
+    // ---- case writing ----
+
+    [Fact]
+    public void A_case_is_created_edited_generated_finalized_and_exported() => Run(async () =>
+    {
+        using var api = SignedIn();
+        var page = new CaseWritingPage(api) { Size = new Size(1300, 850) };
+        Host(page, api);
+        using var _ = page;
+        await page.LoadDataAsync();
+        Assert.Contains(Field<ListBox>(page, "_tasks").Items.Cast<object>(), item => item.ToString()!.Contains("青禾商贸复审"));
+
+        Field<TextBox>(page, "_title").Text = "新案件";
+        await InvokeAsync(page, "SaveAsync");
+        Field<TextBox>(page, "_title").Text = "新案件二稿";
+        Field<TextBox>(page, "_company").Text = "青禾商贸有限公司";
+        Field<TextBox>(page, "_trademark").Text = "青禾";
+        await InvokeAsync(page, "GenerateAsync");
+        var id = Field<CaseTask>(page, "_active").Id;
+        Assert.Contains("青禾", Field<TextBox>(page, "_mainDocument").Text);
+
+        // The dialog's button needs the Operate menu, which the stand-in's menus do not grant: its
+        // result is set as the button sets it.
+        Answer(form => form.Text == "完成案件", form => { Find<TextBox>(form, _ => true)!.Text = "已核对"; form.DialogResult = DialogResult.OK; return Task.CompletedTask; });
+        await InvokeAsync(page, "FinalizeAsync");
+        var target = Path.Combine(Path.GetTempPath(), "案例-" + Guid.NewGuid().ToString("N") + ".md");
+        AnswerFile(target);
+        await InvokeAsync(page, "ExportDocumentAsync", "案例主稿");
+
+        var stored = await api.GetCaseTaskAsync(id);
+        Assert.Equal("新案件二稿", stored.Title);
+        Assert.NotEqual("draft", stored.Status);
+        Assert.Equal(Field<TextBox>(page, "_mainDocument").Text, File.ReadAllText(target).TrimStart('\uFEFF'));
+    });
+
+    private static List<string> Names(Form dialog) => All(dialog).OfType<LinkLabel>().Select(link => link.Text).ToList();
+
+    private static Task Edit(Form editor, string name)
+    {
+        Find<TextBox>(editor, box => box.Parent!.Controls.OfType<ComboBox>().Any())!.Text = name;
+        foreach (var combo in All(editor).OfType<ComboBox>()) if (combo.SelectedIndex < 0 && combo.Items.Count > 0) combo.SelectedIndex = 0;
+        Find<Button>(editor, button => button.Text == "保存")!.PerformClick();
+        return Task.CompletedTask;
+    }
+
+    // ---- helpers ----
+
+    private async Task<TicketManagementPage> OpenAsync(string route)
+    {
+        var api = SignedIn();
+        var page = new TicketManagementPage(api, route, Admin, _ => Task.CompletedTask) { Size = new Size(1400, 900) };
+        Host(page, api);
+        await page.LoadDataAsync(null);
+        return page;
+    }
+
+    private static List<TicketSubItem> Subs(TicketManagementPage page) =>
+        ((IEnumerable<TicketSubItem>)Field<DataGridView>(page, "_subGrid").DataSource).ToList();
+
+    /// <summary>Picks a sub-ticket as its card's buttons do.</summary>
+    private static void Select(TicketManagementPage page, long id) =>
+        typeof(TicketManagementPage).GetField("_referenceSelectedSub", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(page, Subs(page).Concat(((IEnumerable<TicketSubItem>)Field<DataGridView>(page, "_completedGrid").DataSource)).Single(sub => sub.Id == id));
+
+    /// <summary>Answers the next message box, keeping its message.</summary>
+    private static void AnswerMessageText(List<string> texts, DialogResult result = DialogResult.OK) =>
+        Answer(form => form.GetType().Name.Contains("MessageBox"), form =>
+        {
+            texts.Add((string)form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form)!);
+            form.DialogResult = result;
+            return Task.CompletedTask;
+        });
+
+    private ClientApi SignedIn()
+    {
+        var address = new Uri(server.Url);
+        CommonData.Protocol = address.Scheme;
+        CommonData.Address = address.Host;
+        CommonData.Port = address.Port;
+        CommonData.Account = "admin";
+        CommonData.ExpiresAt = null;
+        return new ClientApi(server.Url);
+    }
+
+    private static void Host(Control page, ClientApi api)
+    {
+        var form = new Form { ShowInTaskbar = false, Size = page.Size };
+        form.Controls.Add(page);
+        var closed = false;
+        // The form disposes the page again: the guard ends that round.
+        page.Disposed += (_, _) =>
+        {
+            if (closed) return;
+            closed = true;
+            form.Dispose();
+            api.Dispose();
+        };
+        form.Show();
+    }
+}
