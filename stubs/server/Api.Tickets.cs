@@ -48,8 +48,8 @@ public static partial class Api
     static List<JsonObject> SubsOf(Store store, long ticketId) =>
         store.All("subTickets").Where(sub => LogiRow.Num(sub, "ticketId") == ticketId).ToList();
 
-    /// <summary>The staff who handle tickets: the users, and the employees kept beside them ("staff").</summary>
-    static IEnumerable<JsonObject> Staff(Store store) => store.All("users").Concat(store.All("staff"));
+    /// <summary>The staff who handle tickets: the users (seed/users.json).</summary>
+    static IEnumerable<JsonObject> Staff(Store store) => store.All("users");
 
     static string UserName(Store store, long id) => Staff(store).FirstOrDefault(user => LogiRow.Num(user, "id") == id) is { } user ? LogiRow.Text(user, "name") : "";
 
@@ -455,37 +455,5 @@ public static partial class Api
             ["content"] = Convert.ToBase64String(buffer.ToArray())
         });
         return Results.Ok();
-    }
-
-    /// <summary>
-    /// The client asks for the employee pick list and for the role list under this one path (the
-    /// query fragments of ClientApi.3); the pick list is its one fixed page of 500. Employees come
-    /// with their status as text (UserListResponse), roles as RoleListResponse.
-    /// </summary>
-    public static IResult UsersOrRoles(Store store, string? keyword, int? page, int? limit)
-    {
-        var size = Math.Max(1, limit ?? 20);
-        var first = (Math.Max(1, page ?? 1) - 1) * size;
-        var pagination = new JsonObject { ["page"] = Math.Max(1, page ?? 1), ["limit"] = size };
-        if (limit != 500)
-        {
-            var roles = LogiMatching(store.All("roles"), keyword, "name").ToList();
-            pagination["total"] = roles.Count;
-            return Ok(new JsonObject { ["data"] = Array(roles.Skip(first).Take(size)), ["pagination"] = pagination });
-        }
-        var users = LogiMatching(Staff(store), keyword, "name", "username").ToList();
-        pagination["total"] = users.Count;
-        var rows = users.Skip(first).Take(size).Select(user => new JsonObject
-        {
-            ["id"] = LogiRow.Num(user, "id"),
-            ["username"] = LogiRow.Text(user, "username"),
-            ["realName"] = LogiRow.Text(user, "name"),
-            ["departmentName"] = LogiRow.Text(user, "departmentName"),
-            ["positionName"] = LogiRow.Text(user, "positionName"),
-            ["status"] = LogiRow.Text(user, "status"),
-            ["email"] = "",
-            ["phone"] = ""
-        });
-        return Ok(new JsonObject { ["data"] = Array(rows), ["pagination"] = pagination });
     }
 }

@@ -7,8 +7,8 @@ namespace StandIn.Server;
 /// and the handling summary (ClientApi.3), the sub-ticket split/delete/tracking requests
 /// (ClientApi.2), the workflow steps and value updates (ClientApi.Tickets), the attachment download
 /// (its route pieces aOi/aOf are the client's getters, which return their own names) and the
-/// case-writing uploads; plus the ticket.* and case SQL operations. The employee and role lists
-/// (Api.UsersOrRoles) are mapped with the expense routes, which ask the same endpoint.
+/// case-writing uploads; plus the ticket.* and case SQL operations. The employee list is the
+/// inventory root's one endpoint (Routes.Expenses.cs), the roles the system area's.
 /// </summary>
 public static partial class Routes
 {

@@ -1,0 +1,68 @@
+namespace IntegratedManagement.Client;
+
+/// <summary>Text holder of the receivables dialogs, payment management and invoice pages; each text is its own name.</summary>
+internal static class MoneyTexts
+{
+    internal const string FollowUp = nameof(FollowUp);
+    internal const string OpenEntries = nameof(OpenEntries);
+    internal const string Statements = nameof(Statements);
+    internal const string PendingRecords = nameof(PendingRecords);
+    internal const string CreateStatement = nameof(CreateStatement);
+    internal const string ConfirmStatement = nameof(ConfirmStatement);
+    internal const string SettleStatement = nameof(SettleStatement);
+    internal const string ApplySettlement = nameof(ApplySettlement);
+    internal const string ExportInvoiceList = nameof(ExportInvoiceList);
+    internal const string ExportSelected = nameof(ExportSelected);
+    internal const string StatementPending = nameof(StatementPending);
+    internal const string StatementConfirmed = nameof(StatementConfirmed);
+    internal const string StatementSettled = nameof(StatementSettled);
+    internal const string Account = nameof(Account);
+    internal const string AllStatuses = nameof(AllStatuses);
+    internal const string Amount = nameof(Amount);
+    internal const string Applicant = nameof(Applicant);
+    internal const string Approve = nameof(Approve);
+    internal const string Approved = nameof(Approved);
+    internal const string ApprovedAt = nameof(ApprovedAt);
+    internal const string BatchApprove = nameof(BatchApprove);
+    internal const string Cancel = nameof(Cancel);
+    internal const string Cancelled = nameof(Cancelled);
+    internal const string CreateInvoice = nameof(CreateInvoice);
+    internal const string CreatedAt = nameof(CreatedAt);
+    internal const string Customer = nameof(Customer);
+    internal const string Delete = nameof(Delete);
+    internal const string Download = nameof(Download);
+    internal const string Edit = nameof(Edit);
+    internal const string InvoiceDate = nameof(InvoiceDate);
+    internal const string InvoiceDetail = nameof(InvoiceDetail);
+    internal const string InvoiceDone = nameof(InvoiceDone);
+    internal const string InvoiceFailed = nameof(InvoiceFailed);
+    internal const string InvoiceKeyword = nameof(InvoiceKeyword);
+    internal const string InvoiceManagement = nameof(InvoiceManagement);
+    internal const string InvoiceNumber = nameof(InvoiceNumber);
+    internal const string InvoiceTextMissing = nameof(InvoiceTextMissing);
+    internal const string NewInvoice = nameof(NewInvoice);
+    internal const string NotFound = nameof(NotFound);
+    internal const string NothingChosen = nameof(NothingChosen);
+    internal const string Ok = nameof(Ok);
+    internal const string Order = nameof(Order);
+    internal const string OrderAmount = nameof(OrderAmount);
+    internal const string Paid = nameof(Paid);
+    internal const string PaidAt = nameof(PaidAt);
+    internal const string Pay = nameof(Pay);
+    internal const string PayDate = nameof(PayDate);
+    internal const string PaymentDetail = nameof(PaymentDetail);
+    internal const string PaymentKeyword = nameof(PaymentKeyword);
+    internal const string PaymentManagement = nameof(PaymentManagement);
+    internal const string PaymentTerm = nameof(PaymentTerm);
+    internal const string Pending = nameof(Pending);
+    internal const string Preview = nameof(Preview);
+    internal const string Reject = nameof(Reject);
+    internal const string Rejected = nameof(Rejected);
+    internal const string Remark = nameof(Remark);
+    internal const string Retry = nameof(Retry);
+    internal const string Search = nameof(Search);
+    internal const string Skipped = nameof(Skipped);
+    internal const string Status = nameof(Status);
+    internal const string Total = nameof(Total);
+    internal const string Upload = nameof(Upload);
+}
