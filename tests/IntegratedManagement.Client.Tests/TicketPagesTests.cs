@@ -137,6 +137,29 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     });
 
     [Fact]
+    public void A_trademark_completion_without_items_takes_them_item_by_item() => Run(async () =>
+    {
+        using var page = await OpenAsync("tickets?aeF=7105");
+        Select(page, 7210);
+        var items = new List<TicketTrademarkItem>();
+        Answer<TicketCompletionDialog>(dialog =>
+        {
+            foreach (var box in All(dialog).OfType<TextBox>().Where(box => box.Multiline)) box.Text = "已提交";
+            Find<Button>(dialog, button => button.Text == "Salvează & Finalizează")!.PerformClick();
+        });
+        Answer<TrademarkItemsDialog>(dialog =>
+        {
+            Field<DataGridView>(dialog, "_grid").Rows.Add("35", "800", "广告");
+            ((Button)dialog.AcceptButton!).PerformClick();
+            items.AddRange(dialog.Items);
+        });
+        await InvokeAsync(page, "UpdateStatusAsync", baa.dvb.dJ());
+
+        Assert.Equal([new TicketTrademarkItem("35", "800", "广告")], items);
+        Assert.Contains((IEnumerable<TicketSubItem>)Field<DataGridView>(page, "_completedGrid").DataSource, sub => sub.Id == 7210);
+    });
+
+    [Fact]
     public void Completing_a_sub_ticket_without_a_type_is_refused() => Run(async () =>
     {
         using var page = await OpenAsync("tickets?aeF=7105");
