@@ -387,6 +387,7 @@ internal partial class baa
         internal static string vx() => "SubjectName"; // bound member: TicketTypeAdminRow.SubjectName
         internal static string wB() => nameof(wB);
         internal static string wq() => nameof(wq);
+        internal static string awE() => nameof(awE);
         internal static string de1() => nameof(de1);
         internal static string gJ() => nameof(gJ);
         internal static string gK() => nameof(gK);
@@ -1003,11 +1004,9 @@ internal partial class baa
         internal static string adk() => nameof(adk);
         internal static string agP() => nameof(agP);
         internal static string alb() => nameof(alb);
-        internal static string atT() => nameof(atT);
         internal static string auZ() => nameof(auZ);
         internal static string auy() => nameof(auy);
         internal static string auz() => nameof(auz);
-        internal static string awE() => nameof(awE);
         internal static string rs() => nameof(rs);
         internal static string vH() => nameof(vH);
         internal static string vg() => nameof(vg);
@@ -1776,5 +1775,6 @@ internal partial class baa
         internal static string wG() => "Status"; // bound member: OrderItem.Status (the order list's column)
         internal static string AYI() => nameof(AYI);
         internal static string YB() => nameof(YB);
+        internal static string atT() => nameof(atT);
     }
 }

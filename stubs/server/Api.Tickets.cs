@@ -48,7 +48,10 @@ public static partial class Api
     static List<JsonObject> SubsOf(Store store, long ticketId) =>
         store.All("subTickets").Where(sub => LogiRow.Num(sub, "ticketId") == ticketId).ToList();
 
-    static string UserName(Store store, long id) => store.Find("users", id) is { } user ? LogiRow.Text(user, "name") : "";
+    /// <summary>The staff who handle tickets: the users (seed/users.json).</summary>
+    static IEnumerable<JsonObject> Staff(Store store) => store.All("users");
+
+    static string UserName(Store store, long id) => Staff(store).FirstOrDefault(user => LogiRow.Num(user, "id") == id) is { } user ? LogiRow.Text(user, "name") : "";
 
     static string Iso(string text) => DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) : null!;
 
@@ -84,7 +87,7 @@ public static partial class Api
             ["handlerNames"] = handlers,
             ["title"] = subs.Count > 0 ? LogiRow.Text(subs[0], "name") : "",
             ["ticketNo"] = $"T{id:D6}",
-            ["typeName"] = types.FirstOrDefault() is { } first ? LogiRow.Text(first, "name") : "",
+            ["typeName"] = (store.Find("ticketTypes", LogiRow.Num(ticket, "ticketTypeId")) ?? types.FirstOrDefault()) is { } type ? LogiRow.Text(type, "name") : "",
             ["assigneeName"] = handlers,
             ["requiredStartTime"] = subs.Count > 0 ? LogiRow.Text(subs[0], "deadline") : "",
             ["creatorName"] = UserName(store, LogiRow.Num(ticket, "creatorId"))
@@ -452,24 +455,5 @@ public static partial class Api
             ["content"] = Convert.ToBase64String(buffer.ToArray())
         });
         return Results.Ok();
-    }
-
-    /// <summary>The employee list (UserListResponse): each user with a text status, as the client reads it.</summary>
-    public static IResult Employees(Store store, string? keyword, int? page, int? limit)
-    {
-        var users = LogiMatching(store.All("users"), keyword, "name", "username").ToList();
-        var size = Math.Max(1, limit ?? 20);
-        var rows = users.Skip((Math.Max(1, page ?? 1) - 1) * size).Take(size).Select(user => new JsonObject
-        {
-            ["id"] = LogiRow.Num(user, "id"),
-            ["username"] = LogiRow.Text(user, "username"),
-            ["realName"] = LogiRow.Text(user, "name"),
-            ["departmentName"] = LogiRow.Text(user, "departmentName"),
-            ["positionName"] = LogiRow.Text(user, "positionName"),
-            ["status"] = LogiRow.Text(user, "status"),
-            ["email"] = "",
-            ["phone"] = ""
-        });
-        return Ok(new JsonObject { ["data"] = Array(rows), ["pagination"] = new JsonObject { ["page"] = Math.Max(1, page ?? 1), ["limit"] = size, ["total"] = users.Count } });
     }
 }
