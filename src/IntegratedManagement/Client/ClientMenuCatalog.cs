@@ -27,6 +27,7 @@ internal static class ClientMenuCatalog
     internal const string TicketBusinessPath = "/ticket/business";
     internal const string TicketPublicPoolPath = "/ticket/pool";
     internal const string TicketMyServicePath = "/ticket/mine";
+    internal const string CaseWritingPath = "/ticket/cases";
     internal const string ExpiryServicesPath = "/expiry-services";
     internal const string LegacyServicesPath = "/service/list";
     internal const string IoArchivePath = "/archive/categories";
