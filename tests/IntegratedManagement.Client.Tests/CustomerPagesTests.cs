@@ -93,9 +93,10 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         {
             var target = Ui.Field<ComboBox>(dialog, "_target");
             // The agent mode is picked once the dialog's own load has set the manager mode.
-            _ = Ui.Until(() => Ui.Field<object>(dialog, "_managers") is not null).ContinueWith(async _ =>
+            var mode = Ui.Field<ComboBox>(dialog, "_mode");
+            _ = Ui.Until(() => mode.SelectedIndex == 0).ContinueWith(async _ =>
             {
-                Ui.Field<ComboBox>(dialog, "_mode").SelectedIndex = 1;
+                mode.SelectedIndex = 1;
                 await Ui.Until(() => target.Items.Cast<object>().Any(item => item is CustomerManagerOption { Id: 81 }));
                 Ui.Find<Button>(dialog, button => button.Text == "asM")!.PerformClick();
             }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -438,7 +439,8 @@ internal static class Ui
             }
         }, null);
         if (Task.WaitAny([done.Task], TimeSpan.FromSeconds(90)) < 0)
-            throw new TimeoutException("the UI test did not finish");
+            throw new TimeoutException("the UI test did not finish; open windows: " +
+                string.Join(" | ", Application.OpenForms.Cast<Form>().Select(form => form.Text + (IsMessageBox(form) ? ": " + BoxText(form) : ""))));
         done.Task.GetAwaiter().GetResult();
     }
 
