@@ -66,14 +66,5 @@ public class ClientApiTransportTests(StandInServer server)
     }
 
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
-    private ClientApi SignedIn()
-    {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        return new ClientApi(server.Url);
-    }
+    private ClientApi SignedIn() => server.SignedIn();
 }

@@ -313,13 +313,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     /// </summary>
     private ClientApi SignedIn()
     {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        var api = new ClientApi(server.Url);
+        var api = server.SignedIn();
         var menus = new[] { "/customer/list", "/industry_manage" }.Select((path, index) => new ClientMenu(900 + index, path, path, null, []) { CanView = true, CanManage = true });
         typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
         return api;

@@ -758,13 +758,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     /// </summary>
     private ClientApi Api(bool manager = true)
     {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        var api = new ClientApi(server.Url);
+        var api = server.SignedIn();
         var menus = new[] { "FinanceRecord", "FinanceAccount", baa.dvb.aaS(), Strings.Perm1415 }
             .Select((path, index) => new ClientMenu(900 + index, path, path, null, []) { CanView = true, CanManage = manager }).ToList();
         typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);

@@ -332,16 +332,7 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     }
 
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
-    private ClientApi SignedIn()
-    {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        return new ClientApi(server.Url);
-    }
+    private ClientApi SignedIn() => server.SignedIn();
 
     private async Task<T> HostAsync<T>(T page, Func<T, Task> load) where T : Control
     {

@@ -200,16 +200,7 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     }
 
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
-    private ClientApi SignedIn()
-    {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        return new ClientApi(server.Url);
-    }
+    private ClientApi SignedIn() => server.SignedIn();
 
     /// <summary>The main window as Program opens it after a sign-in, once its side bar and first page are in.</summary>
     private async Task<MainForm> OpenAsync()

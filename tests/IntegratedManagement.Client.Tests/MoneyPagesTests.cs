@@ -413,13 +413,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     /// <summary>A ClientApi pointed at the stand-in in the state a sign-in leaves, with the receivables' update right when manager.</summary>
     private ClientApi Api(bool manager = true)
     {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        var api = new ClientApi(server.Url);
+        var api = server.SignedIn();
         var menus = new[] { "finance:received:update" }
             .Select((path, index) => new ClientMenu(950 + index, path, path, null, []) { CanView = true, CanManage = manager }).ToList();
         typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);

@@ -195,13 +195,7 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     /// <summary>The state a sign-in leaves: the account the REST helpers need.</summary>
     private ClientApi Api()
     {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        var api = new ClientApi(server.Url);
+        var api = server.SignedIn();
         App.API = api;
         return api;
     }

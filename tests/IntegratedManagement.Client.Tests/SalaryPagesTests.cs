@@ -411,16 +411,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         return Task.CompletedTask;
     });
 
-    private ClientApi SignedIn()
-    {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        return new ClientApi(server.Url);
-    }
+    private ClientApi SignedIn() => server.SignedIn();
 
     private static T Open<T>(T page) where T : Control
     {

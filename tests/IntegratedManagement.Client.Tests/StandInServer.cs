@@ -42,6 +42,21 @@ public sealed class StandInServer : IDisposable
     /// <summary>The server address, as a user would type it into the login window.</summary>
     public string Url { get; }
 
+    /// <summary>
+    /// A client pointed at the stand-in, with the shared sign-in state that a sign-in leaves behind:
+    /// where the pages begin, behind the licence check.
+    /// </summary>
+    internal ClientApi SignedIn()
+    {
+        var address = new Uri(Url);
+        CommonData.Protocol = address.Scheme;
+        CommonData.Address = address.Host;
+        CommonData.Port = address.Port;
+        CommonData.Account = "admin";
+        CommonData.ExpiresAt = null;
+        return new ClientApi(Url);
+    }
+
     public void Dispose()
     {
         if (!_process.HasExited)

@@ -730,13 +730,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     /// <summary>The state a sign-in leaves (sign-in itself stops at the licence check), with the menus loaded as the main window loads them.</summary>
     private async Task<ClientApi> SignedInAsync()
     {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        var api = new ClientApi(server.Url);
+        var api = server.SignedIn();
         await api.GetMenusAsync();
         return api;
     }

@@ -433,16 +433,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
             return Task.CompletedTask;
         });
 
-    private ClientApi SignedIn()
-    {
-        var address = new Uri(server.Url);
-        CommonData.Protocol = address.Scheme;
-        CommonData.Address = address.Host;
-        CommonData.Port = address.Port;
-        CommonData.Account = "admin";
-        CommonData.ExpiresAt = null;
-        return new ClientApi(server.Url);
-    }
+    private ClientApi SignedIn() => server.SignedIn();
 
     private static void Host(Control page, ClientApi api)
     {
