@@ -333,6 +333,8 @@ internal static class DashUi
         {
             _ui = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(_ui);
+            // Unhandled, an exception a message handler throws ends this loop, and with it every later window test.
+            Application.ThreadException += (_, e) => { lock (LoopFailures) LoopFailures.Add(e.Exception); };
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
@@ -341,8 +343,11 @@ internal static class DashUi
         ready.Wait();
     }
 
+    private static readonly List<Exception> LoopFailures = [];
+
     public static void Run(Func<Task> body)
     {
+        lock (LoopFailures) LoopFailures.Clear();
         ExceptionDispatchInfo? failure = null;
         using var finished = new ManualResetEventSlim();
         _ui.Post(async _ =>
@@ -369,6 +374,9 @@ internal static class DashUi
         if (!finished.Wait(TimeSpan.FromSeconds(90)))
             throw new TimeoutException("the window test did not finish");
         failure?.Throw();
+        lock (LoopFailures)
+            if (LoopFailures.Count > 0)
+                throw new AggregateException("a message handler failed", LoopFailures);
     }
 
     /// <summary>Acts on the next visible form of the type that matches, as soon as it shows; done when the act is.</summary>

@@ -296,7 +296,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
             {
                 var status = Find<Label>(form, _ => true)!;
                 await Until(() => status.Text != baa.dvb.aKt() || !status.Visible);
-                pdfState = status.Visible ? status.Text : "shown";
+                pdfState = status.Visible ? status.Text : Find<Microsoft.Web.WebView2.WinForms.WebView2>(form, _ => true)!.Source.AbsoluteUri;
                 form.Close();
             });
             Find<Button>(Find<LinkLabel>(dialog, link => link.Text == Path.GetFileName(pdf))!.Parent!, button => button.Text == "Vizualizare")!.PerformClick();
@@ -306,8 +306,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         await InvokeAsync(page, "UpdateStatusAsync", baa.dvb.dJ());
 
         Assert.Equal("完成说明正文", shown);
-        // The WebView2 engine cannot start under Mono: the window reports why instead of the PDF.
-        Assert.StartsWith(baa.dvb.BhB(), pdfState);
+        Assert.Equal(new Uri(pdf).AbsoluteUri, pdfState);
         Assert.Contains(Subs(page), sub => sub.Id == 7202 && sub.Status != baa.dvb.dJ());
     });
 
