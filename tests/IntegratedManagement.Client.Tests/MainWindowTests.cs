@@ -116,6 +116,24 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
+    public void An_account_without_menus_is_asked_to_sign_in_with_another() => DashUi.Run(async () =>
+    {
+        // A stand-in of its own, whose menus are all taken away, so the others keep theirs.
+        using var own = new StandInServer();
+        using var http = new HttpClient { BaseAddress = new Uri(own.Url) };
+        foreach (var menu in System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync("/api/desktop/inventory/menus/manage"))!["data"]!.AsArray())
+            (await http.DeleteAsync("/api/desktop/inventory/menus/" + menu!["id"])).EnsureSuccessStatusCode();
+        var asked = DashUi.AnswerMessage(DialogResult.Yes);
+        var session = new ClientSession(true, "token", new ClientUser(1, "admin", "管理员", null, null, null, null), [], []);
+        var form = new MainForm(new ClientApi(own.Url), session) { ShowInTaskbar = false };
+        form.Show();
+
+        Assert.Contains("当前账号没有左侧功能权限", await asked);
+        await DashUi.Until(() => form.IsDisposed);
+        Assert.True(form.RequestRelogin);
+    });
+
+    [Fact]
     public void The_badge_counts_the_pending_notices_and_a_new_one_pops_up_and_opens_its_page() => DashUi.Run(async () =>
     {
         var form = await OpenAsync();

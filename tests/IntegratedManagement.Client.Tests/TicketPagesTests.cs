@@ -394,6 +394,48 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         Assert.Equal(Field<TextBox>(page, "_mainDocument").Text, File.ReadAllText(target).TrimStart('\uFEFF'));
     });
 
+    [Fact]
+    public void Case_categories_are_added_renamed_and_deleted_with_the_operate_menu() => Run(async () =>
+    {
+        // A stand-in of its own, whose ticket menu gains the Operate entry, so the others keep their menus.
+        using var own = new StandInServer();
+        using (var http = new HttpClient())
+            (await http.PostAsync(own.Url + "/api/desktop/inventory/menus", new StringContent("{\"parentId\":9114,\"name\":\"案例操作\",\"path\":\"Operate\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        SignedIn().Dispose();
+        using var api = new ClientApi(own.Url);
+        await api.GetMenusAsync();
+        var page = new CaseWritingPage(api) { Size = new Size(1300, 850) };
+        Host(page, api);
+        using var _ = page;
+        await page.LoadDataAsync();
+        var name = "类型-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var done = false;
+        Answer(form => form.Text == "案例类型管理", async dialog =>
+        {
+            var grid = Find<DataGridView>(dialog, _ => true)!;
+            List<string> Rows() => grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[1].Value)!).ToList();
+            Button Save() => Find<Button>(dialog, button => button.Text is "保存类型" or "修改类型")!;
+            Find<TextBox>(dialog, _ => true)!.Text = name;
+            Save().PerformClick();
+            await Until(() => Rows().Contains(name));
+            grid.CurrentCell = grid.Rows[Rows().IndexOf(name)].Cells[0];
+            Assert.Equal("修改类型", Save().Text);
+            Find<TextBox>(dialog, _ => true)!.Text = name + "改";
+            Save().PerformClick();
+            await Until(() => Rows().Contains(name + "改"));
+            grid.CurrentCell = grid.Rows[Rows().IndexOf(name + "改")].Cells[0];
+            AnswerMessage(DialogResult.Yes);
+            Find<Button>(dialog, button => button.Text == "删除")!.PerformClick();
+            await Until(() => !Rows().Contains(name + "改"));
+            done = true;
+            dialog.Close();
+        });
+        await InvokeAsync(page, "ManageCategoriesAsync");
+
+        Assert.True(done);
+        Assert.DoesNotContain(await api.GetCaseCategoriesAsync(), category => category.Name.StartsWith(name));
+    });
+
     private static List<string> Names(Form dialog) => All(dialog).OfType<LinkLabel>().Select(link => link.Text).ToList();
 
     private static Task Edit(Form editor, string name)
