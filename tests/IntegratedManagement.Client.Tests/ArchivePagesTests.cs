@@ -220,7 +220,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         var page = new ServiceArchivePage(api, Admin, route, openRoute) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync(null);
         return page;
     }
@@ -231,14 +231,14 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         var opened = 0;
         var api = SignedIn();
         using var page = new ServiceArchivePage(api, Admin, "/archives?id=1063") { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync(() => { opened++; return Task.CompletedTask; });
         Assert.True(ArchiveUi.Field<Panel>(page, "_detail").Visible);
         Assert.NotNull(ArchiveUi.Find<Label>(ArchiveUi.Field<Panel>(page, "_detail"), label => label.Text == "星河"));
 
         var documentsApi = SignedIn();
         using var documents = new ReceivedDocumentPage(documentsApi, Admin) { Size = new Size(1400, 900) };
-        Host(documents, documentsApi);
+        ArchiveUi.Host(documents, documentsApi);
         await documents.LoadDataAsync();
         await documents.OpenRecordAsync(1063, () => { opened++; return Task.CompletedTask; });
         Assert.NotNull(ArchiveUi.Find<Label>(documents, label => label.Text == "初审公告通知书"));
@@ -254,7 +254,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(api, [new List<ClientMenu> { new(9, "档案目录", "/archive/category", null, []) { CanView = true, CanManage = true } }]);
         using var page = new ArchiveCategoryPage(api, Admin) { Size = new Size(1200, 800) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.Answer(form => form is ArchiveCategoryEditorDialog, form =>
         {
@@ -294,7 +294,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ExpiryServicesPage(api, Staff) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<ExpiryServiceRow> Rows() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows");
         var grid = ArchiveUi.Field<DataGridView>(page, "_grid");
@@ -342,7 +342,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<BusinessReportRow> Rows() => ArchiveUi.Field<IReadOnlyList<BusinessReportRow>>(page, "_rows");
         Assert.Contains(Rows(), row => row.Name == "华联");
@@ -403,7 +403,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.Answer(form => form is ReportCategoryEditorDialog, form =>
         {
@@ -438,7 +438,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ReceivedDocumentPage(api, Admin) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<ReceivedDocumentRow> Rows() => ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows");
         Assert.Contains(Rows(), row => row.DocumentType == "登记证书");
@@ -599,7 +599,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ArchiveCategoryPage(api, Admin);
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.AnswerMessage(DialogResult.Yes);
         await ArchiveUi.InvokeAsync(page, "DeleteAsync", new ArchiveCategory(1001, "设备采购", 0));
@@ -612,7 +612,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         var api = SignedIn();
         await api.SaveBusinessReportAsync(null, new BusinessReportInput("2025-05-05", "es", "回滚申请人", "回滚测试", "", "", "", "", "", "", false, ""));
         using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         var rows = ArchiveUi.Field<IReadOnlyList<BusinessReportRow>>(page, "_rows");
         var index = rows.ToList().FindIndex(row => row.Name == "回滚测试");
@@ -632,7 +632,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         using var page = new ReceivedDocumentPage(api, Admin);
-        Host(page, api);
+        ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         var row = ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows").Single(item => item.Source == DocumentSource.AlertInbox);
         var messages = new List<string>();
@@ -698,21 +698,6 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
     private ClientApi SignedIn() => server.SignedIn();
 
-    private static void Host(Control page, ClientApi api)
-    {
-        var form = new Form { ShowInTaskbar = false, Size = page.Size };
-        form.Controls.Add(page);
-        var closed = false;
-        page.Disposed += (_, _) =>
-        {
-            if (closed) return;
-            closed = true;
-            form.Dispose();
-            api.Dispose();
-        };
-        form.Show();
-    }
-
     private async Task<JsonObject> GetAsync(string path)
     {
         using var http = new HttpClient();
@@ -743,6 +728,23 @@ internal static class ArchiveUi
     });
 
     private static readonly List<Exception> Failures = [];
+
+    /// <summary>Shows a page in a window of its own; disposing the page closes the window and its client.</summary>
+    public static void Host(Control page, ClientApi api)
+    {
+        var form = new Form { ShowInTaskbar = false, Size = page.Size };
+        form.Controls.Add(page);
+        var closed = false;
+        // The form disposes the page again: the guard ends that round.
+        page.Disposed += (_, _) =>
+        {
+            if (closed) return;
+            closed = true;
+            form.Dispose();
+            api.Dispose();
+        };
+        form.Show();
+    }
 
     public static void Run(Func<Task> body)
     {

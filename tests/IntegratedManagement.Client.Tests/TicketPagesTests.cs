@@ -475,20 +475,4 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         });
 
     private ClientApi SignedIn() => server.SignedIn();
-
-    private static void Host(Control page, ClientApi api)
-    {
-        var form = new Form { ShowInTaskbar = false, Size = page.Size };
-        form.Controls.Add(page);
-        var closed = false;
-        // The form disposes the page again: the guard ends that round.
-        page.Disposed += (_, _) =>
-        {
-            if (closed) return;
-            closed = true;
-            form.Dispose();
-            api.Dispose();
-        };
-        form.Show();
-    }
 }
