@@ -146,19 +146,28 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
-    public void Follow_up_exports_the_customers_bills_to_a_workbook() => Ui.Run(async () =>
+    public void Follow_up_previews_the_customers_bills_and_exports_them_to_a_workbook() => Ui.Run(async () =>
     {
         using var page = await OpenReceivablesAsync();
         var file = TempFile(".xlsx");
+        var (html, pdfReady) = ("", false);
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.FollowUp, async dialog =>
         {
             await EntriesAsync(page, 2);
-            SaveAs(file);
-            Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.OK);
+            Ui.Answer<Form>(form => form.Text == "云帆科技有限公司", preview =>
+            {
+                (html, pdfReady) = (Ui.Find<Microsoft.Web.WebView2.WinForms.WebView2>(preview)!.CoreWebView2.Html, Ui.Find<Button>(preview, button => button.Text == MoneyTexts.ExportPdf)!.Enabled);
+                SaveAs(file);
+                Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.OK);
+                Ui.Find<Button>(preview, button => button.Text == MoneyTexts.ExportExcel)!.PerformClick();
+                preview.Close();
+            });
             Ui.Field<ContextMenuStrip>(page, "_exportMenu").Items[2].PerformClick();
-            await Ui.Until(() => File.Exists(file) && Application.OpenForms.Cast<Form>().All(form => !Ui.IsMessageBox(form)));
+            await Ui.Until(() => File.Exists(file) && Application.OpenForms.Cast<Form>().All(form => !Ui.IsMessageBox(form) && form.Text != "云帆科技有限公司"));
         }, () => Link(page, WebText.Arab(), 954)));
 
+        Assert.Contains(System.Net.WebUtility.HtmlEncode("商标续展"), html);
+        Assert.True(pdfReady);
         var rows = Sheet(file);
         Assert.Equal("云帆科技有限公司", rows[0][0]);
         Assert.Equal(new[] { "商标续展", "版权登记" }, rows.Skip(2).Take(2).Select(row => row[1]));

@@ -123,7 +123,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             {
                 page._exportMenu.Items.Add(WebText.Export(), null, (_, _) => page.ExportCsv());
                 page._exportMenu.Items.Add(MoneyTexts.ExportInvoiceList, null, async (_, _) => await page.ExportInvoiceListAsync());
-                page._exportMenu.Items.Add(MoneyTexts.ExportSelected, null, async (_, _) => await ExportBillsAsync(page._api, page._exportMenu.Tag as ReceivableRow, page.FindForm()));
+                page._exportMenu.Items.Add(MoneyTexts.ExportSelected, null, async (_, _) => await PreviewBillsAsync(page._api, page._exportMenu.Tag as ReceivableRow, page.FindForm()));
             }
             page._exportMenu.Tag = row;
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, FlowDirection = FlowDirection.LeftToRight };
@@ -155,13 +155,29 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             await page.LoadDataAsync();
         }
 
-        /// <summary>The bills of the receivable's customer as a workbook (the statement preview's Excel export).</summary>
-        private static async Task ExportBillsAsync(ClientApi api, ReceivableRow? row, Form owner)
+        /// <summary>
+        /// The statement preview of the receivable's customer: its bills as a page in WebView2, with
+        /// the Excel export and the PDF export (enabled once the page has loaded).
+        /// </summary>
+        private static async Task PreviewBillsAsync(ClientApi api, ReceivableRow? row, Form owner)
         {
             if (row is null) return;
             try
             {
-                new StatementPreviewContext { form = owner, statement = await api.GetReceivableCustomerBillsAsync(row.Id) }.OnExportExcel(null, EventArgs.Empty);
+                var statement = await api.GetReceivableCustomerBillsAsync(row.Id);
+                using var form = new Form { Text = statement.CompanyName, Size = new Size(1040, 700), StartPosition = FormStartPosition.CenterParent, BackColor = Color.White };
+                var excel = A(MoneyTexts.ExportExcel, false, () => Task.CompletedTask);
+                var pdf = A(MoneyTexts.ExportPdf, true, () => Task.CompletedTask);
+                pdf.Enabled = false;
+                var preview = new StatementPreviewContext { form = form, statement = statement, pdf = pdf, view = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill } };
+                var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42 };
+                buttons.Controls.AddRange([excel, pdf]);
+                form.Controls.Add(preview.view);
+                form.Controls.Add(buttons);
+                form.Load += preview.OnLoad;
+                excel.Click += preview.OnExportExcel;
+                pdf.Click += preview.OnExportPdf;
+                form.ShowDialog(owner);
             }
             catch (Exception ex)
             {

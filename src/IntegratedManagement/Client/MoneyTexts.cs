@@ -13,6 +13,8 @@ internal static class MoneyTexts
     internal const string ApplySettlement = nameof(ApplySettlement);
     internal const string ExportInvoiceList = nameof(ExportInvoiceList);
     internal const string ExportSelected = nameof(ExportSelected);
+    internal const string ExportExcel = nameof(ExportExcel);
+    internal const string ExportPdf = nameof(ExportPdf);
     internal const string StatementPending = nameof(StatementPending);
     internal const string StatementConfirmed = nameof(StatementConfirmed);
     internal const string StatementSettled = nameof(StatementSettled);
