@@ -719,15 +719,11 @@ internal static class ArchiveUi
         Control marshal = null!;
         DashUi.Context.Send(_ =>
         {
-            // An exception a message handler throws would otherwise end every open form (Application.Exit).
-            Application.ThreadException += (_, e) => { lock (Failures) Failures.Add(e.Exception); };
             marshal = new Control();
             _ = marshal.Handle;
         }, null);
         return marshal;
     });
-
-    private static readonly List<Exception> Failures = [];
 
     /// <summary>Shows a page in a window of its own; disposing the page closes the window and its client.</summary>
     public static void Host(Control page, ClientApi api)
@@ -748,7 +744,7 @@ internal static class ArchiveUi
 
     public static void Run(Func<Task> body)
     {
-        lock (Failures) Failures.Clear();
+        DashUi.ClearLoopFailures();
         var loop = Loop.Value;
         var done = new TaskCompletionSource<bool>();
         var before = new HashSet<Form>();
@@ -770,9 +766,7 @@ internal static class ArchiveUi
                 form.Dispose();
             }
         }));
-        lock (Failures)
-            if (Failures.Count > 0)
-                throw new AggregateException("a message handler failed", Failures);
+        DashUi.ThrowLoopFailures();
         if (!finished)
             throw new TimeoutException("the UI test did not finish; open: " + string.Join("; ", left));
         done.Task.GetAwaiter().GetResult();

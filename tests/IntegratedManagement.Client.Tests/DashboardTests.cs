@@ -345,9 +345,23 @@ internal static class DashUi
 
     private static readonly List<Exception> LoopFailures = [];
 
-    public static void Run(Func<Task> body)
+    /// <summary>Forgets the exceptions message handlers threw before a test starts.</summary>
+    public static void ClearLoopFailures()
     {
         lock (LoopFailures) LoopFailures.Clear();
+    }
+
+    /// <summary>Fails the test with the exceptions message handlers threw since it started.</summary>
+    public static void ThrowLoopFailures()
+    {
+        lock (LoopFailures)
+            if (LoopFailures.Count > 0)
+                throw new AggregateException("a message handler failed", LoopFailures);
+    }
+
+    public static void Run(Func<Task> body)
+    {
+        ClearLoopFailures();
         ExceptionDispatchInfo? failure = null;
         using var finished = new ManualResetEventSlim();
         _ui.Post(async _ =>
@@ -374,9 +388,7 @@ internal static class DashUi
         if (!finished.Wait(TimeSpan.FromSeconds(90)))
             throw new TimeoutException("the window test did not finish");
         failure?.Throw();
-        lock (LoopFailures)
-            if (LoopFailures.Count > 0)
-                throw new AggregateException("a message handler failed", LoopFailures);
+        ThrowLoopFailures();
     }
 
     /// <summary>Acts on the next visible form of the type that matches, as soon as it shows; done when the act is.</summary>

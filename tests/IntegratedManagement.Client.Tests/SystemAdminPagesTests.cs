@@ -768,9 +768,6 @@ internal static class AdminUi
         Control marshal = null!;
         DashUi.Context.Send(_ =>
         {
-            // An exception thrown in an event handler (an answer, say) fails the test rather than
-            // showing the framework's error window, which would wait for a click.
-            Application.ThreadException += (_, e) => _handlerFailure ??= ExceptionDispatchInfo.Capture(e.Exception);
             marshal = new Control();
             _ = marshal.Handle;
         }, null);
@@ -778,7 +775,6 @@ internal static class AdminUi
     });
 
     private static Control _marshal => Loop.Value;
-    private static ExceptionDispatchInfo? _handlerFailure;
 
     /// <summary>The answers still waiting for their window; a test's leftovers are dropped when it ends.</summary>
     private static readonly List<Waiting> Pending = [];
@@ -789,12 +785,12 @@ internal static class AdminUi
         var done = new TaskCompletionSource<ExceptionDispatchInfo?>();
         _marshal.BeginInvoke(new Action(async () =>
         {
-            _handlerFailure = null;
+            DashUi.ClearLoopFailures();
             ExceptionDispatchInfo? failure = null;
             try { await body(); }
             catch (Exception ex) { failure = ExceptionDispatchInfo.Capture(ex); }
             finally { CloseWindows(); }
-            done.SetResult(failure ?? _handlerFailure);
+            done.SetResult(failure);
         }));
         if (!done.Task.Wait(TimeSpan.FromSeconds(60)))
         {
@@ -805,6 +801,8 @@ internal static class AdminUi
             throw new TimeoutException("the UI test did not finish; open: " + open);
         }
         done.Task.Result?.Throw();
+        // An exception thrown in an event handler (an answer, say) fails the test too.
+        DashUi.ThrowLoopFailures();
     }
 
     /// <summary>Closes the windows this thread opened (other tests may hold windows of their own).</summary>

@@ -401,7 +401,6 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         using var own = new StandInServer();
         using (var http = new HttpClient())
             (await http.PostAsync(own.Url + "/api/desktop/inventory/menus", new StringContent("{\"parentId\":9114,\"name\":\"案例操作\",\"path\":\"Operate\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-        SignedIn().Dispose();
         using var api = new ClientApi(own.Url);
         await api.GetMenusAsync();
         var page = new CaseWritingPage(api) { Size = new Size(1300, 850) };
