@@ -359,6 +359,9 @@ internal static class DashUi
                 throw new AggregateException("a message handler failed", LoopFailures);
     }
 
+    /// <summary>As Run, for a test whose body does not wait.</summary>
+    public static void Run(Action body) => Run(() => { body(); return Task.CompletedTask; });
+
     public static void Run(Func<Task> body)
     {
         ClearLoopFailures();

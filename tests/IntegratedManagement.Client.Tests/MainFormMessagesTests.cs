@@ -27,13 +27,13 @@ public class MainFormMessagesTests
     }
 
     [Fact]
-    public void A_warning_is_a_message_box_under_the_callers_title()
+    public void A_warning_is_a_message_box_under_the_callers_title() => DashUi.Run(() =>
     {
         Assert.True(WhileShown("Save failed", () => MainForm.Warn("Save failed", "The server refused.")));
-    }
+    });
 
     [Fact]
-    public void Dark_shows_a_notice_that_does_not_block_and_closes_on_a_click()
+    public void Dark_shows_a_notice_that_does_not_block_and_closes_on_a_click() => DashUi.Run(() =>
     {
         MainForm.Dark("Users", "Loading failed.");
 
@@ -42,5 +42,5 @@ public class MainFormMessagesTests
         var body = All(notice).OfType<Label>().Single(label => label.Text == "Loading failed.");
         typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(body, [EventArgs.Empty]);
         Assert.True(notice.IsDisposed);
-    }
+    });
 }

@@ -11,7 +11,7 @@ public class ReferencePagerTests
     private static string Numbers(ReferencePager pager) => string.Join(" ", Pages(pager).Controls.Cast<Control>().Select(control => control is Button ? control.Text : ".."));
 
     [Fact]
-    public void Update_counts_the_pages_and_shows_first_last_and_two_either_side()
+    public void Update_counts_the_pages_and_shows_first_last_and_two_either_side() => DashUi.Run(() =>
     {
         using var pager = new ReferencePager();
 
@@ -36,10 +36,10 @@ public class ReferencePagerTests
         Assert.False(Previous(pager).Enabled);
         Assert.False(Next(pager).Enabled);
         Assert.Equal(1, Jump(pager).Maximum);
-    }
+    });
 
     [Fact]
-    public void Moving_and_changing_the_page_size_ask_for_the_new_page_while_Update_asks_nothing()
+    public void Moving_and_changing_the_page_size_ask_for_the_new_page_while_Update_asks_nothing() => DashUi.Run(() =>
     {
         using var form = new Form();
         var pager = new ReferencePager();
@@ -57,5 +57,5 @@ public class ReferencePagerTests
 
         Assert.Equal([(3, 20), (2, 20), (1, 50)], asked);
         Assert.Equal(50, pager.Limit);
-    }
+    });
 }

@@ -4,7 +4,7 @@ namespace IntegratedManagement.Client.Tests;
 public class RolePermissionUiTests
 {
     [Fact]
-    public void Without_the_permission_the_control_is_disabled_and_stays_disabled()
+    public void Without_the_permission_the_control_is_disabled_and_stays_disabled() => DashUi.Run(() =>
     {
         var button = RolePermissionUi.Apply(new Button(), false);
 
@@ -12,10 +12,10 @@ public class RolePermissionUiTests
         // A later enable, such as a row selection or the end of a running action, does not lift it.
         button.Enabled = true;
         Assert.False(button.Enabled);
-    }
+    });
 
     [Fact]
-    public void With_the_permission_the_control_keeps_the_state_the_page_gave_it()
+    public void With_the_permission_the_control_keeps_the_state_the_page_gave_it() => DashUi.Run(() =>
     {
         var waitingForSelection = RolePermissionUi.Apply(new Button { Enabled = false }, true);
         var ready = RolePermissionUi.Apply(new Button(), true);
@@ -24,5 +24,5 @@ public class RolePermissionUiTests
         Assert.True(ready.Enabled);
         waitingForSelection.Enabled = true;
         Assert.True(waitingForSelection.Enabled);
-    }
+    });
 }

@@ -1,13 +1,13 @@
 namespace IntegratedManagement.Client.Tests;
 
-// Controls are made on one thread at a time: Mono's Windows Forms is not safe across threads.
+// Controls are made on the one UI thread of the window tests: Mono's Windows Forms is not safe across threads.
 [Collection("WinForms")]
 public class SharedUiTests
 {
     private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
     [Fact]
-    public void PlaceholderText_is_kept_per_box_and_centres_single_line_boxes_that_have_one()
+    public void PlaceholderText_is_kept_per_box_and_centres_single_line_boxes_that_have_one() => DashUi.Run(() =>
     {
         var page = new UserControl();
         var search = new TextBox { PlaceholderText = "search" };
@@ -25,10 +25,10 @@ public class SharedUiTests
         Assert.Equal(HorizontalAlignment.Left, plain.TextAlign);
         Assert.Equal(HorizontalAlignment.Left, note.TextAlign);
         Assert.Equal(HorizontalAlignment.Center, later.TextAlign);
-    }
+    });
 
     [Fact]
-    public void InlineRecordDetail_shows_the_fields_in_place_of_the_page_and_back_brings_the_page_again()
+    public void InlineRecordDetail_shows_the_fields_in_place_of_the_page_and_back_brings_the_page_again() => DashUi.Run(() =>
     {
         using var form = new Form();
         var page = new UserControl { Dock = DockStyle.Fill };
@@ -55,10 +55,10 @@ public class SharedUiTests
         Assert.True(detail.IsDisposed);
         Assert.True(list.Visible);
         Assert.False(hiddenFilter.Visible);
-    }
+    });
 
     [Fact]
-    public void Mount_closes_once()
+    public void Mount_closes_once() => DashUi.Run(() =>
     {
         var page = new UserControl();
         var list = new Label();
@@ -73,7 +73,7 @@ public class SharedUiTests
 
         Assert.Equal(2, page.Controls.Count);
         Assert.Same(list, page.Controls[0]);
-    }
+    });
 
     [Fact]
     public void Rounded_path_cuts_the_corners_and_clamps_the_radius()
@@ -94,7 +94,7 @@ public class SharedUiTests
     }
 
     [Fact]
-    public void Rounded_text_box_is_the_text_of_its_inner_box()
+    public void Rounded_text_box_is_the_text_of_its_inner_box() => DashUi.Run(() =>
     {
         var field = new CustomerRoundedTextBox { PlaceholderText = "find", UseSystemPasswordChar = true };
         var inner = (TextBox)field.Controls[0];
@@ -114,10 +114,10 @@ public class SharedUiTests
         Assert.True(inner.UseSystemPasswordChar);
         field.Clear();
         Assert.Equal(string.Empty, field.Text);
-    }
+    });
 
     [Fact]
-    public void Theme_gives_every_control_the_reference_family_with_its_own_size_and_a_default_page_the_background()
+    public void Theme_gives_every_control_the_reference_family_with_its_own_size_and_a_default_page_the_background() => DashUi.Run(() =>
     {
         using var reference = ReferenceUi.Font();
         var page = new UserControl { Font = new Font(FontFamily.GenericMonospace, 12, FontStyle.Bold) };
@@ -134,10 +134,10 @@ public class SharedUiTests
         Assert.Equal((8f, FontStyle.Italic), (label.Font.Size, label.Font.Style));
         Assert.Equal(ReferenceUi.Background, page.BackColor);
         Assert.Equal(Color.Beige, dialog.BackColor);
-    }
+    });
 
     [Fact]
-    public void Input_fields_and_buttons_of_a_tree_take_the_common_height()
+    public void Input_fields_and_buttons_of_a_tree_take_the_common_height() => DashUi.Run(() =>
     {
         var row = new FlowLayoutPanel();
         var note = new TextBox { Multiline = true, Height = 80 };
@@ -156,5 +156,5 @@ public class SharedUiTests
         Assert.Equal(80, note.Height);
         Assert.Equal(15, caption.Height);
         Assert.Equal(InputFieldHeight.Pixels(separator), separator.Height);
-    }
+    });
 }
