@@ -328,6 +328,11 @@ internal static class DashUi
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void StartUiThread()
     {
+        // The tests run in the test host's own domain (xunit.runner.json): an unloaded domain has Mono
+        // finalize every object in it, in any order, before the run is complete, and a native crash
+        // at that fails the run. That domain's base directory is the test host's folder; the files
+        // the client writes beside the program go beside the tests.
+        AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.GetDirectoryName(typeof(DashUi).Assembly.Location) + Path.DirectorySeparatorChar);
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {

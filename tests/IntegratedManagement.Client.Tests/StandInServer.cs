@@ -14,27 +14,42 @@ public sealed class StandInServer : IDisposable
 
     public StandInServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Url = $"http://127.0.0.1:{port}";
-        var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        _process = Process.Start(start)!;
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (true)
+        // The port is free when it is picked, but another socket may take it before the server binds
+        // it; a server that ends at its start is started again on another port.
+        for (var attempt = 1; ; attempt++)
         {
-            try
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Url = $"http://127.0.0.1:{port}";
+            var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var errors = new System.Text.StringBuilder();
+            _process = Process.Start(start)!;
+            _process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (true)
             {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, port);
-                return;
-            }
-            catch (SocketException) when (DateTime.UtcNow < until && !_process.HasExited)
-            {
-                Thread.Sleep(100);
+                try
+                {
+                    using var client = new TcpClient();
+                    client.Connect(IPAddress.Loopback, port);
+                    return;
+                }
+                catch (SocketException) when (DateTime.UtcNow < until && !_process.HasExited)
+                {
+                    Thread.Sleep(100);
+                }
+                catch (SocketException ex) when (_process.HasExited)
+                {
+                    _process.WaitForExit();
+                    _process.Dispose();
+                    if (attempt == 3)
+                        lock (errors) throw new InvalidOperationException($"The stand-in server ended at its start on port {port}: {errors}", ex);
+                    break;
+                }
             }
         }
     }
@@ -66,7 +81,7 @@ public sealed class StandInServer : IDisposable
 
     private static string ServerDll()
     {
-        for (var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); folder is not null; folder = folder.Parent)
+        for (var folder = new DirectoryInfo(AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
         {
             var dll = Path.Combine(folder.FullName, "stubs", "server", "bin", "Debug", "net10.0", "StandIn.Server.dll");
             if (File.Exists(dll))
