@@ -29,27 +29,35 @@ public sealed class StandInServer : IDisposable
             _process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            var until = DateTime.UtcNow.AddSeconds(30);
-            while (true)
+            if (Listening(port))
+                return;
+            // Once the server has ended, its error output has been read to the end.
+            _process.WaitForExit();
+            _process.Dispose();
+            if (attempt == 3)
+                throw new InvalidOperationException($"The stand-in server ended at its start on port {port}: {errors}");
+        }
+    }
+
+    /// <summary>Waits up to 30 seconds for the server to listen on the port; false once it has ended.</summary>
+    private bool Listening(int port)
+    {
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try
             {
-                try
-                {
-                    using var client = new TcpClient();
-                    client.Connect(IPAddress.Loopback, port);
-                    return;
-                }
-                catch (SocketException) when (DateTime.UtcNow < until && !_process.HasExited)
-                {
-                    Thread.Sleep(100);
-                }
-                catch (SocketException ex) when (_process.HasExited)
-                {
-                    _process.WaitForExit();
-                    _process.Dispose();
-                    if (attempt == 3)
-                        lock (errors) throw new InvalidOperationException($"The stand-in server ended at its start on port {port}: {errors}", ex);
-                    break;
-                }
+                using var client = new TcpClient();
+                client.Connect(IPAddress.Loopback, port);
+                return true;
+            }
+            catch (SocketException) when (DateTime.UtcNow < until && !_process.HasExited)
+            {
+                Thread.Sleep(100);
+            }
+            catch (SocketException) when (_process.HasExited)
+            {
+                return false;
             }
         }
     }
