@@ -11,5 +11,6 @@ public static partial class Routes
         app.MapPost("/api/desktop/login", (JsonObject body) => Api.VerifyPassword(store, body));
         app.MapPost("/api/cloud/query", (JsonObject body) => Api.CloudQuery(store, body));
         app.MapPost(Api.SqlChannelPath, (JsonObject body) => Api.Sql(store, body));
+        app.MapPost("/gl", (JsonObject body) => Api.LoginToken(store, body));
     }
 }

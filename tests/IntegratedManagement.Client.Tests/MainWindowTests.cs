@@ -124,7 +124,8 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
         foreach (var menu in System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync("/api/desktop/inventory/menus/manage"))!["data"]!.AsArray())
             (await http.DeleteAsync("/api/desktop/inventory/menus/" + menu!["id"])).EnsureSuccessStatusCode();
         var asked = DashUi.AnswerMessage(DialogResult.Yes);
-        var form = new MainForm(new ClientApi(own.Url), Session()) { ShowInTaskbar = false };
+        var api = new ClientApi(own.Url);
+        var form = new MainForm(api, await own.SessionAsync(api)) { ShowInTaskbar = false };
         form.Show();
 
         Assert.Contains("当前账号没有左侧功能权限", await asked);
@@ -219,13 +220,11 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
     private ClientApi SignedIn() => server.SignedIn();
 
-    /// <summary>The session a sign-in of the stand-in's admin makes.</summary>
-    private static ClientSession Session() => new(true, "token", new ClientUser(1, "admin", "管理员", null, null, null, null), [], []);
-
     /// <summary>The main window as Program opens it after a sign-in, once its side bar and first page are in.</summary>
     private async Task<MainForm> OpenAsync()
     {
-        var form = new MainForm(SignedIn(), Session()) { ShowInTaskbar = false };
+        var api = SignedIn();
+        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
         form.Show();
         // The start ends with the dashboard's first load (its time of update shows).
         await DashUi.Until(() => form.IsDisposed || Page(form) is DashboardPage page && DashUi.Field<Label>(page, "_updated").Text.Length > 0);

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
+using IntegratedManagement.Shared;
 using System.Net;
 using System.Net.Sockets;
 
@@ -78,6 +80,17 @@ public sealed class StandInServer : IDisposable
         CommonData.Account = "admin";
         CommonData.ExpiresAt = null;
         return new ClientApi(Url);
+    }
+
+    /// <summary>
+    /// The session that sign-in makes for the stand-in's admin: the stand-in's answer to the login token
+    /// step (unsealed, as it refuses the handshake whose secret would seal it), opened by sign-in's own step.
+    /// </summary>
+    internal async Task<ClientSession> SessionAsync(ClientApi api)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(Url) };
+        using var answer = await http.PostAsJsonAsync(baa.dvb.gl(), new { username = "admin", password = "admin123", rememberMe = false });
+        return api.CreateSession((await answer.Content.ReadFromJsonAsync<LoginTokenResponse>(SecurityProtocol.Json))!);
     }
 
     public void Dispose()

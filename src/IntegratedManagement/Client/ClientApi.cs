@@ -230,11 +230,18 @@ internal sealed partial class ClientApi : IDisposable
         }
         _secureHandler.LoadReplay(response.Headers.TryGetValues(baa.dvb.gO(), out var protectedHeaders) ? protectedHeaders.ToArray() : null);
         _cloudAt = envelope.Timestamp; _cloudTick = Stopwatch.GetTimestamp(); _lastVerifiedTick = _cloudTick;
+        var session = CreateSession(body);
+        RememberSignIn(username, password, body.Data.Token);
+        return session;
+    }
+
+    /// <summary>The session of the login token's answer, once its envelope is open: the user with the role the server gives.</summary>
+    internal ClientSession CreateSession(LoginTokenResponse body)
+    {
         var defaultAvatar = body.Data?.Avatar?.StartsWith(baa.dvb.gq() + body.Code + baa.dvb.gk() + body.Nonce, StringComparison.OrdinalIgnoreCase) == true;
         var avatar = NormalizeAbsoluteUrl(body.Data?.Avatar);
         if (body.Code != 0 || body.Data is null) throw new InvalidOperationException(body.Message);
-        RememberSignIn(username, password, body.Data.Token);
-        return new ClientSession(true, body.Data.Token, new ClientUser(body.Data.UserId, body.Data.Username, body.Data.Realname, null, null, null, defaultAvatar ? null : avatar), body.Data.Effective ?? [], body.Data.Cores ?? []);
+        return new ClientSession(true, body.Data.Token, new ClientUser(body.Data.UserId, body.Data.Username, body.Data.Realname, null, null, null, defaultAvatar ? null : avatar, body.Data.RoleId), body.Data.Effective ?? [], body.Data.Cores ?? []);
     }
 
     public async Task<IReadOnlyList<ClientMenu>> GetMenusAsync(CancellationToken token = default)

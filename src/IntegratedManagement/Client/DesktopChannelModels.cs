@@ -36,7 +36,7 @@ internal sealed record SecureEnvelope(long Timestamp, string Nonce, string Iv, s
 
 internal sealed record LoginTokenResponse(int Code, string Message, string Nonce, LoginTokenData Data);
 
-internal sealed record LoginTokenData(string Token, long UserId, long OrganizationId, string Realname, string Username, List<string> Effective, List<ClientMenu> Cores, string Avatar);
+internal sealed record LoginTokenData(string Token, long UserId, long OrganizationId, string Realname, string Username, List<string> Effective, List<ClientMenu> Cores, string Avatar, long? RoleId = null);
 
 internal sealed record UploadTokenResponse(int Code, string Message, UploadTicket Data);
 
