@@ -85,22 +85,27 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
-    public void The_security_check_closes_the_window_when_the_handshake_is_refused() => RunLong(async () =>
+    public void The_security_check_shows_why_the_session_ends_and_only_then_closes_the_window_when_the_handshake_is_refused() => RunLong(async () =>
     {
-        var form = await OpenAsync();
-        var timer = DashUi.Field<System.Windows.Forms.Timer>(form, "_accessHeartbeatTimer");
-        Assert.True(timer.Enabled);
-        Assert.InRange(timer.Interval, 30000, 90000);
-
-        Form? notice = null;
-        await Until(() =>
+        var api = SignedIn();
+        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
+        string? said = null;
+        var openWhileShown = false;
+        _ = DashUi.AnswerAsync<Form>(box => Ui.IsMessageBox(box) && box.Text == UiText.SessionEndedTitle(), box =>
         {
-            notice ??= Application.OpenForms.Cast<Form>().FirstOrDefault(item => item.Text == UiText.SessionEndedTitle());
-            return form.IsDisposed;
-        }, TimeSpan.FromSeconds(110));
+            said = Ui.BoxText(box);
+            openWhileShown = !form.IsDisposed && form.Visible;
+            box.DialogResult = DialogResult.OK;
+            return Task.CompletedTask;
+        });
 
+        // As Program.Main runs the window (Application.Run; here a modal loop, as the tests' one UI
+        // thread runs its own): the call returns once the window has closed.
+        form.ShowDialog();
+
+        Assert.Equal("licence refused: this server does not issue leases", said);
+        Assert.True(openWhileShown);
         Assert.False(form.RequestRelogin);
-        Assert.NotNull(notice);
     });
 
     [Fact]
@@ -182,6 +187,11 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
         DashUi.Field<TextBox>(page, "_password").Text = DashUi.Field<TextBox>(page, "_confirm").Text = "admin789";
         DashUi.Find<Button>(page, button => button.Text == baa.dvb.agg())!.PerformClick();
         await DashUi.Until(() => DashUi.Field<Label>(page, "_feedback").Text.StartsWith(baa.dvb.BAV()));
+        // The admin's password goes back, for the sign-ins of the other tests.
+        DashUi.Field<TextBox>(page, "_current").Text = "admin456";
+        DashUi.Field<TextBox>(page, "_password").Text = DashUi.Field<TextBox>(page, "_confirm").Text = "admin123";
+        DashUi.Find<Button>(page, button => button.Text == baa.dvb.agg())!.PerformClick();
+        await DashUi.Until(() => DashUi.Field<Label>(page, "_feedback").Text == baa.dvb.BAu());
         Assert.True(errors.Count == 0, string.Join(" | ", errors));
     });
 
@@ -254,7 +264,9 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
             {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(item => !item.InvokeRequired && item.Visible && Ui.IsMessageBox(item)).ToList())
                 {
-                    Said.Add(box.Text + ": " + Ui.BoxText(box));
+                    // The security check's box says why the session ends; the test opens the window again.
+                    if (box.Text != UiText.SessionEndedTitle())
+                        Said.Add(box.Text + ": " + Ui.BoxText(box));
                     box.DialogResult = DialogResult.OK;
                 }
             };

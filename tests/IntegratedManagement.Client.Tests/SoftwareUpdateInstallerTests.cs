@@ -44,16 +44,23 @@ public sealed class SoftwareUpdateInstallerTests : IDisposable
     }
 
     [Fact]
-    public void CombinePatchPackages_merges_a_chain_and_refuses_a_broken_one()
+    public void CombinePatchPackages_merges_a_chain_whose_package_merges_again_and_Start_reads_and_refuses_a_broken_one()
     {
-        var first = Package(("a.txt", "1"), ("patch-manifest.json", Manifest("client", "1.0", "1.1", ("a.txt", "1"))));
-        var second = Package(("a.txt", "2"), ("patch-manifest.json", Manifest("client", "1.1", "1.2", ("a.txt", "2"))));
+        const string exe = "IntegratedManagement.Client.exe";
+        var first = Package((exe, "1"), ("patch-manifest.json", Manifest("client", "1.0", "1.1", (exe, "1"))));
+        var second = Package((exe, "2"), ("patch-manifest.json", Manifest("client", "1.1", "1.2", (exe, "2"))));
+        var third = Package((exe, "3"), ("patch-manifest.json", Manifest("client", "1.2", "1.3", (exe, "3"))));
         var merged = Path.Combine(_folder, "merged.zip");
+        var again = Path.Combine(_folder, "again.zip");
 
         SoftwareUpdateInstaller.CombinePatchPackages([first, second], "client", "1.0", "1.2", merged);
-        using (var archive = ZipFile.OpenRead(merged))
-        using (var reader = new StreamReader(archive.GetEntry("a.txt")!.Open()))
-            Assert.Equal("2", reader.ReadToEnd());
+        SoftwareUpdateInstaller.CombinePatchPackages([merged, third], "client", "1.0", "1.3", again);
+        using (var archive = ZipFile.OpenRead(again))
+        using (var reader = new StreamReader(archive.GetEntry(exe)!.Open()))
+            Assert.Equal("3", reader.ReadToEnd());
+        // The package is read and checked; the updater's PowerShell is what this machine lacks.
+        var missing = Assert.Throws<FileNotFoundException>(() => SoftwareUpdateInstaller.Start(again, _folder, "client", 1, "run.exe", "", "1.0", "1.3"));
+        Assert.EndsWith("powershell.exe", missing.FileName);
 
         Assert.Throws<InvalidDataException>(() => SoftwareUpdateInstaller.CombinePatchPackages([second], "client", "1.0", "1.2", Path.Combine(_folder, "broken.zip")));
     }

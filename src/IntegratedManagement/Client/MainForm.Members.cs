@@ -368,8 +368,8 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// Ends the session: the window's own dialogs close, the reason (if any) shows in a notice that
-    /// does not hold the closing up, and the window closes.
+    /// Ends the session: the window's own dialogs close, the reason (if any) shows in a message box
+    /// that holds the closing up until it is read (the program ends with the window), and the window closes.
     /// </summary>
     private void ExitSession(string reason)
     {
@@ -377,7 +377,7 @@ internal sealed partial class MainForm : Form
         foreach (var owned in OwnedForms.Where(end.IsOtherForm).ToArray())
             owned.Close();
         if (!string.IsNullOrWhiteSpace(reason))
-            Dark(UiText.SessionEndedTitle(), reason);
+            Warn(UiText.SessionEndedTitle(), reason);
         Close();
     }
 

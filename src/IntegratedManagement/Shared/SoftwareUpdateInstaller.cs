@@ -218,7 +218,7 @@ public static class SoftwareUpdateInstaller
                 .ToArray();
             // Web defaults give camelCase names, so PatchFile is written as path, sha256 and size.
             var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(
-                new { product, fromVersion, targetVersion, files = mergedFilesResult },
+                new { product, fromVersion, version = targetVersion, files = mergedFilesResult },
                 new JsonSerializerOptions(JsonSerializerDefaults.Web));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destinationPath))!);
             // Create mode opens the file as new, so this throws if destinationPath already exists.
