@@ -130,8 +130,10 @@ public static partial class Api
         view["canSplit"] = !done;
         view["canDelete"] = true;
         view["canClose"] = status != StatusCode(store, "closed");
-        foreach (var flag in new[] { "canReview", "canHandle", "canUploadAttachment" })
+        foreach (var flag in new[] { "canHandle", "canUploadAttachment" })
             view[flag] = true;
+        // A start awaits review until it is approved or rejected.
+        view["canReview"] = LogiRow.Text(sub, "reviewTime").Length == 0;
         view["canConfirmCompletion"] = done && status != StatusCode(store, "closed");
         view["canRejectCompletion"] = done && status != StatusCode(store, "closed");
         return view;
@@ -239,6 +241,10 @@ public static partial class Api
         changes.Remove("id");
         switch (step)
         {
+            case "receive" when IsDone(store, sub):
+                // Receiving a done sub-ticket is its completed card's confirm.
+                changes["confirmTime"] = now;
+                break;
             case "receive":
                 changes["acceptStatus"] = 1;
                 changes["acceptTime"] = now;

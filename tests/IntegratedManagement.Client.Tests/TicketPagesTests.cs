@@ -39,7 +39,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     // ---- creating ----
 
     [Fact]
-    public void A_new_ticket_and_a_sub_ticket_are_stored() => Run(async () =>
+    public void A_new_ticket_is_stored_with_its_first_sub_ticket() => Run(async () =>
     {
         using var page = await OpenAsync("tickets");
         var before = Field<IReadOnlyList<TicketListItem>>(page, "_items").Select(item => item.Id).ToList();
@@ -53,14 +53,27 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         var created = Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => !before.Contains(item.Id));
 
         await InvokeAsync(page, "OpenTicketAsync", created.Id, null);
+
+        Assert.Equal(new[] { "新建年报" }, Subs(page).Select(sub => sub.Name));
+    });
+
+    [Fact]
+    public void A_sub_ticket_is_added_from_the_detail_and_one_without_a_name_is_refused() => Run(async () =>
+    {
+        var page = await OpenTicketAsync(7101);
+        var error = "";
         Answer<TicketSubCreateDialog>(dialog =>
         {
+            Find<TextBox>(dialog, _ => true)!.Text = "";
+            Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
+            error = Find<Label>(dialog, label => label.Visible && label.Text == "请填写工单名称")?.Text ?? "none";
             Find<TextBox>(dialog, _ => true)!.Text = "补充子工单";
             Find<Button>(dialog, button => button.Text == "保存")!.PerformClick();
         });
-        await InvokeAsync(page, "CreateSubTicketAsync");
+        Find<Button>(page, button => button.Text == "新建子工单")!.PerformClick();
 
-        Assert.Equal(new[] { "新建年报", "补充子工单" }, Subs(page).Select(sub => sub.Name).OrderBy(name => name.Length).ThenBy(name => name));
+        await Until(() => Subs(page).Any(sub => sub.Name == "补充子工单"));
+        Assert.Equal("请填写工单名称", error);
     });
 
     [Fact]
@@ -173,23 +186,45 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     });
 
     [Fact]
-    public void Approving_and_rejecting_the_start_move_the_sub_tickets() => Run(async () =>
+    public void A_start_awaiting_approval_is_approved_and_another_rejected_from_its_card() => Run(async () =>
     {
-        using var page = await OpenAsync("tickets?aeF=7102");
-        Select(page, 7203);
-        Answer<TicketReviewDialog>(dialog => { dialog.DialogResult = DialogResult.Yes; });
-        await InvokeAsync(page, "ReviewStartApprovalAsync", true);
-        Select(page, 7208);
-        Answer<TicketReviewDialog>(dialog => { dialog.DialogResult = DialogResult.No; });
-        await InvokeAsync(page, "ReviewStartApprovalAsync", false);
+        var page = await OpenTicketAsync(7102);
+        var deadline = new DateTime(2027, 1, 15, 17, 30, 0);
+        Answer<TicketReviewDialog>(dialog =>
+        {
+            Field<DateTimePicker>(dialog, "_deadlineDate").Value = deadline.Date;
+            Field<DateTimePicker>(dialog, "_deadlineTime").Value = deadline;
+            Find<Button>(dialog, button => button.Text == baa.dvb.aey())!.PerformClick();
+        });
+        CardButton(page, "章程变更", baa.dvb.aey())!.PerformClick();
+        await Until(() => CardButton(page, "股东变更", baa.dvb.alz()) is not null && CardButton(page, "章程变更", baa.dvb.aey()) is null);
+        Answer<TicketReviewDialog>(dialog =>
+        {
+            Find<TextBox>(dialog, box => box.Multiline)!.Text = "资料不全";
+            Find<Button>(dialog, button => button.Text == baa.dvb.alz())!.PerformClick();
+        });
+        CardButton(page, "股东变更", baa.dvb.alz())!.PerformClick();
+        await Until(() => CardButton(page, "股东变更", baa.dvb.alz()) is null && Find<Label>(page, label => label.Text == baa.dvb.BDF() + "股东变更") is not null);
 
         using var api = SignedIn();
         var subs = (await api.GetTicketAsync(7102)).SubTickets.ToDictionary(sub => sub.Id);
+        // Approving names the next handler and the deadline; rejecting keeps the reason.
+        Assert.Equal((7002L, deadline), (subs[7203].AssigneeId!.Value, subs[7203].Deadline!.Value));
         Assert.NotNull(subs[7203].ReviewTime);
-        Assert.NotNull(subs[7208].ReviewTime);
-        // Approving hands the sub-ticket's start to its handler as approver; rejecting keeps the approver.
-        Assert.Equal(7002L, subs[7203].ApproverId);
-        Assert.Equal(1L, subs[7208].ApproverId);
+        Assert.Equal("资料不全", subs[7208].RejectionReason);
+    });
+
+    [Fact]
+    public void A_completed_sub_ticket_shows_as_finished_and_is_confirmed_from_the_detail() => Run(async () =>
+    {
+        var page = await OpenTicketAsync(7106);
+        Assert.NotNull(Find<Label>(page, label => label.Text == "未完成子工单：0"));
+        Assert.NotNull(Find<Label>(page, label => label.Text == "已完成子工单：1"));
+
+        CardButton(page, "银行开户", baa.dvb.alZ())!.PerformClick();
+
+        using var api = SignedIn();
+        await Until(async () => (await api.GetTicketAsync(7106)).SubTickets.Single().ConfirmTime is not null);
     });
 
     [Fact]
@@ -313,9 +348,9 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     // ---- ticket types ----
 
     [Fact]
-    public void Ticket_types_are_listed_created_edited_and_deleted() => Run(async () =>
+    public void Ticket_types_are_listed_from_their_menu_created_edited_and_deleted() => Run(async () =>
     {
-        using var page = await OpenAsync("tickets");
+        var form = await OpenWindowAsync();
         var name = "类型-" + Guid.NewGuid().ToString("N").Substring(0, 6);
         var names = new List<string>();
         Answer(form => form.Text == baa.dvb.Bdc(), form => ManageAsync(form));
@@ -337,7 +372,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
             await Until(() => !Rows().Contains(name + "改"));
             manager.Close();
         }
-        await InvokeAsync(page, "ShowTicketTypeManagerAsync");
+        Assert.IsType<TicketManagementPage>(await OpenMenuAsync(form, DataRoutes.TicketsLarge + "?alT=aHR"));
 
         Assert.Contains("代理记账年报", names);
         using var api = SignedIn();
@@ -347,16 +382,19 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     // ---- the pools ----
 
     [Fact]
-    public void The_public_pool_lists_tickets_and_my_pool_lists_my_tasks() => Run(async () =>
+    public void A_row_of_each_pool_opens_its_ticket_on_the_ticket_page_and_a_create_button_its_create() => Run(async () =>
     {
-        using var api = SignedIn();
-        using var pool = new TicketBoardPage(api, Admin, BusinessRoutes.Coordinator, "公共池", _ => Task.CompletedTask);
-        using var mine = new TicketBoardPage(api, Admin, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
-        await pool.LoadDataAsync();
-        await mine.LoadDataAsync();
+        var form = await OpenWindowAsync();
+        ClickActions(await OpenMenuAsync(form, ClientMenuCatalog.TicketPublicPoolPath), row => row is TicketListItem { Id: 7102 });
+        await Until(() => Content(form) is TicketManagementPage page && Field<long?>(page, "_selectedId") == 7102);
+        // A task is a sub-ticket: its ticket opens.
+        ClickActions(await OpenMenuAsync(form, ClientMenuCatalog.TicketMyServicePath), row => row is TicketBoardTask { Id: 7205 });
+        await Until(() => Content(form) is TicketManagementPage page && Field<long?>(page, "_selectedId") == 7103);
 
-        Assert.Contains((IEnumerable<TicketListItem>)Field<DataGridView>(pool, "_grid").DataSource, ticket => ticket.Id == 7102);
-        Assert.NotEmpty((IEnumerable<TicketBoardTask>)Field<DataGridView>(mine, "_grid").DataSource);
+        var create = false;
+        Answer<TicketCreateDialog>(dialog => { create = true; dialog.Close(); });
+        Find<Button>(await OpenMenuAsync(form, ClientMenuCatalog.TicketMyServicePath), button => button.Text == ClientText.CreateAdjustmentTask)!.PerformClick();
+        await Until(() => create && Content(form) is TicketManagementPage);
     });
 
     // ---- case writing ----
@@ -454,6 +492,47 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         Host(page, api);
         await page.LoadDataAsync(null);
         return page;
+    }
+
+    /// <summary>The main window as Program opens it after a sign-in, once its first page has loaded.</summary>
+    private async Task<MainForm> OpenWindowAsync()
+    {
+        var api = SignedIn();
+        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
+        form.Show();
+        await Until(() => Content(form) is DashboardPage page && Field<Label>(page, "_updated").Text.Length > 0);
+        return form;
+    }
+
+    /// <summary>What the side bar's entry of the path runs, awaited to its end; the page it opened.</summary>
+    private static async Task<Control> OpenMenuAsync(MainForm form, string path)
+    {
+        var menu = (ClientMenu)Find<Button>(Field<FlowLayoutPanel>(form, "_navigationItems"), button => button.Tag is ClientMenu item && item.Path == path)!.Tag;
+        await InvokeAsync(form, "OpenRouteAsync", menu.Path, menu.Name, null);
+        return Content(form)!;
+    }
+
+    private static Control? Content(MainForm form) => Field<Panel>(form, "_content").Controls.Cast<Control>().FirstOrDefault();
+
+    /// <summary>The ticket page from the side bar, with the ticket opened as its list's row opens it.</summary>
+    private async Task<TicketManagementPage> OpenTicketAsync(long id)
+    {
+        var page = (TicketManagementPage)await OpenMenuAsync(await OpenWindowAsync(), DataRoutes.TicketsLarge);
+        await InvokeAsync(page, "OpenTicketCardAsync", Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => item.Id == id));
+        return page;
+    }
+
+    /// <summary>A button of the card of the open ticket's sub-ticket of that name.</summary>
+    private static Button? CardButton(TicketManagementPage page, string name, string text) =>
+        Find<Label>(page, label => label.Text == baa.dvb.BDF() + name) is { } title ? Find<Button>(title.Parent!, button => button.Text == text) : null;
+
+    /// <summary>A click on the actions cell of a pool's row, as the grid raises it.</summary>
+    private static void ClickActions(Control pool, Func<object, bool> row)
+    {
+        var grid = Field<DataGridView>(pool, "_grid");
+        var rowIndex = grid.Rows.Cast<DataGridViewRow>().Single(item => row(item.DataBoundItem)).Index;
+        var columnIndex = grid.Columns.Cast<DataGridViewColumn>().Single(column => column.DataPropertyName == ClientText.Actions).Index;
+        typeof(DataGridView).GetMethod("OnCellClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(grid, [new DataGridViewCellEventArgs(columnIndex, rowIndex)]);
     }
 
     private static List<TicketSubItem> Subs(TicketManagementPage page) =>

@@ -24,9 +24,9 @@ internal sealed partial class ClientApi : IDisposable
         await SubTicketActionAsync(id, "status", new TicketActionInput(AssigneeId: userId, Status: status, ProgressDescription: description, TrademarkItems: trademarkItems) { CompletionValues = completionValues }, token);
     }
 
-    /// <summary>通过开工审批，并指定下一步处理人</summary>
-    public Task ApproveStartApprovalAsync(long id, long? approverId, string? comment, CancellationToken token = default)
-        => SubTicketActionAsync(id, "approve-start", new TicketActionInput(AssigneeId: approverId, Comment: comment), token);
+    /// <summary>通过开工审批，并指定下一步处理人与截止时间</summary>
+    public Task ApproveStartApprovalAsync(long id, long? approverId, string? comment, string? deadline, CancellationToken token = default)
+        => SubTicketActionAsync(id, "approve-start", new TicketActionInput(AssigneeId: approverId, Comment: comment, Deadline: deadline), token);
 
     /// <summary>驳回开工审批</summary>
     public Task RejectStartApprovalAsync(long id, string? comment, CancellationToken token = default)

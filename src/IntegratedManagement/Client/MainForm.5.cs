@@ -314,6 +314,11 @@ internal sealed partial class MainForm : Form
         if (page is TicketManagementPage tickets)
         {
             await tickets.LoadDataAsync(detailOpened);
+            // A pool's create route (TicketPageRoute) opens the page's create.
+            if (requestedRoute?.Split('?', 2).ElementAtOrDefault(1) is ClientText.RouteCreateTicket or ClientText.RouteCreateAdjustmentTask)
+            {
+                await tickets.CreateTicketAsync();
+            }
         }
         if (page is CaseWritingPage caseWriting)
         {

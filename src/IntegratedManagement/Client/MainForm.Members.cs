@@ -144,12 +144,15 @@ internal sealed partial class MainForm : Form
         await OpenRouteAsync(ClientMenuCatalog.DashboardPath, FindMenuNode(ClientMenuCatalog.DashboardPath)?.Text ?? Fields.aDT());
     }
 
-    /// <summary>A menu entry: NavigateAsync with the entry's path and name; a failure is shown, not thrown.</summary>
+    /// <summary>
+    /// A menu entry: NavigateAsync with the entry's path and name; a path with a query opens its page
+    /// with the query, as a requested route does. A failure is shown, not thrown.
+    /// </summary>
     private async Task OpenRouteAsync(string path, string title, string navigationRootPath = null)
     {
         try
         {
-            await NavigateAsync(path, title, navigationRootPath);
+            await NavigateAsync(path.Split('?', 2)[0], title, navigationRootPath, path.Contains("?") ? path : null);
         }
         catch (Exception exception)
         {
@@ -161,8 +164,23 @@ internal sealed partial class MainForm : Form
     /// <summary>A route a page or a notice asks for: its path before the query, titled by its menu entry.</summary>
     private Task NavigateToRouteAsync(string route, Func<Task> detailOpened)
     {
+        route = TicketPageRoute(route);
         var path = route.Split('?', 2)[0];
         return NavigateAsync(path, FindMenuNode(path)?.Text ?? path, null, route, detailOpened);
+    }
+
+    /// <summary>
+    /// The ticket pools' routes as the ticket page reads them: a ticket's detail opens the ticket
+    /// (aeF), a task's the sub-ticket (BDu), and the two create routes the page's create.
+    /// </summary>
+    private static string TicketPageRoute(string route)
+    {
+        const string ticketDetail = "ticket-detail/";
+        if (route.StartsWith(ticketDetail, StringComparison.Ordinal))
+            return $"{DataRoutes.TicketsLarge}?{baa.dvb.aeF()}={route.Substring(ticketDetail.Length)}";
+        if (route.StartsWith(ClientText.RouteTaskDetailPrefix, StringComparison.Ordinal))
+            return $"{DataRoutes.TicketsLarge}?{baa.dvb.BDu()}={route.Substring(ClientText.RouteTaskDetailPrefix.Length)}";
+        return route is ClientText.RouteCreateTicket or ClientText.RouteCreateAdjustmentTask ? $"{DataRoutes.TicketsLarge}?{route}" : route;
     }
 
     private Task NavigateFromDashboardAsync(string route) => NavigateToRouteAsync(route, null);

@@ -66,7 +66,7 @@ internal sealed partial class TicketManagementPage : UserControl
             item.Id);
     }
 
-    private async Task CreateTicketAsync()
+    internal async Task CreateTicketAsync()
     {
         try
         {

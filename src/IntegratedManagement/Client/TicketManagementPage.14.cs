@@ -115,7 +115,7 @@ internal sealed partial class TicketManagementPage : UserControl
             var selected = GetSelectedSub();
             if (ticket is null || selected is null
                                 || !ticket.SubTickets.Any(st => st.Id == selected.Id
-                                                                && st.Status == baa.dvb.BDj()
+                                                                && st.Status == baa.dvb.aFI()
                                                                 && (st.AssigneeId == _user.Id
                                                                     || st.CanHandle
                                                                     || st.ApproverId == _user.Id)))
@@ -136,7 +136,7 @@ internal sealed partial class TicketManagementPage : UserControl
             await RunActionAsync(async () =>
             {
                 if (isApproval)
-                    await _api.ApproveStartApprovalAsync(selected.Id, dialog.AssigneeId, dialog.Comment);
+                    await _api.ApproveStartApprovalAsync(selected.Id, dialog.AssigneeId, dialog.Comment, dialog.Deadline);
                 else
                     await _api.RejectStartApprovalAsync(selected.Id, dialog.Comment);
             });

@@ -54,7 +54,8 @@ internal sealed partial class TicketManagementPage : UserControl
         var del = CreateToolbarButton("删除", DeleteTicketAsync, false, 92);
         del.Visible = ticket.CanDelete;
         del.ForeColor = Color.FromArgb(224, 100, 100);
-        ReferenceUi.Right(summary, new Control[] { edit, del });
+        var addSub = CreateToolbarButton("新建子工单", CreateSubTicketAsync, false, 110);
+        ReferenceUi.Right(summary, new Control[] { addSub, edit, del });
         var summaryTitle = ReferenceUi.Text(string.IsNullOrWhiteSpace(ticket.OrderName) ? ticket.SubjectName : ticket.OrderName, 15, true, null);
         summaryTitle.AutoSize = false;
         summaryTitle.AutoEllipsis = true;
@@ -81,7 +82,7 @@ internal sealed partial class TicketManagementPage : UserControl
         summary.Controls.Add(fields);
         AddRoundedSelectionCard(left, summary);
 
-        var activeSubs = ticket.SubTickets.Where(x => x.Status != "COMPLETED").ToList();
+        var activeSubs = ticket.SubTickets.Where(IsSubItemOpen).ToList();
         // Except returns distinct elements, so duplicate sub-ticket entries appear once among the
         // completed ones.
         var doneSubs = ticket.SubTickets.Except(activeSubs).ToList();
@@ -211,7 +212,7 @@ internal sealed partial class TicketManagementPage : UserControl
             ("订单总价格", $"￥{ticket.TotalCost:F2}", "￥"),
             ("提交日期", earliest?.ToString("yyyy-MM-dd") ?? "-", "date"),
             ("完成日期", latest?.ToString("yyyy-MM-dd") ?? "-", "check"),
-            ("工单状态", ticket.Status == "COMPLETED" ? "已完成" : "处理中", "clock"),
+            ("工单状态", activeSubs.Count == 0 ? "已完成" : "处理中", "clock"),
             ("处理人", string.Join("、", ticket.SubTickets.Select(x => x.AssigneeName).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct()), "user"),
             ("外部单号", "系统审计记录", "order"),
             ("最后更新", end, "clock")

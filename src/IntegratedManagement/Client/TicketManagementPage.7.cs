@@ -50,7 +50,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
     private static bool IsAssignableUser(ManagedUser u) => u.Status == "" || u.Status == "" || u.Status == "";
 
-    private static bool IsSubItemFinished(TicketSubItem x) => x.Status == "" || x.Status == "" || x.Status == "" || x.Status == "";
+    private static bool IsSubItemFinished(TicketSubItem x) => x.Status == baa.dvb.dJ() || x.Status == baa.dvb.YY() || x.Status == baa.dvb.aFG() || x.Status == baa.dvb.aFH();
 
     private static bool IsListedUser(ManagedUser u) => u.Status == "" || u.Status == "" || u.Status == "" || u.Status == "";
 
