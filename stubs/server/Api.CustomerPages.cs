@@ -244,7 +244,7 @@ public static partial class Api
         if (long.TryParse(query["contractId"], out var contractId) && contractId > 0)
         {
             if (rows.FirstOrDefault(row => Long(row, "id") == contractId) is not { } contract)
-                return Plain(new JsonObject { ["ub"] = new JsonArray() });
+                return Plain(new JsonObject { ["0"] = new JsonArray() });
             contract["ua"] = contractId;
             return Plain(new JsonObject { ["tz"] = contract });
         }
@@ -254,6 +254,6 @@ public static partial class Api
         var limit = int.TryParse(query["limit"], out var size) && size > 0 ? size : rows.Count;
         var found = rows.Where(row => (keyword.Length == 0 || Contains(row, "customerName", keyword) || Contains(row, "contractNumber", keyword) || Contains(row, "contractName", keyword))
             && (status is "" or "all" || row["status"]?.ToString() == status));
-        return Plain(new JsonObject { ["ub"] = Array(found.Skip((page - 1) * limit).Take(limit)) });
+        return Plain(new JsonObject { ["0"] = Array(found.Skip((page - 1) * limit).Take(limit)) });
     }
 }

@@ -360,7 +360,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
             return Task.CompletedTask;
         });
         await ArchiveUi.InvokeAsync(page, "EditAsync", [null]);
-        Assert.Contains(Rows(), row => row.Applicant == "测试申请人" && row.Name == "测试商标");
+        Assert.Contains(Rows(), row => row.Applicant == "测试申请人" && row.Name == "测试商标" && row.ReportDate == DateTime.Today.ToString("yyyy-MM-dd"));
 
         ArchiveUi.Answer(form => form.Text == baa.dvb.BaQ(), form =>
         {
@@ -487,6 +487,29 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         ArchiveUi.AnswerFile(saved);
         await ArchiveDocumentFiles.a(page, api, Rows().Single(row => row.Id == "archive:1063"));
         Assert.StartsWith("%PDF-", File.ReadAllText(saved));
+    });
+
+    [Fact]
+    public void ReceivedDocumentsFilterByDateAndCountAsNumbers() => ArchiveUi.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = new ReceivedDocumentPage(api, Admin) { Size = new Size(1400, 900) };
+        ArchiveUi.Host(page, api);
+        await page.LoadDataAsync();
+        Assert.Equal(ArchiveUi.Field<long>(page, "_total").ToString(), ArchiveUi.Field<Label[]>(page, "_numbers")[0].Text);
+
+        ArchiveUi.Answer(form => form.Text == "문서 검색", form =>
+        {
+            var pickers = form.Controls.OfType<DateTimePicker>().ToList();
+            pickers[0].Value = new DateTime(2025, 2, 1);
+            pickers[1].Value = new DateTime(2025, 2, 28);
+            pickers[0].Checked = pickers[1].Checked = true;
+            ArchiveUi.Find<Button>(form, button => button.Text == "검색")!.PerformClick();
+            return Task.CompletedTask;
+        });
+        await ArchiveUi.InvokeAsync(page, "FilterAsync");
+
+        Assert.Equal(["授权通知书"], ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows").Select(row => row.DocumentType));
     });
 
     // ---- the rules the jobs rest on ----

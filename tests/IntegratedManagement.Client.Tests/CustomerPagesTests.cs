@@ -176,12 +176,14 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
             Ui.Answer<Form>(form => form.Text == "建立跟进计划", form =>
             {
                 form.Controls.OfType<TextBox>().First().Text = "季度回访";
+                form.Controls.OfType<DateTimePicker>().Single().Value = new DateTime(2027, 3, 15, 9, 30, 0);
                 Ui.Find<Button>(form, button => button.Text == "创建")!.PerformClick();
             });
             await Ui.ClickAsync(detail, "更多操作", () => Ui.MenuItem("建立跟进计划") is not null);
             Ui.MenuItem("建立跟进计划")!.PerformClick();
             await Ui.Until(() => Ui.Find<Button>(detail, button => button.Text == "完成") is not null);
             var plan = (await api.GetCustomerFollowPlansAsync(11)).Single(item => item.Title == "季度回访");
+            Assert.Equal("2027-03-15 09:30", plan.FollowAt);
             Ui.Find<Button>(detail, button => button.Text == "完成")!.PerformClick();
             await Ui.Until(async () => (await api.GetCustomerFollowPlansAsync(11)).Single(item => item.Id == plan.Id).Status == "已完成");
         });

@@ -17,7 +17,7 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
     private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
 
     [Fact]
-    public void The_overview_shows_the_figures_and_the_trend_chart_of_the_picked_month() => DashUi.Run(async () =>
+    public void The_overview_shows_the_figures_and_the_year_and_week_trend_charts_of_the_picked_month() => DashUi.Run(async () =>
     {
         var page = await OpenAsync();
 
@@ -37,6 +37,9 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
         Assert.Equal(year.Trend.Take(DateTime.Today.Year == 2026 ? DateTime.Today.Month : 12), chart.Points);
         DashUi.Find<Button>(page, button => button.Text == "新增客户").PerformClick();
         Assert.Equal(1, chart.MetricIndex);
+        // The week tab shows the month's own trend.
+        DashUi.Find<Button>(page, button => button.Text == "周").PerformClick();
+        await DashUi.Until(() => chart.Points.SequenceEqual(month.Trend));
     });
 
     [Fact]

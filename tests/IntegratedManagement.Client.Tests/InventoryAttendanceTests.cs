@@ -50,15 +50,17 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
-    public void Movements_list_what_came_in_and_went_out_and_filter_by_direction() => Ui.Run(async () =>
+    public void Movements_list_what_came_in_and_went_out_as_quantities_and_filter_by_direction() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         List<InventoryMovement> all = [], incoming = [];
+        object? outgoing = null;
         Ui.Answer<InventoryStockDialog>(dialog => Step(dialog, async () =>
         {
             var grid = Ui.Field<DataGridView>(dialog, "_grid");
             await Ui.Until(() => grid.DataSource is List<InventoryMovement> { Count: > 0 });
             all = (List<InventoryMovement>)grid.DataSource;
+            outgoing = grid.Rows[all.FindIndex(row => row.Kind == ClientApi.Sale && row.Outgoing == 10)].Cells["Outgoing"].FormattedValue;
             Ui.Field<ComboBox>(dialog, "_direction").SelectedIndex = 1;
             await dialog.LoadDataAsync();
             incoming = (List<InventoryMovement>)grid.DataSource;
@@ -67,6 +69,7 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         await ClickAsync(page, "出入库明细", () => incoming.Count > 0);
 
         Assert.Contains(all, row => row.Kind == ClientApi.Sale && row.Outgoing == 10 && row.Customer == "华东贸易有限公司");
+        Assert.Equal("10", outgoing);
         Assert.All(incoming, row => Assert.True(row.Incoming > 0));
         Assert.True(all.Count > incoming.Count);
     });
@@ -210,7 +213,7 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     // ---- attendance ----
 
     [Fact]
-    public void Checking_in_and_out_keeps_the_location_and_remark_and_updates_today() => Ui.Run(async () =>
+    public void Checking_in_and_out_keeps_the_location_and_remark_and_shows_the_times_of_today() => Ui.Run(async () =>
     {
         var api = SignedIn();
         using var page = await HostAsync(new AttendancePage(api), page => page.LoadDataAsync());
@@ -226,9 +229,16 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         await CheckAsync(page, checkOut, "南门岗亭", "", "", "下班");
         Assert.False(checkOut.Enabled);
 
-        var today = ((List<AttendanceRecord>)Ui.Field<DataGridView>(page, "_grid").DataSource).Where(record => record.CheckTime.Date == DateTime.Today).ToList();
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        var records = (List<AttendanceRecord>)grid.DataSource;
+        var today = records.Where(record => record.CheckTime.Date == DateTime.Today).ToList();
         Assert.Contains(today, record => record.CheckType == baa.dvb.kf() && record.Address == "南门岗亭" && record.Remark == "早班" && record.DistanceMeters > 0);
         Assert.Contains(today, record => record.CheckType == baa.dvb.Jv() && record.Remark == "下班");
+        // Today's card and the list show the check times as times.
+        var checkedIn = today.Single(record => record.CheckType == baa.dvb.kf());
+        Assert.Equal(checkedIn.CheckTime.ToString("HH:mm"), Ui.Field<Label>(page, "_checkInValue").Text);
+        var column = grid.Columns.Cast<DataGridViewColumn>().Single(item => item.DataPropertyName == "CheckTime");
+        Assert.Equal(checkedIn.CheckTime.ToString("yyyy-MM-dd HH:mm:ss"), grid.Rows[records.IndexOf(checkedIn)].Cells[column.Index].FormattedValue);
     });
 
     [Fact]

@@ -6,9 +6,10 @@ namespace IntegratedManagement.Client.Tests;
 /// <summary>
 /// The order page against a stand-in of its own: the list with its filters, the detail opened from
 /// a route, create, edit, approval and batch review, the Excel import, a contract from a template,
-/// notes, attachments, a payment application and a ticket from an order. The page is made as the
-/// main window makes it, with a ClientApi pointed at the stand-in in the state a sign-in leaves
-/// (sign-in itself stops at the licence check); dialogs are answered as a user would.
+/// notes, attachments, a payment application, a ticket and an inventory document from an order.
+/// The page is made as the main window makes it, with a ClientApi pointed at the stand-in in the
+/// state a sign-in leaves (sign-in itself stops at the licence check); dialogs are answered as a
+/// user would.
 /// </summary>
 [Collection("WinForms")]
 public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandInServer>
@@ -27,6 +28,47 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         await Ui.Until(() => Rows(page).Count == 0);
         Ui.Click(Ui.Field<Button[]>(page, "_statusTabs")[1]);
         await Ui.Until(() => Rows(page).Count >= 3 && Rows(page).All(row => row.ReviewStatus == "UnderReview"));
+    });
+
+    [Fact]
+    public void The_list_filters_by_order_date_and_shows_the_amounts_as_numbers() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        ExpenseDateFilter from = Ui.Field<ExpenseDateFilter>(page, "_from"), to = Ui.Field<ExpenseDateFilter>(page, "_to");
+        from.Value = new DateTime(2026, 3, 1);
+        to.Value = new DateTime(2026, 3, 31);
+        from.Checked = to.Checked = true;
+
+        await Ui.ClickAsync(page, "ky", () => Rows(page).Select(row => row.Id).SequenceEqual([402L]));
+        Assert.Equal("2800.00", Ui.Field<DataGridView>(page, "_grid").Rows[0].Cells["Amount"].FormattedValue);
+    });
+
+    [Fact]
+    public void Inventory_opened_from_the_list_books_the_goods_as_a_sale() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        InventoryOperationDialog? booking = null;
+        Ui.Answer<OrderActionDialog>(form => form.Text == "创建采购订单", async form =>
+        {
+            booking = (InventoryOperationDialog)form.Submit!.Target!;
+            Ui.Find<CustomerLookupBox>(form)!.SetCustomer(150, "华东贸易有限公司");
+            Ui.Answer<OrderActionDialog>(picker => picker != form, async picker =>
+            {
+                var grid = Ui.Find<DataGridView>(picker)!;
+                await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => (row.Tag as InventoryProductPicker.Product)?.Name == "上门维修"));
+                var row = grid.Rows.Cast<DataGridViewRow>().First(item => (item.Tag as InventoryProductPicker.Product)?.Name == "上门维修");
+                grid.CurrentCell = row.Cells[1];
+                row.Cells[0].Value = true;
+                Ui.Find<Button>(picker, button => button.Text == UiText.ProductHint)!.PerformClick();
+            });
+            Ui.Find<Button>(form, button => button.Text == "添加商品")!.PerformClick();
+            await Ui.Until(() => Ui.Field<DataGridView>(booking, "_items").Rows.Count > 0);
+            Ui.Find<Button>(form, button => button.Text == "新建并提交")!.PerformClick();
+        });
+
+        await Invoke(page, "OpenInventoryAsync");
+
+        Assert.Contains(await Api().GetInventorySourcesAsync(ClientApi.Sale, "华东贸易"), source => source.Id == booking!.Result!.Id);
     });
 
     [Fact]

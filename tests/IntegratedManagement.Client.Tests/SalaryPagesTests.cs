@@ -91,7 +91,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             Select(page, 4823, section: 2);
             var giveBack = baa.dvb.alz();
             string refusal = null;
-            Answering([Dialog(giveBack, "WO", dialog => Input<CustomerRoundedTextBox>(dialog, "aue").Text = ""), Message(text => refusal = text), Cancel(giveBack)], () => Click(page, giveBack));
+            Answering([Dialog(giveBack, "WO", _ => { }), Message(text => refusal = text), Cancel(giveBack)], () => Click(page, giveBack));
             Assert.Equal("a reason is required", refusal);
             Answering([Dialog(giveBack, "WO", dialog => Input<CustomerRoundedTextBox>(dialog, "aue").Text = "票据不全")], () => Click(page, giveBack));
             Until(() => Section(page, 0).Any(row => row.Id == 4823));
@@ -229,7 +229,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     // ---- payroll and pay statements (PayrollPage) ----
 
     [Fact]
-    public void Payroll_loads_the_months_rows_with_their_totals_and_the_months_on_record()
+    public void Payroll_loads_the_months_rows_with_their_totals_and_opens_a_month_on_record()
     {
         OnUi(() =>
         {
@@ -242,7 +242,11 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             Assert.Equal("李销售", row.Cells["Employee"].FormattedValue);
             Assert.Equal(8800m, ((SalaryWorkspace.PayrollRow)row.DataBoundItem).Gross);
             Assert.Equal(8100m, ((SalaryWorkspace.PayrollRow)row.DataBoundItem).Net);
-            Assert.Contains(All(page).OfType<ComboBox>(), combo => combo.Items.Contains("2026-05") && combo.Items.Contains("2026-01"));
+            var history = All(page).OfType<ComboBox>().Single(combo => combo.Items.Contains("2026-05") && combo.Items.Contains("2026-01"));
+
+            // Choosing a month on record opens it.
+            history.SelectedItem = "2026-05";
+            Until(() => Loaded(page, "2026-05") && Rows<SalaryWorkspace.PayrollRow>(page).Count == 4);
         });
     }
 
@@ -326,7 +330,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             Until(() => Rows<SalaryWorkspace.PayrollRow>(page).Count == 3);
             var file = TempFile(".xlsx");
 
-            Answering([SaveAs(file)], () => Button(page, "aZl").PerformClick());
+            Answering([SaveAs(file)], () => All(page).OfType<Button>().Single(button => button.Text == "aZl" && button.Parent == Button(page, "BGW").Parent).PerformClick());
 
             var sheet = Sheet(file);
             Assert.Equal(4, sheet.Count);
@@ -370,6 +374,8 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
                 Set(line, "Amount", 500m);
             })], () => Card(page, "aWg").PerformClick());
             Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ3azqGR4500.00", StringComparison.Ordinal)));
+            var saved = Grids(page).SelectMany(grid => grid.Rows.Cast<DataGridViewRow>()).Single(row => Equals(row.Cells[1].Value, "加班补贴"));
+            Assert.Equal(["", "加班补贴", "", "GR0.00", "", "GR0.00", "GR0.00", "GR500.00", ""], saved.Cells.Cast<DataGridViewCell>().Select(cell => cell.Value));
 
             Answering([Yes("BGQ")], () => Card(page, "aZJ").PerformClick());
             Until(() => All(page).OfType<Label>().Any(label => label.Text == "aIS"));
@@ -384,19 +390,21 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             using var page = Open(new PayrollPage(SignedIn(), 4801, false));
             Month(page, 2026, 1);
             Until(() => Loaded(page, "2026-01"));
-            Click(page, "alJ");
+            // The statement board opens on its first tab.
             Until(() => All(page).OfType<Label>().Any(label => label.Text == "李销售"));
             var file = TempFile(".html");
+            string suggested = null;
 
             // Below Windows 10 (and under Mono) the page is saved and handed to the shell, which has
             // nothing to open it with here.
-            Answering([SaveAs(file), Message(_ => { })], () => Card(page, "azr").PerformClick());
+            Answering([SaveAs(file, name => suggested = name), Message(_ => { })], () => Card(page, "azr").PerformClick());
 
+            Assert.EndsWith(".html", suggested);
             var html = System.Net.WebUtility.HtmlDecode(File.ReadAllText(file));
-            Assert.StartsWith("BAg", html);
-            Assert.Contains("李销售", html);
-            Assert.Contains("年度审计", html);
-            Assert.Contains("9500.00", html);
+            Assert.StartsWith("<html>", html);
+            Assert.Contains("<h3>李销售</h3>", html);
+            Assert.Contains("<tr><td>审计</td><td>年度审计</td><td>华东贸易</td><td>GR12000.00</td>", html);
+            Assert.Contains("<td>GR9500.00</td>", html);
         });
     }
 
@@ -575,12 +583,14 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         return true;
     };
 
-    /// <summary>Answers a save dialog with the file.</summary>
-    private static Func<Form, bool> SaveAs(string file) => form =>
+    /// <summary>Answers a save dialog with the file, after reading the name it suggests.</summary>
+    private static Func<Form, bool> SaveAs(string file, Action<string> suggested = null) => form =>
     {
         if (form.Text != "Save As")
             return false;
-        All(form).OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+        var name = All(form).OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown);
+        suggested?.Invoke(name.Text);
+        name.Text = file;
         All(form).OfType<Button>().Single(button => button.Text == "Save").PerformClick();
         return true;
     };

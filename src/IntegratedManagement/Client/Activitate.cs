@@ -2,11 +2,11 @@ namespace IntegratedManagement.Client;
 
 /// <summary>
 /// Keys of the trademark completion fields that TicketCompletionDialog treats specially, and the
-/// date format of its date fields; each text is its own name.
+/// date format of its date fields; each text is its own name, the format its plainest form.
 /// </summary>
 internal static class Activitate
 {
-    internal const string DateFormat = nameof(DateFormat);
+    internal const string DateFormat = "yyyy-MM-dd";
     internal const string TrademarkClassField = nameof(TrademarkClassField);
     internal const string TrademarkClassNumberField = nameof(TrademarkClassNumberField);
     internal const string TrademarkClientReferenceField = nameof(TrademarkClientReferenceField);

@@ -30,7 +30,7 @@ internal static partial class AppText
     internal static string LandscapeCss => nameof(LandscapeCss);
     internal static string NoPreview => nameof(NoPreview);
     internal static string PageLoadFailed => nameof(PageLoadFailed);
-    internal static string PdfExtension => nameof(PdfExtension);
+    internal static string PdfExtension => ".pdf"; // file extension
     // A file-dialog filter needs a description and a pattern: the plainest valid one.
     internal static string PdfFilter => "*.*|*.*";
     internal static string PdfRenderFailed => nameof(PdfRenderFailed);

@@ -17,7 +17,7 @@ internal sealed class LocaleTexts
 
 internal sealed class ArchiveLocaleTexts
 {
-    public string All => nameof(All);
+    public string All => StringAssets.vm(); // the first stat card's key, the one a category switch sets
     public string ByDate => nameof(ByDate);
     public string Category => nameof(Category);
     public string CategoryRequired => nameof(CategoryRequired);
@@ -117,7 +117,7 @@ internal static class ei
     internal static string BP => "*.*|*.*";
     internal static string BQ => nameof(BQ);
     internal static string HM => nameof(HM);
-    internal static string Ql => nameof(Ql);
+    internal static string Ql => ".pdf"; // file extension: a received document (previewed as a PDF)
     internal static string S => nameof(S);
     internal static string cV => nameof(cV);
     internal static string dI => nameof(dI);

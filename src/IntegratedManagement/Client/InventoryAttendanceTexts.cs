@@ -183,7 +183,7 @@ namespace IntegratedManagement.Client
 
     internal static class ReferenceResources
     {
-        internal const string DwgExtension = nameof(DwgExtension);
+        internal const string DwgExtension = ".dwg"; // file extension: a drawing, shown by its thumbnail
     }
 }
 

@@ -18,7 +18,8 @@ internal static class ApexText
     internal static string DateLineBreak() => "\n";
     internal static string FinishedStatus() => nameof(FinishedStatus);
     internal static string ShippedStatus() => nameof(ShippedStatus);
-    internal static string InventoryOperationTitle() => nameof(InventoryOperationTitle);
+    // The kind the order page opens the inventory dialog with: an order's goods leave as a sale.
+    internal static string InventoryOperationTitle() => ClientApi.Sale;
     internal static string OrderStatusPrefix() => nameof(OrderStatusPrefix);
     internal static string OrderStep1() => nameof(OrderStep1);
     internal static string OrderStep2() => nameof(OrderStep2);

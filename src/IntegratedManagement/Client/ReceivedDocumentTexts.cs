@@ -1,6 +1,9 @@
 namespace IntegratedManagement.Client;
 
-/// <summary>Texts and formats of the received-documents page; each returns its own name.</summary>
+/// <summary>
+/// Texts and formats of the received-documents page; each text returns its own name, each format
+/// its plainest form.
+/// </summary>
 internal static partial class ClientText
 {
     internal static string ReceivedEmpty => nameof(ReceivedEmpty);
@@ -8,9 +11,9 @@ internal static partial class ClientText
     internal static string Detail => nameof(Detail);
     internal static string Edit => nameof(Edit);
     internal static string Delete => nameof(Delete);
-    internal static string Number => nameof(Number);
-    internal static string ShortDateFormat => nameof(ShortDateFormat);
-    internal static string IsoDateFormat => nameof(IsoDateFormat);
+    internal static string Number => "0"; // number format: the counts
+    internal static string ShortDateFormat => "yyyy-MM-dd"; // date format: the filter's pickers
+    internal static string IsoDateFormat => "yyyy-MM-dd"; // date format: the filter's dates as the server reads them
 }
 
 /// <summary>The document categories the received-documents list is filtered by; All means every one.</summary>

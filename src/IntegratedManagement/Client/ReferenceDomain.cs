@@ -1,7 +1,10 @@
 namespace IntegratedManagement.Client;
 
-/// <summary>The salary domain's named values (PayrollPage): the statement tab the page opens on.</summary>
+/// <summary>
+/// The salary domain's named values (PayrollPage): the statement tab the page opens on, the first
+/// of its role tabs.
+/// </summary>
 internal static class ReferenceDomain
 {
-    internal static string YearSalary => nameof(YearSalary);
+    internal static string YearSalary => baa.dvb.aXb();
 }

@@ -17,7 +17,8 @@ internal sealed partial class ServiceArchivePage : UserControl
     private const string ArchiveFieldManagementNumber = nameof(ArchiveFieldManagementNumber);
     private const string ArchiveSortAsc = nameof(ArchiveSortAsc);
     private const string ArchiveSortDesc = nameof(ArchiveSortDesc);
-    private const string ServiceNowDateMinuteFormat = nameof(ServiceNowDateMinuteFormat);
+    // A date format to the minute: the list's date filter as the server reads it.
+    private const string ServiceNowDateMinuteFormat = "yyyy-MM-dd HH:mm";
     private const string ArchiveTabCountControlName = nameof(ArchiveTabCountControlName);
     // The name BuildListView gives the value label of each stat card.
     private const string StatCountControlName = "value";

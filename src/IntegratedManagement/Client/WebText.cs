@@ -6,7 +6,7 @@ namespace IntegratedManagement.Client;
 /// </summary>
 internal static class WebText
 {
-    internal static string AmountFormat() => nameof(AmountFormat);
+    internal static string AmountFormat() => "0.00"; // number format: the amounts
     internal static string ApplicationScope() => nameof(ApplicationScope);
     internal static string Arab() => nameof(Arab);
     internal static string ArrivalOff() => nameof(ArrivalOff);
@@ -42,10 +42,10 @@ internal static class WebText
     internal static string Iuns() => nameof(Iuns);
     internal static string Jada() => nameof(Jada);
     internal static string Jcwk() => nameof(Jcwk);
-    internal static string Last() => nameof(Last);
-    internal static string Last5() => nameof(Last5);
+    internal static string Last() => "yyyy-MM"; // date format: the month picker
+    internal static string Last5() => "yyyy-MM-dd"; // date format: the date pickers and the grid's dates
     internal static string MatchingReceipt() => nameof(MatchingReceipt);
-    internal static string NotOverdueValue() => nameof(NotOverdueValue);
+    internal static string NotOverdueValue() => "未逾期"; // the not-overdue key the list compares its filter and tab with
     internal static string Opeh() => nameof(Opeh);
     internal static string OutstandingReceivable() => nameof(OutstandingReceivable);
     internal static string Overdue() => nameof(Overdue);
@@ -54,7 +54,7 @@ internal static class WebText
     internal static string OverdueRate() => nameof(OverdueRate);
     internal static string OverdueRemark() => nameof(OverdueRemark);
     internal static string OverdueUnreceived() => nameof(OverdueUnreceived);
-    internal static string OverdueValue() => nameof(OverdueValue);
+    internal static string OverdueValue() => "已逾期"; // the overdue key the list compares its filter and tab with
     internal static string Owner() => nameof(Owner);
     internal static string PaymentReceived() => nameof(PaymentReceived);
     internal static string Rate() => nameof(Rate);
@@ -75,7 +75,7 @@ internal static class WebText
     internal static string Sync() => nameof(Sync);
     internal static string TextPartPayment() => nameof(TextPartPayment);
     internal static string Unpaid() => nameof(Unpaid);
-    internal static string UnreadyOverdue() => nameof(UnreadyOverdue);
+    internal static string UnreadyOverdue() => "全部"; // the first tab's key, the one the reset sets
     internal static string Xc() => nameof(Xc);
     internal static string Xuhw() => nameof(Xuhw);
     internal static string Ydhub() => nameof(Ydhub);
