@@ -369,10 +369,10 @@ internal sealed partial class MainForm : Form
         g();
     }
 
-    /// <summary>The handshake failed: the session ends and the window closes at once.</summary>
+    /// <summary>The handshake failed: the session ends and the window closes at once (a check that ends after the window has closed says nothing).</summary>
     private void CloseForSecurityFailure(string reason)
     {
-        if (_securityClosing)
+        if (_securityClosing || IsDisposed)
             return;
         _securityClosing = true;
         _accessHeartbeatTimer.Stop();
