@@ -39,12 +39,13 @@ public static partial class Api
             : Results.Json(new JsonObject { ["code"] = 401, ["success"] = false, ["message"] = "wrong user name or password" }, statusCode: 401);
 
     /// <summary>
-    /// The last sign-in step (the client's path <c>gl</c>): the user's token, names and role. The server seals it with the
+    /// The last sign-in step (the client's path <c>gl</c>): the user's token, names and role, and the session's menus (the
+    /// stored menu tree, as <c>desktop.menus</c> lists it), which the service-archive hub reads. The server seals it with the
     /// session secret of the lease handshake, which the stand-in refuses, so it answers the contents unsealed.
     /// </summary>
     public static IResult LoginToken(Store store, JsonObject body) =>
         FindUser(store, body["username"]?.GetValue<string>()) is { } user && user["password"]?.GetValue<string>() == body["password"]?.GetValue<string>()
-            ? Results.Json(new JsonObject { ["code"] = 0, ["message"] = "ok", ["nonce"] = Guid.NewGuid().ToString("N"), ["data"] = new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["userId"] = user["id"]!.GetValue<long>(), ["organizationId"] = store.All("organizations").FirstOrDefault()?["id"]?.GetValue<long>() ?? 0, ["realname"] = user["name"]?.GetValue<string>(), ["username"] = user["username"]!.GetValue<string>(), ["effective"] = new JsonArray(), ["cores"] = new JsonArray(), ["roleId"] = user["roleId"]?.GetValue<long>() } })
+            ? Results.Json(new JsonObject { ["code"] = 0, ["message"] = "ok", ["nonce"] = Guid.NewGuid().ToString("N"), ["data"] = new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["userId"] = user["id"]!.GetValue<long>(), ["organizationId"] = store.All("organizations").FirstOrDefault()?["id"]?.GetValue<long>() ?? 0, ["realname"] = user["name"]?.GetValue<string>(), ["username"] = user["username"]!.GetValue<string>(), ["effective"] = new JsonArray(), ["cores"] = Array(store.All("menus")), ["roleId"] = user["roleId"]?.GetValue<long>() } })
             : Results.Json(new JsonObject { ["code"] = 401, ["message"] = "wrong user name or password" }, statusCode: 401);
 
     /// <summary>The organisation the account belongs to.</summary>

@@ -12,26 +12,18 @@ namespace IntegratedManagement.Client.Tests;
 [Collection("WinForms")]
 public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<StandInServer>
 {
-    private static readonly ClientUser Admin = new(1, "admin", "管理员", null, null, null, null, 1);
-    private static readonly ClientUser Staff = new(1, "admin", "管理员", null, null, null, null, 2);
-
     // ---- the hub ----
 
     [Fact]
-    public void HubOpensEachLibraryTheMenusHold() => ArchiveUi.Run(async () =>
+    public void HubOpensEachLibraryTheSessionsMenusHold() => ArchiveUi.Run(async () =>
     {
         var opened = new List<string>();
-        var menus = new List<ClientMenu>
-        {
-            new(1, "资料", "/files", null, [new(2, "상표", ServiceArchiveApi.TrademarkPath, null, []), new(3, "특허", ServiceArchiveApi.PatentPath, null, [])]),
-            new(4, "기타", ServiceArchiveApi.OtherPath, null, null!)
-        };
-        using var page = new ServiceArchiveHubPage(menus, path => { opened.Add(path); return Task.CompletedTask; });
+        using var page = new ServiceArchiveHubPage((await server.SessionAsync(SignedIn())).Menus, path => { opened.Add(path); return Task.CompletedTask; });
         var cards = ArchiveUi.All(page).OfType<Panel>().Where(panel => panel.Cursor == Cursors.Hand).ToList();
         foreach (var card in cards) ArchiveUi.Click(card);
         await ArchiveUi.Until(() => opened.Count == 3);
         Assert.Equal([ServiceArchiveApi.TrademarkPath, ServiceArchiveApi.PatentPath, ServiceArchiveApi.OtherPath], opened);
-        Assert.False(ServiceArchiveHubPage.HasMenu(ServiceArchiveApi.OtherPath, [menus[0]]));
+        Assert.False(ServiceArchiveHubPage.HasMenu(ServiceArchiveApi.OtherPath, [new(1, "资料", "/files", null, null!)]));
     });
 
     // ---- archives ----
@@ -219,7 +211,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     private async Task<ServiceArchivePage> OpenArchivesAsync(string? route = null, Func<string, Task>? openRoute = null)
     {
         var api = SignedIn();
-        var page = new ServiceArchivePage(api, Admin, route, openRoute) { Size = new Size(1400, 900) };
+        var page = new ServiceArchivePage(api, await SessionUserAsync(api), route, openRoute) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync(null);
         return page;
@@ -230,14 +222,14 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var opened = 0;
         var api = SignedIn();
-        using var page = new ServiceArchivePage(api, Admin, "/archives?id=1063") { Size = new Size(1400, 900) };
+        using var page = new ServiceArchivePage(api, await SessionUserAsync(api), "/archives?id=1063") { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync(() => { opened++; return Task.CompletedTask; });
         Assert.True(ArchiveUi.Field<Panel>(page, "_detail").Visible);
         Assert.NotNull(ArchiveUi.Find<Label>(ArchiveUi.Field<Panel>(page, "_detail"), label => label.Text == "星河"));
 
         var documentsApi = SignedIn();
-        using var documents = new ReceivedDocumentPage(documentsApi, Admin) { Size = new Size(1400, 900) };
+        using var documents = new ReceivedDocumentPage(documentsApi, await SessionUserAsync(documentsApi)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(documents, documentsApi);
         await documents.LoadDataAsync();
         await documents.OpenRecordAsync(1063, () => { opened++; return Task.CompletedTask; });
@@ -251,9 +243,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void CategoriesAreCreatedWithTheirTicketAndFieldMappingsEditedAndDeleted() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(api, [new List<ClientMenu> { new(9, "档案目录", "/archive/category", null, []) { CanView = true, CanManage = true } }]);
-        using var page = new ArchiveCategoryPage(api, Admin) { Size = new Size(1200, 800) };
+        using var page = new ArchiveCategoryPage(api, await SessionUserAsync(api)) { Size = new Size(1200, 800) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.Answer(form => form is ArchiveCategoryEditorDialog, form =>
@@ -293,7 +283,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void ExpiryFollowUpListsByTabAndFilterAddsAFollowRecordAndAbandons() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ExpiryServicesPage(api, Staff) { Size = new Size(1400, 900) };
+        using var page = new ExpiryServicesPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<ExpiryServiceRow> Rows() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows");
@@ -341,7 +331,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void BusinessReportsAreListedCreatedBatchCreatedEditedDeletedAndExported() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
+        using var page = new ReportBusinessPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<BusinessReportRow> Rows() => ArchiveUi.Field<IReadOnlyList<BusinessReportRow>>(page, "_rows");
@@ -402,7 +392,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void ReportCategoriesAreCreatedWithTheirFieldMappingAndDeleted() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
+        using var page = new ReportBusinessPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.Answer(form => form is ReportCategoryEditorDialog, form =>
@@ -437,7 +427,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void ReceivedDocumentsAreListedUploadedEditedDeletedExportedAndSaved() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ReceivedDocumentPage(api, Admin) { Size = new Size(1400, 900) };
+        using var page = new ReceivedDocumentPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         IReadOnlyList<ReceivedDocumentRow> Rows() => ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows");
@@ -598,7 +588,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void ACategoryWithChildrenIsNotDeleted() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ArchiveCategoryPage(api, Admin);
+        using var page = new ArchiveCategoryPage(api, await SessionUserAsync(api));
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         ArchiveUi.AnswerMessage(DialogResult.Yes);
@@ -611,7 +601,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     {
         var api = SignedIn();
         await api.SaveBusinessReportAsync(null, new BusinessReportInput("2025-05-05", "es", "回滚申请人", "回滚测试", "", "", "", "", "", "", false, ""));
-        using var page = new ReportBusinessPage(api, Staff) { Size = new Size(1400, 900) };
+        using var page = new ReportBusinessPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         var rows = ArchiveUi.Field<IReadOnlyList<BusinessReportRow>>(page, "_rows");
@@ -631,7 +621,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void AnAlertInboxDocumentIsNotEdited() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ReceivedDocumentPage(api, Admin);
+        using var page = new ReceivedDocumentPage(api, await SessionUserAsync(api));
         ArchiveUi.Host(page, api);
         await page.LoadDataAsync();
         var row = ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows").Single(item => item.Source == DocumentSource.AlertInbox);
@@ -697,6 +687,13 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
 
     /// <summary>The state a sign-in leaves for the REST helpers (sign-in itself stops at the licence check).</summary>
     private ClientApi SignedIn() => server.SignedIn();
+
+    /// <summary>The user of the session sign-in makes, once the menus are loaded as the main window loads them before a page.</summary>
+    private async Task<ClientUser> SessionUserAsync(ClientApi api)
+    {
+        await api.GetMenusAsync();
+        return (await server.SessionAsync(api)).User;
+    }
 
     private async Task<JsonObject> GetAsync(string path)
     {

@@ -121,7 +121,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public async Task The_list_exports_its_filtered_customers_to_Excel_and_imports_a_workbook_reporting_the_rows_it_refused()
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         var export = Path.Combine(Path.GetTempPath(), $"customers-{Guid.NewGuid():N}.xlsx");
         var import = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
 
@@ -160,13 +160,15 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     public void The_detail_shows_the_customers_records_and_adds_a_follow_up_and_a_follow_plan_that_it_completes() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         await ShowDetailAsync(page, 11, async detail =>
         {
             await Ui.Until(() => Ui.Field<DataGridView>(detail, "_orderGrid").DataSource is IEnumerable<CustomerOrderRecord> orders && orders.Any());
             Assert.Equal("青禾商贸有限公司", Ui.Field<Label>(detail, "_heading").Text);
             Assert.Equal([82L], ((IEnumerable<CustomerOrderRecord>)Ui.Field<DataGridView>(detail, "_orderGrid").DataSource).Select(order => order.Id));
             Assert.Equal(["DA-0011"], ((IEnumerable<CustomerArchiveRecord>)Ui.Field<DataGridView>(detail, "_archiveGrid").DataSource).Select(archive => archive.ArchiveNumber));
+            // Each record tab is kept by a route the admin's menus hold.
+            Assert.Equal(["客户资料", "跟进日志", "订单记录", "合同记录", "工单记录", "缴费记录", "档案信息", "收文信息", "申报业务"], Ui.Field<TabControl>(detail, "_recordsTabs").TabPages.Cast<TabPage>().Select(tab => tab.Text));
             Assert.Equal("1", Ui.Field<Label[]>(detail, "_statsValues")[2].Text);
 
             detail.A.Text = "  电话确认下月报价  ";
@@ -190,7 +192,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public void The_contract_monitor_lists_and_searches_the_contracts_and_opens_one_but_not_a_missing_one() => Ui.Run(async () =>
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         using var page = new CustomerContractMonitorPage(api);
         using var host = Host(page);
         var opened = 0;
@@ -212,7 +214,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public void Industries_are_added_renamed_batch_added_and_deleted_by_a_user_who_manages_the_industry_menu() => Ui.Run(async () =>
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         using var page = new IndustryManagementPage(api);
         using var host = Host(page);
         await page.LoadDataAsync();
@@ -241,9 +243,9 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     });
 
     [Fact]
-    public void Without_the_customer_menus_the_list_keeps_create_import_transfer_and_merge_disabled() => Ui.Run(() =>
+    public void Without_the_customer_menus_the_list_keeps_create_import_transfer_and_merge_disabled() => Ui.Run(async () =>
     {
-        using var granted = SignedIn();
+        using var granted = await SignedInAsync();
         using var bare = new ClientApi(server.Url);
         using var allowed = new CustomerListPage(granted);
         using var refused = new CustomerListPage(bare);
@@ -256,13 +258,12 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         var merge = Ui.Find<Button>(refused, button => button.Text == "批量归并")!;
         merge.Enabled = true;
         Assert.False(merge.Enabled);
-        return Task.CompletedTask;
     });
 
     [Fact]
     public void The_customer_form_stays_open_without_a_name_and_a_phone() => Ui.Run(async () =>
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         using var form = new CustomerCreateDialog(api);
         var warned = false;
         Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "提示", box => { warned = true; box.DialogResult = DialogResult.OK; });
@@ -283,7 +284,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public async Task An_uploaded_attachment_reads_back_through_its_customer_and_no_other()
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         var id = await AddCustomerAsync("晴川照相馆");
         var file = Path.Combine(Path.GetTempPath(), $"licence-{Guid.NewGuid():N}.png");
         var bytes = Enumerable.Range(0, 64).Select(value => (byte)value).ToArray();
@@ -299,7 +300,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public async Task Claiming_a_customer_that_has_a_manager_fails_with_the_servers_message()
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
 
         var failure = await Assert.ThrowsAsync<ClientApiException>(() => api.ClaimCustomerAsync(11));
 
@@ -309,19 +310,18 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
 
     /// <summary>
     /// The state a sign-in leaves (the stand-in refuses the licence, so sign-in itself stops there):
-    /// the account the REST helpers need, and the menus of a user who manages customers and industries.
+    /// the account the REST helpers need, and the admin's menus, loaded as the main window loads them.
     /// </summary>
-    private ClientApi SignedIn()
+    private async Task<ClientApi> SignedInAsync()
     {
         var api = server.SignedIn();
-        var menus = new[] { "/customer/list", "/industry_manage" }.Select((path, index) => new ClientMenu(900 + index, path, path, null, []) { CanView = true, CanManage = true });
-        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
+        await api.GetMenusAsync();
         return api;
     }
 
     private async Task<CustomerListPage> OpenListAsync()
     {
-        var api = SignedIn();
+        var api = await SignedInAsync();
         var page = new CustomerListPage(api);
         var host = Host(page);
         page.Disposed += (_, _) => { host.Dispose(); api.Dispose(); };

@@ -14,8 +14,6 @@ namespace IntegratedManagement.Client.Tests;
 [Collection("WinForms")]
 public sealed class DashboardTests(StandInServer server) : IClassFixture<StandInServer>
 {
-    private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
-
     [Fact]
     public void The_overview_shows_the_figures_and_the_trend_chart_of_the_picked_month() => DashUi.Run(async () =>
     {
@@ -163,7 +161,9 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
     [Fact]
     public void Only_an_admin_gets_the_announcement_commands() => DashUi.Run(async () =>
     {
-        var page = await OpenAsync(user: Admin with { RoleId = 2 });
+        // Another user the stand-in holds (li, whose role is not the admin's), with the session sign-in makes.
+        var api = SignedIn();
+        var page = await OpenAsync(api, (await server.SessionAsync(api, "li", "li123456")).User);
 
         Assert.Null(DashUi.Find<Button>(page, button => button.Text is "+" or "编辑" or "删"));
     });
@@ -296,10 +296,11 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
 
     private static string CellDay(Control cell) => cell.Text.Split('\n')[0].Trim();
 
-    /// <summary>The page as MainForm creates it, shown in a window, after its first load.</summary>
+    /// <summary>The page as MainForm creates it (with the user of the session sign-in makes), shown in a window, after its first load.</summary>
     private async Task<DashboardPage> OpenAsync(ClientApi? api = null, ClientUser? user = null, Func<DashboardItem, Task>? openNotification = null, Action<DashboardNotifications, long>? finishLoading = null)
     {
-        var page = new DashboardPage(api ?? SignedIn(), user ?? Admin,
+        api ??= SignedIn();
+        var page = new DashboardPage(api, user ?? (await server.SessionAsync(api)).User,
             openPath: _ => Task.CompletedTask,
             openNotification: openNotification ?? (_ => Task.CompletedTask),
             finishLoading: finishLoading);

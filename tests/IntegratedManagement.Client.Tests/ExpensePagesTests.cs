@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 
 namespace IntegratedManagement.Client.Tests;
@@ -165,7 +164,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     [Fact]
     public void Expense_management_lists_shows_the_detail_and_creates_an_expense_on_an_order() => Ui.Run(async () =>
     {
-        var api = SignedIn();
+        var api = await SignedInAsync();
         using var page = new ExpenseManagementPage(api);
         var host = Host(page);
         page.Disposed += (_, _) => { if (!host.Disposing && !host.IsDisposed) host.Dispose(); };
@@ -204,20 +203,19 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     // ---- helpers ----
 
     /// <summary>
-    /// The state a sign-in leaves: the account the REST helpers need, and the menus of a user who
-    /// may create expenses and requests.
+    /// The state a sign-in leaves: the account the REST helpers need, and the admin's menus (which let
+    /// it create expenses and requests), loaded as the main window loads them.
     /// </summary>
-    private ClientApi SignedIn()
+    private async Task<ClientApi> SignedInAsync()
     {
         var api = server.SignedIn();
-        var menus = new[] { "CreateExpenseAction", "expense:create" }.Select((path, index) => new ClientMenu(950 + index, path, path, null, []) { CanView = true, CanManage = true });
-        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
+        await api.GetMenusAsync();
         return api;
     }
 
     private async Task<ExpenseRequestsPage> OpenAsync(string mode)
     {
-        var api = SignedIn();
+        var api = await SignedInAsync();
         var page = new ExpenseRequestsPage(api, mode);
         var host = Host(page);
         page.Disposed += (_, _) => { if (!host.Disposing && !host.IsDisposed) host.Dispose(); };

@@ -94,7 +94,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
             await Screen.Until(() => Application.OpenForms.Cast<Form>().All(form => !form.GetType().Name.Contains("MessageBox")));
         }, () => Screen.Click(page, FinanceRecordTexts.Reconciliation));
 
-        using var api = Api();
+        using var api = await ApiAsync();
         var draft = await api.GetFinanceReconciliationDraftAsync();
         Assert.Equal(account, draft!.Form.AccountId);
         Assert.Equal(1, draft.Result.Summary.MatchedCount);
@@ -111,7 +111,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Reconciliation_draft_delete_clears_the_saved_check() => Ui.Run(async () =>
     {
         var (account, sheet) = await ReconciliationCaseAsync("对账户二");
-        using var api = Api();
+        using var api = await ApiAsync();
         var result = await api.VerifyFinanceReconciliationAsync(new FinanceReconciliationForm(account, "2024-03-01", "2024-03-31", false, 0, 0), sheet);
         await api.SaveFinanceReconciliationDraftAsync(new FinanceReconciliationForm(account, "2024-03-01", "2024-03-31", false, 0, 0), result, [], []);
         using var page = await OpenRecordsAsync();
@@ -164,7 +164,8 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     [Fact]
     public void Records_without_the_write_right_offer_no_new_record_edit_or_delete() => Ui.Run(async () =>
     {
-        using var page = await OpenRecordsAsync(manager: false);
+        // The menus that grant the right are not loaded: a user whose menus hold no finance entry.
+        using var page = await OpenRecordsAsync(menus: false);
         Assert.False(Screen.Find<Button>(page, button => button.Text == FinanceRecordTexts.NewRecord)!.Enabled);
         Assert.False(Screen.Find<Button>(page, button => button.Text == FinanceRecordTexts.Reconciliation)!.Enabled);
         var grid = Screen.Field<DataGridView>(page, "_grid");
@@ -178,7 +179,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     {
         var id = await AddRecordAsync("将被他人删除", 60);
         using var page = await OpenRecordsAsync();
-        using (var api = Api()) await api.DeleteFinanceRecordAsync(id);
+        using (var api = await ApiAsync()) await api.DeleteFinanceRecordAsync(id);
         var told = false;
         await Screen.WhileShown(FinanceRecordTexts.EditRecord, async dialog =>
         {
@@ -189,9 +190,10 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         }, () => _ = Screen.Action(page, "Edit", Records(page).FindIndex(row => row.Id == id)));
     });
 
-    private async Task<FinanceRecordsPage> OpenRecordsAsync(bool manager = true)
+    private async Task<FinanceRecordsPage> OpenRecordsAsync(bool menus = true)
     {
-        var page = new FinanceRecordsPage(Api(manager), new ClientUser(1, "admin", "管理员", null, null, null, null), _ => Task.CompletedTask);
+        var api = await ApiAsync(menus);
+        var page = new FinanceRecordsPage(api, (await server.SessionAsync(api)).User, _ => Task.CompletedTask);
         Screen.Host(page);
         await page.LoadOptionsAsync();
         await page.LoadDataAsync();
@@ -202,7 +204,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<long> AddRecordAsync(string remark, decimal amount)
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.CreateFinanceRecordAsync(new FinanceRecordInput(amount, "expense", "", remark, "2024-06-01", 3, null, 2, 1, null, ""));
         return (long)(await ServerRowsAsync("/EffectiveFinanceTransactionsPath", "{\"pageSize\":1000}")).Single(row => (string?)row!["remark"] == remark)!["id"]!;
     }
@@ -213,7 +215,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     /// </summary>
     private async Task<(long Account, string Sheet)> ReconciliationCaseAsync(string name)
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.DeleteFinanceReconciliationDraftAsync();
         await api.CreateFinanceAccountAsync(new FinanceAccountInput(name, "bank", 10000, "", 1));
         var account = (await api.GetFinanceAccountsAsync()).Single(row => row.Name == name).Id;
@@ -316,7 +318,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
         await Screen.ClickAsync(page, baa.dvb.aaw(), () => told);
         Assert.DoesNotContain(Subjects(page), row => row.Id == first || row.Id == second);
 
-        using var api = Api();
+        using var api = await ApiAsync();
         Assert.DoesNotContain(await api.GetFinanceSubjectsAsync(), row => row.Id == first || row.Id == second);
     });
 
@@ -345,7 +347,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     public void Standard_subject_mapping_links_the_ticked_subjects() => Ui.Run(async () =>
     {
         var id = await AddSubjectAsync("待映射科目");
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.AddFinanceStandardSubjectChildAsync(new FinanceStandardSubjectInput(1, "600199", "映射目标", baa.dvb.aBi()));
         var target = (await api.GetFinanceStandardSubjectsAsync()).Single(row => row.Code == "600199");
         using var page = await OpenSubjectsAsync();
@@ -411,7 +413,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     /// </summary>
     private async Task<FinanceSubjectsPage> OpenSubjectsAsync()
     {
-        var page = new FinanceSubjectsPage(Api());
+        var page = new FinanceSubjectsPage(await ApiAsync());
         Screen.Host(page);
         await page.LoadDataAsync();
         Screen.Click(page, baa.dvb.rN());
@@ -435,14 +437,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<long> AddSubjectAsync(string name)
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.CreateFinanceSubjectAsync(new FinanceSubjectInput(name, 1, null, "expense", 0, 0, "", 0));
         return (await api.GetFinanceSubjectsAsync()).Single(row => row.Name == name).Id;
     }
 
     private async Task<long> AddUnitAsync(string name)
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.SaveFinanceUnitAsync(0, new FinanceUnitInput(name));
         return (await api.GetFinanceUnitsAsync()).Single(row => row.Name == name).Id;
     }
@@ -514,7 +516,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<FinanceAccountsPage> OpenAccountsAsync()
     {
-        var page = new FinanceAccountsPage(Api());
+        var page = new FinanceAccountsPage(await ApiAsync());
         Screen.Host(page);
         await page.LoadDataAsync();
         return page;
@@ -524,7 +526,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<long> AddAccountAsync(string name)
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.CreateFinanceAccountAsync(new FinanceAccountInput(name, "بانک", 100, "", 1));
         return (await api.GetFinanceAccountsAsync()).Single(row => row.Name == name).Id;
     }
@@ -580,7 +582,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<FinanceSummaryPage> OpenSummaryAsync(string mode)
     {
-        var page = new FinanceSummaryPage(Api(), mode);
+        var page = new FinanceSummaryPage(await ApiAsync(), mode);
         Screen.Host(page);
         Screen.Field<ComboBox>(page, "_year").SelectedItem = 2025;
         await page.LoadDataAsync();
@@ -635,7 +637,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<FinanceLedgerPage> OpenLedgerAsync(bool cost)
     {
-        var page = new FinanceLedgerPage(Api(), cost, _ => Task.CompletedTask);
+        var page = new FinanceLedgerPage(await ApiAsync(), cost, _ => Task.CompletedTask);
         Screen.Host(page);
         Screen.Field<ComboBox>(page, "_year").SelectedIndex = DateTime.Today.Year - 2025;
         await page.LoadDataAsync();
@@ -699,7 +701,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     [Fact]
     public void Remarks_edit_changes_the_remark() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.CreateFinanceRemarkAsync(new FinanceRemarkInput("待修改备注", Strings.AppType1));
         using var page = await OpenRemarksAsync();
         await Screen.WhileShown(Strings.ReasonEditCategory, async dialog =>
@@ -714,7 +716,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
     [Fact]
     public void Remarks_delete_removes_the_remark_after_a_yes() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await api.CreateFinanceRemarkAsync(new FinanceRemarkInput("待删除备注", Strings.AppType1));
         using var page = await OpenRemarksAsync();
         Screen.Confirm();
@@ -742,7 +744,7 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     private async Task<FinanceRemarksPage> OpenRemarksAsync()
     {
-        var page = new FinanceRemarksPage(Api());
+        var page = new FinanceRemarksPage(await ApiAsync());
         Screen.Host(page);
         await page.LoadDataAsync();
         return page;
@@ -754,14 +756,14 @@ public sealed class FinanceBooksTests(StandInServer server) : IClassFixture<Stan
 
     /// <summary>
     /// A ClientApi pointed at the stand-in in the state a sign-in leaves: the session of the REST
-    /// helpers and the signed-in user's menus, which (for a manager) let the finance pages write.
+    /// helpers and, unless left out, the admin's menus (which let the finance pages write), loaded as
+    /// the main window loads them.
     /// </summary>
-    private ClientApi Api(bool manager = true)
+    private async Task<ClientApi> ApiAsync(bool menus = true)
     {
         var api = server.SignedIn();
-        var menus = new[] { "FinanceRecord", "FinanceAccount", baa.dvb.aaS(), Strings.Perm1415 }
-            .Select((path, index) => new ClientMenu(900 + index, path, path, null, []) { CanView = true, CanManage = manager }).ToList();
-        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
+        if (menus)
+            await api.GetMenusAsync();
         return api;
     }
 

@@ -33,7 +33,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Receivable_detail_saves_its_remarks() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenReceivablesAsync(api);
         await WhileShownAsync("外收账详情", async dialog =>
         {
@@ -45,7 +45,8 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Receivable_detail_cannot_be_saved_without_the_update_right() => Ui.Run(async () =>
     {
-        using var page = await OpenReceivablesAsync(Api(manager: false));
+        // The menus that grant the right are not loaded: a user whose menus hold no receivables entry.
+        using var page = await OpenReceivablesAsync(await ApiAsync(menus: false));
         await WhileShownAsync("外收账详情", dialog =>
         {
             Assert.False(Ui.Find<Button>(dialog, button => button.Text == "保存")!.Enabled);
@@ -56,7 +57,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Follow_up_makes_a_statement_of_the_ticked_entries_then_confirms_and_settles_it() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenReceivablesAsync(api);
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.FollowUp, async dialog =>
         {
@@ -82,7 +83,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Follow_up_applies_for_settlement_once_and_skips_the_entries_already_applied() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenReceivablesAsync(api);
         var told = new List<string?>();
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.FollowUp, async dialog =>
@@ -104,7 +105,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Follow_up_with_no_entry_ticked_makes_no_statement() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenReceivablesAsync(api);
         string? told = null;
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.FollowUp, async dialog =>
@@ -178,7 +179,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payments_list_by_keyword_and_status() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var pending = await AddPaymentAsync(api, "列表甲");
         var approved = await AddPaymentAsync(api, "列表甲");
         await api.ApprovePaymentApplicationAsync(approved, null);
@@ -192,7 +193,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payment_detail_from_a_route_approves_with_remarks() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var id = await AddPaymentAsync(api, "审批乙");
         using var page = await OpenPaymentsAsync(api, "审批乙");
         var opened = false;
@@ -209,7 +210,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payment_detail_rejects_cancels_and_deletes() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var (rejected, cancelled, deleted) = (await AddPaymentAsync(api, "处理丙"), await AddPaymentAsync(api, "处理丙"), await AddPaymentAsync(api, "处理丙"));
         using var page = await OpenPaymentsAsync(api, "处理丙");
         Ui.Answer<InputForm>(input => input.DialogResult = DialogResult.OK);
@@ -223,7 +224,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payment_cancel_answered_no_leaves_it_pending() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var id = await AddPaymentAsync(api, "保留丁");
         using var page = await OpenPaymentsAsync(api, "保留丁");
         var asked = false;
@@ -236,7 +237,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payment_detail_edits_the_amount_and_pays_an_approved_one() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var edited = await AddPaymentAsync(api, "修改戊");
         var paid = await AddPaymentAsync(api, "修改戊");
         await api.ApprovePaymentApplicationAsync(paid, null);
@@ -250,7 +251,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payments_batch_approve_the_chosen_pending_ones_and_skip_the_rest() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var ids = new[] { await AddPaymentAsync(api, "批量己"), await AddPaymentAsync(api, "批量己"), await AddPaymentAsync(api, "批量己") };
         await api.RejectPaymentApplicationAsync(ids[2], "不予付款");
         using var page = await OpenPaymentsAsync(api, "批量己");
@@ -266,7 +267,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payments_batch_approve_with_nothing_chosen_asks_for_a_choice() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         await AddPaymentAsync(api, "空选庚");
         using var page = await OpenPaymentsAsync(api, "空选庚");
         string? told = null;
@@ -280,7 +281,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Payment_attachments_are_uploaded_and_downloaded_from_the_detail() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         var id = await AddPaymentAsync(api, "附件辛");
         var file = TempFile(".txt");
         File.WriteAllText(file, "付款凭证内容");
@@ -319,7 +320,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void A_new_invoice_is_previewed_then_created() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenInvoicesAsync(api);
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.NewInvoice, async dialog =>
         {
@@ -340,7 +341,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void A_failed_invoice_is_retried_from_its_detail_and_a_done_one_offers_no_retry() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenInvoicesAsync(api);
         await ShowOnlyAsync(page, "星河科技");
         await WhileShownAsync(MoneyTexts.InvoiceDetail, dialog =>
@@ -356,7 +357,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void A_new_invoice_without_lines_is_not_created() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenInvoicesAsync(api);
         var before = (await api.GetInvoiceTasksAsync(1, 500, null, null)).Total;
         string? told = null;
@@ -387,7 +388,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     [Fact]
     public void Sales_profit_adjustment_is_saved_and_a_negative_payroll_is_refused() => Ui.Run(async () =>
     {
-        using var api = Api();
+        using var api = await ApiAsync();
         using var page = await OpenSalesAsync(api);
         await EditAsync(page, "_sales", Month(8), 700m);
         await Ui.Until(() => Cell(page, "_sales", 0, Month(8)) == 700m);
@@ -419,13 +420,15 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
 
     // ---- helpers ----
 
-    /// <summary>A ClientApi pointed at the stand-in in the state a sign-in leaves, with the receivables' update right when manager.</summary>
-    private ClientApi Api(bool manager = true)
+    /// <summary>
+    /// A ClientApi pointed at the stand-in in the state a sign-in leaves, with the admin's menus (the
+    /// receivables' update right among them) loaded as the main window loads them, unless left out.
+    /// </summary>
+    private async Task<ClientApi> ApiAsync(bool menus = true)
     {
         var api = server.SignedIn();
-        var menus = new[] { "finance:received:update" }
-            .Select((path, index) => new ClientMenu(950 + index, path, path, null, []) { CanView = true, CanManage = manager }).ToList();
-        typeof(ClientApi).GetMethod("RegisterMenus", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(api, [menus]);
+        if (menus)
+            await api.GetMenusAsync();
         return api;
     }
 
@@ -441,7 +444,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     /// <summary>The receivables page on July 2025, where this area's seed rows are.</summary>
     private async Task<FinanceReceivablesPage> OpenReceivablesAsync(ClientApi? api = null)
     {
-        var page = new FinanceReceivablesPage(api ?? Api(), _ => Task.CompletedTask);
+        var page = new FinanceReceivablesPage(api ?? await ApiAsync(), _ => Task.CompletedTask);
         Host(page);
         var (start, end) = (Ui.Field<DateTimePicker>(page, "_startDate"), Ui.Field<DateTimePicker>(page, "_endDate"));
         (start.Value, end.Value, start.Checked, end.Checked) = (new DateTime(2025, 7, 1), new DateTime(2025, 7, 31), true, true);
@@ -499,7 +502,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
 
     private async Task<InvoiceManagementPage> OpenInvoicesAsync(ClientApi? api = null)
     {
-        var page = new InvoiceManagementPage(api ?? Api());
+        var page = new InvoiceManagementPage(api ?? await ApiAsync());
         Host(page);
         await page.LoadDataAsync();
         return page;
@@ -521,7 +524,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     /// <summary>The sales summary of 2024, where this area's seed figures are.</summary>
     private async Task<SalesSummaryPage> OpenSalesAsync(ClientApi? api = null)
     {
-        var page = new SalesSummaryPage(api ?? Api(), _ => Task.CompletedTask);
+        var page = new SalesSummaryPage(api ?? await ApiAsync(), _ => Task.CompletedTask);
         Host(page);
         Ui.Field<ComboBox>(page, "_year").SelectedItem = 2024;
         await page.LoadDataAsync();

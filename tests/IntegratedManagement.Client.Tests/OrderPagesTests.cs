@@ -203,7 +203,7 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     private async Task<OrderManagementPage> OpenAsync(string route = "orders", Func<Task>? detailOpened = null)
     {
         var api = Api();
-        var page = new OrderManagementPage(api, new ClientUser(1, "admin", "管理员", "总经办", null, null, null), route, _ => Task.CompletedTask);
+        var page = new OrderManagementPage(api, (await server.SessionAsync(api)).User, route, _ => Task.CompletedTask);
         var host = new Form { ShowInTaskbar = false, Size = new Size(1400, 900) };
         page.Dock = DockStyle.Fill;
         host.Controls.Add(page);

@@ -83,13 +83,13 @@ public sealed class StandInServer : IDisposable
     }
 
     /// <summary>
-    /// The session that sign-in makes for the stand-in's admin: the stand-in's answer to the login token
-    /// step (unsealed, as it refuses the handshake whose secret would seal it), opened by sign-in's own step.
+    /// The session that sign-in makes for the stand-in's admin (or another stored user): the stand-in's answer to
+    /// the login token step (unsealed, as it refuses the handshake whose secret would seal it), opened by sign-in's own step.
     /// </summary>
-    internal async Task<ClientSession> SessionAsync(ClientApi api)
+    internal async Task<ClientSession> SessionAsync(ClientApi api, string username = "admin", string password = "admin123")
     {
         using var http = new HttpClient { BaseAddress = new Uri(Url) };
-        using var answer = await http.PostAsJsonAsync(baa.dvb.gl(), new { username = "admin", password = "admin123", rememberMe = false });
+        using var answer = await http.PostAsJsonAsync(baa.dvb.gl(), new { username, password, rememberMe = false });
         return api.CreateSession((await answer.Content.ReadFromJsonAsync<LoginTokenResponse>(SecurityProtocol.Json))!);
     }
 

@@ -14,8 +14,6 @@ namespace IntegratedManagement.Client.Tests;
 [Collection(StandInCollection.Name)]
 public sealed class SystemAdminPagesTests(StandInServer server)
 {
-    private static readonly ClientUser Admin = new(1, "admin", "管理员", "总经办", "管理员", "管理员", null, 1);
-
     // ---- settings ----
 
     [Fact]
@@ -149,7 +147,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     {
         using var api = await SignedInAsync();
         await api.SaveManagedUserAsync(new ManagedUserInput(0, "qianqi", "qian1234", "钱七", null, null, null, "正常", "", ""));
-        var page = new UserManagementPage(api, Admin);
+        var page = new UserManagementPage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<ManagedUser>(grid).Count() > 1);
@@ -162,7 +160,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void Users_add_and_edit_an_account() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new UserManagementPage(api, Admin);
+        var page = new UserManagementPage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => grid.Rows.Count > 0);
@@ -188,7 +186,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     {
         using var api = await SignedInAsync();
         await api.SaveManagedUserAsync(new ManagedUserInput(0, "zhao", "zhao1234", "赵六", null, null, null, "正常", "", ""));
-        var page = new UserManagementPage(api, Admin);
+        var page = new UserManagementPage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "zhao"));
@@ -213,7 +211,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void Users_salary_and_commission_are_saved_for_the_account() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new UserManagementPage(api, Admin);
+        var page = new UserManagementPage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.Username == "li"));
@@ -233,7 +231,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void A_super_administrator_is_not_deleted_or_disabled_from_the_list() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new UserManagementPage(api, Admin);
+        var page = new UserManagementPage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<ManagedUser>(grid).Any(row => row.IsSuperAdmin));
@@ -354,7 +352,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void Knowledge_lists_the_entries_with_the_departments_to_filter_by() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new SystemKnowledgePage(api, Admin);
+        var page = new SystemKnowledgePage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
 
@@ -366,7 +364,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void Knowledge_add_edit_and_delete_a_manual_entry() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new SystemKnowledgePage(api, Admin);
+        var page = new SystemKnowledgePage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => grid.Rows.Count > 0);
@@ -400,7 +398,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void Knowledge_uploads_a_document_as_a_text_entry() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new SystemKnowledgePage(api, Admin);
+        var page = new SystemKnowledgePage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => grid.Rows.Count > 0);
@@ -421,7 +419,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void An_imported_knowledge_entry_is_not_opened_for_editing() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new SystemKnowledgePage(api, Admin);
+        var page = new SystemKnowledgePage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "商标注册指南"));
@@ -439,7 +437,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     public void A_document_over_15_MB_is_refused_before_anything_is_sent() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();
-        var page = new SystemKnowledgePage(api, Admin);
+        var page = new SystemKnowledgePage(api, (await server.SessionAsync(api)).User);
         using var host = AdminUi.Host(page);
         await AdminUi.Until(() => AdminUi.Field<DataGridView>(page, "_grid").Rows.Count > 0);
         var file = Path.Combine(Path.GetTempPath(), $"large-{Guid.NewGuid():N}.txt");

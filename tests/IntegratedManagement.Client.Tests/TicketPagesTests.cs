@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using static IntegratedManagement.Client.Tests.ArchiveUi;
 
@@ -11,8 +10,6 @@ namespace IntegratedManagement.Client.Tests;
 [Collection("WinForms")]
 public sealed class TicketPagesTests(StandInServer server) : IClassFixture<StandInServer>
 {
-    private static readonly ClientUser Admin = new(1, "admin", "管理员", null, null, null, null);
-
     // ---- the ticket list ----
 
     [Fact]
@@ -350,8 +347,9 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     public void The_public_pool_lists_tickets_and_my_pool_lists_my_tasks() => Run(async () =>
     {
         using var api = SignedIn();
-        using var pool = new TicketBoardPage(api, Admin, BusinessRoutes.Coordinator, "公共池", _ => Task.CompletedTask);
-        using var mine = new TicketBoardPage(api, Admin, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
+        var user = (await server.SessionAsync(api)).User;
+        using var pool = new TicketBoardPage(api, user, BusinessRoutes.Coordinator, "公共池", _ => Task.CompletedTask);
+        using var mine = new TicketBoardPage(api, user, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
         await pool.LoadDataAsync();
         await mine.LoadDataAsync();
 
@@ -364,25 +362,25 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     [Fact]
     public void A_case_is_created_edited_generated_finalized_and_exported() => Run(async () =>
     {
-        using var api = SignedIn();
+        using var api = await SignedInAsync();
         var page = new CaseWritingPage(api) { Size = new Size(1300, 850) };
         Host(page, api);
         using var _ = page;
         await page.LoadDataAsync();
         Assert.Contains(Field<ListBox>(page, "_tasks").Items.Cast<object>(), item => item.ToString()!.Contains("青禾商贸复审"));
 
+        // The buttons need the admin's Operate menu. The toolbar's 新建案例 saves the task (SaveAsync).
         Field<TextBox>(page, "_title").Text = "新案件";
-        await InvokeAsync(page, "SaveAsync");
+        Find<Button>(page, button => button.Text == "新建案例")!.PerformClick();
+        await Until(() => Field<CaseTask?>(page, "_active")?.Title == "新案件");
         Field<TextBox>(page, "_title").Text = "新案件二稿";
         Field<TextBox>(page, "_company").Text = "青禾商贸有限公司";
         Field<TextBox>(page, "_trademark").Text = "青禾";
-        await InvokeAsync(page, "GenerateAsync");
+        Find<Button>(page, button => button.Text == "联网查询")!.PerformClick();
+        await Until(() => Field<TextBox>(page, "_mainDocument").Text.Contains("青禾"));
         var id = Field<CaseTask>(page, "_active").Id;
-        Assert.Contains("青禾", Field<TextBox>(page, "_mainDocument").Text);
 
-        // The dialog's button needs the Operate menu, which the stand-in's menus do not grant: its
-        // result is set as the button sets it.
-        Answer(form => form.Text == "完成案件", form => { Find<TextBox>(form, _ => true)!.Text = "已核对"; form.DialogResult = DialogResult.OK; return Task.CompletedTask; });
+        Answer(form => form.Text == "完成案件", form => { Find<TextBox>(form, _ => true)!.Text = "已核对"; Find<Button>(form, button => button.Text == "完成案件")!.PerformClick(); return Task.CompletedTask; });
         await InvokeAsync(page, "FinalizeAsync");
         var target = Path.Combine(Path.GetTempPath(), "案例-" + Guid.NewGuid().ToString("N") + ".md");
         AnswerFile(target);
@@ -397,12 +395,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     [Fact]
     public void Case_categories_are_added_renamed_and_deleted_with_the_operate_menu() => Run(async () =>
     {
-        // A stand-in of its own, whose ticket menu gains the Operate entry, so the others keep their menus.
-        using var own = new StandInServer();
-        using (var http = new HttpClient())
-            (await http.PostAsync(own.Url + "/api/desktop/inventory/menus", new StringContent("{\"parentId\":9114,\"name\":\"案例操作\",\"path\":\"Operate\"}", System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-        using var api = new ClientApi(own.Url);
-        await api.GetMenusAsync();
+        using var api = await SignedInAsync();
         var page = new CaseWritingPage(api) { Size = new Size(1300, 850) };
         Host(page, api);
         using var _ = page;
@@ -450,7 +443,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     private async Task<TicketManagementPage> OpenAsync(string route)
     {
         var api = SignedIn();
-        var page = new TicketManagementPage(api, route, Admin, _ => Task.CompletedTask) { Size = new Size(1400, 900) };
+        var page = new TicketManagementPage(api, route, (await server.SessionAsync(api)).User, _ => Task.CompletedTask) { Size = new Size(1400, 900) };
         Host(page, api);
         await page.LoadDataAsync(null);
         return page;
@@ -474,4 +467,12 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         });
 
     private ClientApi SignedIn() => server.SignedIn();
+
+    /// <summary>The state a sign-in leaves, with the admin's menus loaded as the main window loads them.</summary>
+    private async Task<ClientApi> SignedInAsync()
+    {
+        var api = server.SignedIn();
+        await api.GetMenusAsync();
+        return api;
+    }
 }

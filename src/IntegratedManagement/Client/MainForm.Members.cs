@@ -199,8 +199,15 @@ internal sealed partial class MainForm : Form
             await OpenRouteAsync(menu.Path, menu.Name, menu.Path);
     }
 
-    /// <summary>An entry the user may open: it has a path and may be viewed or managed.</summary>
-    private static bool IsNavigable(ClientMenu menu) => !string.IsNullOrWhiteSpace(menu.Path) && (menu.CanView || menu.CanManage);
+    /// <summary>
+    /// An entry the user may open: its path is a route (rooted, as GetMenusAsync roots the top-level paths, or an
+    /// address) and it may be viewed or managed. A child whose path is a bare key (FinanceRecord, role:perm) is a right
+    /// on its page, not a page.
+    /// </summary>
+    private static bool IsNavigable(ClientMenu menu) =>
+        !string.IsNullOrWhiteSpace(menu.Path)
+        && (menu.Path.StartsWith("/", StringComparison.Ordinal) || Uri.IsWellFormedUriString(menu.Path, UriKind.Absolute))
+        && (menu.CanView || menu.CanManage);
 
     private static bool MatchesPath(ClientMenu menu, string targetPath) => ContainsMenu(menu, targetPath);
 
