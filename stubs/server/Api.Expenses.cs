@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace StandIn.Server;
 
-/// <summary>The expense request rules of the stand-in that the list filters share.</summary>
+/// <summary>The expense request rules of the stand-in that the lists share.</summary>
 public static partial class Api
 {
     /// <summary>
@@ -17,4 +17,7 @@ public static partial class Api
         var wanted = Word(FieldText(filter, "status"));
         return wanted.Length == 0 || wanted.Equals("all", StringComparison.OrdinalIgnoreCase) || Word(FieldText(row, "status")).Equals(wanted, StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>The amount of all the requests that match a list request's filters, which the list answers beside its page.</summary>
+    public static decimal ExpenseRequestsAmount(Store store, JsonObject filter) => ExpenseRequests(store, filter).Sum(row => FieldMoney(row, "amount"));
 }

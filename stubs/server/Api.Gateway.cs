@@ -34,11 +34,11 @@ public static partial class Api
         return Results.Json(page);
     }
 
-    /// <summary>An owned list: {code, msg, rows: the page, total, totalCount}.</summary>
-    public static IResult OwnedPage(IEnumerable<JsonObject> rows, JsonObject request)
+    /// <summary>An owned list: {code, msg, rows: the page, total, totalCount} and the given fields.</summary>
+    public static IResult OwnedPage(IEnumerable<JsonObject> rows, JsonObject request, params (string Key, JsonNode? Value)[] fields)
     {
         var page = PageOf(rows, request);
-        return Results.Json(new JsonObject { ["code"] = 200, ["msg"] = "ok", ["rows"] = page["data"]!.DeepClone(), ["total"] = page["total"]!.DeepClone(), ["totalCount"] = page["total"]!.DeepClone() });
+        return Results.Json(WithFields(new JsonObject { ["code"] = 200, ["msg"] = "ok", ["rows"] = page["data"]!.DeepClone(), ["total"] = page["total"]!.DeepClone(), ["totalCount"] = page["total"]!.DeepClone() }, fields));
     }
 
     /// <summary>{data: the rows of page pageNum (from 1) of pageSize rows, total: the count of all}.</summary>
@@ -101,6 +101,25 @@ public static partial class Api
     public static IEnumerable<JsonObject> ExpenseRequests(Store store, JsonObject f) => store.All("expenseRequests").Where(row =>
         ExpenseStatusIs(row, f) && FieldIs(row, f, "subjectId") && FieldIs(row, f, "applyUser", "applicantName") && FieldHas(row, FieldText(f, "customer"), "customerName")
         && FieldHas(row, FieldText(f, "keyword"), "purpose", "subjectName", "orderName") && InDates(row, f, "requestDate"));
+
+    /// <summary>
+    /// The expiry services that match what the page sends: its tab (type), stat card (expiring later this year or this
+    /// month, as the client counts them, or overdue), status (an abandoned service shows under its own status only;
+    /// processing is one not followed), expiry dates, manager and keyword.
+    /// </summary>
+    public static IEnumerable<JsonObject> ExpiryServices(Store store, JsonObject f)
+    {
+        var today = DateTime.Today;
+        string stat = FieldText(f, "stat") ?? "", status = FieldText(f, "status") ?? "";
+        bool InStat(JsonObject row) => !DateTime.TryParse(FieldText(row, "expiryDate"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiry)
+            ? stat is not ("Year" or "Month" or "Overdue")
+            : stat switch { "Year" => expiry >= today && expiry.Year == today.Year, "Month" => expiry >= today && expiry.Year == today.Year && expiry.Month == today.Month, "Overdue" => expiry < today, _ => true };
+        bool InStatus(JsonObject row) => FieldText(row, "abandoned") == "true"
+            ? status == "Abandoned"
+            : status switch { "Abandoned" => false, "Following" => FieldText(row, "isFollowing") == "true", "Processing" => FieldText(row, "isFollowing") != "true", _ => true };
+        return store.All("expiryServices").Where(row => FieldIs(row, f, "type") && FieldIs(row, f, "managerId") && InDates(row, f, "expiryDate") && InStat(row) && InStatus(row)
+            && FieldHas(row, FieldText(f, "keyword"), "name", "companyName", "applicant", "applicationNumber"));
+    }
 
     /// <summary>The income/expense summary of a year from the stored transactions: by month ("yyyy-MM"), or by subject for mode "revenues".</summary>
     public static IResult FinanceSummary(Store store, JsonObject query)
@@ -199,10 +218,27 @@ public static partial class Api
         });
     }
 
-    /// <summary>A new payment application, pending, for a known order and account.</summary>
+    /// <summary>
+    /// The stored orders as the options of a payment application: what their applications have paid,
+    /// what the open ones (pending or approved) hold back, and the terms they use.
+    /// </summary>
+    public static IEnumerable<JsonObject> PaymentOrders(Store store) => store.All("orders").Select(order =>
+    {
+        var applications = store.All("paymentApplications").Where(row => FieldLong(row, "orderId") == FieldLong(order, "id") && FieldText(row, "status") is not ("rejected" or "cancelled")).ToList();
+        var paid = applications.Where(row => FieldText(row, "status") == "paid").ToList();
+        return new JsonObject
+        {
+            ["id"] = FieldLong(order, "id"), ["name"] = FieldText(order, "name"), ["customerId"] = FieldLong(order, "customerId"), ["customerName"] = FieldText(order, "customerName"),
+            ["totalAmount"] = FieldMoney(order, "totalAmount"), ["paidAmount"] = paid.Sum(row => FieldMoney(row, "amount")), ["paymentTerms"] = FieldInt(order, "paymentTerms") ?? 1,
+            ["paidPeriods"] = paid.Select(row => FieldInt(row, "paymentTerm")).Distinct().Count(), ["usedTerms"] = new JsonArray(applications.Select(row => (JsonNode?)(FieldInt(row, "paymentTerm") ?? 1)).ToArray()),
+            ["reservedAmount"] = applications.Except(paid).Sum(row => FieldMoney(row, "amount"))
+        };
+    });
+
+    /// <summary>A new payment application, pending, for a stored order and a known account.</summary>
     public static IResult CreatePaymentApplication(Store store, JsonObject body)
     {
-        var order = store.Find("paymentOrders", FieldLong(body, "orderId") ?? 0);
+        var order = store.Find("orders", FieldLong(body, "orderId") ?? 0);
         var account = store.Find("financeAccounts", FieldLong(body, "accountId") ?? 0);
         if (order is null || account is null) return GatewayRefusal(order is null ? $"order {FieldLong(body, "orderId")} not found" : $"account {FieldLong(body, "accountId")} not found");
         return Gateway(store.Add("paymentApplications", new JsonObject

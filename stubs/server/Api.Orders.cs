@@ -135,14 +135,14 @@ public static partial class Api
         Log(store, store.Update("orders", id.Value, changes)!, "edited"); return Ok(null);
     }
 
-    /// <summary>A review: approve unless the body says otherwise; only an order under review can be reviewed.</summary>
-    public static IResult OrderReview(Store store, long id, JsonObject? body)
+    /// <summary>A review: approve unless the body says otherwise; only an order under review can be reviewed. Its log entry carries the remark.</summary>
+    public static IResult OrderReview(Store store, long id, JsonObject body)
     {
         if (store.Find("orders", id) is not { } row) return NotFound("orders", id);
         if (Str(row["reviewStatus"]) is "Approved" or "Rejected") return Results.Json(new JsonObject { ["code"] = 409, ["message"] = $"order {id} was already reviewed" }, statusCode: 409);
-        var approve = body is null || Str(OrderField(body, "approve")) != "false";
-        row["reviewStatus"] = approve ? "Approved" : "Rejected"; row["reviewComment"] = Str(body is null ? null : OrderField(body, "comment"));
-        Log(store, row, approve ? "approved" : "rejected"); return Ok(null);
+        var approve = Str(OrderField(body, "approve")) != "false";
+        row["reviewStatus"] = approve ? "Approved" : "Rejected"; row["reviewComment"] = Str(OrderField(body, "comment"));
+        Log(store, row, Str(row["reviewComment"]) is { Length: > 0 } remark ? remark : approve ? "approved" : "rejected"); return Ok(null);
     }
 
     public static IResult OrdersApprove(Store store, string ids)

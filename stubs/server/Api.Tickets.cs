@@ -174,6 +174,10 @@ public static partial class Api
         return row;
     }
 
+    /// <summary>A service pool task's status in the client's values (the setting's "board"): done, taken (processing) or not yet taken (pending).</summary>
+    static string BoardStatus(Store store, JsonObject sub) =>
+        LogiRow.Text(Statuses(store)["board"] as JsonObject ?? new JsonObject(), IsDone(store, sub) ? "done" : LogiRow.Num(sub, "acceptStatus") == 1 ? "processing" : "pending");
+
     /// <summary>The public pool lists tickets, the service pool lists sub-tickets as tasks; both with their counts.</summary>
     public static IResult TicketBoard(Store store, string? mode)
     {
@@ -189,7 +193,7 @@ public static partial class Api
                 ["customerName"] = LogiRow.Text(view, "customerName"),
                 ["subjectName"] = LogiRow.Text(view, "subjectName"),
                 ["cost"] = type is null ? 0 : LogiRow.Amount(type, "costPrice"),
-                ["status"] = LogiRow.Text(x.Sub, "status"),
+                ["status"] = BoardStatus(store, x.Sub),
                 ["acceptStatus"] = LogiRow.Num(x.Sub, "acceptStatus"),
                 ["plannedCompletionTime"] = LogiRow.Text(x.Sub, "deadline") is { Length: > 0 } deadline ? Iso(deadline) : null,
                 ["done"] = IsDone(store, x.Sub)
@@ -227,16 +231,16 @@ public static partial class Api
     }
 
     /// <summary>
-    /// One step of a sub-ticket's workflow: the body's fields are kept as sent, the step sets what it
-    /// means (taken or given back, reviewed, its status written), and the parent ticket logs it.
+    /// One step of a sub-ticket's workflow: the body's fields are kept as sent (a field sent as null
+    /// keeps its stored value), the step sets what it means (taken or given back, reviewed, its
+    /// status written), and the parent ticket logs it.
     /// </summary>
     public static IResult SubTicketStep(Store store, long id, string step, JsonObject body)
     {
         if (store.Find("subTickets", id) is not { } sub)
             return NotFound("subTickets", id);
         var now = LogiRow.Now();
-        var changes = body.DeepClone().AsObject();
-        changes.Remove("id");
+        var changes = new JsonObject(body.Where(field => field.Value is not null && field.Key != "id").Select(field => KeyValuePair.Create(field.Key, (JsonNode?)field.Value!.DeepClone())));
         switch (step)
         {
             case "receive":

@@ -38,9 +38,9 @@ public static partial class Routes
         app.MapPost("/EffectiveFinanceReconciliationDraftDeletePath", () => Api.Gateway(Api.ClearRows(store, "financeReconciliationDrafts")));
         app.MapPost("/EffectiveFinanceReconciliationVerifyPath", (HttpRequest r) => Api.ReconcileUpload(store, r));
 
-        // Expense requests and managed expenses (POST to the expenses path lists with pageNum, else creates).
-        app.MapPost("/EffectiveFinanceExpenseRequestsPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.Gateway(Api.PageOf(Api.ExpenseRequests(store, f), f)); });
-        app.MapGet("/prod-api/flowFinance/legacy/expenseRequest/list", (HttpRequest r) => { var f = Api.QueryFields(r); return Api.OwnedPage(Api.ExpenseRequests(store, f), f); });
+        // Expense requests (a list answers the amount of all its matching requests) and managed expenses (POST to the expenses path lists with pageNum, else creates).
+        app.MapPost("/EffectiveFinanceExpenseRequestsPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.Gateway(Api.WithFields(Api.PageOf(Api.ExpenseRequests(store, f), f), ("totalAmount", Api.ExpenseRequestsAmount(store, f)))); });
+        app.MapGet("/prod-api/flowFinance/legacy/expenseRequest/list", (HttpRequest r) => { var f = Api.QueryFields(r); return Api.OwnedPage(Api.ExpenseRequests(store, f), f, ("totalAmount", Api.ExpenseRequestsAmount(store, f))); });
         app.MapGet("/prod-api/flowFinance/legacy/expenseRequest/get", (long id) => Api.GatewayFound("expenseRequests", id, store.Find("expenseRequests", id)));
         app.MapGet("/EffectiveFinanceExpenseRequestGetPath", (long id) => Api.GatewayFound("expenseRequests", id, store.Find("expenseRequests", id)));
         app.MapGet("/EffectiveFinanceGetTotalPath", (HttpRequest r) => { var f = Api.QueryFields(r); return Api.Gateway(store.All("managedExpenses").Count(row => Api.FieldIs(row, f, "type") && Api.InDates(row, f, "expenseDate"))); });
@@ -49,11 +49,11 @@ public static partial class Routes
         app.MapGet("/EffectiveFinanceManagedExpenseGetPath", (long id) => Api.GatewayFound("managedExpenses", id, store.Find("managedExpenses", id)));
         app.MapGet("/expense/list", (HttpRequest r) => Api.OwnedPage(store.All("managedExpenses"), Api.QueryFields(r)));
 
-        // Expiry services: the list holds every matching service (the client pages it).
-        app.MapGet("/expense/ExpenseAccountService/StatisticalExpiryService", (HttpRequest r) => { var f = Api.QueryFields(r); return Api.GatewayRows(store.All("expiryServices").Where(row => Api.FieldHas(row, Api.FieldText(f, "keyword"), "name", "companyName", "applicant", "applicationNumber") && Api.FieldIs(row, f, "managerId"))); });
+        // Expiry services: the list holds every matching service (the client pages it); an abandoned one is kept, under its own status.
+        app.MapGet("/expense/ExpenseAccountService/StatisticalExpiryService", (HttpRequest r) => Api.GatewayRows(Api.ExpiryServices(store, Api.QueryFields(r))));
         app.MapGet("/ExpenseExpiryServiceFollow", (long archiveId) => Api.GatewayRows(store.All("expiryServiceFollows").Where(row => Api.FieldLong(row, "archiveId") == archiveId)));
         app.MapPost("/ExpenseExpiryServiceFollow", async (HttpRequest r) => { var f = await Api.JsonBody(r); return store.Update("expiryServices", Api.FieldLong(f, "archiveId") ?? 0, new JsonObject { ["isFollowing"] = true }) is not null ? Api.Gateway(store.Add("expiryServiceFollows", new JsonObject { ["archiveId"] = Api.FieldLong(f, "archiveId"), ["date"] = Api.NowText(), ["content"] = Api.FieldText(f, "content"), ["operatorName"] = store.All("users").FirstOrDefault()?["name"]?.DeepClone() })) : Api.GatewayError(404, $"expiryServices {Api.FieldLong(f, "archiveId")} not found"); });
-        app.MapPost("/ExpenseExpiryServiceAbandon", (long archiveId) => store.Remove("expiryServices", archiveId) ? Api.Gateway(null) : Api.GatewayError(404, $"expiryServices {archiveId} not found"));
+        app.MapPost("/ExpenseExpiryServiceAbandon", (long archiveId) => store.Update("expiryServices", archiveId, new JsonObject { ["abandoned"] = true }) is not null ? Api.Gateway(null) : Api.GatewayError(404, $"expiryServices {archiveId} not found"));
 
         // Invoice tasks: the list holds every matching task (the client pages it).
         app.MapPost("/GongShangTaskList", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.GatewayRows(store.All("invoiceTasks").Where(row => Api.FieldIs(row, f, "status") && Api.FieldHas(row, Api.FieldText(f, "keyword"), "buyerName", "orderNo", "invoiceNumber"))); });
@@ -62,12 +62,12 @@ public static partial class Routes
         app.MapPost("/GongShangTasks", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.Gateway(store.Add("invoiceTasks", new JsonObject { ["buyerName"] = Api.FieldText(f, "companyName") ?? "", ["orderNo"] = Api.FieldText(f, "orderNo") ?? "", ["totalAmount"] = Api.InvoicePreview(Api.FieldText(f, "rawText"), null)["totalAmount"]!.DeepClone(), ["status"] = "pending", ["createdAt"] = Api.NowText(), ["invoiceNumber"] = "", ["invoiceDate"] = "", ["rawText"] = Api.FieldText(f, "rawText") })); });
         app.MapPost("/GongShangTaskRetry", (long id) => Api.GatewayFound("invoiceTasks", id, store.Update("invoiceTasks", id, new JsonObject { ["status"] = "pending" })));
 
-        // Payment applications, their orders, accounts, actions and attachments (POST to the list path with pageNum lists, else creates).
+        // Payment applications, their orders (the stored orders), accounts, actions and attachments (POST to the list path with pageNum lists, else creates).
         app.MapPost("/EffectivePaymentApplicationsPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return f.ContainsKey("pageNum") ? Api.PaymentApplications(store, f) : Api.CreatePaymentApplication(store, f); });
-        app.MapPost("/EffectivePaymentOrdersPath", () => Api.GatewayRows(store.All("paymentOrders")));
+        app.MapPost("/EffectivePaymentOrdersPath", () => Api.GatewayRows(Api.PaymentOrders(store)));
         app.MapGet("/EffectivePaymentAccountsPath", () => Api.GatewayRows(store.All("financeAccounts").Select(row => new JsonObject { ["id"] = row["id"]?.DeepClone(), ["name"] = row["name"]?.DeepClone(), ["type"] = row["type"]?.DeepClone(), ["balance"] = row["amount"]?.DeepClone() })));
         app.MapGet("/apU", () => Api.Ok(Api.Array(store.All("financeAccounts").Select(row => new JsonObject { ["id"] = row["id"]?.DeepClone(), ["name"] = row["name"]?.DeepClone(), ["type"] = row["type"]?.DeepClone(), ["balance"] = row["amount"]?.DeepClone() }))));
-        app.MapGet("/apW", () => Api.Ok(Api.Array(store.All("paymentOrders"))));
+        app.MapGet("/apW", () => Api.Ok(Api.Array(Api.PaymentOrders(store))));
         app.MapGet("/EffectivePaymentApplicationGetPath", (long id) => Api.PaymentDetail(store, id));
         app.MapPost("/EffectivePaymentApplicationUpdatePath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.GatewayFound("paymentApplications", Api.FieldLong(f, "id") ?? 0, store.Update("paymentApplications", Api.FieldLong(f, "id") ?? 0, new JsonObject { ["orderId"] = Api.FieldLong(f, "orderId"), ["paymentTerm"] = Api.FieldInt(f, "paymentTerm"), ["amount"] = Api.FieldMoney(f, "amount"), ["accountId"] = Api.FieldLong(f, "accountId"), ["remark"] = Api.FieldText(f, "remark"), ["payDate"] = Api.FieldText(f, "payDate") })); });
         app.MapPost("/EffectivePaymentApplicationCancelPath", (long id) => Api.PaymentAction(store, id, "cancelled", "cancel", null));
@@ -75,7 +75,7 @@ public static partial class Routes
         app.MapPost("/EffectivePaymentApprovePath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.PaymentAction(store, Api.FieldLong(f, "id") ?? 0, "approved", "approve", Api.FieldText(f, "remarks"), ("approvedAt", Api.NowText())); });
         app.MapPost("/prod-api/api/finance/payment-applications/reject", (long id, string? remarks) => Api.PaymentAction(store, id, "rejected", "reject", remarks));
         app.MapPost("/EffectivePaymentBatchApprovePath", async (HttpRequest r) => Api.BatchApprove(store, await Api.JsonBody(r)));
-        app.MapPost("/EffectivePaymentPayPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.PaymentAction(store, Api.FieldLong(f, "id") ?? 0, "paid", "pay", Api.FieldText(f, "remarks"), ("paidAt", Api.FieldText(f, "date")), ("canCancel", false)); });
+        app.MapPost("/EffectivePaymentPayPath", async (HttpRequest r) => { var f = await Api.JsonBody(r); return Api.PaymentAction(store, Api.FieldLong(f, "id") ?? 0, "paid", "pay", Api.FieldText(f, "remarks"), ("paidAt", Api.FieldText(f, "date")), ("canCancel", false), ("accountId", Api.FieldLong(f, "accountId")), ("accountName", Api.FieldText(store.Find("financeAccounts", Api.FieldLong(f, "accountId") ?? 0) ?? new JsonObject(), "name"))); });
         app.MapPost("/EffectivePaymentUploadPath", (HttpRequest r) => Api.UploadPaymentAttachment(store, r));
         app.MapGet("/EffectivePaymentAttachmentPath", (HttpRequest r) => Api.PaymentAttachment(store, Api.QueryFields(r)));
     }

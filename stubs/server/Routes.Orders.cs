@@ -17,7 +17,7 @@ public static partial class Routes
         app.MapGet(O + "HG{id:long}Hg", (long id) => Api.OrderTemplates(store, id));
         app.MapPost(O + "Id", (JsonObject body) => Api.OrderWrite(store, null, body));
         app.MapPut(O + "Ib{id:long}Ie", (long id, JsonObject body) => Api.OrderWrite(store, id, body));
-        app.MapPut(O + "Ib{id:long}Ic", async (long id, HttpRequest r) => Api.OrderReview(store, id, r.ContentLength > 0 ? await r.ReadFromJsonAsync<JsonObject>() : null));
+        app.MapPut(O + "Ib{id:long}Ic", async (long id, HttpRequest r) => Api.OrderReview(store, id, await Api.JsonBody(r)));
         app.MapDelete(O + "Ib{id:long}", (long id) => store.Remove("orders", id) ? Api.Ok(null) : Api.NotFound("orders", id));
         app.MapPost(O + "IS{ids}", (string ids) => Api.OrdersApprove(store, ids));
         app.MapPost(O + "IT", (JsonObject body) => Api.OrdersDelete(store, body));

@@ -335,6 +335,49 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         Assert.DoesNotContain(Rows(), row => row.Name == "青松商标");
     });
 
+    [Fact]
+    public void EachExpiryFilterNarrowsTheList() => ArchiveUi.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = new ExpiryServicesPage(api, (await server.SessionAsync(api)).User) { Size = new Size(1400, 900) };
+        ArchiveUi.Host(page, api);
+        await page.LoadDataAsync();
+        IReadOnlyList<ExpiryServiceRow> Rows() => ArchiveUi.Field<IReadOnlyList<ExpiryServiceRow>>(page, "_rows");
+        List<string> Names() => Rows().Select(row => row.Name).ToList();
+        // Each step waits for a list that the one before it did not show, so no load outlives the test.
+        async Task ResetUntilShown(string name)
+        {
+            ArchiveUi.Find<Button>(page, button => button.Text == "重置筛选")!.PerformClick();
+            await ArchiveUi.Until(() => Names().Contains(name));
+        }
+        void Search() => ArchiveUi.Find<Button>(page, button => button.Text == "搜索")!.PerformClick();
+        Assert.Contains("远山商标", Names());
+
+        ArchiveUi.Find<Button>(page, button => (string?)button.Tag == "EmployeeExpiryService")!.PerformClick();
+        await ArchiveUi.Until(() => Names().SequenceEqual(["会计继续教育"]));
+        ArchiveUi.Find<Button>(page, button => (string?)button.Tag == "CompanyExpiryService")!.PerformClick();
+        await ArchiveUi.Until(() => Names().Contains("远山商标"));
+
+        ArchiveUi.Click(ArchiveUi.Find<CustomerRoundedPanel>(page, card => card.Controls.OfType<Label>().Any(label => label.Text == "逾期"))!);
+        await ArchiveUi.Until(() => Names().Contains("星河商标") && Rows().All(row => row.DaysUntilExpiry < 0));
+        await ResetUntilShown("远山商标");
+
+        var (start, end) = (ArchiveUi.Field<DateTimePicker>(page, "_startDate"), ArchiveUi.Field<DateTimePicker>(page, "_endDate"));
+        (start.Value, end.Value, start.Checked, end.Checked) = (new DateTime(2023, 1, 1), new DateTime(2024, 12, 31), true, true);
+        Search();
+        await ArchiveUi.Until(() => Names().Contains("星河商标") && !Names().Contains("远山商标"));
+        await ResetUntilShown("远山商标");
+
+        var manager = ArchiveUi.Field<ComboBox>(page, "_manager");
+        manager.SelectedItem = manager.Items.Cast<object>().Single(item => item.ToString() == "张伟");
+        Search();
+        await ArchiveUi.Until(() => Names().SequenceEqual(["远山商标"]));
+        await ResetUntilShown("星河商标");
+
+        ArchiveUi.Field<ComboBox>(page, "_status").SelectedIndex = 1;
+        await ArchiveUi.Until(() => !Names().Contains("星河商标") && Rows().All(row => !row.IsFollowing));
+    });
+
     // ---- business reports ----
 
     [Fact]

@@ -59,7 +59,7 @@ public class ClientApiGatewayTests(StandInServer server)
 
         var result = await api.GetExpiryServicesAsync("", "module", "", "", "", "", "", 2, 1);
 
-        Assert.Equal(3, result.Total);
+        Assert.Equal(4, result.Total);
         Assert.Equal(2, result.Overdue);
         var row = Assert.Single(result.Items);
         Assert.Equal(102L, row.ArchiveId);

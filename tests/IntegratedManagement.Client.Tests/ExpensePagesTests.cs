@@ -103,12 +103,15 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void A_new_request_is_created_in_the_accounting_view_with_an_uploaded_attachment() => Ui.Run(async () =>
+    public void The_accounting_view_shows_the_amount_of_all_requests_and_creates_one_with_an_uploaded_attachment() => Ui.Run(async () =>
     {
         var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".pdf");
         File.WriteAllText(file, "%PDF-1.4 receipt");
         using var page = await OpenAsync("accounting");
         var before = Ids(page).Count;
+        // The amount card shows the amount of every listed request, not of one.
+        var amount = (await ServerRequestsAsync()).Sum(row => (decimal)row["amount"]!);
+        Assert.Equal(ExpenseRequestText.Yuan.Text() + amount.ToString(ExpenseRequestText.MoneyFormat.Text()), Ui.Field<Label>(page, "_amount").Text);
 
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
         {

@@ -243,8 +243,15 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         using var page = await OpenPaymentsAsync(api, "修改戊");
         Ui.Answer<Form>(form => form.Text == MoneyTexts.Edit, form => { Ui.Find<NumericUpDown>(form)!.Value = 1234m; form.DialogResult = DialogResult.OK; });
         await DetailActionAsync(page, edited, MoneyTexts.Edit, async () => (await api.GetPaymentApplicationAsync(edited))!.Application.Amount == 1234m);
-        Ui.Answer<Form>(form => form.Text == MoneyTexts.Pay, form => form.DialogResult = DialogResult.OK);
+        Ui.Answer<Form>(form => form.Text == MoneyTexts.Pay, form =>
+        {
+            var accounts = Ui.Find<ComboBox>(form)!;
+            accounts.SelectedItem = accounts.Items.OfType<PaymentAccountOption>().Single(account => account.Id == 2);
+            form.DialogResult = DialogResult.OK;
+        });
         await DetailActionAsync(page, paid, MoneyTexts.Pay, async () => (await api.GetPaymentApplicationAsync(paid))!.Application.Status == "paid");
+        var application = (await api.GetPaymentApplicationAsync(paid))!.Application;
+        Assert.Equal((2L, "现金"), (application.AccountId, application.AccountName));
     });
 
     [Fact]
@@ -469,7 +476,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
 
     private static async Task<List<ReceivableStatement>> StatementsAsync(ClientApi api, long customerId) => (await api.GetReceivableStatementPreviewAsync(customerId)).History;
 
-    private static async Task<long> AddPaymentAsync(ClientApi api, string remark) => await api.CreatePaymentApplicationAsync(new PaymentApplicationInput(1, 1, 500m, 1, remark, "2025-07-01"));
+    private static async Task<long> AddPaymentAsync(ClientApi api, string remark) => await api.CreatePaymentApplicationAsync(new PaymentApplicationInput(401, 1, 500m, 1, remark, "2025-07-01"));
 
     private static async Task<PaymentManagementPage> OpenPaymentsAsync(ClientApi api, string keyword)
     {

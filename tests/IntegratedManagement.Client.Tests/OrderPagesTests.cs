@@ -103,6 +103,21 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
+    public void A_batch_rejection_rejects_the_order_with_its_remark() => Ui.Run(async () =>
+    {
+        await Api().CreateOrderAsync(new OrderWriteInputClient(12, 302, "驳回待审订单", 800, 1, null));
+        using var page = await OpenAsync();
+        var id = Rows(page).Single(row => row.Name == "驳回待审订单").Id;
+
+        Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
+        await Invoke(page, "BatchReviewAsync", new List<long> { id }, false);
+
+        var detail = await Api().GetOrderDetailAsync(id);
+        Assert.Equal("Rejected", detail.Order.ReviewStatus);
+        Assert.Contains(detail.Logs, log => log.Name == "管理员批量驳回" && log.Status == "Rejected");
+    });
+
+    [Fact]
     public void Orders_are_imported_from_a_workbook_and_a_row_without_a_known_customer_is_reported() => Ui.Run(async () =>
     {
         using var page = await OpenAsync();
@@ -163,6 +178,25 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.Yes);
         await Invoke(page, "DeleteAttachment", attachment);
         Assert.Empty((await Api().GetOrderDetailAsync(401)).Attachments);
+    });
+
+    [Fact]
+    public void A_payment_application_from_an_order_offers_that_order_and_joins_its_payments() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync("orders?aeF=401");
+        PaymentOrderOption? offered = null;
+        Ui.Answer<OrderActionDialog>(dialog =>
+        {
+            offered = Combos(dialog).Select(box => box.SelectedItem).OfType<PaymentOrderOption>().SingleOrDefault();
+            var account = Combos(dialog).Single(box => box.Items.OfType<PaymentAccountOption>().Any());
+            account.SelectedItem = account.Items.OfType<PaymentAccountOption>().Single(option => option.Id == 2);
+            Ui.Find<Button>(dialog, button => button.Text == "AEV")!.PerformClick();
+        });
+        await Invoke(page, "Post", "/api/orders/401/invoices");
+
+        Assert.Equal((401L, 12000m), (offered?.Id, offered?.TotalAmount - offered?.PaidAmount - offered?.ReservedAmount));
+        var payment = Assert.Single((await Api().GetOrderDetailAsync(401)).Payments);
+        Assert.Equal(12000m, payment.Amount);
     });
 
     [Fact]

@@ -89,7 +89,8 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         using var page = await OpenAsync("tickets?aeF=7101");
         Select(page, 7201);
         await InvokeAsync(page, "ReceiveOrWithdrawAsync", baa.dvb.alt());
-        Assert.Equal(1L, Subs(page).Single(sub => sub.Id == 7201).AssigneeId);
+        var received = Subs(page).Single(sub => sub.Id == 7201);
+        Assert.Equal((1L, "pending"), (received.AssigneeId, received.Status));
 
         Select(page, 7202);
         Answer(form => form.Text == baa.dvb.BDi(), form =>
@@ -101,6 +102,8 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         await InvokeAsync(page, "ReceiveOrWithdrawAsync", baa.dvb.Bdg());
         var withdrawn = Subs(page).Single(sub => sub.Id == 7202);
         Assert.NotEqual(7001L, withdrawn.AssigneeId);
+        // Both steps keep the status they do not send.
+        Assert.Equal("pending", withdrawn.Status);
     });
 
     [Fact]
@@ -357,6 +360,24 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
 
         Assert.Contains((IEnumerable<TicketListItem>)Field<DataGridView>(pool, "_grid").DataSource, ticket => ticket.Id == 7102);
         Assert.NotEmpty((IEnumerable<TicketBoardTask>)Field<DataGridView>(mine, "_grid").DataSource);
+    });
+
+    [Fact]
+    public void Each_service_pool_filter_shows_the_tasks_of_its_status() => Run(async () =>
+    {
+        using var api = SignedIn();
+        using var mine = new TicketBoardPage(api, Admin, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
+        await mine.LoadDataAsync();
+        var filter = Field<ComboBox>(mine, "_filter");
+        var shown = new Dictionary<string, List<TicketBoardTask>>();
+        foreach (var (index, status) in new[] { (2, ClientText.DtoStatusPending), (3, ClientText.DtoStatusProcessing), (4, ClientText.DtoStatusCompleted) })
+        {
+            filter.SelectedIndex = index;
+            shown[status] = ((IEnumerable<TicketBoardTask>)Field<DataGridView>(mine, "_grid").DataSource).ToList();
+        }
+
+        Assert.All(shown, pair => Assert.True(pair.Value.Count > 0 && pair.Value.All(task => task.Status == pair.Key), pair.Key));
+        Assert.Contains(shown[ClientText.DtoStatusCompleted], task => task.Id == 7204);
     });
 
     // ---- case writing ----

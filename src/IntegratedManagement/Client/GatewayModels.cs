@@ -67,8 +67,8 @@ internal static class ExpenseRequest
 {
     public static ExpenseRequestRow ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ExpenseRequestRow>(V12.Json)!;
 
-    /// <summary>The total amount is that of this page's rows.</summary>
-    public static ExpenseRequestPage Page(List<ExpenseRequestRow> rows, long total, int page, int limit) => new(rows, total, rows.Sum(row => row.Amount), page, limit);
+    /// <summary>The total amount is that of the whole filtered list, as the server answers it.</summary>
+    public static ExpenseRequestPage Page(List<ExpenseRequestRow> rows, long total, decimal? totalAmount, int page, int limit) => new(rows, total, totalAmount ?? 0, page, limit);
 
     /// <summary>A detail read without its approvals: the row's own flags give the permissions.</summary>
     public static ExpenseRequestDetailEnvelope ToModel(this ExpenseRequestRow row) =>

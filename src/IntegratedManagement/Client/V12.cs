@@ -64,10 +64,12 @@ internal static class V12
         public static QtyMsg<T> Deserialize(string raw) => Read<QtyMsg<T>>(raw) ?? new QtyMsg<T>();
     }
 
-    /// <summary>A list answer: {code, msg, data: [rows], total}.</summary>
+    /// <summary>A list answer: {code, msg, data: [rows], total}; a list of amounts also answers their totalAmount.</summary>
     internal sealed class FinanceWrapper<T> : ApiEnvelope<List<T>>
     {
         public int? Total { get; set; }
+
+        public decimal? TotalAmount { get; set; }
     }
 
     internal static class FinanceSubject
