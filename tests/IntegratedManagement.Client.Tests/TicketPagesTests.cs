@@ -401,7 +401,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     public void Each_service_pool_filter_shows_the_tasks_of_its_status() => Run(async () =>
     {
         using var api = SignedIn();
-        using var mine = new TicketBoardPage(api, Admin, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
+        using var mine = new TicketBoardPage(api, (await server.SessionAsync(api)).User, BusinessRoutes.Processing, "专属池", _ => Task.CompletedTask);
         await mine.LoadDataAsync();
         var filter = Field<ComboBox>(mine, "_filter");
         var shown = new Dictionary<string, List<TicketBoardTask>>();
