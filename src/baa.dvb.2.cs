@@ -81,12 +81,12 @@ internal partial class baa
         internal static string BHj() => nameof(BHj);
         internal static string BHk() => nameof(BHk);
         internal static string BHl() => nameof(BHl);
-        internal static string BHm() => nameof(BHm);
-        internal static string BHn() => nameof(BHn);
+        internal static string BHm() => "ProductName"; // bound member: SystemAgentPage.PriceEntry.ProductName (the level editor's price grid)
+        internal static string BHn() => "Price"; // bound member: SystemAgentPage.PriceEntry.Price (the level editor's price grid, its one editable column)
         internal static string BHo() => nameof(BHo);
         internal static string BbQ() => nameof(BbQ);
-        internal static string BbR() => nameof(BbR);
-        internal static string BbS() => nameof(BbS);
+        internal static string BbR() => "LevelName"; // bound member: SystemWorkspace.AgentAccount.LevelName (the agent grid)
+        internal static string BbS() => "OwnerName"; // bound member: SystemWorkspace.AgentAccount.OwnerName (the agent grid)
         internal static string BbT() => nameof(BbT);
         internal static string BbU() => nameof(BbU);
         internal static string BbV() => nameof(BbV);
@@ -94,10 +94,10 @@ internal partial class baa
         internal static string BbX() => nameof(BbX);
         internal static string BbY() => nameof(BbY);
         internal static string BbZ() => nameof(BbZ);
-        internal static string Bbq() => nameof(Bbq);
+        internal static string Bbq() => "Company"; // bound member: SystemWorkspace.AgentAccount.Company (the agent grid)
         internal static string Bbr() => nameof(Bbr);
         internal static string Bbs() => nameof(Bbs);
-        internal static string Bbt() => nameof(Bbt);
+        internal static string Bbt() => "Count"; // bound member: SystemWorkspace.AgentLevel.Count (the level grid)
         internal static string Bbu() => nameof(Bbu);
         internal static string Bbv() => nameof(Bbv);
         internal static string Bbw() => nameof(Bbw);
@@ -122,8 +122,8 @@ internal partial class baa
         internal static string Ix() => nameof(Ix);
         internal static string KB() => nameof(KB);
         internal static string SJ() => nameof(SJ);
-        internal static string Se() => nameof(Se);
-        internal static string VY() => nameof(VY);
+        internal static string Se() => "Contact"; // bound member: SystemWorkspace.AgentAccount.Contact (the agent grid)
+        internal static string VY() => "Type"; // bound member: SystemAgentPage.PriceEntry.Type (the level editor's price grid)
         internal static string aDn() => nameof(aDn);
         internal static string aHR() => nameof(aHR);
         internal static string aKE() => nameof(aKE);
@@ -153,12 +153,12 @@ internal partial class baa
         internal static string aKo() => nameof(aKo);
         internal static string aKp() => nameof(aKp);
         internal static string aQo() => nameof(aQo);
-        internal static string aVg() => nameof(aVg);
+        internal static string aVg() => "Phone"; // bound member: SystemWorkspace.AgentAccount.Phone (the agent grid)
         internal static string aaJ() => nameof(aaJ);
         internal static string afF() => nameof(afF);
         internal static string ajY() => nameof(ajY);
         internal static string ajx() => nameof(ajx);
-        internal static string amD() => nameof(amD);
+        internal static string amD() => "Username"; // bound member: SystemWorkspace.AgentAccount.Username (the agent grid)
         internal static string amM() => nameof(amM);
         internal static string axc() => nameof(axc);
         internal static string cA() => nameof(cA);
@@ -580,7 +580,7 @@ internal partial class baa
         internal static string sw() => nameof(sw);
         internal static string sx() => nameof(sx);
         internal static string sy() => nameof(sy);
-        internal static string sz() => nameof(sz);
+        internal static string sz() => "OrderDate"; // bound member: OrderItem.OrderDate (the order list's column); also the company-status sync route of ClientApi.2, which the stand-in serves under this value
         // Media type of a JSON request body (StringContent of a serialized object).
         internal static string ta() => "application/json";
         internal static string tz() => nameof(tz);
@@ -918,7 +918,7 @@ internal partial class baa
         internal static string Xv() => nameof(Xv);
         internal static string Xw() => nameof(Xw);
         internal static string Xx() => nameof(Xx);
-        internal static string Xy() => nameof(Xy);
+        internal static string Xy() => "Subject"; // bound member: OrderItem.Subject (the order list's column; the ledger names a column by it too)
         internal static string Xz() => nameof(Xz);
         internal static string aAZ() => nameof(aAZ);
         internal static string aBA() => nameof(aBA);

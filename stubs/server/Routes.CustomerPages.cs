@@ -33,6 +33,6 @@ public static partial class Routes
         app.MapPost("/jn{id:long}mz", (long id, JsonObject body) => Api.ReceivedDocumentLink(store, id, body));
         app.MapGet("/customer-documents/{id:long}", (long id) => store.Find("customerReceivedDocuments", id) is { } document ? Results.Text(document["content"]?.ToString() ?? "", "text/plain") : Api.NotFound("customerReceivedDocuments", id));
         app.MapPost("/api/customers/{id:long}/sales-fixed-commission", (long id, JsonObject body) => store.Update("customers", id, new JsonObject { ["salesFixedCommissionEnabled"] = body["salesFixedCommissionEnabled"]?.DeepClone() }) is null ? Api.NotFound("customers", id) : Api.Plain(new JsonObject { ["io"] = "st" }));
-        app.MapPost("/sz", (JsonObject body) => Api.SyncCompanyStatus(store, body));
+        app.MapPost("/OrderDate", (JsonObject body) => Api.SyncCompanyStatus(store, body));
     }
 }

@@ -307,6 +307,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         ArchiveUi.Field<TextBox>(page, "_keyword").Text = "远山";
         ArchiveUi.Find<Button>(page, button => button.Text == "搜索")!.PerformClick();
         await ArchiveUi.Until(() => Rows().Select(row => row.Name).SequenceEqual(["远山商标"]));
+        Assert.Equal("2020-05-01", grid.Rows[0].Cells["ApplicationDate"].FormattedValue);
 
         ArchiveUi.Answer(form => form.Text == "续费催办记录", form =>
         {
@@ -452,17 +453,19 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
              { "trademarkName": "星河", "applicationNumber": "2024100001", "documentType": "初审公告通知书" }]
             """);
         var popups = 0;
+        object? duplicate = null;
         ArchiveUi.Answer(form => form.Text == "파일 일괄 등록", async form =>
         {
             ArchiveUi.AnswerFile(upload);
             ArchiveUi.Find<Button>(form, button => button.Text == "파일 선택")!.PerformClick();
-            ArchiveUi.Answer(popup => popup.Text == "파일 수발신 분류 결과", popup => { popups++; popup.Close(); return Task.CompletedTask; });
+            ArchiveUi.Answer(popup => popup.Text == "파일 수발신 분류 결과", popup => { duplicate = ArchiveUi.Find<DataGridView>(popup, grid => grid.Rows.Count > 0)!.Rows[0].Cells["상표"].FormattedValue; popups++; popup.Close(); return Task.CompletedTask; });
             ArchiveUi.Find<Button>(form, button => button.Text == "등록 시작")!.PerformClick();
             await ArchiveUi.Until(() => popups == 1);
             ArchiveUi.Find<Button>(form, button => button.Text == "닫기")!.PerformClick();
         });
         await ArchiveUi.InvokeAsync(page, "BatchUpload");
         Assert.Contains(Rows(), row => row.TrademarkName == "新商标" && row.Category == TrademarkDocumentCategory.Trademark);
+        Assert.Equal("星河", duplicate);
 
         ArchiveUi.Answer(form => form.Text == "비고 수정", form =>
         {

@@ -74,11 +74,13 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         var primary = await AddCustomerAsync("南巷面馆");
         var merged = await AddCustomerAsync("南巷面馆分店");
         using var page = await OpenListAsync();
+        string[] shown = [];
 
         Ui.Answer<Form>(form => Ui.Find<DataGridView>(form, grid => grid.DataSource is IEnumerable<ClaimableCustomerRow>) is not null, lookup =>
         {
             var grid = Ui.Find<DataGridView>(lookup)!;
             var row = grid.Rows.Cast<DataGridViewRow>().Single(item => ((ClaimableCustomerRow)item.DataBoundItem).Id == claimed);
+            shown = row.Cells.Cast<DataGridViewCell>().Take(3).Select(cell => Convert.ToString(cell.FormattedValue)!).ToArray();
             Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "BeK", box => box.DialogResult = DialogResult.Yes);
             Ui.Invoke(grid, "OnCellContentClick", new DataGridViewCellEventArgs(grid.Columns.Count - 1, row.Index));
             _ = Ui.Until(async () => (await ServerCustomerAsync(claimed))?["managerId"]?.GetValue<long>() == 1).ContinueWith(_ => lookup.Close(), TaskScheduler.FromCurrentSynchronizationContext());
@@ -87,6 +89,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         await Ui.ClickAsync(page, "更多操作", () => Ui.MenuItem("BeK") is not null);
         Ui.MenuItem("BeK")!.PerformClick();
         await Ui.Until(() => Rows(page).Any(row => row.Id == claimed && row.ManagerName == "管理员"));
+        Assert.Equal(["东篱花店", "联系人", "13600000000"], shown);
 
         Select(page, moved);
         Ui.Answer<CustomerBatchTransferDialog>(dialog =>
@@ -168,6 +171,8 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
             Assert.Equal([82L], ((IEnumerable<CustomerOrderRecord>)Ui.Field<DataGridView>(detail, "_orderGrid").DataSource).Select(order => order.Id));
             Assert.Equal(["DA-0011"], ((IEnumerable<CustomerArchiveRecord>)Ui.Field<DataGridView>(detail, "_archiveGrid").DataSource).Select(archive => archive.ArchiveNumber));
             Assert.Equal("1", Ui.Field<Label[]>(detail, "_statsValues")[2].Text);
+            Assert.Equal(["2026-04-05", "HT-2026-011", "2026-04-05", "2026-04-06", "转账"], new[] { ("_orderGrid", "创建时间"), ("_contractGrid", "合同编号"), ("_contractGrid", "签约日期"), ("_paymentGrid", "创建时间"), ("_paymentGrid", "缴费方式") }
+                .Select(cell => Convert.ToString(Ui.Field<DataGridView>(detail, cell.Item1).Rows[0].Cells.Cast<DataGridViewCell>().Single(shown => shown.OwningColumn.HeaderText == cell.Item2).FormattedValue)));
 
             detail.A.Text = "  电话确认下月报价  ";
             await Ui.ClickAsync(detail, "记录跟进", async () => (await api.GetCustomerFollowsAsync(11)).Any(follow => follow.Content == "电话确认下月报价"));

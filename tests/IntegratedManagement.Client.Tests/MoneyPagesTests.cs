@@ -26,6 +26,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Field<TextBox>(page, "_keyword").Text = "钱塘";
         await Ui.ClickAsync(page, WebText.CustomerCommonPhrasesQuery(), () => Receivables(page).Count == 3);
         Assert.All(Receivables(page), row => Assert.Equal(901, row.CustomerId));
+        Assert.All(Ui.Field<DataGridView>(page, "_grid").Rows.Cast<DataGridViewRow>(), row => Assert.Equal(((ReceivableRow)row.DataBoundItem).CompanyName, row.Cells.Cast<DataGridViewCell>().Single(cell => cell.OwningColumn.HeaderText == WebText.Yhffa()).Value));
         Assert.Equal($"共 {3:N0} 条", Ui.Field<Label>(page, "_total").Text);
         Assert.Equal($"¥{8800m:N2}", Ui.Field<Label[]>(page, "_metricLabels")[0].Text);
     });

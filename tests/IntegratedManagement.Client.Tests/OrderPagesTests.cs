@@ -18,6 +18,8 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     {
         using var page = await OpenAsync();
         Assert.Subset(Rows(page).Select(row => row.Id).ToHashSet(), new HashSet<long> { 401, 402, 403 });
+        var first = Ui.Field<DataGridView>(page, "_grid").Rows[0];
+        Assert.Equal(((OrderItem)first.DataBoundItem).OrderDate, first.Cells[baa.dvb.sz()].Value);
 
         Ui.Field<CustomerRoundedTextBox>(page, "_keyword").Text = "商标";
         await Ui.ClickAsync(page, "ky", () => Rows(page).Select(row => row.Id).SequenceEqual([402L]));

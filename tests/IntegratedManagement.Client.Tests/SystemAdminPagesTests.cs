@@ -110,6 +110,8 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
 
         await AdminUi.Until(() => Rows<PositionItem>(grid).Any(row => row.Name == "会计" && row.DepartmentName == "财税服务部"));
+        var index = Rows<PositionItem>(grid).ToList().FindIndex(row => row.Name == "会计");
+        Assert.Equal(Rows<PositionItem>(grid).ElementAt(index).Id.ToString(), Shown(grid, index, FrontUi.Strings.PositionGridCode));
     });
 
     [Fact]
@@ -153,6 +155,8 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         using var host = AdminUi.Host(page);
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
         await AdminUi.Until(() => Rows<ManagedUser>(grid).Count() > 1);
+        var li = Rows<ManagedUser>(grid).ToList().FindIndex(row => row.Username == "li");
+        Assert.Equal(["李四", "财务主管", "会计", "财税服务部"], new[] { "真实姓名", "角色", "岗位", "所属机构" }.Select(header => Shown(grid, li, header)));
 
         AdminUi.Field<TextBox>(page, "_keyword").Text = "qianqi";
         await AdminUi.ClickAsync(page, "搜索", () => Rows<ManagedUser>(grid).Select(row => row.Username).SequenceEqual(["qianqi"]));
@@ -359,6 +363,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         var grid = AdminUi.Field<DataGridView>(page, "_grid");
 
         await AdminUi.Until(() => Rows<SystemWorkspace.KnowledgeItem>(grid).Any(row => row.Title == "发票开具流程"));
+        Assert.Equal("财税服务部", Shown(grid, Rows<SystemWorkspace.KnowledgeItem>(grid).ToList().FindIndex(row => row.Title == "商标注册指南"), "所属部门"));
         Assert.Contains("总经办", AdminUi.Field<ComboBox>(page, "_department").Items.Cast<object>().Select(item => item.ToString()));
     });
 
@@ -471,6 +476,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         var data = AdminUi.Field<SystemWorkspace.AgentWorkspace>(page, "_data");
         Assert.Equal(data.Accounts.Count.ToString(baa.dvb.Kk()), AdminUi.Field<Label[]>(page, "_stats")[0].Text);
         Assert.Contains(Rows<SystemWorkspace.AgentLevel>(AdminUi.Field<DataGridView>(page, "_levels")), level => level.Name == "金牌代理" && level.Count == 1);
+        Assert.Equal("金牌代理", Shown(accounts, Rows<SystemWorkspace.AgentAccount>(accounts).ToList().FindIndex(row => row.Username == "agent01"), baa.dvb.Bbr()));
     });
 
     [Fact]
@@ -495,9 +501,14 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         AdminUi.Answer<OrderActionDialog>(dialog =>
         {
             AdminUi.Input<TextBox>(dialog, baa.dvb.BbT()).Text = "银牌代理";
-            // A price per product, as typed into the price column of the grid.
-            foreach (var price in (System.Collections.IList)AdminUi.Find<DataGridView>(dialog)!.DataSource)
-                price.GetType().GetProperty("Price")!.SetValue(price, "900");
+            // A price per product, typed into the price column of the grid (moving on commits each).
+            var prices = AdminUi.Find<DataGridView>(dialog)!;
+            foreach (DataGridViewRow row in prices.Rows)
+            {
+                prices.CurrentCell = row.Cells[baa.dvb.BHn()];
+                prices.BeginEdit(true);
+                prices.EditingControl!.Text = "900";
+            }
             AdminUi.Button(dialog, baa.dvb.Ix()).PerformClick();
         });
         await AdminUi.ClickAsync(page, baa.dvb.BbW(), () => Rows<SystemWorkspace.AgentLevel>(levels).Any(row => row.Name == "银牌代理" && row.Active));
@@ -585,6 +596,8 @@ public sealed class SystemAdminPagesTests(StandInServer server)
         Assert.Equal($"{account.BalanceCents / 100m:0.00} 元", AdminUi.Field<Label>(page, "_balance").Text);
         Assert.Equal("0.35 元", AdminUi.Field<Label>(page, "_today").Text);
         Assert.Equal(account.Bills.Select(bill => bill.AmountCents), Rows<AiBillRow>(bills).Select(bill => bill.AmountCents));
+        var first = Rows<AiBillRow>(bills).ToList().FindIndex(bill => bill.Note == "首充");
+        Assert.Equal(["¥20.00", "充值", "¥20.00", "¥20.00"], new[] { "账户余额", "类型", "金额", "变动后余额" }.Select(header => Shown(bills, first, header)));
         Assert.Equal(account.ApiKey, AdminUi.Field<TextBox>(page, "_key").Text);
     });
 
@@ -754,6 +767,9 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     private static IEnumerable<TreeNode> Descendants(TreeNode node) => node.Nodes.Cast<TreeNode>().SelectMany(Descendants).Prepend(node);
 
     private static IEnumerable<T> Rows<T>(DataGridView grid) => grid.Rows.Cast<DataGridViewRow>().Select(row => row.DataBoundItem).OfType<T>();
+
+    /// <summary>The text the grid shows in that row under that header.</summary>
+    private static string? Shown(DataGridView grid, int row, string header) => Convert.ToString(grid.Rows[row].Cells.Cast<DataGridViewCell>().Single(cell => cell.OwningColumn.HeaderText == header).FormattedValue);
 }
 
 /// <summary>

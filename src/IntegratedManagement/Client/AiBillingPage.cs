@@ -44,10 +44,10 @@ internal sealed class AiBillingPage : UserControl
         _pageLabel.Margin = new Padding(0, 10, 12, 0);
         pager.Controls.AddRange(new Control[] { _previous, _next, _pageLabel });
         ReferenceUi.Grid(_bills, 36);
-        ReferenceUi.Column(_bills, "BalanceCents", "账户余额", 130, 65);
-        ReferenceUi.Column(_bills, "Type", "类型", 72, 65);
-        ReferenceUi.Column(_bills, "AmountCents", "金额", 80, 65);
-        ReferenceUi.Column(_bills, "AfterCents", "变动后余额", 80, 65);
+        ReferenceUi.Column(_bills, "Balance", "账户余额", 130, 65);
+        ReferenceUi.Column(_bills, "Category", "类型", 72, 65);
+        ReferenceUi.Column(_bills, "Amount", "金额", 80, 65);
+        ReferenceUi.Column(_bills, "Balance", "变动后余额", 80, 65);
         card.Controls.AddRange(new Control[] { _bills, pager, billHeading });
         // Docking works from the last-added control, so these lists run bottom to top on screen:
         // the heading ends up uppermost.

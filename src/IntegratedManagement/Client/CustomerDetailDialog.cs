@@ -24,16 +24,16 @@ internal sealed class CustomerDetailDialog : Form
     private readonly TabControl _recordsTabs = new();
     private bool _recordTabsFiltered;
     private readonly DataGridView _followGrid = Grid(("Content", "内容"), ("OperatorName", "操作人"), ("FollowTime", "时间"));
-    private readonly DataGridView _orderGrid = Grid(("Id", "ID"), ("OrderNo", "订单编号"), ("Amount", "金额"), ("CreateTime", "创建时间"));
-    private readonly DataGridView _contractGrid = Grid(("Id", "ID"), ("ContractNo", "合同编号"), ("OrderNo", "订单编号"), ("Amount", "金额"), ("SignDate", "签约日期"));
-    private readonly DataGridView _ticketGrid = Grid(("Id", "ID"), ("TicketNo", "工单编号"), ("OrderNo", "订单编号"), ("CreateTime", "创建时间"));
-    private readonly DataGridView _paymentGrid = Grid(("Id", "ID"), ("OrderNo", "订单编号"), ("CreateTime", "创建时间"), ("Amount", "金额"), ("PayMethod", "缴费方式"), ("ContractNumber", "业务单号"));
+    private readonly DataGridView _orderGrid = Grid(("Id", "ID"), ("OrderNo", "订单编号"), ("Amount", "金额"), ("OrderDate", "创建时间"));
+    private readonly DataGridView _contractGrid = Grid(("Id", "ID"), ("ContractNumber", "合同编号"), ("OrderNo", "订单编号"), ("Amount", "金额"), ("SigningDate", "签约日期"));
+    private readonly DataGridView _ticketGrid = Grid(("Id", "ID"), ("TicketNo", "工单编号"), ("OrderNo", "订单编号"), ("CreatedAt", "创建时间"));
+    private readonly DataGridView _paymentGrid = Grid(("Id", "ID"), ("OrderNo", "订单编号"), ("PaymentDate", "创建时间"), ("Amount", "金额"), ("Method", "缴费方式"), ("ContractNumber", "业务单号"));
     private readonly DataGridView _reportBusinessGrid = Grid(
-        ("CreatedAt", "申报时间"),
+        ("ReportDate", "申报时间"),
         ("TrademarkName", "中文名称"),
         ("TrademarkNameEn", "英文名称"),
         ("TrademarkDesc", "类别描述"),
-        ("ClassNumbers", "类别编号"),
+        ("TrademarkClass", "类别编号"),
         ("SubProject", "子项目"),
         ("NumberPackageName", "名称"),
         ("NumberPackageCode", "编码"),

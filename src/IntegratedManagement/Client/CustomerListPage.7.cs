@@ -77,10 +77,10 @@ internal sealed partial class CustomerListPage : UserControl
             var search = new Button { Text = "", Width = 78, Height = 30 };
             top.Controls.AddRange([lookup.Keyword, search]);
             lookup.Grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoGenerateColumns = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, BackgroundColor = Color.White, BorderStyle = BorderStyle.None };
-            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(CustomerRow.公司名称), HeaderText = "", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
-            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "", HeaderText = "", Width = 110 });
-            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "", HeaderText = "", Width = 130 });
-            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "", HeaderText = "", Width = 120 });
+            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(ClaimableCustomerRow.Name), HeaderText = "", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(ClaimableCustomerRow.ContactName), HeaderText = "", Width = 110 });
+            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(ClaimableCustomerRow.Contact), HeaderText = "", Width = 130 });
+            lookup.Grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = nameof(ClaimableCustomerRow.CreatedAt), HeaderText = "", Width = 120 });
             lookup.Grid.Columns.Add(new DataGridViewButtonColumn { Name = "", HeaderText = "", Text = "", UseColumnTextForButtonValue = true, Width = 75 });
             search.Click += lookup.OnSearchClick;
             lookup.Keyword.KeyDown += lookup.OnKeywordKeyDown;

@@ -106,7 +106,7 @@ internal sealed class ExpiryServicesPage : UserControl
         if (_activeType is "CompanyExpiryService" or "EmployeeExpiryService")
         {
             Col("到期时间", "ExpiryDate", 140); Col("最近实际时间", "ActualExpiryTime", 130);
-            Col("公司主体", "CompanyName", 140); Col("申请时间", "ApplyTime", 90); Col("申请人", "Applicant", 90); Col("到期倒计时", "ExpiryCountdown", 125);
+            Col("公司主体", "CompanyName", 140); Col("申请时间", "ApplicationDate", 90); Col("申请人", "Applicant", 90); Col("到期倒计时", "ExpiryCountdown", 125);
             if (_activeType == "CompanyExpiryService") Col("申请人联系方式", "ApplicantContact", 160);
             LinkCol("续费催办", "续费催办"); LinkCol("联系当事人", "联系当事人"); LinkCol("归档", "归档");
         }
@@ -117,7 +117,7 @@ internal sealed class ExpiryServicesPage : UserControl
         }
         else
         {
-            Col("模块", "Name", 120); Col("公司主体", "CompanyName", 180); Col("业务人员", "PublicSalesperson", 115); Col("当前版本", "CurrentVersion", 95); Col("申请人", "Applicant", 100);
+            Col("模块", "Name", 120); Col("公司主体", "CompanyName", 180); Col("业务人员", "ManagerName", 115); Col("当前版本", "CurrentVersion", 95); Col("申请人", "Applicant", 100);
             Col("到期倒计时", "ExpiryCountdown", 140); LinkCol("联系当事人", "联系当事人"); LinkCol("归档", "归档");
         }
         // Configure runs on every load, so the handler is detached before it is attached. This
@@ -129,7 +129,7 @@ internal sealed class ExpiryServicesPage : UserControl
     {
         if (e.RowIndex < 0 || _grid.Rows[e.RowIndex].DataBoundItem is not ExpiryServiceRow row) return;
         var column = _grid.Columns[e.ColumnIndex].Name;
-        if (column is "ApplyTime" or "Applicant" or "ExpiryDate" or "CreatedAt" or "Name") e.Value = FormatDate(Convert.ToString(e.Value));
+        if (column is "ApplicationDate" or "Applicant" or "ExpiryDate" or "CreatedAt" or "Name") e.Value = FormatDate(Convert.ToString(e.Value));
         if (column == "ExpiryCountdown") e.Value = Countdown(row);
         if (column == "ApplicantContact") e.Value = string.IsNullOrWhiteSpace(row.ContactName) ? row.Contact : row.ContactName + "（" + row.Contact + "）";
         // The overdue red is checked first, so an overdue row that is also being followed still

@@ -46,7 +46,7 @@ internal sealed class PositionPage : UserControl
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; _grid.MultiSelect = false; _grid.BackgroundColor = Color.White;
         _grid.BorderStyle = BorderStyle.None; _grid.EnableHeadersVisualStyles = false; _grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(249, 250, 252);
         _grid.ColumnHeadersDefaultCellStyle.Font = new Font("Microsoft YaHei UI", 9, FontStyle.Bold); _grid.RowTemplate.Height = 40;
-        Text_("PositionCode", FrontUi.Strings.PositionGridCode, 78); Text_("Name", FrontUi.Strings.PositionGridName, 190); Text_("DepartmentName", FrontUi.Strings.PositionGridDepartment, 180);
+        Text_("Id", FrontUi.Strings.PositionGridCode, 78); Text_("Name", FrontUi.Strings.PositionGridName, 190); Text_("DepartmentName", FrontUi.Strings.PositionGridDepartment, 180);
         Text_("Description", FrontUi.Strings.PositionGridDescription, 420);
         _grid.Columns.Add(new DataGridViewButtonColumn
         {

@@ -273,17 +273,18 @@ sealed class ReceivedDocumentPage : UserControl
             var grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
             ReferenceUi.Grid(grid, 38);
             foreach (var (key, label, width) in new[] { ("사유", "원인", 180f), ("행", "행번호", 70f), ("상표", "상표명", 150f), ("출원번호", "분류", 130f), ("파일명", "파일명", 160f), ("원본 파일", finalColumn, 260f) }) ReferenceUi.Column(grid, key, label, width, 65);
-            var rows = new List<Dictionary<string, object>>();
+            var rows = new System.Data.DataTable();
+            foreach (DataGridViewColumn column in grid.Columns) rows.Columns.Add(column.DataPropertyName);
             // A value that is not an array, including Undefined from a missing key, leaves the tab
             // with an empty list.
             if (data.ValueKind == JsonValueKind.Array)
                 foreach (var item in data.EnumerateArray())
                 {
-                    var row = new Dictionary<string, object>();
+                    var row = rows.NewRow();
                     // Each property value becomes its string form. Nested objects and arrays
-                    // appear as their JSON text.
-                    foreach (var property in item.EnumerateObject()) row[property.Name] = property.Value.ToString();
-                    rows.Add(row);
+                    // appear as their JSON text; a key no column shows is left out.
+                    foreach (var property in item.EnumerateObject()) if (rows.Columns.Contains(property.Name)) row[property.Name] = property.Value.ToString();
+                    rows.Rows.Add(row);
                 }
             grid.DataSource = rows;
             tab.Controls.Add(grid);

@@ -36,7 +36,7 @@ namespace IntegratedManagement.Client
 			_stats = [new(), new(), new(), new()];
 			_ranking = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
 			_pager = new();
-			_grid = MakeGrid(("Title", "标题", 160), ("SourceUrl", "原文链接", 180), ("SourceType", "来源", 75), ("DepartmentName", "所属部门", 75), ("ParentCategory", "所属分类", 82), ("Category", "二级分类", 60), ("SubCategory", "子分类", 85), ("Keywords", "关键词", 125));
+			_grid = MakeGrid(("Title", "标题", 160), ("SourceUrl", "原文链接", 180), ("SourceType", "来源", 75), ("Department", "所属部门", 75), ("ParentCategory", "所属分类", 82), ("Category", "二级分类", 60), ("SubCategory", "子分类", 85), ("Keywords", "关键词", 125));
 			RowAction<SystemWorkspace.KnowledgeItem>(_grid, "查看", row => EditAsync(row, false));
 			if (_admin)
 			{

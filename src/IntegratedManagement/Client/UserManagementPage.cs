@@ -65,7 +65,7 @@ internal sealed class UserManagementPage : UserControl
         _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; _grid.BorderStyle = BorderStyle.None; _grid.BackgroundColor = Color.White; _grid.EnableHeadersVisualStyles = false;
         _grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(247, 248, 250);
         _grid.ColumnHeadersDefaultCellStyle.Font = new Font(ReferenceUi.FontFamily, 9F, FontStyle.Bold); _grid.RowTemplate.Height = 42;
-        Column("id", "编号", 70); Column("username", "用户名", 120); Column("full_name", "真实姓名", 120); Column("role_name", "角色", 120); Column("position_name", "岗位", 110); Column("department_name", "所属机构", 110); Column("status", "状态", 72);
+        Column("id", "编号", 70); Column("username", "用户名", 120); Column("RealName", "真实姓名", 120); Column("RoleName", "角色", 120); Column("PositionName", "岗位", 110); Column("DepartmentName", "所属机构", 110); Column("status", "状态", 72);
         _manageColumns.Add(Column("action", "操作", Color.FromArgb(64, 158, 255), 76));
         _manageColumns.Add(Column("delete", "删除", Color.FromArgb(245, 108, 108), 72));
         _manageColumns.Add(Column("status", "禁用", Color.FromArgb(144, 147, 153), 82));

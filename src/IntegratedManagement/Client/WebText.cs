@@ -10,7 +10,7 @@ internal static class WebText
     internal static string ApplicationScope() => nameof(ApplicationScope);
     internal static string Arab() => nameof(Arab);
     internal static string ArrivalOff() => nameof(ArrivalOff);
-    internal static string ArrivedField() => nameof(ArrivedField);
+    internal static string ArrivedField() => "ReceivedAmount"; // bound member: ReceivableRow.ReceivedAmount (the arrived amount column)
     internal static string ArrivingAmount() => nameof(ArrivingAmount);
     internal static string Brgs() => nameof(Brgs);
     internal static string Bsnt() => nameof(Bsnt);
@@ -21,10 +21,10 @@ internal static class WebText
     internal static string CustomerName() => nameof(CustomerName);
     internal static string CustomerReceivableSingleDetail() => nameof(CustomerReceivableSingleDetail);
     internal static string CustomersCellReceivableNotPushSales() => nameof(CustomersCellReceivableNotPushSales);
-    internal static string Db() => nameof(Db);
-    internal static string Dfafx() => nameof(Dfafx);
+    internal static string Db() => "CompanyName"; // bound member: ReceivableRow.CompanyName (the company column, the value the customer filter lists)
+    internal static string Dfafx() => "Id"; // bound member: ReceivableRow.Id (the receivable number column, shown as a prefix and the row's Id)
     internal static string DueDate() => nameof(DueDate);
-    internal static string Dueaj() => nameof(Dueaj);
+    internal static string Dueaj() => "DueDate"; // bound member: ReceivableRow.DueDate (the due date column)
     internal static string Dxfb() => nameof(Dxfb);
     internal static string Efhw() => nameof(Efhw);
     internal static string Efp() => nameof(Efp);
@@ -32,7 +32,7 @@ internal static class WebText
     // The value of every filter's "all" option, which the list sends as no filter (the options
     // the page fills after a load hold an empty value for it too).
     internal static string Empty() => "";
-    internal static string Exojz() => nameof(Exojz);
+    internal static string Exojz() => "BusinessType"; // bound member: ReceivableRow.BusinessType (the business column, the value the business filter lists)
     internal static string Export() => nameof(Export);
     internal static string Faa() => nameof(Faa);
     internal static string Ganm() => nameof(Ganm);
@@ -41,7 +41,7 @@ internal static class WebText
     internal static string IncomeStatus() => nameof(IncomeStatus);
     internal static string Iuns() => nameof(Iuns);
     internal static string Jada() => nameof(Jada);
-    internal static string Jcwk() => nameof(Jcwk);
+    internal static string Jcwk() => "TotalAmount"; // bound member: ReceivableRow.TotalAmount (the amount column under the summary's total title)
     internal static string Last() => nameof(Last);
     internal static string Last5() => nameof(Last5);
     internal static string MatchingReceipt() => nameof(MatchingReceipt);
@@ -78,8 +78,8 @@ internal static class WebText
     internal static string UnreadyOverdue() => nameof(UnreadyOverdue);
     internal static string Xc() => nameof(Xc);
     internal static string Xuhw() => nameof(Xuhw);
-    internal static string Ydhub() => nameof(Ydhub);
-    internal static string Yheph() => nameof(Yheph);
+    internal static string Ydhub() => "SettledAmount"; // bound member: ReceivableRow.SettledAmount (the receipt plan column)
+    internal static string Yheph() => "Remarks"; // bound member: ReceivableRow.Remarks (the remark column)
     internal static string Yhffa() => nameof(Yhffa);
     internal static string Yjf() => nameof(Yjf);
     internal static string Yjhkq() => nameof(Yjhkq);
@@ -88,7 +88,7 @@ internal static class WebText
     internal static string Yswkeg() => nameof(Yswkeg);
     internal static string Yswkxe() => nameof(Yswkxe);
     internal static string Yuan() => nameof(Yuan);
-    internal static string Ywqxr() => nameof(Ywqxr);
+    internal static string Ywqxr() => "RecordDate"; // bound member: ReceivableRow.RecordDate (the date column after the status)
     internal static string Yywpw() => nameof(Yywpw);
     internal static string Zxgxsj() => nameof(Zxgxsj);
 }
