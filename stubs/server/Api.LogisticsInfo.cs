@@ -93,13 +93,16 @@ public static partial class Api
         return LogiChange(store, collection, id, body);
     }
 
-    /// <summary>An expense request's approval (approved/rejected, with the comment) or payment.</summary>
+    /// <summary>
+    /// An expense request's approval (approved/rejected, with the comment) or payment. A reviewed
+    /// request may not be approved again (canApprove); an approved one may be paid (canPay) once.
+    /// </summary>
     public static IResult ExpenseStep(Store store, JsonObject body, bool payment)
     {
         var id = LogiRow.Num(body, "requestId");
         var changes = payment
-            ? new JsonObject { ["status"] = "paid", ["paymentAccountId"] = body["accountId"]?.DeepClone(), ["paymentDate"] = body["date"]?.DeepClone(), ["paymentVouchers"] = body["vouchersJson"]?.DeepClone() }
-            : new JsonObject { ["status"] = body["status"]?.DeepClone(), ["approvalComment"] = body["comment"]?.DeepClone() };
+            ? new JsonObject { ["status"] = "paid", ["paymentAccountId"] = body["accountId"]?.DeepClone(), ["paymentDate"] = body["date"]?.DeepClone(), ["paymentVouchers"] = body["vouchersJson"]?.DeepClone(), ["canPay"] = false }
+            : new JsonObject { ["status"] = body["status"]?.DeepClone(), ["approvalComment"] = body["comment"]?.DeepClone(), ["canApprove"] = false, ["canPay"] = ExpenseStatusIs(body, new JsonObject { ["status"] = "approved" }) };
         return LogiChange(store, "expenseRequests", id, changes);
     }
 

@@ -9,7 +9,7 @@ namespace StandIn.Server;
 /// Its paths are fragments under the inventory area whose names are the client's hidden-string
 /// getters (each its own name): a query is the fragments "Ha1&amp;HB20&amp;Hb..." after the list's name.
 /// Orders are the stored "orders" rows; their related lists (contracts, records, logs, attachments)
-/// are kept on the row, payments and tickets are the stored rows that name the order.
+/// are kept on the row, payments, tickets and expense requests are the stored rows that name the order.
 /// </summary>
 public static partial class Api
 {
@@ -93,7 +93,7 @@ public static partial class Api
         JsonArray Own(string list) => (JsonArray)Related(row, list).DeepClone();
         return Ok(new JsonObject
         {
-            ["order"] = OrderItem(store, row), ["contracts"] = Own("contracts"), ["expenses"] = new JsonArray(), ["logs"] = Own("logs"), ["records"] = Own("records"),
+            ["order"] = OrderItem(store, row), ["contracts"] = Own("contracts"), ["expenses"] = Array(store.All("expenseRequests").Where(e => Str(e["orderId"]) == Str(id)).Select(e => RelatedRow(e, Str(e["purpose"]), Str(e["status"]), Str(e["requestDate"]), e["amount"]))), ["logs"] = Own("logs"), ["records"] = Own("records"),
             ["payments"] = Array(store.All("paymentApplications").Where(p => Str(p["orderId"]) == Str(id)).Select(p => RelatedRow(p, Str(p["remark"]), Str(p["status"]), Str(p["payDate"]), p["amount"]))),
             ["tickets"] = Array(store.All("tickets").Where(t => Str(t["orderId"]) == Str(id)).Select(t => RelatedRow(t, Str(t["remark"]), Str(t["status"]), Str(t["createdAt"])))),
             ["attachments"] = Array(Related(row, "attachments").OfType<JsonObject>().Select(a => new JsonObject { ["key"] = a["key"]?.DeepClone(), ["name"] = a["name"]?.DeepClone(), ["uploader"] = a["uploader"]?.DeepClone(), ["date"] = a["date"]?.DeepClone(), ["legacyUrl"] = "" })),

@@ -9,8 +9,9 @@ namespace IntegratedManagement.Client.Tests;
 /// create, edit, delete, claim, transfer, merge, import and export, the company status sync, the
 /// detail with its records and follow-ups, the contract monitor and the industries. Each page is
 /// made with a ClientApi pointed at the stand-in in the signed-in state a sign-in leaves (sign-in
-/// itself stops at the licence check), as the main window makes it; dialogs are answered as a user
-/// would. Controls are made on one thread at a time, so these tests share the WinForms collection.
+/// itself stops at the licence check), as the main window makes it, or opened from the main
+/// window's side bar (the template and import buttons, the row actions, the level filter); dialogs
+/// are answered as a user would. Controls are made on one thread at a time, so these tests share the WinForms collection.
 /// </summary>
 [Collection("WinForms")]
 public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<StandInServer>
@@ -119,21 +120,86 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     });
 
     [Fact]
-    public async Task The_list_exports_its_filtered_customers_to_Excel_and_imports_a_workbook_reporting_the_rows_it_refused()
+    public async Task The_list_exports_its_filtered_customers_to_Excel()
     {
         using var api = SignedIn();
         var export = Path.Combine(Path.GetTempPath(), $"customers-{Guid.NewGuid():N}.xlsx");
-        var import = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
 
         Assert.True(await api.ExportCustomersAsync(new CustomerListQuery("青禾", "", null, null, null, null, null, null, null, null, null, null, null), export) > 0);
-        CustomerWorkbook.Write(import, CustomerWorkbook.ImportColumns, [["松风书院", "13700000001", "张三", "B", "未知"], ["", "13700000002"]]);
-        var result = await api.ImportCustomerFileAsync(import);
 
         Assert.Equal([["id", "name"], ["11", "青禾商贸有限公司"]], ReadSheet(export).Select(row => row.Take(2).ToArray()));
-        Assert.Equal((1, 1), (result.SuccessCount, result.FailedCount));
-        Assert.Equal("1 / 2" + Environment.NewLine + "row 3: name is required", typeof(CustomerListPage).GetMethod("BuildCustomerImportResultMessage", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [result]));
-        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "松风书院" && (string?)row["contact"] == "13700000001");
     }
+
+    [Fact]
+    public void The_side_bars_list_downloads_the_template_and_imports_it_filled_in_reporting_the_rows_it_refused() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<CustomerListPage>(server, server.SignedIn(), DataRoutes.CustomersLarge);
+        var file = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
+        Ui.Answer<Form>(form => form.Text == "Save As", dialog =>
+        {
+            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Ui.Find<Button>(dialog, button => button.Text == "Save")!.PerformClick();
+        });
+        await PressAsync(page, "下载模板", () => File.Exists(file) && new FileInfo(file).Length > 0);
+        Assert.Equal([CustomerWorkbook.ImportColumns], ReadSheet(file));
+
+        CustomerWorkbook.Write(file, CustomerWorkbook.ImportColumns, [["松风书院", "13700000001", "张三", "B", "未知"], ["", "13700000002"]]);
+        string? report = null;
+        Ui.Answer<Form>(form => form.Text == "Open", dialog =>
+        {
+            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Ui.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open")!.PerformClick();
+        });
+        Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "导入客户", box => { report = Ui.BoxText(box); box.DialogResult = DialogResult.OK; });
+        await PressAsync(page, "导入 Excel", () => Rows(page).Any(row => row.Name == "松风书院"));
+
+        Assert.Equal("1 / 2" + Environment.NewLine + "row 3: name is required", report);
+        Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "松风书院" && (string?)row["contact"] == "13700000001");
+    });
+
+    [Fact]
+    public void The_rows_actions_edit_with_the_follow_box_add_a_follow_plan_and_reopen_the_selected_customer() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<CustomerListPage>(server, server.SignedIn(), DataRoutes.CustomersLarge);
+        var actions = Ui.Field<DataGridView>(page, "_actions");
+        var row = actions.Rows.Cast<DataGridViewRow>().Single(item => ((CustomerRow)item.DataBoundItem).Id == 12).Index;
+        Select(page, 12);
+        // Each click gives the customer its detail shows, the list's selected customer then,
+        // whether the detail focuses the follow box, and the plan dialog it opened.
+        async Task<(long Customer, long Selected, bool FocusFollow, string? Plan)> ClickAsync(int column)
+        {
+            (long, long, bool, string?)? seen = null;
+            string? plan = null;
+            if (column == 1)
+                Ui.Answer<Form>(form => form.Text == "建立跟进计划", form => { plan = form.Text; form.Close(); });
+            Ui.Answer<CustomerDetailDialog>(dialog => Ui.Until(() => plan is not null || column != 1).ContinueWith(_ =>
+            {
+                seen = (Ui.Field<long>(dialog, "_customerId"), ((CustomerRow)Ui.Field<DataGridView>(page, "_grid").SelectedRows[0].DataBoundItem).Id, Ui.Field<bool>(dialog, "_focusFollow"), plan);
+                dialog.Close();
+            }, TaskScheduler.FromCurrentSynchronizationContext()));
+            Ui.Invoke(actions, "OnCellContentClick", new DataGridViewCellEventArgs(column, row));
+            await Ui.Until(() => seen is not null);
+            return seen!.Value;
+        }
+
+        Assert.Equal((12L, 12L, true, null), await ClickAsync(0));
+        Assert.Equal((12L, 12L, false, "建立跟进计划"), await ClickAsync(1));
+        // The third reloads the list and opens the customer selected in it.
+        var (customer, selected, focusFollow, plan) = await ClickAsync(2);
+        Assert.Equal((selected, false, null), (customer, focusFollow, plan));
+    });
+
+    [Fact]
+    public void The_level_filter_lists_the_customers_of_that_level() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<CustomerListPage>(server, server.SignedIn(), DataRoutes.CustomersLarge);
+
+        // The second level of the filter is the form's B.
+        Ui.Field<ComboBox>(page, "_level").SelectedIndex = 2;
+        await Ui.ClickAsync(page, "查询", () => Rows(page).Any() && Rows(page).All(row => row.Level == "B"));
+
+        Assert.Equal((await ServerCustomersAsync()).Where(row => (string?)row["level"] == "B").Select(row => (long)row["id"]!).OrderBy(id => id), Rows(page).Select(row => row.Id).OrderBy(id => id));
+    });
 
     [Fact]
     public void The_company_status_of_the_customers_on_the_page_is_synced_after_a_yes() => Ui.Run(async () =>
@@ -336,6 +402,14 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         host.Controls.Add(page);
         host.Show();
         return host;
+    }
+
+    /// <summary>Clicks the button where it shows: it must be the control found at its own middle, not one lying over it.</summary>
+    private static async Task PressAsync(Control page, string text, Func<bool> done)
+    {
+        var button = Ui.Find<Button>(page, item => item.Text == text)!;
+        Assert.Same(button, button.Parent!.GetChildAtPoint(new Point(button.Left + button.Width / 2, button.Top + button.Height / 2)));
+        await Ui.ClickAsync(page, text, done);
     }
 
     private static IEnumerable<CustomerRow> Rows(CustomerListPage page) => Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<CustomerRow> ?? [];

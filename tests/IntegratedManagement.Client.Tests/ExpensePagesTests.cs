@@ -5,11 +5,12 @@ namespace IntegratedManagement.Client.Tests;
 
 /// <summary>
 /// The expense pages against a stand-in of their own: the expense requests page in the views the
-/// main window opens (申请, 余额流水, 预存领取) and in the accounting and finance views its own
-/// switch knows, with its list, filters, detail, editor, approval, payment, delete and CSV; and
-/// the expense management page with its list, detail and create. Each page is made with a
-/// ClientApi pointed at the stand-in in the signed-in state a sign-in leaves (sign-in itself stops
-/// at the licence check); dialogs are answered as a user would.
+/// main window's routes open (申请 the accounting view, 余额流水 the finance view, 预存领取 the
+/// approval view), with its list, filters, detail, editor, approval, payment, delete and CSV; and
+/// the expense management page with its list, detail and create. A request goes through the three
+/// routes from the side bar; the other cases make the page with a ClientApi pointed at the stand-in
+/// in the signed-in state a sign-in leaves (sign-in itself stops at the licence check), as the main
+/// window makes it; dialogs are answered as a user would.
 /// </summary>
 [Collection("WinForms")]
 public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<StandInServer>
@@ -17,19 +18,19 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     [Fact]
     public void The_request_list_loads_the_servers_requests_and_filters_them_by_keyword() => Ui.Run(async () =>
     {
-        using var page = await OpenAsync("申请");
+        using var page = await OpenAsync("accounting");
 
         Assert.Subset(Ids(page).ToHashSet(), new HashSet<long> { 1, 2, 341, 342 });
         Assert.Equal("TotalItemsCount" + Ids(page).Count, Ui.Field<Label>(page, "_listCount").Text);
         Ui.Field<ExpenseKeywordFilter>(page, "_keyword").Text = "墨盒";
-        await Ui.ClickAsync(page, "SearchButton", () => Ids(page).SequenceEqual([1L]));
+        await Ui.ClickAsync(page, "QueryLabel", () => Ids(page).SequenceEqual([1L]));
     });
 
     [Fact]
-    public void The_balance_flow_lists_the_requests_and_approving_one_from_its_detail_changes_its_status_on_the_server() => Ui.Run(async () =>
+    public void The_approval_view_lists_the_pending_requests_and_approving_one_from_its_detail_changes_its_status_on_the_server() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("参会报名费", new JsonObject { ["canApprove"] = true });
-        using var page = await OpenAsync("余额流水");
+        using var page = await OpenAsync("approval");
         Assert.Contains(1L, Ids(page));
 
         await page.OpenDetailAsync(id);
@@ -41,11 +42,11 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void The_prepaid_view_lists_the_requests_and_pays_one_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
+    public void The_finance_view_lists_the_approved_requests_and_pays_one_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("展会物料", new JsonObject { ["status"] = "approved", ["canPay"] = true });
-        using var page = await OpenAsync("预存领取");
-        Assert.Contains(1L, Ids(page));
+        using var page = await OpenAsync("finance");
+        Assert.Contains(2L, Ids(page));
         await page.OpenDetailAsync(id);
         string? warning = null;
         Ui.Answer<Form>(form => form.Text == "PaymentDialogTitle", dialog =>
@@ -73,7 +74,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     public void A_request_is_deleted_from_its_detail_only_once_the_question_is_answered_yes() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("临时打车", new JsonObject { ["canDelete"] = true });
-        using var page = await OpenAsync("申请");
+        using var page = await OpenAsync("accounting");
         await page.OpenDetailAsync(id);
 
         Ui.Answer<Form>(Ui.IsMessageBox, box => Ui.Find<Button>(box, button => button.Text == "No")!.PerformClick());
@@ -90,7 +91,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     public void A_request_is_edited_from_its_detail_in_the_editor() => Ui.Run(async () =>
     {
         var id = await AddRequestAsync("办公耗材", new JsonObject { ["canEdit"] = true });
-        using var page = await OpenAsync("申请");
+        using var page = await OpenAsync("accounting");
         await page.OpenDetailAsync(id);
 
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level2").SelectedItem is not null).ContinueWith(_ =>
@@ -103,13 +104,14 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void A_new_request_is_created_in_the_accounting_view_with_an_uploaded_attachment() => Ui.Run(async () =>
+    public void A_request_is_created_from_the_requests_route_approved_from_the_prepaid_route_and_exported_and_paid_from_the_balance_flow() => Ui.Run(async () =>
     {
         var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".pdf");
+        var csv = Path.ChangeExtension(file, ".csv");
         File.WriteAllText(file, "%PDF-1.4 receipt");
-        using var page = await OpenAsync("accounting");
-        var before = Ids(page).Count;
 
+        // 申请 opens the accounting view, whose new request takes an uploaded attachment.
+        var page = await MainWindowTests.OpenFromSideBarAsync<ExpenseRequestsPage>(server, SignedIn(), ClientMenuCatalog.ExpenseRecordsPath);
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
         {
             var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
@@ -117,7 +119,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
             var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
             level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
             Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = 128.5m;
-            Ui.Field<TextBox>(editor, "_purpose").Text = "客户资料快递";
+            Ui.Field<TextBox>(editor, "_purpose").Text = "差旅\"补贴\"";
             Ui.Answer<Form>(form => form.Text == "选择经费申请附件", dialog =>
             {
                 Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
@@ -127,39 +129,49 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
             Ui.Until(() => Box() is not null || Ui.Field<System.Collections.IList>(editor, "_attachments").Count == 1).ContinueWith(_ =>
                 Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick(), TaskScheduler.FromCurrentSynchronizationContext());
         }, TaskScheduler.FromCurrentSynchronizationContext()));
-        await Ui.ClickAsync(page, "NewRequestLabel", () => Box() is not null || Ids(page).Count == before + 1);
+        await Ui.ClickAsync(page, "NewRequestLabel", async () => Box() is not null || (await ServerRequestsAsync()).Any(row => (string?)row["purpose"] == "差旅\"补贴\""));
         Assert.Null(Box());
-
-        var created = (await ServerRequestsAsync()).Single(row => (string?)row["purpose"] == "客户资料快递");
+        var created = (await ServerRequestsAsync()).Single(row => (string?)row["purpose"] == "差旅\"补贴\"");
+        var id = (long)created["id"]!;
         Assert.Equal(128.5m, (decimal)created["amount"]!);
         Assert.Contains(Path.GetFileName(file), (string?)created["attachments"]);
-    });
 
-    [Fact]
-    public void The_finance_view_exports_a_request_to_a_quoted_csv() => Ui.Run(async () =>
-    {
-        var id = await AddRequestAsync("差旅\"补贴\"", new JsonObject { ["status"] = "approved" });
-        var file = Path.Combine(Path.GetTempPath(), "expense-" + Guid.NewGuid().ToString("N") + ".csv");
-        using var page = await OpenAsync("finance");
-        await Ui.Until(() => Ids(page).Contains(id));
-        var grid = Ui.Field<DataGridView>(page, "_grid");
-        var row = Ids(page).IndexOf(id);
-        var column = grid.Columns.Cast<DataGridViewColumn>().Single(item => item.DataPropertyName == "ActionsProperty");
+        // 预存领取 opens the approval view: the middle of its three actions approves.
+        page = (ExpenseRequestsPage)await MainWindowTests.OpenSideBarMenuAsync(page, ClientMenuCatalog.PrepaidPath);
+        Ui.Answer<Form>(form => form.Text == "CommentTitle", form =>
+        {
+            Ui.Find<TextBox>(form)!.Text = "同意报销";
+            Ui.Find<Button>(form, button => button.Text == "ConfirmAction")!.PerformClick();
+        });
+        ClickAction(page, id, width => width / 2);
+        await Ui.Until(async () => await ServerStatusAsync(id) == "StatusApproved");
+        Assert.Equal("同意报销", (string?)(await ServerRequestAsync(id))!["approvalComment"]);
 
+        // 余额流水 opens the finance view: the right half of the action exports, the left half pays.
+        page = (ExpenseRequestsPage)await MainWindowTests.OpenSideBarMenuAsync(page, ClientMenuCatalog.BalancePath);
         Ui.Answer<Form>(form => form.Text == "Save As", dialog =>
         {
-            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
+            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = csv;
             Ui.Find<Button>(dialog, button => button.Text == "Save")!.PerformClick();
         });
-        Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, row, column.Width - 5, 10, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
-        await Ui.Until(() => Box() is not null || File.Exists(file) && new FileInfo(file).Length > 0);
+        ClickAction(page, id, width => width - 5);
+        await Ui.Until(() => Box() is not null || File.Exists(csv) && new FileInfo(csv).Length > 0);
         Assert.Null(Box());
-
-        var lines = File.ReadAllText(file).Split(["\r\n"], StringSplitOptions.None);
+        var lines = File.ReadAllText(csv).Split(["\r\n"], StringSplitOptions.None);
         Assert.Equal(2, lines.Length);
         Assert.StartsWith("\"IdLabel\",", lines[0].TrimStart('\uFEFF'));
-        Assert.StartsWith($"\"{id}\",\"管理员\",\"75.00\",", lines[1]);
+        Assert.StartsWith($"\"{id}\",", lines[1]);
+        Assert.Contains("\"128.50\"", lines[1]);
         Assert.Contains("\"差旅\"\"补贴\"\"\"", lines[1]);
+
+        Ui.Answer<Form>(form => form.Text == "PaymentDialogTitle", dialog =>
+        {
+            var account = Ui.Find<ComboBox>(dialog)!;
+            account.SelectedItem = account.Items.Cast<FinanceAccountRow>().First();
+            Ui.Find<Button>(dialog, button => button.Text == "SavePaymentLabel")!.PerformClick();
+        });
+        ClickAction(page, id, _ => 5);
+        await Ui.Until(async () => await ServerStatusAsync(id) == "paid");
     });
 
     [Fact]
@@ -232,6 +244,15 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         host.Controls.Add(page);
         host.Show();
         return host;
+    }
+
+    /// <summary>A click in the request's action cell, at the x the cell's width gives.</summary>
+    private static void ClickAction(ExpenseRequestsPage page, long id, Func<int, int> x)
+    {
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        var column = grid.Columns.Cast<DataGridViewColumn>().Single(item => item.DataPropertyName == "ActionsProperty");
+        Assert.Contains(id, Ids(page));
+        Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, Ids(page).IndexOf(id), x(column.Width), 10, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
     }
 
     private static List<long> Ids(ExpenseRequestsPage page) =>

@@ -6,8 +6,9 @@ namespace IntegratedManagement.Client.Tests;
 
 /// <summary>
 /// The inventory page and its dialogs, and the two attendance pages, against a stand-in of their
-/// own: each page is created with a ClientApi pointed at it, as the main window creates it, and its
-/// dialogs are answered as a user would.
+/// own: the inventory page is opened from the main window's side bar, by its route or its write
+/// route; the attendance pages are created with a ClientApi pointed at the stand-in, as the main
+/// window creates them; dialogs are answered as a user would.
 /// </summary>
 [Collection("WinForms")]
 public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixture<StandInServer>
@@ -199,8 +200,16 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     {
         using var page = await OpenInventoryAsync(writeMode: true);
         var product = Products(page).Single(item => item.Name == "咖啡豆");
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => row.DataBoundItem == product).Cells[0];
+        var picture = Picture();
+        Ui.Answer<Form>(form => form.Text == "Open", dialog =>
+        {
+            Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = picture;
+            Ui.Find<Button>(dialog, button => button.Text.Replace("&", "") == "Open")!.PerformClick();
+        });
 
-        await page.SetPictureAsync(product, Picture());
+        await ClickAsync(page, "上传图片", () => Ui.Field<PictureBox>(page, "_picture").Image is not null);
 
         Assert.StartsWith("/api/desktop/inventory/files/", Products(page).Single(item => item.Id == product.Id).Image);
         Assert.NotNull(Ui.Field<PictureBox>(page, "_picture").Image);
@@ -344,13 +353,9 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         return page;
     }
 
-    private async Task<InventoryPage> OpenInventoryAsync(bool writeMode)
-    {
-        var api = SignedIn();
-        var page = await HostAsync(new InventoryPage(api, writeMode, _ => Task.CompletedTask), page => page.LoadDataAsync());
-        page.Disposed += (_, _) => api.Dispose();
-        return page;
-    }
+    /// <summary>The page the side bar's inventory route opens, or its write route (booking and pictures).</summary>
+    private Task<InventoryPage> OpenInventoryAsync(bool writeMode) =>
+        MainWindowTests.OpenFromSideBarAsync<InventoryPage>(server, SignedIn(), writeMode ? ClientMenuCatalog.InventoryWritePath : ClientMenuCatalog.InventoryPath);
 
     private async Task<AttendanceManagementPage> OpenManagementAsync()
     {

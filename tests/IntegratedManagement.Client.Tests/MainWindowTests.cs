@@ -42,6 +42,7 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
         [ClientMenuCatalog.OrdersShortPath] = nameof(OrderManagementPage), [ClientMenuCatalog.LegacyOrderDetailPath] = nameof(OrderManagementPage),
         [ClientMenuCatalog.SalaryPath] = nameof(UnifiedSalaryPage), [ClientMenuCatalog.SalaryWritePath] = nameof(UnifiedSalaryPage),
         [ClientMenuCatalog.SalaryConfigPath] = nameof(SalaryConfigPage), [ClientMenuCatalog.PayrollPath] = nameof(PayrollPage),
+        [ClientMenuCatalog.PayrollWritePath] = nameof(PayrollPage), [ClientMenuCatalog.InventoryWritePath] = nameof(InventoryPage),
         [ClientMenuCatalog.LegacyPayrollPath] = nameof(PayrollPage), [ClientMenuCatalog.InventoryPath] = nameof(InventoryPage),
         [ClientMenuCatalog.LegacyAssetInventoryPath] = nameof(InventoryPage), [ClientMenuCatalog.LegacyProcurementListPath] = nameof(InventoryPage),
         [ClientMenuCatalog.AttendanceManagementPath] = nameof(AttendanceManagementPage), [ClientMenuCatalog.AttendancePath] = nameof(AttendancePage),
@@ -221,15 +222,32 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     private ClientApi SignedIn() => server.SignedIn();
 
     /// <summary>The main window as Program opens it after a sign-in, once its side bar and first page are in.</summary>
-    private async Task<MainForm> OpenAsync()
+    private Task<MainForm> OpenAsync() => OpenAsync(server, SignedIn());
+
+    private static async Task<MainForm> OpenAsync(StandInServer server, ClientApi api)
     {
-        var api = SignedIn();
         var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
         form.Show();
         // The start ends with the dashboard's first load (its time of update shows).
         await DashUi.Until(() => form.IsDisposed || Page(form) is DashboardPage page && DashUi.Field<Label>(page, "_updated").Text.Length > 0);
         return form;
     }
+
+    /// <summary>
+    /// The page a side bar button opens, for the tests of the other pages: the main window opened
+    /// with the api (signed in as MainWindow's are), then its menu button's route. The security
+    /// check is stopped: the stand-in refuses its handshake, so it would close the window within 30
+    /// to 90 seconds (the test above covers that).
+    /// </summary>
+    internal static async Task<T> OpenFromSideBarAsync<T>(StandInServer server, ClientApi api, string path) where T : Control
+    {
+        var form = await OpenAsync(server, api);
+        DashUi.Field<System.Windows.Forms.Timer>(form, "_accessHeartbeatTimer").Stop();
+        return (T)await OpenMenuAsync(form, path);
+    }
+
+    /// <summary>Opens another route from the side bar of the window that shows the page.</summary>
+    internal static Task<Control> OpenSideBarMenuAsync(Control page, string path) => OpenMenuAsync((MainForm)page.FindForm(), path);
 
     private static Control? Page(MainForm form) => form.IsDisposed ? null : DashUi.Field<Panel>(form, "_content").Controls.Cast<Control>().FirstOrDefault();
 

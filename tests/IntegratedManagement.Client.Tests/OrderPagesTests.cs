@@ -6,8 +6,8 @@ namespace IntegratedManagement.Client.Tests;
 /// <summary>
 /// The order page against a stand-in of its own: the list with its filters, the detail opened from
 /// a route, create, edit, approval and batch review, the Excel import, a contract from a template,
-/// notes, attachments, a payment application and a ticket from an order. The page is made as the
-/// main window makes it, with a ClientApi pointed at the stand-in in the state a sign-in leaves
+/// notes, attachments, a payment application, a ticket and an expense request from an order (this
+/// one on the page the side bar opens). The page is made as the main window makes it, with a ClientApi pointed at the stand-in in the state a sign-in leaves
 /// (sign-in itself stops at the licence check); dialogs are answered as a user would.
 /// </summary>
 [Collection("WinForms")]
@@ -178,6 +178,36 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
 
         var ticket = Assert.Single((await Api().GetOrderDetailAsync(401)).Tickets);
         Assert.Equal(381, ticket.Id);
+    });
+
+    [Fact]
+    public void An_expense_request_is_created_from_the_order_menu_of_the_side_bars_order_page_and_shows_on_the_order() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<OrderManagementPage>(server, Api(), ClientMenuCatalog.OrdersPath);
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        var column = grid.Columns.Cast<DataGridViewColumn>().First(item => item.Visible && item.Name is not ("actions" or "selected"));
+        Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, Rows(page).FindIndex(row => row.Id == 401), 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+        await Ui.Until(() => Ui.Field<Panel>(page, "_detailHost").Visible);
+
+        // The editor opens on the order's customer and the order itself.
+        ExpenseOrderOption? chosen = null;
+        Ui.Answer<ExpenseRequestEditor>(editor =>
+        {
+            chosen = Ui.Field<ExpenseFormCombo>(editor, "_order").SelectedItem as ExpenseOrderOption;
+            var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
+            level1.SelectedItem = level1.Items.OfType<FinanceSubjectRow>().First(subject => Ui.Field<List<FinanceSubjectRow>>(editor, "_subjects").Any(child => child.ParentId == subject.Id));
+            var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
+            level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
+            Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = 260m;
+            Ui.Field<TextBox>(editor, "_purpose").Text = "客户现场对账差旅";
+            Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick();
+        });
+        await Ui.ClickAsync(page, "aFu", () => Ui.MenuItem("NewRequestLabel") is not null);
+        Ui.MenuItem("NewRequestLabel")!.PerformClick();
+
+        await Ui.Until(async () => (await Api().GetOrderDetailAsync(401)).Expenses.Any(expense => expense.Name == "客户现场对账差旅"));
+        Assert.Equal((401L, 11L), (chosen!.Id, chosen.CustomerId));
+        Assert.Equal(260m, (await Api().GetOrderDetailAsync(401)).Expenses.Single(expense => expense.Name == "客户现场对账差旅").Amount);
     });
 
     private static List<OrderItem> Rows(OrderManagementPage page) => Ui.Field<List<OrderItem>>(page, "_rows");

@@ -6,7 +6,7 @@ namespace IntegratedManagement.Client.Tests;
 /// <summary>
 /// The salary pages (settlement, wage configuration, payroll and pay statements) created as
 /// MainForm creates them, with a ClientApi pointed at the stand-in, signed in behind the licence
-/// check. Each test works on a month or role of its own in the stand-in's seed (salary.json).
+/// check; the payroll's pay and the pay statements' cards are reached from the side bar's routes. Each test works on a month or role of its own in the stand-in's seed (salary.json).
 /// Dialogs and message boxes are answered from a timer while they are up.
 /// </summary>
 [Collection("WinForms")]
@@ -271,7 +271,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     }
 
     [Fact]
-    public void Payroll_approves_a_row_and_pays_an_approved_one_from_an_account_but_never_a_zero_net_one()
+    public void Payroll_approves_a_row()
     {
         OnUi(() =>
         {
@@ -282,18 +282,28 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             SelectPayroll(page, 4951);
             Answering([Yes("aZg")], () => Button(page, "aZJ").PerformClick());
             Until(() => Rows<SalaryWorkspace.PayrollRow>(page).Single(row => row.Id == 4951).Status == "YY");
-
-            SelectPayroll(page, 4952, 4954);
-            Assert.False(Button(page, "BGK").Enabled);
-            SelectPayroll(page, 4952);
-            Answering([Dialog("BGK", "BGk", dialog =>
-            {
-                var accounts = Input<ComboBox>(dialog, "BGl");
-                accounts.SelectedItem = accounts.Items.Cast<SalaryWorkspace.SalaryAccount>().Single(account => account.Name == "现金");
-            })], () => Button(page, "BGK").PerformClick());
-            Until(() => Rows<SalaryWorkspace.PayrollRow>(page).Single(row => row.Id == 4952).PaymentStatus == "Wo");
         });
     }
+
+    [Fact]
+    public void Payroll_pays_an_approved_row_from_an_account_on_its_write_route_but_never_a_zero_net_one() => Ui.Run(async () =>
+    {
+        // The write route opens the cashier's page: it pays, and edits nothing else.
+        var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollWritePath);
+        Month(page, 2026, 5);
+        Until(() => Rows<SalaryWorkspace.PayrollRow>(page).Count == 4);
+        Assert.False(Button(page, "azR").Visible);
+
+        SelectPayroll(page, 4952, 4954);
+        Assert.False(Button(page, "BGK").Enabled);
+        SelectPayroll(page, 4952);
+        Answering([Dialog("BGK", "BGk", dialog =>
+        {
+            var accounts = Input<ComboBox>(dialog, "BGl");
+            accounts.SelectedItem = accounts.Items.Cast<SalaryWorkspace.SalaryAccount>().Single(account => account.Name == "现金");
+        })], () => Button(page, "BGK").PerformClick());
+        Until(() => Rows<SalaryWorkspace.PayrollRow>(page).Single(row => row.Id == 4952).PaymentStatus == "Wo");
+    });
 
     [Fact]
     public void Payroll_objection_needs_a_reason_which_the_row_then_carries()
@@ -353,28 +363,28 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     }
 
     [Fact]
-    public void A_pay_statement_is_edited_with_a_manual_line_and_released()
+    public void A_pay_statement_is_edited_with_a_manual_line_and_released_from_its_card_in_the_list() => Ui.Run(async () =>
     {
-        OnUi(() =>
+        var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath);
+        Month(page, 2026, 7);
+        Until(() => Loaded(page, "2026-07"));
+        Click(page, "alJ");
+        Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ2azqGR4000.00", StringComparison.Ordinal)));
+        // The list is as tall as its cards, so each card shows in full.
+        var list = Ui.Field<Panel>(page, "_statementList");
+        Assert.All(list.Controls.Cast<Control>(), card => Assert.True(list.ClientRectangle.Contains(card.Bounds), $"card {card.Bounds} outside the list {list.ClientRectangle}"));
+
+        Answering([Dialog("BGx李销售", "Ix", dialog =>
         {
-            using var page = Open(new PayrollPage(SignedIn(), 4801, false));
-            Month(page, 2026, 7);
-            Until(() => Loaded(page, "2026-07"));
-            Click(page, "alJ");
-            Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ2azqGR4000.00", StringComparison.Ordinal)));
+            var line = ((System.Collections.IList)All(dialog).OfType<DataGridView>().Single().DataSource)[2];
+            Set(line, "Name", "加班补贴");
+            Set(line, "Amount", 500m);
+        })], () => Card(page, "aWg").PerformClick());
+        Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ3azqGR4500.00", StringComparison.Ordinal)));
 
-            Answering([Dialog("BGx李销售", "Ix", dialog =>
-            {
-                var line = ((System.Collections.IList)All(dialog).OfType<DataGridView>().Single().DataSource)[2];
-                Set(line, "Name", "加班补贴");
-                Set(line, "Amount", 500m);
-            })], () => Card(page, "aWg").PerformClick());
-            Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ3azqGR4500.00", StringComparison.Ordinal)));
-
-            Answering([Yes("BGQ")], () => Card(page, "aZJ").PerformClick());
-            Until(() => All(page).OfType<Label>().Any(label => label.Text == "aIS"));
-        });
-    }
+        Answering([Yes("BGQ")], () => Card(page, "aZJ").PerformClick());
+        Until(() => All(page).OfType<Label>().Any(label => label.Text == "aIS"));
+    });
 
     [Fact]
     public void A_pay_statement_prints_to_an_html_page()

@@ -61,8 +61,10 @@ internal static class ClientMenuCatalog
     internal const string SalaryWritePath = SalaryPath + DataRoutes.WriteSuffix;
     internal const string SalaryConfigPath = "/salary/config";
     internal const string PayrollPath = "/payroll";
+    internal const string PayrollWritePath = PayrollPath + DataRoutes.WriteSuffix;
     internal const string LegacyPayrollPath = "/wages/list";
     internal const string InventoryPath = "/inventory";
+    internal const string InventoryWritePath = InventoryPath + DataRoutes.WriteSuffix;
     internal const string LegacyAssetInventoryPath = "/asset/inventory";
     internal const string LegacyProcurementListPath = "/procurement/list";
     internal const string AttendanceManagementPath = "/attendance/manage";

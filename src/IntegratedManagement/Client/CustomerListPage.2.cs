@@ -111,8 +111,14 @@ internal sealed partial class CustomerListPage : UserControl
         add.FlatAppearance.BorderSize = 0;
         heading.Controls.AddRange([title, subtitle, add, export, import, template]);
         // Sets the add button's left edge to leave room for the export and import button widths
-        // plus 32 pixels.
-        heading.Resize += (_, _) => add.Left = heading.Width - add.Width - export.Width - import.Width - 32;
+        // plus 32 pixels; export and import follow it 8 pixels apart, and the template goes before it.
+        heading.Resize += (_, _) =>
+        {
+            add.Left = heading.Width - add.Width - export.Width - import.Width - 32;
+            export.Location = new Point(add.Right + 8, add.Top);
+            import.Location = new Point(export.Right + 8, add.Top);
+            template.Location = new Point(add.Left - template.Width - 8, add.Top);
+        };
         var filters = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,

@@ -196,8 +196,7 @@ internal sealed partial class CustomerListPage : UserControl
 
     private async Task ScrollActionsAsync(int index)
     {
-        // Only indexes 0..2 are valid, mapping to column offsets 0, 7 and 14. These match the
-        // column ranges handled in CellContentClick.
+        // Only indexes 0..2 are valid, mapping to column offsets 0, 7 and 14.
         if (index is < 0 or > 2)
             return;
         int offset = index * 7;
@@ -397,10 +396,9 @@ internal sealed partial class CustomerListPage : UserControl
             {
                 await _api.InvokeProtectedAsync(async () =>
                 {
-                    // The clicked column decides the action. Columns 0-6 edit, columns 7-13 open
-                    // the detail dialog, and columns 14 and up go through the detail loop with a
-                    // claim step.
-                    if (e.ColumnIndex >= 0 && e.ColumnIndex < 7)
+                    // The clicked column decides the action. Column 0 edits, column 1 opens the
+                    // detail dialog, and column 2 goes through the detail loop with a claim step.
+                    if (e.ColumnIndex == 0)
                     {
                         var dialog = CreateDetailDialog(customer.Id, true);
                         using var ownedDialog = dialog;
@@ -415,14 +413,14 @@ internal sealed partial class CustomerListPage : UserControl
                             await LoadDataAsync();
                         }
                     }
-                    else if (e.ColumnIndex is >= 7 and < 14)
+                    else if (e.ColumnIndex == 1)
                     {
                         using var dialog = CreateDetailDialog(customer.Id);
                         dialog.Shown += async(_,_)=>{ await Task.Delay(120); dialog.C(); };
                         if (dialog.ShowDialog(this) == DialogResult.OK)
                             await LoadDataAsync();
                     }
-                    else if (e.ColumnIndex >= 14)
+                    else if (e.ColumnIndex == 2)
                     {
                         using var popup = CreateDetailDialog(customer.Id);
                         popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.A.Text = CS74.s9e(); };

@@ -22,7 +22,8 @@ internal sealed partial class CustomerListPage : UserControl
     /// <summary>The filters as they stand, for the grid query and the export.</summary>
     private CustomerListQuery BuildQuery() => new(
         _keyword.Text.Trim(),
-        _level.SelectedIndex > 0 ? _level.Text : string.Empty,
+        // The level combo lists the levels A to D in order; the customer form stores the letter.
+        _level.SelectedIndex > 0 ? "ABCD"[_level.SelectedIndex - 1].ToString() : string.Empty,
         _bookkeeping.SelectedIndex switch { 1 => true, 2 => false, _ => null },
         _taxLevel.SelectedIndex > 0 ? _taxLevel.Text : null,
         _createdStart.Checked ? _createdStart.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,

@@ -214,17 +214,17 @@ internal sealed partial class MainForm : Form
         }
         else if (path is ClientMenuCatalog.ExpenseRecordsPath or ClientMenuCatalog.LegacyReimbursementPath)
         {
-            // Only the request view refreshes notifications; the balance and prepaid views built
-            // below do not.
-            page = new ExpenseRequestsPage(_api, "申请") { RefreshNotifications = () => LoadSessionAsync(true) };
+            // Only the accounting view (requests) refreshes notifications; the finance (balance
+            // flow: pay, export) and approval (prepaid claims) views built below do not.
+            page = new ExpenseRequestsPage(_api, "accounting") { RefreshNotifications = () => LoadSessionAsync(true) };
         }
         else if (path is ClientMenuCatalog.BalancePath or ClientMenuCatalog.LegacyAccountBalancePath)
         {
-            page = new ExpenseRequestsPage(_api, "余额流水");
+            page = new ExpenseRequestsPage(_api, "finance");
         }
         else if (path is ClientMenuCatalog.PrepaidPath or ClientMenuCatalog.LegacyPrepayForAccountPath)
         {
-            page = new ExpenseRequestsPage(_api, "预存领取");
+            page = new ExpenseRequestsPage(_api, "approval");
         }
         else if (path == ClientMenuCatalog.ExpenseManagementPath)
         {
@@ -243,11 +243,11 @@ internal sealed partial class MainForm : Form
         {
             page = new SalaryConfigPage(_api);
         }
-        else if (path is ClientMenuCatalog.PayrollPath or ClientMenuCatalog.LegacyPayrollPath)
+        else if (path is ClientMenuCatalog.PayrollPath or ClientMenuCatalog.PayrollWritePath or ClientMenuCatalog.LegacyPayrollPath)
         {
             page = new PayrollPage(_api, _session.User.Id, path.EndsWith(DataRoutes.WriteSuffix, StringComparison.Ordinal));
         }
-        else if (path is ClientMenuCatalog.InventoryPath or ClientMenuCatalog.LegacyAssetInventoryPath or ClientMenuCatalog.LegacyProcurementListPath)
+        else if (path is ClientMenuCatalog.InventoryPath or ClientMenuCatalog.InventoryWritePath or ClientMenuCatalog.LegacyAssetInventoryPath or ClientMenuCatalog.LegacyProcurementListPath)
         {
             page = new InventoryPage(
                 _api,

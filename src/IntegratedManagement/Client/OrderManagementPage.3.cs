@@ -303,6 +303,7 @@ internal sealed partial class OrderManagementPage : UserControl
         if (read && _compactGrid && row.CanApprove) E(baa.dvb.aFm(), async () => { if (await Decision(row, true) == true) await Load(); }, default(Color?));
         if (_options?.CanManage ?? false) E(baa.dvb.aFN(), () => Allocate(row), default(Color?));
         E(baa.dvb.aFn(), () => Send(row), default(Color?));
+        E(ExpenseRequestText.NewRequestLabel.Text(), () => A(() => CreateExpenseRequestAsync(row)), default(Color?));
         E(baa.dvb.vQ(), () => Download(row), default(Color?));
         E(baa.dvb.aFO(), () => ExportOrder(row), default(Color?));
         // Reload only after the user confirms and the delete reports success.

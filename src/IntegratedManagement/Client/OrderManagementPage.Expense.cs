@@ -1,7 +1,7 @@
 namespace IntegratedManagement.Client;
 
-// Moved out of OrderManagementPage.11.cs unchanged: it opens ExpenseRequestEditor, which does not
-// compile yet (the expenses pages' file); this part joins the build when that editor does.
+// Moved out of OrderManagementPage.11.cs unchanged: an expense request for the order, in
+// ExpenseRequestEditor; the order menu offers it beside the ticket and the inventory operation.
 internal sealed partial class OrderManagementPage : UserControl
 {
     private async Task CreateExpenseRequestAsync(OrderManagement.OrderItem order)

@@ -845,6 +845,9 @@ internal sealed partial class PayrollPage : SalaryPage
             foreach (var statement in statements.AsEnumerable().Reverse())
                 _statementList.Controls.Add(StatementCard(statement));
         }
+        // The list is sized to hold every card, as the payroll table is sized to its rows, so the
+        // page scroll does the vertical scrolling.
+        _statementList.Height = _statementList.Padding.Vertical + _statementList.Controls.Cast<Control>().Sum(control => control.Height);
         _statementList.ResumeLayout(true);
     }
 
