@@ -153,10 +153,8 @@ internal partial class baa
         internal static string aKo() => nameof(aKo);
         internal static string aKp() => nameof(aKp);
         internal static string aQo() => nameof(aQo);
-        internal static string aVg() => nameof(aVg);
         internal static string aaJ() => "0.00"; // number format: agent level prices (parsed back from the text box) and the order export's amounts
         internal static string aVg() => "Phone"; // bound member: SystemWorkspace.AgentAccount.Phone (the agent grid)
-        internal static string aaJ() => nameof(aaJ);
         internal static string afF() => nameof(afF);
         internal static string ajY() => nameof(ajY);
         internal static string ajx() => nameof(ajx);

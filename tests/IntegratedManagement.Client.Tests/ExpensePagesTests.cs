@@ -110,7 +110,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         File.WriteAllText(file, "%PDF-1.4 receipt");
 
         // 申请 opens the accounting view, whose new request takes an uploaded attachment.
-        var page = await MainWindowTests.OpenFromSideBarAsync<ExpenseRequestsPage>(server, SignedIn(), ClientMenuCatalog.ExpenseRecordsPath);
+        var page = await MainWindowTests.OpenFromSideBarAsync<ExpenseRequestsPage>(server, server.SignedIn(), ClientMenuCatalog.ExpenseRecordsPath);
         // Its amount card shows the amount of every listed request, not of one.
         var amount = (await ServerRequestsAsync()).Sum(row => (decimal)row["amount"]!);
         Assert.Equal(ExpenseRequestText.Yuan.Text() + amount.ToString(ExpenseRequestText.MoneyFormat.Text()), Ui.Field<Label>(page, "_amount").Text);
