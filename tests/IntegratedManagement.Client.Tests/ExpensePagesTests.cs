@@ -116,12 +116,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         Assert.Equal(ExpenseRequestText.Yuan.Text() + amount.ToString(ExpenseRequestText.MoneyFormat.Text()), Ui.Field<Label>(page, "_amount").Text);
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
         {
-            var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
-            level1.SelectedItem = level1.Items.OfType<FinanceSubjectRow>().First(subject => Ui.Field<List<FinanceSubjectRow>>(editor, "_subjects").Any(child => child.ParentId == subject.Id));
-            var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
-            level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
-            Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = 128.5m;
-            Ui.Field<TextBox>(editor, "_purpose").Text = "差旅\"补贴\"";
+            Fill(editor, 128.5m, "差旅\"补贴\"");
             Ui.Answer<Form>(form => form.Text == "选择经费申请附件", dialog =>
             {
                 Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
@@ -221,6 +216,17 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     /// The state a sign-in leaves: the account the REST helpers need, and the admin's menus (which let
     /// it create expenses and requests), loaded as the main window loads them.
     /// </summary>
+    /// <summary>Fills a new request in the editor: a level-1 subject that has level-2 subjects, its first level-2 subject, the amount and the purpose.</summary>
+    internal static void Fill(ExpenseRequestEditor editor, decimal amount, string purpose)
+    {
+        var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
+        level1.SelectedItem = level1.Items.OfType<FinanceSubjectRow>().First(subject => Ui.Field<List<FinanceSubjectRow>>(editor, "_subjects").Any(child => child.ParentId == subject.Id));
+        var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
+        level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
+        Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = amount;
+        Ui.Field<TextBox>(editor, "_purpose").Text = purpose;
+    }
+
     private async Task<ClientApi> SignedInAsync()
     {
         var api = server.SignedIn();

@@ -272,12 +272,7 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Answer<ExpenseRequestEditor>(editor =>
         {
             chosen = Ui.Field<ExpenseFormCombo>(editor, "_order").SelectedItem as ExpenseOrderOption;
-            var level1 = Ui.Field<ExpenseFormCombo>(editor, "_level1");
-            level1.SelectedItem = level1.Items.OfType<FinanceSubjectRow>().First(subject => Ui.Field<List<FinanceSubjectRow>>(editor, "_subjects").Any(child => child.ParentId == subject.Id));
-            var level2 = Ui.Field<ExpenseFormCombo>(editor, "_level2");
-            level2.SelectedItem = level2.Items.OfType<FinanceSubjectRow>().First();
-            Ui.Field<ExpenseAmountInput>(editor, "_amount").Value = 260m;
-            Ui.Field<TextBox>(editor, "_purpose").Text = "客户现场对账差旅";
+            ExpensePagesTests.Fill(editor, 260m, "客户现场对账差旅");
             Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick();
         });
         await Ui.ClickAsync(page, "aFu", () => Ui.MenuItem("NewRequestLabel") is not null);

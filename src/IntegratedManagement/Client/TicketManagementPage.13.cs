@@ -238,7 +238,7 @@ internal sealed partial class TicketManagementPage : UserControl
             this._detail.Text = $"{(string.IsNullOrWhiteSpace(ticketDetail.OrderName) ? ticketDetail.SubjectName : ticketDetail.OrderName)}{baa.dvb.BDv()}{ticketDetail.Id}{baa.dvb.BDW()}{TicketManagementPage.TranslateCode(ticketDetail.Status)}{baa.dvb.BDw()}{ticketDetail.CustomerName}{baa.dvb.BDX()}{ticketDetail.CustomerId}{baa.dvb.BDx()}{ticketDetail.SubjectName}{baa.dvb.BDY()}{ticketDetail.OrderName}{baa.dvb.BDy()}{ticketDetail.SalesName}{baa.dvb.BDZ()}{ticketDetail.CreatedAt}{baa.dvb.BDz()}{ticketDetail.TotalCost.ToString(baa.dvb.Gr())}{baa.dvb.BdA()}{ticketDetail.Remark}";
             // Sub-tasks in any of these four statuses go to the completed grid. Except yields the
             // remainder in source order, minus duplicates.
-            List<TicketSubItem> completed = ticketDetail.SubTickets.Where(x => x.Status == baa.dvb.dJ() || x.Status == baa.dvb.YY() || x.Status == baa.dvb.aFG() || x.Status == baa.dvb.aFH()).ToList();
+            List<TicketSubItem> completed = ticketDetail.SubTickets.Where(IsSubItemFinished).ToList();
             List<TicketSubItem> active = ticketDetail.SubTickets.Except(completed).ToList();
             // Clearing DataSource first forces a rebind even if the same list instance is assigned
             // again.
