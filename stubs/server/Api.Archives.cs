@@ -508,7 +508,7 @@ public static partial class Api
 
     public static IResult ReportConfiguration(Store store)
     {
-        var user = store.All("users").FirstOrDefault();
+        var user = SignedInUser(store);
         return Ok(new JsonObject
         {
             ["categories"] = Array(store.All("reportCategories").OrderBy(row => Long(row, "sortOrder"))),

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// Attendance: the rule, check-in and check-out of the signed-in user (the store's first user; the
+/// Attendance: the rule, check-in and check-out of the signed-in user (see SignedInUser; the
 /// channel carries no session) over the SQL channel, a record's detail, and the monthly management
 /// view. Codes are the client's getters, each its own name: check types kf (in), Jv (out) and JM
 /// (leave), punch modes jX (office) and JX (field), statuses jx (normal), JL (late), Jl (early) and
@@ -140,7 +140,7 @@ public static partial class Api
         ["address"] = Inv.Text(row, "address"), ["remark"] = Inv.Text(row, "remark"), ["distanceMeters"] = Inv.Id(row, "distanceMeters") ?? 0
     };
 
-    static JsonObject CurrentUser(Store store) => store.All("users").First();
+    static JsonObject CurrentUser(Store store) => SignedInUser(store);
 
     static JsonObject Employee(Store store, long? id) => store.Find("attendanceEmployees", id ?? 0) ?? new JsonObject();
 

@@ -41,11 +41,12 @@ public static partial class Api
     /// <summary>
     /// The last sign-in step (the client's path <c>gl</c>): the user's token, names and role, and the session's menus (the
     /// stored menu tree, as <c>desktop.menus</c> lists it), which the service-archive hub reads. The server seals it with the
-    /// session secret of the lease handshake, which the stand-in refuses, so it answers the contents unsealed.
+    /// session secret of the lease handshake, which the stand-in refuses, so it answers the contents unsealed. The user is the
+    /// stand-in's signed-in user from then on (<see cref="SignedInUser"/>).
     /// </summary>
     public static IResult LoginToken(Store store, JsonObject body) =>
         FindUser(store, body["username"]?.GetValue<string>()) is { } user && user["password"]?.GetValue<string>() == body["password"]?.GetValue<string>()
-            ? Results.Json(new JsonObject { ["code"] = 0, ["message"] = "ok", ["nonce"] = Guid.NewGuid().ToString("N"), ["data"] = new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["userId"] = user["id"]!.GetValue<long>(), ["organizationId"] = store.All("organizations").FirstOrDefault()?["id"]?.GetValue<long>() ?? 0, ["realname"] = user["name"]?.GetValue<string>(), ["username"] = user["username"]!.GetValue<string>(), ["effective"] = new JsonArray(), ["cores"] = Array(store.All("menus")), ["roleId"] = user["roleId"]?.GetValue<long>() } })
+            ? Results.Json(new JsonObject { ["code"] = 0, ["message"] = "ok", ["nonce"] = Guid.NewGuid().ToString("N"), ["data"] = new JsonObject { ["token"] = Guid.NewGuid().ToString("N"), ["userId"] = store.SignedInId = user["id"]!.GetValue<long>(), ["organizationId"] = store.All("organizations").FirstOrDefault()?["id"]?.GetValue<long>() ?? 0, ["realname"] = user["name"]?.GetValue<string>(), ["username"] = user["username"]!.GetValue<string>(), ["effective"] = new JsonArray(), ["cores"] = Array(store.All("menus")), ["roleId"] = user["roleId"]?.GetValue<long>() } })
             : Results.Json(new JsonObject { ["code"] = 401, ["message"] = "wrong user name or password" }, statusCode: 401);
 
     /// <summary>The organisation the account belongs to.</summary>
@@ -64,6 +65,9 @@ public static partial class Api
         string.IsNullOrWhiteSpace(kind)
             ? Results.Json(new JsonObject { ["code"] = 400, ["message"] = "kind is required" }, statusCode: 400)
             : Ok(Array(store.All("inventoryLookups").Where(row => row["kind"]?.GetValue<string>() == kind && (string.IsNullOrEmpty(keyword) || row["name"]!.GetValue<string>().Contains(keyword, StringComparison.OrdinalIgnoreCase)))));
+
+    /// <summary>The signed-in user: the one the last login token was answered for, else (before any sign-in) the first stored user.</summary>
+    public static JsonObject SignedInUser(Store store) => store.Find("users", store.SignedInId) ?? store.All("users").First();
 
     static JsonObject? FindUser(Store store, string? username) =>
         store.All("users").FirstOrDefault(user => string.Equals(user["username"]?.GetValue<string>(), username, StringComparison.OrdinalIgnoreCase));

@@ -8,7 +8,7 @@ namespace StandIn.Server;
 /// The customer pages' answers, read from and written to the stored customers and the customer*
 /// collections, in the shapes the client reads: the request-builder family's bare objects under
 /// the key names of its hidden-string getters (each its own name), the common envelope for the
-/// REST helpers. The stand-in signs in one user at a time: claims go to the first stored user, and
+/// REST helpers. The stand-in signs in one user at a time: claims go to the signed-in user, and
 /// the detail grants the rights of the "customerRights" setting.
 /// </summary>
 public static partial class Api
@@ -78,7 +78,7 @@ public static partial class Api
             return NotFound("customers", id);
         if (Long(customer, "managerId") != 0)
             return Results.Json(new { code = 409, message = $"customers {id} already has a manager" }, statusCode: 409);
-        var user = store.All("users").First();
+        var user = SignedInUser(store);
         return Ok(store.Update("customers", id, new JsonObject { ["managerId"] = user["id"]?.DeepClone(), ["managerName"] = user["name"]?.DeepClone() }));
     }
 

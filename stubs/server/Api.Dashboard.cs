@@ -99,7 +99,7 @@ public static partial class Api
     public static IResult CreateAnnouncement(Store store, JsonObject args) =>
         string.IsNullOrWhiteSpace(LogiRow.Text(args, "title"))
             ? SqlError(400, "title is required")
-            : SqlOk(new JsonObject { ["id"] = Long(store.Add("announcements", new JsonObject { ["title"] = LogiRow.Text(args, "title"), ["content"] = LogiRow.Text(args, "content"), ["createdBy"] = store.All("users").FirstOrDefault()?["name"]?.DeepClone(), ["createdAt"] = Now(), ["isRead"] = false }), "id") });
+            : SqlOk(new JsonObject { ["id"] = Long(store.Add("announcements", new JsonObject { ["title"] = LogiRow.Text(args, "title"), ["content"] = LogiRow.Text(args, "content"), ["createdBy"] = SignedInUser(store)["name"]?.DeepClone(), ["createdAt"] = Now(), ["isRead"] = false }), "id") });
 
     public static IResult UpdateAnnouncement(Store store, JsonObject args) =>
         string.IsNullOrWhiteSpace(LogiRow.Text(args, "title")) ? SqlError(400, "title is required")

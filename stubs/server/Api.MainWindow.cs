@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The main window's answers: the profile of the signed-in user (the store's first user), avatars
+/// The main window's answers: the profile of the signed-in user (SignedInUser), avatars
 /// kept in memory as uploaded, the software releases of seed/shell.json (an update is available
 /// when a release's version is above the version it reports as current) and the server update
 /// requests, kept as rows.
@@ -12,7 +12,7 @@ public static partial class Api
 {
     static readonly Dictionary<string, (byte[] Bytes, string Type)> Avatars = new(StringComparer.OrdinalIgnoreCase);
 
-    static JsonObject ProfileUser(Store store) => store.All("users").First();
+    static JsonObject ProfileUser(Store store) => SignedInUser(store);
 
     public static JsonObject Profile(Store store)
     {

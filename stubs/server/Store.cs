@@ -16,6 +16,9 @@ public sealed class Store
 
     public JsonObject Settings { get; private set; } = new();
 
+    /// <summary>The user the last login token was answered for (the stand-in signs in one user at a time).</summary>
+    public long SignedInId { get; set; }
+
     public static Store Load(string folder)
     {
         var store = new Store();
