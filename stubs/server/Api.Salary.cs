@@ -7,7 +7,8 @@ namespace StandIn.Server;
 /// The salary pages in the common envelope: settlement by month and kind ("salaryOrders",
 /// "salarySales", "salaryEmployees"), wage configuration per role ("salaryRoles",
 /// "salaryRoleConfigs"), payroll and pay statements ("payrollRows", "payrollStatements",
-/// "salaryAccounts"). The user's rights are the "salaryRights" setting. Kinds, actions and
+/// "salaryAccounts"). The signed-in user's rights are those its role has in the "salaryRights"
+/// setting (by role id; a role not listed has none). Kinds, actions and
 /// statuses are the client's own values (hidden-string getters, each its own name): orders wait in
 /// store as "aIn" (or "aIp" once returned), are submitted "aIo" or adjusted "aIP", and end
 /// "Approved" or "Closed"; payroll rows are pending "dI", confirmed "Yx", objected "aIO",
@@ -33,7 +34,7 @@ public static partial class Api
 
     public static IResult Settlement(Store store, string month, string kind) => Ok(new JsonObject
     {
-        ["userId"] = SalaryData.Right(store, "userId"), ["canAudit"] = SalaryData.Right(store, "canAudit"),
+        ["userId"] = SalaryData.Id(SignedInUser(store)), ["canAudit"] = SalaryData.Right(store, "canAudit"),
         ["canManage"] = SalaryData.Right(store, "canManage"), ["canEditPeriod"] = SalaryData.Right(store, "canEditPeriod"),
         ["orders"] = Array(store.All("salaryOrders").Where(order => SalaryData.Text(order, "month") == month && SalaryData.Text(order, "kind") == kind))
     });
@@ -72,7 +73,7 @@ public static partial class Api
             if (!step.From.Contains(SalaryData.Text(order, "status")))
                 return SalaryData.Refuse(409, $"order {SalaryData.Id(order)} is {SalaryData.Text(order, "status")}");
             // Without the audit right only one's own orders can be submitted, by a manager.
-            if (!SalaryData.Can(store, "canAudit") && (action != "aGb" || !SalaryData.Can(store, "canManage") || SalaryData.Id(order, "userId") != SalaryData.Id(store.Settings["salaryRights"]!.AsObject(), "userId")))
+            if (!SalaryData.Can(store, "canAudit") && (action != "aGb" || !SalaryData.Can(store, "canManage") || SalaryData.Id(order, "userId") != SalaryData.Id(SignedInUser(store))))
                 return SalaryData.Refuse(403, "no right to " + action);
             if (line["amount"] is not null && SalaryData.Money(line, "amount") < 0 && SalaryData.Text(order, "kind") != "aXb")
                 return SalaryData.Refuse(400, "the amount cannot be negative");
@@ -101,7 +102,7 @@ public static partial class Api
             return NotFound("salaryOrders", SalaryData.Id(body));
         if (SalaryData.Text(order, "kind") != "BAj")
             return SalaryData.Refuse(400, "not a bookkeeping order");
-        var own = SalaryData.Can(store, "canManage") && SalaryData.Id(order, "managerId") == SalaryData.Id(store.Settings["salaryRights"]!.AsObject(), "userId");
+        var own = SalaryData.Can(store, "canManage") && SalaryData.Id(order, "managerId") == SalaryData.Id(SignedInUser(store));
         if (!SalaryData.Can(store, "canAudit") && !own)
             return SalaryData.Refuse(403, "not your order");
         JsonObject changes;
@@ -228,7 +229,7 @@ public static partial class Api
         }
         if (month.FirstOrDefault(row => SalaryData.Id(row, "userId") == SalaryData.Id(body, "userId")) is not { } target)
             return SalaryData.Refuse(404, $"no payroll of user {SalaryData.Id(body, "userId")} in {SalaryData.Text(body, "month")}");
-        var own = SalaryData.Id(target, "userId") == SalaryData.Id(store.Settings["salaryRights"]!.AsObject(), "userId");
+        var own = SalaryData.Id(target, "userId") == SalaryData.Id(SignedInUser(store));
         if (action is not ("aZi" or "aZj" or "aIO"))
             return SalaryData.Refuse(400, $"unknown action {action}");
         if (!SalaryData.Can(store, "canAudit") && (action == "aZi" || !own))
@@ -248,7 +249,10 @@ public static partial class Api
     public static IResult StatementLines(Store store, long id) =>
         store.Find("payrollStatements", id) is { } statement ? Ok(statement["lines"]?.DeepClone() ?? new JsonArray()) : NotFound("payrollStatements", id);
 
-    /// <summary>Replaces a statement's lines; its amount and count follow them.</summary>
+    /// <summary>
+    /// Replaces a statement's lines; its amount and count follow them. A line keeps the stored
+    /// values of the fields the client sends blank (its editor holds none of them).
+    /// </summary>
     public static IResult SaveStatement(Store store, JsonObject body)
     {
         if (!SalaryData.Can(store, "canAudit"))
@@ -257,10 +261,14 @@ public static partial class Api
             return NotFound("payrollStatements", SalaryData.Id(body));
         if (SalaryData.Text(statement, "status") == "YY")
             return SalaryData.Refuse(409, "the statement is confirmed");
-        var lines = (body["rows"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+        var lines = (body["rows"] as JsonArray ?? []).OfType<JsonObject>().Select(line => line.DeepClone().AsObject()).ToList();
+        foreach (var line in lines)
+            if ((statement["lines"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(saved => SalaryData.Id(saved) == SalaryData.Id(line)) is { } stored)
+                foreach (var key in new[] { "paymentDate", "orderDate", "completedDate", "salesName", "bookkeepingCount" }.Where(key => SalaryData.Text(line, key).Length == 0 && SalaryData.Money(line, key) == 0))
+                    line[key] = stored[key]?.DeepClone();
         return Ok(store.Update("payrollStatements", SalaryData.Id(statement), new JsonObject
         {
-            ["lines"] = Array(lines.Select(line => line.DeepClone().AsObject())), ["amount"] = lines.Sum(line => SalaryData.Money(line, "amount")), ["count"] = lines.Count
+            ["lines"] = Array(lines), ["amount"] = lines.Sum(line => SalaryData.Money(line, "amount")), ["count"] = lines.Count
         }));
     }
 
@@ -324,9 +332,10 @@ public static partial class Api
     /// <summary>Field readers and rules of the salary rows.</summary>
     static class SalaryData
     {
-        public static JsonNode? Right(Store store, string key) => store.Settings["salaryRights"]?[key]?.DeepClone();
+        public static JsonNode? Right(Store store, string key) => Can(store, key);
 
-        public static bool Can(Store store, string key) => store.Settings["salaryRights"]?[key]?.GetValue<bool>() == true;
+        /// <summary>A right of the signed-in user's role in the "salaryRights" setting.</summary>
+        public static bool Can(Store store, string key) => store.Settings["salaryRights"]?[$"{Id(SignedInUser(store), "roleId")}"]?[key]?.GetValue<bool>() == true;
 
         public static string Text(JsonObject row, string key) => row[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
 

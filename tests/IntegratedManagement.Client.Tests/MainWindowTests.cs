@@ -236,9 +236,9 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
     /// <summary>The main window as Program opens it after a sign-in, once its side bar and first page are in.</summary>
     private Task<MainForm> OpenAsync() => OpenAsync(server, SignedIn());
 
-    private static async Task<MainForm> OpenAsync(StandInServer server, ClientApi api)
+    private static async Task<MainForm> OpenAsync(StandInServer server, ClientApi api, string username = "admin", string password = "admin123")
     {
-        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
+        var form = new MainForm(api, await server.SessionAsync(api, username, password)) { ShowInTaskbar = false };
         form.Show();
         // The start ends with the dashboard's first load (its time of update shows).
         await DashUi.Until(() => form.IsDisposed || Page(form) is DashboardPage page && DashUi.Field<Label>(page, "_updated").Text.Length > 0);
@@ -247,13 +247,13 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
 
     /// <summary>
     /// The page a side bar button opens, for the tests of the other pages: the main window opened
-    /// with the api (signed in as MainWindow's are), then its menu button's route. The security
+    /// with the api (signed in as MainWindow's are, or as the given stored user), then its menu button's route. The security
     /// check is stopped: the stand-in refuses its handshake, so it would close the window within 30
     /// to 90 seconds (the test above covers that).
     /// </summary>
-    internal static async Task<T> OpenFromSideBarAsync<T>(StandInServer server, ClientApi api, string path) where T : Control
+    internal static async Task<T> OpenFromSideBarAsync<T>(StandInServer server, ClientApi api, string path, string username = "admin", string password = "admin123") where T : Control
     {
-        var form = await OpenAsync(server, api);
+        var form = await OpenAsync(server, api, username, password);
         DashUi.Field<System.Windows.Forms.Timer>(form, "_accessHeartbeatTimer").Stop();
         return (T)await OpenMenuAsync(form, path);
     }

@@ -394,6 +394,47 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     });
 
     [Fact]
+    public void A_saved_pay_statement_keeps_its_lines_dates_and_sales_name() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath);
+        Month(page, 2026, 8);
+        Until(() => Loaded(page, "2026-08"));
+        Click(page, "tE");
+        Until(() => All(page).OfType<Label>().Any(label => label.Text == "赵记账"));
+
+        Answering([Dialog("BGx赵记账", "Ix", dialog => Set(((System.Collections.IList)All(dialog).OfType<DataGridView>().Single().DataSource)[0], "Remarks", "已核"))],
+            () => Card(page, "azR").PerformClick());
+
+        Until(() => Grids(page).SelectMany(grid => grid.Rows.Cast<DataGridViewRow>()).Any(row => Equals(row.Cells[6].Value, "已核")));
+        var saved = Grids(page).SelectMany(grid => grid.Rows.Cast<DataGridViewRow>()).Single(row => Equals(row.Cells[6].Value, "已核"));
+        Assert.Equal(["李销售", "2026-08-06"], new[] { saved.Cells[3].Value, saved.Cells[4].Value });
+    });
+
+    [Fact]
+    public void The_employee_confirms_and_rejects_their_own_released_statements_from_their_cards() => Ui.Run(async () =>
+    {
+        try
+        {
+            // Signed in as the stored employee 李销售, whose role does not audit.
+            var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath, "lixiaoshou", "lixiaoshou1");
+            Month(page, 2026, 9);
+            Until(() => Loaded(page, "2026-09"));
+            Click(page, "alJ");
+            Answering([Yes("BGQ")], () => Card(page, "aDq").PerformClick());
+            Until(() => All(page).OfType<Label>().Any(label => label.Text == "YY"));
+
+            Click(page, "tE");
+            Answering([Dialog("BGo", "aUV", dialog => Input<TextBox>(dialog, "aza").Text = "金额不对")], () => Card(page, "aZk").PerformClick());
+            Until(() => All(page).OfType<Label>().Any(label => label.Text == "aIO"));
+        }
+        finally
+        {
+            // The other tests act as the admin, who signs in again.
+            await server.SessionAsync(SignedIn());
+        }
+    });
+
+    [Fact]
     public void A_pay_statement_prints_to_an_html_page()
     {
         OnUi(() =>
