@@ -6,16 +6,13 @@ namespace StandIn.Server;
 public static partial class Api
 {
     /// <summary>
-    /// The client names the statuses it filters by with its own keys (StatusAll, StatusPending ...),
-    /// the seed and the approve/pay steps with plain words (pending, paid ...): a status filter
-    /// matches a row whose status is the same word with or without the "Status" prefix, in any
-    /// case, and the "all" status matches every row.
+    /// The client filters by the statuses that the seed and the approve/pay steps store (pending, paid ...), and by its
+    /// own key StatusAll for every row: a status filter matches a row of the same status, StatusAll (or none) every row.
     /// </summary>
     public static bool ExpenseStatusIs(JsonObject row, JsonObject filter)
     {
-        static string Word(string? status) => (status ?? "").StartsWith("Status", StringComparison.Ordinal) ? status![6..] : status ?? "";
-        var wanted = Word(FieldText(filter, "status"));
-        return wanted.Length == 0 || wanted.Equals("all", StringComparison.OrdinalIgnoreCase) || Word(FieldText(row, "status")).Equals(wanted, StringComparison.OrdinalIgnoreCase);
+        var wanted = FieldText(filter, "status") ?? "";
+        return wanted is "" or "StatusAll" || FieldText(row, "status") == wanted;
     }
 
     /// <summary>The amount of all the requests that match a list request's filters, which the list answers beside its page.</summary>

@@ -94,6 +94,23 @@ public static partial class Api
     }
 
     /// <summary>
+    /// A new expense request as saved: pending, with its subject's name, the signed-in user as its applicant, and
+    /// the rights to approve, edit and delete it (unless it is sent otherwise).
+    /// </summary>
+    public static JsonObject NewExpenseRequest(Store store, JsonObject body)
+    {
+        var user = SignedInUser(store);
+        body["status"] = "pending";
+        body["subjectName"] = store.Find("financeSubjects", LogiRow.Num(body, "subjectId"))?["name"]?.DeepClone() ?? "";
+        body["applicantId"] = user["id"]?.DeepClone();
+        body["applicantName"] = user["name"]?.DeepClone();
+        body["canApprove"] ??= true;
+        body["canEdit"] ??= true;
+        body["canDelete"] ??= true;
+        return body;
+    }
+
+    /// <summary>
     /// An expense request's approval (approved/rejected, with the comment) or payment. A reviewed
     /// request may not be approved again (canApprove); an approved one may be paid (canPay) once.
     /// </summary>
@@ -101,7 +118,7 @@ public static partial class Api
     {
         var id = LogiRow.Num(body, "requestId");
         var changes = payment
-            ? new JsonObject { ["status"] = "paid", ["paymentAccountId"] = body["accountId"]?.DeepClone(), ["paymentDate"] = body["date"]?.DeepClone(), ["paymentVouchers"] = body["vouchersJson"]?.DeepClone(), ["canPay"] = false }
+            ? new JsonObject { ["status"] = "paid", ["paymentAccountId"] = body["accountId"]?.DeepClone(), ["paymentAccountName"] = store.Find("financeAccounts", LogiRow.Num(body, "accountId"))?["name"]?.DeepClone() ?? "", ["paymentDate"] = body["date"]?.DeepClone(), ["paymentVouchers"] = body["vouchersJson"]?.DeepClone(), ["canPay"] = false }
             : new JsonObject { ["status"] = body["status"]?.DeepClone(), ["approvalComment"] = body["comment"]?.DeepClone(), ["canApprove"] = false, ["canPay"] = ExpenseStatusIs(body, new JsonObject { ["status"] = "approved" }) };
         return LogiChange(store, "expenseRequests", id, changes);
     }

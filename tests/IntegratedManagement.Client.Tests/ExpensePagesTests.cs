@@ -35,8 +35,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         await page.OpenDetailAsync(id);
         var detail = Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName")!;
         Assert.NotNull(Ui.Find<Label>(detail, label => label.Text == "参会报名费"));
-        Assert.Null(Ui.Find<Button>(detail, button => button.Text == "DeleteLabel"));
-        await Ui.ClickAsync(detail, "ApproveLabel", async () => await ServerStatusAsync(id) == "StatusApproved");
+        await Ui.ClickAsync(detail, "ApproveLabel", async () => await ServerStatusAsync(id) == "approved");
         await Ui.Until(() => Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName") is null);
     });
 
@@ -114,9 +113,11 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         // Its amount card shows the amount of every listed request, not of one.
         var amount = (await ServerRequestsAsync()).Sum(row => (decimal)row["amount"]!);
         Assert.Equal(ExpenseRequestText.Yuan.Text() + amount.ToString(ExpenseRequestText.MoneyFormat.Text()), Ui.Field<Label>(page, "_amount").Text);
+        string? subject = null, paidFrom = null;
         Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level1").Items.Count > 0).ContinueWith(_ =>
         {
             Fill(editor, 128.5m, "差旅\"补贴\"");
+            subject = ((FinanceSubjectRow)Ui.Field<ExpenseFormCombo>(editor, "_level2").SelectedItem).Name;
             Ui.Answer<Form>(form => form.Text == "选择经费申请附件", dialog =>
             {
                 Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
@@ -132,6 +133,10 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         var id = (long)created["id"]!;
         Assert.Equal(128.5m, (decimal)created["amount"]!);
         Assert.Contains(Path.GetFileName(file), (string?)created["attachments"]);
+        // The list names its subject and applicant (the signed-in user) and offers its edit and delete.
+        await Ui.Until(() => Rows(page).Any(row => row.Id == id));
+        var listed = Rows(page).Single(row => row.Id == id);
+        Assert.Equal((subject, "管理员", true, true), (listed.SubjectName, listed.ApplicantName, listed.CanEdit, listed.CanDelete));
 
         // 预存领取 opens the approval view: the middle of its three actions approves.
         page = (ExpenseRequestsPage)await MainWindowTests.OpenSideBarMenuAsync(page, ClientMenuCatalog.PrepaidPath);
@@ -141,7 +146,7 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
             Ui.Find<Button>(form, button => button.Text == "ConfirmAction")!.PerformClick();
         });
         ClickAction(page, id, width => width / 2);
-        await Ui.Until(async () => await ServerStatusAsync(id) == "StatusApproved");
+        await Ui.Until(async () => await ServerStatusAsync(id) == "approved");
         Assert.Equal("同意报销", (string?)(await ServerRequestAsync(id))!["approvalComment"]);
 
         // 余额流水 opens the finance view: the right half of the action exports, the left half pays.
@@ -165,10 +170,33 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         {
             var account = Ui.Find<ComboBox>(dialog)!;
             account.SelectedItem = account.Items.Cast<FinanceAccountRow>().First();
+            paidFrom = ((FinanceAccountRow)account.SelectedItem).Name;
             Ui.Find<Button>(dialog, button => button.Text == "SavePaymentLabel")!.PerformClick();
         });
         ClickAction(page, id, _ => 5);
         await Ui.Until(async () => await ServerStatusAsync(id) == "paid");
+        // The paid request names its account in the requests list.
+        page = (ExpenseRequestsPage)await MainWindowTests.OpenSideBarMenuAsync(page, ClientMenuCatalog.ExpenseRecordsPath);
+        await Ui.Until(() => Rows(page).Any(row => row.Id == id && row.PaymentAccountName == paidFrom));
+    });
+
+    [Fact]
+    public void A_new_pending_request_is_edited_and_deleted_from_the_accounting_views_action_cell() => Ui.Run(async () =>
+    {
+        var id = await AddRequestAsync("会务茶歇", new JsonObject());
+        var page = await MainWindowTests.OpenFromSideBarAsync<ExpenseRequestsPage>(server, server.SignedIn(), ClientMenuCatalog.ExpenseRecordsPath);
+
+        // The left half of the action cell edits, the right half deletes once the question is answered yes.
+        Ui.Answer<ExpenseRequestEditor>(editor => Ui.Until(() => Ui.Field<ExpenseFormCombo>(editor, "_level2").SelectedItem is not null).ContinueWith(_ =>
+        {
+            Ui.Field<TextBox>(editor, "_purpose").Text = "会务茶歇（改）";
+            Ui.Find<Button>(editor, button => button.Text == "保存")!.PerformClick();
+        }, TaskScheduler.FromCurrentSynchronizationContext()));
+        ClickAction(page, id, _ => 5);
+        await Ui.Until(async () => (string?)(await ServerRequestAsync(id))!["purpose"] == "会务茶歇（改）");
+        Ui.Answer<Form>(Ui.IsMessageBox, box => Ui.Find<Button>(box, button => button.Text == "Yes")!.PerformClick());
+        ClickAction(page, id, width => width - 5);
+        await Ui.Until(async () => await ServerRequestAsync(id) is null);
     });
 
     [Fact]
@@ -262,8 +290,9 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
         Ui.Invoke(grid, "OnCellMouseClick", new DataGridViewCellMouseEventArgs(column.Index, Ids(page).IndexOf(id), x(column.Width), 10, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
     }
 
-    private static List<long> Ids(ExpenseRequestsPage page) =>
-        (Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<ExpenseRequestRow> ?? []).Select(row => row.Id).ToList();
+    private static List<long> Ids(ExpenseRequestsPage page) => Rows(page).Select(row => row.Id).ToList();
+
+    private static List<ExpenseRequestRow> Rows(ExpenseRequestsPage page) => (Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<ExpenseRequestRow> ?? []).ToList();
 
     /// <summary>The text of an open message box (an error the page reports), without answering it.</summary>
     private static string? Box() => Application.OpenForms.Cast<Form>().Where(Ui.IsMessageBox).Select(Ui.BoxText).FirstOrDefault();

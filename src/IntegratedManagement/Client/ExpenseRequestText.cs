@@ -2,7 +2,7 @@ namespace IntegratedManagement.Client;
 
 /// <summary>
 /// The hidden texts of ExpenseRequestsPage, each read as <c>Key.Text()</c>. A text is its own key
-/// name, except the technical forms (formats, filter, culture, font, schemes, CSV pieces) and the
+/// name, except the technical forms (formats, filter, culture, font, schemes, CSV pieces, statuses) and the
 /// grid's bound member names, which carry the plainest valid value of their form.
 /// </summary>
 internal enum ExpenseRequestText
@@ -65,6 +65,13 @@ internal static class ExpenseRequestTextExtensions
         ExpenseRequestText.CsvPreamble => "",
         ExpenseRequestText.RowSeparator => "\r\n",
         ExpenseRequestText.ValueSeparator => ",",
+        // The statuses the page sends (filters, approve, reject) and compares with the rows': the server's words.
+        ExpenseRequestText.StatusPending => "pending",
+        ExpenseRequestText.StatusSubmitted => "submitted",
+        ExpenseRequestText.StatusApproved => "approved",
+        ExpenseRequestText.StatusRejected => "rejected",
+        ExpenseRequestText.StatusPaid => "paid",
+        ExpenseRequestText.StatusClosed => "closed",
         // An empty filter text, as Normalized and QuoteCsv need it.
         ExpenseRequestText.EmptyText => "",
         // Bound member names of the grids (ExpenseRequestRow, FinanceSubjectRow, InventoryLine).
