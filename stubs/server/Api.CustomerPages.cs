@@ -51,9 +51,10 @@ public static partial class Api
     /// <summary>A customer that has bookkeeping opened: a deal.</summary>
     public static bool Deal(JsonObject row) => row["isBookkeeping"]?.GetValue<bool>() == true;
 
-    /// <summary>The customer with the rights the stand-in's signed-in user holds on it.</summary>
+    /// <summary>The customer with its industry's name and the rights the stand-in's signed-in user holds on it.</summary>
     public static JsonObject WithRights(Store store, JsonObject customer)
     {
+        customer["industryName"] = store.Find("industries", Long(customer, "industryId"))?["name"]?.DeepClone();
         foreach (var (key, value) in store.Settings["customerRights"]?.AsObject() ?? [])
             customer[key] = value?.DeepClone();
         return customer;
@@ -170,7 +171,7 @@ public static partial class Api
             ? Results.File(Convert.FromBase64String(file["content"]!.ToString()), file["contentType"]?.ToString() ?? "application/octet-stream", file["fileName"]?.ToString())
             : NotFound("customerFiles", fileId);
 
-    /// <summary>The detail's totals: sales from the orders, payments, and the counts of orders and tickets.</summary>
+    /// <summary>The detail's totals: sales from the orders, payments, and the counts of orders and of the stored tickets.</summary>
     public static IResult CustomerStats(Store store, long id)
     {
         if (store.Find("customers", id) is null)
@@ -179,16 +180,16 @@ public static partial class Api
         return Plain(new JsonObject
         {
             ["io"] = "ok",
-            ["is"] = new JsonObject { ["totalSales"] = Sum("customerOrders"), ["totalPayment"] = Sum("customerPayments"), ["orderCount"] = OfCustomer(store, "customerOrders", id).Count(), ["ticketCount"] = OfCustomer(store, "customerTickets", id).Count() }
+            ["is"] = new JsonObject { ["totalSales"] = Sum("customerOrders"), ["totalPayment"] = Sum("customerPayments"), ["orderCount"] = OfCustomer(store, "customerOrders", id).Count(), ["ticketCount"] = OfCustomer(store, "tickets", id).Count() }
         });
     }
 
-    /// <summary>The customer's records per tab; a received document's id is a text key.</summary>
+    /// <summary>The customer's records per tab (its tickets as the ticket pages list them); a received document's id is a text key.</summary>
     public static JsonObject BusinessRecords(Store store, long id) => new()
     {
         ["orders"] = Array(OfCustomer(store, "customerOrders", id)),
         ["contracts"] = Array(OfCustomer(store, "customerContracts", id).Select(row => new JsonObject { ["id"] = row["id"]?.DeepClone(), ["contractNumber"] = row["contractNumber"]?.DeepClone(), ["contractName"] = row["contractName"]?.DeepClone(), ["amount"] = row["amount"]?.DeepClone(), ["status"] = row["status"]?.DeepClone(), ["signingDate"] = row["startDate"]?.DeepClone() })),
-        ["tickets"] = Array(OfCustomer(store, "customerTickets", id)),
+        ["tickets"] = Array(OfCustomer(store, "tickets", id).Select(ticket => TicketView(store, ticket, false))),
         ["payments"] = Array(OfCustomer(store, "customerPayments", id)),
         ["reportBusinesses"] = Array(OfCustomer(store, "customerReportBusinesses", id)),
         ["archives"] = Array(OfCustomer(store, "customerArchives", id)),

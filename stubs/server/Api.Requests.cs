@@ -65,7 +65,7 @@ public static partial class Api
     }
 
     /// <summary>
-    /// The customer list with the filters the client sends: keyword (name or contact), level and tax
+    /// The customer list with the filters the client sends: keyword (name, contact person or phone), level and tax
     /// level ("all" for any), manager, industry, active/inactive, bookkeeping, deal, new this month,
     /// then page and pageSize.
     /// </summary>
@@ -75,7 +75,7 @@ public static partial class Api
         bool Any(string key) => Text(key) is "" or "all";
         var keyword = Text("keyword").Trim();
         var rows = customers.Where(row =>
-            (keyword.Length == 0 || Contains(row, "name", keyword) || Contains(row, "contact", keyword)) &&
+            (keyword.Length == 0 || Contains(row, "name", keyword) || Contains(row, "contactName", keyword) || Contains(row, "contact", keyword)) &&
             (Any("level") || (string?)row["level"] == Text("level")) &&
             (Any("taxLevel") || (string?)row["taxLevel"] == Text("taxLevel")) &&
             (Text("managerId") == "" || Long(row, "managerId").ToString(CultureInfo.InvariantCulture) == Text("managerId")) &&

@@ -12,7 +12,7 @@ public static partial class Routes
     {
         app.MapGet("/hk", () => Api.Plain(Api.Array(store.All("industries"))));
         app.MapPost("/hl", (JsonObject body) => Api.Save(store, "industries", Industry(body)));
-        app.MapPost("/hm", (JsonObject body) => Api.Delete(store, "industries", body));
+        app.MapPost("/hm", (JsonObject body) => InUse(store, Api.Number(body, "id")) ? Results.Json(new { code = 409, message = $"industries {Api.Number(body, "id")} is used by a customer or has sub-industries" }, statusCode: 409) : Api.Delete(store, "industries", body));
         app.MapGet("/um", () => Api.Plain(Api.Array(store.All("departments"))));
         app.MapPost("/un", (JsonObject body) => Api.Save(store, "departments", Department(body)));
         app.MapPost("/uo", (JsonObject body) => Api.Delete(store, "departments", body));
@@ -29,6 +29,10 @@ public static partial class Routes
         body["level"] = Api.Number(body, "parentId") == 0 ? 1 : 2;
         return body;
     }
+
+    /// <summary>An industry that a customer uses or that has sub-industries, which cannot be deleted.</summary>
+    static bool InUse(Store store, long id) =>
+        store.All("customers").Any(row => Api.Number(row, "industryId") == id) || store.All("industries").Any(row => Api.Number(row, "parentId") == id);
 
     /// <summary>A new department is stamped with its creation time.</summary>
     static JsonObject Department(JsonObject body)
