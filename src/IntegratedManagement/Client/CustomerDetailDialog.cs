@@ -259,13 +259,13 @@ internal sealed class CustomerDetailDialog : Form
             RowCount = 9,
             BackColor = Color.Transparent,
             Padding = new(16, 4, 16, 22),
-            AutoScroll = false
+            AutoScroll = true
         };
         details.ColumnStyles.Add(new(SizeType.Percent, 50F));
         details.ColumnStyles.Add(new(SizeType.Percent, 50F));
         details.RowStyles.Add(new(SizeType.Absolute, 38F));
-        // Eight rows at 12.5% add up to 100% and hold the 16 detail fields in pairs.
-        for (int i = 1; i < 9; i++) details.RowStyles.Add(new(SizeType.Percent, 12.5F));
+        // Eight rows of 64 px (a value line under each header) hold the 16 detail fields in pairs; the table scrolls.
+        for (int i = 1; i < 9; i++) details.RowStyles.Add(new(SizeType.Absolute, 64F));
         details.Controls.Add(_salesFixedCommission, 0, 0);
         _salesFixedCommission.Margin = new(5, 10, 0, 0);
 
