@@ -263,6 +263,28 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     });
 
     [Fact]
+    public void The_side_bars_list_finds_a_contact_person_whose_detail_shows_its_values_tickets_and_industry_and_names_a_follow_ups_operator() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<CustomerListPage>(server, server.SignedIn(), DataRoutes.CustomersLarge);
+        Ui.Find<CustomerRoundedTextBox>(page).Text = "陈晨";
+        await Ui.ClickAsync(page, "查询", () => Rows(page).Select(row => row.Id).SequenceEqual([11L]));
+        await ShowDetailAsync(page, 11, async detail =>
+        {
+            var tickets = Ui.Field<DataGridView>(detail, "_ticketGrid");
+            await Ui.Until(() => tickets.DataSource is IEnumerable<CustomerTicketRecord> rows && rows.Any());
+            Assert.Equal([381L, 7101, 7103, 7104, 7105], ((IEnumerable<CustomerTicketRecord>)tickets.DataSource).Select(ticket => ticket.Id).OrderBy(id => id));
+            Assert.Equal("5", Ui.Field<Label[]>(detail, "_statsValues")[3].Text);
+            // Each field's cell holds its header and, under it, its value.
+            var values = new[] { "联系人", "手机", "行业" }.Select(name => Ui.Find<Panel>(detail, cell => cell.Controls.Count == 2 && cell.Controls[1].Text == name)!.Controls[0]).ToList();
+            Assert.Equal(["陈晨", "13900000011", "日用品批发"], values.Select(value => value.Text));
+            Assert.All(values, value => Assert.True(value.Height >= value.Font.Height, $"{value.Text} is {value.Height} px high"));
+
+            detail.A.Text = "确认开票信息";
+            await Ui.ClickAsync(detail, "记录跟进", () => Ui.Field<DataGridView>(detail, "_followGrid").DataSource is IEnumerable<CustomerFollow> follows && follows.Any(follow => follow.Content == "确认开票信息" && follow.OperatorName == "管理员"));
+        });
+    });
+
+    [Fact]
     public void The_contract_monitor_lists_and_searches_the_contracts_and_opens_one_but_not_a_missing_one() => Ui.Run(async () =>
     {
         using var api = await SignedInAsync();
@@ -313,6 +335,23 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
 
         Assert.Equal(1, (await api.GetIndustriesAsync()).Single(item => item.Name == "城配").Level);
         Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), row => Equals(row.Cells[0].Value, AppText.一级行业 + "快运"));
+    });
+
+    [Fact]
+    public void The_side_bars_industries_refuse_to_delete_one_that_a_customer_uses_or_that_has_children() => Ui.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<IndustryManagementPage>(server, server.SignedIn(), ClientMenuCatalog.IndustryManagementPath);
+        var grid = Ui.Field<DataGridView>(page, "_grid");
+        foreach (var id in new[] { 42L, 41L })
+        {
+            string? refusal = null;
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Cells[3].Value, id)).Cells[0];
+            Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == AppText.确认删除, box => box.DialogResult = DialogResult.Yes);
+            Ui.Answer<Form>(box => Ui.IsMessageBox(box) && Ui.BoxText(box)!.StartsWith(AppText.删除失败), box => { refusal = Ui.BoxText(box); box.DialogResult = DialogResult.OK; });
+            await Ui.ClickAsync(page, AppText.删除选中行业, () => refusal is not null);
+            Assert.EndsWith($"industries {id} is used by a customer or has sub-industries", refusal);
+        }
+        Assert.Subset((await Ui.Field<ClientApi>(page, "_api").GetIndustriesAsync()).Select(item => item.Id).ToHashSet(), new HashSet<long> { 41, 42 });
     });
 
     [Fact]
