@@ -471,9 +471,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     public void ReceivedDocumentsAreListedUploadedEditedDeletedExportedAndSaved() => ArchiveUi.Run(async () =>
     {
         var api = SignedIn();
-        using var page = new ReceivedDocumentPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
-        ArchiveUi.Host(page, api);
-        await page.LoadDataAsync();
+        var page = await MainWindowTests.OpenFromSideBarAsync<ReceivedDocumentPage>(server, api, ClientMenuCatalog.ReceivedDocumentPath);
         IReadOnlyList<ReceivedDocumentRow> Rows() => ArchiveUi.Field<IReadOnlyList<ReceivedDocumentRow>>(page, "_rows");
         Assert.Contains(Rows(), row => row.DocumentType == "登记证书");
         ArchiveUi.Find<Button>(page, button => button.Text.StartsWith("특허", StringComparison.Ordinal))!.PerformClick();
@@ -516,6 +514,10 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         var export = Path.Combine(Path.GetTempPath(), $"documents-{Guid.NewGuid():N}.xlsx");
         ArchiveUi.AnswerFile(export);
         await ArchiveUi.InvokeAsync(page, "ExportFileAsync");
+        // A second export onto the same file replaces it once the save dialog's overwrite prompt is answered.
+        ArchiveUi.AnswerFile(export);
+        ArchiveUi.AnswerMessage(DialogResult.OK);
+        await ArchiveUi.InvokeAsync(page, "ExportFileAsync");
         Assert.Equal("문서일자", Cells(export)[0][0]);
         Assert.Equal(ArchiveUi.Field<long>(page, "_total") + 1, Cells(export).Count);
 
@@ -523,6 +525,17 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         ArchiveUi.AnswerFile(saved);
         await ArchiveDocumentFiles.a(page, api, Rows().Single(row => row.Id == "archive:1063"));
         Assert.StartsWith("%PDF-", File.ReadAllText(saved));
+    });
+
+    [Fact]
+    public void ReceivedDocumentCardsShowEachValueUnderItsHeader() => ArchiveUi.Run(async () =>
+    {
+        var page = await MainWindowTests.OpenFromSideBarAsync<ReceivedDocumentPage>(server, SignedIn(), ClientMenuCatalog.ReceivedDocumentPath);
+        string[] headers = ["출원번호", "출원인", "상표명", "분류", "등록번호", "구분"];
+        var shown = ArchiveUi.All(ArchiveUi.Field<FlowLayoutPanel>(page, "_cards")).OfType<TableLayoutPanel>().Where(table => table.ColumnCount == 8)
+            .SelectMany(table => Enumerable.Range(1, table.RowCount - 1).Select(row => string.Join("|", headers.Select(header =>
+                table.GetControlFromPosition(table.GetColumn(table.Controls.Cast<Control>().Single(cell => table.GetRow(cell) == 0 && cell.Text == header)), row)!.Text))));
+        Assert.Contains("2024100001|星河科技|星河|9|—|初审公告通知书", shown);
     });
 
     [Fact]

@@ -82,8 +82,8 @@ public sealed class MainWindowTests(StandInServer server) : IClassFixture<StandI
         await DashUi.Until(() => DashUi.Find<DataGridView>(Page(form)!, grid => grid.Rows.Count > 0) is not null);
         var native = await OpenMenuAsync(form, "/native/module");
         Assert.NotNull(DashUi.Find<Label>(native, label => label.Text == "/native/module"));
-        // A page's permission entry (FinanceRecord, under the records' entry) is a right, not a button.
-        Assert.Null(MenuButton(form, "FinanceRecord"));
+        // A page's permission entry (FinanceRecord, under the records' entry; a key with colons, which parses as a URI) is a right, not a button.
+        Assert.All(new[] { "FinanceRecord", "finance:received:update", "expense:create", "role:perm" }, path => Assert.Null(MenuButton(form, path)));
         Assert.True(errors.Count == 0, string.Join(" | ", errors));
     });
 

@@ -41,19 +41,4 @@ public class ReferenceExcelTests
             File.Delete(path);
         }
     }
-
-    [Fact]
-    public void Save_refuses_to_overwrite_an_existing_file()
-    {
-        var path = Path.GetTempFileName();
-        try
-        {
-            Assert.ThrowsAny<IOException>(() => ReferenceExcel.Save(path, [("Sheet", new[] { new[] { "a" } })]));
-            Assert.Equal(0, new FileInfo(path).Length);
-        }
-        finally
-        {
-            File.Delete(path);
-        }
-    }
 }

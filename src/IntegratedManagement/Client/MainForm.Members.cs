@@ -218,13 +218,13 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>
-    /// An entry the user may open: its path is a route (rooted, as GetMenusAsync roots the top-level paths, or an
+    /// An entry the user may open: its path is a route (rooted, as GetMenusAsync roots the top-level paths, or a web
     /// address) and it may be viewed or managed. A child whose path is a bare key (FinanceRecord, role:perm) is a right
     /// on its page, not a page.
     /// </summary>
     private static bool IsNavigable(ClientMenu menu) =>
         !string.IsNullOrWhiteSpace(menu.Path)
-        && (menu.Path.StartsWith("/", StringComparison.Ordinal) || Uri.IsWellFormedUriString(menu.Path, UriKind.Absolute))
+        && (menu.Path.StartsWith("/", StringComparison.Ordinal) || Uri.TryCreate(menu.Path, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
         && (menu.CanView || menu.CanManage);
 
     private static bool MatchesPath(ClientMenu menu, string targetPath) => ContainsMenu(menu, targetPath);

@@ -602,7 +602,7 @@ sealed class ReceivedDocumentPage : UserControl
                 nameCell.Click += open;
                 subline.Click += open;
                 table.Controls.Add(nameCell, 0, row);
-                var values = new[] { item.TrademarkName, item.ApplicationNumber, item.Applicant, item.Date, item.Remark, item.Uploader };
+                var values = new[] { item.ApplicationNumber, item.Applicant, item.TrademarkName, item.TrademarkClass, item.RegistrationNumber, item.DocumentType };
                 for (var column = 0; column < values.Length; column++)
                 {
                     var label = new Label

@@ -7,12 +7,11 @@ namespace IntegratedManagement.Client;
 internal static partial class ReferenceExcel
 {
     /// <summary>
-    /// Create mode opens the file with FileMode.CreateNew, so an existing file at path makes this
-    /// throw instead of being overwritten.
+    /// The file is opened with FileMode.Create, so an existing file at path is overwritten.
     /// </summary>
     public static void Save(string path, IReadOnlyList<(string Name, string[][] Rows)> sheets)
     {
-        using var archive=ZipFile.Open(path,ZipArchiveMode.Create);
+        using var archive=new ZipArchive(new FileStream(path,FileMode.Create),ZipArchiveMode.Create);
         XNamespace types="http://schemas.openxmlformats.org/package/2006/content-types";
         XNamespace rels="http://schemas.openxmlformats.org/package/2006/relationships";
         XNamespace main="http://schemas.openxmlformats.org/spreadsheetml/2006/main";

@@ -12,6 +12,8 @@ internal static class R
         "ae1398ab-9d33-4d67-9b96-48400b5e2255" => "*.*|*.*",
         // The amounts' culture: a culture name (the invariant culture).
         "9175dc5d-9f13-407f-a37a-268ca7ee002b" => "",
+        // The amounts' number formats: the month and total columns, the CSV and the stat cards and print.
+        "b106d1bf-2389-4cb2-af4d-bd40b10f71c7" or "f76afcc4-5a95-46bb-8f05-d7af3b4452ad" or "1f56cb55-5313-4d92-8e68-049cb36e64b3" or "ad9e74ec-f2e0-4197-b399-6015128e2cbe" => "0.00",
         _ => key,
     };
 }
