@@ -101,12 +101,19 @@ public static partial class Api
     {
         var user = SignedInUser(store);
         body["status"] = "pending";
-        body["subjectName"] = store.Find("financeSubjects", LogiRow.Num(body, "subjectId"))?["name"]?.DeepClone() ?? "";
+        WithSubjectName(store, body);
         body["applicantId"] = user["id"]?.DeepClone();
         body["applicantName"] = user["name"]?.DeepClone();
         body["canApprove"] ??= true;
         body["canEdit"] ??= true;
         body["canDelete"] ??= true;
+        return body;
+    }
+
+    /// <summary>A request with the name of its subject (<c>subjectId</c>, of the stored finance subjects), as it is stored.</summary>
+    public static JsonObject WithSubjectName(Store store, JsonObject body)
+    {
+        body["subjectName"] = store.Find("financeSubjects", LogiRow.Num(body, "subjectId"))?["name"]?.DeepClone() ?? "";
         return body;
     }
 

@@ -18,7 +18,7 @@ public static partial class Routes
         app.MapGet(L + "/files/{id:long}", (long id) => Api.FileContent(store, "uploads", id));
         app.MapPost("/api/expense/upload", (JsonArray files) => Api.Ok(Api.Array(files.OfType<JsonObject>().Select(file => store.Add("expenseUploads", file.DeepClone().AsObject())))));
         app.MapPost(L + "/expense-requests", (JsonObject body) => Api.LogiAdd(store, "expenseRequests", Api.NewExpenseRequest(store, body)));
-        app.MapPost(L + "/expense-requests/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "expenseRequests", id, body));
+        app.MapPost(L + "/expense-requests/{id:long}", (long id, JsonObject body) => Api.LogiChange(store, "expenseRequests", id, body.ContainsKey("subjectId") ? Api.WithSubjectName(store, body) : body));
         app.MapDelete(L + "/expense-requests/{id:long}", (long id) => Api.LogiRemove(store, "expenseRequests", id));
         app.MapPost(L + "/approve", (JsonObject body) => Api.ExpenseStep(store, body, payment: false));
         app.MapPost(L + "/pay", (JsonObject body) => Api.ExpenseStep(store, body, payment: true));

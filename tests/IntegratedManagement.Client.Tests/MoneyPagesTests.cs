@@ -418,8 +418,8 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         Ui.Find<Button>(page, button => button.Text == R("6bd88c92-6a51-460d-88e3-62dee29b70dd"))!.PerformClick();
         Assert.Equal(3, File.ReadAllLines(file).Length);
         Assert.Contains("管理员", File.ReadAllLines(file)[1]);
-        // Every amount is a plain number (each field stands between the CSV's quotes).
-        Assert.All(File.ReadAllLines(file).Skip(1).SelectMany(line => line.Split(',').Skip(1)), field => Assert.Matches(@"^-?\d+\.\d{2}$", field.Replace(R("b844227e-dcec-41da-8a91-fd105508be15"), "")));
+        // Every amount is a plain number between the CSV's quotes.
+        Assert.All(File.ReadAllLines(file).Skip(1).SelectMany(line => line.Split(',').Skip(1)), field => Assert.Matches("^\"-?\\d+\\.\\d{2}\"$", field));
 
         PrintDocument? document = null;
         Ui.Answer<PrintPreviewDialog>(preview => { document = preview.Document; preview.Close(); });
