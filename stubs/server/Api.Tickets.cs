@@ -112,6 +112,7 @@ public static partial class Api
         var status = LogiRow.Text(sub, "status");
         var done = IsDone(store, sub);
         var accepted = LogiRow.Num(sub, "acceptStatus") == 1;
+        var confirmed = LogiRow.Text(sub, "confirmTime").Length > 0;
         var view = sub.DeepClone().AsObject();
         view["subjectName"] = subjectName;
         view["typeName"] = type is null ? "" : LogiRow.Text(type, "name");
@@ -134,8 +135,8 @@ public static partial class Api
             view[flag] = true;
         // A start awaits review until it is approved or rejected.
         view["canReview"] = LogiRow.Text(sub, "reviewTime").Length == 0;
-        view["canConfirmCompletion"] = done && status != StatusCode(store, "closed");
-        view["canRejectCompletion"] = done && status != StatusCode(store, "closed");
+        view["canConfirmCompletion"] = done && !confirmed && status != StatusCode(store, "closed");
+        view["canRejectCompletion"] = done && !confirmed && status != StatusCode(store, "closed");
         return view;
     }
 
@@ -257,6 +258,9 @@ public static partial class Api
             case "withdraw":
                 changes["acceptStatus"] = 0;
                 changes["assigneeId"] = null;
+                // Withdrawing a done sub-ticket (its completed card's return) opens it again, at a new sub-ticket's status.
+                if (IsDone(store, sub))
+                    changes["status"] = "pending";
                 break;
             case "status":
                 if (IsDone(store, new JsonObject { ["status"] = LogiRow.Text(body, "status") }))

@@ -215,16 +215,27 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     });
 
     [Fact]
-    public void A_completed_sub_ticket_shows_as_finished_and_is_confirmed_from_the_detail() => Run(async () =>
+    public void Completed_sub_tickets_show_as_finished_and_are_confirmed_or_returned_from_their_cards() => Run(async () =>
     {
         var page = await OpenTicketAsync(7106);
         Assert.NotNull(Find<Label>(page, label => label.Text == "未完成子工单：0"));
-        Assert.NotNull(Find<Label>(page, label => label.Text == "已完成子工单：1"));
+        Assert.NotNull(Find<Label>(page, label => label.Text == "已完成子工单：2"));
 
-        CardButton(page, "银行开户", baa.dvb.alZ())!.PerformClick();
+        ClickOnCard(page, "银行开户", baa.dvb.alZ());
+        // Once confirmed, its card offers the confirm no more.
+        await Until(() => CardButton(page, "银行开户", baa.dvb.zs()) is not null && CardButton(page, "银行开户", baa.dvb.alZ()) is null);
+        Answer(form => form.Text == baa.dvb.BDi(), form =>
+        {
+            Find<TextBox>(form, _ => true)!.Text = "缺少回执";
+            ((Button)form.AcceptButton!).PerformClick();
+            return Task.CompletedTask;
+        });
+        ClickOnCard(page, "税务登记", baa.dvb.BDi());
+        // Returned, it is open again.
+        await Until(() => Subs(page).Any(sub => sub.Id == 7212));
 
         using var api = SignedIn();
-        await Until(async () => (await api.GetTicketAsync(7106)).SubTickets.Single().ConfirmTime is not null);
+        Assert.NotNull((await api.GetTicketAsync(7106)).SubTickets.Single(sub => sub.Id == 7211).ConfirmTime);
     });
 
     [Fact]
@@ -538,6 +549,15 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     /// <summary>A button of the card of the open ticket's sub-ticket of that name.</summary>
     private static Button? CardButton(TicketManagementPage page, string name, string text) =>
         Find<Label>(page, label => label.Text == baa.dvb.BDF() + name) is { } title ? Find<Button>(title.Parent!, button => button.Text == text) : null;
+
+    /// <summary>A user's click on a button of a sub-ticket's card, which they reach only where it shows inside the card.</summary>
+    private static void ClickOnCard(TicketManagementPage page, string name, string text)
+    {
+        var card = Find<Label>(page, label => label.Text == baa.dvb.BDF() + name)!.Parent!;
+        var button = CardButton(page, name, text)!;
+        Assert.True(card.RectangleToScreen(card.ClientRectangle).Contains(button.RectangleToScreen(button.ClientRectangle)), text + " lies outside its card");
+        button.PerformClick();
+    }
 
     /// <summary>A click on the actions cell of a pool's row, as the grid raises it.</summary>
     private static void ClickActions(Control pool, Func<object, bool> row)

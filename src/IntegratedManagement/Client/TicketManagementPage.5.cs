@@ -153,10 +153,11 @@ internal sealed partial class TicketManagementPage : UserControl
         remark.Controls.AddRange(new Control[] { remarkHeading, remarkText });
         AddRoundedSelectionCard(left, remark);
 
-        // Lays out completed cards in one column, or two once the usable width reaches 768. For
-        // example, width 1000 gives cardWidth (1000 - 12) / 2 = 494, and 5 cards give 3 rows, so
-        // height = 80 + 300 + 24 = 404. Setting Height raises Resize again, but the width is
-        // unchanged, so the second pass yields the same height and stops.
+        // Lays out completed cards in one column, or two once the usable width reaches 768, each
+        // card at its own height and each row as high as its highest card. For example, width 1000
+        // gives cardWidth (1000 - 12) / 2 = 494, and 3 rows of 180 px give height = 62 + 540 + 24
+        // + 18 = 644. Setting Height raises Resize again, but the width is unchanged, so the second
+        // pass yields the same height and stops.
         void ArrangeCompletedCards()
         {
             if (doneCards.Count == 0) return;
@@ -166,14 +167,14 @@ internal sealed partial class TicketManagementPage : UserControl
             var columns = width >= 768 ? 2 : 1;
             const int gap = 12;
             var cardWidth = (width - (columns - 1) * gap) / columns;
+            var top = 62;
             for (var i = 0; i < doneCards.Count; i++)
             {
-                var row = i / columns;
                 var col = i % columns;
-                doneCards[i].SetBounds(20 + col * (cardWidth + gap), 62 + row * (100 + gap), cardWidth, 100);
+                doneCards[i].SetBounds(20 + col * (cardWidth + gap), top, cardWidth, doneCards[i].Height);
+                if (col == columns - 1 || i == doneCards.Count - 1) top += doneCards.Skip(i - col).Take(col + 1).Max(card => card.Height) + gap;
             }
-            var rows = (doneCards.Count + columns - 1) / columns;
-            complete.Height = 80 + rows * 100 + (rows - 1) * gap;
+            complete.Height = top - gap + 18;
         }
 
         var parties = ReferenceUi.Card(126, 18);
