@@ -329,12 +329,13 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         await Ui.ClickAsync(page, AppText.编辑选中行业, async () => (await api.GetIndustriesAsync()).Any(item => item.Id == added.Id && item.Name == "仓储物流"));
         Answer(AppText.批量新增行业, "冷链，城配;冷链\n快运");
         await Ui.ClickAsync(page, AppText.批量新增行业, async () => (await api.GetIndustriesAsync()).Count(item => item.Name is "冷链" or "城配" or "快运") == 3);
+        // The grid reloads once the server holds them; a row picked before that would not stay picked.
+        await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => Equals(row.Cells[0].Value, AppText.一级行业 + "快运")));
         SelectIndustry(added.Id);
         Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == AppText.确认删除, box => box.DialogResult = DialogResult.Yes);
         await Ui.ClickAsync(page, AppText.删除选中行业, async () => (await api.GetIndustriesAsync()).All(item => item.Id != added.Id));
 
         Assert.Equal(1, (await api.GetIndustriesAsync()).Single(item => item.Name == "城配").Level);
-        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), row => Equals(row.Cells[0].Value, AppText.一级行业 + "快运"));
     });
 
     [Fact]
