@@ -119,14 +119,18 @@ public static partial class Api
 
     /// <summary>
     /// An expense request's approval (approved/rejected, with the comment) or payment. A reviewed
-    /// request may not be approved again (canApprove); an approved one may be paid (canPay) once.
+    /// request may not be approved again (canApprove); an approved one may be paid (canPay) once, and is no longer
+    /// edited or deleted (a rejected one still is).
     /// </summary>
     public static IResult ExpenseStep(Store store, JsonObject body, bool payment)
     {
         var id = LogiRow.Num(body, "requestId");
+        var approved = payment || ExpenseStatusIs(body, new JsonObject { ["status"] = "approved" });
         var changes = payment
             ? new JsonObject { ["status"] = "paid", ["paymentAccountId"] = body["accountId"]?.DeepClone(), ["paymentAccountName"] = store.Find("financeAccounts", LogiRow.Num(body, "accountId"))?["name"]?.DeepClone() ?? "", ["paymentDate"] = body["date"]?.DeepClone(), ["paymentVouchers"] = body["vouchersJson"]?.DeepClone(), ["canPay"] = false }
-            : new JsonObject { ["status"] = body["status"]?.DeepClone(), ["approvalComment"] = body["comment"]?.DeepClone(), ["canApprove"] = false, ["canPay"] = ExpenseStatusIs(body, new JsonObject { ["status"] = "approved" }) };
+            : new JsonObject { ["status"] = body["status"]?.DeepClone(), ["approvalComment"] = body["comment"]?.DeepClone(), ["canApprove"] = false, ["canPay"] = approved };
+        changes["canEdit"] = !approved;
+        changes["canDelete"] = !approved;
         return LogiChange(store, "expenseRequests", id, changes);
     }
 
