@@ -143,7 +143,9 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
             Ui.Find<ComboBox>(dialog, box => box.DropDownStyle == ComboBoxStyle.DropDown)!.Text = file;
             Ui.Find<Button>(dialog, button => button.Text == "Save")!.PerformClick();
         });
-        await PressAsync(page, "下载模板", () => File.Exists(file) && new FileInfo(file).Length > 0);
+        // The template is written on a pool thread: it is whole once its writer has closed it (it opens exclusively).
+        bool Written() { try { using var stream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None); return stream.Length > 0; } catch (IOException) { return false; } }
+        await PressAsync(page, "下载模板", Written);
         Assert.Equal([CustomerWorkbook.ImportColumns], ReadSheet(file));
 
         CustomerWorkbook.Write(file, CustomerWorkbook.ImportColumns, [["松风书院", "13700000001", "张三", "B", "未知"], ["", "13700000002"]]);
