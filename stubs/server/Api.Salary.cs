@@ -34,8 +34,8 @@ public static partial class Api
 
     public static IResult Settlement(Store store, string month, string kind) => Ok(new JsonObject
     {
-        ["userId"] = SalaryData.Id(SignedInUser(store)), ["canAudit"] = SalaryData.Right(store, "canAudit"),
-        ["canManage"] = SalaryData.Right(store, "canManage"), ["canEditPeriod"] = SalaryData.Right(store, "canEditPeriod"),
+        ["userId"] = SalaryData.Id(SignedInUser(store)), ["canAudit"] = SalaryData.Can(store, "canAudit"),
+        ["canManage"] = SalaryData.Can(store, "canManage"), ["canEditPeriod"] = SalaryData.Can(store, "canEditPeriod"),
         ["orders"] = Array(store.All("salaryOrders").Where(order => SalaryData.Text(order, "month") == month && SalaryData.Text(order, "kind") == kind))
     });
 
@@ -137,7 +137,7 @@ public static partial class Api
             .Select(role => configs.FirstOrDefault(config => SalaryData.Id(config, "roleId") == SalaryData.Id(role)) is { } config
                 ? SalaryData.With(config, ("roleName", role["name"]?.DeepClone()), ("roleCode", role["code"]?.DeepClone()))
                 : new JsonObject { ["id"] = 0, ["roleId"] = SalaryData.Id(role), ["roleName"] = role["name"]?.DeepClone(), ["roleCode"] = role["code"]?.DeepClone(), ["baseSalary"] = 0, ["positionSubsidy"] = 0, ["transportSubsidy"] = 0, ["highTemperatureSubsidy"] = 0, ["socialSecuritySubsidy"] = 0, ["rules"] = new JsonArray(), ["roleStatus"] = 1 });
-        return Ok(new JsonObject { ["canManage"] = SalaryData.Right(store, "canManage"), ["rows"] = Array(rows) });
+        return Ok(new JsonObject { ["canManage"] = SalaryData.Can(store, "canManage"), ["rows"] = Array(rows) });
     }
 
     /// <summary>Adds a role's configuration (one per role) or replaces it; commission tiers must run upwards.</summary>
@@ -176,7 +176,7 @@ public static partial class Api
             ["month"] = month,
             ["status"] = rows.Count > 0 && rows.All(row => SalaryData.Text(row, "status") == "YY") ? "YY" : "dI",
             ["paymentStatus"] = rows.Count > 0 && rows.All(SalaryData.Paid) ? "Wo" : "",
-            ["canAudit"] = SalaryData.Right(store, "canAudit"), ["canPay"] = SalaryData.Right(store, "canPay"),
+            ["canAudit"] = SalaryData.Can(store, "canAudit"), ["canPay"] = SalaryData.Can(store, "canPay"),
             ["rows"] = Array(rows),
             ["statements"] = Array(store.All("payrollStatements").Where(statement => SalaryData.Text(statement, "month") == month)),
             ["history"] = new JsonArray(store.All("payrollRows").Select(row => SalaryData.Text(row, "month")).Distinct().OrderByDescending(text => text, StringComparer.Ordinal).Select(text => (JsonNode)text).ToArray())
@@ -332,8 +332,6 @@ public static partial class Api
     /// <summary>Field readers and rules of the salary rows.</summary>
     static class SalaryData
     {
-        public static JsonNode? Right(Store store, string key) => Can(store, key);
-
         /// <summary>A right of the signed-in user's role in the "salaryRights" setting.</summary>
         public static bool Can(Store store, string key) => store.Settings["salaryRights"]?[$"{Id(SignedInUser(store), "roleId")}"]?[key]?.GetValue<bool>() == true;
 

@@ -354,9 +354,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         OnUi(() =>
         {
             using var page = Open(new PayrollPage(SignedIn(), 4801, false));
-            Month(page, 2026, 6);
-            Until(() => Loaded(page, "2026-06"));
-            Click(page, "alJ");
+            Statements(page, 6, "alJ");
 
             Answering([Yes("BGu")], () => Button(page, "azF").PerformClick());
 
@@ -370,9 +368,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     public void A_pay_statement_is_edited_with_a_manual_line_and_released_from_its_card_in_the_list() => Ui.Run(async () =>
     {
         var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath);
-        Month(page, 2026, 7);
-        Until(() => Loaded(page, "2026-07"));
-        Click(page, "alJ");
+        Statements(page, 7, "alJ");
         Until(() => All(page).OfType<Label>().Any(label => label.Text.StartsWith("azQ2azqGR4000.00", StringComparison.Ordinal)));
         // The list is as tall as its cards, so each card shows in full.
         var list = Ui.Field<Panel>(page, "_statementList");
@@ -397,9 +393,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
     public void A_saved_pay_statement_keeps_its_lines_dates_and_sales_name() => Ui.Run(async () =>
     {
         var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath);
-        Month(page, 2026, 8);
-        Until(() => Loaded(page, "2026-08"));
-        Click(page, "tE");
+        Statements(page, 8, "tE");
         Until(() => All(page).OfType<Label>().Any(label => label.Text == "赵记账"));
 
         Answering([Dialog("BGx赵记账", "Ix", dialog => Set(((System.Collections.IList)All(dialog).OfType<DataGridView>().Single().DataSource)[0], "Remarks", "已核"))],
@@ -417,9 +411,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         {
             // Signed in as the stored employee 李销售, whose role does not audit.
             var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath, "lixiaoshou", "lixiaoshou1");
-            Month(page, 2026, 9);
-            Until(() => Loaded(page, "2026-09"));
-            Click(page, "alJ");
+            Statements(page, 9, "alJ");
             Answering([Yes("BGQ")], () => Card(page, "aDq").PerformClick());
             Until(() => All(page).OfType<Label>().Any(label => label.Text == "YY"));
 
@@ -537,6 +529,14 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         grid.ClearSelection();
         foreach (DataGridViewRow row in grid.Rows)
             row.Selected = ids.Contains(((SalaryWorkspace.PayrollRow)row.DataBoundItem).Id);
+    }
+
+    /// <summary>Shows the statements of one kind (its tab) of a month of 2026, once the page has loaded the month.</summary>
+    private static void Statements(Control page, int month, string kind)
+    {
+        Month(page, 2026, month);
+        Until(() => Loaded(page, $"2026-{month:00}"));
+        Click(page, kind);
     }
 
     /// <summary>True once the payroll page shows the month's summary.</summary>

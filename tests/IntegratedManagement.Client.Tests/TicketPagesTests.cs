@@ -548,13 +548,16 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
 
     /// <summary>A button of the card of the open ticket's sub-ticket of that name.</summary>
     private static Button? CardButton(TicketManagementPage page, string name, string text) =>
-        Find<Label>(page, label => label.Text == baa.dvb.BDF() + name) is { } title ? Find<Button>(title.Parent!, button => button.Text == text) : null;
+        SubCard(page, name) is { } card ? Find<Button>(card, button => button.Text == text) : null;
+
+    /// <summary>The card of a sub-ticket, by its name in the card's title.</summary>
+    private static Control? SubCard(TicketManagementPage page, string name) => Find<Label>(page, label => label.Text == baa.dvb.BDF() + name)?.Parent;
 
     /// <summary>A user's click on a button of a sub-ticket's card, which they reach only where it shows inside the card.</summary>
     private static void ClickOnCard(TicketManagementPage page, string name, string text)
     {
-        var card = Find<Label>(page, label => label.Text == baa.dvb.BDF() + name)!.Parent!;
-        var button = CardButton(page, name, text)!;
+        var card = SubCard(page, name)!;
+        var button = Find<Button>(card, button => button.Text == text)!;
         Assert.True(card.RectangleToScreen(card.ClientRectangle).Contains(button.RectangleToScreen(button.ClientRectangle)), text + " lies outside its card");
         button.PerformClick();
     }
