@@ -167,10 +167,15 @@ public static partial class Api
         !SalaryData.Can(store, "canManage") ? SalaryData.Refuse(403, "no right to manage wages") :
         store.Update("salaryRoleConfigs", id, new JsonObject { ["roleStatus"] = 0 }) is null ? NotFound("salaryRoleConfigs", id) : Ok(null);
 
-    /// <summary>The month's payroll: rows with gross and net, statements, the months on record and the month's state.</summary>
+    /// <summary>
+    /// The month's payroll: rows with gross and net, statements, the months on record and the month's state. A user
+    /// who neither audits nor pays is answered only their own rows and their released statements (not "Generated").
+    /// </summary>
     public static IResult Payroll(Store store, string month)
     {
-        var rows = store.All("payrollRows").Where(row => SalaryData.Text(row, "month") == month).Select(SalaryData.WithTotals).ToList();
+        var all = SalaryData.Can(store, "canAudit") || SalaryData.Can(store, "canPay");
+        bool Shown(JsonObject row) => all || SalaryData.Id(row, "userId") == SalaryData.Id(SignedInUser(store));
+        var rows = store.All("payrollRows").Where(row => SalaryData.Text(row, "month") == month && Shown(row)).Select(SalaryData.WithTotals).ToList();
         return Ok(new JsonObject
         {
             ["month"] = month,
@@ -178,8 +183,8 @@ public static partial class Api
             ["paymentStatus"] = rows.Count > 0 && rows.All(SalaryData.Paid) ? "Wo" : "",
             ["canAudit"] = SalaryData.Can(store, "canAudit"), ["canPay"] = SalaryData.Can(store, "canPay"),
             ["rows"] = Array(rows),
-            ["statements"] = Array(store.All("payrollStatements").Where(statement => SalaryData.Text(statement, "month") == month)),
-            ["history"] = new JsonArray(store.All("payrollRows").Select(row => SalaryData.Text(row, "month")).Distinct().OrderByDescending(text => text, StringComparer.Ordinal).Select(text => (JsonNode)text).ToArray())
+            ["statements"] = Array(store.All("payrollStatements").Where(statement => SalaryData.Text(statement, "month") == month && Shown(statement) && (all || SalaryData.Text(statement, "status") != "Generated"))),
+            ["history"] = new JsonArray(store.All("payrollRows").Where(Shown).Select(row => SalaryData.Text(row, "month")).Distinct().OrderByDescending(text => text, StringComparer.Ordinal).Select(text => (JsonNode)text).ToArray())
         });
     }
 

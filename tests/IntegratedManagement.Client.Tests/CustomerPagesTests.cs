@@ -276,10 +276,16 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
             await Ui.Until(() => tickets.DataSource is IEnumerable<CustomerTicketRecord> rows && rows.Any());
             Assert.Equal([381L, 7101, 7103, 7104, 7105], ((IEnumerable<CustomerTicketRecord>)tickets.DataSource).Select(ticket => ticket.Id).OrderBy(id => id));
             Assert.Equal("5", Ui.Field<Label[]>(detail, "_statsValues")[3].Text);
-            // Each field's cell holds its header and, under it, its value.
+            // Each field's cell holds its header and, beside it, its value; all 16 show in the card, below its header.
             var values = new[] { "联系人", "手机", "行业" }.Select(name => Ui.Find<Panel>(detail, cell => cell.Controls.Count == 2 && cell.Controls[1].Text == name)!.Controls[0]).ToList();
             Assert.Equal(["陈晨", "13900000011", "日用品批发"], values.Select(value => value.Text));
-            Assert.All(values, value => Assert.True(value.Height >= value.Font.Height, $"{value.Text} is {value.Height} px high"));
+            var table = values[0].Parent.Parent;
+            Assert.All(table.Controls.OfType<Panel>().Select(cell => cell.Controls[0]), value =>
+            {
+                var shown = value.RectangleToScreen(value.ClientRectangle);
+                Assert.True(value.Height >= value.Font.Height && table.RectangleToScreen(table.ClientRectangle).Contains(shown), $"{value.Text} is {value.Height} px high at {shown}");
+                Assert.DoesNotContain(table.Parent.Controls.Cast<Control>(), other => other != table && other.RectangleToScreen(other.ClientRectangle).IntersectsWith(shown));
+            });
 
             detail.A.Text = "确认开票信息";
             await Ui.ClickAsync(detail, "记录跟进", () => Ui.Field<DataGridView>(detail, "_followGrid").DataSource is IEnumerable<CustomerFollow> follows && follows.Any(follow => follow.Content == "确认开票信息" && follow.OperatorName == "管理员"));

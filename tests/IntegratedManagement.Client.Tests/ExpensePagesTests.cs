@@ -26,23 +26,23 @@ public sealed class ExpensePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
-    public void The_approval_view_lists_the_pending_requests_and_approving_one_from_its_detail_changes_its_status_on_the_server() => Ui.Run(async () =>
+    public void The_dashboards_to_do_opens_the_stored_pending_request_whose_detail_approves_it() => Ui.Run(async () =>
     {
-        var id = await AddRequestAsync("参会报名费", new JsonObject { ["canApprove"] = true });
-        using var page = await OpenAsync("approval");
-        Assert.Contains(1L, Ids(page));
+        var dashboard = await MainWindowTests.OpenFromSideBarAsync<DashboardPage>(server, server.SignedIn(), ClientMenuCatalog.DashboardPath);
+        var todo = Ui.Field<ListBox>(dashboard, "_todoList").Items.Cast<DashboardItem>().Single(item => item.Route == "/expenses?id=341");
+        var form = dashboard.FindForm();
 
-        await page.OpenDetailAsync(id);
-        var detail = Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName")!;
-        Assert.NotNull(Ui.Find<Label>(detail, label => label.Text == "参会报名费"));
-        await Ui.ClickAsync(detail, "ApproveLabel", async () => await ServerStatusAsync(id) == "approved");
-        await Ui.Until(() => Ui.Find<Panel>(page, panel => panel.Name == "DetailPageName") is null);
+        await DashUi.Invoke(dashboard, "ProcessTodoItemAsync", todo);
+        var detail = Ui.Find<Panel>(Ui.Find<ExpenseRequestsPage>(form)!, panel => panel.Name == "DetailPageName")!;
+        Assert.NotNull(Ui.Find<Label>(detail, label => label.Text == "拜访客户往返车费"));
+        await Ui.ClickAsync(detail, "ApproveLabel", async () => await ServerStatusAsync(341) == "approved");
     });
 
     [Fact]
     public void The_finance_view_lists_the_approved_requests_and_pays_one_from_its_detail_with_the_chosen_account_and_date() => Ui.Run(async () =>
     {
-        var id = await AddRequestAsync("展会物料", new JsonObject { ["status"] = "approved", ["canPay"] = true });
+        // The stored approved request.
+        const long id = 342;
         using var page = await OpenAsync("finance");
         Assert.Contains(2L, Ids(page));
         await page.OpenDetailAsync(id);

@@ -411,6 +411,15 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         {
             // Signed in as the stored employee 李销售, whose role does not audit.
             var page = await MainWindowTests.OpenFromSideBarAsync<PayrollPage>(server, SignedIn(), ClientMenuCatalog.PayrollPath, "lixiaoshou", "lixiaoshou1");
+            // Of a month they see their own payroll row and released statement, not a colleague's nor one still generated (July).
+            foreach (var (month, rows, statements) in new[] { (1, new[] { 4902L }, new[] { 4911L }), (7, [], []) })
+            {
+                Month(page, 2026, month);
+                Until(() => Loaded(page, $"2026-{month:00}"));
+                var data = Ui.Field<SalaryWorkspace.PayrollPageData>(page, "_data");
+                Assert.Equal(rows, data.Rows.Select(row => row.Id));
+                Assert.Equal(statements, data.Statements.Select(statement => statement.Id));
+            }
             Statements(page, 9, "alJ");
             Answering([Yes("BGQ")], () => Card(page, "aDq").PerformClick());
             Until(() => All(page).OfType<Label>().Any(label => label.Text == "YY"));

@@ -217,25 +217,26 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     [Fact]
     public void Completed_sub_tickets_show_as_finished_and_are_confirmed_or_returned_from_their_cards() => Run(async () =>
     {
-        var page = await OpenTicketAsync(7106);
+        // In a window this narrow the finished cards stand in one column.
+        var page = await OpenTicketAsync(7106, 1180);
         Assert.NotNull(Find<Label>(page, label => label.Text == "未完成子工单：0"));
         Assert.NotNull(Find<Label>(page, label => label.Text == "已完成子工单：2"));
 
-        ClickOnCard(page, "银行开户", baa.dvb.alZ());
+        ClickOnCard(page, "税务登记", baa.dvb.alZ());
         // Once confirmed, its card offers the confirm no more.
-        await Until(() => CardButton(page, "银行开户", baa.dvb.zs()) is not null && CardButton(page, "银行开户", baa.dvb.alZ()) is null);
+        await Until(() => CardButton(page, "税务登记", baa.dvb.zs()) is not null && CardButton(page, "税务登记", baa.dvb.alZ()) is null);
         Answer(form => form.Text == baa.dvb.BDi(), form =>
         {
             Find<TextBox>(form, _ => true)!.Text = "缺少回执";
             ((Button)form.AcceptButton!).PerformClick();
             return Task.CompletedTask;
         });
-        ClickOnCard(page, "税务登记", baa.dvb.BDi());
+        ClickOnCard(page, "银行开户", baa.dvb.BDi());
         // Returned, it is open again.
-        await Until(() => Subs(page).Any(sub => sub.Id == 7212));
+        await Until(() => Subs(page).Any(sub => sub.Id == 7211));
 
         using var api = SignedIn();
-        Assert.NotNull((await api.GetTicketAsync(7106)).SubTickets.Single(sub => sub.Id == 7211).ConfirmTime);
+        Assert.NotNull((await api.GetTicketAsync(7106)).SubTickets.Single(sub => sub.Id == 7212).ConfirmTime);
     });
 
     [Fact]
@@ -519,10 +520,10 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     }
 
     /// <summary>The main window as Program opens it after a sign-in, once its first page has loaded.</summary>
-    private async Task<MainForm> OpenWindowAsync()
+    private async Task<MainForm> OpenWindowAsync(int width = 1366)
     {
         var api = SignedIn();
-        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false };
+        var form = new MainForm(api, await server.SessionAsync(api)) { ShowInTaskbar = false, Width = width };
         form.Show();
         await Until(() => Content(form) is DashboardPage page && Field<Label>(page, "_updated").Text.Length > 0);
         return form;
@@ -539,9 +540,9 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     private static Control? Content(MainForm form) => Field<Panel>(form, "_content").Controls.Cast<Control>().FirstOrDefault();
 
     /// <summary>The ticket page from the side bar, with the ticket opened as its list's row opens it.</summary>
-    private async Task<TicketManagementPage> OpenTicketAsync(long id)
+    private async Task<TicketManagementPage> OpenTicketAsync(long id, int width = 1366)
     {
-        var page = (TicketManagementPage)await OpenMenuAsync(await OpenWindowAsync(), DataRoutes.TicketsLarge);
+        var page = (TicketManagementPage)await OpenMenuAsync(await OpenWindowAsync(width), DataRoutes.TicketsLarge);
         await InvokeAsync(page, "OpenTicketCardAsync", Field<IReadOnlyList<TicketListItem>>(page, "_items").Single(item => item.Id == id));
         return page;
     }
@@ -553,12 +554,18 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
     /// <summary>The card of a sub-ticket, by its name in the card's title.</summary>
     private static Control? SubCard(TicketManagementPage page, string name) => Find<Label>(page, label => label.Text == baa.dvb.BDF() + name)?.Parent;
 
-    /// <summary>A user's click on a button of a sub-ticket's card, which they reach only where it shows inside the card.</summary>
+    /// <summary>A user's click on a button of a sub-ticket's card, which they reach only where it shows inside the card and
+    /// each section around it, up to the scrolling panel, with no other section laid over it.</summary>
     private static void ClickOnCard(TicketManagementPage page, string name, string text)
     {
-        var card = SubCard(page, name)!;
-        var button = Find<Button>(card, button => button.Text == text)!;
-        Assert.True(card.RectangleToScreen(card.ClientRectangle).Contains(button.RectangleToScreen(button.ClientRectangle)), text + " lies outside its card");
+        var button = Find<Button>(SubCard(page, name)!, button => button.Text == text)!;
+        var shown = button.RectangleToScreen(button.ClientRectangle);
+        for (Control inner = button; inner.Parent is not ScrollableControl { AutoScroll: true }; inner = inner.Parent)
+        {
+            Assert.True(inner.Parent.RectangleToScreen(inner.Parent.ClientRectangle).Contains(shown), text + " lies outside " + inner.Parent.GetType().Name);
+            if (inner.Parent is TableLayoutPanel sections)
+                Assert.DoesNotContain(sections.Controls.Cast<Control>(), other => other != inner && other.RectangleToScreen(other.ClientRectangle).IntersectsWith(shown));
+        }
         button.PerformClick();
     }
 

@@ -259,13 +259,13 @@ internal sealed class CustomerDetailDialog : Form
             RowCount = 9,
             BackColor = Color.Transparent,
             Padding = new(16, 4, 16, 22),
-            AutoScroll = true
+            AutoScroll = false
         };
         details.ColumnStyles.Add(new(SizeType.Percent, 50F));
         details.ColumnStyles.Add(new(SizeType.Percent, 50F));
         details.RowStyles.Add(new(SizeType.Absolute, 38F));
-        // Eight rows of 64 px (a value line under each header) hold the 16 detail fields in pairs; the table scrolls.
-        for (int i = 1; i < 9; i++) details.RowStyles.Add(new(SizeType.Absolute, 64F));
+        // Eight rows at 12.5% add up to 100% and hold the 16 detail fields in pairs.
+        for (int i = 1; i < 9; i++) details.RowStyles.Add(new(SizeType.Percent, 12.5F));
         details.Controls.Add(_salesFixedCommission, 0, 0);
         _salesFixedCommission.Margin = new(5, 10, 0, 0);
 
@@ -313,6 +313,8 @@ internal sealed class CustomerDetailDialog : Form
         profileHeader.Controls.AddRange([profileTitle, basicEditButton]);
         profileCard.Controls.Add(profileHeader);
         profileHeader.BringToFront();
+        // The filling table docks last, below the header.
+        details.BringToFront();
 
         var rightRail = new TableLayoutPanel
         {
@@ -647,12 +649,14 @@ internal sealed class CustomerDetailDialog : Form
             for (int i = 0; i < rows.Length; i++)
             {
                 var panel = new Panel { Dock = DockStyle.Fill, Padding = new(6) };
-                var header = new Label { Text = rows[i].Name, Dock = DockStyle.Top, Height = 23, ForeColor = Color.FromArgb(125, 134, 149) };
+                // The header stands left of its value, on one line, so that the eight rows fit the card.
+                var header = new Label { Text = rows[i].Name, Dock = DockStyle.Left, Width = 130, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(125, 134, 149) };
                 var value = new LinkLabel
                 {
                     Text = string.IsNullOrWhiteSpace(rows[i].Value) ? "-" : rows[i].Value,
                     Dock = DockStyle.Fill,
                     AutoEllipsis = true,
+                    TextAlign = ContentAlignment.MiddleLeft,
                     ForeColor = Color.FromArgb(47, 66, 99),
                     LinkColor = Color.FromArgb(37, 99, 235),
                     Font = new("微软雅黑", 9, FontStyle.Bold)

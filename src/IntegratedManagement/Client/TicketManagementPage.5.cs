@@ -156,8 +156,8 @@ internal sealed partial class TicketManagementPage : UserControl
         // Lays out completed cards in one column, or two once the usable width reaches 768, each
         // card at its own height and each row as high as its highest card. For example, width 1000
         // gives cardWidth (1000 - 12) / 2 = 494, and 3 rows of 180 px give height = 62 + 540 + 24
-        // + 18 = 644. Setting Height raises Resize again, but the width is unchanged, so the second
-        // pass yields the same height and stops.
+        // + 18 = 644. The section's row in left follows that height. Setting Height raises Resize
+        // again, but the width is unchanged, so the second pass yields the same height and stops.
         void ArrangeCompletedCards()
         {
             if (doneCards.Count == 0) return;
@@ -175,6 +175,7 @@ internal sealed partial class TicketManagementPage : UserControl
                 if (col == columns - 1 || i == doneCards.Count - 1) top += doneCards.Skip(i - col).Take(col + 1).Max(card => card.Height) + gap;
             }
             complete.Height = top - gap + 18;
+            left.RowStyles[completeRow].Height = complete.Height + 18;
         }
 
         var parties = ReferenceUi.Card(126, 18);
