@@ -322,7 +322,12 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         using var host = Host(page);
         await page.LoadDataAsync();
         var grid = Ui.Field<DataGridView>(page, "_grid");
-        void SelectIndustry(long id) => grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Cells[3].Value, id)).Cells[0];
+        // Picks the row once the grid's reload shows it (the server may hold it first).
+        async Task SelectIndustry(long id)
+        {
+            await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => Equals(row.Cells[3].Value, id)));
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => Equals(row.Cells[3].Value, id)).Cells[0];
+        }
         void Answer(string title, string text) => Ui.Answer<Form>(form => form.Text == title, form =>
         {
             form.Controls.OfType<TextBox>().Single().Text = text;
@@ -332,14 +337,14 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         Answer("新增行业", "物流仓储");
         await Ui.ClickAsync(page, AppText.新增一级行业, async () => (await api.GetIndustriesAsync()).Any(item => item.Name == "物流仓储"));
         var added = (await api.GetIndustriesAsync()).Single(item => item.Name == "物流仓储");
-        SelectIndustry(added.Id);
+        await SelectIndustry(added.Id);
         Answer("编辑行业", "仓储物流");
         await Ui.ClickAsync(page, AppText.编辑选中行业, async () => (await api.GetIndustriesAsync()).Any(item => item.Id == added.Id && item.Name == "仓储物流"));
         Answer(AppText.批量新增行业, "冷链，城配;冷链\n快运");
         await Ui.ClickAsync(page, AppText.批量新增行业, async () => (await api.GetIndustriesAsync()).Count(item => item.Name is "冷链" or "城配" or "快运") == 3);
         // The grid reloads once the server holds them; a row picked before that would not stay picked.
         await Ui.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => Equals(row.Cells[0].Value, AppText.一级行业 + "快运")));
-        SelectIndustry(added.Id);
+        await SelectIndustry(added.Id);
         Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == AppText.确认删除, box => box.DialogResult = DialogResult.Yes);
         await Ui.ClickAsync(page, AppText.删除选中行业, async () => (await api.GetIndustriesAsync()).All(item => item.Id != added.Id));
 
