@@ -174,7 +174,8 @@ public static partial class Api
     public static IResult Payroll(Store store, string month)
     {
         var all = SalaryData.Can(store, "canAudit") || SalaryData.Can(store, "canPay");
-        bool Shown(JsonObject row) => all || SalaryData.Id(row, "userId") == SalaryData.Id(SignedInUser(store));
+        var me = SalaryData.Id(SignedInUser(store));
+        bool Shown(JsonObject row) => all || SalaryData.Id(row, "userId") == me;
         var rows = store.All("payrollRows").Where(row => SalaryData.Text(row, "month") == month && Shown(row)).Select(SalaryData.WithTotals).ToList();
         return Ok(new JsonObject
         {
