@@ -848,6 +848,8 @@ internal static class ArchiveUi
         DashUi.ThrowLoopFailures();
         if (!finished)
             throw new TimeoutException("the UI test did not finish; open: " + string.Join("; ", left));
+        if (done.Task.IsFaulted && left.Count > 0)
+            throw new Exception("open: " + string.Join("; ", left), done.Task.Exception!.InnerException);
         done.Task.GetAwaiter().GetResult();
     }
 

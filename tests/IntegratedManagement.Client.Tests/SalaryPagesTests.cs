@@ -44,6 +44,10 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
         OnUi(() =>
         {
             using var page = Open(new UnifiedSalaryPage(SignedIn()));
+            // The filter bar, docked at the toolbar's side, is not resized over and over: each
+            // resize repaints the month picker on it.
+            var repaints = 0;
+            All(page).OfType<ReferenceMonthPicker>().First().Invalidated += (_, _) => repaints++;
             Month(page, 2026, 1);
 
             Until(() => Rows<SalaryWorkspace.SettlementOrder>(page).Any());
@@ -56,6 +60,7 @@ public class SalaryPagesTests : IClassFixture<StandInServer>, IDisposable
             // The sales brief of the month: one card per employee and the total.
             Assert.Contains(All(page).OfType<Label>(), label => label.Text == "李销售");
             Assert.Contains(All(page).OfType<Label>(), label => label.Text == "GR18000.00");
+            Assert.InRange(repaints, 0, 50);
         });
     }
 

@@ -458,6 +458,7 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
 
         var stored = await api.GetCaseTaskAsync(id);
         Assert.Equal("新案件二稿", stored.Title);
+        Assert.Contains("青禾", stored.GeneratedContent);
         Assert.NotEqual("draft", stored.Status);
         Assert.Equal(Field<TextBox>(page, "_mainDocument").Text, File.ReadAllText(target).TrimStart('\uFEFF'));
     });

@@ -24,6 +24,7 @@ internal sealed class CaseWritingPage : UserControl
     private int _page = 1;
     private bool _loading;
     private bool _populating;
+    private int _applied;
     /// <summary>
     /// The sidebar is added after the fill-docked editor so it takes its strip first. Its width
     /// follows a third of the page, kept between 220 and 300: a width of 600 gives 220, 750 gives
@@ -206,14 +207,17 @@ internal sealed class CaseWritingPage : UserControl
     }
     private async Task LoadTaskAsync(long id)
     {
-        try { ApplyTask(await _api.GetCaseTaskAsync(id)); }
+        // A load's answer is dropped when the page has shown another copy since it began (an
+        // action's reply or a later load), so an older copy never goes back over a newer one.
+        var load = ++_applied;
+        try { var task = await _api.GetCaseTaskAsync(id); if (load == _applied) { ApplyTask(task); } }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "加载失败", MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
     private void ApplyTask(CaseTask task)
     {
         // The flag stays set while the fields are filled, so the list's selection handler does not
         // load a task over the fields.
-        _active = task; _populating = true; _title.Text = task.Title; _company.Text = task.CompanyName; _address.Text = task.CompanyAddress; _trademark.Text = task.TrademarkName; _registration.Text = task.TrademarkRegistrationNo;
+        _applied++; _active = task; _populating = true; _title.Text = task.Title; _company.Text = task.CompanyName; _address.Text = task.CompanyAddress; _trademark.Text = task.TrademarkName; _registration.Text = task.TrademarkRegistrationNo;
         _category.SelectedItem = _category.Items.Cast<Option>().FirstOrDefault(item => item.Id == task.CategoryId) ?? _category.Items[0];
         _direction.Text = task.DirectionAnalysis; _mainDocument.Text = task.GeneratedContent; _reportDocument.Text = task.ReportContent; _network.Items.Clear();
         try

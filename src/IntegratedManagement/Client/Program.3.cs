@@ -133,5 +133,7 @@ internal abstract class SalaryPage : UserControl
         "Yes" => "Approved", "No" => "Pending", _ => status
     };
 
-    private void SizeFilters() => Filters.Height = ReferenceUi.WrappedFlowHeight(Filters, 38);
+    // Only a bar docked at the top takes its wrapped height; a bar docked at a side (the unified
+    // salary page's toolbar) gets its height from the dock, and setting it there resized it again.
+    private void SizeFilters() { if (Filters.Dock == DockStyle.Top) Filters.Height = ReferenceUi.WrappedFlowHeight(Filters, 38); }
 }
