@@ -173,7 +173,9 @@ public static partial class Api
     /// </summary>
     public static IResult Payroll(Store store, string month)
     {
-        var all = SalaryData.Can(store, "canAudit") || SalaryData.Can(store, "canPay");
+        var canAudit = SalaryData.Can(store, "canAudit");
+        var canPay = SalaryData.Can(store, "canPay");
+        var all = canAudit || canPay;
         var me = SalaryData.Id(SignedInUser(store));
         bool Shown(JsonObject row) => all || SalaryData.Id(row, "userId") == me;
         var rows = store.All("payrollRows").Where(row => SalaryData.Text(row, "month") == month && Shown(row)).Select(SalaryData.WithTotals).ToList();
@@ -182,7 +184,7 @@ public static partial class Api
             ["month"] = month,
             ["status"] = rows.Count > 0 && rows.All(row => SalaryData.Text(row, "status") == "YY") ? "YY" : "dI",
             ["paymentStatus"] = rows.Count > 0 && rows.All(SalaryData.Paid) ? "Wo" : "",
-            ["canAudit"] = SalaryData.Can(store, "canAudit"), ["canPay"] = SalaryData.Can(store, "canPay"),
+            ["canAudit"] = canAudit, ["canPay"] = canPay,
             ["rows"] = Array(rows),
             ["statements"] = Array(store.All("payrollStatements").Where(statement => SalaryData.Text(statement, "month") == month && Shown(statement) && (all || SalaryData.Text(statement, "status") != "Generated"))),
             ["history"] = new JsonArray(store.All("payrollRows").Where(Shown).Select(row => SalaryData.Text(row, "month")).Distinct().OrderByDescending(text => text, StringComparer.Ordinal).Select(text => (JsonNode)text).ToArray())
