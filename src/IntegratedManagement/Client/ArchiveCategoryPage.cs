@@ -75,7 +75,9 @@ internal sealed class ArchiveCategoryPage : UserControl
   private void RenderRows()
   {
     _rowsHost.SuspendLayout();
+    var oldControls = _rowsHost.Controls.Cast<Control>().ToArray();
     _rowsHost.Controls.Clear();
+    foreach (var oldControl in oldControls) oldControl.Dispose();
     var table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, BackColor = Color.White, Margin = Padding.Empty, Padding = Padding.Empty };
     table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
     // A category whose ParentId is neither 0 nor a root's id is never rendered, so only two levels
