@@ -247,9 +247,10 @@ internal sealed class ArchiveEditorDialog : Form
         }
         try
         {
-            _fieldDefinitions = await _api.GetArchiveCategoryFieldsAsync(selected.Id);
+            var definitions = await _api.GetArchiveCategoryFieldsAsync(selected.Id);
             // 目录在请求期间发生变化时，不把旧目录字段写入新表单。
             if (IsDisposed || _category.SelectedItem is not CategoryOption current || current.Id != selected.Id) return;
+            _fieldDefinitions = definitions;
             // 只有财务资料才需要加载会计选项，其他类型不增加请求。
             if (ArchiveFormRules.IsFinance(CategoryName) && !_accountantsLoaded)
             {
