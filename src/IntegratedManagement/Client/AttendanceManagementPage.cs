@@ -109,7 +109,7 @@ internal sealed class AttendanceManagementPage : UserControl
         query.Click += async (_, _) => { _page = _leavePage = 1; await LoadDataAsync(); };
         // _updating keeps the department change from rebuilding the employee list while the
         // filters are reset one by one.
-        reset.Click += async (_, _) => { _updating = true; _month.Value = DateTime.Today; _department.SelectedIndex = _employee.SelectedIndex = _mode.SelectedIndex = _status.SelectedIndex = 0; _updating = false; _page = _leavePage = 1; await LoadDataAsync(); };
+        reset.Click += async (_, _) => { _updating = true; _month.Value = DateTime.Today; _department.SelectedIndex = _employee.SelectedIndex = _mode.SelectedIndex = _status.SelectedIndex = 0; _updating = false; FilterEmployees(); _page = _leavePage = 1; await LoadDataAsync(); };
         _department.SelectedIndexChanged += (_, _) => FilterEmployees();
 
         ReferenceUi.Grid(_records, 46);
