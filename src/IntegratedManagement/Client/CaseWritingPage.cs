@@ -109,8 +109,8 @@ internal sealed class CaseWritingPage : UserControl
         }
         RolePermissionUi.Apply(Action("新建案例", Color.FromArgb(108, 119, 135), SaveAsync, 112), _api.Can(ClientPermissions.Operate));
         RolePermissionUi.Apply(Action("保存", Color.FromArgb(229, 146, 38), UploadOfficialAsync, 130), _api.Can(ClientPermissions.Operate));
-        RolePermissionUi.Apply(Action("生成内容", Color.FromArgb(27, 157, 107), SearchBackgroundAsync, 93), _api.Can(ClientPermissions.Operate));
-        RolePermissionUi.Apply(Action("联网查询", ReferenceUi.Blue, GenerateAsync, 168), _api.Can(ClientPermissions.Operate));
+        RolePermissionUi.Apply(Action("生成内容", Color.FromArgb(27, 157, 107), GenerateAsync, 93), _api.Can(ClientPermissions.Operate));
+        RolePermissionUi.Apply(Action("联网查询", ReferenceUi.Blue, SearchBackgroundAsync, 168), _api.Can(ClientPermissions.Operate));
         RolePermissionUi.Apply(Action("完成案件", Color.FromArgb(210, 75, 72), FinalizeAsync, 105), _api.Can(ClientPermissions.Operate));
         var form = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 4, BackColor = Color.White };
         for (var i = 0; i < 3; i++)
@@ -126,7 +126,7 @@ internal sealed class CaseWritingPage : UserControl
         var tabs = new TabControl { Dock = DockStyle.Fill, Font = ReferenceUi.Font(9) };
         var materialTab = new TabPage("基本信息") { BackColor = Color.White, Padding = new Padding(14) }; AddMaterialTools(materialTab);
         var networkTab = new TabPage("网络释义") { BackColor = Color.White, Padding = new Padding(14) };
-        var networkActions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46 }; var networkSearch = ReferenceUi.Button("重新联网查询", false, 118); networkSearch.Click += (_, _) => OpenSelectedLink(); networkActions.Controls.Add(networkSearch); networkTab.Controls.Add(_network); networkTab.Controls.Add(networkActions);
+        var networkActions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46 }; var networkSearch = ReferenceUi.Button("重新联网查询", false, 118); networkSearch.Click += async (_, _) => await SafeAsync(SearchBackgroundAsync, networkSearch); networkActions.Controls.Add(networkSearch); _network.DoubleClick += (_, _) => OpenSelectedLink(); networkTab.Controls.Add(_network); networkTab.Controls.Add(networkActions);
         var directionTab = new TabPage("核定方案") { BackColor = Color.White, Padding = new Padding(14) }; directionTab.Controls.Add(_direction);
         var mainTab = new TabPage("案例主稿") { BackColor = Color.White, Padding = new Padding(14) }; AddDocumentTools(mainTab, _mainDocument, "案例主稿"); var reportTab = new TabPage("核定报告") { BackColor = Color.White, Padding = new Padding(14) }; AddDocumentTools(reportTab, _reportDocument, "核定报告");
         tabs.TabPages.AddRange([materialTab, networkTab, directionTab, mainTab, reportTab]); _status.Dock = DockStyle.Bottom; _status.Height = 30; container.Controls.Add(tabs); container.Controls.Add(_status); container.Controls.Add(basic); return container;
@@ -145,7 +145,7 @@ internal sealed class CaseWritingPage : UserControl
     private void AddDocumentTools(TabPage page, TextBox box, string kind)
     {
         var tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 45, FlowDirection = FlowDirection.RightToLeft };
-        var export = ReferenceUi.Button("导出", true, 105); export.Click += async (_, _) => await ExportDocumentAsync(kind);
+        var export = ReferenceUi.Button("导出", true, 105); export.Click += async (_, _) => await SafeAsync(() => ExportDocumentAsync(kind), export);
         var save = RolePermissionUi.Apply(ReferenceUi.Button("保存", false, 95), _api.Can(ClientPermissions.Operate)); save.Click += async (_, _) => await SafeAsync(SaveAsync, save);
         tools.Controls.AddRange([export, save]); page.Controls.Add(box); page.Controls.Add(tools);
     }
