@@ -10,7 +10,7 @@ internal sealed partial class ClientApi : IDisposable
     {
         // A null includeUserId is sent as includeUserId=0, because GetValueOrDefault turns null
         // into 0.
-        using var response = await _http.GetAsync("api/IM/ArchiveManagers/options?includeUserId=" + (includeUserId.GetValueOrDefault()), token);
+        using var response = await _http.GetAsync("api/IM/ArchiveManagers/options?includeActiveOnly=" + (includeActiveOnly ? "true" : "false") + "&includeUserId=" + (includeUserId.GetValueOrDefault()), token);
         // The response is checked before its body is read, so JSON is parsed only from a response
         // that passed EnsureSuccessAsync.
         await EnsureSuccessAsync(response, token);
@@ -60,8 +60,8 @@ internal sealed partial class ClientApi : IDisposable
         using var response = await _http.GetAsync("api/IM/ClientUpdate/backup");
         await EnsureSuccessAsync(response, default);
         var result = await response.Content.ReadFromJsonAsync<DataEnvelope<string>>(_json);
-        // With no data, this returns fixed message text in place of backup content.
-        return result?.Data ?? "Failed to retrieve the backup data.";
+        // With no data, this throws rather than returning any backup content.
+        return result?.Data ?? throw new InvalidDataException("Failed to retrieve the backup data.");
     }
 
     public async Task<ArchiveImportStatus> GetArchiveImportStatusAsync(Guid id)
