@@ -53,10 +53,11 @@ internal sealed partial class ClientApi : IDisposable
     {
         var result = await GetAsync<ArchiveDetail>($"api/archives/{id}", token);
         // The cover is fetched only when its path is an absolute URI. Relative or blank paths
-        // leave ExternalImageBytes unset.
+        // leave ExternalImageBytes unset, and so does a cover the server does not give.
         if (!string.IsNullOrWhiteSpace(result.CoverFilePath) && Uri.TryCreate(result.CoverFilePath, UriKind.Absolute, out var coverUri))
         {
-            result.ExternalImageBytes = await DownloadCustomerExternalImageAsync(coverUri, token);
+            try { result.ExternalImageBytes = await DownloadCustomerExternalImageAsync(coverUri, token); }
+            catch (HttpRequestException) { }
         }
 
         return result;
@@ -170,10 +171,9 @@ internal sealed partial class ClientApi : IDisposable
         // ResponseHeadersRead completes once the headers arrive; the body is read below, before
         // the response is disposed.
         using var response = await CustomerExternalImageClient.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
-        // Only statuses outside 300–399 and other than 404 reach EnsureSuccessStatusCode, so a
-        // redirect or a 404 response returns its body bytes instead of throwing.
-        if (((int)response.StatusCode < 300 || (int)response.StatusCode >= 400) &&
-            response.StatusCode != System.Net.HttpStatusCode.NotFound)
+        // Any non-success status, including a redirect or a 404, reaches EnsureSuccessStatusCode
+        // and throws instead of returning its body bytes.
+        if (!response.IsSuccessStatusCode)
         {
             response.EnsureSuccessStatusCode();
         }
