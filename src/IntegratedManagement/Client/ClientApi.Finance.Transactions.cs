@@ -77,26 +77,21 @@ internal sealed partial class ClientApi
             if (!string.IsNullOrWhiteSpace(normalizedKeyword))
             {
                 filteredRows = filteredRows.Where(entry =>
-                    string.Equals(
-                        NormalizeOwnedEnumValue(GetString(entry, "entryNo")),
-                        normalizedKeyword,
-                        StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(
-                        NormalizeOwnedEnumValue(GetString(entry, "subjectName")),
-                        normalizedKeyword,
-                        StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(
-                        NormalizeOwnedEnumValue(GetString(entry, "accountName")),
-                        normalizedKeyword,
-                        StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(
-                        NormalizeOwnedEnumValue(GetString(entry, "operatorName")),
-                        normalizedKeyword,
-                        StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(
-                        NormalizeOwnedEnumValue(GetString(entry, "documentType")),
-                        normalizedKeyword,
-                        StringComparison.OrdinalIgnoreCase));
+                    (NormalizeOwnedEnumValue(GetString(entry, "entryNo"))?.Contains(
+                        normalizedKeyword!,
+                        StringComparison.OrdinalIgnoreCase) ?? false)
+                    || (NormalizeOwnedEnumValue(GetString(entry, "subjectName"))?.Contains(
+                        normalizedKeyword!,
+                        StringComparison.OrdinalIgnoreCase) ?? false)
+                    || (NormalizeOwnedEnumValue(GetString(entry, "accountName"))?.Contains(
+                        normalizedKeyword!,
+                        StringComparison.OrdinalIgnoreCase) ?? false)
+                    || (NormalizeOwnedEnumValue(GetString(entry, "operatorName"))?.Contains(
+                        normalizedKeyword!,
+                        StringComparison.OrdinalIgnoreCase) ?? false)
+                    || (NormalizeOwnedEnumValue(GetString(entry, "documentType"))?.Contains(
+                        normalizedKeyword!,
+                        StringComparison.OrdinalIgnoreCase) ?? false));
             }
 
             var filteredArray = filteredRows.Select(e => e.JsonValue.Clone()).ToArray();
