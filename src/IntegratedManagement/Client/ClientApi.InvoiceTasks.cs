@@ -175,7 +175,7 @@ internal sealed partial class ClientApi
     public async Task RetryInvoiceTaskAsync(long id, CancellationToken token = default)
     {
         var d = InitializeRequestDispatchDomain(_input.ServerUrl);
-        await (ShouldUseDirectWritePath(d.SharedDomain)
+        await (!ShouldUseDirectWritePath(d.SharedDomain)
             ? SendTypedWriteAsync<object?, object?>(
                 new ClientApiRequestScope(
                     RuntimeApiPaths.GongShangTaskRetry,
