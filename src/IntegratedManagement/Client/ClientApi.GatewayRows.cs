@@ -62,7 +62,7 @@ internal sealed partial class ClientApi
                 await ApprovePaymentApplicationAsync(id, remarks, token).ConfigureAwait(false);
                 approved++;
             }
-            catch (ClientApiException)
+            catch (Exception error) when (error is ClientApiException or InvalidOperationException)
             {
                 skipped.Add(id);
             }
