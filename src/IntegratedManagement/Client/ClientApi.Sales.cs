@@ -65,7 +65,7 @@ internal sealed partial class ClientApi
 
     public async Task UpdateFinanceRecordAsync(long id, FinanceRecordInput input, CancellationToken token = default)
     {
-        using var message = await _http.PutAsJsonAsync($"/v2.0/finance/FinanceRecord/{id}", input, token);
+        using var message = await _http.PutAsJsonAsync($"/2.0/Finance/FinanceRecord/{id}", input, token);
         await EnsureSuccessAsync(message, token);
     }
 
