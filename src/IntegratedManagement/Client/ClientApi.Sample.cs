@@ -9,13 +9,17 @@ namespace IntegratedManagement.Client;
 internal sealed partial class ClientApi : IDisposable
 {
     /// <summary>
-    /// The shared _http may be pointed at another API, so every sample call below resets
-    /// BaseAddress before sending.
+    /// The shared _http may be pointed at another API, so every sample call below sets
+    /// BaseAddress before sending when it differs from the sample API URL.
     /// </summary>
     private void EnsureSampleApiBaseAddress()
     {
         // サンプル UI に戻った場合はサンプルAPIのURLを使うよう再設定
-        _http.BaseAddress = new Uri(ClientSettings.SamplesApiUrl);
+        var sampleUri = new Uri(ClientSettings.SamplesApiUrl);
+        if (_http.BaseAddress != sampleUri)
+        {
+            _http.BaseAddress = sampleUri;
+        }
     }
 
     /// <summary>
@@ -73,7 +77,10 @@ internal sealed partial class ClientApi : IDisposable
     /// path.
     /// </summary>
     public async Task DeleteSampleBookAsync(int id, CancellationToken cancellationToken = default)
-        => await DeleteByPathAsync("api/SampleBooks", id, cancellationToken);
+    {
+        EnsureSampleApiBaseAddress();
+        await DeleteByPathAsync("api/SampleBooks", id, cancellationToken);
+    }
 
     public async Task<int> CreateSampleAuthorAsync(CreateSampleAuthorRequest request, CancellationToken cancellationToken = default)
     {
@@ -187,7 +194,7 @@ internal sealed partial class ClientApi : IDisposable
     }
 
     /// <summary>
-    /// Unlike DeleteSampleBookAsync, this resets BaseAddress and uses a rooted path.
+    /// Unlike DeleteSampleBookAsync, this uses a rooted path.
     /// </summary>
     public async Task DeleteSamplePublisherAsync(int id, CancellationToken cancellationToken = default)
     {
