@@ -106,9 +106,9 @@ internal sealed partial class ClientApi : IDisposable
         var updates = await GetSoftwareUpdatesAsync(token);
         var winX64 = updates.List.Where(x => x.SoftwareCode == "Client" && x.Platform == "Windows" && x.Architecture == "x64").OrderByDescending(x => x.ReleaseDate).FirstOrDefault();
         var launcher = updates.List.Where(x => x.SoftwareCode == "Client" && x.Platform == "Windows" && x.Architecture == "x86").OrderByDescending(x => x.ReleaseDate).FirstOrDefault();
-        var kind = winX64 != null && (string.IsNullOrWhiteSpace(currentVersion) || string.Compare(winX64.VersionNo, currentVersion, StringComparison.OrdinalIgnoreCase) > 0)
+        var kind = winX64 != null && (string.IsNullOrWhiteSpace(currentVersion) || CompareVersions(winX64.VersionNo, currentVersion) > 0)
             ? "Client"
-            : launcher != null && (string.IsNullOrWhiteSpace(launcher.VersionNo) || string.Compare(launcher.VersionNo, "1.7.59", StringComparison.OrdinalIgnoreCase) > 0) ? "Launcher" : null;
+            : launcher != null && (string.IsNullOrWhiteSpace(launcher.VersionNo) || CompareVersions(launcher.VersionNo, "1.7.59") > 0) ? "Launcher" : null;
         if (kind == null) throw new InvalidOperationException(baa.dvb.gj());
         var release = kind == "Client" ? winX64! : launcher!;
         var bytes = await _http.GetByteArrayAsync(release.DownloadUrl, token);
@@ -174,6 +174,11 @@ internal sealed partial class ClientApi : IDisposable
 
     public static string GetCurrentClientVersion()
         => typeof(ClientApi).Assembly.GetName().Version?.ToString(3) ?? baa.dvb.gi();
+
+    private static int CompareVersions(string left, string right)
+        => Version.TryParse(left?.Trim(), out var a) && Version.TryParse(right?.Trim(), out var b)
+            ? a.CompareTo(b)
+            : string.Compare(left, right, StringComparison.OrdinalIgnoreCase);
 
     public async Task<ClientSession> LoginAsync(string username, string password, bool remember, CancellationToken token = default)
     {
