@@ -473,7 +473,15 @@ internal sealed class CustomerDetailDialog : Form
             menu.Items.Add("建立跟进计划", null, async (_, _) => await AddFollowPlanAsync());
             // The customer is fetched each time the menu opens. The merge and delete items reflect
             // current rights, and their handlers use this snapshot.
-            var customer = await _api.GetCustomerAsync(_customerId);
+            CustomerDetail? customer = null;
+            try
+            {
+                customer = await _api.GetCustomerAsync(_customerId);
+            }
+            catch (Exception ex)
+            {
+                MainForm.Warn("加载失败", ex.Message);
+            }
             if (customer?.CanToggleSalesFixedCommission == true && _customerMergeRequested != null)
                 menu.Items.Add("合并客户", null, async (_, _) =>
                 {
