@@ -207,7 +207,7 @@ internal sealed partial class CustomerListPage : UserControl
             // processing.
             await Task.Yield();
             _actions.ClearSelection();
-            if (offset < _actions.ColumnCount)
+            if (offset < _actions.ColumnCount && _actions.RowCount > 0)
             {
                 _actions.FirstDisplayedScrollingColumnIndex = offset;
                 _actions.Rows[0].Cells[offset].Selected = true;
@@ -424,9 +424,9 @@ internal sealed partial class CustomerListPage : UserControl
                     {
                         using var popup = CreateDetailDialog(customer.Id);
                         popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.A.Text = CS74.s9e(); };
-                        // After each OK from the loop's detail dialog, a claim starts only when
-                        // the popup is visible and itself returns OK.
-                        await LoadDataAsync(() => popup.Visible ? popup.ShowDialog(this) == DialogResult.OK ? this.ClaimCustomerAsync() : Task.CompletedTask : Task.CompletedTask);
+                        // After each OK from the loop's detail dialog, the popup is shown modally
+                        // when not already visible, and a claim starts only when it returns OK.
+                        await LoadDataAsync(() => !popup.Visible && popup.ShowDialog(this) == DialogResult.OK ? this.ClaimCustomerAsync() : Task.CompletedTask);
                     }
                 });
             }
