@@ -382,6 +382,7 @@ internal sealed partial class DashboardPage : UserControl
         // This is a local copy of the calendar. A save replaces it with the reloaded month, and
         // that copy is used only within this dialog.
         var data = _calendar;
+        DashboardSchedule? editingSchedule = null;
 
         Panel selectedCard = new BufferedDashboardPanel { Bounds = new Rectangle(292, 12, 256, 156), BackColor = Color.FromArgb(241, 247, 255) };
         selectedCard.Paint += (_, e) => RoundPanel(selectedCard, e.Graphics, Color.FromArgb(241, 247, 255), 16);
@@ -402,6 +403,8 @@ internal sealed partial class DashboardPage : UserControl
         void SelectDay(DateTime nextDay)
         {
             selectedDay = nextDay.Date;
+            month = new DateTime(selectedDay.Year, selectedDay.Month, 1);
+            UpdateMonthData();
             monthLabel.Text = $"{selectedDay.Year}-{selectedDay.Month:00}";
             selectedLabel.Text = selectedDay.ToString("yyyy-MM-dd");
             items.SuspendLayout();
@@ -441,9 +444,17 @@ internal sealed partial class DashboardPage : UserControl
             items.ResumeLayout();
             selectedCard.Invalidate(true);
         }
-        void MoveMonth(int delta)
+        async void MoveMonth(int delta)
         {
             month = month.AddMonths(delta);
+            try
+            {
+                data = await LoadMonthScheduleCalendarAsync(data, month);
+            }
+            catch (Exception ex)
+            {
+                MainForm.ShowInfo(L("일정 변경", "Edit schedule"), ex.Message);
+            }
             UpdateMonthData();
             // Moving months always selects the 1st of the new month.
             SelectDay(new DateTime(month.Year, month.Month, 1));
@@ -487,6 +498,7 @@ internal sealed partial class DashboardPage : UserControl
         void SelectScheduleForEdit(DashboardSchedule schedule)
         {
             SelectDay(schedule.ScheduleDate.Date);
+            editingSchedule = schedule;
         }
 
         var editor = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
@@ -587,17 +599,26 @@ internal sealed partial class DashboardPage : UserControl
             string workDate = selectedDay.Add(startValue).ToString("o");
             string workLogEnd = selectedDay.Add(endValue).ToString("o");
             string type = "SCHEDULE";
-            var existing = data.Schedules.FirstOrDefault(item => item.ScheduleDate.Date == selectedDay);
+            var existing = editingSchedule;
             bool saved;
-            if (existing?.TodoId is long todoId)
-                saved = (await _api.UpdateTodoAsync(todoId, workDate, workLogEnd, type, scheduleTitle, description)) != null;
-            else
-                saved = (await _api.CreateScheduleAsync(workDate, workLogEnd, type, scheduleTitle, description)) != null;
-            // When the API returns null, nothing is reloaded and the form keeps what was typed.
-            if (!saved) return;
-            // The month is reloaded first, then the grid is rebuilt, then the day list. The day
-            // list reads from data, so it must see the new month first.
-            data = await LoadMonthScheduleCalendarAsync(data, month);
+            try
+            {
+                if (existing?.TodoId is long todoId)
+                    saved = (await _api.UpdateTodoAsync(todoId, workDate, workLogEnd, type, scheduleTitle, description)) != null;
+                else
+                    saved = (await _api.CreateScheduleAsync(workDate, workLogEnd, type, scheduleTitle, description)) != null;
+                // When the API returns null, nothing is reloaded and the form keeps what was typed.
+                if (!saved) return;
+                editingSchedule = null;
+                // The month is reloaded first, then the grid is rebuilt, then the day list. The day
+                // list reads from data, so it must see the new month first.
+                data = await LoadMonthScheduleCalendarAsync(data, month);
+            }
+            catch (Exception ex)
+            {
+                MainForm.ShowInfo(L("일정 등록", "Schedule registration"), ex.Message);
+                return;
+            }
             UpdateMonthData();
             SelectDay(selectedDay);
             titleInput.Clear();
