@@ -47,7 +47,12 @@ internal sealed partial class DashboardPage : UserControl
             }
             // Rows from the previous render are removed before the selected day's entries are
             // rebuilt.
+            Control[] previousRows = items.Controls.Cast<Control>().ToArray();
             items.Controls.Clear();
+            foreach (Control previous in previousRows)
+            {
+                DisposeRowTree(previous);
+            }
             DashboardSchedule[] selectedItems = data?.Items.Where(item => item.ScheduleDate.Date == selectedDay.Date).OrderBy(item => item.StartTime).ToArray() ?? Array.Empty<DashboardSchedule>();
             if (selectedItems.Length == 0)
             {
@@ -96,6 +101,20 @@ internal sealed partial class DashboardPage : UserControl
                     row.Controls.Add(new Label { Text = schedule.Description, Location = new(10, 53), Size = new(row.Width - 20, 30), AutoEllipsis = true, ForeColor = Color.FromArgb(119, 135, 160) });
                 }
                 items.Controls.Add(row);
+            }
+        }
+        private static void DisposeRowTree(Control control)
+        {
+            foreach (Control child in control.Controls.Cast<Control>().ToArray())
+            {
+                DisposeRowTree(child);
+            }
+            Font font = control.Font;
+            bool ownsFont = !ReferenceEquals(font, Control.DefaultFont) && (control.Parent == null || !ReferenceEquals(font, control.Parent.Font));
+            control.Dispose();
+            if (ownsFont)
+            {
+                font.Dispose();
             }
         }
         public bool SelectionExists(DashboardSchedule item)
