@@ -221,7 +221,10 @@ internal sealed partial class DashboardPage : UserControl
             // The start time is filtered out of this list, so the exact lookup misses and the pick
             // lands on the fifth offered slot. With fewer slots, it falls back to the ninth slot
             // or the last one.
-            endTime.SelectedItem = Math.Max(endTime.FindStringExact((string?)startTime.SelectedItem ?? "09:00") + 5, 0) is var index && index < endTime.Items.Count ? endTime.Items[index] : endTime.Items[Math.Min(8, endTime.Items.Count - 1)];
+            if (endTime.Items.Count > 0)
+            {
+                endTime.SelectedItem = Math.Max(endTime.FindStringExact((string?)startTime.SelectedItem ?? "09:00") + 5, 0) is var index && index < endTime.Items.Count ? endTime.Items[index] : endTime.Items[Math.Min(8, endTime.Items.Count - 1)];
+            }
             // If there was no previous end selection, the ninth slot (or the last one) replaces
             // the pick above.
             if (startIndex < 0)
@@ -235,13 +238,13 @@ internal sealed partial class DashboardPage : UserControl
         editor.Controls.AddRange(new Control[] { titleLabel, titleInput, startTime, endTime, descriptionInput, save });
         editor.Resize += (_, _) =>
         {
-            foreach (var control in new Control[] { titleInput, startTime, descriptionInput, save })
+            foreach (var control in new Control[] { titleInput, descriptionInput, save })
             {
                 // 36 is the editor's 18 px padding on each side. 180 px is the narrowest these
                 // fields get.
                 control.Width = Math.Max(180, editor.Width - 36);
             }
-            endTime.Left = Math.Max(150, editor.Width - 36 - endTime.Width);
+            endTime.Left = Math.Max(startTime.Right + 8, editor.Width - 36 - endTime.Width);
         };
 
         rightPanel.Controls.Add(selectedCard, 0, 0);
