@@ -128,7 +128,7 @@ internal sealed partial class DashboardPage : UserControl
         var rightRail = new Panel { Location = new Point(780, 0), Size = new Size(270, 920), Anchor = D.Top | D.Right, BackColor = Color.Transparent };
         var announcementCard = new Panel { Location = new Point(0, 0), Size = new Size(270, 286), BackColor = Color.Transparent, Padding = new Padding(12) };
         announcementCard.Paint += (_, e) => Round(announcementCard.ClientRectangle, e.Graphics, Color.White, 14);
-        var announcementTitle = new Label { Text = "公告", Location = new Point(18, 14), AutoSize = true, Font = new Font(Thm.FontBold, 10f, FontStyle.Bold), ForeColor = Color.White };
+        var announcementTitle = new Label { Text = "公告", Location = new Point(18, 14), AutoSize = true, Font = new Font(Thm.FontBold, 10f, FontStyle.Bold), ForeColor = Color.FromArgb(43, 55, 78) };
         var announcementSurface = new Panel { Location = new Point(12, 50), Size = new Size(246, 222), BackColor = Color.Transparent, Padding = new Padding(12) };
         announcementSurface.Paint += (_, e) => Round(announcementSurface.ClientRectangle, e.Graphics, Color.White, 12);
         _announcementList.Location = new Point(8, 8);
