@@ -172,7 +172,7 @@ sealed class DepartmentPage : UserControl
         if (e.Button == MouseButtons.Right)
         {
             var menu = new ContextMenuStrip();
-            menu.Items.Add("➡️ Add Same-Level Department", null, async (_, _) => await EditAsync(null, item.Id));
+            menu.Items.Add("➡️ Add Same-Level Department", null, async (_, _) => await EditAsync(null, item.ParentId));
             menu.Items.Add("Edit Department", null, async (_, _) => await EditAsync(item));
             menu.Items.Add("Delete Department", null, async (_, _) => await DeleteAsync(item));
             // A menu is created per click and disposed when it closes.
