@@ -467,7 +467,7 @@ internal sealed class ExpenseRequestsPage : UserControl
         {
             // These numbers must match the title block heights and the filter card heights chosen
             // earlier in the constructor.
-            var rowHeight = mode == "approval" ? 48 : mode == "finance" ? 62 : 0;
+            var rowHeight = mode == "approval" ? 48 : mode == "accounting" ? 0 : 62;
             var controlsHeight = mode == "approval" ? 150 :
                 mode == "finance" ? 174 : 80;
             // The filter row grows when its controls wrap onto more lines. It is never smaller
