@@ -53,8 +53,8 @@ internal sealed class ExpiryServicesPage : UserControl
             var column = _grid.Columns[e.ColumnIndex];
             // These names are the link column Names set in LinkCol, not their header text.
             // Renaming one breaks its action here.
-            if (column.Name == "联系当事人") await ShowFollowsAsync(row);
-            else if (column.Name == "续费催办") ContactParty(row);
+            if (column.Name == "联系当事人") ContactParty(row);
+            else if (column.Name == "续费催办") await ShowFollowsAsync(row);
             else if (column.Name == "归档") await ArchiveAsync(row);
         };
         _grid.CellDoubleClick += async (_, e) =>
