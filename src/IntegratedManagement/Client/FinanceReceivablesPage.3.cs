@@ -44,7 +44,18 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         BackColor = ReferenceUi.PageBack;
         BuildUi();
         // Lookups are awaited before the first data load.
-        Load += async (_, _) => { await EnsureLookupsLoaded(); await LoadDataAsync(); };
+        Load += async (_, _) =>
+        {
+            try
+            {
+                await EnsureLookupsLoaded();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "账单", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            await LoadDataAsync();
+        };
     }
 
     [SupportedOSPlatform("windows")]
@@ -68,6 +79,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             // On failure the list and total reset to empty and the error is shown. The paging
             // buttons keep their previous state.
             _rows = new();
+            RefreshGrid();
             _total.Text = "总数: 0条";
             _pageText.Text = "";
             MessageBox.Show(this, ex.Message, "账单", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -390,7 +402,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
     private void BuildUi()
     {
         // ===== 页面主体(无主标题行) =====
-        var body = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(244, 247, 252), Padding = new Padding(8, 8, 8, 8) };
+        var body = new Panel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.FromArgb(244, 247, 252), Padding = new Padding(8, 8, 8, 8) };
         body.Paint += (_, e) =>
         {
             using var pen = new Pen(Color.FromArgb(231, 235, 242));
@@ -400,7 +412,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         // ===== 筛选区 =====
         var filters = new FlowLayoutPanel
         {
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top,
             AutoScroll = true,
             WrapContents = true,
             FlowDirection = FlowDirection.LeftToRight,
@@ -517,7 +529,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         tableCard.Controls.Add(titleBar);
 
         // ===== 分页栏 =====
-        var footer = new Panel { Height = (int)(ReferenceUi.TableFooterHeight * ReferenceUi.DpiScale), BackColor = Color.FromArgb(248, 250, 253), Padding = new Padding(8, 0, 8, 0) };
+        var footer = new Panel { Dock = DockStyle.Bottom, Height = (int)(ReferenceUi.TableFooterHeight * ReferenceUi.DpiScale), BackColor = Color.FromArgb(248, 250, 253), Padding = new Padding(8, 0, 8, 0) };
         footer.Paint += (_, e) =>
         {
             using var pen = new Pen(Color.FromArgb(231, 235, 242));
@@ -600,8 +612,8 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         };
 
         // 组装 Host
-        Controls.Add(body);
         Controls.Add(tableCard);
+        Controls.Add(body);
         Controls.Add(footer);
     }
 
