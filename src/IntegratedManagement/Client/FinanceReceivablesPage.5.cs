@@ -23,10 +23,17 @@ sealed partial class FinanceReceivablesPage : UserControl
 
         internal async void OnSearch(object et, EventArgs es)
         {
-            customerGrid.DataSource = (await odr.odo._api.GetReceivableCustomersAsync(search.Text)).ToList();
+            try
+            {
+                customerGrid.DataSource = (await odr.odo._api.GetReceivableCustomersAsync(search.Text)).ToList();
 
-            if (customerGrid.Columns.Contains(baa.dvb.aVH()))
-                customerGrid.Columns[baa.dvb.aVH()].Visible = false;
+                if (customerGrid.Columns.Contains(baa.dvb.aVH()))
+                    customerGrid.Columns[baa.dvb.aVH()].Visible = false;
+            }
+            catch (Exception error)
+            {
+                MainForm.C("查询客户失败。", error.Message);
+            }
         }
 
         internal async void OnCustomerSelected(object et, EventArgs es)
@@ -34,8 +41,15 @@ sealed partial class FinanceReceivablesPage : UserControl
             // With no current row, nothing is loaded.
             ReceivableCustomer? customer = customerGrid.CurrentRow?.DataBoundItem as ReceivableCustomer;
 
-            if (customer != null)
-                await LoadCustomerAsync(customer);
+            try
+            {
+                if (customer != null)
+                    await LoadCustomerAsync(customer);
+            }
+            catch (Exception error)
+            {
+                MainForm.C("加载客户往来账失败。", error.Message);
+            }
         }
 
         internal async Task SettleStatementAsync()
