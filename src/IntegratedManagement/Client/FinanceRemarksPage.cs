@@ -128,6 +128,7 @@ internal sealed class FinanceRemarksPage : UserControl
             }
         };
         var pageText = new Label { AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, ForeColor = Color.FromArgb(100, 116, 139) };
+        _grid.DataSourceChanged += (_, _) => pageText.Text = $"第 {_page} 页";
         footer.Resize += (_, _) =>
         {
             _pageSize.Left = footer.ClientSize.Width - _pageSize.Width;
