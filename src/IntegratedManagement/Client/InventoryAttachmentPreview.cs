@@ -56,6 +56,9 @@ internal sealed class InventoryAttachmentPreview : FlowLayoutPanel
             catch (UnauthorizedAccessException)
             {
             }
+            catch (OutOfMemoryException)
+            {
+            }
             if (picture.Image is null)
             {
                 picture.Paint += (_, e) => TextRenderer.DrawText(e.Graphics, "DWG", picture.Font, picture.ClientRectangle, ReferenceUi.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
