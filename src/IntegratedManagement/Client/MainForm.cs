@@ -33,12 +33,13 @@ internal sealed partial class MainForm : Form
             root.FlatAppearance.BorderSize = 0;
             root.Click += (_, _) => ToggleNavigation(menu);
             container.Controls.Add(root);
-            // First-level children start below the 39 px root button and step 36 px.
+            // First-level children start below the 39 px root button and each starts 2 px below the
+            // lowest button added so far, giving a 36 px step between leaf children.
             var childTop = 40;
             foreach (var child in menu.Children.Where(A))
             {
                 AddMenu(container, child, childTop, menu.Path);
-                childTop += 36;
+                childTop = container.Controls.Cast<Control>().Max(control => control.Bottom) + 2;
             }
             _navigationItems.Controls.Add(container);
         }
@@ -143,7 +144,7 @@ internal sealed partial class MainForm : Form
         foreach (var child in item.Children.Where(A))
         {
             AddMenu(container, child, childTop, rootPath);
-            childTop += 34;
+            childTop = container.Controls.Cast<Control>().Max(control => control.Bottom);
         }
         if (item.Children.Count > 0)
         {
