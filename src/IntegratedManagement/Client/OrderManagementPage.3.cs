@@ -34,8 +34,8 @@ internal sealed partial class OrderManagementPage : UserControl
     {
         // Do not flash the order list centered over the existing detail view while this order hydrates.
         _scroll.Visible = false;
-        // The finally restores the list viewport even when the request or a later step throws; the
-        // exception still propagates.
+        // The finally restores the list viewport when no detail is shown, even when the request or a
+        // later step throws; the exception still propagates.
         try
         {
             var baseInfo = await _api.GetOrderDetailAsync(id);
@@ -45,7 +45,7 @@ internal sealed partial class OrderManagementPage : UserControl
             // detailOpened runs only after the detail controls exist.
             if (detailOpened is not null) await detailOpened();
         }
-        finally { _scroll.Visible = true; }
+        finally { if (!_detailHost.Visible) _scroll.Visible = true; }
     }
 
     /// <summary>Releases the refreshable module before showing its reusable list viewport.</summary>
@@ -111,6 +111,8 @@ internal sealed partial class OrderManagementPage : UserControl
             // throwing.
             n = Math.Clamp(n, 0, names.Length - 1);
             for (var i = 0; i < buttons.Length; i++) buttons[i].SetActive(i == n);
+            foreach (Control child in main.Controls.Cast<Control>().ToArray()) child.Dispose();
+            foreach (Control child in rail.Controls.Cast<Control>().ToArray()) child.Dispose();
             main.Controls.Clear();
             rail.Controls.Clear();
             // 7 is the logs branch of Show; 2 is the line-item branch.
@@ -134,14 +136,16 @@ internal sealed partial class OrderManagementPage : UserControl
             main.Width = inset;
             rail.Width = inset;
             var wide = content.ClientSize.Width >= 840;
-            var widths = wide ? new[] { 0, 1 } : [0, 1];
-            // The column styles are rewritten only when the width crosses 840, not on every
-            // resize.
-            if (narrow != wide)
+            var widths = wide ? new[] { 100, 294 } : [100, 0];
+            // The layout as built is the wide one; the rail moves below the main column, and back,
+            // only when the width crosses 840, not on every resize.
+            if (narrow == wide)
             {
-                narrow = wide;
+                narrow = !wide;
                 content.ColumnStyles[0].Width = widths[0];
                 content.ColumnStyles[1].Width = widths[1];
+                content.SetCellPosition(rail, new TableLayoutPanelCellPosition(wide ? 1 : 0, wide ? 0 : 1));
+                main.Margin = wide ? new Padding(0, 0, 16, 0) : Padding.Empty;
             }
         };
         // The initial tab is chosen by the caller's page, clamped like every later switch.
@@ -223,10 +227,12 @@ internal sealed partial class OrderManagementPage : UserControl
             title.Width = 131;
             meta.Location = new Point(titleRight > 285 ? 270 : 285, title.Bottom - 2);
             meta.Width = 130;
-            var position = titleRight > 285 ? Math.Max(titleRight + 20, meta.Right + 12) : type.Right + 6;
+            // The buttons start at the action start, or further left where they would pass the
+            // card's right edge.
+            var position = Math.Min(actionStart, actionRight - actions.Sum(item => item.Width) - (actionGap * (actions.Count - 1)));
             foreach (var item in actions)
             {
-                item.Location = new Point(Math.Min(position, actionStart), 21);
+                item.Location = new Point(position, 21);
                 position = item.Right + actionGap;
             }
         });
