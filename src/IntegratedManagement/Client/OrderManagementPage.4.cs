@@ -311,11 +311,12 @@ internal sealed partial class OrderManagementPage : UserControl
             row.Controls.AddRange([action, user, time]);
             row.Resize += (_, _) =>
             {
-                // Text is centred but kept at least 44px from the left so it clears the 18px dot
+                // Action and user text are centred and the time sits at the right edge, all kept
+                // at least 44px from the left so they clear the 18px dot
                 // painted at the row's start.
                 action.Location = new Point(Math.Max(44, (row.Width - action.Width) / 2), 11);
                 user.Location = new Point(Math.Max(44, (row.Width - user.Width) / 2), 25);
-                time.Location = new Point(Math.Max(44, (row.Width - time.Width) / 2), 13);
+                time.Location = new Point(Math.Max(44, row.Width - time.Width), 13);
             };
             row.Paint += (_, e) =>
             {
@@ -329,7 +330,7 @@ internal sealed partial class OrderManagementPage : UserControl
             // first resize.
             action.Location = new Point(Math.Max(44, (row.Width - action.Width) / 2), 11);
             user.Location = new Point(Math.Max(44, (row.Width - user.Width) / 2), 25);
-            time.Location = new Point(Math.Max(44, (row.Width - time.Width) / 2), 13);
+            time.Location = new Point(Math.Max(44, row.Width - time.Width), 13);
             AddBlock(root, row);
         }
         if (showAll != null)
