@@ -39,8 +39,8 @@ internal sealed partial class OrderManagementPage : UserControl
 
     private void ShowDetail(OrderManagement.OrderDetail detail, int page)
     {
-        var order = detail.Order; var content = _detailContent; bool narrow = content.Width < 916; var logs = detail.Logs;
-        _detailPanel.SuspendLayout(); content.Visible = false; _detailPanel.Controls.Clear(); content.Controls.Clear(); _detailPanel.Visible = true;
+        var order = detail.Order; var content = _detailContent; bool narrow = content.Width < 916, applied = false; var logs = detail.Logs;
+        _detailPanel.SuspendLayout(); content.Visible = false; _detailPanel.Controls.Clear(); foreach (Control old in content.Controls.Cast<Control>().ToArray()) old.Dispose(); content.Controls.Clear(); _detailPanel.Visible = true;
         var rail = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Width = 294, Padding = Padding.Empty, BackColor = Color.White }; var tabButtons = DetailSections(order).Select(name => new DetailTabButton(name)).ToArray(); foreach (var tab in tabButtons) rail.Controls.Add(tab);
         var viewport = new Panel { Dock = DockStyle.Fill, BackColor = Background, Padding = Padding.Empty };
         var main = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 1, Padding = new Padding(18), BackColor = Background, AutoSizeMode = AutoSizeMode.GrowAndShrink, MinimumSize = new Size(0, 649), Margin = new Padding(0, 0, 16, 0) };
@@ -48,9 +48,9 @@ internal sealed partial class OrderManagementPage : UserControl
         EventHandler apply = (_, _) =>
         {
             bool compact = content.Width < 916;
-            // Only a change across the 916 width threshold moves the rail and resizes its column,
-            // so ordinary resizes do nothing.
-            if (narrow == compact) return; narrow = compact; content.SetCellPosition(rail, new TableLayoutPanelCellPosition(!narrow ? 1 : 0, narrow ? 1 : 0)); content.ColumnStyles[1].Width = narrow ? 0 : 294; main.Margin = narrow ? Padding.Empty : new Padding(0, 0, 16, 0);
+            // After the first run, only a change across the 916 width threshold moves the rail and
+            // resizes its column, so ordinary resizes do nothing.
+            if (applied && narrow == compact) return; applied = true; narrow = compact; content.SetCellPosition(rail, new TableLayoutPanelCellPosition(!narrow ? 1 : 0, narrow ? 1 : 0)); content.ColumnStyles[1].Width = narrow ? 0 : 294; main.Margin = narrow ? Padding.Empty : new Padding(0, 0, 16, 0);
         };
         // Run immediately if the handle exists, otherwise once it is created, and again on every
         // resize.
@@ -81,7 +81,7 @@ internal sealed partial class OrderManagementPage : UserControl
         for (int i = 0; i < tabButtons.Length; i++) { int index = i; tabButtons[i].Click += (_, _) => SelectTab(index); }
         foreach (Control item in new Control[] { rail, viewport }) content.Controls.Add(item);
         // Deferring the first selection lets the resumed layout settle before sections are built;
-        // index 7 falls to the default arm and shows the logs.
-        content.ResumeLayout(); _detailPanel.ResumeLayout(true); BeginInvoke(new Action(() => SelectTab(7))); content.Visible = true;
+        // the requested page is selected, and any index past the listed arms shows the logs.
+        content.ResumeLayout(); _detailPanel.ResumeLayout(true); BeginInvoke(new Action(() => SelectTab(page))); content.Visible = true;
     }
 }
