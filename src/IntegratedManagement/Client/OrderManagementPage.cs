@@ -118,8 +118,8 @@ internal sealed partial class OrderManagementPage : UserControl
 		query.BackColor=Color.FromArgb(57,156,251);query.FlatAppearance.BorderColor=query.BackColor;
 		reset.Click+=async (_,_)=>
 		{
-			_keyword.Clear();_from.Clear();_to.Clear();_status.SelectedIndex=0;_activeTab=baa.dvb.fH();
-			for(var i=1;i<_sales.Items.Count;i++)if(((ClientUser)((OrderOption)_sales.Items[i]).Target).DepartmentId!=_user.DepartmentId){_sales.SelectedIndex=i;break;}
+			_keyword.Clear();_from.Clear();_to.Clear();_status.SelectedIndex=0;_activeTab=baa.dvb.fH();if(_sales.Items.Count>0)_sales.SelectedIndex=0;
+			for(var i=1;i<_sales.Items.Count;i++)if(_user.DepartmentId!=null&&((ClientUser)((OrderOption)_sales.Items[i]).Target).DepartmentId==_user.DepartmentId){_sales.SelectedIndex=i;break;}
 			FillStatus();_batch=baa.dvb.fH();await Reload();
 		};
 		query.Click+=async (_,_)=>await Reload();
