@@ -32,7 +32,7 @@ internal sealed class PositionPage : UserControl
         _department.DropDownStyle = ComboBoxStyle.DropDownList; _department.Width = 180;
         var search = new Button { Text = FrontUi.Strings.CustomerSearch, Width = 72, Height = 30 }; search.Click += async (_, _) => { _page = 1; await LoadAsync(); };
         var reset = new Button { Text = FrontUi.Strings.CustomerReset, Width = 72, Height = 30 };
-        reset.Click += async (_, _) => { _keyword.Clear(); _department.SelectedIndex = 0; _page = 1; await LoadAsync(); };
+        reset.Click += async (_, _) => { _keyword.Clear(); if (_department.Items.Count > 0) _department.SelectedIndex = 0; _page = 1; await LoadAsync(); };
         filters.Controls.AddRange(new Control[] { _keyword, _department, search, reset });
         void LayoutFilters()
         {
