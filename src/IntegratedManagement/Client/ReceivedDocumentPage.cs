@@ -70,9 +70,11 @@ sealed class ReceivedDocumentPage : UserControl
         sort.SelectedIndex = 0;
         // Changing the sort returns to page 1.
         sort.SelectedIndexChanged += async (_, _) => { _sort = sort.SelectedIndex == 1 ? DocumentSort.DateAsc : DocumentSort.DateDesc; _page = 1; await LoadDataAsync(); };
-        var export = ReferenceUi.Button("필터 / 정렬", false, 72);
+        var export = ReferenceUi.Button("내보내기", false, 72);
         export.Click += async (_, _) => await ExportFileAsync();
-        ReferenceUi.Right(controls, toggle, sort, export);
+        var filter = ReferenceUi.Button("필터 / 정렬", false, 72);
+        filter.Click += async (_, _) => await FilterAsync();
+        ReferenceUi.Right(controls, toggle, sort, filter, export);
         _grid = new DataGridView();
         ReferenceUi.Grid(_grid, 42);
         ReferenceUi.Empty(_grid, ClientText.ReceivedEmpty);
@@ -117,7 +119,7 @@ sealed class ReceivedDocumentPage : UserControl
         var head = new Panel { Dock = DockStyle.Top, Height = 245, BackColor = Color.White, Padding = new Padding(14) };
         head.Controls.Add(new Label { Text = "데이터 준비", AutoSize = true, Location = new Point(14, 14), ForeColor = ReferenceUi.Ink, Font = ReferenceUi.Font(10, true) });
         AddQuickAction(head, "＋", "받은 문서 등록", Color.FromArgb(43, 129, 246), 48, LoadDataAsync);
-        AddQuickAction(head, "⇪", "파일 일괄 등록", Color.FromArgb(28, 190, 135), 104, FilterAsync);
+        AddQuickAction(head, "⇪", "파일 일괄 등록", Color.FromArgb(28, 190, 135), 104, () => { BatchUpload(); return Task.CompletedTask; });
         // The button is kept so each load can hide it when the server denies manage permission.
         _batchUploadButton = AddQuickAction(head, "✎", "단건 수정등록", Color.FromArgb(255, 166, 53), 160, () => { BatchUpload(); return Task.CompletedTask; });
         _sidebar.Controls.Add(head);
@@ -512,6 +514,7 @@ sealed class ReceivedDocumentPage : UserControl
     {
         // Layout is suspended while every card is rebuilt and resumes after the widths are fitted.
         _cards.SuspendLayout();
+        foreach (var old in _cards.Controls.Cast<Control>().ToList()) old.Dispose();
         _cards.Controls.Clear();
         if (_rows.Count == 0)
             _cards.Controls.Add(new Label { Text = ClientText.ReceivedEmpty, Width = 500, Height = 120, TextAlign = ContentAlignment.MiddleCenter, ForeColor = ReferenceUi.Muted, Font = ReferenceUi.Font(10) });
@@ -675,6 +678,7 @@ sealed class ReceivedDocumentPage : UserControl
     /// <summary>Rebuilds the category tabs; their add order is their visual order.</summary>
     private void RefreshTabs()
     {
+        foreach (var old in _tabs.Controls.Cast<Control>().ToList()) old.Dispose();
         _tabs.Controls.Clear();
         var stats = _categoryCounts;
         (string key, string label, long value)[] defs = [(TrademarkDocumentCategory.All, "전체", stats.Total), (TrademarkDocumentCategory.Trademark, CategoryLabel(TrademarkDocumentCategory.Trademark), stats.Trademark), (TrademarkDocumentCategory.Patent, CategoryLabel(TrademarkDocumentCategory.Patent), stats.Patent), (TrademarkDocumentCategory.Copyright, CategoryLabel(TrademarkDocumentCategory.Copyright), stats.Copyright)];
