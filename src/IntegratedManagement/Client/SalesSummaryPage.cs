@@ -284,6 +284,7 @@ namespace IntegratedManagement.Client {
             // Shared across PrintPage calls, this holds the last row printed. A value of -1 means
             // the first page, which is the only page that gets the title.
             var index = -1;
+            document.BeginPrint += (_, _) => index = -1;
             // A trailing null stands for the totals row.
             var rows = _report.ProfitRows.Cast<SalesSummaryPersonRow?>().Append(null).ToList();
             document.PrintPage += (_, e) => {
