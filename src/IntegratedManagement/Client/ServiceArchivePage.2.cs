@@ -55,7 +55,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             image.Bounds = new Rectangle(20, 22, Math.Min(138, Math.Max(96, hero.ClientSize.Width - side - 58)), 148);
             // The placeholder icon has to keep covering the image area.
             fallback.Bounds = image.Bounds;
-            title.Bounds = new Rectangle(side, 24, Math.Max(160, hero.ClientSize.Width - side - 40), 30);
+            title.Bounds = new Rectangle(178, 24, Math.Max(160, hero.ClientSize.Width - 178 - 40), 30);
         };
 
         var overview = new CustomerRoundedPanel { Name = "archive.detail.receptionOverview", BackColor = Color.White, CornerRadius = 18, Height = 232, Padding = new Padding(18) };
