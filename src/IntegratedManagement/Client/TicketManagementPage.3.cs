@@ -80,8 +80,8 @@ internal sealed partial class TicketManagementPage : UserControl
             if (hasChoices)
             {
                 var placeholder = option.Type == "Time" ? "Несколько вариантов нажатием Enter" : "Один вариант на строке";
-                // Stored options appear one per line; otherwise the box holds the prompt text.
-                choices = new TextBox { Width = 360, Height = 27, Text = existing?.Options.Count > 0 ? string.Join(Environment.NewLine, existing.Options) : placeholder, Enabled = enabled.Checked, Margin = new Padding(5, 2, 0, 0) };
+                // Stored options appear one per line; otherwise the box is empty and shows the prompt text as a placeholder.
+                choices = new TextBox { Width = 360, Height = 27, Text = existing?.Options.Count > 0 ? string.Join(Environment.NewLine, existing.Options) : string.Empty, PlaceholderText = placeholder, Enabled = enabled.Checked, Margin = new Padding(5, 2, 0, 0) };
                 enabled.CheckedChanged += (_, _) => choices.Enabled = enabled.Checked;
                 fieldRow.Controls.Add(choices);
             }
@@ -118,12 +118,20 @@ internal sealed partial class TicketManagementPage : UserControl
                 { new StringContent(((FinanceSubjectOption)subject.SelectedItem!).Id.ToString()), "subjectId" }, { new StringContent(((ManagedRole)role.SelectedItem!).Id.ToString()), "roleId" },
                 { new StringContent(((int)days.Value).ToString()), "defaultDuration" }, { new StringContent(cost.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)), "costPrice" }, { new StringContent("1"), "isActive" }, { new StringContent(fieldsJson), "interfaceLayoutJson" }
             };
-            using var response = await Http.PostAsync("/api/control/ticket-task-models", content);
-            string text = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode) await FormHost.FormAlertAsync(string.IsNullOrWhiteSpace(text) ? response.StatusCode.ToString() : text, true);
-            save.Enabled = true;
-            saved = response.IsSuccessStatusCode;
-            if (saved) dialog.Close();
+            try
+            {
+                using var response = await Http.PostAsync("/api/control/ticket-task-models", content);
+                string text = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode) await FormHost.FormAlertAsync(string.IsNullOrWhiteSpace(text) ? response.StatusCode.ToString() : text, true);
+                save.Enabled = true;
+                saved = response.IsSuccessStatusCode;
+                if (saved) dialog.Close();
+            }
+            catch (Exception ex)
+            {
+                save.Enabled = true;
+                await FormHost.FormAlertAsync(ex.Message, true);
+            }
         };
         dialog.ShowDialog(owner);
         // ShowDialog is modal and returns only after the dialog closes, so saved already holds its
@@ -182,14 +190,14 @@ internal sealed partial class TicketManagementPage : UserControl
             // The body may be a bare array or an object wrapping one under "items" or "value".
             // Anything else leaves an Undefined element, and the row list becomes empty.
             var values = json.RootElement.ValueKind == JsonValueKind.Array ? json.RootElement : json.RootElement.TryGetProperty("items", out var items) ? items : json.RootElement.TryGetProperty("value", out var value) ? value : default;
-            _categoryRows = values.ValueKind != JsonValueKind.Array ? [] : values.EnumerateArray().SelectMany(value =>
+            _categoryRows = values.ValueKind != JsonValueKind.Array ? [] : values.EnumerateArray().Select(value =>
             {
                 // Each value is looked up in camelCase first, then with a capitalised first
                 // letter. A missing value, a non-number or one outside Int32 gives 0.
                 int Number(string name) => value.TryGetProperty(name, out var amount) && amount.ValueKind == JsonValueKind.Number && amount.TryGetInt32(out var number) ? number : value.TryGetProperty(Char.ToUpper(name[0]) + name[1..], out var upper) && upper.ValueKind == JsonValueKind.Number && upper.TryGetInt32(out var upperNumber) ? upperNumber : 0;
-                // A string value is used as is. Any other kind is read through its "name"
-                // property.
-                string Text(string name) => value.TryGetProperty(name, out var text) ? text.ValueKind == JsonValueKind.String ? text.GetString() ?? string.Empty : text.GetProperty("name").GetString() ?? string.Empty : value.TryGetProperty(Char.ToUpper(name[0]) + name[1..], out var upperText) ? upperText.ValueKind == JsonValueKind.String ? upperText.GetString() ?? string.Empty : upperText.GetProperty("name").GetString() ?? string.Empty : string.Empty;
+                // A string value is used as is and a null gives an empty string. Any other kind is
+                // read through its "name" property.
+                string Text(string name) => value.TryGetProperty(name, out var text) ? text.ValueKind == JsonValueKind.String ? text.GetString() ?? string.Empty : text.ValueKind == JsonValueKind.Null ? string.Empty : text.GetProperty("name").GetString() ?? string.Empty : value.TryGetProperty(Char.ToUpper(name[0]) + name[1..], out var upperText) ? upperText.ValueKind == JsonValueKind.String ? upperText.GetString() ?? string.Empty : upperText.ValueKind == JsonValueKind.Null ? string.Empty : upperText.GetProperty("name").GetString() ?? string.Empty : string.Empty;
                 // A blank name or type falls back to typeName.
                 return new CategoryTableRow(Number("typeId"), Number("subjectId"), Number("customerOrganizationId"), Number("processOrGroupId"), string.IsNullOrWhiteSpace(Text("name")) ? Text("typeName") : Text("name"), string.IsNullOrWhiteSpace(Text("type")) ? Text("typeName") : Text("type"), Text("direction"), Text("applicantName"), Text("executorName"), Number("takenPeriod"), Number("approvedTax"), Number("investigationCount"), Number("verdictCount"), Number("reviewCount"), Number("completedCount"), Number("investigationRejected"), Number("verdictRejected"));
             }).ToList();
@@ -268,7 +276,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         using var dialog = new SaveFileDialog { Filter = "CSV|*.csv", FileName = "заявка.csv" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var lines = new System.Text.StringBuilder("Номер,Название,Организация,Услуга,Статус,Последний исполнитель,Создана");
+        var lines = new System.Text.StringBuilder().AppendLine("Номер,Название,Организация,Услуга,Статус,Последний исполнитель,Создана");
         foreach (var x in _items) lines.AppendLine(string.Join(',', new[] { x.Id.ToString(), x.Title, x.CustomerName, x.SubjectName, Status(x.Status), x.HandlerNames, x.CreatedAt }.Select(Csv)));
         File.WriteAllText(dialog.FileName, "\uFEFF" + lines, System.Text.Encoding.UTF8);
     }
