@@ -54,7 +54,7 @@ internal sealed class UserManagementPage : UserControl
         // A new search goes back to page 1, since the old page number may lie past the end of the
         // filtered result.
         search.Click += async (_, _) => { _page = 1; await LoadAsync(); };
-        reset.Click += async (_, _) => { _keyword.Clear(); _department.SelectedIndex = 0; _page = 1; await LoadAsync(); };
+        reset.Click += async (_, _) => { _keyword.Clear(); if (_department.Items.Count > 0) _department.SelectedIndex = 0; _page = 1; await LoadAsync(); };
         _keyword.KeyDown += async (_, e) => { if (e.KeyCode != Keys.Enter) return; _page = 1; await LoadAsync(); };
         filters.Controls.AddRange(new Control[] { new Label { Text = "用户名", AutoSize = true, Margin = new Padding(0, 8, 8, 0) }, _keyword, new Label { Text = "所属机构：", AutoSize = true, Margin = new Padding(18, 8, 8, 0) }, _department, search, reset });
         void FitFilters() => filters.Height = ReferenceUi.WrappedFlowHeight(filters, 38);
@@ -189,17 +189,25 @@ internal sealed class UserManagementPage : UserControl
     {
         // The current settings are fetched before the dialog opens. The grid shows no salary, so
         // nothing is reloaded after saving.
-        var settings = await _api.GetUserSalaryAsync(user.Id);
-        using SalaryDialog dialog = new(user, settings);
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        await _api.SaveUserSalaryAsync(dialog.Value);
+        try
+        {
+            var settings = await _api.GetUserSalaryAsync(user.Id);
+            using SalaryDialog dialog = new(user, settings);
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            await _api.SaveUserSalaryAsync(dialog.Value);
+        }
+        catch (Exception ex) { MainForm.Dark("工资设置失败", ex.Message); }
     }
     private async Task OpenCommissionDialogAsync(ManagedUser user)
     {
-        var settings = await _api.GetUserCommissionAsync(user.Id);
-        using CommissionDialog dialog = new(user, settings);
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        await _api.SaveUserCommissionAsync(dialog.Value);
+        try
+        {
+            var settings = await _api.GetUserCommissionAsync(user.Id);
+            using CommissionDialog dialog = new(user, settings);
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            await _api.SaveUserCommissionAsync(dialog.Value);
+        }
+        catch (Exception ex) { MainForm.Dark("提成设置失败", ex.Message); }
     }
     private void Column(string property, string header, int width) =>
         _grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = property, HeaderText = header, Width = width, SortMode = DataGridViewColumnSortMode.NotSortable });
