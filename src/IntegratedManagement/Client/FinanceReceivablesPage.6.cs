@@ -90,7 +90,15 @@ internal sealed partial class FinanceReceivablesPage : UserControl
 
     private async Task ShowStatementAsync(ReceivableRow target)
     {
-        IReadOnlyList<ReceivableCustomer>? customers = await _customersTask;
+        IReadOnlyList<ReceivableCustomer>? customers = null;
+        try
+        {
+            customers = await _customersTask;
+        }
+        catch (Exception ex)
+        {
+            MainForm.Message("操作失败", ex.Message.Length > 0 ? ex.Message : MainForm.RequestMessage);
+        }
         // Matches on company name. If nothing matches, falls back to the row's own id and name
         // with blank contact fields.
         ReceivableCustomer? customer = customers?.FirstOrDefault(x => string.Equals(x.CustomerName, target.CompanyName, StringComparison.CurrentCulture))
