@@ -104,6 +104,13 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
     });
 
     [Fact]
+    public async Task AFileLinkTheServerDoesNotFindFailsInsteadOfGivingItsErrorPage()
+    {
+        using var api = SignedIn();
+        await Assert.ThrowsAsync<HttpRequestException>(() => api.DownloadArchiveFileAsync(server.Url + "/archive-files/987654"));
+    }
+
+    [Fact]
     public void RenewMovesTheEndDayAndLinksTheOrder() => ArchiveUi.Run(async () =>
     {
         using var page = await OpenArchivesAsync();
@@ -324,6 +331,20 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
         ArchiveUi.AnswerMessage(DialogResult.Yes);
         await ArchiveUi.InvokeAsync(page, "ArchiveAsync", Rows().Single(row => row.Name == "青松商标"));
         Assert.DoesNotContain(Rows(), row => row.Name == "青松商标");
+    });
+
+    [Fact]
+    public void ExpiryRenewalReminderLinkOpensTheFollowRecords() => ArchiveUi.Run(async () =>
+    {
+        var api = SignedIn();
+        using var page = new ExpiryServicesPage(api, await SessionUserAsync(api)) { Size = new Size(1400, 900) };
+        ArchiveUi.Host(page, api);
+        await page.LoadDataAsync();
+        var grid = ArchiveUi.Field<DataGridView>(page, "_grid");
+        var opened = false;
+        ArchiveUi.Answer(form => form.Text == "续费催办记录", form => { opened = true; form.Close(); return Task.CompletedTask; });
+        await ArchiveUi.InvokeAsync(grid, "OnCellContentClick", new DataGridViewCellEventArgs(grid.Columns["续费催办"].Index, 0));
+        await ArchiveUi.Until(() => opened);
     });
 
     [Fact]

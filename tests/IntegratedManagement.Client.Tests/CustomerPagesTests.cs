@@ -32,6 +32,18 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     });
 
     [Fact]
+    public void A_load_that_finds_no_customer_shows_no_error() => Ui.Run(async () =>
+    {
+        using var page = await OpenListAsync();
+        Ui.Find<CustomerRoundedTextBox>(page).Text = "无此客户";
+        await page.LoadDataAsync(null);
+        await Task.Delay(500);
+
+        Assert.Empty(Rows(page));
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), Ui.IsMessageBox);
+    });
+
+    [Fact]
     public void A_customer_is_created_from_the_list_then_edited_and_deleted_from_its_detail() => Ui.Run(async () =>
     {
         using var page = await OpenListAsync();
@@ -192,6 +204,30 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         // The third reloads the list and opens the customer selected in it.
         var (customer, selected, focusFollow, plan) = await ClickAsync(2);
         Assert.Equal((selected, false, null), (customer, focusFollow, plan));
+    });
+
+    [Fact]
+    public void The_transfer_keeps_the_managers_when_the_agent_mode_is_left_before_its_list_arrives() => Ui.Run(async () =>
+    {
+        using var page = await OpenListAsync();
+        Select(page, Rows(page).First().Id);
+        (object? Shown, object? Managers)? seen = null;
+        Ui.Answer<CustomerBatchTransferDialog>(dialog =>
+        {
+            var mode = Ui.Field<ComboBox>(dialog, "_mode");
+            _ = Ui.Until(() => mode.SelectedIndex == 0).ContinueWith(async _ =>
+            {
+                mode.SelectedIndex = 1;
+                mode.SelectedIndex = 0;
+                await Task.Delay(1000);
+                seen = (Ui.Field<ComboBox>(dialog, "_target").DataSource, Ui.Field<object>(dialog, "_managers"));
+                dialog.Close();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
+        });
+        await Ui.ClickAsync(page, "更多筛选", () => true);
+        await Ui.ClickAsync(page, "批量转交", () => seen is not null);
+
+        Assert.Same(seen!.Value.Managers, seen.Value.Shown);
     });
 
     [Fact]

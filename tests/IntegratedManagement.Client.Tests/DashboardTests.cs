@@ -223,6 +223,45 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
     });
 
     [Fact]
+    public void The_last_start_time_leaves_no_end_time_and_the_start_box_stays_left_of_the_end_box() => DashUi.Run(async () =>
+    {
+        var page = await OpenAsync();
+        var closed = DashUi.AnswerAsync<Form>(form => form.Text == "업무 일정", dialog =>
+        {
+            var start = DashUi.Find<ComboBox>(dialog, box => box.Left == 18);
+            var end = DashUi.Find<ComboBox>(dialog, box => box != start);
+            Assert.True(start.Right <= end.Left, $"start {start.Bounds}, end {end.Bounds}");
+
+            start.SelectedItem = "23:30";
+            Assert.Empty(end.Items);
+            return Task.CompletedTask;
+        });
+
+        DashUi.Find<Button>(page, button => button.Text == "本周日程").PerformClick();
+        await closed;
+    });
+
+    [Fact]
+    public void Picking_another_day_disposes_the_rows_of_the_day_before() => DashUi.Run(async () =>
+    {
+        var page = await OpenAsync();
+        var closed = DashUi.AnswerAsync<Form>(form => form.Text == "업무 일정", dialog =>
+        {
+            var grid = DashUi.Find<TableLayoutPanel>(dialog, panel => panel.ColumnCount == 7);
+            var items = DashUi.Find<FlowLayoutPanel>(dialog, _ => true);
+            var before = items.Controls[0];
+            ((Button)grid.GetControlFromPosition(0, 3)).PerformClick();
+            ((Button)grid.GetControlFromPosition(1, 3)).PerformClick();
+
+            Assert.True(before.IsDisposed);
+            return Task.CompletedTask;
+        });
+
+        DashUi.Find<Button>(page, button => button.Text == "本周日程").PerformClick();
+        await closed;
+    });
+
+    [Fact]
     public void The_merge_tool_merges_the_picked_pdfs_and_saves_the_result() => DashUi.Run(async () =>
     {
         var page = await OpenAsync();

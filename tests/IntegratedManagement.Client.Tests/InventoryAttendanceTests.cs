@@ -121,6 +121,18 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
     });
 
     [Fact]
+    public void A_damaged_picture_is_previewed_by_its_name() => Ui.Run(() =>
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllText(path, "not a picture");
+        using var preview = new InventoryAttachmentPreview();
+
+        preview.ShowFiles([path]);
+        Assert.Null(Assert.Single(preview.Controls.OfType<PictureBox>()).Image);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public void A_purchase_books_at_cost_price_and_adds_to_the_stock() => Ui.Run(async () =>
     {
         using var page = await OpenInventoryAsync(writeMode: true);
@@ -288,6 +300,9 @@ public sealed class InventoryAttendanceTests(StandInServer server) : IClassFixtu
         Choose(Ui.Field<ComboBox>(page, "_status"), WEB.Jm);
         await page.LoadDataAsync();
         Assert.Equal(WEB.JL, Assert.Single(Data(page).Records).Status);
+
+        await ClickAsync(page, WEB.jw, () => Data(page).UserStats.Count() == 3);
+        Assert.Equal(3, Ui.Field<ComboBox>(page, "_employee").Items.OfType<AttendanceEmployee>().Count());
     });
 
     [Fact]

@@ -428,6 +428,18 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         Assert.Equal(1, PrintedPages(document!));
     });
 
+    [Fact]
+    public void Sales_summary_prints_from_its_preview_the_page_the_preview_showed() => Ui.Run(async () =>
+    {
+        using var page = await OpenSalesAsync();
+        PrintDocument? document = null;
+        Ui.Answer<PrintPreviewDialog>(preview => { document = preview.Document; preview.Close(); });
+        Ui.Find<Button>(page, button => button.Text == R("015a2de0-70b8-42e9-8f95-4e0d06ac0db3"))!.PerformClick();
+        await Ui.Until(() => document is not null);
+        // The preview lays the document out, and printing from the preview lays it out again.
+        Assert.Equal(FirstPage(document!), FirstPage(document!));
+    });
+
     // ---- helpers ----
 
     /// <summary>
@@ -619,5 +631,20 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
             pages++;
         } while (page.HasMorePages && pages < 50);
         return pages;
+    }
+
+    /// <summary>The first page of the document, laid out as a printer asks for it, as an image.</summary>
+    private static byte[] FirstPage(PrintDocument document)
+    {
+        using var sheet = new Bitmap(1100, 850);
+        using (var graphics = Graphics.FromImage(sheet))
+        {
+            var invoke = (string name, EventArgs args) => typeof(PrintDocument).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(document, [args]);
+            invoke("OnBeginPrint", new PrintEventArgs());
+            invoke("OnPrintPage", new PrintPageEventArgs(graphics, new Rectangle(50, 50, 1000, 750), new Rectangle(0, 0, 1100, 850), document.DefaultPageSettings));
+        }
+        using var image = new MemoryStream();
+        sheet.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+        return image.ToArray();
     }
 }

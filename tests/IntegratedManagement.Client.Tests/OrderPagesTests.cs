@@ -46,6 +46,18 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
+    public void Reset_shows_the_orders_of_every_salesperson_again() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync();
+        var sales = Ui.Field<ComboBox>(page, "_sales");
+        sales.SelectedItem = sales.Items.OfType<OrderOption>().First(option => option.Id == 7001);
+        await Ui.ClickAsync(page, "ky", () => Rows(page).Count == 0);
+
+        await Ui.ClickAsync(page, "jw", () => Rows(page).Count >= 3);
+        Assert.Equal(0, sales.SelectedIndex);
+    });
+
+    [Fact]
     public void Inventory_opened_from_the_list_books_the_goods_as_a_sale() => Ui.Run(async () =>
     {
         using var page = await OpenAsync();
@@ -82,6 +94,18 @@ public sealed class OrderPagesTests(StandInServer server) : IClassFixture<StandI
         Assert.True(opened);
         Assert.True(Ui.Field<Panel>(page, "_detailHost").Visible);
         Assert.Equal(401, ((OrderItem)Ui.Field<Panel>(page, "_detailHost").Tag!).Id);
+    });
+
+    [Fact]
+    public void The_detail_hides_the_list_and_keeps_its_side_column_and_actions_on_the_page() => Ui.Run(async () =>
+    {
+        using var page = await OpenAsync("orders?aeF=401");
+        var host = Ui.Field<Panel>(page, "_detailHost");
+
+        Assert.False(Ui.Field<Panel>(page, "_scroll").Visible);
+        Assert.Equal(294, Ui.Find<TableLayoutPanel>(host, panel => panel.ColumnCount == 2)!.GetColumnWidths()[1]);
+        var back = Ui.Find<Button>(host, button => button.Text == "rF")!;
+        Assert.InRange(back.Right, back.Parent!.ClientSize.Width - 40, back.Parent.ClientSize.Width);
     });
 
     [Fact]

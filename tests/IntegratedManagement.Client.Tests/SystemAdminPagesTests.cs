@@ -76,6 +76,26 @@ public sealed class SystemAdminPagesTests(StandInServer server)
     });
 
     [Fact]
+    public void A_department_added_beside_another_gets_its_parent() => AdminUi.Run(async () =>
+    {
+        using var api = await SignedInAsync();
+        var page = new DepartmentPage(api);
+        using var host = AdminUi.Host(page);
+        var tree = AdminUi.Field<TreeView>(page, "_tree");
+        await AdminUi.Until(() => tree.Nodes.Count > 0);
+        var node = Nodes(tree).Single(item => item.Text == "财税服务部");
+        long? parent = null;
+
+        AdminUi.Answer<OrderActionDialog>(dialog => { parent = ((OrderManagement.OrderOption)AdminUi.Input<ComboBox>(dialog, "⌄ Parent Department").SelectedItem).Id; dialog.Close(); });
+        AdminUi.Raise(tree, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 60, node.Bounds.Top + 5, 0));
+        await AdminUi.Until(() => Ui.MenuItem("➡️ Add Same-Level Department") is not null);
+        Ui.MenuItem("➡️ Add Same-Level Department")!.PerformClick();
+        await AdminUi.Until(() => parent is not null);
+
+        Assert.Equal(((DepartmentItem)node.Parent.Tag).Id, parent);
+    });
+
+    [Fact]
     public void A_department_without_a_name_is_not_saved_and_the_editor_stays_open() => AdminUi.Run(async () =>
     {
         using var api = await SignedInAsync();

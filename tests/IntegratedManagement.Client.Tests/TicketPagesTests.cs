@@ -446,8 +446,11 @@ public sealed class TicketPagesTests(StandInServer server) : IClassFixture<Stand
         Field<TextBox>(page, "_title").Text = "新案件二稿";
         Field<TextBox>(page, "_company").Text = "青禾商贸有限公司";
         Field<TextBox>(page, "_trademark").Text = "青禾";
-        Find<Button>(page, button => button.Text == "联网查询")!.PerformClick();
+        Find<Button>(page, button => button.Text == "生成内容")!.PerformClick();
         await Until(() => Field<TextBox>(page, "_mainDocument").Text.Contains("青禾"));
+        Find<TabControl>(page, _ => true)!.SelectedIndex = 1;
+        Find<Button>(page, button => button.Text == "重新联网查询")!.PerformClick();
+        await Until(() => Field<CheckedListBox>(page, "_network").Items.Count == 2);
         var id = Field<CaseTask>(page, "_active").Id;
 
         Answer(form => form.Text == "完成案件", form => { Find<TextBox>(form, _ => true)!.Text = "已核对"; Find<Button>(form, button => button.Text == "完成案件")!.PerformClick(); return Task.CompletedTask; });
