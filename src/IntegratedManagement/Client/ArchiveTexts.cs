@@ -55,8 +55,8 @@ internal static class ZhTw
 }
 
 /// <summary>
-/// Texts of the archive detail and its import dialogs (ServiceArchivePage.7, as BA). Each returns its
-/// own name; the ones that take values add them.
+/// Texts of the archive detail and its import dialogs (ServiceArchivePage.Actions, as BA). Each
+/// returns its own name; the ones that take values add them.
 /// </summary>
 internal static class StringAssets
 {
@@ -144,7 +144,7 @@ internal static class ei
     internal static string zJ => nameof(zJ);
 }
 
-/// <summary>The archive status filters the list sends (ServiceArchivePage.6).</summary>
+/// <summary>The archive status filters the list sends (ServiceArchivePage.Loading).</summary>
 internal static class ArchiveStatus
 {
     internal const string Abnormal = nameof(Abnormal);

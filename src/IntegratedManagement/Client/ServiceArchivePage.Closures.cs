@@ -1,8 +1,8 @@
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// The captured state of the list-fitting and detail-action handlers of ServiceArchivePage.3/.4:
-/// the page and the layout panels they read.
+/// The captured state of the list-fitting and detail-action handlers of
+/// ServiceArchivePage.Handlers/.DetailScopes: the page and the layout panels they read.
 /// </summary>
 internal sealed partial class ServiceArchivePage : UserControl
 {
