@@ -1,6 +1,6 @@
 namespace IntegratedManagement.Client;
 
-// Moved out of OrderManagementPage.11.cs unchanged: an expense request for the order, in
+// Moved out of OrderManagementPage.RowActions.cs unchanged: an expense request for the order, in
 // ExpenseRequestEditor; the order menu offers it beside the ticket and the inventory operation.
 internal sealed partial class OrderManagementPage : UserControl
 {

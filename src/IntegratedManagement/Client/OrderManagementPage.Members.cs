@@ -15,7 +15,7 @@ internal sealed partial class OrderManagementPage
     /// <summary>Loads the options and the first page; an order named by the route opens after it.</summary>
     public Task LoadDataAsync(Func<Task>? detailOpened = null) => A(LoadOptions(detailOpened));
 
-    // ---- loading (joined to .10's LoadOptions/SearchRows and .5's ChangePageAsync) ----
+    // ---- loading (joined to .Search's LoadOptions/SearchRows and .Controls's ChangePageAsync) ----
 
     private Task Query() => A(SearchRows(++_queryVersion));
     private Task E() => Query();
@@ -153,7 +153,7 @@ internal sealed partial class OrderManagementPage
     private static ComboBoxStyle NativeInputStyle() => ComboBoxStyle.DropDownList;
     private static ComboBox B(ComboBoxStyle style) { var box = Combo(); box.DropDownStyle = style; return box; }
 
-    // ---- the detail view's pieces (joined to .4's builders and .8's layouts) ----
+    // ---- the detail view's pieces (joined to .DetailCards's builders and .Closures's layouts) ----
 
     private static void ArrangeInfoGrid(TableLayoutPanel grid, Panel[] cells, int fieldCount, ref int currentColumns)
     {
@@ -317,7 +317,7 @@ internal sealed partial class OrderManagementPage
         await Reload();
     }
 
-    /// <summary>The import dialog of .8's ImportDialogState: a template to export, a workbook to send.</summary>
+    /// <summary>The import dialog of .Closures's ImportDialogState: a template to export, a workbook to send.</summary>
     private Task Import() => A(async () =>
     {
         using var dialog = new OrderActionDialog(baa.dvb.aeD(), baa.dvb.aeD(), 520, null);
