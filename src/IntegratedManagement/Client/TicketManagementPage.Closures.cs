@@ -3,8 +3,8 @@ using System.Runtime.CompilerServices;
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// The captured state that the closure classes of TicketManagementPage.9 read: a sub-card's page,
-/// sub-ticket, card and height callback, and the await state of its async handler.
+/// The captured state that the closure classes of TicketManagementPage.ClosureHandlers.cs read: a
+/// sub-card's page, sub-ticket, card and height callback, and the await state of its async handler.
 /// </summary>
 internal sealed partial class TicketManagementPage : UserControl
 {
