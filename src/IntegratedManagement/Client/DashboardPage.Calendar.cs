@@ -5,7 +5,8 @@ namespace IntegratedManagement.Client;
 /// <summary>
 /// The schedule members the other dashboard parts call and no part declares: this week's days and
 /// preview on the page, the calendar dialog's time lists, card painting and save, and the state of
-/// the calendar panel (DashboardPage.4) that the dialog (DashboardPage.6) hands over.
+/// the calendar panel (DashboardPage.CalendarPanel) that the dialog (DashboardPage.CalendarDialog)
+/// hands over.
 /// </summary>
 internal sealed partial class DashboardPage
 {
