@@ -35,7 +35,7 @@ internal static class Fields
     internal static string wS() => baa.dvb.wS();
 }
 
-/// <summary>The main window's texts that MainForm.2 reads (a text holder: each is its own name).</summary>
+/// <summary>The main window's texts that MainForm.Handlers reads (a text holder: each is its own name).</summary>
 internal static class ChineseLocale
 {
     internal static class 中文
