@@ -28,7 +28,7 @@ sealed partial class ServiceArchivePage:UserControl{
    var template=Button(BA.BBZ(),false,90);template.Click+=(_,_)=>_=DownloadTemplateAsync(id,result.Archive.Category);actions.Add(template);
    if(actions.Count>0){foreach(var c in actions)bar.Controls.Add(c);bar.SizeChanged+=(_,_)=>LayoutActions(bar,actions);LayoutActions(bar,actions);}
    // The bar is added after the view so WinForms docks it first and it keeps the top strip.
-   var view=A(result);_detail.Controls.Add(view);_detail.Controls.Add(bar);_list.Visible=false;_detail.Visible=true;_detail.BringToFront();
+   var view=BuildDetailView(result);_detail.Controls.Add(view);_detail.Controls.Add(bar);_list.Visible=false;_detail.Visible=true;_detail.BringToFront();
    if(detailOpened!=null)await detailOpened();
   }catch(Exception x){MessageBox.Show(this,x.Message,BA.BbB(),MessageBoxButtons.OK,MessageBoxIcon.Error);}
  }
@@ -36,24 +36,24 @@ sealed partial class ServiceArchivePage:UserControl{
   try{var categories=await _api.GetArchiveCategoriesAsync();_categories=categories;
    // If there is no top-level category with that name, _categoryId becomes null.
    if(selectTrademark){_categoryId=_categories.FirstOrDefault(category=>category.ParentId==0&&category.Name==BA.Fx())?.Id;_stat=BA.vm();}
-   B();_page=1;await C();}catch(Exception x){MainForm.C(BA.Bbb(),x.Message);}
+   Categories();_page=1;await LoadArchivesAsync();}catch(Exception x){MainForm.C(BA.Bbb(),x.Message);}
  }
  async Task DoSmartFilters(int index){
   // index must be 0 to 4. Any other value throws, and nothing here catches it.
   var stat=new[]{BA.vm(),BA.jx(),BA.Rv(),BA.Rw(),BA.BBY()}[index];
-  _stat=stat;_page=1;await C();
+  _stat=stat;_page=1;await LoadArchivesAsync();
  }
  async Task DoEdit(ArchiveRow row){
   // A null row means a new record. After saving, only the list reloads and no detail opens.
   try{var detail=row==null?null:await _api.GetArchiveAsync(row.Id);var model=detail?.Archive??row;
    using var dialog=new ArchiveEditorDialog(_api,model,detail,_categories,_categoryId){DefaultManagerId=_user.Id};
-   await dialog.LoadOptionsAsync();if(dialog.ShowDialog(this)==DialogResult.OK){await C();if(model!=null)await DoDetail(model.Id);}
+   await dialog.LoadOptionsAsync();if(dialog.ShowDialog(this)==DialogResult.OK){await LoadArchivesAsync();if(model!=null)await DoDetail(model.Id);}
   }catch(Exception x){MessageBox.Show(this,x.Message,BA.BbH(),MessageBoxButtons.OK,MessageBoxIcon.Error);}
  }
  async Task DoRenew(ArchiveRow row){
   try{var detail=await _api.GetArchiveAsync(row.Id)??throw new InvalidOperationException(BA.BbC());
    using var dialog=new ArchiveRenewDialog(_api,detail.Archive);
-   await dialog.LoadOrdersAsync();if(dialog.ShowDialog(this)==DialogResult.OK){await C();await DoDetail(row.Id);}
+   await dialog.LoadOrdersAsync();if(dialog.ShowDialog(this)==DialogResult.OK){await LoadArchivesAsync();await DoDetail(row.Id);}
   }catch(Exception x){MainForm.C(BA.JE(),x.Message);}
  }
  async Task DoSearch(){

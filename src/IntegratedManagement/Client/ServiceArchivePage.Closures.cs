@@ -6,23 +6,23 @@ namespace IntegratedManagement.Client;
 /// </summary>
 internal sealed partial class ServiceArchivePage : UserControl
 {
-    private sealed partial class djc
+    private sealed partial class ListScope
     {
-        internal ServiceArchivePage txt;
+        internal ServiceArchivePage page;
         internal bool fitting;
         internal Control sidebar;
         internal Panel side, main, content, body, header, tabHost, filters;
         internal ScrollableControl viewport;
     }
 
-    private sealed partial class djr
+    private sealed partial class ActionBarScope
     {
-        internal ActionOwner uaq;
+        internal ActionOwner actionOwner;
     }
 
     /// <summary>The page whose detail actions (edit, renew, delete) the action bar runs.</summary>
     private sealed class ActionOwner
     {
-        internal ServiceArchivePage uaj;
+        internal ServiceArchivePage page;
     }
 }

@@ -12,11 +12,11 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class ServiceArchivePage : WinForms.UserControl
 {
-    private sealed partial class djr
+    private sealed partial class ActionBarScope
     {
-		internal async void OnFirstActionClick(object e, EventArgs f) { await uaq.uaj.B(result.Archive); }
-		internal async void OnSecondActionClick(object e, EventArgs f) { await uaq.uaj.C(result.Archive); }
-		internal async void OnThirdActionClick(object e, EventArgs f) { await uaq.uaj.b(result.Archive); }
+		internal async void OnFirstActionClick(object e, EventArgs f) { await actionOwner.page.DoEdit(result.Archive); }
+		internal async void OnSecondActionClick(object e, EventArgs f) { await actionOwner.page.DoRenew(result.Archive); }
+		internal async void OnThirdActionClick(object e, EventArgs f) { await actionOwner.page.DeleteArchiveAsync(result.Archive); }
 /// <summary>
 /// Lays out right to left so the last action sits rightmost, with a 12px right margin and a 6px
 /// gap. With width 500 and actions of 100 and 80, the second lands at x=408 and the first at x=302.
@@ -86,7 +86,7 @@ internal void LayoutBody() { var width = Math.Max(420, body.ClientSize.Width - b
     {
 		internal ArchiveTrademarkNotice notice;
 		internal DetailScope scope;
-		internal async void OnNoticeLinkClicked(object e, WinForms.LinkLabelLinkClickedEventArgs f) { await scope.page.A(notice); }
+		internal async void OnNoticeLinkClicked(object e, WinForms.LinkLabelLinkClickedEventArgs f) { await scope.page.ShowTrademarkNoticeAsync(notice); }
     }
     private sealed class ReceivedDocumentScope
     {
@@ -135,7 +135,7 @@ internal void OnPairResize(object e, EventArgs f) => value.MaximumSize = new Siz
 internal void CancelLoad(object sender, EventArgs args) => cancellation.Cancel();
 internal void DisposeImage(object e, EventArgs f) => target.Image?.Dispose();
     }
-    private sealed partial class dkn
+    private sealed partial class TrademarkOverviewScope
     {
 		internal Dictionary<string,string> values;
 		internal WinForms.PictureBox image;

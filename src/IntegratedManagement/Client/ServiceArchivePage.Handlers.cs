@@ -5,7 +5,7 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class ServiceArchivePage : UserControl
 {
-    private sealed partial class djc
+    private sealed partial class ListScope
     {
         internal void PaintStatusCell(object sender, System.Windows.Forms.DataGridViewCellPaintingEventArgs e)
         {
@@ -16,7 +16,7 @@ internal sealed partial class ServiceArchivePage : UserControl
                 return;
             }
 
-            var column = txt._grid.Columns[e.ColumnIndex];
+            var column = page._grid.Columns[e.ColumnIndex];
 
             // A status column is recognised by its name or by the field definition in its Tag.
             if (column.Name != baa.dvb.Ka())
@@ -38,20 +38,20 @@ internal sealed partial class ServiceArchivePage : UserControl
         internal async void OpenRow(object sender, System.Windows.Forms.DataGridViewCellEventArgs e)
         {
             // The index is checked against _rows so it never goes past the bound list.
-            if (e.RowIndex >= 0 && e.RowIndex < txt._rows.Count)
+            if (e.RowIndex >= 0 && e.RowIndex < page._rows.Count)
             {
-                await txt.A(txt._rows[e.RowIndex].Id);
+                await page.DoDetail(page._rows[e.RowIndex].Id);
             }
         }
 
         internal async void EditRow(object sender, System.Windows.Forms.DataGridViewCellEventArgs e)
         {
-            if (!txt._canEdit || e.RowIndex < 0 || e.RowIndex >= txt._rows.Count)
+            if (!page._canEdit || e.RowIndex < 0 || e.RowIndex >= page._rows.Count)
             {
                 return;
             }
 
-            await txt.a(txt._rows[e.RowIndex]);
+            await page.DoEdit(page._rows[e.RowIndex]);
         }
 
         internal void FitArchiveList()
@@ -59,7 +59,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             // Setting body.Height below raises layout and resize events that call back into this
             // method, so the flag stops recursion, and finally clears it even if a measurement
             // throws.
-            if (fitting || txt.IsDisposed)
+            if (fitting || page.IsDisposed)
             {
                 return;
             }
@@ -70,14 +70,14 @@ internal sealed partial class ServiceArchivePage : UserControl
             {
                 // The header plus the visible rows plus 2. For example, a 40 px header and ten 30
                 // px rows give 342.
-                var grid = txt._grid.ColumnHeadersHeight + txt._grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Where(row => row.Visible).Sum(row => row.Height) + 2;
+                var grid = page._grid.ColumnHeadersHeight + page._grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Where(row => row.Visible).Sum(row => row.Height) + 2;
                 var preferred = sidebar.GetPreferredSize(new Size(side.ClientSize.Width - side.Padding.Horizontal, 0)).Height + side.Padding.Vertical;
                 // The pager keeps at least 52 px even when its wrapped buttons need less.
-                txt._pager.Height = Math.Max(52, ReferenceUi.WrappedFlowHeight(txt._pager, 34));
+                page._pager.Height = Math.Max(52, ReferenceUi.WrappedFlowHeight(page._pager, 34));
                 var minimum = Math.Max(grid + main.Padding.Vertical, preferred) + content.Padding.Vertical;
                 // The body is never shorter than the viewport, so the page still fills the view
                 // when the content is short. Otherwise it grows to hold every stacked section.
-                body.Height = Math.Max(viewport.ClientSize.Height, minimum + header.Height + txt._stats.Height + tabHost.Height + filters.Height + txt._pager.Height + txt._error.Height);
+                body.Height = Math.Max(viewport.ClientSize.Height, minimum + header.Height + page._stats.Height + tabHost.Height + filters.Height + page._pager.Height + page._error.Height);
             }
 
             finally
@@ -88,37 +88,37 @@ internal sealed partial class ServiceArchivePage : UserControl
 
         internal void RefitOnTabHostChanged(object sender, System.EventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnFiltersChanged(object sender, System.EventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnResize(object sender, System.EventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnViewportLayout(object sender, System.Windows.Forms.LayoutEventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnBindingComplete(object sender, System.Windows.Forms.DataGridViewBindingCompleteEventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnRowChanged(object sender, System.Windows.Forms.DataGridViewRowEventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void RefitOnContentLayout(object sender, System.Windows.Forms.LayoutEventArgs e)
         {
-            txt._fitArchiveList.Invoke();
+            page._fitArchiveList.Invoke();
         }
 
         internal void ScrollViewport(object sender, System.Windows.Forms.MouseEventArgs e)
@@ -138,52 +138,52 @@ internal sealed partial class ServiceArchivePage : UserControl
 
         internal async void NewArchive(object sender, EventArgs e)
         {
-            await txt.a(null);
+            await page.DoEdit(null);
         }
 
         internal async void SearchFromFirstPage(object sender, EventArgs e)
         {
             // A new search always starts again on page 1.
-            txt._page = 1;
-            await txt.C();
+            page._page = 1;
+            await page.LoadArchivesAsync();
         }
 
         internal async void RefreshFromFirstPage(object sender, EventArgs e)
         {
-            txt._page = 1;
-            await txt.C();
+            page._page = 1;
+            await page.LoadArchivesAsync();
         }
 
         internal async void ClearFilters(object sender, EventArgs e)
         {
-            txt._customer.Clear(); txt._name.Clear(); txt._status.SelectedIndex = 0; txt._manager.SelectedIndex = 0; txt._start.Checked = txt._end.Checked = false; txt._page = 1;
-            await txt.C();
+            page._customer.Clear(); page._name.Clear(); page._status.SelectedIndex = 0; page._manager.SelectedIndex = 0; page._start.Checked = page._end.Checked = false; page._page = 1;
+            await page.LoadArchivesAsync();
         }
     }
 
-    private sealed class djj
+    private sealed class StatCardScope
     {
         public int index;
 
-        public djc scope;
+        public ListScope scope;
 
         internal async void OnClick(object sender, EventArgs e)
         {
-            await scope.txt.A(index);
+            await scope.page.SelectStatAsync(index);
         }
 
         internal async void OnLabelClick(object sender, EventArgs e)
         {
-            await scope.txt.A(index);
+            await scope.page.SelectStatAsync(index);
         }
 
         internal async void OnValueClick(object sender, EventArgs e)
         {
-            await scope.txt.A(index);
+            await scope.page.SelectStatAsync(index);
         }
     }
 
-    private sealed class djn
+    private sealed class CategoryScope
     {
         public long id;
 
@@ -196,12 +196,12 @@ internal sealed partial class ServiceArchivePage : UserControl
             page._categoryId = id;
             page._stat = baa.dvb.vm();
             page._page = 1;
-            page.B();
-            await page.C();
+            page.Categories();
+            await page.LoadArchivesAsync();
         }
     }
 
-    private sealed class djp
+    private sealed class RecordScope
     {
         public ServiceArchivePage page;
 
@@ -223,7 +223,7 @@ internal sealed partial class ServiceArchivePage : UserControl
                 return;
             }
 
-            await page.A(id);
+            await page.DoDetail(id);
 
             if (page.IsDisposed || page._selectedId != id)
             {
@@ -236,19 +236,19 @@ internal sealed partial class ServiceArchivePage : UserControl
         }
     }
 
-    private sealed partial class djr
+    private sealed partial class ActionBarScope
     {
         public Panel bar;
 
         public List<Control> actions;
 
-        public djp owner;
+        public RecordScope owner;
 
         public ArchiveDetail result;
 
         internal void Reload(object sender, EventArgs e)
         {
-            owner.page.A(result.Archive.Id);
+            owner.page.DoDetail(result.Archive.Id);
         }
     }
 }

@@ -9,7 +9,7 @@ internal sealed partial class ServiceArchivePage : UserControl
     /// in a modal dialog. Returns true when the final state is ei.dO or at least one row was
     /// imported.
     /// </summary>
-    private async Task<bool> ca(Guid id, Label status, bool syncing, Form owner)
+    private async Task<bool> WaitForImportAsync(Guid id, Label status, bool syncing, Form owner)
     {
         ArchiveImportStatus result;
         // There is no retry limit. An exception from the status call ends the loop and reaches the
@@ -34,7 +34,7 @@ internal sealed partial class ServiceArchivePage : UserControl
         return result.State == ei.dO || result.Imported > 0;
     }
 
-    private async Task u()
+    private async Task ImportSpreadsheetAsync()
     {
         using var dialog = new OrderActionDialog(ei.zJ, ei.vm, 590);
         var message = ReferenceUi.Text(ei.vN, 10);
@@ -45,11 +45,11 @@ internal sealed partial class ServiceArchivePage : UserControl
         dialog.Field(ei.vO, status);
         dialog.Submit = async () =>
         {
-            await ca(await _api.ImportArchiveSpreadsheetAsync(null), status, false, dialog);
+            await WaitForImportAsync(await _api.ImportArchiveSpreadsheetAsync(null), status, false, dialog);
             return true;
         };
         // The page is reloaded only when the dialog closes with OK.
         if (dialog.ShowDialog(this) == DialogResult.OK)
-            await A(true);
+            await DoList(true);
     }
 }

@@ -31,7 +31,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             // Inputs stay disabled so the chosen path can't change mid-import; finally re-enables
             // them even on failure.
             select.Enabled=template.Enabled=false;
-            try{status.Text="导入中…";var id=await _api.StartArchiveFileImportAsync(path);return await A(dialog,id,status,false);}
+            try{status.Text="导入中…";var id=await _api.StartArchiveFileImportAsync(path);return await WaitForImportAsync(id,status,false,dialog);}
             finally{select.Enabled=template.Enabled=true;}
         };
     }
@@ -48,13 +48,13 @@ internal sealed partial class ServiceArchivePage : UserControl
             // KeywordName.
             string no=keyword.Text.Trim();if(no.Length==0)throw new ArgumentException(KeywordName()+"不能为空。");int type=searchBy.SelectedIndex==1?5:6;
             searchBy.Enabled=keyword.Enabled=false;
-            try{status.Text="商标调取中…";var id=await _api.StartArchiveTrademarkImportAsync(no,type);return await A(dialog,id,status,false);}
+            try{status.Text="商标调取中…";var id=await _api.StartArchiveTrademarkImportAsync(no,type);return await WaitForImportAsync(id,status,false,dialog);}
             finally{searchBy.Enabled=keyword.Enabled=true;}
         };
     }
     private Func<Task<bool>> ArchiveTrademarkSync(OrderActionDialog dialog, Label status)
     {
-        return async()=>{var id=await _api.StartTrademarkSyncAsync();return await A(dialog,id,status,true);};
+        return async()=>{var id=await _api.StartTrademarkSyncAsync();return await WaitForImportAsync(id,status,true,dialog);};
     }
     private async Task DeleteArchiveAsync(ArchiveRow row)
     {
@@ -64,7 +64,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             await _api.DeleteArchiveAsync(row.Id);
             // The deleted row's detail view is no longer valid, so return to the list.
             _detail.Visible=false;_list.Visible=true;
-            await C();
+            await LoadArchivesAsync();
         }
         catch(Exception ex){MessageBox.Show(this,ex.Message,"删除失败",MessageBoxButtons.OK,MessageBoxIcon.Error);}
     }

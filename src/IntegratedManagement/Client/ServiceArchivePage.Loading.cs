@@ -33,9 +33,9 @@ internal sealed partial class ServiceArchivePage : UserControl
             {
                 var managerId = _manager.SelectedItem is not Option managerOption ? null : managerOption.Id;
                 var label = _status.SelectedItem?.ToString();
-                var statusKey = label == S("archive.status.abnormal") ? ArchiveStatus.Abnormal
-                    : label == S("archive.status.stopped") ? ArchiveStatus.Stopped
-                    : label == S("archive.status.scrapped") ? ArchiveStatus.Scrapped
+                var statusKey = label == TextFor("archive.status.abnormal") ? ArchiveStatus.Abnormal
+                    : label == TextFor("archive.status.stopped") ? ArchiveStatus.Stopped
+                    : label == TextFor("archive.status.scrapped") ? ArchiveStatus.Scrapped
                     : _stat;
                 // Index 0 means no filter, and the three placeholder labels are treated the same
                 // way.
@@ -121,16 +121,16 @@ internal sealed partial class ServiceArchivePage : UserControl
             _categories = await _api.GetArchiveCategoriesAsync().ConfigureAwait(true);
             _managers = await _api.GetArchiveManagerOptionsAsync().ConfigureAwait(true);
             _manager.Items.Clear();
-            _manager.Items.Add(new Option(null, S("archive.filter.manager.all")));
+            _manager.Items.Add(new Option(null, TextFor("archive.filter.manager.all")));
             foreach (var manager in _managers)
             {
                 _manager.Items.Add(new Option(manager.Id, manager.Name));
             }
             _manager.SelectedIndex = 0;
             RenderCats();
-            if (A(_route) is { } detail)
+            if (QueryId(_route) is { } detail)
             {
-                await A(detail, detailOpened).ConfigureAwait(true);
+                await DoDetail(detail, detailOpened).ConfigureAwait(true);
             }
             else
             {
@@ -182,7 +182,7 @@ internal sealed partial class ServiceArchivePage : UserControl
         {
             if (!target.IsDisposed)
             {
-                target.AccessibleDescription = S("archive.image.preview.failed");
+                target.AccessibleDescription = TextFor("archive.image.preview.failed");
             }
         }
         finally
@@ -195,18 +195,18 @@ internal sealed partial class ServiceArchivePage : UserControl
 
     private async Task ShowRepairDialogAsync(ArchiveRow row)
     {
-        using var form = new Form { Text = S("archive.repair.title"), Size = new Size(440, 255), StartPosition = FormStartPosition.CenterParent, BackColor = Color.White, Font = ReferenceUi.Font(9) };
+        using var form = new Form { Text = TextFor("archive.repair.title"), Size = new Size(440, 255), StartPosition = FormStartPosition.CenterParent, BackColor = Color.White, Font = ReferenceUi.Font(9) };
         var note = new TextBox { Location = new Point(24, 25), Width = 370, Height = 135, Multiline = true, ScrollBars = ScrollBars.Vertical };
         var noteGroup = ArchiveBorder.Wrap(note);
         noteGroup.Dock = DockStyle.None;
         noteGroup.SetBounds(24, 25, 370, 135);
-        var save = ReferenceUi.Button(S("common.save"), true, 86);
+        var save = ReferenceUi.Button(TextFor("common.save"), true, 86);
         save.Location = new Point(308, 172);
         save.Click += (_, _) => form.DialogResult = DialogResult.OK;
         form.Controls.AddRange([noteGroup, save]);
         if (form.ShowDialog(this) == DialogResult.OK)
         {
-            await A(row.Id, null).ConfigureAwait(true);
+            await DoDetail(row.Id, null).ConfigureAwait(true);
         }
     }
 }

@@ -33,11 +33,7 @@ internal sealed partial class ServiceArchivePage : UserControl
 
     private Task Reload() => LoadArchivesAsync();
 
-    private Task C() => LoadArchivesAsync();
-
     private Task LoadVisiblePageAsync() => LoadArchivesAsync();
-
-    private void B() => Categories();
 
     private void RenderCats() => Categories();
 
@@ -45,29 +41,11 @@ internal sealed partial class ServiceArchivePage : UserControl
 
     private void BuildList() => Columns();
 
-    private long? A(string? route) => QueryId(route);
-
-    private Task A(long id, Func<Task>? detailOpened = null) => DoDetail(id, detailOpened!);
-
-    private Task A(int statIndex) => SelectStatAsync(statIndex);
-
-    private Task A(bool selectTrademark) => DoList(selectTrademark);
-
-    private Task<bool> A(Form dialog, Guid id, Label status, bool syncing) => ca(id, status, syncing, dialog);
-
-    private Task a(ArchiveRow? row) => DoEdit(row!);
-
-    private Task B(ArchiveRow row) => DoEdit(row);
-
-    private Task C(ArchiveRow row) => DoRenew(row);
-
-    private Task b(ArchiveRow row) => DeleteArchiveAsync(row);
-
     private Task SelectStatAsync(int index) => DoSmartFilters(index);
 
     private void ShowMessage(string text) => MessageBox.Show(this, text, Locales.Current.Archive.Title);
 
-    private static string S(string key) => key;
+    private static string TextFor(string key) => key;
 
     private static string PreviewText(string? value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value!;
 
@@ -82,18 +60,18 @@ internal sealed partial class ServiceArchivePage : UserControl
 
     private Task preview(string title, string address) => PdfDocumentPreview.PreviewAsync(this, _api, address, title);
 
-    private void LayoutActions(Panel bar, List<Control> actions) => new djr { bar = bar, actions = actions }.LayoutActions();
+    private void LayoutActions(Panel bar, List<Control> actions) => new ActionBarScope { bar = bar, actions = actions }.LayoutActions();
 
     /// <summary>A click on the name column opens the record.</summary>
     private void GridClick(object? sender, DataGridViewCellEventArgs e)
     {
         if (e.RowIndex < 0 || e.RowIndex >= _rows.Count || e.ColumnIndex < 0) return;
-        if (_grid.Columns[e.ColumnIndex].Tag is ArchiveFieldDefinition { Key: "DeviceName" }) _ = A(_rows[e.RowIndex].Id);
+        if (_grid.Columns[e.ColumnIndex].Tag is ArchiveFieldDefinition { Key: "DeviceName" }) _ = DoDetail(_rows[e.RowIndex].Id);
     }
 
     private void OpenSelected()
     {
-        if (_grid.CurrentRow is { Index: var index } && index >= 0 && index < _rows.Count) _ = A(_rows[index].Id);
+        if (_grid.CurrentRow is { Index: var index } && index >= 0 && index < _rows.Count) _ = DoDetail(_rows[index].Id);
     }
 
     private Task OpenCreate(long categoryId)
@@ -119,7 +97,7 @@ internal sealed partial class ServiceArchivePage : UserControl
     }
 
     /// <summary>The sync bar's refresh: reloads the open record and shows the sync result on it.</summary>
-    private Task SyncAsync(string message) => new djp { page = this, id = _selectedId ?? 0 }.RefreshDetail(message);
+    private Task SyncAsync(string message) => new RecordScope { page = this, id = _selectedId ?? 0 }.RefreshDetail(message);
 
     /// <summary>Moves the archive to the given status, keeping everything else as stored.</summary>
     private async Task Transition(long id, string status)
@@ -131,7 +109,7 @@ internal sealed partial class ServiceArchivePage : UserControl
             await _api.SaveArchiveAsync(id, new ArchiveInput(row.Name, row.CustomerName, row.CategoryId, row.Category, row.Number, row.Type, status, row.CreateDate,
                 row.ServiceEndTime, row.ManagerId, row.Salesman, row.Remarks, row.ActualPrice, row.CostPrice, row.OrderId, detail.ExtensionData, row.CustomerId,
                 row.ArchiveNumber, row.ContactPerson, null, detail.Images.Select(image => new ArchiveImageInput(image, null)).ToList()));
-            await C();
+            await LoadArchivesAsync();
             await DoDetail(id);
         }
         catch (Exception error) { MessageBox.Show(this, error.Message, BA.Bba(), MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -170,7 +148,7 @@ internal sealed partial class ServiceArchivePage : UserControl
         dialog.Field("导入模板", template);
         dialog.Field("状态", status);
         dialog.Submit = WireArchiveFileImport(dialog, select, template, status);
-        if (dialog.ShowDialog(this) == DialogResult.OK) { _categoryId = categoryId; await C(); }
+        if (dialog.ShowDialog(this) == DialogResult.OK) { _categoryId = categoryId; await LoadArchivesAsync(); }
     }
 
     /// <summary>Syncs every trademark archive with the trademark office and shows the job's progress.</summary>
@@ -181,7 +159,7 @@ internal sealed partial class ServiceArchivePage : UserControl
         status.MaximumSize = new Size(420, 0);
         dialog.Field("状态", status);
         dialog.Submit = ArchiveTrademarkSync(dialog, status);
-        if (dialog.ShowDialog(this) == DialogResult.OK) await C();
+        if (dialog.ShowDialog(this) == DialogResult.OK) await LoadArchivesAsync();
     }
 
     /// <summary>Writes every record of the current list, all pages, with its list columns, to a workbook.</summary>
@@ -212,7 +190,7 @@ internal sealed partial class ServiceArchivePage : UserControl
     }
 
     /// <summary>Shows a trademark office notice of the record: its facts and its image.</summary>
-    private async Task A(ArchiveTrademarkNotice notice)
+    private async Task ShowTrademarkNoticeAsync(ArchiveTrademarkNotice notice)
     {
         using var form = new Form { Text = notice.NoticeName, ClientSize = new Size(620, 560), StartPosition = FormStartPosition.CenterParent, BackColor = Color.White, Font = ReferenceUi.Font(9) };
         var facts = ReferenceUi.InfoGrid([("NoticeDate", notice.NoticeDate), ("IssueNo", notice.IssueNo), ("RegistrationNumber", notice.RegistrationNumber),
@@ -230,7 +208,7 @@ internal sealed partial class ServiceArchivePage : UserControl
     /// The record's detail: its overview card, then tabs over the sections (facts, pictures, related
     /// orders, official documents, trademark notices, remarks and history).
     /// </summary>
-    private Control A(ArchiveDetail detail)
+    private Control BuildDetailView(ArchiveDetail detail)
     {
         var row = detail.Archive;
         var scope = new DetailScope
@@ -366,7 +344,7 @@ internal sealed partial class ServiceArchivePage : UserControl
         dialog.Field("文件", ReferenceUi.Text(Path.GetFileName(files.FileName), 9), false);
         dialog.Field("标题", title, true);
         dialog.Submit = new UploadDocumentScope { page = this, archiveId = archiveId, files = files, title = title }.UploadAsync;
-        if (dialog.ShowDialog(this) == DialogResult.OK) await A(archiveId);
+        if (dialog.ShowDialog(this) == DialogResult.OK) await DoDetail(archiveId);
     }
 
     /// <summary>Adds a remark to the record; the dialog stays open until the remark is saved.</summary>
@@ -381,6 +359,6 @@ internal sealed partial class ServiceArchivePage : UserControl
         save.Location = new Point(334, 176);
         save.Click += new AddNoteScope { page = this, row = row, note = note, form = form }.OnSaveClick;
         form.Controls.AddRange([noteGroup, save]);
-        if (form.ShowDialog(this) == DialogResult.OK) await A(row.Id);
+        if (form.ShowDialog(this) == DialogResult.OK) await DoDetail(row.Id);
     }
 }
