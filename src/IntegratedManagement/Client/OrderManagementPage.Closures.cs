@@ -116,11 +116,11 @@ internal sealed partial class OrderManagementPage : System.Windows.Forms.UserCon
             System.Windows.Forms.TextRenderer.DrawText(e.Graphics, $"{rate}{baa.dvb.UX()}", DetailSmallFont, bounds, DetailCaption,
                 System.Windows.Forms.TextFormatFlags.NoPadding | System.Windows.Forms.TextFormatFlags.Right);
             // The track is painted first so the fill is drawn over it.
-            A(e.Graphics, new System.Drawing.Rectangle(0, 29, progress.Width, 8), 4,
+            Fill(e.Graphics, new System.Drawing.Rectangle(0, 29, progress.Width, 8), 4,
                 System.Drawing.Color.FromArgb(225, 235, 251));
             // Multiplying before dividing keeps integer precision. At 300 wide and rate 45 the
             // fill is 135.
-            A(e.Graphics, new System.Drawing.Rectangle(0, 29, progress.Width * rate / 100, 8), 4, StepBlue);
+            Fill(e.Graphics, new System.Drawing.Rectangle(0, 29, progress.Width * rate / 100, 8), 4, StepBlue);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ internal sealed partial class OrderManagementPage : System.Windows.Forms.UserCon
         }
 
         internal async void OnExportTemplateClick(object sender, System.EventArgs e) {
-            await page.A(ExportTemplate);
+            await page.TryRunAsync(ExportTemplate);
         }
 
         internal System.Threading.Tasks.Task ExportTemplate() {
@@ -218,8 +218,8 @@ internal sealed partial class OrderManagementPage : System.Windows.Forms.UserCon
         internal void OnFileDrop(object sender, System.Windows.Forms.DragEventArgs e) {
             var files = e.Data?.GetData(System.Windows.Forms.DataFormats.FileDrop) as string[];
 
-            // Only a drop of exactly one file that passes qtv is taken. Other drops are ignored.
-            if (files != null && files.Length == 1 && OrderManagementPage.qtv(files[0])) {
+            // Only a drop of exactly one file that is a spreadsheet is taken. Other drops are ignored.
+            if (files != null && files.Length == 1 && OrderManagementPage.IsSpreadsheet(files[0])) {
                 SelectFile(files[0]);
             }
         }

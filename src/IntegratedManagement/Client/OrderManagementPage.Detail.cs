@@ -295,27 +295,27 @@ internal sealed partial class OrderManagementPage : UserControl
     private void Context(OrderManagement.OrderItem row, Control owner, Point location, bool read = true)
     {
         var menu = new ContextMenuStrip { Font = ReferenceUi.Font(9) };
-        void E(string label, Func<Task> action, Color? color = null)
+        void AddItem(string label, Func<Task> action, Color? color = null)
         {
             var item = new ToolStripMenuItem(label);
             if (color is Color item_color) item.ForeColor = item_color;
             item.Click += async (_, _) => await action();
             menu.Items.Add(item);
         }
-        if (read) E(baa.dvb.aFM(), async () => await Detail(baa.dvb.aFW() + row.Id), default(Color?));
+        if (read) AddItem(baa.dvb.aFM(), async () => await Detail(baa.dvb.aFW() + row.Id), default(Color?));
         // Edit and approve appear in the menu only in compact grid mode and only when read is
         // true.
-        if (read && _compactGrid && row.CanEdit) E(baa.dvb.aEy(), () => Edit(row), default(Color?));
-        if (read && _compactGrid && row.CanApprove) E(baa.dvb.aFm(), async () => { if (await Decision(row, true) == true) await Load(); }, default(Color?));
-        if (_options?.CanManage ?? false) E(baa.dvb.aFN(), () => Allocate(row), default(Color?));
-        E(baa.dvb.aFn(), () => Send(row), default(Color?));
-        E(ExpenseRequestText.NewRequestLabel.Text(), () => A(() => CreateExpenseRequestAsync(row)), default(Color?));
-        E(baa.dvb.vQ(), () => Download(row), default(Color?));
-        E(baa.dvb.aFO(), () => ExportOrder(row), default(Color?));
+        if (read && _compactGrid && row.CanEdit) AddItem(baa.dvb.aEy(), () => Edit(row), default(Color?));
+        if (read && _compactGrid && row.CanApprove) AddItem(baa.dvb.aFm(), async () => { if (await Decision(row, true) == true) await Load(); }, default(Color?));
+        if (_options?.CanManage ?? false) AddItem(baa.dvb.aFN(), () => Allocate(row), default(Color?));
+        AddItem(baa.dvb.aFn(), () => Send(row), default(Color?));
+        AddItem(ExpenseRequestText.NewRequestLabel.Text(), () => TryRunAsync(() => CreateExpenseRequestAsync(row)), default(Color?));
+        AddItem(baa.dvb.vQ(), () => Download(row), default(Color?));
+        AddItem(baa.dvb.aFO(), () => ExportOrder(row), default(Color?));
         // Reload only after the user confirms and the delete reports success.
-        if (row.CanDelete) E(baa.dvb.aFo(), async () => { if (ReferenceUi.Ask(baa.dvb.aFp() + row.Name + baa.dvb.OF()) && await A(() => _api.DeleteOrderAsync(row.Id))) await Load(); }, Color.Firebrick);
+        if (row.CanDelete) AddItem(baa.dvb.aFo(), async () => { if (ReferenceUi.Ask(baa.dvb.aFp() + row.Name + baa.dvb.OF()) && await TryRunAsync(() => _api.DeleteOrderAsync(row.Id))) await Load(); }, Color.Firebrick);
         // Batch delete also needs read to be true and the matching batch mode.
-        if (row.CanDelete && _batch == baa.dvb.fH() && read) E(baa.dvb.aaw(), () => DeleteBatch(row, "/api/orders", BatchConfirm), Color.Firebrick);
+        if (row.CanDelete && _batch == baa.dvb.fH() && read) AddItem(baa.dvb.aaw(), () => DeleteBatch(row, "/api/orders", BatchConfirm), Color.Firebrick);
         // The menu is disposed on close, so each call builds a fresh one.
         menu.Closed += (_, _) => menu.Dispose();
         menu.Show(owner, location);

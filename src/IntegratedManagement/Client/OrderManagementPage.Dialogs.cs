@@ -5,9 +5,9 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class OrderManagementPage : UserControl
 {
-    private async Task D()
+    private async Task EditCurrentOrderAsync()
     {
-        var item = F();
+        var item = CurrentOrder();
         if (item == null) { Toast(baa.dvb.AxA()); return; }
         var detail = await _api.GetOrderDetailAsync(item.Id);
         var editing = detail.Order;
@@ -18,33 +18,33 @@ internal sealed partial class OrderManagementPage : UserControl
             FlatStyle = FlatStyle.Flat
         };
         customer.SetCustomer(editing.CustomerId, editing.Customer);
-        var parent = A(104);
-        var subject = A(104);
+        var parent = Combo(104);
+        var subject = Combo(104);
         var subjects = _options.Subjects.ToList();
         // The current subject is appended when the options no longer include it, so the saved
         // value can still be shown and kept.
         if (subjects.All(x => x.Id != editing.SubjectId)) subjects.Add(new(editing.SubjectId, editing.Subject));
-        A(parent, baa.dvb.vg(), subjects.Where(x => x.ParentId is null or 0));
+        Populate(parent, baa.dvb.vg(), subjects.Where(x => x.ParentId is null or 0));
         var title = new TextBox { Text = editing.Name, PlaceholderText = baa.dvb.aCo(), MaxLength = 255 };
         var remark = new TextBox { Text = editing.Remark, PlaceholderText = baa.dvb.BfV(), Multiline = true, Height = 68 };
-        var amount = A(editing.Amount);
+        var amount = Money(editing.Amount);
         // NumericUpDown throws when Value falls outside Minimum..Maximum, so the stored term count
         // is clamped first: 48 shows as 36 and 0 as 1, and that clamped value is what gets saved.
         var terms = new NumericUpDown { Minimum = 1, Maximum = 36, Value = Math.Clamp(editing.PaymentTerms, 1, 36) };
         // An unparseable stored date falls back to today.
         var day = new ExpenseDateFilter { Checked = true, Value = DateTime.TryParse(editing.OrderDate, out var d) ? d : DateTime.Today, Height = 32 };
-        var trademark = A(104);
-        A(trademark, baa.dvb.Bfv(), Enumerable.Range(1, 45).Select(i => new OrderOption(i, $"{baa.dvb.akl()}{i}{baa.dvb.akM()}")));
+        var trademark = Combo(104);
+        Populate(trademark, baa.dvb.Bfv(), Enumerable.Range(1, 45).Select(i => new OrderOption(i, $"{baa.dvb.akl()}{i}{baa.dvb.akM()}")));
         // An empty or non-numeric period loads as 0, and 0 is saved as null when the field is
         // visible.
         var project = new NumericUpDown { Maximum = 99999, Value = int.TryParse(editing.ProjectPeriod, out var p) ? Math.Clamp(p, 0, 99999) : 0 };
-        var sales = A(104);
+        var sales = Combo(104);
         var sellers = _options.Sales.ToList();
         var salesId = editing.SalesId;
         // The current salesperson is kept selectable the same way.
         if (sellers.All(x => x.Id != salesId)) sellers.Add(new(salesId, editing.Sales));
-        A(sales, baa.dvb.BfW(), sellers);
-        A(sales, salesId);
+        Populate(sales, baa.dvb.BfW(), sellers);
+        Select(sales, salesId);
         // Only approvers may change the salesperson or the order date.
         var sellerEditable = _options.CanApprove;
         sales.Enabled = sellerEditable;
@@ -64,10 +64,10 @@ internal sealed partial class OrderManagementPage : UserControl
         dialog.Field(baa.dvb.aCQ(), terms);
         dialog.Field(baa.dvb.Bfx(), project, false);
         var old = subjects.FirstOrDefault(x => x.Id == editing.SubjectId);
-        bool showTrademark() => A(parent) == 14 || ((parent.SelectedItem as OrderOption)?.Name.Contains(baa.dvb.Fx()) ?? false);
+        bool showTrademark() => ToId(parent) == 14 || ((parent.SelectedItem as OrderOption)?.Name.Contains(baa.dvb.Fx()) ?? false);
         // The project field shows for parent 82, or when the order already has a period and the
         // parent is still the original one.
-        bool showProject() => A(parent) == 82 || (!string.IsNullOrEmpty(editing.ProjectPeriod) && A(parent) == (old?.ParentId ?? old?.Id));
+        bool showProject() => ToId(parent) == 82 || (!string.IsNullOrEmpty(editing.ProjectPeriod) && ToId(parent) == (old?.ParentId ?? old?.Id));
         void refreshVisibility()
         {
             dialog.FieldVisible(trademark, showTrademark());
@@ -75,32 +75,32 @@ internal sealed partial class OrderManagementPage : UserControl
         }
         void refreshSubjects()
         {
-            var parentId = A(parent); A(subject, baa.dvb.vH(), subjects.Where(x => parentId.HasValue && x.ParentId == parentId));
+            var parentId = ToId(parent); Populate(subject, baa.dvb.vH(), subjects.Where(x => parentId.HasValue && x.ParentId == parentId));
             subject.Enabled = parentId.HasValue;
             refreshVisibility();
         }
         parent.SelectedIndexChanged += (_, _) => refreshSubjects();
-        A(parent, old?.ParentId ?? old?.Id);
+        Select(parent, old?.ParentId ?? old?.Id);
         // This is called directly as well, because the handler only runs when the selection
         // actually changes.
         refreshSubjects();
         // This has to follow refreshSubjects, which rebuilds the subject list; set earlier, the
         // selection would be lost.
-        A(subject, editing.SubjectId);
-        A(trademark, editing.TrademarkClass);
+        Select(subject, editing.SubjectId);
+        Select(trademark, editing.TrademarkClass);
         dialog.Shown += (_, _) => refreshVisibility();
         dialog.Submit = async () =>
         {
             var customerId = customer.SelectedCustomerId ?? throw new ArgumentException(baa.dvb.BfY());
             // A top-level subject is never in the child list, so if the original subject had no
             // parent and the parent box still holds it, its own id is used.
-            var subjectId = A(subject)
-                ?? (old?.ParentId is null && A(parent) == old?.Id ? old?.Id : null)
+            var subjectId = ToId(subject)
+                ?? (old?.ParentId is null && ToId(parent) == old?.Id ? old?.Id : null)
                 ?? throw new ArgumentException(baa.dvb.Bfy());
             if (string.IsNullOrWhiteSpace(title.Text)) throw new ArgumentException(baa.dvb.BfZ());
             if (amount.Value <= 0) throw new ArgumentException(baa.dvb.Bfz());
             if (!day.Checked) throw new ArgumentException(baa.dvb.BGA());
-            var selectedTrademarkClass = A(trademark) is long trademarkCode ? (int?)trademarkCode : null;
+            var selectedTrademarkClass = ToId(trademark) is long trademarkCode ? (int?)trademarkCode : null;
             var input = new OrderWriteInputClient(
                 customerId,
                 subjectId,
@@ -116,22 +116,22 @@ internal sealed partial class OrderManagementPage : UserControl
                         ? project.Value > 0 ? project.Value
                             .ToString(baa.dvb.ub()) : null
                         : editing.ProjectPeriod,
-                A(sales));
+                ToId(sales));
             await _api.UpdateOrderAsync(editing.Id, input);
             return true;
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        if (_detailHost.Visible) await A(editing.Id);
-        await E();
+        if (_detailHost.Visible) await LoadPage(editing.Id, 0);
+        await Query();
     }
 
-    private async Task C()
+    private async Task ApplyForPaymentAsync()
     {
-        var order = F();
-        var orders = B(NativeInputStyle());
-        var term = B(NativeInputStyle());
-        var account = B(NativeInputStyle());
-        var amount = A(0m);
+        var order = CurrentOrder();
+        var orders = StyledCombo(NativeInputStyle());
+        var term = StyledCombo(NativeInputStyle());
+        var account = StyledCombo(NativeInputStyle());
+        var amount = Money(0m);
         var summary = new Label { AutoSize = true };
         // Orders with the most unpaid, unreserved amount come first.
         orders.Items.AddRange([.. (await _api.GetPaymentOrderOptionsAsync()).OrderByDescending(x => x.TotalAmount - x.PaidAmount - x.ReservedAmount)]);
@@ -187,22 +187,22 @@ internal sealed partial class OrderManagementPage : UserControl
             return true;
         };
         if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
-        await E();
+        await Query();
     }
 
-    private async Task A()
+    private async Task CreateOrderTicketAsync()
     {
-        var order = F();
+        var order = CurrentOrder();
         if (order == null) { Toast(baa.dvb.AxA()); return; }
         var detail = await _api.GetOrderDetailAsync(order.Id);
         var parent = _options.Subjects.FirstOrDefault(x => x.Id == order.SubjectId)?.ParentId;
-        var type = A<TicketTypeItem>(baa.dvb.BGB(), x => x.SubjectId == parent || x.SubjectId == order.SubjectId);
-        var deadline = C(baa.dvb.BGe(), true);
-        using var dialog = C(baa.dvb.Bwg(), baa.dvb.BGf());
+        var type = TicketTypeField<TicketTypeItem>(baa.dvb.BGB(), x => x.SubjectId == parent || x.SubjectId == order.SubjectId);
+        var deadline = DateField(baa.dvb.BGe(), true);
+        using var dialog = FieldsDialog(baa.dvb.Bwg(), baa.dvb.BGf());
         dialog.Submit = async () =>
         {
             var selected = type.SelectedItem as TicketTypeItem ?? throw new ArgumentException(baa.dvb.BGB());
-            var subTicket = new TicketCreateSubInput(selected.Id, null, null, A(deadline), order.Name, false);
+            var subTicket = new TicketCreateSubInput(selected.Id, null, null, ToText(deadline), order.Name, false);
             // The first ticket whose status is none of the six listed receives a sub-ticket; if
             // there is none, a new ticket is created.
             var source = detail.Tickets.FirstOrDefault(x =>
@@ -218,7 +218,7 @@ internal sealed partial class OrderManagementPage : UserControl
         };
         var created = dialog.ShowDialog(FindForm()) == DialogResult.OK;
         // This runs whether the dialog was confirmed or cancelled.
-        await N();
+        await Query();
         Toast(created ? string.Format(baa.dvb.HfA(), (type.SelectedItem as TicketTypeItem)?.Name) : baa.dvb.Bax(), baa.dvb.aHN());
     }
 }

@@ -9,6 +9,6 @@ internal sealed partial class OrderManagementPage : UserControl
         using ExpenseRequestEditor editor = new(_api, null, order.CustomerId, order.Customer, order.Id);
         await editor.LoadOptionsAsync();
         if (editor.ShowDialog(this) == DialogResult.OK && _detailHost.Visible)
-            await A(order.Id, 3);
+            await LoadPage(order.Id, 3);
     }
 }

@@ -13,12 +13,11 @@ internal sealed partial class OrderManagementPage
     // ---- called by MainForm ----
 
     /// <summary>Loads the options and the first page; an order named by the route opens after it.</summary>
-    public Task LoadDataAsync(Func<Task>? detailOpened = null) => A(LoadOptions(detailOpened));
+    public Task LoadDataAsync(Func<Task>? detailOpened = null) => TryRunAsync(LoadOptions(detailOpened));
 
     // ---- loading (joined to .Search's LoadOptions/SearchRows and .Controls's ChangePageAsync) ----
 
-    private Task Query() => A(SearchRows(++_queryVersion));
-    private Task E() => Query();
+    private Task Query() => TryRunAsync(SearchRows(++_queryVersion));
     private Task ReloadAsync() => Query();
     private Task Reload() { _page = 1; return Query(); }
     private Task LoadAsync() => Reload();
@@ -31,13 +30,11 @@ internal sealed partial class OrderManagementPage
     /// <summary>The order and its logs carry no pictures of their own in this client's models.</summary>
     private static Task<T> WithImages<T>(T value) => Task.FromResult(value);
 
-    private Task A(long id, int page) => A(() => ShowDetail(id, page, null));
-    private Task A(long id) => A(id, 0);
-    private Task LoadPage(long id, int page) => A(id, page);
-    private Task OpenOrderAsync(long id, int page, Func<Task>? detailOpened) => A(() => ShowDetail(id, page, detailOpened));
+    private Task LoadPage(long id, int page) => TryRunAsync(() => ShowDetail(id, page, null));
+    private Task OpenOrderAsync(long id, int page, Func<Task>? detailOpened) => TryRunAsync(() => ShowDetail(id, page, detailOpened));
 
     /// <summary>Runs an action of the page; a failure is shown and reported as false.</summary>
-    internal async Task<bool> A(Func<Task> action)
+    internal async Task<bool> TryRunAsync(Func<Task> action)
     {
         try { await action(); return true; }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -47,7 +44,7 @@ internal sealed partial class OrderManagementPage
         }
     }
 
-    private Task RunBusyAsync(Func<Task> action) => A(action);
+    private Task RunBusyAsync(Func<Task> action) => TryRunAsync(action);
 
     // ---- the grid and filters ----
 
@@ -68,11 +65,8 @@ internal sealed partial class OrderManagementPage
     private void UpdateFilterLayout() => LayoutFilters();
     private void UpdateToolbar() => RefreshBatchState();
     private void RefreshView() { PresentTabs(); RefreshBatchState(); }
-    private void G() => RefreshBatchState();
     private void Metrics(OrderMetrics metrics) => PopulateSummary(metrics);
-    private void D(OrderItem item) => ToggleSelection(item);
     private void HandleRow(OrderItem item) => ToggleSelection(item);
-    private Func<OrderItem, bool> c => item => CanSelect(item);
 
     /// <summary>The agents follow the chosen parent subject's children.</summary>
     private void RefreshAgents() => BuildChildRows();
@@ -93,24 +87,17 @@ internal sealed partial class OrderManagementPage
     private static void AddBlock(TableLayoutPanel layout, Control control) => Add(layout, control);
     private static Control Section(Control child, int padding) => Wrap(child, padding);
     private static ComboBox Select(int width) => Combo(width);
-    private static ComboBox A(int width) => Combo(width);
-    private static NumericUpDown A(decimal value) => Money(value);
-    private static void A(ComboBox box, string text, IEnumerable<OrderOption> options) => Populate(box, text, options);
-    private static void A(ComboBox box, long? id) => Select(box, id);
-    private static long? A(ComboBox box) => ToId(box);
-    private static string? A(ExpenseDateFilter input) => ToText(input);
     private static long? Fill(ComboBox box) => ToId(box);
     private static string? Fill(ExpenseDateFilter input) => ToText(input);
     private static void Fill(ComboBox box, string text, IEnumerable<OrderOption> options) => Populate(box, text, options);
-    private static void A(Graphics g, Rectangle r, int radius, Color color) => Fill(g, r, radius, color);
     private static void FillRounded(Graphics g, Rectangle r, int radius, Color color) => Fill(g, r, radius, color);
     private static void DrawLabel(Graphics g, string text, Rectangle r, Color color, bool bold = false, bool center = false) => DrawText(g, text, r, color, bold, center);
     private static string FormatDate(string? value, string format) => DateTime.TryParse(value, out var date) ? date.ToString(format) : Text(value);
     private static string Fallback(string? value, string empty) => Text(value, empty);
-    private IEnumerable<(string Text, Rectangle Bounds)> ActionButtons(OrderItem item, Rectangle box) => A(item, box).Select(button => (button.Action, button.Rect));
+    private IEnumerable<(string Text, Rectangle Bounds)> ActionButtons(OrderItem item, Rectangle box) => RowActions(item, box).Select(button => (button.Action, button.Rect));
 
     /// <summary>The order whose row is current in the list.</summary>
-    private OrderItem? F() => _grid.CurrentRow?.DataBoundItem as OrderItem;
+    private OrderItem? CurrentOrder() => _grid.CurrentRow?.DataBoundItem as OrderItem;
 
     private void Toast(string message, string? title = null) => MainForm.Toast(title ?? Tag?.ToString() ?? string.Empty, message);
 
@@ -118,12 +105,12 @@ internal sealed partial class OrderManagementPage
     private Task Detail(string route) => _navigate(route);
 
     /// <summary>A pick list of the ticket types (loaded in the background) that the filter keeps.</summary>
-    private ComboBox A<T>(string hint, Func<T, bool> keep)
+    private ComboBox TicketTypeField<T>(string hint, Func<T, bool> keep)
     {
         var box = Combo(220);
         box.AccessibleName = hint;
         _pendingFields.Add(box);
-        _ = A(async () =>
+        _ = TryRunAsync(async () =>
         {
             var items = (await _api.GetTicketTypesAsync()).OfType<T>().Where(keep).Cast<object>().ToArray();
             if (box.IsDisposed) return;
@@ -133,17 +120,17 @@ internal sealed partial class OrderManagementPage
         return box;
     }
 
-    private ExpenseDateFilter C(string placeholder, bool isChecked)
+    private ExpenseDateFilter DateField(string placeholder, bool isChecked)
     {
         var date = new ExpenseDateFilter { Placeholder = placeholder, AccessibleName = placeholder, Checked = isChecked, Value = DateTime.Today.AddDays(7), Height = 32 };
         _pendingFields.Add(date);
         return date;
     }
 
-    /// <summary>The fields made since the last dialog (A&lt;T&gt;, C(string, bool)), in a new dialog.</summary>
+    /// <summary>The fields made since the last dialog (TicketTypeField&lt;T&gt;, DateField), in a new dialog.</summary>
     private readonly List<Control> _pendingFields = [];
 
-    private OrderActionDialog C(string title, string action)
+    private OrderActionDialog FieldsDialog(string title, string action)
     {
         var dialog = new OrderActionDialog(title, action, 520, null);
         foreach (var field in _pendingFields) dialog.Field(field.AccessibleName ?? string.Empty, field, true);
@@ -151,7 +138,7 @@ internal sealed partial class OrderManagementPage
         return dialog;
     }
     private static ComboBoxStyle NativeInputStyle() => ComboBoxStyle.DropDownList;
-    private static ComboBox B(ComboBoxStyle style) { var box = Combo(); box.DropDownStyle = style; return box; }
+    private static ComboBox StyledCombo(ComboBoxStyle style) { var box = Combo(); box.DropDownStyle = style; return box; }
 
     // ---- the detail view's pieces (joined to .DetailCards's builders and .Closures's layouts) ----
 
@@ -199,16 +186,14 @@ internal sealed partial class OrderManagementPage
         return false;
     }
 
-    private Task Edit(OrderItem row) => A(row);
+    private Task Edit(OrderItem row) => EditOrderAsync(row);
 
-    /// <summary>Edits the given order (D edits the current row).</summary>
-    private Task A(OrderItem row)
+    /// <summary>Edits the given order (EditCurrentOrderAsync edits the current row).</summary>
+    private Task EditOrderAsync(OrderItem row)
     {
         SelectRow(row);
-        return A(D);
+        return TryRunAsync(EditCurrentOrderAsync);
     }
-
-    private Task N() => Query();
 
     private void SelectRow(OrderItem row)
     {
@@ -216,7 +201,6 @@ internal sealed partial class OrderManagementPage
         if (index >= 0 && index < _grid.Rows.Count) _grid.CurrentCell = _grid.Rows[index].Cells[_grid.Columns.Cast<DataGridViewColumn>().First(column => column.Visible).Index];
     }
 
-    private void A(OrderItem row, Control owner, Point location, bool read) => Context(row, owner, location, read);
     private Task MoreMenu(OrderItem order, Point position) { Context(order, this, PointToClient(position), false); return Task.CompletedTask; }
 
     /// <summary>The detail's add actions, by the related list the path names.</summary>
@@ -225,10 +209,10 @@ internal sealed partial class OrderManagementPage
         var order = (_detailHost.Tag as OrderItem)!;
         return path.Substring(path.LastIndexOf('/') + 1) switch
         {
-            "contracts" => A(() => GenerateContractAsync(order)),
-            "invoices" => A(() => { SelectRow(order); return C(); }),
-            "milestones" => A(() => { SelectRow(order); return A(); }),
-            _ => A(() => AddRecordAsync(order))
+            "contracts" => TryRunAsync(() => GenerateContractAsync(order)),
+            "invoices" => TryRunAsync(() => { SelectRow(order); return ApplyForPaymentAsync(); }),
+            "milestones" => TryRunAsync(() => { SelectRow(order); return CreateOrderTicketAsync(); }),
+            _ => TryRunAsync(() => AddRecordAsync(order))
         };
     }
 
@@ -247,21 +231,21 @@ internal sealed partial class OrderManagementPage
         if (dialog.ShowDialog(this) == DialogResult.OK) await ShowDetail(order.Id, 7, null);
     }
 
-    private Task Allocate(OrderItem row) => A(OpenInventoryAsync);
-    private Task Send(OrderItem row) => A(async () => { SelectRow(row); await A(); });
-    private Task Download(OrderItem row) => A(async () => await Export(await _api.GetOrderDetailAsync(row.Id)));
+    private Task Allocate(OrderItem row) => TryRunAsync(OpenInventoryAsync);
+    private Task Send(OrderItem row) => TryRunAsync(async () => { SelectRow(row); await CreateOrderTicketAsync(); });
+    private Task Download(OrderItem row) => TryRunAsync(async () => await Export(await _api.GetOrderDetailAsync(row.Id)));
     private Task ExportOrder(OrderItem row) => Download(row);
 
     /// <summary>Deletes the order after the confirmation the caller names.</summary>
     private async Task DeleteBatch(OrderItem row, string area, Func<OrderItem, bool> confirm)
     {
         if (!confirm(row)) return;
-        if (await A(() => _api.DeleteOrderAsync(row.Id))) await Query();
+        if (await TryRunAsync(() => _api.DeleteOrderAsync(row.Id))) await Query();
     }
 
     private bool BatchConfirm(OrderItem row) => ReferenceUi.Ask(baa.dvb.aFp() + row.Name + baa.dvb.OF());
 
-    private Task DownloadAttachment(OrderAttachment attachment) => A(async () =>
+    private Task DownloadAttachment(OrderAttachment attachment) => TryRunAsync(async () =>
     {
         using var dialog = new FolderBrowserDialog();
         if (dialog.ShowDialog(this) == DialogResult.OK) await _api.DownloadOrderAttachmentAsync(((OrderItem)_detailHost.Tag!).Id, attachment, dialog.SelectedPath);
@@ -271,14 +255,14 @@ internal sealed partial class OrderManagementPage
     {
         var order = (OrderItem)_detailHost.Tag!;
         if (!ReferenceUi.Ask(baa.dvb.aFp() + attachment.Name + baa.dvb.OF())) return;
-        if (await A(() => _api.DeleteOrderAttachmentAsync(order.Id, attachment.Key))) await ShowDetail(order.Id, 3, null);
+        if (await TryRunAsync(() => _api.DeleteOrderAttachmentAsync(order.Id, attachment.Key))) await ShowDetail(order.Id, 3, null);
     }
 
-    private Task<bool> UploadAttachment(long id, string file) => A(() => _api.UploadOrderAttachmentAsync(id, file));
+    private Task<bool> UploadAttachment(long id, string file) => TryRunAsync(() => _api.UploadOrderAttachmentAsync(id, file));
 
     // ---- the toolbar: create, import, batch commit ----
 
-    private Task Create() => A(CreateOrderAsync);
+    private Task Create() => TryRunAsync(CreateOrderAsync);
 
     /// <summary>A new order: customer, subject, name, amount, terms and date; it waits for approval.</summary>
     private async Task CreateOrderAsync()
@@ -286,13 +270,13 @@ internal sealed partial class OrderManagementPage
         if (_options is null) return;
         using var dialog = new OrderActionDialog(baa.dvb.aec(), baa.dvb.aec(), 600, null);
         var customer = new CustomerLookupBox((keyword, token) => _api.SearchCustomerNamesAsync(keyword, token), baa.dvb.fH()) { FlatStyle = FlatStyle.Flat };
-        var parent = A(104);
-        var subject = A(104);
-        A(parent, baa.dvb.vg(), _options.Subjects.Where(x => x.ParentId is null or 0));
-        parent.SelectedIndexChanged += (_, _) => A(subject, baa.dvb.vH(), _options.Subjects.Where(ChildOf(A(parent))));
+        var parent = Combo(104);
+        var subject = Combo(104);
+        Populate(parent, baa.dvb.vg(), _options.Subjects.Where(x => x.ParentId is null or 0));
+        parent.SelectedIndexChanged += (_, _) => Populate(subject, baa.dvb.vH(), _options.Subjects.Where(ChildOf(ToId(parent))));
         var title = new TextBox { MaxLength = 255 };
         var remark = new TextBox { Multiline = true, Height = 68 };
-        var amount = A(0m);
+        var amount = Money(0m);
         var terms = new NumericUpDown { Minimum = 1, Maximum = 36, Value = 1 };
         var day = new ExpenseDateFilter { Checked = true, Value = DateTime.Today, Height = 32 };
         dialog.Field(baa.dvb.rD(), customer);
@@ -306,7 +290,7 @@ internal sealed partial class OrderManagementPage
         dialog.Submit = async () =>
         {
             var customerId = customer.SelectedCustomerId ?? throw new ArgumentException(baa.dvb.BfY());
-            var subjectId = A(subject) ?? A(parent) ?? throw new ArgumentException(baa.dvb.Bfy());
+            var subjectId = ToId(subject) ?? ToId(parent) ?? throw new ArgumentException(baa.dvb.Bfy());
             if (string.IsNullOrWhiteSpace(title.Text)) throw new ArgumentException(baa.dvb.BfZ());
             if (amount.Value <= 0) throw new ArgumentException(baa.dvb.Bfz());
             await _api.CreateOrderAsync(new OrderWriteInputClient(customerId, subjectId, title.Text.Trim(), amount.Value, (int)terms.Value,
@@ -318,7 +302,7 @@ internal sealed partial class OrderManagementPage
     }
 
     /// <summary>The import dialog of .Closures's ImportDialogState: a template to export, a workbook to send.</summary>
-    private Task Import() => A(async () =>
+    private Task Import() => TryRunAsync(async () =>
     {
         using var dialog = new OrderActionDialog(baa.dvb.aeD(), baa.dvb.aeD(), 520, null);
         var state = new ImportDialogState { dialog = dialog, page = this };
@@ -335,16 +319,13 @@ internal sealed partial class OrderManagementPage
         await Task.CompletedTask;
     });
 
-    /// <summary>Only a spreadsheet is taken for the import.</summary>
-    private static bool qtv(string path) => IsSpreadsheet(path);
-
     private Task Commit() => ApplyBatchAsync(_selection.ToList(), _batch == ApexText.BatchApprove());
 
     /// <summary>Approves the selected orders, or deletes them in the delete mode; then leaves batch mode.</summary>
     private async Task ApplyBatchAsync(List<long> ids, bool approve)
     {
         if (approve) await BatchReviewAsync(ids, true);
-        else if (ids.Count > 0 && ReferenceUi.Ask(baa.dvb.aaw())) await A(ChangeOrders(ids, false));
+        else if (ids.Count > 0 && ReferenceUi.Ask(baa.dvb.aaw())) await TryRunAsync(ChangeOrders(ids, false));
         else return;
         Batch(baa.dvb.fH());
         await Query();

@@ -38,14 +38,14 @@ internal sealed partial class OrderManagementPage : UserControl
             return true;
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
-            await A(order.Id, 6);
+            await LoadPage(order.Id, 6);
     }
 
     private async Task ReloadFirstPageAsync()
     {
         // Reset to the first page before reloading.
         _page = 1;
-        await E();
+        await Query();
     }
 
     private async Task BatchReviewAsync(List<long> ids, bool approve)
@@ -55,7 +55,7 @@ internal sealed partial class OrderManagementPage : UserControl
             return;
         string action = approve ? ActionApprove : "驳回";
         if (MessageBox.Show(this, $"确认{action}已选中的 {ids.Count} 个订单么？", $"{action}确认", MessageBoxButtons.YesNo, approve ? MessageBoxIcon.Question : MessageBoxIcon.Warning) == DialogResult.Yes)
-            await A(async () => await _api.BatchOrderAsync(ids, approve, comment: "管理员批量" + (approve ? "审核" : "驳回")));
+            await TryRunAsync(async () => await _api.BatchOrderAsync(ids, approve, comment: "管理员批量" + (approve ? "审核" : "驳回")));
     }
 
     private async Task OnGridCellMouseClickAsync(DataGridViewCellMouseEventArgs e)
@@ -66,12 +66,12 @@ internal sealed partial class OrderManagementPage : UserControl
         {
             if (_grid.Columns[e.ColumnIndex].Name == "selected")
             {
-                long[] ids = _rows.Where(c).Select(row => row.Id).ToArray();
+                long[] ids = _rows.Where(CanSelect).Select(row => row.Id).ToArray();
                 // Empty ids also counts as all-contained, so it clears. Clear drops selections
                 // outside the current filter too.
                 if (ids.All(_selection.Contains)) _selection.Clear();
                 else _selection.UnionWith(ids);
-                G();
+                RefreshBatchState();
             }
             return;
         }
@@ -80,12 +80,12 @@ internal sealed partial class OrderManagementPage : UserControl
         // In batch mode every cell click goes to D and the action buttons are not hit-tested.
         if (_batch != baa.dvb.fH())
         {
-            D(order);
+            ToggleSelection(order);
             return;
         }
         if (_grid.Columns[e.ColumnIndex].Name != "actions")
         {
-            await A(order.Id, 0);
+            await LoadPage(order.Id, 0);
             return;
         }
         Rectangle box = _grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
@@ -93,20 +93,20 @@ internal sealed partial class OrderManagementPage : UserControl
         // button rectangles. Both edges are inclusive, so a click on a shared edge goes to the
         // left button. A click in the side margins matches nothing, Action is null, and no branch
         // runs.
-        string? action = A(order, box).FirstOrDefault(button => box.Left + e.X is var x && x >= button.Rect.Left && x <= button.Rect.Right).Action;
+        string? action = RowActions(order, box).FirstOrDefault(button => box.Left + e.X is var x && x >= button.Rect.Left && x <= button.Rect.Right).Action;
         // Approve opens the same detail as view.
         if (action is ActionView or ActionApprove)
         {
-            await A(order.Id, 0);
+            await LoadPage(order.Id, 0);
             return;
         }
         if (action == ActionEdit)
         {
-            await A(order);
+            await EditOrderAsync(order);
             return;
         }
         if (action == ActionMore)
-            A(order, _grid, new Point(box.Left + e.X, box.Bottom), true);
+            Context(order, _grid, new Point(box.Left + e.X, box.Bottom), true);
     }
 
     private async Task GenerateContractAsync(OrderManagement.OrderItem order)
@@ -115,7 +115,7 @@ internal sealed partial class OrderManagementPage : UserControl
         // The check runs before the dialog is built, so index 0 below is always valid.
         if (!templates.Any()) throw new InvalidOperationException("你没有可用合同模板");
         using OrderActionDialog dialog = new("生成合同", "生成合同", 710, null);
-        var template = A(104);
+        var template = Combo(104);
         template.Items.AddRange(templates.Cast<object>().ToArray());
         var day = new ExpenseDateFilter
         {
@@ -172,22 +172,22 @@ internal sealed partial class OrderManagementPage : UserControl
             remark.Text.Trim().Length <= 500 && await editor.GenerateContract();
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
-        if (_detailHost.Visible) await A(order.Id, 1);
+        if (_detailHost.Visible) await LoadPage(order.Id, 1);
         else MessageBox.Show(this, "合同已生成。", "生成合同");
     }
 
     private async Task RefreshManagedAsync()
     {
-        if (_options?.CanManage == true) await A(E);
+        if (_options?.CanManage == true) await TryRunAsync(Query);
     }
 
     private async Task EditAsync(OrderManagement.OrderItem item)
     {
         if (_options == null || !item.CanEdit) return;
-        await A(N);
+        await TryRunAsync(Query);
     }
 
-    private IEnumerable<(string Action, Rectangle Rect)> A(OrderManagement.OrderItem row, Rectangle box)
+    private IEnumerable<(string Action, Rectangle Rect)> RowActions(OrderManagement.OrderItem row, Rectangle box)
     {
         // Edit takes precedence over approve; the compact grid shows only view and more.
         string[] actions = _compactGrid
