@@ -12,45 +12,45 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class TicketManagementPage : UserControl
 {
-    private sealed partial class dqc
+    private sealed partial class SubCardScope
     {
-        internal partial struct dqh : IAsyncStateMachine
+        internal partial struct ReceiveOrWithdrawMachine : IAsyncStateMachine
         {
             /// <summary>
-            /// Resume protocol: vgq is -1 before the first run and after resuming, 0 while
-            /// suspended on vgt, and -2 once the task holds a result or an exception.
+            /// Resume protocol: state is -1 before the first run and after resuming, 0 while
+            /// suspended on pendingAwaiter, and -2 once the task holds a result or an exception.
             /// </summary>
             void IAsyncStateMachine.MoveNext()
             {
-                int state = vgq;
-                dqc owner = vgs;
+                int currentState = state;
+                SubCardScope current = owner;
                 try
                 {
                     TaskAwaiter awaiter;
-                    if (state != 0)
+                    if (currentState != 0)
                     {
-                        // The selected sub is stored before C starts, so anything C reads from
-                        // _referenceSelectedSub during its synchronous part already holds this
-                        // sub.
-                        owner.vfm.ven._referenceSelectedSub = owner.sub;
-                        awaiter = owner.vfm.ven.ReceiveOrWithdrawAsync(dvb.Bdg()).GetAwaiter();
+                        // The selected sub is stored before ReceiveOrWithdrawAsync starts, so anything
+                        // it reads from _referenceSelectedSub during its synchronous part already
+                        // holds this sub.
+                        current.pageScope.page._referenceSelectedSub = current.sub;
+                        awaiter = current.pageScope.page.ReceiveOrWithdrawAsync(dvb.Bdg()).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The struct moves to the heap on the first suspension, so the awaiter
-                            // is kept in vgt to survive until MoveNext runs again.
-                            vgq = 0;
-                            vgt = awaiter;
-                            vgr.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            // is kept in pendingAwaiter to survive until MoveNext runs again.
+                            state = 0;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
                     else
                     {
-                        awaiter = vgt;
+                        awaiter = pendingAwaiter;
                         // Clearing the field after resuming drops the reference to the finished
                         // task.
-                        vgt = default(TaskAwaiter);
-                        vgq = -1;
+                        pendingAwaiter = default(TaskAwaiter);
+                        state = -1;
                     }
                     // GetResult rethrows a fault or cancellation of the awaited task, and the
                     // catch turns it into a faulted result for the caller.
@@ -59,18 +59,18 @@ internal sealed partial class TicketManagementPage : UserControl
                 catch (System.Exception exception)
                 {
                     // -2 marks the machine finished, so no later MoveNext can resume it.
-                    vgq = -2;
-                    vgr.SetException(exception);
+                    state = -2;
+                    builder.SetException(exception);
                     return;
                 }
-                vgq = -2;
-                vgr.SetResult();
+                state = -2;
+                builder.SetResult();
             }
 
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                vgr.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
 
@@ -82,7 +82,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
             public AsyncTaskMethodBuilder builder;
 
-            public dqc owner;
+            public SubCardScope owner;
 
             private TaskAwaiter pendingAwaiter;
 
@@ -93,16 +93,16 @@ internal sealed partial class TicketManagementPage : UserControl
             void IAsyncStateMachine.MoveNext()
             {
                 int currentState = state;
-                dqc current = owner;
+                SubCardScope current = owner;
                 try
                 {
                     TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        // Stored before b starts, so anything b reads from _referenceSelectedSub
-                        // already holds this sub.
-                        current.vfm.ven._referenceSelectedSub = current.sub;
-                        awaiter = current.vfm.ven.UpdateStatusAsync(dvb.aFH()).GetAwaiter();
+                        // Stored before UpdateStatusAsync starts, so anything it reads from
+                        // _referenceSelectedSub already holds this sub.
+                        current.pageScope.page._referenceSelectedSub = current.sub;
+                        awaiter = current.pageScope.page.UpdateStatusAsync(dvb.aFH()).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -144,23 +144,23 @@ internal sealed partial class TicketManagementPage : UserControl
 
             public AsyncTaskMethodBuilder builder;
 
-            public dqc owner;
+            public SubCardScope owner;
 
             private TaskAwaiter pendingAwaiter;
 
             void IAsyncStateMachine.MoveNext()
             {
                 int currentState = state;
-                dqc current = owner;
+                SubCardScope current = owner;
                 try
                 {
                     TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        // Stored before h starts, so anything h reads from _referenceSelectedSub
-                        // already holds this sub.
-                        current.vfm.ven._referenceSelectedSub = current.sub;
-                        awaiter = current.vfm.ven.OpenSelectedSubTicketAsync().GetAwaiter();
+                        // Stored before OpenSelectedSubTicketAsync starts, so anything it reads from
+                        // _referenceSelectedSub already holds this sub.
+                        current.pageScope.page._referenceSelectedSub = current.sub;
+                        awaiter = current.pageScope.page.OpenSelectedSubTicketAsync().GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             state = 0;
@@ -212,7 +212,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
         public bool hasActions;
 
-        public dqc owner;
+        public SubCardScope owner;
 
         public TicketCardExpander()
         {
@@ -311,7 +311,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         public System.Func<Task> action;
 
-        public dqc owner;
+        public SubCardScope owner;
 
         public CardActionRunner()
         {
@@ -355,7 +355,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        current.owner.vfm.ven._referenceSelectedSub = current.owner.sub;
+                        current.owner.pageScope.page._referenceSelectedSub = current.owner.sub;
                         // action is invoked inside the try, so a null action or a synchronous
                         // throw ends up in the returned task instead of reaching the caller.
                         awaiter = current.action().GetAwaiter();
@@ -1037,7 +1037,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
     }
 
-    private sealed partial class dqy
+    private sealed partial class SidebarScope
     {
         public Label avatar;
 
@@ -1047,7 +1047,7 @@ internal sealed partial class TicketManagementPage : UserControl
 
         public FlowLayoutPanel side;
 
-        public dqy()
+        public SidebarScope()
         {
         }
 

@@ -8,24 +8,24 @@ namespace IntegratedManagement.Client;
 /// </summary>
 internal sealed partial class TicketManagementPage : UserControl
 {
-    private sealed class dqb
+    private sealed class PageScope
     {
-        public TicketManagementPage ven = null!;
+        public TicketManagementPage page = null!;
     }
 
-    private sealed partial class dqc
+    private sealed partial class SubCardScope
     {
-        public dqb vfm = null!;
+        public PageScope pageScope = null!;
         public TicketSubItem sub = null!;
         public Control card = null!;
         public Action<int>? heightChanged;
 
-        internal partial struct dqh
+        internal partial struct ReceiveOrWithdrawMachine
         {
-            public int vgq;
-            public AsyncTaskMethodBuilder vgr;
-            public dqc vgs;
-            private TaskAwaiter vgt;
+            public int state;
+            public AsyncTaskMethodBuilder builder;
+            public SubCardScope owner;
+            private TaskAwaiter pendingAwaiter;
         }
     }
 }
