@@ -544,7 +544,7 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
 
         var saved = Path.Combine(Path.GetTempPath(), $"notice-{Guid.NewGuid():N}.pdf");
         ArchiveUi.AnswerFile(saved);
-        await ArchiveDocumentFiles.a(page, api, Rows().Single(row => row.Id == "archive:1063"));
+        await ArchiveDocumentFiles.DownloadAsync(page, api, Rows().Single(row => row.Id == "archive:1063"));
         Assert.StartsWith("%PDF-", File.ReadAllText(saved));
     });
 

@@ -8,7 +8,7 @@ internal static class ArchiveDocumentFiles
     /// <summary>
     /// The preview title falls back to the file name when the document type is blank.
     /// </summary>
-    internal static Task A(IWin32Window? owner, ClientApi api, ReceivedDocumentRow row) => PdfDocumentPreview.PreviewAsync(owner, api, ResolveFileUrl(row), string.IsNullOrWhiteSpace(row.DocumentType) ? row.FileName : row.DocumentType);
+    internal static Task PreviewAsync(IWin32Window? owner, ClientApi api, ReceivedDocumentRow row) => PdfDocumentPreview.PreviewAsync(owner, api, ResolveFileUrl(row), string.IsNullOrWhiteSpace(row.DocumentType) ? row.FileName : row.DocumentType);
 
     private static string ResolveFileUrl(ReceivedDocumentRow row)
     {
@@ -24,7 +24,7 @@ internal static class ArchiveDocumentFiles
         return row.FileUrl;
     }
 
-    internal static async Task a(IWin32Window? owner, ClientApi api, ReceivedDocumentRow row)
+    internal static async Task DownloadAsync(IWin32Window? owner, ClientApi api, ReceivedDocumentRow row)
     {
         if (string.IsNullOrWhiteSpace(row.FileUrl))
         {

@@ -397,7 +397,7 @@ sealed class ReceivedDocumentPage : UserControl
     }
 
     /// <summary>Downloads and opens the server-hosted original file.</summary>
-    private Task PreviewFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.A(this, _api, row);
+    private Task PreviewFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.PreviewAsync(this, _api, row);
 
     /// <summary>Converts a server path or URL to an absolute URI.</summary>
     private bool TryAbsoluteUri(string? value, out string uri)
@@ -411,7 +411,7 @@ sealed class ReceivedDocumentPage : UserControl
         return true;
     }
 
-    private Task DownloadFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.a(this, _api, row);
+    private Task DownloadFileAsync(ReceivedDocumentRow row) => ArchiveDocumentFiles.DownloadAsync(this, _api, row);
 
     private async Task EditSelectedAsync(ReceivedDocumentRow row, string? field)
     {

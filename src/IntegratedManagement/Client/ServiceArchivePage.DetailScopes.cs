@@ -92,8 +92,8 @@ internal void LayoutBody() { var width = Math.Max(420, body.ClientSize.Width - b
     {
 		internal ReceivedDocumentRow document;
 		internal DetailScope scope;
-		internal async void OnOpenClick(object e, EventArgs f) { await ArchiveDocumentFiles.A(scope.page, scope.page._api, document); }
-		internal async void OnSaveClick(object e, EventArgs f) { await ArchiveDocumentFiles.a(scope.page, scope.page._api, document); }
+		internal async void OnOpenClick(object e, EventArgs f) { await ArchiveDocumentFiles.PreviewAsync(scope.page, scope.page._api, document); }
+		internal async void OnSaveClick(object e, EventArgs f) { await ArchiveDocumentFiles.DownloadAsync(scope.page, scope.page._api, document); }
     }
     private sealed class TabButtonScope
     {
