@@ -79,9 +79,9 @@ public class SharedUiTests
     public void Rounded_path_cuts_the_corners_and_clamps_the_radius()
     {
         var bounds = new Rectangle(0, 0, 100, 40);
-        using var rounded = CustomerRoundedPanel.A(bounds, 10);
-        using var pill = CustomerRoundedPanel.A(bounds, 500);
-        using var square = CustomerRoundedPanel.A(bounds, 0);
+        using var rounded = CustomerRoundedPanel.RoundedPath(bounds, 10);
+        using var pill = CustomerRoundedPanel.RoundedPath(bounds, 500);
+        using var square = CustomerRoundedPanel.RoundedPath(bounds, 0);
 
         Assert.Equal(bounds, Rectangle.Round(rounded.GetBounds()));
         Assert.False(rounded.IsVisible(1, 1));

@@ -36,7 +36,7 @@ internal sealed class AttendanceCalendarCard : Control
         // Hover regions are rebuilt on every paint so they follow the current layout.
         _hit.Clear();
         using Pen p = new(ReferenceUi.Border);
-        using var path = CustomerRoundedPanel.A(new Rectangle(0, 0, Width - 1, Height - 1), 18);
+        using var path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 18);
         g.DrawPath(p, path);
         AttendanceManagementRow first = _rows[0];
         DrawLabel(g, first.UserName, new Rectangle(14, 14, Width - 140, 25), 10, ReferenceUi.Ink, true);

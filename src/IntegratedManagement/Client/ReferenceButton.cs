@@ -17,7 +17,7 @@ internal sealed class ReferenceButton : Button
         Control? parent=Parent;while(parent!=null&&parent.BackColor.A<255)parent=parent.Parent;
         graphics.Clear(parent?.BackColor??Color.White);
         // One pixel less keeps the border stroke inside the control.
-        var rect=new Rectangle(0,0,Width-1,Height-1);using var path=CustomerRoundedPanel.A(rect,7);
+        var rect=new Rectangle(0,0,Width-1,Height-1);using var path=CustomerRoundedPanel.RoundedPath(rect,7);
         using var brush=new SolidBrush(Enabled?BackColor:Color.FromArgb(245,247,250));
         graphics.FillPath(brush,path);
         if(FlatAppearance.BorderSize>0)using(var pen=new Pen(FlatAppearance.BorderColor))graphics.DrawPath(pen,path);

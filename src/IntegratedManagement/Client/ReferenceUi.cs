@@ -274,7 +274,7 @@ internal static partial class ReferenceUi
         // cell and 40 px text it sits 31 px in, 10 px down, and is 58 px wide.
         var rect = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - size.Width - 18) / 2, e.CellBounds.Y + (e.CellBounds.Height - 25) / 2, size.Width + 18, 25);
         // A radius of 12 on a 25 px height gives rounded ends.
-        using var path = CustomerRoundedPanel.A(rect, 12);
+        using var path = CustomerRoundedPanel.RoundedPath(rect, 12);
         using var fill = new SolidBrush(background ?? Color.FromArgb(236, 249, 243));
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.FillPath(fill, path);
@@ -355,7 +355,7 @@ internal sealed class ReferenceGradientPanel : Panel
         base.OnPaint(e);
         // Smaller sizes would give a degenerate rounded path.
         if (Width < 2 || Height < 2) return;
-        using var path = CustomerRoundedPanel.A(new Rectangle(0, 0, Width - 1, Height - 1), CornerRadius);
+        using var path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), CornerRadius);
         using var brush = new LinearGradientBrush(ClientRectangle, StartColor, EndColor, 0f);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.FillPath(brush, path);
@@ -378,7 +378,7 @@ internal sealed class ReferenceIcon : Control
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using var fill = new SolidBrush(Color.FromArgb(235, Accent));
-        using var path = CustomerRoundedPanel.A(new Rectangle(0, 0, Width - 1, Height - 1), 12);
+        using var path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 12);
         g.FillPath(fill, path);
         // Shapes are drawn in a 42-unit space centred on the origin and scaled to the control's
         // size, so the pen width scales as well.

@@ -1069,7 +1069,7 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void RoundCategory()
         {
-            using GraphicsPath graphicsPath = CustomerRoundedPanel.A(new Rectangle(0, 0, ((Control)(object)category).Width, ((Control)(object)category).Height), ((Control)category).Height / 2);
+            using GraphicsPath graphicsPath = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, ((Control)(object)category).Width, ((Control)(object)category).Height), ((Control)category).Height / 2);
             // The old region is held so it can be disposed only after the new one is assigned. It
             // is null on the first call.
             Region region = ((Control)category).Region;

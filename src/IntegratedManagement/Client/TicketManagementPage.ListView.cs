@@ -219,7 +219,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         if (sender is not Button button) return;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using var path = CustomerRoundedPanel.A(new Rectangle(0, 0, button.Width - 1, button.Height - 1), 8);
+        using var path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, button.Width - 1, button.Height - 1), 8);
         using var pen = new Pen(Color.FromArgb(214, 228, 255));
         e.Graphics.DrawPath(pen, path);
     }

@@ -8,7 +8,7 @@ internal sealed partial class TicketManagementPage : UserControl
     {
         // The path is inset by one pixel so the 1.5 px pen stays inside the button; half the
         // height as radius gives round ends.
-        category.Paint += (_,e)=>{ e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using var p = CustomerRoundedPanel.A(new Rectangle(1,1,category.Width-3,category.Height-3),(category.Height-2)/2); using var pen=new Pen(Color.FromArgb(47,115,246),1.5f); e.Graphics.DrawPath(pen,p); };
+        category.Paint += (_,e)=>{ e.Graphics.SmoothingMode = SmoothingMode.AntiAlias; using var p = CustomerRoundedPanel.RoundedPath(new Rectangle(1,1,category.Width-3,category.Height-3),(category.Height-2)/2); using var pen=new Pen(Color.FromArgb(47,115,246),1.5f); e.Graphics.DrawPath(pen,p); };
         category.Click += async (_,_)=>{ await SelectCategoryTabAsync(); };
         // Cards keep at least 180 px; for example, a 300 px panel gives 272 px cards.
         Resize += (_,_)=>{ foreach(Control card in side.Controls) card.Width = Math.Max(180, side.ClientSize.Width - 28); };
