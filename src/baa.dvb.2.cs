@@ -582,7 +582,7 @@ internal partial class baa
         internal static string sw() => nameof(sw);
         internal static string sx() => nameof(sx);
         internal static string sy() => nameof(sy);
-        internal static string sz() => "OrderDate"; // bound member: OrderItem.OrderDate (the order list's column); also the company-status sync route of ClientApi.2, which the stand-in serves under this value
+        internal static string sz() => "OrderDate"; // bound member: OrderItem.OrderDate (the order list's column); also the company-status sync route of ClientApi.CustomerManagement, which the stand-in serves under this value
         // Media type of a JSON request body (StringContent of a serialized object).
         internal static string ta() => "application/json";
         internal static string tz() => nameof(tz);

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The wire form of the request-builder family (ClientApi.2: customers, industries, departments,
+/// The wire form of the request-builder family (ClientApi.CustomerManagement: customers, industries, departments,
 /// positions, system configuration). Its reads take the answer itself, a bare list or object, not
 /// the common envelope; a single record comes as a status, the data and the neighbours' ids, under
 /// the key names the client reads (its hidden-string getters, each its own name). Its writes take

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The customer records and their follow-ups (ClientApi.2), on the "customers", "customerFollows"
+/// The customer records and their follow-ups (ClientApi.CustomerManagement), on the "customers", "customerFollows"
 /// and "customerFollowPlans" collections. Paths are as the client requests them.
 /// </summary>
 public static partial class Routes

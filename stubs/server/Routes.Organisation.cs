@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// Industries, departments, positions and the system configuration (ClientApi.2), on the
+/// Industries, departments, positions and the system configuration (ClientApi.CustomerManagement), on the
 /// "industries", "departments", "positions" and "systemConfigs" collections.
 /// </summary>
 public static partial class Routes

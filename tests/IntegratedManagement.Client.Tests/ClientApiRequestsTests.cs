@@ -3,7 +3,7 @@ using System.IO;
 namespace IntegratedManagement.Client.Tests;
 
 /// <summary>
-/// The request-builder family (ClientApi.2: customers, industries, departments, positions) against
+/// The request-builder family (ClientApi.CustomerManagement: customers, industries, departments, positions) against
 /// the stand-in: one request and its answer per job, the failure path, and the rules its reads rest on.
 /// </summary>
 [Collection(StandInCollection.Name)]

@@ -11,7 +11,7 @@ namespace IntegratedManagement.Client;
 
 /// <summary>
 /// The request builder that the customer, industry, department, position, system-configuration
-/// and sub-ticket calls (ClientApi.2.cs) go through. Paths are relative to the server address;
+/// and sub-ticket calls (ClientApi.CustomerManagement.cs) go through. Paths are relative to the server address;
 /// bodies are JSON in web (camelCase) form. Answers come back whatever their status: reads check
 /// it themselves, writes sent with relogin turn a failure into a ClientApiException.
 /// </summary>

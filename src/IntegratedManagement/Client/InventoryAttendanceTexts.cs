@@ -124,7 +124,7 @@ namespace IntegratedManagement.Client
         internal static string jl => baa.dvb.jl();
         internal static string jm => baa.dvb.jm();
         internal static string jn => baa.dvb.jn();
-        // A bound member (AttendanceEmployeeSummary.OfficeCount); baa.dvb.jo is a route piece of ClientApi.2.
+        // A bound member (AttendanceEmployeeSummary.OfficeCount); baa.dvb.jo is a route piece of ClientApi.CustomerManagement.
         internal static string jo => "OfficeCount";
         internal static string jp => baa.dvb.jp();
         internal static string jq => baa.dvb.jq();
