@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The answers of user, role and menu management (ClientApi.3 under the REST helpers' inventory
+/// The answers of user, role and menu management (ClientApi.UserManagement under the REST helpers' inventory
 /// area). Users are the stored "users" rows (status 1 or 0, shown as 正常 or 禁用; a status stored as a
 /// word is shown as it is), roles the "roles"
 /// rows with their permissions, menus the stored "menus" tree (children nested in their parent).

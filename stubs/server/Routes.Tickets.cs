@@ -4,7 +4,7 @@ namespace StandIn.Server;
 
 /// <summary>
 /// Routes of the ticket pages that the core, F2 and logistics-info parts do not answer: the pools
-/// and the handling summary (ClientApi.3), the sub-ticket split/delete/tracking requests
+/// and the handling summary (ClientApi.UserManagement), the sub-ticket split/delete/tracking requests
 /// (ClientApi.CustomerManagement), the workflow steps and value updates (ClientApi.Tickets), the attachment download
 /// (its route pieces aOi/aOf are the client's getters, which return their own names) and the
 /// case-writing uploads; plus the ticket.* and case SQL operations. The employee list is the
