@@ -5,7 +5,7 @@ using ExcelDataReader;
 namespace StandIn.Server;
 
 /// <summary>
-/// The order page's wire form (ClientApi.4's order family, the common envelope {code, message, data}).
+/// The order page's wire form (the order family of ClientApi.OrdersAndArchives, the common envelope {code, message, data}).
 /// Its paths are fragments under the inventory area whose names are the client's hidden-string
 /// getters (each its own name): a query is the fragments "Ha1&amp;HB20&amp;Hb..." after the list's name.
 /// Orders are the stored "orders" rows; their related lists (contracts, records, logs, attachments)

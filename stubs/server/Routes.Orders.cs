@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace StandIn.Server;
 
 /// <summary>
-/// The order page's routes (ClientApi.4's order family): fragments under the inventory area, named
+/// The order page's routes (the order family of ClientApi.OrdersAndArchives): fragments under the inventory area, named
 /// by the client's getters, one line each.
 /// </summary>
 public static partial class Routes

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// The order reviews the order page sends that ClientApi.4's order family lacks: one order's review
+/// The order reviews the order page sends that the order family of ClientApi.OrdersAndArchives lacks: one order's review
 /// with its remark, and a batch review (approve or reject) with one remark for all. Both go to the
 /// order's review route of ApproveOrderAsync ({Ib}{id}{Ic}), carrying the decision and the remark.
 /// </summary>
