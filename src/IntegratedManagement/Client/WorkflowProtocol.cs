@@ -1,7 +1,7 @@
 namespace IntegratedManagement.Client;
 
 /// <summary>
-/// The hidden texts of the lease handshake (ClientApi.18): baa.dvb under another name, so each
+/// The hidden texts of the lease handshake (ClientApi.Handshake): baa.dvb under another name, so each
 /// member hands on to the baa.dvb getter of the same name.
 /// </summary>
 internal static class WorkflowProtocol
