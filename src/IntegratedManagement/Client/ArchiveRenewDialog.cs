@@ -91,7 +91,7 @@ internal sealed class ArchiveRenewDialog : Form
 			// Clear _saving before Close, or the FormClosing handler cancels the close.
 			_saving = false; DialogResult = DialogResult.OK; Close();
 		}
-		catch (Exception ex) { MainForm.C("Заявка на продление", ex.Message); }
+		catch (Exception ex) { MainForm.Message("Заявка на продление", ex.Message); }
 		finally { _saving = false; if (!IsDisposed) _save.Enabled = _cancel.Enabled = true; }
 	}
 }

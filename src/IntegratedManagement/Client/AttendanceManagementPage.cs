@@ -186,7 +186,7 @@ internal sealed class AttendanceManagementPage : UserControl
             _department.Parent!.Visible = _employee.Parent!.Visible = _data.CanReview;
             Render();
         }
-        catch (Exception e) { MainForm.C(WEB.aSd, e.Message); }
+        catch (Exception e) { MainForm.Message(WEB.aSd, e.Message); }
     }
     private void Render()
     {
@@ -282,6 +282,6 @@ internal sealed class AttendanceManagementPage : UserControl
             string temp = dialog.FileName + WEB.KY + Guid.NewGuid().ToString(WEB.Gd); try { ReferenceExcel.Save(temp, sheets); File.Move(temp, dialog.FileName, true); } finally { if (File.Exists(temp)) File.Delete(temp); }
             MessageBox.Show(this, WEB.Ky, WEB.KZ);
         }
-        catch (Exception e) { MainForm.C(WEB.Kz, e.Message); }
+        catch (Exception e) { MainForm.Message(WEB.Kz, e.Message); }
     }
 }

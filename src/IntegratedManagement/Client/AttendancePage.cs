@@ -124,7 +124,7 @@ internal sealed class AttendancePage : UserControl
             _next.Enabled = _page * _limit < _total;
             _ruleText.Text = _rule.Assigned ? $"{baa.dvb.aSF()}{_rule.Name}{baa.dvb.aSf()}{_rule.CheckInTime}{baa.dvb.aSG()}{_rule.CheckOutTime}{baa.dvb.aSg()}{(string.IsNullOrWhiteSpace(_rule.LocationName) ? baa.dvb.ajr() : _rule.LocationName)}{baa.dvb.aSH()}{_rule.RadiusMeters}{baa.dvb.aSh()}" : baa.dvb.aSI();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.aSi(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.aSi(), ex.Message); }
     }
 
     private void UpdateTodaySummary()
@@ -162,7 +162,7 @@ internal sealed class AttendancePage : UserControl
         var ok = new Button { Text = baa.dvb.aSl(), Width = 92, Height = 32, BackColor = Color.FromArgb(49, 104, 228), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; ok.FlatAppearance.BorderSize = 0;
         // The dialog closes only after the API call succeeds. On an exception it stays open with
         // its inputs, so the user can submit again.
-        ok.Click += async (_, _) => { try { await _api.CheckAttendanceAsync(new AttendanceCheckInput(type, baa.dvb.jX(), DecimalBox(latitude), DecimalBox(longitude), location.Text.Trim(), remark.Text.Trim())); form.DialogResult = DialogResult.OK; form.Close(); } catch (Exception ex) { MainForm.C(baa.dvb.Bef(), ex.Message); } };
+        ok.Click += async (_, _) => { try { await _api.CheckAttendanceAsync(new AttendanceCheckInput(type, baa.dvb.jX(), DecimalBox(latitude), DecimalBox(longitude), location.Text.Trim(), remark.Text.Trim())); form.DialogResult = DialogResult.OK; form.Close(); } catch (Exception ex) { MainForm.Message(baa.dvb.Bef(), ex.Message); } };
         var cancel = new Button { Text = baa.dvb.hr(), Width = 76, Height = 32, FlatStyle = FlatStyle.Flat }; cancel.Click += (_, _) => form.Close();
         buttons.Controls.AddRange(new Control[] { ok, cancel }); form.Controls.Add(content); form.Controls.Add(buttons);
         // After a successful check, return to page 1 and reload. This also refreshes today's

@@ -65,7 +65,7 @@ internal sealed class CustomerContractMonitorPage : UserControl
             // rows.Count is this page's rows, at most 50, not the total.
             _count.Text = $"업무명 {_page}페이지 / 업무명 {rows.Count}건";
         }
-        catch (Exception ex) { MainForm.C("조회 실패", ex.Message); }
+        catch (Exception ex) { MainForm.Message("조회 실패", ex.Message); }
     }
 
     internal async Task OpenCustomerAsync(long id, Func<Task>? detailOpened)

@@ -54,7 +54,7 @@ internal class CustomerCreateDialog : Form
                 // other lists still load.
                 if(customer is not null&&customer.CanEditAgentAssignment)try{foreach(var option in await _api.GetCustomerAgentOptionsAsync()){if(option.Id!=customer.AgentUserId)_agentAssignment.Items.Add(new CustomerManagerOption(option.Id,string.IsNullOrWhiteSpace(option.CompanyName)?string.IsNullOrWhiteSpace(option.RealName)?option.Username:option.RealName:option.CompanyName));}}catch(Exception){_agentAssignment.Enabled=false;_agentAssignment.AccessibleDescription="您没有代理商管理权限，选项已保持原代理商";}
                 if(customer is not null&&customer.CanEditServiceAccountantAssignment){foreach(var option in await _api.GetCustomerAccountantAssignmentOptionsAsync()){if(option.Id!=customer.ServiceAccountantId)_accountantAssignment.Items.Add(option);}}}
-            catch(Exception ex){MainForm.C("客户档案",ex.Message);}};
+            catch(Exception ex){MainForm.Message("客户档案",ex.Message);}};
     }
     /// <summary>
     /// Only entries marked "pending:" are uploaded, and the rest of each value is the local path.
@@ -85,7 +85,7 @@ internal class CustomerCreateDialog : Form
         upload.Click+=async(_,_)=>{using OpenFileDialog dialog = new(){Filter="图片或 PDF|*.jpg;*.png;*.webp;*.pdf;*.bmp",Title=$"选择{title}"};if(dialog.ShowDialog(this)!=DialogResult.OK)return;var path=dialog.FileName;var value="pending:"+path;_fileUrls[kind]=value;label.Visible=true;label.Text="已存在附件";view.Enabled=true;var visible=await preview.LoadFileAsync(path);if(IsDisposed||_fileUrls[kind]!=value)return;label.Text="无法显示图片";label.Visible=!visible;};
         // A pending file opens straight from its local path. A stored file is downloaded first.
         // Either one opens with the shell's default handler.
-        view.Click+=async(_,_)=>{try{var url=_fileUrls.TryGetValue(kind,out var value)?value:null;if(url is null)return;string path=url.StartsWith("pending:",StringComparison.Ordinal)?url["pending:".Length..]:await _api.DownloadCustomerFileAsync(_customerId,url);System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path){UseShellExecute=true});}catch(Exception ex){MainForm.C("客户附件",ex.Message);}};
+        view.Click+=async(_,_)=>{try{var url=_fileUrls.TryGetValue(kind,out var value)?value:null;if(url is null)return;string path=url.StartsWith("pending:",StringComparison.Ordinal)?url["pending:".Length..]:await _api.DownloadCustomerFileAsync(_customerId,url);System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path){UseShellExecute=true});}catch(Exception ex){MainForm.Message("客户附件",ex.Message);}};
         // The preview covers the label at the same bounds. The label shows through only when the
         // preview cannot display the image.
         panel.Controls.AddRange([label, upload, view, preview]);preview.BringToFront();

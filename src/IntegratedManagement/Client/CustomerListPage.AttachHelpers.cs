@@ -59,7 +59,7 @@ sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.BeJ(), ex.Message);
+                MainForm.Message(baa.dvb.BeJ(), ex.Message);
             }
         };
     }
@@ -74,7 +74,7 @@ sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.BeL(), ex.Message);
+                MainForm.Message(baa.dvb.BeL(), ex.Message);
             }
         }
         search.Click += async (_, _) => await LoadClaimableAsync();
@@ -97,7 +97,7 @@ sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.Bek(), ex.Message);
+                MainForm.Message(baa.dvb.Bek(), ex.Message);
             }
         };
     }
@@ -123,7 +123,7 @@ sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.Ben(), ex.Message);
+                MainForm.Message(baa.dvb.Ben(), ex.Message);
             }
             finally
             {

@@ -22,7 +22,7 @@ sealed partial class CustomerListPage : UserControl
             _page = 1;
             await LoadDataAsync();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.asH(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.asH(), ex.Message); }
         finally { dialog.Dispose(); }
     }
 
@@ -56,14 +56,14 @@ sealed partial class CustomerListPage : UserControl
         // Agent options are wrapped as CustomerManagerOption so the save handler's type check
         // accepts them. Each shows its company name, or the real name, or else the username. If
         // loading fails, the mode falls back to index 0, which rebinds the manager list.
-        mode.SelectedIndexChanged += async (_, _) => { try { if (mode.SelectedIndex == 0) { ((ListControl)target).DisplayMember = baa.dvb.RX(); target.DataSource = managers; } else { var users = await _api.GetCustomerAgentOptionsAsync(); if (mode.SelectedIndex == 0) return; ((ListControl)target).DisplayMember = baa.dvb.RX(); target.DataSource = users.Select(x => new CustomerManagerOption(x.Id, string.IsNullOrWhiteSpace(x.CompanyName) ? string.IsNullOrWhiteSpace(x.RealName) ? x.Username : x.RealName : x.CompanyName)).ToList(); } } catch (Exception ex) { MainForm.C(baa.dvb.BeP(), ex.Message); mode.SelectedIndex = 0; } };
+        mode.SelectedIndexChanged += async (_, _) => { try { if (mode.SelectedIndex == 0) { ((ListControl)target).DisplayMember = baa.dvb.RX(); target.DataSource = managers; } else { var users = await _api.GetCustomerAgentOptionsAsync(); if (mode.SelectedIndex == 0) return; ((ListControl)target).DisplayMember = baa.dvb.RX(); target.DataSource = users.Select(x => new CustomerManagerOption(x.Id, string.IsNullOrWhiteSpace(x.CompanyName) ? string.IsNullOrWhiteSpace(x.RealName) ? x.Username : x.RealName : x.CompanyName)).ToList(); } } catch (Exception ex) { MainForm.Message(baa.dvb.BeP(), ex.Message); mode.SelectedIndex = 0; } };
         var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8) };
         var save = new Button { Text = baa.dvb.asM(), Width = 96, Height = 32, BackColor = Color.FromArgb(37, 99, 235), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
         var cancel = new Button { Text = baa.dvb.hr(), Width = 76, Height = 32, DialogResult = DialogResult.Cancel };
         // Manager mode sends the chosen id as the new manager with no agent id; agent mode sends 0
         // as the manager and the chosen id as the agent. The save button is re-enabled in every
         // case, so a failed call can be retried.
-        save.Click += async (_, _) => { if (target.SelectedItem is not CustomerManagerOption selected) return; try { save.Enabled = false; await _api.BatchTransferCustomersAsync(ids, mode.SelectedIndex == 0 ? selected.Id : 0, mode.SelectedIndex == 0 ? baa.dvb.BdS() : baa.dvb.BeO(), mode.SelectedIndex != 0 ? selected.Id : null); dialog.DialogResult = DialogResult.OK; dialog.Close(); } catch (Exception ex) { MainForm.C(baa.dvb.Beo(), ex.Message); } finally { save.Enabled = true; } };
+        save.Click += async (_, _) => { if (target.SelectedItem is not CustomerManagerOption selected) return; try { save.Enabled = false; await _api.BatchTransferCustomersAsync(ids, mode.SelectedIndex == 0 ? selected.Id : 0, mode.SelectedIndex == 0 ? baa.dvb.BdS() : baa.dvb.BeO(), mode.SelectedIndex != 0 ? selected.Id : null); dialog.DialogResult = DialogResult.OK; dialog.Close(); } catch (Exception ex) { MainForm.Message(baa.dvb.Beo(), ex.Message); } finally { save.Enabled = true; } };
         actions.Controls.AddRange(new Control[] { save, cancel }); dialog.Controls.Add(layout); dialog.Controls.Add(actions);
         // The list reloads only after a successful transfer; Cancel leaves it unchanged.
         if (dialog.ShowDialog(this) == DialogResult.OK) { _page = 1; await LoadDataAsync(); }

@@ -100,7 +100,7 @@ internal sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(UiText.Text(-818), ex.Message);
+                MainForm.Message(UiText.Text(-818), ex.Message);
             }
             return;
         }

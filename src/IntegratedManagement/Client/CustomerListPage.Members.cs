@@ -61,7 +61,7 @@ internal sealed partial class CustomerListPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(CS74.s51(), ex.Message);
+            MainForm.Message(CS74.s51(), ex.Message);
         }
     }
 
@@ -120,7 +120,7 @@ internal sealed partial class CustomerListPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.asH(), ex.Message);
+            MainForm.Message(baa.dvb.asH(), ex.Message);
         }
     }
 
@@ -145,7 +145,7 @@ internal sealed partial class CustomerListPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(CS74.s51(), ex.Message);
+            MainForm.Message(CS74.s51(), ex.Message);
         }
     }
 
@@ -208,7 +208,7 @@ internal sealed partial class CustomerListPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(CS74.s51(), ex.Message);
+            MainForm.Message(CS74.s51(), ex.Message);
         }
     }
 
@@ -231,7 +231,7 @@ internal sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.BeL(), ex.Message);
+                MainForm.Message(baa.dvb.BeL(), ex.Message);
             }
         }
 
@@ -257,7 +257,7 @@ internal sealed partial class CustomerListPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.Bek(), ex.Message);
+                MainForm.Message(baa.dvb.Bek(), ex.Message);
             }
         }
     }

@@ -147,7 +147,7 @@ internal sealed partial class CustomerListPage : UserControl
         catch (Exception ex)
         {
             // On a failed call the list is not reloaded.
-            MainForm.C("客户资格状态同步", ex.Message);
+            MainForm.Message("客户资格状态同步", ex.Message);
         }
     }
 

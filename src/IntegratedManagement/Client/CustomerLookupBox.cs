@@ -83,7 +83,7 @@ internal sealed class CustomerLookupBox : ComboBox
         }
         catch (Exception ex)
         {
-            MainForm.C(AccessibleName ?? string.Empty, ex.Message);
+            MainForm.Message(AccessibleName ?? string.Empty, ex.Message);
         }
     }
 

@@ -132,7 +132,7 @@ internal sealed partial class DashboardPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(Wt.Cp.cs(1748), ex.Message);
+                MainForm.Message(Wt.Cp.cs(1748), ex.Message);
             }
         }
         public void SelectDay(DateTime value)
@@ -193,7 +193,7 @@ internal sealed partial class DashboardPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(Wt.Cp.cs(1747), ex.Message);
+                MainForm.Message(Wt.Cp.cs(1747), ex.Message);
             }
         }
     }

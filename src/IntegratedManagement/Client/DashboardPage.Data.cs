@@ -53,7 +53,7 @@ internal sealed partial class DashboardPage : UserControl
             Text = $"{baa.dvb.aUA()}{summary.PeriodLabel}{baa.dvb.aUa()}{summary.ComparisonLabel}{baa.dvb.IT()}";
             _updated.Text = $"{summary.PeriodLabel}{baa.dvb.aUB()}{summary.ComparisonLabel}{baa.dvb.aUb()}{DateTime.Now.ToString(baa.dvb.jA())}";
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.aUC(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.aUC(), ex.Message); }
         finally { _refresh.Enabled = true; _refresh.Text = baa.dvb.tz(); }
     }
 
@@ -89,7 +89,7 @@ internal sealed partial class DashboardPage : UserControl
             else await _api.UpdateAnnouncementAsync(item.Id, input);
             await LoadDataAsync();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.atY(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.atY(), ex.Message); }
     }
 
     private async Task DeleteAnnouncementAsync()
@@ -111,7 +111,7 @@ internal sealed partial class DashboardPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.atv(), ex.Message);
+            MainForm.Message(baa.dvb.atv(), ex.Message);
         }
     }
 
@@ -132,7 +132,7 @@ internal sealed partial class DashboardPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.att(), ex.Message);
+            MainForm.Message(baa.dvb.att(), ex.Message);
             return false;
         }
     }

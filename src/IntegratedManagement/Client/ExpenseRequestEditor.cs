@@ -327,7 +327,7 @@ internal sealed class ExpenseRequestEditor : WinForms.Form
             _customer.SelectionStart = q.Length;
             _customer.SelectionLength = 0;
         }
-        catch (Exception e) { MainForm.C("搜索客户失败", e.Message); }
+        catch (Exception e) { MainForm.Message("搜索客户失败", e.Message); }
         finally { _loading = false; }
     }
     private async Task LoadOrders()
@@ -353,7 +353,7 @@ internal sealed class ExpenseRequestEditor : WinForms.Form
             _order.Enabled = true;
             _order.Hint = ExpenseFormCombo.Order;
         }
-        catch (Exception e) { MainForm.C("搜索客户订单失败", e.Message); }
+        catch (Exception e) { MainForm.Message("搜索客户订单失败", e.Message); }
     }
     /// <summary>
     /// Accepts a JSON array whose items are either URL strings or objects with "url" and an
@@ -481,7 +481,7 @@ internal sealed class ExpenseRequestEditor : WinForms.Form
                 _attachments.Add(new(Path.GetFileName(path), uploaded.Url, preview));
             }
         }
-        catch (Exception e) { MainForm.C("上传经费申请附件失败", e.Message); }
+        catch (Exception e) { MainForm.Message("上传经费申请附件失败", e.Message); }
         finally
         {
             _upload.Enabled = _save.Enabled = true;
@@ -529,7 +529,7 @@ internal sealed class ExpenseRequestEditor : WinForms.Form
             DialogResult = WinForms.DialogResult.OK;
             Close();
         }
-        catch (Exception e) { MainForm.C("保存经费申请失败", e.Message); }
+        catch (Exception e) { MainForm.Message("保存经费申请失败", e.Message); }
         finally { _save.Enabled = true; }
     }
     protected override void Dispose(bool disposing)

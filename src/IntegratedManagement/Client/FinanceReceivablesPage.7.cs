@@ -110,10 +110,10 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             // Blank or whitespace text restores the full list. Otherwise the match is a
             // case-insensitive substring match on name or code. Rebinding resets the current row
             // and raises SelectionChanged.
-            search.TextChanged += (_, _) => { try { var text = search.Text.Trim(); customerGrid.DataSource = string.IsNullOrEmpty(text) ? customers : customers.Where(c => c.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || c.CustomerCode.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList(); } catch (Exception ex) { MainForm.C("미수금 매장 검색", ex.Message); } };
+            search.TextChanged += (_, _) => { try { var text = search.Text.Trim(); customerGrid.DataSource = string.IsNullOrEmpty(text) ? customers : customers.Where(c => c.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || c.CustomerCode.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList(); } catch (Exception ex) { MainForm.Message("미수금 매장 검색", ex.Message); } };
             // Header clicks (row -1) and rows past the history count are ignored. Grid row order
             // is taken to match History order.
-            historyGrid.CellClick += async (_, e) => { try { if (e.RowIndex >= 0 && e.RowIndex < activeStatement!.History.Count && selectedCustomer is not null) await Y(activeStatement.History[e.RowIndex].TransactionMonth, ShowBillDetailAsync); } catch (Exception ex) { MainForm.C("과거 청구서", ex.Message); } };
+            historyGrid.CellClick += async (_, e) => { try { if (e.RowIndex >= 0 && e.RowIndex < activeStatement!.History.Count && selectedCustomer is not null) await Y(activeStatement.History[e.RowIndex].TransactionMonth, ShowBillDetailAsync); } catch (Exception ex) { MainForm.Message("과거 청구서", ex.Message); } };
             // Initial row: the first customer when there is no target, otherwise a match on id,
             // then on the ledger file name without extension (e.g. "Store01.xlsx" matches
             // "Store01"). With no match nothing is loaded. IndexOf is valid here because the grid
@@ -123,7 +123,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             // whatever happened inside it.
             form.ShowDialog(FindForm()); await LoadDataAsync();
         }
-        catch (Exception ex) { MainForm.C("미수금 관리", ex.Message); }
+        catch (Exception ex) { MainForm.Message("미수금 관리", ex.Message); }
     }
 
     /// <summary>
@@ -153,13 +153,13 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             pdf.Enabled = false;
             // WebView2 is set up in Shown because CoreWebView2 is null until
             // EnsureCoreWebView2Async completes on a created control.
-            form.Shown += async (_, _) => { try { await view.EnsureCoreWebView2Async(); view.CoreWebView2.NavigateToString(new BillHtmlBuilder().Build(statement)); pdf.Text = "PDF 생성"; pdf.Enabled = true; } catch (Exception ex) { MainForm.C("PDF 미리보기", ex.Message); } };
+            form.Shown += async (_, _) => { try { await view.EnsureCoreWebView2Async(); view.CoreWebView2.NavigateToString(new BillHtmlBuilder().Build(statement)); pdf.Text = "PDF 생성"; pdf.Enabled = true; } catch (Exception ex) { MainForm.Message("PDF 미리보기", ex.Message); } };
             // Archive and download share the save step, and a job without a file name silently
             // saves nothing.
-            plus.Click += async (_, _) => { try { var job = await _api.CreateBillArchiveDownloadAsync(selected.Id); if (job?.FileName is not null) await _api.SaveGeneratedWorkbookAsync(job.FileName, this); } catch (Exception ex) { MainForm.C("PDF 자동 보관", ex.Message); } };
-            pdf.Click += async (_, _) => { try { var job = await _api.CreateCustomerBillDownloadAsync(selected.Id); if (job?.FileName is not null) await _api.SaveGeneratedWorkbookAsync(job.FileName, this); } catch (Exception ex) { MainForm.C("청구서 다운로드", ex.Message); } };
+            plus.Click += async (_, _) => { try { var job = await _api.CreateBillArchiveDownloadAsync(selected.Id); if (job?.FileName is not null) await _api.SaveGeneratedWorkbookAsync(job.FileName, this); } catch (Exception ex) { MainForm.Message("PDF 자동 보관", ex.Message); } };
+            pdf.Click += async (_, _) => { try { var job = await _api.CreateCustomerBillDownloadAsync(selected.Id); if (job?.FileName is not null) await _api.SaveGeneratedWorkbookAsync(job.FileName, this); } catch (Exception ex) { MainForm.Message("청구서 다운로드", ex.Message); } };
             form.ShowDialog(FindForm());
         }
-        catch (Exception ex) { MainForm.C("미수금 관리", ex.Message); }
+        catch (Exception ex) { MainForm.Message("미수금 관리", ex.Message); }
     }
 }

@@ -95,7 +95,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         {
             // A failure while loading or building the dialog is shown as a message instead of
             // being thrown.
-            MainForm.C("加载失败", exception.Message);
+            MainForm.Message("加载失败", exception.Message);
         }
     }
 }

@@ -104,7 +104,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception exception)
             {
-                MainForm.C("保存应收备注失败。", exception.Message);
+                MainForm.Message("保存应收备注失败。", exception.Message);
             }
         }
 
@@ -171,7 +171,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             {
                 if (!form.IsDisposed)
                 {
-                    MainForm.C("打开往来账单打印页面失败。", exception.Message);
+                    MainForm.Message("打开往来账单打印页面失败。", exception.Message);
                 }
             }
         }
@@ -211,7 +211,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception exception)
             {
-                MainForm.C("生成往来账单 Excel 失败。", exception.Message);
+                MainForm.Message("生成往来账单 Excel 失败。", exception.Message);
             }
         }
 
@@ -250,7 +250,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
                 }
                 catch (Exception exception)
                 {
-                    MainForm.C("生成往来账单 PDF 失败。", exception.Message);
+                    MainForm.Message("生成往来账单 PDF 失败。", exception.Message);
                 }
             }
             finally

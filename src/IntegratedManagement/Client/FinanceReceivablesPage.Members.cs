@@ -181,7 +181,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(MoneyTexts.ExportSelected, ex.Message);
+                MainForm.Message(MoneyTexts.ExportSelected, ex.Message);
             }
         }
 

@@ -32,7 +32,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C("查询客户失败。", error.Message);
+                MainForm.Message("查询客户失败。", error.Message);
             }
         }
 
@@ -48,7 +48,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C("加载客户往来账失败。", error.Message);
+                MainForm.Message("加载客户往来账失败。", error.Message);
             }
         }
 
@@ -65,12 +65,12 @@ sealed partial class FinanceReceivablesPage : UserControl
                 activeStatement = await odr.odo._api.SettleReceivableStatementAsync(activeStatement.Statement.Id);
                 statusLine.Text = baa.dvb.BFj() + activeStatement.Statement.StatementNo + baa.dvb.BFK();
                 // Assumes a customer was loaded; a null here throws inside the try and is reported
-                // through MainForm.C.
+                // through MainForm.Message.
                 await LoadCustomerAsync(selectedCustomer!);
             }
             catch (Exception error)
             {
-                MainForm.C(baa.dvb.BFk(), error.Message);
+                MainForm.Message(baa.dvb.BFk(), error.Message);
             }
         }
 
@@ -102,7 +102,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C(baa.dvb.BFQ(), error.Message);
+                MainForm.Message(baa.dvb.BFQ(), error.Message);
             }
         }
 
@@ -145,7 +145,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C(baa.dvb.BFv(), error.Message);
+                MainForm.Message(baa.dvb.BFv(), error.Message);
             }
         }
 
@@ -164,7 +164,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C(baa.dvb.BFM(), error.Message);
+                MainForm.Message(baa.dvb.BFM(), error.Message);
             }
         }
 
@@ -199,7 +199,7 @@ sealed partial class FinanceReceivablesPage : UserControl
             }
             catch (Exception error)
             {
-                MainForm.C(baa.dvb.BFw(), error.Message);
+                MainForm.Message(baa.dvb.BFw(), error.Message);
             }
         }
     }

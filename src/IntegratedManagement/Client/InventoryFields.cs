@@ -132,7 +132,7 @@ internal static class InventoryFields
         {
             search.Enabled = false;
             try { list.DataSource = (await load(keyword.Text)).Select(item => new Choice<T>(item, format(item))).ToList(); }
-            catch (Exception exc) { MainForm.C("搜索资料", exc.Message); }
+            catch (Exception exc) { MainForm.Message("搜索资料", exc.Message); }
             finally { if (!search.IsDisposed) search.Enabled = true; }
         }
         search.Click += async (_, _) => await Search();

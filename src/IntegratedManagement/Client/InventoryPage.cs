@@ -99,7 +99,7 @@ internal sealed class InventoryPage : UserControl
             _booking.ForEach(button => button.Visible = _writeMode && _catalog.CanManage);
             _choosePicture.Visible = _writeMode && _catalog.CanManage;
         }
-        catch (Exception exception) { MainForm.C("加载库存资料", exception.Message); return; }
+        catch (Exception exception) { MainForm.Message("加载库存资料", exception.Message); return; }
         _page = 1;
         await LoadProductsAsync();
     }
@@ -125,7 +125,7 @@ internal sealed class InventoryPage : UserControl
                 if (row.DataBoundItem is InventoryProduct product && product.Id == selected) _grid.CurrentCell = row.Cells[0];
             ShowSelected();
         }
-        catch (Exception exception) { if (!IsDisposed) MainForm.C("加载商品", exception.Message); }
+        catch (Exception exception) { if (!IsDisposed) MainForm.Message("加载商品", exception.Message); }
         finally { _loading = false; }
     }
 
@@ -144,7 +144,7 @@ internal sealed class InventoryPage : UserControl
             if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
             created = dialog.Result;
         }
-        catch (Exception exception) { MainForm.C("库存单据", exception.Message); return; }
+        catch (Exception exception) { MainForm.Message("库存单据", exception.Message); return; }
         if (RefreshNotifications is not null) await RefreshNotifications();
         await LoadProductsAsync();
         if (created?.OrderId is long orderId && _openPath is not null) await _openPath($"/orders?{baa.dvb.aeF()}={orderId}");
@@ -160,7 +160,7 @@ internal sealed class InventoryPage : UserControl
 
     private async Task ChoosePictureAsync()
     {
-        if (_grid.CurrentRow?.DataBoundItem is not InventoryProduct product) { MainForm.C("上传图片", "请先选择商品"); return; }
+        if (_grid.CurrentRow?.DataBoundItem is not InventoryProduct product) { MainForm.Message("上传图片", "请先选择商品"); return; }
         using var files = new OpenFileDialog { Filter = "图片|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
         if (files.ShowDialog(FindForm()) != DialogResult.OK) return;
         await SetPictureAsync(product, files.FileName);
@@ -182,7 +182,7 @@ internal sealed class InventoryPage : UserControl
             _picture.Image = bitmap; bitmap = null;
             _pictureName.Text = uploaded.Name;
         }
-        catch (Exception exception) { MainForm.C("上传图片", exception.Message); }
+        catch (Exception exception) { MainForm.Message("上传图片", exception.Message); }
         finally { bitmap?.Dispose(); }
     }
 

@@ -66,7 +66,7 @@ internal sealed class InvoiceManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(MoneyTexts.InvoiceManagement, ex.Message);
+            MainForm.Message(MoneyTexts.InvoiceManagement, ex.Message);
         }
     }
 
@@ -75,10 +75,10 @@ internal sealed class InvoiceManagementPage : UserControl
     {
         InvoiceTask? task;
         try { task = await _api.GetInvoiceTaskAsync(id); }
-        catch (Exception ex) { MainForm.C(MoneyTexts.InvoiceDetail, ex.Message); return; }
+        catch (Exception ex) { MainForm.Message(MoneyTexts.InvoiceDetail, ex.Message); return; }
         if (task is null)
         {
-            MainForm.C(MoneyTexts.InvoiceDetail, MoneyTexts.NotFound);
+            MainForm.Message(MoneyTexts.InvoiceDetail, MoneyTexts.NotFound);
             return;
         }
         using var form = new Form { Text = MoneyTexts.InvoiceDetail, Width = 640, Height = 480, StartPosition = FormStartPosition.CenterParent, BackColor = Color.White };
@@ -96,7 +96,7 @@ internal sealed class InvoiceManagementPage : UserControl
             retry.Click += async (_, _) =>
             {
                 try { await _api.RetryInvoiceTaskAsync(task.Id); }
-                catch (Exception ex) { MainForm.C(MoneyTexts.Retry, ex.Message); return; }
+                catch (Exception ex) { MainForm.Message(MoneyTexts.Retry, ex.Message); return; }
                 form.Close();
                 await LoadDataAsync();
             };
@@ -131,7 +131,7 @@ internal sealed class InvoiceManagementPage : UserControl
                 lines.DataSource = result?.Items;
                 total.Text = $"{MoneyTexts.Amount} {result?.TotalAmount ?? 0:N2}";
             }
-            catch (Exception ex) { MainForm.C(MoneyTexts.Preview, ex.Message); }
+            catch (Exception ex) { MainForm.Message(MoneyTexts.Preview, ex.Message); }
         };
         create.Click += async (_, _) =>
         {
@@ -141,7 +141,7 @@ internal sealed class InvoiceManagementPage : UserControl
                 return;
             }
             try { await _api.CreateInvoiceTaskAsync(raw.Text, company.Text, order.Text); }
-            catch (Exception ex) { MainForm.C(MoneyTexts.CreateInvoice, ex.Message); return; }
+            catch (Exception ex) { MainForm.Message(MoneyTexts.CreateInvoice, ex.Message); return; }
             form.Close();
         };
         form.Controls.Add(lines);

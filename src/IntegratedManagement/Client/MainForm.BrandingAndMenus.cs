@@ -15,7 +15,7 @@ internal sealed partial class MainForm : Form
             // The form may have closed while the request was awaited.
             if (IsDisposed)
                 return;
-            A(branding.SoftwareName, branding.CompanyName);
+            AdjustWindowTitleAndBrand(branding.SoftwareName ?? string.Empty, branding.CompanyName ?? string.Empty);
         }
         catch
         {
@@ -29,19 +29,19 @@ internal sealed partial class MainForm : Form
             IReadOnlyList<ClientMenu> menus = await _api.GetMenusAsync();
             _menu.BeginUpdate();
             _menu.Nodes.Clear();
-            foreach (ClientMenu menu in menus.Where(A))
+            foreach (ClientMenu menu in menus.Where(IsNavigable))
             {
-                _menu.Nodes.Add(a(menu));
+                _menu.Nodes.Add(CreateMenuNode(menu));
             }
 
             _menu.EndUpdate();
-            A(menus.Where(A).ToList());
+            Populate(menus.Where(IsNavigable).ToList());
             await RefreshUserPanelAsync();
-            await E();
+            await ConfirmReloginIfNoMenusAsync();
         }
         catch (Exception ex)
         {
-            C("登录失败", ex.Message);
+            Message("登录失败", ex.Message);
         }
     }
 
@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
         }
 
         CancellationToken cancellationToken = _notificationLifetime.Token;
-        (string, string) key = a(item);
+        (string, string) key = NoticeKey(item);
         // The key is held with false while the server call runs, so a repeated click on the same
         // notice returns here and sends no second request.
         if (!_localNoticeReads.TryAdd(key, value: false))
@@ -73,7 +73,7 @@ internal sealed partial class MainForm : Form
 
         try
         {
-            a(false);
+            RenderNotifications(false);
             await _api.MarkDashboardItemReadAsync(item.Type, item.Id, item.Route, cancellationToken);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -85,7 +85,7 @@ internal sealed partial class MainForm : Form
         {
             // Dropping the key on failure lets a later click try again.
             _localNoticeReads.Remove(key);
-            a(false);
+            RenderNotifications(false);
             throw;
         }
 
@@ -93,7 +93,7 @@ internal sealed partial class MainForm : Form
         if (!cancellationToken.IsCancellationRequested)
         {
             _localNoticeReads[key] = true;
-            await A(true);
+            await RefreshNotificationsAsync(true);
         }
     }
 }

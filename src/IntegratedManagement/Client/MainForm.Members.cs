@@ -211,7 +211,7 @@ internal sealed partial class MainForm : Form
     /// <summary>A group opens or closes; an entry without children opens its page.</summary>
     private async void ToggleNavigation(ClientMenu menu)
     {
-        if (menu.Children.Any(A))
+        if (menu.Children.Any(IsNavigable))
             ToggleMenu(menu.Path);
         else
             await OpenRouteAsync(menu.Path, menu.Name, menu.Path);
@@ -229,29 +229,17 @@ internal sealed partial class MainForm : Form
 
     private static bool MatchesPath(ClientMenu menu, string targetPath) => ContainsMenu(menu, targetPath);
 
-    private bool A(ClientMenu menu) => IsNavigable(menu);
-
-    private void A(List<ClientMenu> menus) => Populate(menus);
-
-    private void A(string softwareName, string companyName) => AdjustWindowTitleAndBrand(softwareName ?? string.Empty, companyName ?? string.Empty);
-
-    private Task A(bool force) => RefreshNotificationsAsync(force);
-
-    private void a(bool announceNew) => RenderNotifications(announceNew);
-
-    private (string, string) a(DashboardItem item) => NoticeKey(item);
-
     /// <summary>The menu tree's node of an entry: its name, its path as the tag, and its navigable children.</summary>
-    private TreeNode a(ClientMenu menu)
+    private TreeNode CreateMenuNode(ClientMenu menu)
     {
         var node = new TreeNode(menu.Name) { Tag = menu.Path };
-        foreach (var child in menu.Children.Where(A))
-            node.Nodes.Add(a(child));
+        foreach (var child in menu.Children.Where(IsNavigable))
+            node.Nodes.Add(CreateMenuNode(child));
         return node;
     }
 
     /// <summary>An account without a single menu it may open is asked to sign in with another.</summary>
-    private Task E() => _navigationItems.Controls.Count == 0 ? ConfirmReloginAsync() : Task.CompletedTask;
+    private Task ConfirmReloginIfNoMenusAsync() => _navigationItems.Controls.Count == 0 ? ConfirmReloginAsync() : Task.CompletedTask;
 
     private static string GetUserDisplayName(ClientUser user) => DisplayName(user);
 
@@ -335,7 +323,7 @@ internal sealed partial class MainForm : Form
         _localNoticeReads.TryGetValue(NoticeKey(item), out var committed) && committed ? item with { IsRead = true } : item;
 
     /// <summary>Shows the next queued notice in a pop-up, one at a time.</summary>
-    private void g()
+    private void ShowNextNoticePopup()
     {
         if (_noticePopup is not null || IsDisposed || _pendingNoticePopups.Count == 0)
             return;
@@ -373,7 +361,7 @@ internal sealed partial class MainForm : Form
     private void HideNoticePopup()
     {
         CloseNoticePopup();
-        g();
+        ShowNextNoticePopup();
     }
 
     /// <summary>The handshake failed: the session ends and the window closes at once (a check that ends after the window has closed says nothing).</summary>

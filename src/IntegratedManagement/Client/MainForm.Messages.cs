@@ -22,7 +22,6 @@ internal sealed partial class MainForm : Form
         MessageBox.Show(message + baa.dvb.eH() + detail, baa.dvb.adM(), MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
 
-    internal static void C(string title, string message) => MessageBox.Show(message, title);
     internal static void Message(string title, string message) => MessageBox.Show(message, title);
     internal static void Error(string title, string message) => Show(title, message, MessageBoxIcon.Error);
     internal static void Err(string title, string message) => Show(title, message, MessageBoxIcon.Error);

@@ -36,7 +36,7 @@ internal sealed partial class MainForm : Form
             // First-level children start below the 39 px root button and each starts 2 px below the
             // lowest button added so far, giving a 36 px step between leaf children.
             var childTop = 40;
-            foreach (var child in menu.Children.Where(A))
+            foreach (var child in menu.Children.Where(IsNavigable))
             {
                 AddMenu(container, child, childTop, menu.Path);
                 childTop = container.Controls.Cast<Control>().Max(control => control.Bottom) + 2;
@@ -141,7 +141,7 @@ internal sealed partial class MainForm : Form
         container.Controls.Add(button);
 
         var childTop = top + 34;
-        foreach (var child in item.Children.Where(A))
+        foreach (var child in item.Children.Where(IsNavigable))
         {
             AddMenu(container, child, childTop, rootPath);
             childTop = container.Controls.Cast<Control>().Max(control => control.Bottom);
@@ -592,7 +592,7 @@ internal sealed partial class MainForm : Form
             _knownUnreadNoticeKeys = unreadKeys;
             _notificationBaselineLoaded = true;
         }
-        g();
+        ShowNextNoticePopup();
     }
 
     private void CloseNoticePopup()

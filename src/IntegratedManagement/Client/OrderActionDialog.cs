@@ -50,7 +50,7 @@ internal sealed class OrderActionDialog :Form
             var succeeded=false;
             _submitting=true;_submit.Enabled=_cancel.Enabled=false;
             try{succeeded=await Submit();}
-            catch(Exception exception){MainForm.C(Text,exception.Message);}
+            catch(Exception exception){MainForm.Message(Text,exception.Message);}
             finally{_submitting=false;_submit.Enabled=_cancel.Enabled=true;}
             // DialogResult is set only after the finally block clears the flag; setting it earlier
             // would fire FormClosing while submitting and the close would be cancelled.

@@ -71,7 +71,7 @@ internal sealed class PaymentManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(MoneyTexts.PaymentManagement, ex.Message);
+            MainForm.Message(MoneyTexts.PaymentManagement, ex.Message);
         }
     }
 
@@ -80,10 +80,10 @@ internal sealed class PaymentManagementPage : UserControl
     {
         PaymentApplicationDetail? detail;
         try { detail = await _api.GetPaymentApplicationAsync(id); }
-        catch (Exception ex) { MainForm.C(MoneyTexts.PaymentDetail, ex.Message); return; }
+        catch (Exception ex) { MainForm.Message(MoneyTexts.PaymentDetail, ex.Message); return; }
         if (detail is null)
         {
-            MainForm.C(MoneyTexts.PaymentDetail, MoneyTexts.NotFound);
+            MainForm.Message(MoneyTexts.PaymentDetail, MoneyTexts.NotFound);
             return;
         }
         var row = detail.Application;
@@ -217,7 +217,7 @@ internal sealed class PaymentManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(title, ex.Message);
+            MainForm.Message(title, ex.Message);
             return false;
         }
     }

@@ -1140,7 +1140,7 @@ internal sealed partial class PayrollPage : SalaryPage
             catch (Exception ex)
             {
                 if (!form.IsDisposed)
-                    MainForm.C(baa.dvb.BhQ(), ex.Message);
+                    MainForm.Message(baa.dvb.BhQ(), ex.Message);
             }
         };
         print.Click += (_, _) => view.CoreWebView2?.ShowPrintUI();
@@ -1163,7 +1163,7 @@ internal sealed partial class PayrollPage : SalaryPage
                 }
                 catch (Exception ex)
                 {
-                    MainForm.C(baa.dvb.Bhq(), ex.Message);
+                    MainForm.Message(baa.dvb.Bhq(), ex.Message);
                 }
             }
             finally

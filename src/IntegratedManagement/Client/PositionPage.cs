@@ -109,7 +109,7 @@ internal sealed class PositionPage : UserControl
         SystemWorkspaceUi.Mount(this, section, hero, stats);
         // Departments are loaded before the first query so the index mapping in LoadAsync lines
         // up. If that load fails, positions still load without a department filter.
-        Load += async (_, _) => { try { _departments = await _api.GetDepartmentsAsync(); _department.Items.Add(FrontUi.Strings.PositionAllDepartments); _department.Items.AddRange(_departments.Select(x => x.Name).Cast<object>().ToArray()); _department.SelectedIndex = 0; } catch (Exception ex) { MainForm.C(FrontUi.Strings.PositionDepartmentLoadFailed, ex.Message); } await LoadAsync(); };
+        Load += async (_, _) => { try { _departments = await _api.GetDepartmentsAsync(); _department.Items.Add(FrontUi.Strings.PositionAllDepartments); _department.Items.AddRange(_departments.Select(x => x.Name).Cast<object>().ToArray()); _department.SelectedIndex = 0; } catch (Exception ex) { MainForm.Message(FrontUi.Strings.PositionDepartmentLoadFailed, ex.Message); } await LoadAsync(); };
     }
 
     private async Task LoadAsync()
@@ -133,7 +133,7 @@ internal sealed class PositionPage : UserControl
             // 10 covers 20 rows, so a total of 25 enables it and a total of 20 does not.
             _next.Enabled = _page * _pageSize < _totalCount;
         }
-        catch (Exception e) { MainForm.C(FrontUi.Strings.CommonError, e.Message); }
+        catch (Exception e) { MainForm.Message(FrontUi.Strings.CommonError, e.Message); }
     }
 
     private async Task EditAsync(PositionItem? position = null)
@@ -144,14 +144,14 @@ internal sealed class PositionPage : UserControl
         using var dialog = new PositionEditDialog(_departments, position);
         // A cancelled dialog saves nothing and does not reload.
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        try { await _api.SavePositionAsync(dialog.Value); await LoadAsync(); } catch (Exception e) { MainForm.C(FrontUi.Strings.CommonSaveFailed, e.Message); }
+        try { await _api.SavePositionAsync(dialog.Value); await LoadAsync(); } catch (Exception e) { MainForm.Message(FrontUi.Strings.CommonSaveFailed, e.Message); }
     }
 
     private async Task DeleteAsync(PositionItem position)
     {
         // Deletion needs both the permission and an explicit Yes.
         if (!_api.CanManagePermission(PermissionCodes.PositionAdd) || MessageBox.Show(this, string.Concat(FrontUi.Strings.PositionDeleteConfirm, position.Name, FrontUi.Strings.OrderDeleteConfirmSuffix), FrontUi.Strings.CommonConfirm, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-        try { await _api.DeletePositionAsync(position.Id); await LoadAsync(); } catch (Exception e) { MainForm.C(FrontUi.Strings.PositionDeleteFailed, e.Message); }
+        try { await _api.DeletePositionAsync(position.Id); await LoadAsync(); } catch (Exception e) { MainForm.Message(FrontUi.Strings.PositionDeleteFailed, e.Message); }
     }
 
     /// <summary>

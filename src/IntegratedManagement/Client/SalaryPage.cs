@@ -73,7 +73,7 @@ internal abstract class SalaryPage : UserControl
         if (_working || IsDisposed) return;
         _working = true; UseWaitCursor = true;
         try { await action(); }
-        catch (Exception ex) { if (!IsDisposed) MainForm.C("Salary", ex.Message); }
+        catch (Exception ex) { if (!IsDisposed) MainForm.Message("Salary", ex.Message); }
         finally
         {
             _working = false;

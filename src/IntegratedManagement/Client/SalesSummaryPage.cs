@@ -143,7 +143,7 @@ namespace IntegratedManagement.Client {
                 BindPersonGrid(_payroll, _report.PayrollRows, _report.PayrollTotals, _report.CanEditPayroll, true);
                 BindPersonGrid(_sales, _report.ProfitRows, _report.ProfitTotals, _report.CanEditProfit, false);
                 BindCostGrid(); BindNetGrid();
-            } catch (Exception e) { MainForm.C(R.S("2618f4d0-b190-4f9e-899e-21f01e5d5592"), e.Message); }
+            } catch (Exception e) { MainForm.Message(R.S("2618f4d0-b190-4f9e-899e-21f01e5d5592"), e.Message); }
         }
 
         private void BindPersonGrid(DataGridView grid, IReadOnlyList<SalesSummaryPersonRow> rows, Dictionary<int, decimal> totals, bool editable, bool payroll) {
@@ -197,7 +197,7 @@ namespace IntegratedManagement.Client {
                 // After a save, and after a failed save, the page reloads so totals and the net
                 // row come from the server instead of being patched in the grid.
                 await LoadDataAsync();
-            } catch (Exception ex) { MainForm.C(R.S("e2ab780e-1f56-40b8-a364-7f1657c52292"), ex.Message); await LoadDataAsync(); }
+            } catch (Exception ex) { MainForm.Message(R.S("e2ab780e-1f56-40b8-a364-7f1657c52292"), ex.Message); await LoadDataAsync(); }
         }
 
         private DataTable CreateTable() {

@@ -36,7 +36,7 @@ sealed partial class ServiceArchivePage:UserControl{
   try{var categories=await _api.GetArchiveCategoriesAsync();_categories=categories;
    // If there is no top-level category with that name, _categoryId becomes null.
    if(selectTrademark){_categoryId=_categories.FirstOrDefault(category=>category.ParentId==0&&category.Name==BA.Fx())?.Id;_stat=BA.vm();}
-   Categories();_page=1;await LoadArchivesAsync();}catch(Exception x){MainForm.C(BA.Bbb(),x.Message);}
+   Categories();_page=1;await LoadArchivesAsync();}catch(Exception x){MainForm.Message(BA.Bbb(),x.Message);}
  }
  async Task DoSmartFilters(int index){
   // index must be 0 to 4. Any other value throws, and nothing here catches it.
@@ -54,7 +54,7 @@ sealed partial class ServiceArchivePage:UserControl{
   try{var detail=await _api.GetArchiveAsync(row.Id)??throw new InvalidOperationException(BA.BbC());
    using var dialog=new ArchiveRenewDialog(_api,detail.Archive);
    await dialog.LoadOrdersAsync();if(dialog.ShowDialog(this)==DialogResult.OK){await LoadArchivesAsync();await DoDetail(row.Id);}
-  }catch(Exception x){MainForm.C(BA.JE(),x.Message);}
+  }catch(Exception x){MainForm.Message(BA.JE(),x.Message);}
  }
  async Task DoSearch(){
   using var dialog=new OrderActionDialog(BA.aja(),BA.Bbc(),590);var searchBy=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList};
@@ -83,7 +83,7 @@ sealed partial class ServiceArchivePage:UserControl{
     payload.ValidateForGazetteExchange();dialog.SetBusy(true);
     var result=await _api.UploadGazettesAsync(payload);
     if(result.Errors>0)dialog.Error(BA.BuK(result.Updated,result.Errors,result.FirstError));
-    else{MainForm.C(BA.aVe(),BA.BuL(result.Updated));dialog.CloseAccepted();}
+    else{MainForm.Message(BA.aVe(),BA.BuL(result.Updated));dialog.CloseAccepted();}
     // Always returns false. On success the dialog is already closed by CloseAccepted, and on row
     // errors it stays open with the message.
     return false;

@@ -80,7 +80,7 @@ internal void LayoutBody() { var width = Math.Max(420, body.ClientSize.Width - b
     {
 		internal ArchiveOrderOption order;
 		internal DetailScope scope;
-		internal async void OnOrderLinkClicked(object e, WinForms.LinkLabelLinkClickedEventArgs f) { try { if (scope.page._openRoute is not null) await scope.page._openRoute($"{baa.dvb.aUd()}{order.Id}"); else WinForms.MessageBox.Show(scope.page, baa.dvb.BHc(), baa.dvb.JG()); } catch (Exception ex) { MainForm.C(baa.dvb.BHD(), ex.Message); } }
+		internal async void OnOrderLinkClicked(object e, WinForms.LinkLabelLinkClickedEventArgs f) { try { if (scope.page._openRoute is not null) await scope.page._openRoute($"{baa.dvb.aUd()}{order.Id}"); else WinForms.MessageBox.Show(scope.page, baa.dvb.BHc(), baa.dvb.JG()); } catch (Exception ex) { MainForm.Message(baa.dvb.BHD(), ex.Message); } }
     }
     private sealed class TrademarkNoticeScope
     {

@@ -20,7 +20,7 @@ internal sealed partial class ServiceArchivePage : UserControl
     private Func<Task<bool>> WireArchiveFileImport(OrderActionDialog dialog, Button select, Button template, Label status)
     {
         string? path = null;
-        template.Click+=(_,_)=>{try{using var d=new SaveFileDialog{Filter="Excel 文件|*.xlsx",FileName="客户服务档案导入模板.xlsx"};if(d.ShowDialog(dialog)!=DialogResult.OK)return;ReferenceExcel.Save(d.FileName,new (string,string[][])[]{("客户服务档案",new[]{new[]{"客户名称","服务名称","申请人","申请号/办理号","交易日期","商品/服务名称","业务类型","备注","自动化说明","收费说明","时限说明"}}),("参考示例",new[]{new[]{"填写项1","填写说明1"},new[]{"填写项2","填写说明2"},new[]{"填写项3","填写说明3"},new[]{"商品/服务名称","填写说明4"},new[]{"填写项5","填写说明5"},new[]{"填写项6","填写说明6"}})});}catch(Exception ex){MainForm.C("导入模板导出失败",ex.Message);}};
+        template.Click+=(_,_)=>{try{using var d=new SaveFileDialog{Filter="Excel 文件|*.xlsx",FileName="客户服务档案导入模板.xlsx"};if(d.ShowDialog(dialog)!=DialogResult.OK)return;ReferenceExcel.Save(d.FileName,new (string,string[][])[]{("客户服务档案",new[]{new[]{"客户名称","服务名称","申请人","申请号/办理号","交易日期","商品/服务名称","业务类型","备注","自动化说明","收费说明","时限说明"}}),("参考示例",new[]{new[]{"填写项1","填写说明1"},new[]{"填写项2","填写说明2"},new[]{"填写项3","填写说明3"},new[]{"商品/服务名称","填写说明4"},new[]{"填写项5","填写说明5"},new[]{"填写项6","填写说明6"}})});}catch(Exception ex){MainForm.Message("导入模板导出失败",ex.Message);}};
         // Cancelling keeps the previous selection.
         select.Click+=(_,_)=>{using var d=new OpenFileDialog{Filter="Excel 文件|*.xlsx|旧版 Excel|*.xls",CheckFileExists=true};if(d.ShowDialog(dialog)!=DialogResult.OK)return;path=d.FileName;select.Text=Path.GetFileName(path);};
         return async()=>

@@ -140,7 +140,7 @@ internal sealed class SystemConfigPage:UserControl
         }
         catch(Exception exception)
         {
-            if(!IsDisposed)MainForm.C(baa.dvb.BCs(),exception.Message);
+            if(!IsDisposed)MainForm.Message(baa.dvb.BCs(),exception.Message);
         }
     }
     void RefreshStats()
@@ -191,7 +191,7 @@ internal sealed class SystemConfigPage:UserControl
         }
         catch(Exception exception)
         {
-            if(!IsDisposed){MainForm.C(baa.dvb.BCT(),exception.Message);_save.Enabled=_ready=true;}
+            if(!IsDisposed){MainForm.Message(baa.dvb.BCT(),exception.Message);_save.Enabled=_ready=true;}
         }
     }
     sealed record ModelOption(string Key,string Label){public override string ToString()=>Label;}

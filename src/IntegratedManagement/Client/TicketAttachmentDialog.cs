@@ -59,7 +59,7 @@ internal sealed class TicketAttachmentDialog : Form
             foreach (var item in attachments) AddRow(item);
             LayoutRows();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BcK(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BcK(), ex.Message); }
     }
 
     private void AddRow(TicketAttachment item)
@@ -114,7 +114,7 @@ internal sealed class TicketAttachmentDialog : Form
                 if (MessageBox.Show(this, baa.dvb.awd() + item.FileName + baa.dvb.atT(), baa.dvb.Bci(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
                 // The list is rebuilt only when the delete succeeds.
                 try { await _api.DeleteTicketAttachmentAsync(_subTicketId, item.Id); await LoadAttachmentsAsync(); }
-                catch (Exception ex) { MainForm.C(baa.dvb.BcJ(), ex.Message); }
+                catch (Exception ex) { MainForm.Message(baa.dvb.BcJ(), ex.Message); }
             };
             actions.Controls.Add(delete);
         }
@@ -162,7 +162,7 @@ internal sealed class TicketAttachmentDialog : Form
             string path = await EnsureDownloadedAsync(item);
             await TicketCompletionFilePreview.ShowAsync(this, path);
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.Bcj(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.Bcj(), ex.Message); }
     }
 
     private async Task DownloadAttachmentAsync(TicketAttachment item)
@@ -176,7 +176,7 @@ internal sealed class TicketAttachmentDialog : Form
             // The temporary copy stays in the cache so it is removed when the dialog closes.
             File.Copy(downloaded, dialog.FileName, true);
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BcL(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BcL(), ex.Message); }
     }
 
     private async Task AddAttachmentsAsync()
@@ -191,7 +191,7 @@ internal sealed class TicketAttachmentDialog : Form
             foreach (string path in dialog.FileNames) await _api.UploadTicketAttachmentAsync(_subTicketId, path);
             await LoadAttachmentsAsync();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.Bcm(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.Bcm(), ex.Message); }
         finally { if (!IsDisposed) _upload.Enabled = true; }
     }
 

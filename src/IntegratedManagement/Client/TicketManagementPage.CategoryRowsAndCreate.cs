@@ -89,7 +89,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.BDP(), ex.Message);
+            MainForm.Message(baa.dvb.BDP(), ex.Message);
         }
     }
 
@@ -122,7 +122,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.BDp(), ex.Message);
+            MainForm.Message(baa.dvb.BDp(), ex.Message);
         }
     }
 

@@ -20,7 +20,7 @@ internal sealed partial class TicketManagementPage : UserControl
             ShowListView();
             await LoadTicketsAsync();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BDR(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BDR(), ex.Message); }
     }
     private async Task EditClassificationAsync(TicketDetail ticket)
     {
@@ -47,7 +47,7 @@ internal sealed partial class TicketManagementPage : UserControl
                 await OpenTicketAsync(ticket.Id);
             }
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BDr(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BDr(), ex.Message); }
     }
     private async Task SaveDetailAsync()
     {
@@ -57,7 +57,7 @@ internal sealed partial class TicketManagementPage : UserControl
             await _api.UpdateTicketAsync(id, description);
             await OpenTicketAsync(id);
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BDT(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BDT(), ex.Message); }
     }
     private async Task UploadAttachmentAsync()
     {
@@ -101,7 +101,7 @@ internal sealed partial class TicketManagementPage : UserControl
             _categoryRows = details.SelectMany<(TicketListItem, TicketDetail), CategoryTableRow>(x => BuildCategoryRows(x)).ToList();
             RenderCategoryRows();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BDU(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BDU(), ex.Message); }
     }
     private async Task LoadUsersAndTypesAsync(Func<Task>? detailOpened = null)
     {

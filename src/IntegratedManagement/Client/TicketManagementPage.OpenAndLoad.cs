@@ -150,7 +150,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     }
                     catch (System.Exception ex)
                     {
-                        MainForm.C(baa.dvb.BDD(), ex.Message);
+                        MainForm.Message(baa.dvb.BDD(), ex.Message);
                     }
                 };
                 editButton.Click += async delegate
@@ -161,7 +161,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     }
                     catch (System.Exception ex)
                     {
-                        MainForm.C(baa.dvb.BDc(), ex.Message);
+                        MainForm.Message(baa.dvb.BDc(), ex.Message);
                     }
                 };
                 deleteButton.Click += async delegate
@@ -172,7 +172,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     }
                     catch (System.Exception ex)
                     {
-                        MainForm.C(baa.dvb.BDd(), ex.Message);
+                        MainForm.Message(baa.dvb.BDd(), ex.Message);
                     }
                 };
                 // Blocks until the dialog closes; the button handlers run while it is shown.
@@ -188,7 +188,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (System.Exception ex)
         {
-            MainForm.C(baa.dvb.BdE(), ex.Message);
+            MainForm.Message(baa.dvb.BdE(), ex.Message);
         }
     }
 
@@ -279,7 +279,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (System.Exception ex)
         {
-            MainForm.C(baa.dvb.Bda(), ex.Message);
+            MainForm.Message(baa.dvb.Bda(), ex.Message);
         }
     }
 
@@ -345,7 +345,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (System.Exception ex)
         {
-            MainForm.C(baa.dvb.BdC(), ex.Message);
+            MainForm.Message(baa.dvb.BdC(), ex.Message);
         }
     }
 

@@ -52,7 +52,7 @@ internal sealed partial class TicketManagementPage : UserControl
             // sent.
             if (!(sub.TicketTypeId is { } ticketTypeId))
             {
-                MainForm.C(baa.dvb.Bdh(), baa.dvb.BdI());
+                MainForm.Message(baa.dvb.Bdh(), baa.dvb.BdI());
                 return;
             }
 
@@ -78,7 +78,7 @@ internal sealed partial class TicketManagementPage : UserControl
             }
             catch (Exception ex)
             {
-                MainForm.C(baa.dvb.Bdi(), ex.Message);
+                MainForm.Message(baa.dvb.Bdi(), ex.Message);
                 return;
             }
         }
@@ -98,7 +98,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.BcK(), ex.Message);
+            MainForm.Message(baa.dvb.BcK(), ex.Message);
         }
         await Task.CompletedTask;
     }
@@ -143,7 +143,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.Bdf(), ex.Message);
+            MainForm.Message(baa.dvb.Bdf(), ex.Message);
         }
     }
 
@@ -161,7 +161,7 @@ internal sealed partial class TicketManagementPage : UserControl
         }
         catch (Exception ex)
         {
-            MainForm.C(baa.dvb.BdG(), ex.Message);
+            MainForm.Message(baa.dvb.BdG(), ex.Message);
         }
     }
 }

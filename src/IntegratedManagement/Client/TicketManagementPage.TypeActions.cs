@@ -75,7 +75,7 @@ internal sealed partial class TicketManagementPage : UserControl
             dialog.DialogResult = DialogResult.OK;
             dialog.Close();
         }
-        catch (Exception ex) { MainForm.C(baa.dvb.BhG(), ex.Message); }
+        catch (Exception ex) { MainForm.Message(baa.dvb.BhG(), ex.Message); }
         return saved;
     }
 
