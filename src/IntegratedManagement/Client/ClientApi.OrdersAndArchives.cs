@@ -153,15 +153,15 @@ namespace IntegratedManagement.Client
                 query.Add($"{baa.dvb.Ha()}{page}");
                 query.Add($"{baa.dvb.HB()}{limit}");
             }
-            fac(baa.dvb.Hb(), keyword, ref query);
-            fac(baa.dvb.HC(), status, ref query);
+            AddQueryIfNotBlank(baa.dvb.Hb(), keyword, ref query);
+            AddQueryIfNotBlank(baa.dvb.HC(), status, ref query);
             // A null id stays null through the ?. conversion.
-            fac(baa.dvb.Hc(), salesId?.ToString(), ref query);
-            fac(baa.dvb.HD(), agentId?.ToString(), ref query);
-            fac(baa.dvb.Hd(), parentId?.ToString(), ref query);
-            fac(baa.dvb.HE(), subjectId?.ToString(), ref query);
-            fac(baa.dvb.He(), from, ref query);
-            fac(baa.dvb.HF(), to, ref query);
+            AddQueryIfNotBlank(baa.dvb.Hc(), salesId?.ToString(), ref query);
+            AddQueryIfNotBlank(baa.dvb.HD(), agentId?.ToString(), ref query);
+            AddQueryIfNotBlank(baa.dvb.Hd(), parentId?.ToString(), ref query);
+            AddQueryIfNotBlank(baa.dvb.HE(), subjectId?.ToString(), ref query);
+            AddQueryIfNotBlank(baa.dvb.He(), from, ref query);
+            AddQueryIfNotBlank(baa.dvb.HF(), to, ref query);
             return GetResultAsync<OrderSearchResult>(baa.dvb.Hf() + string.Join('&', query));
         }
 
@@ -261,12 +261,12 @@ namespace IntegratedManagement.Client
             string startDate, string endDate, CancellationToken token = default)
         {
             var queryValue = $"{baa.dvb.Ix()}{page}{baa.dvb.Il()}{limit}";
-            fac(baa.dvb.Iy(), keyword, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Iy(), keyword, ref queryValue);
             // Status is converted to kebab case before sending. The endpoint prefix is prepended
             // only after every filter is appended.
-            fac(baa.dvb.Im(), CommonHelper.ToKebabCase(status), ref queryValue);
-            fac(baa.dvb.Iq(), startDate, ref queryValue);
-            fac(baa.dvb.IE(), endDate, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Im(), CommonHelper.ToKebabCase(status), ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Iq(), startDate, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.IE(), endDate, ref queryValue);
             queryValue = $"{baa.dvb.IW()}{queryValue}";
             return await GetAsync<OrderPageResult>(queryValue, token).ConfigureAwait(false) ??
                    throw new Exception(baa.dvb.IX());
@@ -394,7 +394,7 @@ namespace IntegratedManagement.Client
             string keyword, CancellationToken token = default)
         {
             var queryValue = new List<string>();
-            fac(baa.dvb.eO(), keyword, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.eO(), keyword, ref queryValue);
             // The keyword is the only filter, and the pieces are joined with '&'.
             return await GetAsync<IReadOnlyList<ArchiveCustomerOption>>(baa.dvb.eP() + string.Join('&', queryValue), token)
                        .ConfigureAwait(false) ??
@@ -506,14 +506,14 @@ namespace IntegratedManagement.Client
             var queryValue = $"{baa.dvb.Ix()}{page}{baa.dvb.Il()}{limit}";
             // categoryId and managerId are appended directly, and only when set.
             if (categoryId != null) queryValue += $"{baa.dvb.fi()}{categoryId}";
-            fac(baa.dvb.fj(), customerName, ref queryValue);
-            fac(baa.dvb.Iy(), name, ref queryValue);
-            fac(baa.dvb.Im(), status, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.fj(), customerName, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Iy(), name, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Im(), status, ref queryValue);
             if (managerId != null) queryValue += $"{baa.dvb.fk()}{managerId}";
-            fac(baa.dvb.fl(), sort, ref queryValue);
-            fac(baa.dvb.fm(), statFilter, ref queryValue);
-            fac(baa.dvb.Iq(), startDate, ref queryValue);
-            fac(baa.dvb.IE(), endDate, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.fl(), sort, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.fm(), statFilter, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.Iq(), startDate, ref queryValue);
+            AddQueryIfNotBlank(baa.dvb.IE(), endDate, ref queryValue);
             // A null body yields an empty ArchivePage rather than an error.
             return await GetAsync<ArchivePage>(baa.dvb.fn() + queryValue, token).ConfigureAwait(false) ?? new ArchivePage();
         }

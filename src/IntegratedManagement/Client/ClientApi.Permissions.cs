@@ -12,11 +12,7 @@ internal sealed partial class ClientApi
     /// <summary>Write permission on a key: the same as CanManage, under the names the pages use, bare or as the menus' rooted path.</summary>
     internal bool CanWrite(string key) => CanManage(key) || CanManage(Normalize(key));
 
-    internal bool a(string key) => CanManage(key);
-
     internal bool Can(string key) => CanManage(key);
-
-    internal bool Has(string key) => CanManage(key);
 
     internal bool HasPermission(string key) => CanManage(key);
 

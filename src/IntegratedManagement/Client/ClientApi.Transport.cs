@@ -152,13 +152,13 @@ internal sealed partial class ClientApi
     private static async Task ExecuteApiAsync(Func<Task> call) => await call();
 
     /// <summary>Adds key and value to the query when the value is not blank.</summary>
-    private static void fac(string key, string value, ref List<string> query)
+    private static void AddQueryIfNotBlank(string key, string value, ref List<string> query)
     {
         if (!string.IsNullOrWhiteSpace(value))
             query.Add(key + Uri.EscapeDataString(value.Trim()));
     }
 
-    private static void fac(string key, string value, ref string query)
+    private static void AddQueryIfNotBlank(string key, string value, ref string query)
     {
         if (!string.IsNullOrWhiteSpace(value))
             query += "&" + key + Uri.EscapeDataString(value.Trim());

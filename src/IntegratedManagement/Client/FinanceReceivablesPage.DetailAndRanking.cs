@@ -45,7 +45,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             // field as loaded.
             latest = latest with { Remarks = remarks.Text };
             await _api.UpdateReceivableAsync(latest);
-        }), _api.a("finance:received:update"));
+        }), _api.CanManage("finance:received:update"));
         // This button's own action does nothing; the Click handler below closes the dialog.
         var close = A("关闭", false, () => Task.CompletedTask);
         close.Click += (_, _) => form.Close();

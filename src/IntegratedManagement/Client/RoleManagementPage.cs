@@ -91,15 +91,15 @@ internal sealed class RoleManagementPage : UserControl
         AddColumn("description", "描述", 330);
         AddColumn("createTime", "创建时间", 120);
         AddColumn("status", "状态", 72);
-        if (_api.Has("role:perm"))
+        if (_api.CanManage("role:perm"))
         {
             AddColumn("op_edit", "编辑", 58, ReferenceUi.Blue);
         }
-        if (_api.Has("role:perm"))
+        if (_api.CanManage("role:perm"))
         {
             AddColumn("op_permissions", "配置权限", 90, ReferenceUi.Blue);
         }
-        if (_api.Has("role:perm"))
+        if (_api.CanManage("role:perm"))
         {
             AddColumn("op_delete", "删除", 58, Color.IndianRed);
         }
@@ -188,12 +188,12 @@ internal sealed class RoleManagementPage : UserControl
         gridHost.Controls.Add(filters);
 
         var table = SystemWorkspaceUi.Section("新增或编辑角色；角色与权限不直接绑定，权限绑定菜单或接口；用户把角色配置为菜单权限和按钮权限", gridHost, [
-            RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.Has("role:perm")),
+            RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.CanManage("role:perm")),
             SystemWorkspaceUi.Command("刷新", () => LoadRolesAsync(), width: 76)
         ]);
         var hero = SystemWorkspaceUi.Hero("角色权限配置", "新增或编辑角色；角色与权限不直接绑定，权限绑定菜单或接口；用户把角色配置为菜单权限和按钮权限", "系统管理 / 角色管理", [
             SystemWorkspaceUi.Command("菜单配置菜单", () => LoadRolesAsync(), width: 105),
-            RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.Has("role:perm"))
+            RolePermissionUi.Apply(SystemWorkspaceUi.Command("添加角色", () => LoadRoleFormAsync(), true, 105), _api.CanManage("role:perm"))
         ]);
         var stats = SystemWorkspaceUi.Stats([
             ("角色总数", "当前查询", _roleTotal),
@@ -288,7 +288,7 @@ internal sealed class RoleManagementPage : UserControl
     {
         // The permission is checked again because toolbar commands reach here as well as grid
         // links.
-        if (!_api.Has("role:perm")) return;
+        if (!_api.CanManage("role:perm")) return;
         using var form = new ManagedRoleDialog(role);
         // A cancelled dialog saves nothing and skips the reload.
         if (form.ShowDialog(this) != DialogResult.OK)
@@ -310,7 +310,7 @@ internal sealed class RoleManagementPage : UserControl
     private async Task DeleteRoleAsync(ManagedRole role)
     {
         // The confirmation box appears only when the permission check passes.
-        if (!_api.Has("role:perm")
+        if (!_api.CanManage("role:perm")
             || MessageBox.Show(this, $"确认删除角色「{role.Name}」吗？", "角色管理", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
         {
             return;
@@ -329,7 +329,7 @@ internal sealed class RoleManagementPage : UserControl
 
     private async Task LoadRolePermissionsAsync(ManagedRole role)
     {
-        if (!_api.Has("role:perm")) return;
+        if (!_api.CanManage("role:perm")) return;
         try
         {
             // Both calls finish before the dialog opens. If either fails, no dialog is shown. A
