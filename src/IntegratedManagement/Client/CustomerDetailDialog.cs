@@ -811,7 +811,7 @@ internal sealed class CustomerDetailDialog : Form
         }
     }
 
-    private async Task AddFollowPlanAsync()
+    internal async Task AddFollowPlanAsync()
     {
         using var form = new Form { Text = "建立跟进计划", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, ClientSize = new(430, 220), MaximizeBox = false, MinimizeBox = false, Font = Font };
         var title = new TextBox { Left = 130, Top = 24, Width = 270, PlaceholderText = "请输入计划标题" };
@@ -1029,7 +1029,4 @@ internal sealed class CustomerDetailDialog : Form
 
     /// <summary>The quick-follow box, for the list page to focus or prefill.</summary>
     internal TextBox A => _followContent;
-
-    /// <summary>Starts a follow plan for this customer.</summary>
-    internal async void C() => await AddFollowPlanAsync();
 }

@@ -416,7 +416,7 @@ internal sealed partial class CustomerListPage : UserControl
                     else if (e.ColumnIndex == 1)
                     {
                         using var dialog = CreateDetailDialog(customer.Id);
-                        dialog.Shown += async(_,_)=>{ await Task.Delay(120); dialog.C(); };
+                        dialog.Shown += async(_,_)=>{ await Task.Delay(120); await dialog.AddFollowPlanAsync(); };
                         if (dialog.ShowDialog(this) == DialogResult.OK)
                             await LoadDataAsync();
                     }
