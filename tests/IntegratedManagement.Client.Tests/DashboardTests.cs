@@ -83,7 +83,7 @@ public sealed class DashboardTests(StandInServer server) : IClassFixture<StandIn
         Assert.False(DashUi.Field<ListBox>(page, "_todoList").Visible);
 
         var notifications = Assert.Single(handed);
-        page.A(notifications.PendingCount, notifications.Todos);
+        page.AddNotifications(notifications.PendingCount, notifications.Todos);
 
         Assert.True(DashUi.Field<ListBox>(page, "_todoList").Visible);
         Assert.Equal(notifications.PendingCount.ToString(), DashUi.Field<Label>(page, "_todos").Text);

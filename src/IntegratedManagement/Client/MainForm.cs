@@ -560,7 +560,7 @@ internal sealed partial class MainForm : Form
         count = Math.Max(0, count);
         UpdateNotificationBadge(count);
         var page = _content.Controls.OfType<DashboardPage>().FirstOrDefault();
-        page?.A(count, todos);
+        page?.AddNotifications(count, todos);
         var unreadTodos = todos.Where(IsUnreadPending).ToList();
         var unreadKeys = unreadTodos.Select(NoticeKey).ToHashSet();
         // Queued popups and the open popup are dropped once their item is no longer unread and
