@@ -70,7 +70,7 @@ internal sealed class ExpiryServicesPage : UserControl
     {
         try
         {
-            D();
+            HighlightActiveTab();
             // 管理者（RoleId==1）首次加载时拉一次员工选项，缓存到下拉框里。
             if (_user.RoleId == 1 && _manager.Items.Count == 1)
             {
@@ -203,7 +203,7 @@ internal sealed class ExpiryServicesPage : UserControl
     /// Highlights the tab whose Tag equals _activeType. It is called before loading, so the
     /// highlight updates even if the load fails.
     /// </summary>
-    private void D()
+    private void HighlightActiveTab()
     {
         for (var i = 0; i < _tabs.Count; i++) { _tabs[i].BackColor = (string?)_tabs[i].Tag == _activeType ? Color.FromArgb(37, 99, 235) : Color.White; _tabs[i].ForeColor = (string?)_tabs[i].Tag == _activeType ? Color.White : Color.FromArgb(71, 84, 103); }
     }
@@ -215,10 +215,10 @@ internal sealed class ExpiryServicesPage : UserControl
             var button = Btn(label, false); button.Width = 108; button.Height = 36; button.Margin = new Padding(0, 0, 10, 0); button.Tag = value;
             // Switching type resets the stat filter and the page, because the old page number may
             // not exist for the new type.
-            button.Click += async (_, _) => { _activeType = value; _activeStat = "All"; _page = 1; D(); await LoadDataAsync(); };
+            button.Click += async (_, _) => { _activeType = value; _activeStat = "All"; _page = 1; HighlightActiveTab(); await LoadDataAsync(); };
             _tabs.Add(button); _typeTabs.Controls.Add(button);
         }
-        D();
+        HighlightActiveTab();
     }
     private Control BuildStats()
     {
