@@ -47,8 +47,8 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             var entriesTitle = new Panel { Dock = DockStyle.Top, Height = 34 };
             var entriesLabel = new Label { Text = "미수 항목", AutoSize = true, Location = new(0, 7), Font = new(Ui.FontName, 10, FontStyle.Bold), ForeColor = Color.FromArgb(55, 65, 81) };
             var entrySelectionCount = new Label { Text = "최종 경고 선택: 0건", AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right, Top = 9, ForeColor = Color.FromArgb(100, 116, 139) };
-            var selectAll = A("전체 선택", false, () => Task.CompletedTask); selectAll.Height = 28; selectAll.MinimumSize = new(56, 28); selectAll.Anchor = AnchorStyles.Top | AnchorStyles.Right; selectAll.Top = 1;
-            var invert = A("반전 선택", false, () => Task.CompletedTask); invert.Height = 28; invert.MinimumSize = new(56, 28); invert.Anchor = AnchorStyles.Top | AnchorStyles.Right; invert.Top = 1;
+            var selectAll = ActionButton("전체 선택", false, () => Task.CompletedTask); selectAll.Height = 28; selectAll.MinimumSize = new(56, 28); selectAll.Anchor = AnchorStyles.Top | AnchorStyles.Right; selectAll.Top = 1;
+            var invert = ActionButton("반전 선택", false, () => Task.CompletedTask); invert.Height = 28; invert.MinimumSize = new(56, 28); invert.Anchor = AnchorStyles.Top | AnchorStyles.Right; invert.Top = 1;
             // Lays the controls out leftward from the right edge. With width 600 and both buttons
             // 80 wide, invert sits at 520, selectAll at 434, and a 120-wide count label at 302.
             entriesTitle.Resize += (_, _) => { invert.Left = entriesTitle.ClientSize.Width - invert.Width; selectAll.Left = invert.Left - selectAll.Width - 6; entrySelectionCount.Left = selectAll.Left - entrySelectionCount.Width - 12; };
@@ -90,10 +90,10 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             // Sends only the cash and partner transaction ids above zero. A missing id converts to
             // 0 and is dropped, and if both are dropped no request is made. The selected customer
             // is then reloaded.
-            var finalWarning = A("최종 경고 설정", false, () => Task.CompletedTask); finalWarning.Click += async (_, _) => { if (activeStatement is null) return; var ids = new[] { ("cash", Convert.ToInt64(activeStatement.CashTransactionId)), ("partner", Convert.ToInt64(activeStatement.PartnerTransactionId)) }.Where(x => x.Item2 > 0).ToArray(); if (ids.Length == 0) return; await _api.UpdateReceivableFinalWarningsAsync(new ReceivableFinalWarningUpdateRequest { CustomerId = activeStatement.CustomerId, Entries = ids.Select(x => new ReceivableFinalWarningEntry { SourceTable = x.Item1, TransactionId = x.Item2, HasFinalWarning = true }).ToList() }); if (selectedCustomer is not null) await LoadCustomerAsync(selectedCustomer); };
+            var finalWarning = ActionButton("최종 경고 설정", false, () => Task.CompletedTask); finalWarning.Click += async (_, _) => { if (activeStatement is null) return; var ids = new[] { ("cash", Convert.ToInt64(activeStatement.CashTransactionId)), ("partner", Convert.ToInt64(activeStatement.PartnerTransactionId)) }.Where(x => x.Item2 > 0).ToArray(); if (ids.Length == 0) return; await _api.UpdateReceivableFinalWarningsAsync(new ReceivableFinalWarningUpdateRequest { CustomerId = activeStatement.CustomerId, Entries = ids.Select(x => new ReceivableFinalWarningEntry { SourceTable = x.Item1, TransactionId = x.Item2, HasFinalWarning = true }).ToList() }); if (selectedCustomer is not null) await LoadCustomerAsync(selectedCustomer); };
             // This opens the bill for the row the dialog was opened with, not the customer
             // selected on the left.
-            var refreshStatement = A("거래원장 갱신", false, () => ShowBillDetailAsync(target)); var addDeposit = RolePermissionUi.A(A("입금 등록", true, RegisterDepositAsync), _api.B("emailWrite")); var registerCard = RolePermissionUi.A(A("카드 입금 등록", true, RegisterCardDepositAsync), _api.CanManage("emailWrite")); var sendEmail = RolePermissionUi.A(A("알림 발송", false, SendNotificationAsync), _api.CanManage("emailWrite"));
+            var refreshStatement = ActionButton("거래원장 갱신", false, () => ShowBillDetailAsync(target)); var addDeposit = RolePermissionUi.A(ActionButton("입금 등록", true, RegisterDepositAsync), _api.B("emailWrite")); var registerCard = RolePermissionUi.A(ActionButton("카드 입금 등록", true, RegisterCardDepositAsync), _api.CanManage("emailWrite")); var sendEmail = RolePermissionUi.A(ActionButton("알림 발송", false, SendNotificationAsync), _api.CanManage("emailWrite"));
             actions.Controls.AddRange([finalWarning, refreshStatement, addDeposit, registerCard, sendEmail]);
             // The add order sets the vertical stacking of the docked panels. Reordering these
             // calls rearranges the layout.
@@ -140,8 +140,8 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             var top = new Panel { Dock = DockStyle.Top, Height = 62, Padding = new(20, 12, 20, 8), BackColor = Color.White };
             var title = new Label { Text = statement.CompanyName, AutoSize = true, Location = new(20, 15), Font = new(Ui.FontName, 15, FontStyle.Bold), ForeColor = Color.FromArgb(30, 41, 59) };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 285, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Color.White };
-            var pdf = A("PDF 생성 중", false, () => Task.CompletedTask);
-            var plus = A("＋ PDF 자동 보관", true, () => Task.CompletedTask);
+            var pdf = ActionButton("PDF 생성 중", false, () => Task.CompletedTask);
+            var plus = ActionButton("＋ PDF 자동 보관", true, () => Task.CompletedTask);
             buttons.Controls.AddRange([pdf, plus]);
             top.Controls.Add(buttons); top.Controls.Add(title);
             var footer = new Label { Text = $"합계 《{statement.TotalBalance:N0}", Dock = DockStyle.Bottom, Height = 54, TextAlign = ContentAlignment.MiddleRight, Padding = new(0, 0, 25, 0), BackColor = Color.FromArgb(248, 250, 252), ForeColor = Color.FromArgb(190, 55, 55), Font = new(Ui.FontName, 13, FontStyle.Bold) };

@@ -13,7 +13,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24, 20, 24, 16), ColumnCount = 2, RowCount = 9 };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-        var balance = A(latest);
+        var balance = Rem(latest);
         // Days overdue appear only when the due date parses, lies before today and the balance is
         // positive. A due date ten days ago gives "10天"; any other case gives "-".
         var overdueDays = DateOnly.TryParse(latest.DueDate, out var dueDate) && dueDate < DateOnly.FromDateTime(DateTime.Today) && latest.Balance > 0 ? (DateOnly.FromDateTime(DateTime.Today).DayNumber - dueDate.DayNumber) + "天" : "-";
@@ -39,7 +39,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         layout.Controls.Add(remarkLabel, 0, 8);
         layout.Controls.Add(remarks, 1, 8);
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft };
-        var save = RolePermissionUi.A(A("保存", true, async () =>
+        var save = RolePermissionUi.A(ActionButton("保存", true, async () =>
         {
             // Copy the edited text onto the reloaded record so the update carries every other
             // field as loaded.
@@ -47,7 +47,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             await _api.UpdateReceivableAsync(latest);
         }), _api.CanManage("finance:received:update"));
         // This button's own action does nothing; the Click handler below closes the dialog.
-        var close = A("关闭", false, () => Task.CompletedTask);
+        var close = ActionButton("关闭", false, () => Task.CompletedTask);
         close.Click += (_, _) => form.Close();
         bottom.Controls.Add(save);
         bottom.Controls.Add(close);

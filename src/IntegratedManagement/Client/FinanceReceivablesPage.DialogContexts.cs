@@ -165,7 +165,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
                         pdf.Enabled = args.IsSuccess;
                     }
                 };
-                view.NavigateToString(FinanceReceivablesPage.A(statement));
+                view.NavigateToString(FinanceReceivablesPage.BuildCustomerBillsHtml(statement));
             }
             catch (Exception exception)
             {
@@ -180,7 +180,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         {
             using SaveFileDialog saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "Excel 文件|*.xlsx";
-            saveFileDialog.FileName = FinanceReceivablesPage.A(statement.CompanyName) + "-往来账单.xlsx";
+            saveFileDialog.FileName = FinanceReceivablesPage.SafeFileName(statement.CompanyName) + "-往来账单.xlsx";
             if (saveFileDialog.ShowDialog(form) != DialogResult.OK)
             {
                 return;
@@ -219,7 +219,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         {
             using SaveFileDialog saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "PDF 文件|*.pdf";
-            saveFileDialog.FileName = FinanceReceivablesPage.A(statement.CompanyName) + "-往来账单.pdf";
+            saveFileDialog.FileName = FinanceReceivablesPage.SafeFileName(statement.CompanyName) + "-往来账单.pdf";
             if (saveFileDialog.ShowDialog(form) != DialogResult.OK)
             {
                 return;
@@ -395,7 +395,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             }
             if (text == "对应订单")
             {
-                e.Value = FinanceReceivablesPage.a(Convert.ToString(e.Value) ?? string.Empty);
+                e.Value = FinanceReceivablesPage.StatementStatusText(Convert.ToString(e.Value) ?? string.Empty);
             }
         }
 

@@ -24,8 +24,6 @@ internal sealed partial class FinanceReceivablesPage : UserControl
 
     private static Button Btn(string text, bool primary, Func<Task> action) => ActionButton(text, primary, action);
 
-    private static Button A(string text, bool primary, Func<Task> action) => ActionButton(text, primary, action);
-
     private static void Style(TextBox box, string placeholder, int width) => StyleTextBox(box, placeholder, width);
 
     private static void Style(ComboBox box, int width, params Option[] options) => StyleCombo(box, width, options);
@@ -37,14 +35,8 @@ internal sealed partial class FinanceReceivablesPage : UserControl
     /// <summary>What is still to be received: the row's balance.</summary>
     private static decimal Rem(ReceivableRow row) => row.Balance;
 
-    private static decimal A(ReceivableRow row) => Rem(row);
-
-    private static string A(ReceivableCustomerBills bills) => BuildCustomerBillsHtml(bills);
-
-    private static string A(string fileName) => SafeFileName(fileName);
-
     /// <summary>The status of a statement or entry as shown: the known statement states by their text, others as they are.</summary>
-    private static string a(string status) => status switch
+    private static string StatementStatusText(string status) => status switch
     {
         "pending" => MoneyTexts.StatementPending,
         "confirmed" => MoneyTexts.StatementConfirmed,
@@ -127,13 +119,13 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             }
             page._exportMenu.Tag = row;
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, FlowDirection = FlowDirection.LeftToRight };
-            var export = A(WebText.Export(), false, () => Task.CompletedTask);
+            var export = ActionButton(WebText.Export(), false, () => Task.CompletedTask);
             export.Click += (_, _) => page._exportMenu.Show(export, new Point(0, export.Height));
             actions.Controls.AddRange([
-                A(MoneyTexts.CreateStatement, true, statement.CreateStatementAsync),
-                A(MoneyTexts.ConfirmStatement, false, statement.ConfirmStatementAsync),
-                A(MoneyTexts.SettleStatement, false, statement.SettleStatementAsync),
-                A(MoneyTexts.ApplySettlement, false, statement.ApplySettlementsAsync),
+                ActionButton(MoneyTexts.CreateStatement, true, statement.CreateStatementAsync),
+                ActionButton(MoneyTexts.ConfirmStatement, false, statement.ConfirmStatementAsync),
+                ActionButton(MoneyTexts.SettleStatement, false, statement.SettleStatementAsync),
+                ActionButton(MoneyTexts.ApplySettlement, false, statement.ApplySettlementsAsync),
                 export]);
             var current = new Panel { Dock = DockStyle.Bottom, Height = 210 };
             statement.currentGrid.Dock = DockStyle.Fill;
@@ -166,8 +158,8 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             {
                 var statement = await api.GetReceivableCustomerBillsAsync(row.Id);
                 using var form = new Form { Text = statement.CompanyName, Size = new Size(1040, 700), StartPosition = FormStartPosition.CenterParent, BackColor = Color.White };
-                var excel = A(MoneyTexts.ExportExcel, false, () => Task.CompletedTask);
-                var pdf = A(MoneyTexts.ExportPdf, true, () => Task.CompletedTask);
+                var excel = ActionButton(MoneyTexts.ExportExcel, false, () => Task.CompletedTask);
+                var pdf = ActionButton(MoneyTexts.ExportPdf, true, () => Task.CompletedTask);
                 pdf.Enabled = false;
                 var preview = new StatementPreviewContext { form = form, statement = statement, pdf = pdf, view = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill } };
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42 };

@@ -185,8 +185,8 @@ sealed partial class FinanceReceivablesPage : UserControl
                 if (activeStatement == null)
                     return;
 
-                statusLine.Text = baa.dvb.BFj() + activeStatement.Statement.StatementNo + baa.dvb.IZ() + a(activeStatement.Statement.Status);
-                currentMeta.Text = baa.dvb.BFn() + activeStatement.Statement.StatementNo + baa.dvb.BFW() + a(activeStatement.Statement.Status);
+                statusLine.Text = baa.dvb.BFj() + activeStatement.Statement.StatementNo + baa.dvb.IZ() + StatementStatusText(activeStatement.Statement.Status);
+                currentMeta.Text = baa.dvb.BFn() + activeStatement.Statement.StatementNo + baa.dvb.BFW() + StatementStatusText(activeStatement.Statement.Status);
                 // Clearing DataSource first forces a full rebind.
                 currentGrid.DataSource = null;
                 currentGrid.DataSource = activeStatement.Entries;
