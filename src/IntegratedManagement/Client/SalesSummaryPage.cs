@@ -22,7 +22,7 @@ namespace IntegratedManagement.Client {
         /// after a search or a save.
         /// </summary>
         private readonly HashSet<long> _collapsedCosts = [];
-        private readonly TableLayoutPanel _stats = FinanceReportView.A(3, 105, 1);
+        private readonly TableLayoutPanel _stats = FinanceReportView.MetricGrid(3, 105, 1);
         private bool _binding;
         private SalesSummaryReport _report = new();
 
@@ -45,7 +45,7 @@ namespace IntegratedManagement.Client {
         }
 
         private void BuildLayout() {
-            var root = FinanceReportView.A();
+            var root = FinanceReportView.CreateStack();
             var filter = ReferenceUi.Flow(45);
             _year.DropDownStyle = ComboBoxStyle.DropDownList;
             _year.Width = 105;
@@ -66,21 +66,21 @@ namespace IntegratedManagement.Client {
             print.Click += (_, _) => ShowPrintPreview();
             openPayroll.Click += async (_, _) => { if (_openRoute is not null) await _openRoute.Invoke(R.S("e2ab46bc-ee31-4ef6-99dc-60ec739e06c7")); };
             openDispatch.Click += async (_, _) => { if (_openRoute is not null) await _openRoute.Invoke(R.S("44a98197-b6ea-4c7d-ab54-8e13b104fb76")); };
-            FinanceReportView.A(root, FinanceReportView.A(R.S("68e251c2-dcce-4ee4-a310-17e74073947d"), R.S("82905f9c-5d11-4c20-8b65-2cce9e64386e"), openDispatch, openPayroll, excel, print), 18);
-            FinanceReportView.A(root, _stats, 9);
+            FinanceReportView.AddRow(root, FinanceReportView.PageHeader(R.S("68e251c2-dcce-4ee4-a310-17e74073947d"), R.S("82905f9c-5d11-4c20-8b65-2cce9e64386e"), openDispatch, openPayroll, excel, print), 18);
+            FinanceReportView.AddRow(root, _stats, 9);
             RenderStats();
-            var period2 = FinanceReportView.A(R.S("016178ff-8ac9-4a07-8d7c-f868c359d398"), "", out TableLayoutPanel body, null);
+            var period2 = FinanceReportView.Section(R.S("016178ff-8ac9-4a07-8d7c-f868c359d398"), "", out TableLayoutPanel body, null);
             var period = ReferenceUi.Text("", 9f, false, FinanceReportView.Muted); period.Margin = new Padding(10, 8, 0, 0);
             // The filter bar label mirrors the period text with a prefix.
             _period.TextChanged += (_, _) => period.Text = $"{R.S("1d4ab5be-a04a-44b4-b43f-c0dd82e7d3e6")}{_period.Text}";
             filter.Controls.AddRange(new Control[] { CreateFilterLabel(R.S("1121b26c-5df9-49c3-9e88-ee368367eb85")), _year, CreateFilterLabel("월"), _month, search, reset, period });
-            FinanceReportView.A(body, filter, 0);
-            FinanceReportView.A(root, period2, 18);
-            FinanceReportView.A(root, CreateSection(R.S("fee7578b-7508-4baa-99ae-fab95f8179a6"), R.S("f577e8a2-5670-4ea0-8263-cf8004fab888"), _payroll), 18);
-            FinanceReportView.A(root, CreateSection(R.S("97587c40-d1f1-4c72-b98f-497137c82133"), R.S("b7574c3b-dafa-4bf0-81a8-9538353c892a"), _sales), 18);
-            FinanceReportView.A(root, CreateSection(R.S("4c1d0f56-ae2f-41b1-928f-8e9869160a49"), R.S("a3a38d9d-d21a-48ac-9c65-9ecf1b141b93"), _cost), 18);
-            FinanceReportView.A(root, CreateSection(R.S("21979b17-4f7c-4772-980b-5f37d0a6368f"), R.S("9f013ef6-bc57-40b6-883c-85cac517abe0"), _net), 18);
-            Controls.Add(FinanceReportView.A(root));
+            FinanceReportView.AddRow(body, filter, 0);
+            FinanceReportView.AddRow(root, period2, 18);
+            FinanceReportView.AddRow(root, CreateSection(R.S("fee7578b-7508-4baa-99ae-fab95f8179a6"), R.S("f577e8a2-5670-4ea0-8263-cf8004fab888"), _payroll), 18);
+            FinanceReportView.AddRow(root, CreateSection(R.S("97587c40-d1f1-4c72-b98f-497137c82133"), R.S("b7574c3b-dafa-4bf0-81a8-9538353c892a"), _sales), 18);
+            FinanceReportView.AddRow(root, CreateSection(R.S("4c1d0f56-ae2f-41b1-928f-8e9869160a49"), R.S("a3a38d9d-d21a-48ac-9c65-9ecf1b141b93"), _cost), 18);
+            FinanceReportView.AddRow(root, CreateSection(R.S("21979b17-4f7c-4772-980b-5f37d0a6368f"), R.S("9f013ef6-bc57-40b6-883c-85cac517abe0"), _net), 18);
+            Controls.Add(FinanceReportView.WrapPage(root));
         }
 
         private static Label CreateFilterLabel(string text) => new() {
@@ -93,9 +93,9 @@ namespace IntegratedManagement.Client {
         private Control CreateSection(string title, string subtitle, DataGridView grid) {
             var sectionPeriod = ReferenceUi.Text("", 9f, false, grid == _cost ? FinanceReportView.Orange : FinanceReportView.Green);
             _sectionPeriods.Add(sectionPeriod);
-            var panel = FinanceReportView.A(title, subtitle, out var body, sectionPeriod);
-            FinanceReportView.A(body, grid, 0);
-            FinanceReportView.a(grid);
+            var panel = FinanceReportView.Section(title, subtitle, out var body, sectionPeriod);
+            FinanceReportView.AddRow(body, grid, 0);
+            FinanceReportView.FitGridHeight(grid);
             return panel;
         }
 
@@ -103,14 +103,14 @@ namespace IntegratedManagement.Client {
             // The controls are copied to an array first because disposing a control removes it
             // from the collection being enumerated.
             foreach (var control in _stats.Controls.Cast<Control>().ToArray()) control.Dispose();
-            FinanceReportView.A(_stats, 0, R.S("aadfbc38-fc20-4f4f-819e-02ed87958cf7"), _profit.Text, _period.Text, FinanceReportView.Blue, R.S("9e01b1dd-ac18-43e2-9b73-e1e40063e26d"));
-            FinanceReportView.A(_stats, 1, R.S("1e8c5b53-8323-4b06-81f4-ac8e3629664c"), _people.Text, _period.Text, FinanceReportView.Purple, R.S("8dc755dd-ac42-47ed-9cde-05a8ec0a4363"));
-            FinanceReportView.A(_stats, 2, R.S("387740b8-72be-45ff-9926-fff7e587ce56"), _average.Text, _period.Text, FinanceReportView.Green, R.S("dc721362-a7cc-4a27-97b3-1d99aa0d29b3"));
+            FinanceReportView.AddMetric(_stats, 0, R.S("aadfbc38-fc20-4f4f-819e-02ed87958cf7"), _profit.Text, _period.Text, FinanceReportView.Blue, R.S("9e01b1dd-ac18-43e2-9b73-e1e40063e26d"));
+            FinanceReportView.AddMetric(_stats, 1, R.S("1e8c5b53-8323-4b06-81f4-ac8e3629664c"), _people.Text, _period.Text, FinanceReportView.Purple, R.S("8dc755dd-ac42-47ed-9cde-05a8ec0a4363"));
+            FinanceReportView.AddMetric(_stats, 2, R.S("387740b8-72be-45ff-9926-fff7e587ce56"), _average.Text, _period.Text, FinanceReportView.Green, R.S("dc721362-a7cc-4a27-97b3-1d99aa0d29b3"));
         }
 
         private static DataGridView CreateGrid() {
             var grid = new DataGridView();
-            FinanceReportView.A(grid);
+            FinanceReportView.StyleGrid(grid);
             grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
             grid.AutoGenerateColumns = true;
             grid.ReadOnly = false;
@@ -254,7 +254,7 @@ namespace IntegratedManagement.Client {
             grid.Columns[R.S("e5a6b487-7503-447a-9e44-538438557c83")]!.DefaultCellStyle.ForeColor = FinanceReportView.Blue;
             grid.Columns[R.S("e5a6b487-7503-447a-9e44-538438557c83")]!.DefaultCellStyle.Format = R.S("f76afcc4-5a95-46bb-8f05-d7af3b4452ad");
             grid.ClearSelection();
-            FinanceReportView.a(grid);
+            FinanceReportView.FitGridHeight(grid);
         }
 
         private void ExportCsv() {
