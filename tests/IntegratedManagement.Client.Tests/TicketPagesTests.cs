@@ -4,7 +4,7 @@ using static IntegratedManagement.Client.Tests.ArchiveUi;
 namespace IntegratedManagement.Client.Tests;
 
 /// <summary>
-/// The ticket pages (issue 7) against the stand-in: each page is made as the main window makes it,
+/// The ticket pages against the stand-in: each page is made as the main window makes it,
 /// on the one UI thread, and its dialogs are answered as a user would.
 /// </summary>
 [Collection("WinForms")]
