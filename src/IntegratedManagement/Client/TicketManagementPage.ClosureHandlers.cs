@@ -224,7 +224,7 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void PositionExpandButton(object sender, System.EventArgs e)
         {
-            ((Control)(object)expand).Location = new Point(((Control)owner.card).Width - ((Control)(object)expand).Width - 18, 76);
+            expand.Location = new Point(owner.card.Width - expand.Width - 18, 76);
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void ResizeProgress(object sender, System.EventArgs e)
         {
-            progress.Width = ((Control)owner.card).Width - 36;
+            progress.Width = owner.card.Width - 36;
         }
 
         /// <summary>
@@ -243,8 +243,8 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void LayoutConfirmActions()
         {
-            ((Control)(object)confirmActions).Width = Math.Min(320, Math.Max(0, ((Control)owner.card).ClientSize.Width - 36));
-            ((Control)(object)confirmActions).Left = ((Control)owner.card).ClientSize.Width - ((Control)(object)confirmActions).Width - 18;
+            confirmActions.Width = Math.Min(320, Math.Max(0, owner.card.ClientSize.Width - 36));
+            confirmActions.Left = owner.card.ClientSize.Width - confirmActions.Width - 18;
         }
 
         internal void OnCardResize(object sender, System.EventArgs e)
@@ -260,17 +260,17 @@ internal sealed partial class TicketManagementPage : UserControl
         internal void ToggleExpanded()
         {
             expanded = !expanded;
-            ((Control)(object)expand).Text = (expanded ? dvb.BDn() : dvb.BDh());
+            expand.Text = (expanded ? dvb.BDn() : dvb.BDh());
             progress.Visible = expanded;
-            ((Control)(object)result).Visible = expanded;
-            ((Control)(object)confirmActions).Top = (expanded ? 269 : 112);
-            ((Control)owner.card).Height = (expanded ? (hasActions ? 315 : 276) : (hasActions ? 158 : 108));
+            result.Visible = expanded;
+            confirmActions.Top = (expanded ? 269 : 112);
+            owner.card.Height = (expanded ? (hasActions ? 315 : 276) : (hasActions ? 158 : 108));
             // Copied to a local so the handler cannot change between the null check and the call.
             // Null means nobody listens.
             Action<int>? heightChanged = owner.heightChanged;
             if (heightChanged != null)
             {
-                heightChanged(((Control)owner.card).Height);
+                heightChanged(owner.card.Height);
             }
         }
 
@@ -416,8 +416,8 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void OnHeadingResize(object sender, System.EventArgs e)
         {
-            ((Control)(object)create).Location = new Point(((Control)(object)heading).ClientSize.Width - ((Control)(object)create).Width - 4, 8);
-            ((Control)(object)export).Location = new Point(((Control)(object)create).Left - ((Control)(object)export).Width - 10, 8);
+            create.Location = new Point(heading.ClientSize.Width - create.Width - 4, 8);
+            export.Location = new Point(create.Left - export.Width - 10, 8);
         }
 
         /// <summary>
@@ -426,8 +426,8 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void OnListViewResize(object sender, System.EventArgs e)
         {
-            ((Control)(object)heading).Height = ((((Control)page._listView).Height >= 650) ? 76 : 64);
-            ((Control)(object)stats).Height = ((((Control)page._listView).Height >= 650) ? 132 : 122);
+            heading.Height = ((page._listView.Height >= 650) ? 76 : 64);
+            stats.Height = ((page._listView.Height >= 650) ? 132 : 122);
         }
     }
 
@@ -450,20 +450,19 @@ internal sealed partial class TicketManagementPage : UserControl
             // through unchanged.
             if (grid.Columns[e.ColumnIndex].DataPropertyName == dvb.Ka())
             {
-                string? text = ((ConvertEventArgs)(object)e).Value as string;
+                string? text = e.Value as string;
                 if (text != null)
                 {
-                    DataGridViewCellFormattingEventArgs args = e;
-                    ((ConvertEventArgs)(object)args).Value = ((!(text == dvb.Yc())) ? TranslateCode(text) : dvb.Ww());
+                    e.Value = ((!(text == dvb.Yc())) ? TranslateCode(text) : dvb.Ww());
                 }
             }
             // This check runs for every column. A value already turned into a string above is no
             // longer a DateTime.
-            object value = ((ConvertEventArgs)(object)e).Value;
+            object value = e.Value;
             if (value is System.DateTime)
             {
                 System.DateTime dateTime = (System.DateTime)value;
-                ((ConvertEventArgs)(object)e).Value = dateTime.ToString(dvb.alo());
+                e.Value = dateTime.ToString(dvb.alo());
             }
         }
     }
@@ -495,7 +494,7 @@ internal sealed partial class TicketManagementPage : UserControl
             {
                 using (SolidBrush solidBrush = new SolidBrush(colors[index]))
                 {
-                    e.Graphics.FillRectangle(solidBrush, 14, ((Control)card).Height - 2, Math.Max(0, ((Control)card).Width - 28), 2);
+                    e.Graphics.FillRectangle(solidBrush, 14, card.Height - 2, Math.Max(0, card.Width - 28), 2);
                 }
             }
         }
@@ -553,7 +552,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // passes through unchanged and must be valid for _statusGroup. The combo
                         // and a() get the same mapped value.
                         int statusIndex = ((current.index == 4) ? 1 : current.index);
-                        ((ListControl)current.page._statusGroup).SelectedIndex = statusIndex;
+                        current.page._statusGroup.SelectedIndex = statusIndex;
                         current.page.SetGroupSelection(statusIndex);
                         // The page is reset before G runs, so the reload starts from the first
                         // page.
@@ -616,7 +615,7 @@ internal sealed partial class TicketManagementPage : UserControl
                         // Same mapping as the card click: index 4 becomes 1, and both the combo
                         // and a() receive the mapped value.
                         int statusIndex = ((current.index == 4) ? 1 : current.index);
-                        ((ListControl)current.page._statusGroup).SelectedIndex = statusIndex;
+                        current.page._statusGroup.SelectedIndex = statusIndex;
                         current.page.SetGroupSelection(statusIndex);
                         current.page._page = 1;
                         awaiter = current.page.LoadTicketsAsync().GetAwaiter();
@@ -706,7 +705,7 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void LayoutDates()
         {
-            ((Control)(object)dates).Size = new Size(page._startDate.Width + ((Control)(object)separator).Width + ((Control)(object)separator).Margin.Horizontal + page._endDate.Width, InputFieldHeight.Pixels(dates));
+            dates.Size = new Size(page._startDate.Width + separator.Width + separator.Margin.Horizontal + page._endDate.Width, InputFieldHeight.Pixels(dates));
         }
 
         internal void OnStartDateResize(object sender, System.EventArgs e)
@@ -726,10 +725,10 @@ internal sealed partial class TicketManagementPage : UserControl
         internal void OnSwitchView(object sender, System.EventArgs e)
         {
             page._tableView = !page._tableView;
-            ((Control)(object)page._grid).Visible = page._tableView;
-            ((Control)(object)page._cards).Visible = !page._tableView;
-            ((Control)(object)page._categoryGrid).Visible = false;
-            ((Control)(object)switchView).Text = (page._tableView ? dvb.aLi() : dvb.agN());
+            page._grid.Visible = page._tableView;
+            page._cards.Visible = !page._tableView;
+            page._categoryGrid.Visible = false;
+            switchView.Text = (page._tableView ? dvb.aLi() : dvb.agN());
             page.SizeListView();
         }
 
@@ -747,12 +746,12 @@ internal sealed partial class TicketManagementPage : UserControl
 
         internal void OnCategoryEnter(object sender, System.EventArgs e)
         {
-            ((Control)(object)page._categoryMode).Visible = true;
+            page._categoryMode.Visible = true;
         }
 
         internal void OnCategoryLeave(object sender, System.EventArgs e)
         {
-            ((Control)(object)page._categoryMode).Visible = false;
+            page._categoryMode.Visible = false;
         }
 
         /// <summary>
@@ -761,8 +760,8 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void LayoutFields()
         {
-            ((Control)(object)fields).Height = ReferenceUi.WrappedFlowHeight(fields, InputFieldHeight.Pixels(fields) + 8);
-            ((Control)(object)filters).Height = ((Control)(object)fields).Height + ((Control)(object)tabs).Height + ((Control)(object)filters).Padding.Vertical;
+            fields.Height = ReferenceUi.WrappedFlowHeight(fields, InputFieldHeight.Pixels(fields) + 8);
+            filters.Height = fields.Height + tabs.Height + filters.Padding.Vertical;
         }
 
         [CompilerGenerated]
@@ -847,12 +846,12 @@ internal sealed partial class TicketManagementPage : UserControl
                         // Every list goes back to its first entry and both dates are unchecked
                         // before a(0) and the reload. a(0) matches the status group reset to 0.
                         current.page._keyword.Clear();
-                        ((ListControl)current.page._handlerFilter).SelectedIndex = 0;
-                        ((ListControl)current.page._creatorFilter).SelectedIndex = 0;
-                        ((ListControl)current.page._status).SelectedIndex = 0;
-                        ((ListControl)current.page._statusGroup).SelectedIndex = 0;
-                        ((ListControl)current.page._ticketTypeFilter).SelectedIndex = 0;
-                        ((ListControl)current.page._sort).SelectedIndex = 0;
+                        current.page._handlerFilter.SelectedIndex = 0;
+                        current.page._creatorFilter.SelectedIndex = 0;
+                        current.page._status.SelectedIndex = 0;
+                        current.page._statusGroup.SelectedIndex = 0;
+                        current.page._ticketTypeFilter.SelectedIndex = 0;
+                        current.page._sort.SelectedIndex = 0;
                         current.page._startDate.Checked = false;
                         current.page._endDate.Checked = false;
                         current.page.SetGroupSelection(0);
@@ -912,9 +911,9 @@ internal sealed partial class TicketManagementPage : UserControl
                     TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        ((Control)(object)current.page._grid).Visible = false;
-                        ((Control)(object)current.page._cards).Visible = false;
-                        ((Control)(object)current.page._categoryGrid).Visible = true;
+                        current.page._grid.Visible = false;
+                        current.page._cards.Visible = false;
+                        current.page._categoryGrid.Visible = true;
                         // The views are switched before d is awaited, so the category grid shows
                         // during loading. If d throws, M is skipped.
                         awaiter = current.page.LoadDataAsync().GetAwaiter();
@@ -997,7 +996,7 @@ internal sealed partial class TicketManagementPage : UserControl
                     TaskAwaiter awaiter;
                     if (currentState != 0)
                     {
-                        ((ListControl)current.page._statusGroup).SelectedIndex = current.index;
+                        current.page._statusGroup.SelectedIndex = current.index;
                         // A tab index is used as is, without the 4-to-1 mapping the status cards
                         // apply.
                         current.page.SetGroupSelection(current.index);
@@ -1060,7 +1059,7 @@ internal sealed partial class TicketManagementPage : UserControl
             using SolidBrush brush = new SolidBrush(System.Drawing.Color.FromArgb(88, 126, 244));
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             e.Graphics.FillEllipse(brush, 0, 0, 53, 53);
-            TextRenderer.DrawText(e.Graphics, ((Control)(object)avatar).Text, ((Control)(object)avatar).Font, ((Control)(object)avatar).ClientRectangle, System.Drawing.Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(e.Graphics, avatar.Text, avatar.Font, avatar.ClientRectangle, System.Drawing.Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
         /// <summary>
@@ -1069,11 +1068,11 @@ internal sealed partial class TicketManagementPage : UserControl
         /// </summary>
         internal void RoundCategory()
         {
-            using GraphicsPath graphicsPath = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, ((Control)(object)category).Width, ((Control)(object)category).Height), ((Control)category).Height / 2);
+            using GraphicsPath graphicsPath = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, category.Width, category.Height), category.Height / 2);
             // The old region is held so it can be disposed only after the new one is assigned. It
             // is null on the first call.
-            Region region = ((Control)category).Region;
-            ((Control)(object)category).Region = new Region(graphicsPath);
+            Region region = category.Region;
+            category.Region = new Region(graphicsPath);
             if (region != null)
             {
                 region.Dispose();
