@@ -20,13 +20,13 @@ internal sealed partial class TicketManagementPage : UserControl
         try
         {
             var response = await this._api.GetTicketHandlingSummaryAsync();
-            this.ApplyHandlingSummary(response, (string)null);
+            this.ApplyHandlingSummary(response, null);
         }
         catch (System.Exception)
         {
             if (!this.IsDisposed)
             {
-                this.ApplyHandlingSummary((TicketHandlingSummary)null, baa.dvb.BdB());
+                this.ApplyHandlingSummary(null, baa.dvb.BdB());
             }
         }
     }
