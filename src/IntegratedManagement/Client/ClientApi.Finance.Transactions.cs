@@ -112,7 +112,7 @@ internal sealed partial class ClientApi
                     using var doc = JsonDocument.Parse(raw);
                     code = doc.RootElement.TryGetProperty("code", out var c) ? c.GetInt32() : 0;
                     msg = doc.RootElement.TryGetProperty("msg", out var m) ? m.GetString() ?? "" : "";
-                    if (code == 200) { var w = JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return V12.FinanceRaw.Page(data.Select(V12.FinanceRaw.ToModel).ToList(), total2, page, limit); }
+                    if (code == SuccessCode) { var w = JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return V12.FinanceRaw.Page(data.Select(V12.FinanceRaw.ToModel).ToList(), total2, page, limit); }
                 }
             }
         }
@@ -124,7 +124,7 @@ internal sealed partial class ClientApi
         var result = await ExecuteRequestWithRetryAsync((timeout, currentToken) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceCanDeletePath(), currentToken), timeout, currentToken), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!result.IsSuccess || result.Response is null) return false;
         using var response = result.Response; string raw = await response.Content.ReadAsStringAsync().ConfigureAwait(false); using var doc = JsonDocument.Parse(raw);
-        if (doc.RootElement.TryGetProperty("code", out var c) && c.GetInt32() == 200 && doc.RootElement.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.True) return true;
+        if (doc.RootElement.TryGetProperty("code", out var c) && c.GetInt32() == SuccessCode && doc.RootElement.TryGetProperty("data", out var d) && d.ValueKind == JsonValueKind.True) return true;
         return false;
     }
 }
