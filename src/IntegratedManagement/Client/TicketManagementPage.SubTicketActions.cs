@@ -41,9 +41,9 @@ internal sealed partial class TicketManagementPage : UserControl
         var text = string.Empty;
         if (sub is null) return;
 
-        var completionValues = (Dictionary<string, string>?)null;
+        Dictionary<string, string>? completionValues = null;
         var completionFiles = new List<string>();
-        var trademarkItems = (List<TicketTrademarkItem>?)null;
+        List<TicketTrademarkItem>? trademarkItems = null;
         // Only this status collects completion data. Other statuses send empty text, null values
         // and no files.
         if (status == baa.dvb.dJ())
