@@ -280,9 +280,9 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
             Assert.Equal(["2026-04-05", "HT-2026-011", "2026-04-05", "2026-04-06", "转账"], new[] { ("_orderGrid", "创建时间"), ("_contractGrid", "合同编号"), ("_contractGrid", "签约日期"), ("_paymentGrid", "创建时间"), ("_paymentGrid", "缴费方式") }
                 .Select(cell => Convert.ToString(Ui.Field<DataGridView>(detail, cell.Item1).Rows[0].Cells.Cast<DataGridViewCell>().Single(shown => shown.OwningColumn.HeaderText == cell.Item2).FormattedValue)));
 
-            detail.A.Text = "  电话确认下月报价  ";
+            detail.FollowContent.Text = "  电话确认下月报价  ";
             await Ui.ClickAsync(detail, "记录跟进", async () => (await api.GetCustomerFollowsAsync(11)).Any(follow => follow.Content == "电话确认下月报价"));
-            await Ui.Until(() => detail.A.Text == "" && Ui.Find<Label>(detail, label => label.Text == "电话确认下月报价") is not null);
+            await Ui.Until(() => detail.FollowContent.Text == "" && Ui.Find<Label>(detail, label => label.Text == "电话确认下月报价") is not null);
 
             Ui.Answer<Form>(form => form.Text == "建立跟进计划", form =>
             {
@@ -323,7 +323,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
                 Assert.DoesNotContain(table.Parent.Controls.Cast<Control>(), other => other != table && other.RectangleToScreen(other.ClientRectangle).IntersectsWith(shown));
             });
 
-            detail.A.Text = "确认开票信息";
+            detail.FollowContent.Text = "确认开票信息";
             await Ui.ClickAsync(detail, "记录跟进", () => Ui.Field<DataGridView>(detail, "_followGrid").DataSource is IEnumerable<CustomerFollow> follows && follows.Any(follow => follow.Content == "确认开票信息" && follow.OperatorName == "管理员"));
         });
     });

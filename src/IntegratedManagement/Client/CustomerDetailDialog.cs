@@ -1028,5 +1028,5 @@ internal sealed class CustomerDetailDialog : Form
     };
 
     /// <summary>The quick-follow box, for the list page to focus or prefill.</summary>
-    internal TextBox A => _followContent;
+    internal TextBox FollowContent => _followContent;
 }

@@ -404,7 +404,7 @@ internal sealed partial class CustomerListPage : UserControl
                         using var ownedDialog = dialog;
                         // The Shown handler is async, so the 120 ms wait before focusing does not
                         // hold up ShowDialog.
-                        dialog.Shown += async (_, _) => { await Task.Delay(120); dialog.A.Select(); };
+                        dialog.Shown += async (_, _) => { await Task.Delay(120); dialog.FollowContent.Select(); };
                         if (dialog.ShowDialog(this) == DialogResult.OK)
                         {
                             // The audit entry is written only for an OK result, before the list
@@ -423,7 +423,7 @@ internal sealed partial class CustomerListPage : UserControl
                     else if (e.ColumnIndex == 2)
                     {
                         using var popup = CreateDetailDialog(customer.Id);
-                        popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.A.Text = CS74.s9e(); };
+                        popup.Shown += async(_,_)=>{ await Task.Delay(120); popup.FollowContent.Text = CS74.s9e(); };
                         // After each OK from the loop's detail dialog, the popup is shown modally
                         // when not already visible, and a claim starts only when it returns OK.
                         await LoadDataAsync(() => !popup.Visible && popup.ShowDialog(this) == DialogResult.OK ? this.ClaimCustomerAsync() : Task.CompletedTask);
