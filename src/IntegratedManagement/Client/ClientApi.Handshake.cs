@@ -92,7 +92,7 @@ internal sealed partial class ClientApi : IDisposable
                 var identity = Convert.ToHexString(SHA256.HashData(cert.RawData)).ToLowerInvariant();
                 return identity == trusted.TlsSha256 && cert.Verify();
             };
-            _secureHandler = new SecureClientHandler(handler, LearnLease, id => ezw?.Invoke(id),
+            _secureHandler = new SecureClientHandler(handler, LearnLease, id => _securityFailed?.Invoke(id),
                 secure, path);
             var http = new HttpClient(_secureHandler) { BaseAddress = secure, Timeout = TimeSpan.FromSeconds(30) };
             http.DefaultRequestHeaders.Add(WorkflowProtocol.gH(), WorkflowProtocol.gh());

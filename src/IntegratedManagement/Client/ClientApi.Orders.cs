@@ -12,7 +12,7 @@ internal sealed partial class ClientApi
     public async Task ApproveOrderAsync(long id, string comment, bool approve = true, CancellationToken token = default)
     {
         await EnsureLoginAsync(baa.dvb.Ia()).ConfigureAwait(false);
-        await A<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ic()}") { Content = JsonContent.Create(new { approve, comment }) },
+        await SendRestAsync<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ic()}") { Content = JsonContent.Create(new { approve, comment }) },
             token).ConfigureAwait(false);
     }
 

@@ -29,7 +29,7 @@ namespace IntegratedManagement.Client
             var content = new MultipartFormDataContent();
             var data = new ByteArrayContent(File.ReadAllBytes(file.FullName));
             content.Add(data, "file", file.Name);
-            var result = await A<InventoryAttachment>(
+            var result = await SendRestAsync<InventoryAttachment>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.Qf(image)) { Content = content }, default,
                     fromOrders)
                 .ConfigureAwait(false);
@@ -82,13 +82,13 @@ namespace IntegratedManagement.Client
         internal async Task<T> GetAsync<T>(string path, CancellationToken token = default, bool fromOrders = false)
         {
             await EnsureLoginAsync(path).ConfigureAwait(false);
-            return await A<T>(new HttpRequestMessage(HttpMethod.Get, path), token, fromOrders).ConfigureAwait(false);
+            return await SendRestAsync<T>(new HttpRequestMessage(HttpMethod.Get, path), token, fromOrders).ConfigureAwait(false);
         }
 
         private async Task<T> PutAsync<T>(string path, object value, bool fromOrders = false)
         {
             await EnsureLoginAsync(path).ConfigureAwait(false);
-            return await A<T>(new HttpRequestMessage(HttpMethod.Put, path) { Content = JsonContent.Create(value) }, default,
+            return await SendRestAsync<T>(new HttpRequestMessage(HttpMethod.Put, path) { Content = JsonContent.Create(value) }, default,
                 fromOrders).ConfigureAwait(false);
         }
 
@@ -183,7 +183,7 @@ namespace IntegratedManagement.Client
             if (!info.Exists) throw new FileNotFoundException("文件不存在", info.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(info.FullName)), "file", info.Name);
-            var ret = await A<OrderImportResult>(
+            var ret = await SendRestAsync<OrderImportResult>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.Ij()) { Content = content },
                     Temp.CancellationTokenSource.Token)
                 .ConfigureAwait(false);
@@ -209,7 +209,7 @@ namespace IntegratedManagement.Client
             if (!info.Exists) throw new FileNotFoundException("文件不存在", info.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(info.FullName)), "file", info.Name);
-            await A<object>(
+            await SendRestAsync<object>(
                     new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.IO()}{id}{baa.dvb.IP()}") { Content = content },
                     Temp.CancellationTokenSource.Token)
                 .ConfigureAwait(false);
@@ -281,27 +281,27 @@ namespace IntegratedManagement.Client
         public async Task ApproveOrderAsync(long id, CancellationToken token = default)
         {
             await EnsureLoginAsync(baa.dvb.Ia()).ConfigureAwait(false);
-            await A<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ic()}"), token).ConfigureAwait(false);
+            await SendRestAsync<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ic()}"), token).ConfigureAwait(false);
         }
 
         public async Task CreateOrderAsync(OrderWriteInputClient input, CancellationToken token = default)
         {
             await EnsureLoginAsync(baa.dvb.Ia()).ConfigureAwait(false);
-            await A<object>(new HttpRequestMessage(HttpMethod.Post, baa.dvb.Id()) { Content = JsonContent.Create(input) },
+            await SendRestAsync<object>(new HttpRequestMessage(HttpMethod.Post, baa.dvb.Id()) { Content = JsonContent.Create(input) },
                 token).ConfigureAwait(false);
         }
 
         public async Task UpdateOrderAsync(long id, OrderWriteInputClient input, CancellationToken token = default)
         {
             await EnsureLoginAsync(baa.dvb.Ia()).ConfigureAwait(false);
-            await A<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ie()}") { Content = JsonContent.Create(input) },
+            await SendRestAsync<object>(new HttpRequestMessage(HttpMethod.Put, $"{baa.dvb.Ib()}{id}{baa.dvb.Ie()}") { Content = JsonContent.Create(input) },
                 token).ConfigureAwait(false);
         }
 
         public async Task DeleteOrderAsync(long id, CancellationToken token = default)
         {
             await EnsureLoginAsync(baa.dvb.Ia()).ConfigureAwait(false);
-            await A<object>(new HttpRequestMessage(HttpMethod.Delete, $"{baa.dvb.Ib()}{id}"), token).ConfigureAwait(false);
+            await SendRestAsync<object>(new HttpRequestMessage(HttpMethod.Delete, $"{baa.dvb.Ib()}{id}"), token).ConfigureAwait(false);
         }
 
         public async Task<PersonalProfile> GetProfileAsync()
@@ -319,7 +319,7 @@ namespace IntegratedManagement.Client
             if (!file.Exists) throw new FileNotFoundException("头像文件不存在", file.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(file.FullName)), "file", file.Name);
-            return await A<PersonalProfile>(
+            return await SendRestAsync<PersonalProfile>(
                 new HttpRequestMessage(HttpMethod.Post, baa.dvb.RW()) { Content = content }).ConfigureAwait(false) ?? throw new Exception(baa.dvb.Ih());
         }
 
@@ -342,7 +342,7 @@ namespace IntegratedManagement.Client
         internal async Task SendJsonAsync<T>(HttpMethod method, string path, T value)
         {
             await EnsureLoginAsync(path).ConfigureAwait(false);
-            await A<object>(new HttpRequestMessage(method, path) { Content = JsonContent.Create(value) });
+            await SendRestAsync<object>(new HttpRequestMessage(method, path) { Content = JsonContent.Create(value) });
         }
 
         public async Task<ReportConfiguration> GetReportConfigurationAsync(CancellationToken token = default)
@@ -358,21 +358,21 @@ namespace IntegratedManagement.Client
             // A null id creates the category with POST; otherwise the existing one is updated with
             // PUT.
             if (id == null)
-                await A<object>(HttpMethod.Post, baa.dvb.eI(), input, default, token).ConfigureAwait(false);
+                await SendRestAsync<object>(HttpMethod.Post, baa.dvb.eI(), input, default, token).ConfigureAwait(false);
             else
-                await A<object>(HttpMethod.Put, $"{baa.dvb.eJ()}{id}", input, default, token).ConfigureAwait(false);
+                await SendRestAsync<object>(HttpMethod.Put, $"{baa.dvb.eJ()}{id}", input, default, token).ConfigureAwait(false);
         }
 
         public async Task DeleteReportCategoryAsync(long id, CancellationToken token = default)
         {
-            await A<object>(HttpMethod.Delete, $"{baa.dvb.eK()}{id}", new { }, default, token).ConfigureAwait(false);
+            await SendRestAsync<object>(HttpMethod.Delete, $"{baa.dvb.eK()}{id}", new { }, default, token).ConfigureAwait(false);
         }
 
         public async Task UpdateReportCellAsync(long id, string key, string value, CancellationToken token = default,
             long? employeeId = null)
         {
             // Unlike the other report calls, this one passes true as the last argument.
-            await A<object>(HttpMethod.Put, $"{baa.dvb.eL()}{id}",
+            await SendRestAsync<object>(HttpMethod.Put, $"{baa.dvb.eL()}{id}",
                     new { employeeId, key, value }, default, token, true)
                 .ConfigureAwait(false);
         }
@@ -453,7 +453,7 @@ namespace IntegratedManagement.Client
         public async Task SaveArchiveTicketMappingsAsync(long categoryId, IReadOnlyList<long> ticketTypeIds,
             CancellationToken token = default)
         {
-            await A<object?>(HttpMethod.Put, baa.dvb.eV(), new { categoryId, ticketTypeIds }, default, token)
+            await SendRestAsync<object?>(HttpMethod.Put, baa.dvb.eV(), new { categoryId, ticketTypeIds }, default, token)
                 .ConfigureAwait(false);
         }
 
@@ -464,7 +464,7 @@ namespace IntegratedManagement.Client
             // Create and update send the same body. Null lists go out as empty arrays, so the
             // request always carries both arrays.
             if (id == null)
-                await A<object?>(
+                await SendRestAsync<object?>(
                     HttpMethod.Post,
                     baa.dvb.eY(),
                     new
@@ -478,7 +478,7 @@ namespace IntegratedManagement.Client
                     default,
                     token).ConfigureAwait(false);
             else
-                await A<object?>(
+                await SendRestAsync<object?>(
                     HttpMethod.Put,
                     $"{baa.dvb.eZ()}{id}",
                     new
@@ -495,7 +495,7 @@ namespace IntegratedManagement.Client
 
         public async Task DeleteArchiveCategoryAsync(long id, CancellationToken token = default)
         {
-            await A<object?>(HttpMethod.Delete, $"{baa.dvb.eZ()}{id}", new { }, default, token).ConfigureAwait(false);
+            await SendRestAsync<object?>(HttpMethod.Delete, $"{baa.dvb.eZ()}{id}", new { }, default, token).ConfigureAwait(false);
         }
 
         public async Task<ArchivePage> GetArchivesAsync(
@@ -535,7 +535,7 @@ namespace IntegratedManagement.Client
             if (!file.Exists) throw new FileNotFoundException("文件不存在", file.FullName);
             var content = new MultipartFormDataContent();
             content.Add(new ByteArrayContent(File.ReadAllBytes(file.FullName)), "file", file.Name);
-            var result = await A<JsonElement>(
+            var result = await SendRestAsync<JsonElement>(
                     new HttpRequestMessage(HttpMethod.Post, baa.dvb.fr()) { Content = content }, CancellationToken.None,
                     true)
                 .ConfigureAwait(false);
@@ -549,7 +549,7 @@ namespace IntegratedManagement.Client
         public async Task<Guid> StartArchiveTrademarkImportAsync(string keyword, int searchType)
         {
             // The keyword is URL-escaped before it is placed in the query.
-            var result = await A<JsonElement>(new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.fr()}{baa.dvb.ft()}{Uri.EscapeDataString(keyword)}&{baa.dvb.Iz(nameof(searchType), $"{searchType}")}"), CancellationToken.None).ConfigureAwait(false);
+            var result = await SendRestAsync<JsonElement>(new HttpRequestMessage(HttpMethod.Post, $"{baa.dvb.fr()}{baa.dvb.ft()}{Uri.EscapeDataString(keyword)}&{baa.dvb.Iz(nameof(searchType), $"{searchType}")}"), CancellationToken.None).ConfigureAwait(false);
             // Here a missing or unparseable job id does not throw; a default Guid comes back
             // instead.
             return result.TryGetProperty(baa.dvb.Ua(), out var value) && value.TryGetGuid(out var jobId) ? jobId : new Guid();

@@ -15,7 +15,7 @@ internal sealed partial class ClientApi
     /// <summary>The one endpoint of the desktop SQL channel.</summary>
     internal const string SqlChannelPath = "/api/desktop/sql";
 
-    private Action<string> ezw;
+    private Action<string> _securityFailed;
     private RuntimeLease _lease;
 
     // ---- desktop SQL channel ----
@@ -48,7 +48,7 @@ internal sealed partial class ClientApi
     /// does not name an api route) is sent under the inventory area, or the order-sale area when
     /// fromOrders is set.
     /// </summary>
-    internal async Task<T> A<T>(HttpRequestMessage request, CancellationToken token = default, bool fromOrders = false)
+    internal async Task<T> SendRestAsync<T>(HttpRequestMessage request, CancellationToken token = default, bool fromOrders = false)
     {
         using (request)
         {
@@ -59,18 +59,15 @@ internal sealed partial class ClientApi
     }
 
     /// <summary>Sends body as JSON with the given method; the answer only has to succeed.</summary>
-    internal async Task A<T>(HttpMethod method, string path, T body = default, bool fromOrders = false, CancellationToken token = default, bool ensureLogin = false)
+    internal async Task SendRestAsync<T>(HttpMethod method, string path, T body = default, bool fromOrders = false, CancellationToken token = default, bool ensureLogin = false)
     {
         if (ensureLogin)
             await EnsureLoginAsync(path);
         var request = new HttpRequestMessage(method, path);
         if (body is not null)
             request.Content = JsonContent.Create(body, options: _json);
-        await A<JsonElement>(request, token, fromOrders);
+        await SendRestAsync<JsonElement>(request, token, fromOrders);
     }
-
-    /// <summary>Reads the data of a GET.</summary>
-    internal Task<T> D<T>(string path, CancellationToken token = default) => GetAsync<T>(path, token);
 
     private static string Route(string path, bool fromOrders) =>
         path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) || path.StartsWith("api/", StringComparison.OrdinalIgnoreCase) || Uri.IsWellFormedUriString(path, UriKind.Absolute)
@@ -92,27 +89,27 @@ internal sealed partial class ClientApi
     }
 
     public Task PutAsync(string path, object value, CancellationToken token = default) =>
-        A(HttpMethod.Put, path, value, false, token, true);
+        SendRestAsync(HttpMethod.Put, path, value, false, token, true);
 
     public Task PostAsync(string path, object value, CancellationToken token = default) =>
-        A(HttpMethod.Post, path, value, false, token, true);
+        SendRestAsync(HttpMethod.Post, path, value, false, token, true);
 
     public async Task<T> PostAsync<T>(string path, object value, CancellationToken token)
     {
         await EnsureLoginAsync(path);
-        return await A<T>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(value, options: _json) }, token);
+        return await SendRestAsync<T>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(value, options: _json) }, token);
     }
 
     public async Task<TResponse> PostAsync<TRequest, TResponse>(string path, TRequest body) =>
-        await A<TResponse>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body, options: _json) });
+        await SendRestAsync<TResponse>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body, options: _json) });
 
     public Task DeleteAsync(string path, CancellationToken token) =>
-        A<object>(HttpMethod.Delete, path, null, false, token, true);
+        SendRestAsync<object>(HttpMethod.Delete, path, null, false, token, true);
 
     internal async Task<T> SendJsonAsync<T>(HttpMethod method, string path, object value, CancellationToken token)
     {
         await EnsureLoginAsync(path);
-        return await A<T>(new HttpRequestMessage(method, path) { Content = JsonContent.Create(value, options: _json) }, token);
+        return await SendRestAsync<T>(new HttpRequestMessage(method, path) { Content = JsonContent.Create(value, options: _json) }, token);
     }
 
     /// <summary>
@@ -136,7 +133,7 @@ internal sealed partial class ClientApi
     /// <summary>Starts a server job and returns its id.</summary>
     private async Task<Guid> SendJobAsync(string path, object value = null, CancellationToken token = default, string missing = null)
     {
-        var result = await A<JsonElement>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(value ?? new { }, options: _json) }, token);
+        var result = await SendRestAsync<JsonElement>(new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(value ?? new { }, options: _json) }, token);
         return result.ValueKind == JsonValueKind.Object && result.TryGetProperty(baa.dvb.Ua(), out var id) && id.TryGetGuid(out var jobId)
             ? jobId
             : throw new InvalidOperationException(missing ?? baa.dvb.fs());

@@ -185,8 +185,8 @@ internal sealed partial class ClientApi : IDisposable
 
     internal event Action<string> SecurityFailed
     {
-        add => ezw += value;
-        remove => ezw -= value;
+        add => _securityFailed += value;
+        remove => _securityFailed -= value;
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ internal sealed partial class PayrollPage : SalaryPage
     private async Task ReloadAsync()
     {
         var period = Period(_month.Value);
-        var data = await Api.D<SalaryWorkspace.PayrollPageData>(baa.dvb.BGs() + period);
+        var data = await Api.GetAsync<SalaryWorkspace.PayrollPageData>(baa.dvb.BGs() + period);
         if (IsDisposed)
             return;
         // The month may have changed while the request was awaited. The page then loads the
@@ -195,7 +195,7 @@ internal sealed partial class PayrollPage : SalaryPage
             return;
         if (!Confirm($"{baa.dvb.BGV()}{rows.Count}{baa.dvb.BGv()}", baa.dvb.BGW()))
             return;
-        await Api.A(HttpMethod.Put, baa.dvb.BGw(), new SalaryWorkspace.PayrollSave(_data.Month, rows));
+        await Api.SendRestAsync(HttpMethod.Put, baa.dvb.BGw(), new SalaryWorkspace.PayrollSave(_data.Month, rows));
         await ReloadAsync();
     }
 
@@ -273,7 +273,7 @@ internal sealed partial class PayrollPage : SalaryPage
                 Note = note.Text
             };
             // A single edit goes through the same endpoint as the batch save, as a one-row list.
-            await Api.A(HttpMethod.Put, baa.dvb.BGw(), new SalaryWorkspace.PayrollSave(_data!.Month, new List<SalaryWorkspace.PayrollRow>(1) { changed }));
+            await Api.SendRestAsync(HttpMethod.Put, baa.dvb.BGw(), new SalaryWorkspace.PayrollSave(_data!.Month, new List<SalaryWorkspace.PayrollRow>(1) { changed }));
             return true;
         };
         if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -294,13 +294,13 @@ internal sealed partial class PayrollPage : SalaryPage
         {
             // Send reads row and rows when called. For the pay action, every selected user id is
             // sent as well as the first row's.
-            return Api.A(HttpMethod.Post, baa.dvb.BGI(), new SalaryWorkspace.PayrollAction(_data!.Month, row.UserId, action, note, account, date,
+            return Api.SendRestAsync(HttpMethod.Post, baa.dvb.BGI(), new SalaryWorkspace.PayrollAction(_data!.Month, row.UserId, action, note, account, date,
                 action == baa.dvb.aGc() ? rows.Select(x => x.UserId).ToList() : null));
         }
 
         if (action == baa.dvb.aGc())
         {
-            var accounts = await Api.D<List<SalaryWorkspace.SalaryAccount>>(baa.dvb.BGJ());
+            var accounts = await Api.GetAsync<List<SalaryWorkspace.SalaryAccount>>(baa.dvb.BGJ());
             // Paying is impossible without at least one account, so the dialog is not opened.
             if (accounts.Count == 0)
                 throw new InvalidOperationException(baa.dvb.BGj());
@@ -349,7 +349,7 @@ internal sealed partial class PayrollPage : SalaryPage
     {
         // The statement must have a saved Id before its lines can be requested.
         row = await EnsureStatementAsync(row);
-        var lines = await Api.D<List<SalaryWorkspace.PayrollStatementLine>>($"{baa.dvb.BGX()}{row.Id}");
+        var lines = await Api.GetAsync<List<SalaryWorkspace.PayrollStatementLine>>($"{baa.dvb.BGX()}{row.Id}");
         // Auditors can edit any statement not yet in status YY. Everyone else gets a read-only
         // view.
         bool editable = (_data?.CanAudit ?? false) && row.Status != baa.dvb.YY();
@@ -446,7 +446,7 @@ internal sealed partial class PayrollPage : SalaryPage
             if (!grid.EndEdit())
                 return false;
             // The full line list, system and manual, replaces the statement's lines.
-            await Api.A(HttpMethod.Put, baa.dvb.BGi(), new SalaryWorkspace.StatementSave(row.Id, entries.Select(x => x.ToLine()).ToList()));
+            await Api.SendRestAsync(HttpMethod.Put, baa.dvb.BGi(), new SalaryWorkspace.StatementSave(row.Id, entries.Select(x => x.ToLine()).ToList()));
             return true;
         };
         // The page is reloaded only after an edit was actually saved.
@@ -468,7 +468,7 @@ internal sealed partial class PayrollPage : SalaryPage
         if (_data?.CanAudit != true || !Confirm(baa.dvb.BGt() + _data.Month + baa.dvb.BGU(), baa.dvb.BGu()))
             return;
         // A null user and kind ask for statements for the whole month.
-        await Api.A(HttpMethod.Post, baa.dvb.BGS(), new SalaryWorkspace.StatementGeneration(_data.Month, null, null));
+        await Api.SendRestAsync(HttpMethod.Post, baa.dvb.BGS(), new SalaryWorkspace.StatementGeneration(_data.Month, null, null));
         await ReloadAsync();
     }
 
@@ -479,7 +479,7 @@ internal sealed partial class PayrollPage : SalaryPage
         // below reaches it.
         Task Send(string? reason)
         {
-            return Api.A(HttpMethod.Post, baa.dvb.BGi(), new SalaryWorkspace.StatementAction(row.Id, action, reason));
+            return Api.SendRestAsync(HttpMethod.Post, baa.dvb.BGi(), new SalaryWorkspace.StatementAction(row.Id, action, reason));
         }
 
         if (action == baa.dvb.aIO())
@@ -507,8 +507,8 @@ internal sealed partial class PayrollPage : SalaryPage
             return row;
         // The statement is generated for this user and kind, then the month is reloaded to get its
         // new Id.
-        await Api.A(HttpMethod.Post, baa.dvb.BGS(), new SalaryWorkspace.StatementGeneration(row.Month, row.UserId, row.Kind));
-        var data = await Api.D<SalaryWorkspace.PayrollPageData>(baa.dvb.BGs() + row.Month);
+        await Api.SendRestAsync(HttpMethod.Post, baa.dvb.BGS(), new SalaryWorkspace.StatementGeneration(row.Month, row.UserId, row.Kind));
+        var data = await Api.GetAsync<SalaryWorkspace.PayrollPageData>(baa.dvb.BGs() + row.Month);
         // If no saved statement matches user and kind after generation, an error is thrown instead
         // of returning an unsaved row.
         return data.Statements.FirstOrDefault(x => x.Id > 0 && x.UserId == row.UserId && x.Kind == row.Kind)

@@ -45,8 +45,8 @@ internal sealed class UnifiedSalaryPage:SalaryPage
  {
   // Falls back to kind aXb when nothing is selected.
   var month=SalaryPage.Period(_month.Value);var kind=(_kind.SelectedItem as Choice)?.Value??Students.aXb;
-  var data=await Api.D<SalaryWorkspace.SettlementPageData>(Students.Bhj+month+Students.BhK+kind);
-  var sales=data.CanAudit?await Api.D<List<SalaryWorkspace.SalarySalesBrief>>(Students.Bhk+month):new List<SalaryWorkspace.SalarySalesBrief>();
+  var data=await Api.GetAsync<SalaryWorkspace.SettlementPageData>(Students.Bhj+month+Students.BhK+kind);
+  var sales=data.CanAudit?await Api.GetAsync<List<SalaryWorkspace.SalarySalesBrief>>(Students.Bhk+month):new List<SalaryWorkspace.SalarySalesBrief>();
   // The page can be closed while the requests are pending, and binding to disposed controls must
   // be avoided.
   if(IsDisposed)return;
@@ -68,7 +68,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   BindSales(sales);ApplyFilter();
  }
  async Task ShowSalesAsync()
- {var sales=await Api.D<List<SalaryWorkspace.SalarySalesBrief>>(Students.Bhk+_loadedMonth);using var dialog=new OrderActionDialog(Students.BhL+_loadedMonth,Students.zs,715,null);
+ {var sales=await Api.GetAsync<List<SalaryWorkspace.SalarySalesBrief>>(Students.Bhk+_loadedMonth);using var dialog=new OrderActionDialog(Students.BhL+_loadedMonth,Students.zs,715,null);
   var grid=new DataGridView{Height=298};SystemWorkspaceUi.Grid(grid,39);foreach(var column in new[]{new{Prop=Students.aZM,Head=Students.jm,Width=143},new{Prop=Students.Bhl,Head=Students.BhM,Width=96},new{Prop=Students.Bhm,Head=Students.aem,Width=135},new{Prop=Students.BhN,Head=Students.UA,Width=135}})grid.Columns.Add(new DataGridViewTextBoxColumn{DataPropertyName=column.Prop,HeaderText=column.Head,Width=column.Width,DefaultCellStyle=new(){Format=column.Prop.EndsWith(Students.Hp,StringComparison.Ordinal)?Students.Gr:Students.fH}});
   grid.DataSource=sales;dialog.Field(Students.Bhn,grid,false);dialog.Field(Students.aCX,ReferenceUi.Text(sales.Sum(x=>x.Orders).ToString(Students.Kk)+Students.BhO+sales.Sum(x=>x.OrderAmount).ToString(Students.Gr)+Students.Bho+sales.Sum(x=>x.PaidAmount).ToString(Students.Gr),10,true),false);
   dialog.Submit=()=>Task.FromResult(true);dialog.ShowDialog(this);}
@@ -104,7 +104,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   var reason=new TextBox{Multiline=true,Height=76,MaxLength=500};
   if(action==Students.BdS)
   {
-   var managers=await Api.D<List<SalaryWorkspace.SalaryAccount>>(Students.Bhi+row.Id);
+   var managers=await Api.GetAsync<List<SalaryWorkspace.SalaryAccount>>(Students.Bhi+row.Id);
    manager.Items.AddRange(managers.Cast<object>().ToArray());manager.SelectedItem=managers.FirstOrDefault(x=>x.Id==row.ManagerId);
    dialog.Field(Students.hs,manager);
   }
@@ -119,7 +119,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   dialog.Submit=async()=>
   {
    // Every field is sent whatever the action, and the manager Id is 0 when none is chosen.
-   await Api.A<SalaryWorkspace.BookkeepingChange>(HttpMethod.Post,Students.BAj,new(row.Id,action,(manager.SelectedItem as SalaryWorkspace.SalaryAccount)?.Id??0,start.Value.ToString(Students.gV),end.Value.ToString(Students.gV),reason.Text));
+   await Api.SendRestAsync<SalaryWorkspace.BookkeepingChange>(HttpMethod.Post,Students.BAj,new(row.Id,action,(manager.SelectedItem as SalaryWorkspace.SalaryAccount)?.Id??0,start.Value.ToString(Students.gV),end.Value.ToString(Students.gV),reason.Text));
    return true;
   };
   if(dialog.ShowDialog(this)!=DialogResult.OK)return;
@@ -135,7 +135,7 @@ internal sealed class UnifiedSalaryPage:SalaryPage
   string month=_loadedMonth;var lines=rows.Select(x=>new SalaryWorkspace.SettlementLine(x.Id,null,null,null,null)).ToList();string reason=null;
   // Post reads month, lines and reason when it is called, not when it is declared. That is why the
   // assignments inside Submit reach the request.
-  Task Post()=>Api.A<SalaryWorkspace.SettlementAction>(HttpMethod.Post,Students.Bhg,new(_loadedKind,action,month,lines,reason));
+  Task Post()=>Api.SendRestAsync<SalaryWorkspace.SettlementAction>(HttpMethod.Post,Students.Bhg,new(_loadedKind,action,month,lines,reason));
   // A dialog is shown when a reason (aGC), a target month (BdQ) or, for a single row, editable
   // amounts (aGb, BdP) are needed. Every other case only asks for confirmation.
   if(action==Students.aGC||action==Students.BdQ||(rows.Count==1&&(action==Students.aGb||action==Students.BdP)))
