@@ -39,7 +39,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         layout.Controls.Add(remarkLabel, 0, 8);
         layout.Controls.Add(remarks, 1, 8);
         var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft };
-        var save = RolePermissionUi.A(ActionButton("保存", true, async () =>
+        var save = RolePermissionUi.Apply(ActionButton("保存", true, async () =>
         {
             // Copy the edited text onto the reloaded record so the update carries every other
             // field as loaded.

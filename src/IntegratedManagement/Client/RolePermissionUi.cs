@@ -18,7 +18,6 @@ internal static class RolePermissionUi
         return control;
     }
 
-    public static T A<T>(T control, bool allowed) where T : Control => Apply(control, allowed);
     public static T Allow<T>(T control, bool allowed) where T : Control => Apply(control, allowed);
     public static T ApplyButton<T>(T control, bool allowed) where T : Control => Apply(control, allowed);
     public static T ApplyModify<T>(T control, bool allowed) where T : Control => Apply(control, allowed);

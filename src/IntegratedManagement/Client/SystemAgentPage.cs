@@ -55,8 +55,8 @@ internal sealed class SystemAgentPage: SystemCatalogPage
     // Accounts take 60% of the column height and levels take 40%.
     left.RowStyles.Add(new RowStyle(SizeType.Percent, 60));
     left.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
-    left.Controls.Add(SystemWorkspaceUi.Section(baa.dvb.Bbu(), accountPanel, RolePermissionUi.A(Command(baa.dvb.BbV(), () => EditAgentAsync(null), true, 105), api.CanManage(baa.dvb.axc()))), 0, 0);
-    left.Controls.Add(SystemWorkspaceUi.Section(baa.dvb.Bbv(), _levels, RolePermissionUi.A(Command(baa.dvb.BbW(), () => EditLevelAsync(null), true, 105), api.CanManage(baa.dvb.axc()))), 0, 1);
+    left.Controls.Add(SystemWorkspaceUi.Section(baa.dvb.Bbu(), accountPanel, RolePermissionUi.Apply(Command(baa.dvb.BbV(), () => EditAgentAsync(null), true, 105), api.CanManage(baa.dvb.axc()))), 0, 0);
+    left.Controls.Add(SystemWorkspaceUi.Section(baa.dvb.Bbv(), _levels, RolePermissionUi.Apply(Command(baa.dvb.BbW(), () => EditLevelAsync(null), true, 105), api.CanManage(baa.dvb.axc()))), 0, 1);
     var hero = SystemWorkspaceUi.Hero(baa.dvb.Bbw(), baa.dvb.BbX(), baa.dvb.Bbx(), Command(baa.dvb.aKU(), LoadAsync, false, 105));
     var stats = SystemWorkspaceUi.Stats((baa.dvb.Bbu(), baa.dvb.BbY(), _stats[0]), (baa.dvb.Bby(), baa.dvb.BbZ(), _stats[1]), (baa.dvb.Bbr(), baa.dvb.Bbz(), _stats[2]), (baa.dvb.BCA(), baa.dvb.BCa(), _stats[3]));
     SystemWorkspaceUi.Mount(this, left, hero, stats, 640, null);

@@ -17,7 +17,7 @@ internal sealed class SystemConfigPage:UserControl
     public SystemConfigPage(ClientApi api,bool software)
     {
         _api=api;_group=software?baa.dvb.Cv():baa.dvb.CV();
-        _save=RolePermissionUi.A(SystemWorkspaceUi.Command(software?baa.dvb.aKE():baa.dvb.aKd(),SaveAsync,true,122),api.CanManage(software?baa.dvb.aKe():baa.dvb.HH()));
+        _save=RolePermissionUi.Apply(SystemWorkspaceUi.Command(software?baa.dvb.aKE():baa.dvb.aKd(),SaveAsync,true,122),api.CanManage(software?baa.dvb.aKe():baa.dvb.HH()));
         Button reloadButton=SystemWorkspaceUi.Command(baa.dvb.aKF(),ReloadAsync,false,105);
         var hero=SystemWorkspaceUi.Hero(software?baa.dvb.aKG():baa.dvb.aKf(),software?baa.dvb.aKH():baa.dvb.aKg(),software?baa.dvb.aKI():baa.dvb.aKh(),[reloadButton,_save]);
         var stats=software

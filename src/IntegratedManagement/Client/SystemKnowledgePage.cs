@@ -66,8 +66,8 @@ namespace IntegratedManagement.Client
 			tools.Controls.Add(Command("刷新数据", LoadAsync, false, 105));
 			if (_admin)
 			{
-				tools.Controls.Add(RolePermissionUi.A(Command("上传知识", () => EditAsync(null, true), true, 105), api.CanManage(AppPermissions.KnowledgeManage)));
-				tools.Controls.Add(RolePermissionUi.A(Command("上传文档", UploadAsync, false, 105), api.CanManage(AppPermissions.KnowledgeManage)));
+				tools.Controls.Add(RolePermissionUi.Apply(Command("上传知识", () => EditAsync(null, true), true, 105), api.CanManage(AppPermissions.KnowledgeManage)));
+				tools.Controls.Add(RolePermissionUi.Apply(Command("上传文档", UploadAsync, false, 105), api.CanManage(AppPermissions.KnowledgeManage)));
 			}
 			var side = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
 			side.RowStyles.Add(new(SizeType.Absolute, 222)); side.RowStyles.Add(new(SizeType.Percent, 100));
@@ -75,7 +75,7 @@ namespace IntegratedManagement.Client
 			body.Controls.Add(side, 1, 0);
 			var actions = new List<Button> { Command("刷新数据", LoadAsync, false, 114) };
 			if (_admin)
-			{ actions.Add(RolePermissionUi.A(Command("上传文档", UploadAsync, false, 105), api.CanManage(AppPermissions.KnowledgeManage))); actions.Add(RolePermissionUi.A(Command("上传知识", () => EditAsync(null, true), true, 105), api.CanManage(AppPermissions.KnowledgeManage))); }
+			{ actions.Add(RolePermissionUi.Apply(Command("上传文档", UploadAsync, false, 105), api.CanManage(AppPermissions.KnowledgeManage))); actions.Add(RolePermissionUi.Apply(Command("上传知识", () => EditAsync(null, true), true, 105), api.CanManage(AppPermissions.KnowledgeManage))); }
 			var hero = SystemWorkspaceUi.Hero("知识库", "维护知识条目、原文链接和教程文档，供 AI 问答检索引用。", "知识统计", [.. actions]);
 			var stats = SystemWorkspaceUi.Stats(("知识总数", "查询范围内知识数", _stats[0]), ("手动知识", "当前页手动录入条目", _stats[1]), ("AI 扫描知识", "原文链接或文档导入", _stats[2]), ("可用分片", "可参与检索的分片数", _stats[3]));
 			SystemWorkspaceUi.Mount(this, body, hero, stats); Load += async (_, _) => await RunAsync(LoadAsync);
