@@ -197,7 +197,7 @@ internal sealed partial class CustomerListPage : UserControl
     }
 
     /// <summary>Uploads a company-member workbook for the chosen target customer, then closes the dialog.</summary>
-    private async Task B(Form dialog, CustomerRow? target, string fileName)
+    private async Task UploadCompanyMembersAsync(Form dialog, CustomerRow? target, string fileName)
     {
         if (target is null)
             return;
@@ -213,7 +213,7 @@ internal sealed partial class CustomerListPage : UserControl
     }
 
     /// <summary>Merges the selected rows: the first row is the target.</summary>
-    private async Task A(List<CustomerRow> rows)
+    private async Task ShowMergeDialogAsync(List<CustomerRow> rows)
     {
         using var dialog = new CustomerMergeDialog(_api, rows.Select(row => new CustomerMergeSourceItem(row.Id, row.ServiceNo, row.Name)).ToList());
         if (dialog.ShowDialog(FindForm()) == DialogResult.OK)

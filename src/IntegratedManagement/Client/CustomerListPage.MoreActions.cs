@@ -27,7 +27,7 @@ internal sealed partial class CustomerListPage : UserControl
                 if (picker.ShowDialog(dialog) != DialogResult.OK) return;
                 // The upload task is discarded, so its exceptions are not observed here and the
                 // dialog stays open while it runs. SelectedItem is null when rows is empty.
-                _ = B(dialog, primary.SelectedItem as CustomerRow, picker.FileName);
+                _ = UploadCompanyMembersAsync(dialog, primary.SelectedItem as CustomerRow, picker.FileName);
             };
             bottom.Controls.AddRange([save, cancel]);
             dialog.Controls.Add(root);
@@ -58,7 +58,7 @@ internal sealed partial class CustomerListPage : UserControl
             MessageBox.Show(this, "请至少选择两行客户信息；第一行作为目标数据，其余行只用于补齐联系人。");
             return;
         }
-        await A(rows);
+        await ShowMergeDialogAsync(rows);
     }
 
     private async System.Threading.Tasks.Task SearchAsync()
