@@ -369,15 +369,7 @@ internal sealed partial class ClientApi
 
     private static decimal? GetDecimal(DynamicLooseValue e, string name) => DynamicLooseCodec.ReadDecimal(e.JsonValue, name);
 
-    private static string? S(DynamicLooseValue e, string name) => GetString(e, name);
-
-    private static long? L(DynamicLooseValue e, string name) => GetLong(e, name);
-
-    private static decimal? M(DynamicLooseValue e, string name) => GetDecimal(e, name);
-
-    private static int? SN(DynamicLooseValue e, string name) => GetLong(e, name) is { } value ? (int)value : null;
-
-    private static int? CN(JsonElement e, string name) => DynamicLooseCodec.TryReadInt(e, name);
+    private static int? GetInt(DynamicLooseValue e, string name) => GetLong(e, name) is { } value ? (int)value : null;
 }
 
 /// <summary>One row of an owned (legacy) answer, read field by field.</summary>

@@ -14,20 +14,20 @@ internal sealed partial class ClientApi
     /// <summary>Owned payment application rows: orderNum, payee, account, payReason, applyUser, and amountDecrypt when amount is 0.</summary>
     private static PaymentApplicationRow PaymentApplicationRowOf(DynamicLooseValue o)
     {
-        decimal amount = M(o, "amount") ?? 0m;
-        return new PaymentApplicationRow(L(o, "id") ?? 0, L(o, "orderId") ?? 0, S(o, "orderNum") ?? "", L(o, "customerId"), S(o, "payee") ?? "",
-            M(o, "orderAmount") ?? 0, amount == 0 ? M(o, "amountDecrypt") ?? 0m : amount, SN(o, "paymentTerm") ?? 0, L(o, "accountId") ?? 0,
-            S(o, "account") ?? "", S(o, "status") ?? "", S(o, "payDate") ?? "", S(o, "payReason") ?? "", L(o, "applyUserId") ?? 0, S(o, "applyUser") ?? "",
-            S(o, "createTime") ?? "", S(o, "approveTime") ?? "", S(o, "payTime") ?? "", false, false, false, false, false);
+        decimal amount = GetDecimal(o, "amount") ?? 0m;
+        return new PaymentApplicationRow(GetLong(o, "id") ?? 0, GetLong(o, "orderId") ?? 0, GetString(o, "orderNum") ?? "", GetLong(o, "customerId"), GetString(o, "payee") ?? "",
+            GetDecimal(o, "orderAmount") ?? 0, amount == 0 ? GetDecimal(o, "amountDecrypt") ?? 0m : amount, GetInt(o, "paymentTerm") ?? 0, GetLong(o, "accountId") ?? 0,
+            GetString(o, "account") ?? "", GetString(o, "status") ?? "", GetString(o, "payDate") ?? "", GetString(o, "payReason") ?? "", GetLong(o, "applyUserId") ?? 0, GetString(o, "applyUser") ?? "",
+            GetString(o, "createTime") ?? "", GetString(o, "approveTime") ?? "", GetString(o, "payTime") ?? "", false, false, false, false, false);
     }
 
     private static PaymentOrderOption PaymentOrderOptionOf(DynamicLooseValue o) =>
-        new(L(o, "id") ?? 0, S(o, "orderNum") ?? "", L(o, "customerId"), S(o, "customerName") ?? "", M(o, "totalAmount") ?? 0, M(o, "paidAmount") ?? 0,
-            SN(o, "paymentTerms") ?? 0, SN(o, "paidPeriods") ?? 0);
+        new(GetLong(o, "id") ?? 0, GetString(o, "orderNum") ?? "", GetLong(o, "customerId"), GetString(o, "customerName") ?? "", GetDecimal(o, "totalAmount") ?? 0, GetDecimal(o, "paidAmount") ?? 0,
+            GetInt(o, "paymentTerms") ?? 0, GetInt(o, "paidPeriods") ?? 0);
 
     /// <summary>The balance is the decrypted amount when the row has one.</summary>
     private static PaymentAccountOption PaymentAccountOptionOf(DynamicLooseValue o) =>
-        new(L(o, "id") ?? 0, S(o, "name") ?? "", S(o, "type") ?? "", M(o, "amountDecrypt") ?? M(o, "amount") ?? 0);
+        new(GetLong(o, "id") ?? 0, GetString(o, "name") ?? "", GetString(o, "type") ?? "", GetDecimal(o, "amountDecrypt") ?? GetDecimal(o, "amount") ?? 0);
 
     /// <summary>A detail {application, history, attachments}; an owned row alone gives a detail without history or attachments.</summary>
     private static PaymentApplicationDetail PaymentApplicationDetail(DynamicLooseValue raw) =>
