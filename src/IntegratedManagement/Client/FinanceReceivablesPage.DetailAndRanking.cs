@@ -4,7 +4,7 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class FinanceReceivablesPage : UserControl
 {
-    private async Task Q(ReceivableRow item)
+    private async Task ShowReceivableDetailAsync(ReceivableRow item)
     {
         // Reload the record so the dialog shows current data and saves against it. If the lookup
         // returns null, the list row is shown and saved instead.
@@ -56,7 +56,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         form.ShowDialog(FindForm());
     }
 
-    private async Task ax()
+    private async Task ShowRankingAsync()
     {
         try
         {

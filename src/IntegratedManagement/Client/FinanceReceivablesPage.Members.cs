@@ -61,7 +61,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
     }
 
     /// <summary>Reminders start from the customers' ranking by balance and overdue amount.</summary>
-    private Task Reminder() => ax();
+    private Task Reminder() => ShowRankingAsync();
 
     private Task LoadOldData() => SearchAsync();
 
@@ -69,11 +69,11 @@ internal sealed partial class FinanceReceivablesPage : UserControl
 
     private void SelectRelatedTab() => _statementTabs.SelectedIndex = _entryGrid.Rows.Count > 0 || _statementTabs.TabCount < 2 ? 0 : 1;
 
-    /// <summary>The receivable's detail with its remarks (Q), for a row of the list.</summary>
+    /// <summary>The receivable's detail with its remarks (ShowReceivableDetailAsync), for a row of the list.</summary>
     private static class ReceivableDetailDialog
     {
         internal static async Task ShowAsync(ClientApi api, long id, FinanceReceivablesPage page) =>
-            await page.Q(page._data.List.FirstOrDefault(row => row.Id == id) ?? await api.GetReceivableAsync(id));
+            await page.ShowReceivableDetailAsync(page._data.List.FirstOrDefault(row => row.Id == id) ?? await api.GetReceivableAsync(id));
     }
 
     /// <summary>
