@@ -89,9 +89,9 @@ internal sealed partial class FinanceReceivablesPage : UserControl
             using var form = new Form { Text = MoneyTexts.FollowUp, Width = 1100, Height = 780, StartPosition = FormStartPosition.CenterParent, BackColor = Color.White };
             var entries = page._entryGrid = Grid(false);
             entries.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "", Width = 40 });
-            var statement = new chd
+            var statement = new StatementStepsContext
             {
-                odo = page,
+                page = page,
                 form = form,
                 entryGrid = entries,
                 historyGrid = page._historyGrid = Grid(true),
@@ -190,9 +190,9 @@ internal sealed partial class FinanceReceivablesPage : UserControl
     }
 
     /// <summary>The statement steps' state: the dialog's controls, the customer and the statement in hand.</summary>
-    private sealed partial class chd
+    private sealed partial class StatementStepsContext
     {
-        public FinanceReceivablesPage odo;
+        public FinanceReceivablesPage page;
         public Form form;
         public TextBox search;
         public DataGridView customerGrid, entryGrid, pendingGrid, historyGrid, currentGrid;
@@ -200,9 +200,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         public ReceivableCustomer? selectedCustomer;
         public ReceivableStatementDetail? activeStatement;
 
-        private chd odr => this;
-
         /// <summary>The ids of the ticked entries.</summary>
-        private List<long> oee() => new StatementDialogContext { entryGrid = entryGrid }.GetSelectedEntryIds();
+        private List<long> GetSelectedEntryIds() => new StatementDialogContext { entryGrid = entryGrid }.GetSelectedEntryIds();
     }
 }

@@ -8,14 +8,14 @@ namespace IntegratedManagement.Client;
 
 sealed partial class FinanceReceivablesPage : UserControl
 {
-    private sealed partial class chd
+    private sealed partial class StatementStepsContext
     {
         internal async Task LoadCustomerAsync(ReceivableCustomer customer)
         {
             selectedCustomer = customer;
             // Pending excludes records whose status is "issued".
-            pendingGrid.DataSource = (await odr.odo._api.GetReceivableCustomerRecordsAsync(customer.CustomerId ?? 0)).Where(item => item.Record.Status != "issued").ToList();
-            historyGrid.DataSource = (await odr.odo._api.GetReceivableCustomerHistoryAsync(customer.CustomerId ?? 0)).ToList();
+            pendingGrid.DataSource = (await page._api.GetReceivableCustomerRecordsAsync(customer.CustomerId ?? 0)).Where(item => item.Record.Status != "issued").ToList();
+            historyGrid.DataSource = (await page._api.GetReceivableCustomerHistoryAsync(customer.CustomerId ?? 0)).ToList();
             // Columns exist only after binding, so Id is hidden afterwards.
             pendingGrid.Columns["Id"].Visible = false;
             historyGrid.Columns["Id"].Visible = false;
@@ -25,7 +25,7 @@ sealed partial class FinanceReceivablesPage : UserControl
         {
             try
             {
-                customerGrid.DataSource = (await odr.odo._api.GetReceivableCustomersAsync(search.Text)).ToList();
+                customerGrid.DataSource = (await page._api.GetReceivableCustomersAsync(search.Text)).ToList();
 
                 if (customerGrid.Columns.Contains(baa.dvb.aVH()))
                     customerGrid.Columns[baa.dvb.aVH()].Visible = false;
@@ -62,7 +62,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
             try
             {
-                activeStatement = await odr.odo._api.SettleReceivableStatementAsync(activeStatement.Statement.Id);
+                activeStatement = await page._api.SettleReceivableStatementAsync(activeStatement.Statement.Id);
                 statusLine.Text = baa.dvb.BFj() + activeStatement.Statement.StatementNo + baa.dvb.BFK();
                 // Assumes a customer was loaded; a null here throws inside the try and is reported
                 // through MainForm.Message.
@@ -76,7 +76,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
         internal async Task CreateStatementAsync()
         {
-            List<long> ids = oee();
+            List<long> ids = GetSelectedEntryIds();
 
             if (ids.Count == 0)
             {
@@ -86,7 +86,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
             try
             {
-                activeStatement = await odr.odo._api.CreateReceivableStatementAsync(ids);
+                activeStatement = await page._api.CreateReceivableStatementAsync(ids);
 
                 // The new statement is kept here and reassigned after the reload, so the status
                 // lines and grid below always show the statement just created.
@@ -108,7 +108,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
         internal async Task ApplySettlementsAsync()
         {
-            List<long> ids = oee();
+            List<long> ids = GetSelectedEntryIds();
 
             if (ids.Count == 0)
             {
@@ -131,7 +131,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
             try
             {
-                ReceivableSettlementApplicationResult result = await odr.odo._api.CreateReceivableSettlementApplicationsAsync(ids);
+                ReceivableSettlementApplicationResult result = await page._api.CreateReceivableSettlementApplicationsAsync(ids);
                 string message = baa.dvb.BFT() + result.CreatedCount + baa.dvb.BFt() + result.SkippedCount + baa.dvb.BFU();
 
                 // Only the first 8 skipped items are listed, to keep the dialog short. The full
@@ -159,7 +159,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
             try
             {
-                activeStatement = await odr.odo._api.ConfirmReceivableStatementAsync(activeStatement.Statement.Id);
+                activeStatement = await page._api.ConfirmReceivableStatementAsync(activeStatement.Statement.Id);
                 statusLine.Text = baa.dvb.BFj() + activeStatement.Statement.StatementNo + baa.dvb.BFl();
             }
             catch (Exception error)
@@ -179,7 +179,7 @@ sealed partial class FinanceReceivablesPage : UserControl
 
             try
             {
-                activeStatement = await odr.odo._api.GetReceivableStatementAsync(item.Id);
+                activeStatement = await page._api.GetReceivableStatementAsync(item.Id);
 
                 // On a null result activeStatement stays null, so Confirm and Settle do nothing.
                 if (activeStatement == null)
