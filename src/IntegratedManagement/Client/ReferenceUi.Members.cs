@@ -26,7 +26,7 @@ internal static partial class ReferenceUi
     private static float? _dpiScale;
 
     /// <summary>A length given at 96 dpi, in pixels of the screen.</summary>
-    public static int S(int pixels)
+    public static int Scaled(int pixels)
     {
         if (_dpiScale is null)
         {
@@ -36,8 +36,8 @@ internal static partial class ReferenceUi
         return (int)Math.Round(pixels * _dpiScale.Value);
     }
 
-    public static int VirtualWidth(int pixels) => S(pixels);
-    public static int VirtualHeight(int pixels) => S(pixels);
+    public static int VirtualWidth(int pixels) => Scaled(pixels);
+    public static int VirtualHeight(int pixels) => Scaled(pixels);
 
     /// <summary>The width of a text in the reference button font.</summary>
     public static int Control(string text)

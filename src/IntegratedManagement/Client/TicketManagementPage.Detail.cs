@@ -163,7 +163,7 @@ internal sealed partial class TicketManagementPage : UserControl
             if (doneCards.Count == 0) return;
             // The 40 covers the 20 px left and right insets. Max(1, ...) keeps the width positive
             // before the card has been sized.
-            var width = Math.Max(1, complete.ClientSize.Width - 40 - ReferenceUi.S(8));
+            var width = Math.Max(1, complete.ClientSize.Width - 40 - ReferenceUi.Scaled(8));
             var columns = width >= 768 ? 2 : 1;
             const int gap = 12;
             var cardWidth = (width - (columns - 1) * gap) / columns;
