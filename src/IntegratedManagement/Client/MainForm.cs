@@ -443,7 +443,7 @@ internal sealed partial class MainForm : Form
             // The 1 px inset and the minus 3 keep the outline inside the bitmap.
             path.AddEllipse(1, 1, avatar.Width - 3, avatar.Height - 3);
             graphics.FillPath(new SolidBrush(IntegratedManagement.Client.ColorPalette.BlueAlt), path);
-            using var headBrush = new SolidBrush(IntegratedManagement.Client.ColorPalette.W);
+            using var headBrush = new SolidBrush(Color.White);
             graphics.FillEllipse(headBrush, avatar.Width * 0.05f, avatar.Height * 0.2f, avatar.Width * 0.5f, avatar.Height * 0.55f);
             using var shoulderPath = new System.Drawing.Drawing2D.GraphicsPath();
             // This ellipse spans 0.55 to 1.25 of the width, so the bitmap edge cuts it off.

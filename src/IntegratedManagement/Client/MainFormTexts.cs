@@ -81,7 +81,6 @@ internal static partial class UiText
 internal static class ColorPalette
 {
     internal static readonly Color BlueAlt = Color.FromArgb(86, 132, 230);
-    internal static readonly Color W = Color.White;
 }
 
 /// <summary>Names the software update's closure hands the installer (a holder: each its own name).</summary>
