@@ -203,7 +203,7 @@ internal sealed partial class ClientApi
                 continue;
             }
 
-            using (response) V12.HttpPayload.EnsureHttpSuccess(response, await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+            using (response) GatewayAnswers.HttpPayload.EnsureHttpSuccess(response, await response.Content.ReadAsStringAsync().ConfigureAwait(false));
         }
     }
 
@@ -238,7 +238,7 @@ internal sealed partial class ClientApi
         if (!attempt.IsSuccess || attempt.Response is null) return new ApiResult<T>(false, default, attempt.FailureMessage);
         using var response = attempt.Response;
         string raw = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var envelope = string.IsNullOrWhiteSpace(raw) ? null : JsonSerializer.Deserialize<V12.ApiEnvelope<T>>(raw, JsonOptions);
+        var envelope = string.IsNullOrWhiteSpace(raw) ? null : JsonSerializer.Deserialize<GatewayAnswers.ApiEnvelope<T>>(raw, JsonOptions);
         return envelope?.IsSuccess == true
             ? new ApiResult<T>(true, envelope.Data, null)
             : new ApiResult<T>(false, default, envelope?.Message is { Length: > 0 } message ? message : $"{scope.Module.Name}/{scope.Operation.Name}");

@@ -25,11 +25,11 @@ internal sealed partial class ClientApi
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.PostAsync(EffectiveFinanceReconciliationVerifyPath(), body, ct), t, ct), FinanceReconciliationVerificationTimeout, false, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) throw new InvalidOperationException(response.FailureMessage is { Length: > 0 } ? response.FailureMessage : "核对失败");
         using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
-        V12.HttpPayload.EnsureHttpSuccess(rsp, raw);
-        if (string.IsNullOrWhiteSpace(raw)) return V12.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(null);
-        var envelope = JsonSerializer.Deserialize<V12.ApiEnvelope<V12.FinanceRaw.FinanceReconciliationVerifyRaw>>(raw, JsonOptions);
+        GatewayAnswers.HttpPayload.EnsureHttpSuccess(rsp, raw);
+        if (string.IsNullOrWhiteSpace(raw)) return GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(null);
+        var envelope = JsonSerializer.Deserialize<GatewayAnswers.ApiEnvelope<GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw>>(raw, JsonOptions);
         if (envelope?.IsSuccess != true) throw new InvalidOperationException(envelope?.Message ?? "核对失败");
-        return V12.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(envelope.Data);
+        return GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(envelope.Data);
     }
 
     public async Task<FinanceReconciliationDraft?> GetFinanceReconciliationDraftAsync(CancellationToken token = default)
@@ -39,13 +39,13 @@ internal sealed partial class ClientApi
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceReconciliationDraftLastPath(), ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) return null;
         using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
-        V12.HttpPayload.EnsureHttpSuccess(rsp, raw);
-        var envelope = JsonSerializer.Deserialize<V12.ApiEnvelope<V12.FinanceRaw.FinanceReconciliationDraftRaw>>(raw, JsonOptions);
+        GatewayAnswers.HttpPayload.EnsureHttpSuccess(rsp, raw);
+        var envelope = JsonSerializer.Deserialize<GatewayAnswers.ApiEnvelope<GatewayAnswers.FinanceRaw.FinanceReconciliationDraftRaw>>(raw, JsonOptions);
         if (envelope?.IsSuccess != true || envelope.Data is null) return null;
-        var draft = V12.FinanceRaw.FinanceReconciliationDraftRaw.ToModel(envelope.Data);
-        if (TryParse(envelope.Data.ResultJson, out V12.FinanceRaw.FinanceReconciliationVerifyRaw? result))
+        var draft = GatewayAnswers.FinanceRaw.FinanceReconciliationDraftRaw.ToModel(envelope.Data);
+        if (TryParse(envelope.Data.ResultJson, out GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw? result))
         {
-            return draft with { Result = V12.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(result) };
+            return draft with { Result = GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw.ToModel(result) };
         }
 
         return draft;
@@ -55,7 +55,7 @@ internal sealed partial class ClientApi
     {
         var d = InitializeRequestDispatchDomain(_input.ServerUrl);
         if (!ShouldUseDirectWritePath(d.SharedDomain)) return;
-        var body = new { criteriaJson = JsonSerializer.Serialize(V12.FinanceReconciliationCriteriaSnapshot.From(form), JsonOptions), resultJson = JsonSerializer.Serialize(V12.FinanceRaw.FinanceReconciliationVerifyRaw.From(result), JsonOptions), excludedSystemKeysJson = JsonSerializer.Serialize(excludedSystemKeys, JsonOptions), excludedExcelKeysJson = JsonSerializer.Serialize(excludedExcelKeys, JsonOptions) };
+        var body = new { criteriaJson = JsonSerializer.Serialize(GatewayAnswers.FinanceReconciliationCriteriaSnapshot.From(form), JsonOptions), resultJson = JsonSerializer.Serialize(GatewayAnswers.FinanceRaw.FinanceReconciliationVerifyRaw.From(result), JsonOptions), excludedSystemKeysJson = JsonSerializer.Serialize(excludedSystemKeys, JsonOptions), excludedExcelKeysJson = JsonSerializer.Serialize(excludedExcelKeys, JsonOptions) };
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceReconciliationDraftSavePath(), body, s_jsonWriteOptions, ct), t, ct), FinanceWriteTimeout, false, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) throw new InvalidOperationException(response.FailureMessage is { Length: > 0 } ? response.FailureMessage : "保存草稿失败");
     }
@@ -72,19 +72,19 @@ internal sealed partial class ClientApi
     {
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/financeManagement/getFinanceCateStatisticsYearMonth", "/prod-api/financeManagement/getFinanceCateStatisticsYearMonth", "/prod-api/api/finance/summary/categories"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getFinanceCateStatisticsYearMonth", new("GET"), new("finance"), new(nameof(GetFinanceSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year:0000}"},{"mode",mode}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return loose.data is { Length: > 0 } ? loose.data.Select(e => V12.FinanceRaw.SummaryRow(e.JsonValue)).ToList() : []; }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getFinanceCateStatisticsYearMonth", new("GET"), new("finance"), new(nameof(GetFinanceSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year:0000}"},{"mode",mode}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return loose.data is { Length: > 0 } ? loose.data.Select(e => GatewayAnswers.FinanceRaw.SummaryRow(e.JsonValue)).ToList() : []; }
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceSummaryPath(year, mode), ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) return [];
         using var rsp = response.Response; using var doc = JsonDocument.Parse(await rsp.Content.ReadAsStringAsync().ConfigureAwait(false));
         if (!doc.RootElement.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Array) return [];
-        var result = data.EnumerateArray().Select(V12.FinanceRaw.SummaryRow).ToList(); return result;
+        var result = data.EnumerateArray().Select(GatewayAnswers.FinanceRaw.SummaryRow).ToList(); return result;
     }
 
     public async Task<SalesSummaryReport?> GetSalesSummaryAsync(int year, int? month, CancellationToken token = default)
     {
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/financeManagement/getSalesCateStatistics", "/prod-api/financeManagement/getSalesCateStatistics", "/prod-api/api/finance/summary/sales"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getSalesCateStatistics", new("GET"), new("finance"), new(nameof(GetSalesSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year}"},{"month",month?.ToString()}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return null; var rows = (loose.data ?? []).Select(e => new SalesYearRow(GetLong(e,"userId") ?? 0, GetString(e,"userName")??"", GetDecimal(e,"income") ?? 0, GetDecimal(e,"expend") ?? 0, GetDecimal(e,"adjustProfit") ?? 0, GetDecimal(e,"adjustPayroll") ?? 0)).ToList(); return V12.FinanceRaw.SalesReport(year, month, rows, [], null); }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/getSalesCateStatistics", new("GET"), new("finance"), new(nameof(GetSalesSummaryAsync))), new Dictionary<string, string?>{{"year",$"{year}"},{"month",month?.ToString()}}, 1, 100, null, token).ConfigureAwait(false); if (loose is null) return null; var rows = (loose.data ?? []).Select(e => new SalesYearRow(GetLong(e,"userId") ?? 0, GetString(e,"userName")??"", GetDecimal(e,"income") ?? 0, GetDecimal(e,"expend") ?? 0, GetDecimal(e,"adjustProfit") ?? 0, GetDecimal(e,"adjustPayroll") ?? 0)).ToList(); return GatewayAnswers.FinanceRaw.SalesReport(year, month, rows, [], null); }
         if (month is null or <= 0)
         {
             var response = await ExecuteRequestWithRetryAsync(
@@ -92,15 +92,15 @@ internal sealed partial class ClientApi
                 FinanceWriteTimeout, true, token).ConfigureAwait(false);
             if (!response.IsSuccess || response.Response is null) return null;
             using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var data = V12.QtyMsg<V12.FinanceRaw.WrapperData>.Deserialize(raw).Data ?? new();
-            return V12.FinanceRaw.SalesReport(year, null, data.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), [], data);
+            var data = GatewayAnswers.QtyMsg<GatewayAnswers.FinanceRaw.WrapperData>.Deserialize(raw).Data ?? new();
+            return GatewayAnswers.FinanceRaw.SalesReport(year, null, data.salesCategoryStatISticInfo.Select(GatewayAnswers.FinanceRaw.SalesYearItem.ToRow).ToList(), [], data);
         }
 
         var r2 = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync($"{d.ControllerBaseUrl}api/finance/summary/sales?year={year}&month={month}", ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!r2.IsSuccess || r2.Response is null) return null;
         using var rsp2 = r2.Response; string raw2 = await rsp2.Content.ReadAsStringAsync().ConfigureAwait(false);
-        var data2 = V12.QtyMsg<V12.FinanceRaw.WrapperData>.Deserialize(raw2).Data ?? new();
-        return V12.FinanceRaw.SalesReport(year, month, data2.salesCategoryStatISticInfo.Select(V12.FinanceRaw.SalesYearItem.ToRow).ToList(), data2.salesMonthManagerInfo.Select(V12.FinanceRaw.SalesMonthItem.ToRow).ToList(), data2);
+        var data2 = GatewayAnswers.QtyMsg<GatewayAnswers.FinanceRaw.WrapperData>.Deserialize(raw2).Data ?? new();
+        return GatewayAnswers.FinanceRaw.SalesReport(year, month, data2.salesCategoryStatISticInfo.Select(GatewayAnswers.FinanceRaw.SalesYearItem.ToRow).ToList(), data2.salesMonthManagerInfo.Select(GatewayAnswers.FinanceRaw.SalesMonthItem.ToRow).ToList(), data2);
     }
 
     public async Task SaveSalesProfitAdjustmentAsync(long userId, string month, decimal amount, CancellationToken token = default)
@@ -128,7 +128,7 @@ internal sealed partial class ClientApi
         { var ownedPageSize = GetOwnedListPageSizeHint(limit); var ownedBody = BuildOwnedListBody(page, ownedPageSize, body); var loose = await SendPostJsonAsync(CreateOwnedApiPath("/sysDeclareCaliber/legacy/queryBigSheet"), CreateHttpPost(), CreateApiModule("finance"), CreateApiOperation(nameof(GetFinanceRemarksAsync)), ownedBody, FinanceOwnedListRequestTimeout, firstAttemptTimeoutMs, token).ConfigureAwait(false); if (loose is null) return new FinanceRemarkPage([], 0, page, limit);
             var rows = loose.data is { Length: > 0 } ? loose.data.Select(raw => { var text = GetString(raw, "labelContent") ?? ""; string product = GetString(raw, "productName") ?? ""; if (IsPlaceholderValue(product)) product = ""; string caliber = GetString(raw, "caliberContent") ?? ""; if (IsPlaceholderValue(caliber)) caliber = ""; var dateText = GetString(raw, "startDate"); bool hasDate = false; DateOnly date=default; if (!string.IsNullOrWhiteSpace(dateText)) hasDate = DateOnly.TryParse(dateText, CultureInfo.InvariantCulture, DateTimeStyles.None, out date); return new FinanceRemarkRow(GetLong(raw, "id") ?? 0, text, product, hasDate ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "", ""); }).ToList() : []; return new FinanceRemarkPage(rows, loose.total ?? rows.Count, page, limit); }
         var r = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceRemarksPath(), BuildOwnedListBody(page, limit, body), s_jsonWriteOptions, ct), t, ct), FinanceWriteTimeout, false, token).ConfigureAwait(false);
-        int code = 0; string msg = ""; if (r.IsSuccess && r.Response is { } rsp) { using (rsp) { string raw=await rsp.Content.ReadAsStringAsync().ConfigureAwait(false); if(!string.IsNullOrWhiteSpace(raw)) { using var doc=JsonDocument.Parse(raw); code=doc.RootElement.TryGetProperty("code",out var c)?c.GetInt32():0; msg=doc.RootElement.TryGetProperty("msg",out var m)?m.GetString()??"":""; if(code==SuccessCode){V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw> w=JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw.RemarkRaw>>(raw,JsonOptions)!; var rows=(w.Data??[]).Select(V12.FinanceRaw.RemarkRaw.ToModel).ToList(); return new(rows, w.Total??rows.Count, page, limit); } } } }
+        int code = 0; string msg = ""; if (r.IsSuccess && r.Response is { } rsp) { using (rsp) { string raw=await rsp.Content.ReadAsStringAsync().ConfigureAwait(false); if(!string.IsNullOrWhiteSpace(raw)) { using var doc=JsonDocument.Parse(raw); code=doc.RootElement.TryGetProperty("code",out var c)?c.GetInt32():0; msg=doc.RootElement.TryGetProperty("msg",out var m)?m.GetString()??"":""; if(code==SuccessCode){GatewayAnswers.FinanceWrapper<GatewayAnswers.FinanceRaw.RemarkRaw> w=JsonSerializer.Deserialize<GatewayAnswers.FinanceWrapper<GatewayAnswers.FinanceRaw.RemarkRaw>>(raw,JsonOptions)!; var rows=(w.Data??[]).Select(GatewayAnswers.FinanceRaw.RemarkRaw.ToModel).ToList(); return new(rows, w.Total??rows.Count, page, limit); } } } }
         PrintLegacyPostMessage("/sysDeclareCaliber/queryBigSheet", code, msg);
         return new FinanceRemarkPage([], 0, page, limit);
     }

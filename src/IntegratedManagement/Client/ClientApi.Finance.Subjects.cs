@@ -22,7 +22,7 @@ internal sealed partial class ClientApi
                 if (doc.RootElement.TryGetProperty("data", out var list) && list.ValueKind == JsonValueKind.Array)
                     return list.EnumerateArray().Select(e => new FinanceSubjectRow(GetLng(e,"deptId")??0,FixGarbledMojibake(GetStr(e,"deptName")??""),GetInt(e,"orderNum")??0,GetLng(e,"parentId"),GetStr(e,"leader")??"")).ToList();
             }
-            return V12.FinanceSubject.ParseSubjects(raw);
+            return GatewayAnswers.FinanceSubject.ParseSubjects(raw);
         }
         return [];
     }
@@ -32,14 +32,14 @@ internal sealed partial class ClientApi
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain,
             "/financeManagement/standardSubjectCateList", "/prod-api/financeManagement/standardSubjectCateList", "/prod-api/api/finance/standard-subjects"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/standardSubjectCateList", new("GET"), new("finance"), new(nameof(GetFinanceStandardSubjectsAsync))), new Dictionary<string, string?>(), 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return V12.FinanceSubject.ParseStandardSubjects((loose.data ?? []).Select(e => e.JsonValue), []); }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/standardSubjectCateList", new("GET"), new("finance"), new(nameof(GetFinanceStandardSubjectsAsync))), new Dictionary<string, string?>(), 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return GatewayAnswers.FinanceSubject.ParseStandardSubjects((loose.data ?? []).Select(e => e.JsonValue), []); }
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceStandardSubjectsPath(), ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) return [];
         using var rsp = response.Response; string raw = await rsp.Content.ReadAsStringAsync().ConfigureAwait(false);
         using var doc = JsonDocument.Parse(raw);
         var parents = doc.RootElement.TryGetProperty("rows", out var prows) && prows.ValueKind == JsonValueKind.Array ? prows.EnumerateArray().ToList() : [];
         if (doc.RootElement.TryGetProperty("children", out var rows) && rows.ValueKind == JsonValueKind.Array)
-            return V12.FinanceSubject.ParseStandardSubjects(rows.EnumerateArray(), parents);
+            return GatewayAnswers.FinanceSubject.ParseStandardSubjects(rows.EnumerateArray(), parents);
         return [];
     }
 
@@ -95,12 +95,12 @@ internal sealed partial class ClientApi
     {
         var d = InitializeReadDispatchDomain(_input.ServerUrl);
         if (RequiresOwnedListFallback(d.ControllerBaseUrl, d.SharedDomain, d.OwnedDomain, "/financeManagement/queryFinanceAccount", "/prod-api/financeManagement/queryFinanceAccount", "/prod-api/api/finance/accounts"))
-        { var loose = await SendOwnedListPageAsync(new("/financeManagement/queryFinanceAccount", new("GET"), new("finance"), new(nameof(GetFinanceAccountsAsync))), new Dictionary<string, string?>(), 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return (loose.data ?? []).Select(e => V12.FinanceRaw.Account(e.JsonValue)).ToList(); }
+        { var loose = await SendOwnedListPageAsync(new("/financeManagement/queryFinanceAccount", new("GET"), new("finance"), new(nameof(GetFinanceAccountsAsync))), new Dictionary<string, string?>(), 1, 100, null, token).ConfigureAwait(false); if (loose is null) return []; return (loose.data ?? []).Select(e => GatewayAnswers.FinanceRaw.Account(e.JsonValue)).ToList(); }
         var response = await ExecuteRequestWithRetryAsync((t, ct) => SendHttpAsync(() => httpCl.GetAsync(EffectiveFinanceAccountsPath(), ct), t, ct), FinanceWriteTimeout, true, token).ConfigureAwait(false);
         if (!response.IsSuccess || response.Response is null) return [];
         using var rsp = response.Response; using var doc = JsonDocument.Parse(await rsp.Content.ReadAsStringAsync().ConfigureAwait(false));
         if (doc.RootElement.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Array)
-            return data.EnumerateArray().Select(V12.FinanceRaw.Account).ToList();
+            return data.EnumerateArray().Select(GatewayAnswers.FinanceRaw.Account).ToList();
         return [];
     }
 

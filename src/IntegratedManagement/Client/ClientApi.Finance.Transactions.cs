@@ -97,7 +97,7 @@ internal sealed partial class ClientApi
             var filteredArray = filteredRows.Select(e => e.JsonValue.Clone()).ToArray();
             var rows = filteredArray.Select(raw => FinanceTransaction.ToModel(DecodeTransaction(raw))).ToList();
             int total = DynamicLooseCodec.TryReadInt(loose.JsonValue, "totalCount") ?? rows.Count;
-            return V12.FinanceRaw.Page(rows, total, page, normalizedLimit);
+            return GatewayAnswers.FinanceRaw.Page(rows, total, page, normalizedLimit);
         }
 
         var result = await ExecuteRequestWithRetryAsync((timeout, currentToken) => SendHttpAsync(() => httpCl.PostAsJsonAsync(EffectiveFinanceTransactionsPath(), BuildOwnedListBody(page, limit, body), s_jsonWriteOptions, currentToken), timeout, currentToken), FinanceWriteTimeout, false, token).ConfigureAwait(false);
@@ -112,7 +112,7 @@ internal sealed partial class ClientApi
                     using var doc = JsonDocument.Parse(raw);
                     code = doc.RootElement.TryGetProperty("code", out var c) ? c.GetInt32() : 0;
                     msg = doc.RootElement.TryGetProperty("msg", out var m) ? m.GetString() ?? "" : "";
-                    if (code == SuccessCode) { var w = JsonSerializer.Deserialize<V12.FinanceWrapper<V12.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return V12.FinanceRaw.Page(data.Select(V12.FinanceRaw.ToModel).ToList(), total2, page, limit); }
+                    if (code == SuccessCode) { var w = JsonSerializer.Deserialize<GatewayAnswers.FinanceWrapper<GatewayAnswers.FinanceRaw>>(raw, JsonOptions); int total2 = w?.Total ?? 0; if (w?.Data is { } data) return GatewayAnswers.FinanceRaw.Page(data.Select(GatewayAnswers.FinanceRaw.ToModel).ToList(), total2, page, limit); }
                 }
             }
         }

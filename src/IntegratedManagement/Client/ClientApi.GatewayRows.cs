@@ -32,7 +32,7 @@ internal sealed partial class ClientApi
     /// <summary>A detail {application, history, attachments}; an owned row alone gives a detail without history or attachments.</summary>
     private static PaymentApplicationDetail PaymentApplicationDetail(DynamicLooseValue raw) =>
         raw.JsonValue.TryGetProperty("application", out _)
-            ? raw.JsonValue.Deserialize<PaymentApplicationDetail>(V12.Json)!
+            ? raw.JsonValue.Deserialize<PaymentApplicationDetail>(GatewayAnswers.Json)!
             : new PaymentApplicationDetail(PaymentApplicationRowOf(raw), [], []);
 
     private static object ToSharedBody(long id, PaymentApplicationInput input) =>
@@ -100,7 +100,7 @@ internal sealed partial class ClientApi
     {
         var loose = await SendOwnedListPageAsync(new("/financeManagement/queryFinanceCateList", HttpMethod.Get, new("finance"), new(nameof(GetFinanceSubjectsAsync))),
             new Dictionary<string, string?>(), 1, OwnedListMaxPageSize, null, token).ConfigureAwait(false);
-        return (loose?.data ?? []).Select(row => row.JsonValue.Deserialize<FinanceSubjectRow>(V12.Json)!)
+        return (loose?.data ?? []).Select(row => row.JsonValue.Deserialize<FinanceSubjectRow>(GatewayAnswers.Json)!)
             .Select(row => row with { Name = FixGarbledMojibake(row.Name ?? "") }).ToList();
     }
 
@@ -118,7 +118,7 @@ internal sealed partial class ClientApi
 
     private static long ManagedExpID(ManagedExpense expense) => expense.Id;
 
-    private static V12.FinanceRaw DecodeTransaction(JsonElement raw) => raw.Deserialize<V12.FinanceRaw>(V12.Json)!;
+    private static GatewayAnswers.FinanceRaw DecodeTransaction(JsonElement raw) => raw.Deserialize<GatewayAnswers.FinanceRaw>(GatewayAnswers.Json)!;
 
     /// <summary>Owned transactions name their subject by document type.</summary>
     private static long DocumentTypeToSubjectId(long? documentType) => documentType is > 0 ? documentType.Value : 0;

@@ -65,7 +65,7 @@ internal sealed class ExpenseRequestLooseRow : LooseRow
 
 internal static class ExpenseRequest
 {
-    public static ExpenseRequestRow ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ExpenseRequestRow>(V12.Json)!;
+    public static ExpenseRequestRow ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ExpenseRequestRow>(GatewayAnswers.Json)!;
 
     /// <summary>The total amount is that of the whole filtered list, as the server answers it.</summary>
     public static ExpenseRequestPage Page(List<ExpenseRequestRow> rows, long total, decimal? totalAmount, int page, int limit) => new(rows, total, totalAmount ?? 0, page, limit);
@@ -77,17 +77,17 @@ internal static class ExpenseRequest
 
 internal static class FinanceTransaction
 {
-    public static FinanceRecordRow ToModel(V12.FinanceRaw raw) => V12.FinanceRaw.ToModel(raw);
+    public static FinanceRecordRow ToModel(GatewayAnswers.FinanceRaw raw) => GatewayAnswers.FinanceRaw.ToModel(raw);
 }
 
 internal sealed partial record ManagedExpense
 {
-    public static ManagedExpense ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ManagedExpense>(V12.Json) ?? new ManagedExpense();
+    public static ManagedExpense ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ManagedExpense>(GatewayAnswers.Json) ?? new ManagedExpense();
 }
 
 internal sealed partial record ManagedExpenseOrder
 {
-    public static ManagedExpenseOrder ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ManagedExpenseOrder>(V12.Json)!;
+    public static ManagedExpenseOrder ToModel(DynamicLooseValue row) => row.JsonValue.Deserialize<ManagedExpenseOrder>(GatewayAnswers.Json)!;
 }
 
 internal static class PathService

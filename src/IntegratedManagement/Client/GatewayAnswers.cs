@@ -8,7 +8,7 @@ namespace IntegratedManagement.Client;
 /// The answer shapes that the gateway parts of ClientApi read, and how each becomes the client's
 /// model. Rows come in the model's own shape (camelCase) unless a field is named here.
 /// </summary>
-internal static class V12
+internal static class GatewayAnswers
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -295,5 +295,5 @@ internal class LooseRow
 
     public DynamicLooseValue Value => new(JsonSerializer.SerializeToElement(Fields));
 
-    public T? As<T>() => Value.JsonValue.Deserialize<T>(V12.Json);
+    public T? As<T>() => Value.JsonValue.Deserialize<T>(GatewayAnswers.Json);
 }
