@@ -41,7 +41,7 @@ internal sealed class ArchiveCategoryPage : UserControl
     card.Paint += (_, e) =>
     {
       using var pen = new Pen(Color.FromArgb(225, 231, 240));
-      using var path = CustomerRoundedPanel.CreatePath(new Rectangle(0, 0, card.Width - 1, card.Height - 1), 8);
+      using var path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, card.Width - 1, card.Height - 1), 8);
       e.Graphics.DrawPath(pen, path);
     };
     _error.Dock = DockStyle.Bottom;

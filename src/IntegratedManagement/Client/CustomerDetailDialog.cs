@@ -120,7 +120,7 @@ internal sealed class CustomerDetailDialog : Form
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             // The rounded shape is painted over the label's square background, and the text is
             // drawn again on top of it.
-            using var path = CustomerRoundedPanel.Rounded(new(0, 0, avatar.Width - 1, avatar.Height - 1), 14);
+            using var path = CustomerRoundedPanel.RoundedPath(new(0, 0, avatar.Width - 1, avatar.Height - 1), 14);
             e.Graphics.FillPath(brush, path);
             TextRenderer.DrawText(e.Graphics, avatar.Text, avatar.Font, avatar.ClientRectangle, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };

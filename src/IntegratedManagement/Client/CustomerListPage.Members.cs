@@ -185,7 +185,7 @@ internal sealed partial class CustomerListPage : UserControl
     private static void FillRoundedRect(Graphics graphics, Rectangle bounds, Color color)
     {
         using var brush = new SolidBrush(color);
-        using var path = CustomerRoundedPanel.Rounded(bounds, bounds.Height / 2);
+        using var path = CustomerRoundedPanel.RoundedPath(bounds, bounds.Height / 2);
         graphics.FillPath(brush, path);
     }
 

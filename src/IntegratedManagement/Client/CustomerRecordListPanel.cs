@@ -135,14 +135,14 @@ wave.CloseFigure();
 e.Graphics.FillPath(fill,wave);
 }
 // Drawing at Width-1 and Height-1 keeps the 1 px border inside the client area.
-using var pen=new Pen(BorderColor,1F);using var path=CustomerRoundedPanel.Path(new Rectangle(0,0,Math.Max(0,Width-1),Math.Max(0,Height-1)),CornerRadius);e.Graphics.DrawPath(pen,path);
+using var pen=new Pen(BorderColor,1F);using var path=CustomerRoundedPanel.RoundedPath(new Rectangle(0,0,Math.Max(0,Width-1),Math.Max(0,Height-1)),CornerRadius);e.Graphics.DrawPath(pen,path);
 }
 protected override void OnResize(EventArgs eventargs)
 {
 base.OnResize(eventargs);
 // Below 2 px there is no usable rounded shape, and the old Region is left in place.
 if(Width<2||Height<2)return;
-using var path=CustomerRoundedPanel.Path(new Rectangle(0,0,Width,Height),CornerRadius);
+using var path=CustomerRoundedPanel.RoundedPath(new Rectangle(0,0,Width,Height),CornerRadius);
 Region=new Region(path);
 }
 }
@@ -164,7 +164,7 @@ e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
 using(var wash=new LinearGradientBrush(ClientRectangle,Color.FromArgb(237,247,255),Color.FromArgb(191,222,255),0F))e.Graphics.FillRectangle(wash,ClientRectangle);
 using(var highlight=new SolidBrush(Color.FromArgb(105,255,255,255)))e.Graphics.FillEllipse(highlight,Width*.32F,-Height*.75F,Width*.45F,Height*2.1F);
 DrawSkyline(e.Graphics);
-using var pen=new Pen(BorderColor,1F);using var path=CustomerRoundedPanel.Path(new Rectangle(0,0,Math.Max(0,Width-1),Math.Max(0,Height-1)),CornerRadius);e.Graphics.DrawPath(pen,path);
+using var pen=new Pen(BorderColor,1F);using var path=CustomerRoundedPanel.RoundedPath(new Rectangle(0,0,Math.Max(0,Width-1),Math.Max(0,Height-1)),CornerRadius);e.Graphics.DrawPath(pen,path);
 }
 // Abstract cityscape details.  The buildings stay behind the form content
 // and retain a neutral light-blue palette.

@@ -118,7 +118,7 @@ internal sealed partial class OrderManagementPage : UserControl
         // afterwards.
         var previous = g.SmoothingMode;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using var path = CustomerRoundedPanel.Rounded(r, radius);
+        using var path = CustomerRoundedPanel.RoundedPath(r, radius);
         using var brush = new SolidBrush(color);
         g.FillPath(brush, path);
         g.SmoothingMode = previous;

@@ -173,7 +173,7 @@ internal sealed class ReportMappingCanvas : Control
     {
         bool connected = _links.Any(l => source ? l.Source == node.Key : l.Target == node.Key); var color = node.Enabled && !node.ReadOnly ? (connected ? ReferenceUi.Blue : Color.FromArgb(105, 151, 225)) : Color.FromArgb(182, 184, 189);
         using var background = new SolidBrush(node.Enabled && !node.ReadOnly ? Color.White : Color.FromArgb(242, 243, 245)); using var pen = new Pen(connected ? color : Color.FromArgb(218, 227, 242));
-        using var path = CustomerRoundedPanel.Rounded(r, 8); g.FillPath(background, path); g.DrawPath(pen, path);
+        using var path = CustomerRoundedPanel.RoundedPath(r, 8); g.FillPath(background, path); g.DrawPath(pen, path);
         using var label = new SolidBrush(node.Enabled ? ReferenceUi.Ink : Color.Gray); using var muted = new SolidBrush(ReferenceUi.Muted); using var tiny = ReferenceUi.Font(8); using var ellipsis = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
         g.DrawString(node.Label, Font, label, new RectangleF(r.X + 12, r.Y + 6, r.Width - 24, 21), ellipsis);
         g.DrawString(node.Note ?? Type(node.Type), tiny, muted, new RectangleF(r.X + 12, r.Y + 28, r.Width - 24, 17), ellipsis);

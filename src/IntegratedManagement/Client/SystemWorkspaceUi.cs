@@ -232,7 +232,7 @@ internal static class SystemWorkspaceUi
                 return;
             }
 
-            using GraphicsPath path = CustomerRoundedPanel.Create(ClientRectangle, 28);
+            using GraphicsPath path = CustomerRoundedPanel.RoundedPath(ClientRectangle, 28);
             // The region clips the control to the rounded shape, so clicks and painting outside
             // the corners fall through to the parent.
             Region = new Region(path);
@@ -254,7 +254,7 @@ internal static class SystemWorkspaceUi
                 Color.FromArgb(204, 231, 250),
                 Color.FromArgb(250, 252, 255),
                 20f);
-            using GraphicsPath path = CustomerRoundedPanel.Create(new Rectangle(0, 0, Width - 1, Height - 1), 28);
+            using GraphicsPath path = CustomerRoundedPanel.RoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 28);
             e.Graphics.FillPath(brush, path);
         }
     }
@@ -285,7 +285,7 @@ internal static class SystemWorkspaceUi
                 return;
             }
 
-            using GraphicsPath path = CustomerRoundedPanel.Create(rectangle, IsHero ? 20 : 5);
+            using GraphicsPath path = CustomerRoundedPanel.RoundedPath(rectangle, IsHero ? 20 : 5);
             using Brush fill = IsHero && _primary && Enabled
                 ? new LinearGradientBrush(rectangle, Color.FromArgb(37, 99, 235), Color.FromArgb(15, 118, 110), 20f)
                 : new SolidBrush(_primary && Enabled ? Color.FromArgb(55, 153, 251) : Color.White);

@@ -171,7 +171,7 @@ internal sealed partial class TicketManagementPage : UserControl
         // The badge is always 25 px high; in a shorter row the vertical offset goes negative and
         // the badge is cut off by the cell.
         var bounds = new Rectangle(e.CellBounds.X + (e.CellBounds.Width - width) / 2, e.CellBounds.Y + (e.CellBounds.Height - 25) / 2, width, 25);
-        using var path = CustomerRoundedPanel.RoundRect(bounds, 12);
+        using var path = CustomerRoundedPanel.RoundedPath(bounds, 12);
         using var brush = new SolidBrush(back);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.FillPath(brush, path);
