@@ -171,12 +171,9 @@ internal sealed partial class ClientApi : IDisposable
         // ResponseHeadersRead completes once the headers arrive; the body is read below, before
         // the response is disposed.
         using var response = await CustomerExternalImageClient.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
-        // Any non-success status, including a redirect or a 404, reaches EnsureSuccessStatusCode
-        // and throws instead of returning its body bytes.
-        if (!response.IsSuccessStatusCode)
-        {
-            response.EnsureSuccessStatusCode();
-        }
+        // Any non-success status, including a redirect or a 404, throws instead of returning its
+        // body bytes.
+        response.EnsureSuccessStatusCode();
 
         return await response.Content.ReadAsByteArrayAsync(token);
     }
