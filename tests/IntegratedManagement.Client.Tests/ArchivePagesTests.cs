@@ -511,8 +511,10 @@ public sealed class ArchivePagesTests(StandInServer server) : IClassFixture<Stan
             ArchiveUi.AnswerFile(upload);
             ArchiveUi.Find<Button>(form, button => button.Text == "파일 선택")!.PerformClick();
             ArchiveUi.Answer(popup => popup.Text == "파일 수발신 분류 결과", popup => { duplicate = ArchiveUi.Find<DataGridView>(popup, grid => grid.Rows.Count > 0)!.Rows[0].Cells["상표"].FormattedValue; popups++; popup.Close(); return Task.CompletedTask; });
-            ArchiveUi.Find<Button>(form, button => button.Text == "등록 시작")!.PerformClick();
-            await ArchiveUi.Until(() => popups == 1);
+            var start = ArchiveUi.Find<Button>(form, button => button.Text == "등록 시작")!;
+            start.PerformClick();
+            // 닫기 is ignored until the upload has ended, after the result popup.
+            await ArchiveUi.Until(() => popups == 1 && start.Enabled);
             ArchiveUi.Find<Button>(form, button => button.Text == "닫기")!.PerformClick();
         });
         await ArchiveUi.InvokeAsync(page, "BatchUpload");
