@@ -19,6 +19,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public void The_list_shows_the_servers_customers_and_statistics_and_filters_by_keyword_and_by_a_statistic() => Ui.Run(async () =>
     {
+        var programFiles = ProgramFiles();
         using var page = await OpenListAsync();
         var customers = await ServerCustomersAsync();
 
@@ -29,6 +30,8 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         Ui.Click(Ui.Field<Label[]>(page, "_statValues")[3]);
         await Ui.Until(() => Rows(page).Any() && Rows(page).All(row => row.IsBookkeeping));
         Assert.Equal(customers.Where(row => row["isBookkeeping"]?.GetValue<bool>() == true).Select(row => (long)row["id"]!), Rows(page).Select(row => row.Id));
+        // The list's answers are kept in the temp folder, not piled up in the program's own.
+        Assert.Equal(programFiles, ProgramFiles());
     });
 
     [Fact]
@@ -51,6 +54,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         {
             Ui.Field<Control>(dialog, "_name").Text = "西岭文具店";
             Ui.Field<Control>(dialog, "_contact").Text = "13900000031";
+            Ui.Field<ComboBox>(dialog, "_level").SelectedIndex = 2;
             Ui.Find<Button>(dialog, button => button.Text == "确定")!.PerformClick();
         });
         await Ui.ClickAsync(page, "+ 新建客户", () => Rows(page).Any(row => row.Name == "西岭文具店"));
@@ -64,7 +68,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
                 Ui.Find<Button>(form, button => button.Text == "确定")!.PerformClick();
             });
             await Ui.ClickAsync(detail, "编辑档案", () => Ui.Field<Label>(detail, "_heading").Text == "西岭文具有限公司");
-            Assert.Contains(await ServerCustomersAsync(), row => (long)row["id"]! == id && (string?)row["name"] == "西岭文具有限公司");
+            Assert.Contains(await ServerCustomersAsync(), row => (long)row["id"]! == id && (string?)row["name"] == "西岭文具有限公司" && (string?)row["level"] == "C");
 
             Ui.Answer<Form>(box => Ui.IsMessageBox(box) && box.Text == "确认删除客户", box =>
             {
@@ -148,6 +152,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
     [Fact]
     public void The_side_bars_list_downloads_the_template_and_imports_it_filled_in_reporting_the_rows_it_refused() => Ui.Run(async () =>
     {
+        var programFiles = ProgramFiles();
         var page = await MainWindowTests.OpenFromSideBarAsync<CustomerListPage>(server, server.SignedIn(), DataRoutes.CustomersLarge);
         var file = Path.Combine(Path.GetTempPath(), $"import-{Guid.NewGuid():N}.xlsx");
         Ui.Answer<Form>(form => form.Text == "Save As", dialog =>
@@ -172,6 +177,7 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
 
         Assert.Equal("1 / 2" + Environment.NewLine + "row 3: name is required", report);
         Assert.Contains(await ServerCustomersAsync(), row => (string?)row["name"] == "松风书院" && (string?)row["contact"] == "13700000001");
+        Assert.Equal(programFiles, ProgramFiles());
     });
 
     [Fact]
@@ -507,6 +513,8 @@ public sealed class CustomerPagesTests(StandInServer server) : IClassFixture<Sta
         Assert.Same(button, button.Parent!.GetChildAtPoint(new Point(button.Left + button.Width / 2, button.Top + button.Height / 2)));
         await Ui.ClickAsync(page, text, done);
     }
+
+    private static string[] ProgramFiles() => Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories);
 
     private static IEnumerable<CustomerRow> Rows(CustomerListPage page) => Ui.Field<DataGridView>(page, "_grid").DataSource as IEnumerable<CustomerRow> ?? [];
 

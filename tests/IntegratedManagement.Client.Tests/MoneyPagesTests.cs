@@ -38,6 +38,7 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
         using var page = await OpenReceivablesAsync(api);
         await WhileShownAsync("外收账详情", async dialog =>
         {
+            Assert.NotNull(Ui.Find<Label>(dialog, label => label.Text == "开票"));
             Ui.Find<TextBox>(dialog, box => box.Multiline)!.Text = "已发催款函";
             await Ui.ClickAsync(dialog, "保存", async () => (await api.GetReceivableAsync(953)).Remarks == "已发催款函");
         }, () => Link(page, WebText.Hvd(), 953));
@@ -148,10 +149,11 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
     });
 
     [Fact]
-    public void Follow_up_previews_the_customers_bills_and_exports_them_to_a_workbook() => Ui.Run(async () =>
+    public void Follow_up_previews_the_customers_bills_and_exports_them_to_a_workbook_and_exports_the_invoice_list() => Ui.Run(async () =>
     {
         using var page = await OpenReceivablesAsync();
         var file = TempFile(".xlsx");
+        var list = TempFile(".csv");
         var (html, pdfReady) = ("", false);
         await ReloadedAsync(page, "_grid", () => WhileShownAsync(MoneyTexts.FollowUp, async dialog =>
         {
@@ -166,7 +168,18 @@ public sealed class MoneyPagesTests(StandInServer server) : IClassFixture<StandI
             });
             Ui.Field<ContextMenuStrip>(page, "_exportMenu").Items[2].PerformClick();
             await Ui.Until(() => File.Exists(file) && Application.OpenForms.Cast<Form>().All(form => !Ui.IsMessageBox(form) && form.Text != "云帆科技有限公司"));
+
+            SaveAs(list);
+            Ui.Answer<Form>(Ui.IsMessageBox, box => box.DialogResult = DialogResult.OK);
+            Ui.Field<ContextMenuStrip>(page, "_exportMenu").Items[1].PerformClick();
+            await Ui.Until(() => File.Exists(list) && Application.OpenForms.Cast<Form>().All(form => !Ui.IsMessageBox(form)));
         }, () => Link(page, WebText.Arab(), 954)));
+
+        // Every row has a field under each header, amounts of a thousand and more (5,000) included.
+        static int Fields(string line) => line.Split('"').Where((_, index) => index % 2 == 0).Sum(part => part.Count(c => c == ',')) + 1;
+        var lines = File.ReadAllLines(list);
+        Assert.Equal(Receivables(page).Count + 1, lines.Length);
+        Assert.All(lines, line => Assert.Equal(10, Fields(line)));
 
         Assert.Contains(System.Net.WebUtility.HtmlEncode("商标续展"), html);
         Assert.True(pdfReady);

@@ -47,6 +47,7 @@ public sealed class SystemAdminPagesTests(StandInServer server)
 
         var root = tree.Nodes.Cast<TreeNode>().Single(node => node.Text == "总经办");
         Assert.Contains("财税服务部", root.Nodes.Cast<TreeNode>().Select(node => node.Text));
+        Assert.Equal("2", AdminUi.Field<Label>(page, "_level").Text);
     });
 
     [Fact]

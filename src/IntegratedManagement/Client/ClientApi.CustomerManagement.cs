@@ -15,14 +15,14 @@ namespace IntegratedManagement.Client;
 
 internal sealed partial class ClientApi : IDisposable
 {
-    public Task SplitSubTicketAsync(long id, IReadOnlyList<string> items, CancellationToken token = default)
-        => SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/split", new { items = items ?? Array.Empty<string>() }), token);
+    public async Task SplitSubTicketAsync(long id, IReadOnlyList<string> items, CancellationToken token = default)
+        => (await SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/split", new { items = items ?? Array.Empty<string>() }), token)).Dispose();
 
-    public Task DeleteSubTicketAsync(long id, CancellationToken token = default)
-        => SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/delete", new { }), token);
+    public async Task DeleteSubTicketAsync(long id, CancellationToken token = default)
+        => (await SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/delete", new { }), token)).Dispose();
 
-    public Task UpdateSubTicketTrackingAsync(long id, string trackingNumber, string? trackingPhoto = null, CancellationToken token = default)
-        => SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/tracking", new { trackingNumber = trackingNumber ?? string.Empty, trackingPhoto = trackingPhoto ?? string.Empty }), token);
+    public async Task UpdateSubTicketTrackingAsync(long id, string trackingNumber, string? trackingPhoto = null, CancellationToken token = default)
+        => (await SendWithOptionalReloginAsync(this.CreateJsonRequest(System.Net.Http.HttpMethod.Post, $"api/client/sub-tickets/{id}/tracking", new { trackingNumber = trackingNumber ?? string.Empty, trackingPhoto = trackingPhoto ?? string.Empty }), token)).Dispose();
 
     public async Task<CustomerListResponse> GetCustomersAsync(
         string keyword,
@@ -50,11 +50,11 @@ internal sealed partial class ClientApi : IDisposable
         var trimmedStartDate = string.IsNullOrWhiteSpace(startDate) ? "all" : startDate!.Trim();
         var trimmedEndDate = string.IsNullOrWhiteSpace(endDate) ? "all" : endDate!.Trim();
         var response = await SendAsync(this.CreateRequest(System.Net.Http.HttpMethod.Get, BuildCustomerListPath(trimmedKeyword, trimmedLevel, bookkeepingOnly, page, pageSize, trimmedTaxLevel, trimmedStartDate, trimmedEndDate, managerId, industryId, accountantId, newThisMonth, deal, active, inactive)), token);
-        var jsonPath = System.IO.Path.Combine(AppContext.BaseDirectory, baa.dvb.gl() + DateTime.Now.Ticks + baa.dvb.gm());
+        var jsonPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), baa.dvb.gl() + baa.dvb.gm());
         // The raw response is saved before EnsureSuccessStatusCode, so error responses are
-        // captured as well. Tick-based file names give each call its own file, down to 100 ns
-        // resolution.
-        await System.IO.File.WriteAllTextAsync(jsonPath, await CreateResponsePreviewAsync(response, token), Encoding.UTF8, token);
+        // captured as well. Each call overwrites the one file in the temp folder; a call that
+        // finds it being written by another goes on without it.
+        try { await System.IO.File.WriteAllTextAsync(jsonPath, await CreateResponsePreviewAsync(response, token), Encoding.UTF8, token); } catch (IOException) { }
         response.EnsureSuccessStatusCode();
         var payload = await response.Content.ReadFromJsonAsync<CustomerListResponse>(cancellationToken: token) ?? new CustomerListResponse();
         // After this line the list is non-null: an answer without data gives an empty list.
@@ -170,8 +170,8 @@ internal sealed partial class ClientApi : IDisposable
         using var request = this.CreateRequest(System.Net.Http.HttpMethod.Post, baa.dvb.hw());
         request.Content = content;
         using var response = await this.SendAsync(request, token);
-        var jsonPath = Path.Combine(AppContext.BaseDirectory, baa.dvb.hx() + DateTime.Now.Ticks + baa.dvb.hy());
-        await File.WriteAllTextAsync(jsonPath, await CreateResponsePreviewAsync(response, token), Encoding.UTF8, token);
+        var jsonPath = Path.Combine(Path.GetTempPath(), baa.dvb.hx() + baa.dvb.hy());
+        try { await File.WriteAllTextAsync(jsonPath, await CreateResponsePreviewAsync(response, token), Encoding.UTF8, token); } catch (IOException) { }
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<CustomerImportResult>(cancellationToken: token) ?? new CustomerImportResult();
     }
@@ -410,7 +410,7 @@ internal sealed partial class ClientApi : IDisposable
         // default. A server without a Content-Type header still gets a fallback media type.
         var mediaType = response.Content.Headers.ContentType?.MediaType ?? baa.dvb.ji();
         var extension = MimeMappings.GetExtensionFromContentType(mediaType) ?? MimeMappings.GetExtensionFromUrl(absoluteUri.ToString()) ?? baa.dvb.jj();
-        var tempDirectory = Path.Combine(AppContext.BaseDirectory, baa.dvb.jk());
+        var tempDirectory = Path.Combine(Path.GetTempPath(), baa.dvb.jk());
         Directory.CreateDirectory(tempDirectory);
         // The customer id and local-time ticks in the name keep repeated downloads of the same
         // asset from overwriting each other.
@@ -447,12 +447,12 @@ internal sealed partial class ClientApi : IDisposable
                 fileName
             });
         using var response = await this.SendAsync(request, token);
-        // The preview is written to disk before any status check, so failed calls leave a file
+        // The preview is written to disk before any status check, so failed calls leave it
         // too. This method never calls EnsureSuccessStatusCode. Errors come from the parsed body
         // or from the final throw.
         var preview = await CreateResponsePreviewAsync(response, token);
-        var jsonPath = Path.Combine(AppContext.BaseDirectory, baa.dvb.na() + DateTime.Now.Ticks + baa.dvb.nb());
-        await File.WriteAllTextAsync(jsonPath, preview, Encoding.UTF8, token);
+        var jsonPath = Path.Combine(Path.GetTempPath(), baa.dvb.na() + baa.dvb.nb());
+        try { await File.WriteAllTextAsync(jsonPath, preview, Encoding.UTF8, token); } catch (IOException) { }
 
         var rootElement = ParseResponsePreview(preview);
         if (rootElement.ValueKind == JsonValueKind.Object)
@@ -488,7 +488,7 @@ internal sealed partial class ClientApi : IDisposable
                 var bytes = await downloadResponse.Content.ReadAsByteArrayAsync(token);
                 var mediaType = downloadResponse.Content.Headers.ContentType?.MediaType ?? "application/octet-stream";
                 var extension = MimeMappings.GetExtensionFromContentType(mediaType) ?? MimeMappings.GetExtensionFromUrl(downloadUrl) ?? baa.dvb.nl();
-                var tempDirectory = Path.Combine(AppContext.BaseDirectory, baa.dvb.nm());
+                var tempDirectory = Path.Combine(Path.GetTempPath(), baa.dvb.nm());
                 Directory.CreateDirectory(tempDirectory);
                 var tempFile = Path.Combine(tempDirectory, $"{baa.dvb.no()}{customerId}{baa.dvb.np()}{documentKey}{baa.dvb.nq()}{DateTime.Now.Ticks}{extension}");
                 await File.WriteAllBytesAsync(tempFile, bytes, token);

@@ -96,6 +96,9 @@ sealed class DepartmentPage : UserControl
                 // cycle, are placed at top level so none are hidden.
                 foreach (var item in rows.Where(item => !seen.Contains(item.Id))) Add(_tree.Nodes, item);
                 _tree.ExpandAll();
+                // The deepest branch of the tree, counted from 1 at the top level.
+                static int Depth(TreeNodeCollection nodes) => nodes.Count == 0 ? 0 : 1 + nodes.Cast<TreeNode>().Max(node => Depth(node.Nodes));
+                _level.Text = Depth(_tree.Nodes).ToString("N0");
                 _tree.SelectedNode = selected;
             }
             finally { _tree.EndUpdate(); }
@@ -107,12 +110,12 @@ sealed class DepartmentPage : UserControl
     void UpdateSelectionState()
     {
         _details.Visible = _tree.SelectedNode?.Tag is DepartmentItem;
-        if (_tree.SelectedNode?.Tag is not DepartmentItem item) { _level.Text = "—"; return; }
+        if (_tree.SelectedNode?.Tag is not DepartmentItem item) return;
         var parent = _departments.FirstOrDefault(x => x.Id == item.ParentId)?.Name ?? "None";
         // TreeNode.Level is zero-based, so a root shows as 1.
-        _level.Text = (_tree.SelectedNode.Level + 1).ToString();
+        var level = (_tree.SelectedNode.Level + 1).ToString();
         var status = item.Status switch { 0 => "🔴 Disabled", 1 => "✅ Enabled", _ => "—" };
-        _description.Text = $"🏢 Department: {item.Name}\n🆔 Department ID: {item.Id}\n📁 Direct Parent: {parent}\n🌿 Level: {_level.Text}\n📋 Sort Order: {item.OrderNum}\n🟢 Status: {status}\n🕒 Created At: {item.CreatedAt}";
+        _description.Text = $"🏢 Department: {item.Name}\n🆔 Department ID: {item.Id}\n📁 Direct Parent: {parent}\n🌿 Level: {level}\n📋 Sort Order: {item.OrderNum}\n🟢 Status: {status}\n🕒 Created At: {item.CreatedAt}";
     }
     async Task EditAsync(DepartmentItem? item = null, long parent = 0)
     {

@@ -1533,7 +1533,7 @@ internal sealed class ExpenseRequestsPage : UserControl
         stack.Controls.Add(vouchers, 1, 2);
         var save = RolePermissionUi.ApplyActionPolicy(
             Button(SavePaymentLabel.Text(), true),
-            _api.GetActionAccess(CreateExpenseAction.Text()));
+            row.CanPay);
         save.Dock = DockStyle.Bottom;
         save.Height = 42;
         save.Click += async (_, _) =>

@@ -238,7 +238,7 @@ internal sealed partial class FinanceReceivablesPage : UserControl
         if (_data.List.Count == 0) { MessageBox.Show(FindForm(), "내보낼 미수금 데이터가 없습니다.", "주의", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         using var dialog = new SaveFileDialog { Filter = "CSV|*.csv|모든 파일|*.*", FileName = "매출계산서 리스트" + _month.Value.ToString("yyyy년 M월") + ".csv" };
         if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
-        var rows = new List<string> { "발행종료날짜,거래처명,주문번호,건수,주문명,주문금액,잔액/연체금액,상태,수금납기일" };
+        var rows = new List<string> { "발행종료날짜,거래처명,주문번호,건수,주문명,주문금액,잔액,연체금액,상태,수금납기일" };
         foreach (var t in _data.List)
         {
             // For the two invoice business types the business type replaces the row's Status in
@@ -255,9 +255,9 @@ internal sealed partial class FinanceReceivablesPage : UserControl
                 "\"" + t.Id + "\"",
                 t.BusinessType,
                 t.OrderName,
-                t.TotalAmount.ToString("N0"),
-                t.Balance.ToString("N0"),
-                OverdueAmount(t).ToString("N0"),
+                "\"" + t.TotalAmount.ToString("N0") + "\"",
+                "\"" + t.Balance.ToString("N0") + "\"",
+                "\"" + OverdueAmount(t).ToString("N0") + "\"",
                 status,
                 t.DueDate
             ));

@@ -114,7 +114,7 @@ internal sealed partial class TicketManagementPage : UserControl
             string fieldsJson = "[" + string.Join(",", selectedFields.Where(field => field.Enabled.Checked).Select(field => "{\"type\":\"" + field.Type + "\",\"title\":\"" + field.Title.Replace("\"", "\\\"") + "\",\"required\":" + (field.Required.Checked ? "true" : "false") + ",\"options\":[" + (field.Choices is null ? string.Empty : string.Join(",", field.Choices.Text.Split((char[])['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(option => "\"" + option.Replace("\"", "\\\"") + "\""))) + "]}")) + "]";
             using var content = new MultipartFormDataContent
             {
-                { new StringContent(name.Text), "name" }, { new StringContent("0"), "taskModelId" },
+                { new StringContent(name.Text), "name" }, { new StringContent((current?.Id ?? 0).ToString()), "taskModelId" },
                 { new StringContent(((FinanceSubjectOption)subject.SelectedItem!).Id.ToString()), "subjectId" }, { new StringContent(((ManagedRole)role.SelectedItem!).Id.ToString()), "roleId" },
                 { new StringContent(((int)days.Value).ToString()), "defaultDuration" }, { new StringContent(cost.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)), "costPrice" }, { new StringContent("1"), "isActive" }, { new StringContent(fieldsJson), "interfaceLayoutJson" }
             };
