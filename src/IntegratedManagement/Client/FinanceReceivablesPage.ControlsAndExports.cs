@@ -255,9 +255,9 @@ internal sealed partial class FinanceReceivablesPage : UserControl
                 "\"" + t.Id + "\"",
                 t.BusinessType,
                 t.OrderName,
-                "\"" + t.TotalAmount.ToString("N0") + "\"",
-                "\"" + t.Balance.ToString("N0") + "\"",
-                "\"" + OverdueAmount(t).ToString("N0") + "\"",
+                Quote(t.TotalAmount.ToString("N0")),
+                Quote(t.Balance.ToString("N0")),
+                Quote(OverdueAmount(t).ToString("N0")),
                 status,
                 t.DueDate
             ));
